@@ -1,0 +1,10 @@
+namespace Rebex
+{
+	internal interface ILogWriterProvider
+	{
+		/// <summary>
+		/// pqdue accepts a null writer and then writes no entries.
+		/// </summary>
+		ILogWriter LogWriter { get; }
+	}
+}

@@ -1,0 +1,31 @@
+using ojexk;
+
+namespace Rebex.Net.Servers.Core
+{
+	internal class SftpModule : SshSubsystemModule
+	{
+		public SftpModule() : base("SFTP", "sftp", FileServerProtocol.Sftp)
+		{
+		}
+
+		/// <summary>
+		/// With no file system, null is returned without a message. A missing "/" gives an explicit
+		/// message.
+		/// </summary>
+		internal override aclvu stctb(dmyhc context, out string errorMessage)
+		{
+			errorMessage = null;
+			tcqfe fileSystem = context.yuria();
+			if (fileSystem == null)
+			{
+				return null;
+			}
+			if (fileSystem.eqawq("/") == null)
+			{
+				errorMessage = "Virtual root directory does not exist.";
+				return null;
+			}
+			return new qkqzb(context, fileSystem);
+		}
+	}
+}

@@ -1,0 +1,53 @@
+using System;
+using ojexk;
+
+namespace Rebex.Net.Servers.Core
+{
+	internal class ShellModule : SshSubsystemModule
+	{
+		private readonly string shellName;
+
+		public ShellModule() : base("SSH", "shell", FileServerProtocol.Shell)
+		{
+			// The default module has no shell name and uses the subsystem name "shell".
+			this.shellName = null;
+		}
+
+		/// <summary>
+		/// ValidateName runs inside the base call, so an invalid name throws before any field is
+		/// set. The name serves as both subsystem name and shell name.
+		/// </summary>
+		protected ShellModule(string name) : base("SSH", ValidateName(name), FileServerProtocol.Shell)
+		{
+			this.shellName = name;
+		}
+
+		/// <summary>
+		/// Null throws ArgumentNullException. A name for which yvwoe.oedka is true throws
+		/// ArgumentException.
+		/// </summary>
+		private static string ValidateName(string name)
+		{
+			if (name == null)
+			{
+				throw new ArgumentNullException("name");
+			}
+			if (yvwoe.oedka(name))
+			{
+				throw new ArgumentException("Invalid argument.");
+			}
+			return name;
+		}
+
+		internal ShellModule(string name, string subsystemName, FileServerProtocol protocol) : base(name, subsystemName, protocol)
+		{
+		}
+
+		internal override aclvu stctb(dmyhc context, out string errorMessage)
+		{
+			errorMessage = null;
+			ShellType shellType = SshSubsystemModule.vqdqr(context);
+			return new brkgr(context, shellType, this.shellName);
+		}
+	}
+}

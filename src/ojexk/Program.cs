@@ -1,0 +1,421 @@
+using System;
+
+namespace ojexk
+{
+	/// <summary>
+	/// Simulated shell for one session: runs a single command line when one is given, otherwise
+	/// loops reading lines from the user until end of input or an exit command.
+	/// </summary>
+	internal class wmdht : wahsp
+	{
+		private readonly mmslx session;
+
+		private readonly string command;
+
+		private readonly dmyhc server;
+
+		private readonly tcqfe fileSystem;
+
+		private readonly tdyrg pathHelper;
+
+		private readonly string hostName;
+
+		private readonly string shellName;
+
+		private readonly string promptFormat;
+
+		private readonly string welcomeMessage;
+
+		private bool isWinScp;
+
+		public wmdht(mmslx session, string command) : base(session)
+		{
+			this.session = session;
+			this.command = command;
+			this.server = session.sjqnr;
+			this.fileSystem = session.atimx;
+			this.pathHelper = this.fileSystem.zhlxi();
+			// Host name, shell name, prompt format and welcome text come from server settings, and
+			// each falls back to the built-in default shown.
+			this.hostName = this.server.ybzpl<string>(ishtt.mryzq, "localhost");
+			this.shellName = this.server.ybzpl<string>(ishtt.wxhgo, "Rebex Virtual Shell");
+			// Named placeholders are rewritten to positional format slots, so the prompt is
+			// formatted with user name, host name and path in that order.
+			this.promptFormat = this.server.ybzpl<string>(ishtt.zwiii, "{USERNAME}@{HOSTNAME}:{CURRENTPATH}$ ").Replace("{USERNAME}", "{0}").Replace("{HOSTNAME}", "{1}").Replace("{CURRENTPATH}", "{2}");
+			string str = session.buvgi("help") ? "\nFor a list of supported commands, type 'help'." : "";
+			ishtt id = session.zyqdt ? ishtt.zohcj : ishtt.lgscw;
+			this.welcomeMessage = this.server.ybzpl<string>(id, yvwoe.brvyf("Welcome to {0}!{1}", this.shellName, str));
+			// An empty configured welcome message turns off the greeting, because it is stored as
+			// null and null is skipped.
+			if (this.welcomeMessage == string.Empty)
+			{
+				this.welcomeMessage = null;
+			}
+			string client;
+			session.qhfge.TryGetValue("SSH_CLIENT", out client);
+			// This client wraps each command in begin and end markers, so they are stripped before
+			// execution.
+			if (client != null && client.StartsWith("WinSCP"))
+			{
+				this.isWinScp = true;
+			}
+		}
+
+		protected override void ccubs()
+		{
+			try
+			{
+				// Seeds the last exit status and the shell name so that "echo $?" and "set" have
+				// values before the first command.
+				this.session.qhfge["?"] = "0";
+				this.session.qhfge["0"] = "-sh";
+				if (this.command != null)
+				{
+					int exitCode;
+					this.ExecuteCommandLine(this.command, out exitCode);
+					this.eniuj(exitCode);
+				}
+				else
+				{
+					int num;
+					knrdc exitCommand;
+					// The server can take over the whole shell session; a returned command runs in
+					// its place, otherwise the returned code ends the session.
+					if (this.server.nvsig(this.session, this, "sh", null, out num, out exitCommand))
+					{
+						if (exitCommand != null)
+						{
+							this.session.lfmot(exitCommand);
+						}
+						else
+						{
+							this.eniuj(num);
+						}
+					}
+					else
+					{
+						if (this.welcomeMessage != null)
+						{
+							this.bbugd(this.welcomeMessage, new object[0]);
+						}
+						System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+						do
+						{
+							this.WritePrompt();
+							stringBuilder.Length = 0;
+							for (; ; )
+							{
+								string text = this.kwmnu();
+								if (text == null)
+								{
+									// Null means the input has ended, so the loop ends with no
+									// disconnect message.
+									return;
+								}
+								if (text.Length == 0)
+								{
+									break;
+								}
+								stringBuilder.Append(text);
+								// A trailing backslash continues the line: it is removed, a "> "
+								// prompt is shown, and the next line is appended.
+								if (stringBuilder[stringBuilder.Length - 1] != '\\')
+								{
+									break;
+								}
+								stringBuilder.Remove(stringBuilder.Length - 1, 1);
+								this.tpgtf("> ", new object[0]);
+							}
+						}
+						while (stringBuilder.Length == 0 || this.ExecuteCommandLine(stringBuilder.ToString(), out num));
+						this.bbugd("Disconnecting...", new object[0]);
+					}
+				}
+			}
+			catch (ahrwb ex)
+			{
+				this.server.tyrop(Rebex.LogLevel.Debug, "Filesystem access error: {0}", new object[]
+				{
+					ex.Message
+				});
+			}
+		}
+
+		private void WritePrompt()
+		{
+			if (base.mmhco != null)
+			{
+				string text = this.session.gfpmm;
+				if (text.Length > 32)
+				{
+					// Long paths are shortened to 14 leading and 15 trailing characters around
+					// "...", which gives 32 characters; a 40-character path keeps characters 0-13
+					// and 25-39.
+					text = text.Substring(0, 14) + "..." + text.Substring(text.Length - 15);
+				}
+				this.tpgtf(this.promptFormat, new object[]
+				{
+					this.server.hftaw,
+					this.hostName,
+					text
+				});
+			}
+		}
+
+		/// <summary>
+		/// Splits the line on unquoted ';' and runs each command in turn. Returns false only for
+		/// "exit". The last exit code is stored in "?".
+		/// </summary>
+		private bool ExecuteCommandLine(string str, out int result)
+		{
+			string text = str;
+			if (this.isWinScp)
+			{
+				string prefix = "echo \"WinSCP: this is begin-of-file\" ;";
+				string suffix = " ; echo \"WinSCP: this is end-of-file:$?\"";
+				if (text.EndsWith(suffix))
+				{
+					text = text.Substring(0, text.Length - suffix.Length);
+				}
+				if (text.StartsWith(prefix))
+				{
+					text = text.Substring(prefix.Length);
+				}
+				this.server.tyrop(Rebex.LogLevel.Debug, "Executing command (WinSCP): {0}", new object[]
+				{
+					text
+				});
+			}
+			else
+			{
+				this.server.tyrop(Rebex.LogLevel.Debug, "Executing command: {0}", new object[]
+				{
+					text
+				});
+			}
+			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+			int position = 0;
+			result = 0;
+			// Parsing works on the original str and not on the stripped text, so the stripped text
+			// is used only in the log.
+			while (position < str.Length)
+			{
+				while (position < str.Length && str[position] == ' ')
+				{
+					position++;
+				}
+				// The name ends at the first space anywhere after position. A ';' is used only
+				// when no space follows, so in "pwd;ls x" the name is "pwd;ls".
+				int end = str.IndexOf(' ', position);
+				if (end < 0)
+				{
+					end = str.IndexOf(';', position);
+				}
+				if (end < 0)
+				{
+					end = str.Length;
+				}
+				string commandName = str.Substring(position, end - position);
+				bool quoted = false;
+				stringBuilder.Length = 0;
+				// Skips the separator character. If end is str.Length, position goes past the end
+				// and the argument loop does not run.
+				position = end + 1;
+				while (position < str.Length)
+				{
+					char c = str[position];
+					position++;
+					bool endOfCommand = false;
+					switch (c)
+					{
+					// Quotes are kept in the argument text and only switch whether ';' separates
+					// commands.
+					case '\"':
+						quoted = !quoted;
+						stringBuilder.Append(c);
+						break;
+					case ';':
+						endOfCommand = !quoted;
+						break;
+					default:
+						stringBuilder.Append(c);
+						break;
+					}
+					if (endOfCommand)
+					{
+						break;
+					}
+				}
+				int exitCode = 0;
+				// Two argument views over the same text differ only by their flag; built-in
+				// commands get the first one and server handlers get the second.
+				var arguments1 = new ufeha(stringBuilder, this.session.qhfge, true);
+				var arguments2 = new ufeha(stringBuilder, this.session.qhfge, false);
+				knrdc exitCommand = null;
+				if (!this.server.nvsig(this.session, this, commandName, arguments2, out exitCode, out exitCommand))
+				{
+					string requestedName = commandName;
+					// Commands the session does not allow become null, so they fall to the "not
+					// supported" branch, while the message still shows the requested name.
+					if (!this.session.buvgi(commandName))
+					{
+						commandName = null;
+					}
+					switch (commandName)
+					{
+					case "":
+						break;
+
+					case "rcp":
+					case "scp":
+						exitCommand = new fkgkb(this.session, arguments1);
+						break;
+
+					case "set":
+						this.ListVariables(arguments1);
+						break;
+
+					case "echo":
+						this.Echo(arguments1);
+						break;
+
+					case "help":
+						this.bbugd("Supported commands:", new object[0]);
+						this.bbugd(" whoami  uname   hostname", new object[0]);
+						this.bbugd(" echo    mv      rm", new object[0]);
+						this.bbugd(" pwd     mkdir   rmdir", new object[0]);
+						this.bbugd(" dir     cp      ls", new object[0]);
+						this.bbugd(" groups  cd      set", new object[0]);
+						this.bbugd(" exit    help", new object[0]);
+						break;
+
+					case "pwd":
+						this.bbugd(this.session.gfpmm, new object[0]);
+						break;
+
+					case "whoami":
+						this.bbugd(this.session.sjqnr.hftaw, new object[0]);
+						break;
+
+					case "groups":
+						this.bbugd("users", new object[0]);
+						break;
+
+					case "exit":
+						return false;
+
+					case "cd":
+						exitCode = this.ChangeDirectory(arguments1);
+						break;
+
+					case "dir":
+					case "passwd":
+					case "ls":
+					case "rm":
+					case "mv":
+					case "cp":
+					case "mkdir":
+					case "rmdir":
+						exitCommand = new ziiyh(this.session, commandName, arguments1);
+						break;
+
+					case "uname":
+						this.bbugd(this.shellName, new object[0]);
+						break;
+
+					case "hostname":
+						this.bbugd(this.hostName, new object[0]);
+						break;
+
+					default:
+						this.bbugd("-sh: Command '{0}' not supported.", new object[]
+						{
+							requestedName
+						});
+						// 127 is the usual shell exit status for a command that is not found.
+						exitCode = 127;
+						break;
+					}
+				}
+				if (exitCommand != null)
+				{
+					exitCode = this.session.lfmot(exitCommand);
+				}
+				result = exitCode;
+				this.session.qhfge["?"] = exitCode.ToString();
+			}
+			return true;
+		}
+
+		private void ListVariables(ufeha arguments)
+		{
+			// "set" with any arguments prints nothing; only a bare "set" lists the variables.
+			if (arguments.qqzdg.Count != 0)
+			{
+				return;
+			}
+			foreach (string str in this.session.qhfge.Keys)
+			{
+				this.bbugd("{0}={1}", new object[]
+				{
+					str,
+					this.session.qhfge[str]
+				});
+			}
+		}
+
+		private void Echo(ufeha arguments)
+		{
+			int index = 0;
+			while (index < arguments.qqzdg.Count)
+			{
+				string text = arguments.qqzdg[index];
+				if (index > 0)
+				{
+					this.tpgtf(" ", new object[0]);
+				}
+				this.tpgtf(text, new object[0]);
+				index++;
+			}
+			this.bbugd("", new object[0]);
+		}
+
+		private int ChangeDirectory(ufeha arguments)
+		{
+			int result;
+			try
+			{
+				string text;
+				if (arguments.qqzdg.Count == 0)
+				{
+					// With no argument, cd goes to the server-provided home directory.
+					text = this.server.otmbg();
+				}
+				else
+				{
+					text = this.pathHelper.fogyx(this.session.gfpmm, arguments.qqzdg[0]);
+				}
+				gmree item = this.fileSystem.eqawq(text);
+				if (item == null || item.mgebt != Rebex.IO.ItemType.Directory)
+				{
+					this.bbugd("cd: No such directory.", new object[0]);
+					result = 1;
+				}
+				else
+				{
+					// Rebuilds the path from the parent plus the item's own name, so the stored
+					// path uses the name as the file system reports it.
+					this.session.gfpmm = this.pathHelper.fogyx(text, "../" + item.jifgb);
+					result = 0;
+				}
+			}
+			catch (System.Exception ex)
+			{
+				this.bbugd(ex.Message, new object[0]);
+				// Any failure is reported as its message with status 127.
+				result = 127;
+			}
+			return result;
+		}
+	}
+}

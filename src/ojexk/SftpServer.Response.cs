@@ -1,0 +1,70 @@
+namespace ojexk
+{
+	internal abstract class lckwr
+	{
+		private readonly nchdd packetType;
+
+		public nchdd ndalk => packetType;
+
+		public lckwr(nchdd packetType)
+		{
+			this.packetType = packetType;
+		}
+
+		public abstract void ckbjs(vhwst p0);
+	}
+	/// <summary>
+	/// SSH_FXP_VERSION reply. Extensions are name and value pairs, so an odd count is rejected.
+	/// </summary>
+	internal class pxjgo : lckwr
+	{
+		private readonly int version;
+
+		private readonly string[] extensions;
+
+		private readonly byte[] supported;
+
+		public int lbenh => version;
+
+		public override void ckbjs(vhwst p0)
+		{
+			p0.bqpoz(version);
+			string[] array = extensions;
+			foreach (string text in array)
+			{
+				if (text == null)
+				{
+					p0.dwsho(string.Empty);
+				}
+				else
+				{
+					p0.dwsho(text);
+				}
+			}
+			// The 'supported' block is written only for version 5.
+			if (version == 5 && supported != null)
+			{
+				p0.dwsho("supported");
+				p0.ibhyz(supported);
+			}
+		}
+
+		public pxjgo(int version, string[] extensions, byte[] supported)
+			: base(nchdd.ypolg)
+		{
+			this.version = version;
+			if (extensions.Length % 2 != 0)
+			{
+				throw new System.ArgumentException("Invalid extensions", "extensions");
+			}
+			this.extensions = extensions;
+			this.supported = supported;
+		}
+
+		public pxjgo(vhwst packet)
+			: base(nchdd.ypolg)
+		{
+			version = packet.nsdqm();
+		}
+	}
+}

@@ -1,0 +1,1248 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Rebex;
+using Rebex.IO;
+using Rebex.Net;
+using Rebex.Security.Cryptography;
+
+namespace ojexk
+{
+	/// <summary>
+	/// Serves one client's SFTP subsystem: negotiates the version on the first packet, then
+	/// dispatches requests and keeps a table of open file and directory handles.
+	/// </summary>
+	internal class qkqzb : tqhzb
+	{
+		private class SftpProtocolException : Exception
+		{
+			public SftpProtocolException(string message)
+				: base(message)
+			{
+			}
+		}
+
+		/// <summary>
+		/// State for one open handle. Position tracks the file offset so a seek is only issued when
+		/// a request's offset differs from it.
+		/// </summary>
+		private class HandleInfo
+		{
+			public readonly int Id;
+
+			public readonly bool IsFile;
+
+			public readonly string Path;
+
+			public readonly emyjj Handle;
+
+			public readonly bool IsAppend;
+
+			public readonly bool IsTextMode;
+
+			public long Position;
+
+			public HandleInfo(int id, bool isFile, string path, emyjj handle, bool isAppend, bool isTextMode)
+			{
+				Id = id;
+				IsFile = isFile;
+				Path = path;
+				Handle = handle;
+				IsAppend = isAppend;
+				IsTextMode = isTextMode;
+			}
+		}
+
+		private const int MaxReadLength = 65536;
+
+		public const int ictvt = 524288;
+
+		private const string FsyncExtension = "fsync@openssh.com";
+
+		private const string CheckFileExtension = "check-file";
+
+		private const string CheckFileNameExtension = "check-file-name";
+
+		private const string CheckFileHandleExtension = "check-file-handle";
+
+		private const uint RenameOverwriteFlag = 1u;
+
+		private const uint RenameNativeFlag = 4u;
+
+		private const uint UnsupportedRenameFlags = uint.MaxValue - 5;
+
+		private const int MaxCharsetVersion = 3;
+
+		private const int ReadDataAccess = 1;
+
+		private const int WriteDataAccess = 2;
+
+		private const int AppendDataAccess = 4;
+
+		private const int ReadAttributesAccess = 128;
+
+		private const int WriteAttributesAccess = 256;
+
+		private const int OpenDispositionMask = 7;
+
+		private const int AppendDataFlag = 8;
+
+		private const int AppendDataAtomicFlag = 16;
+
+		private const int TextModeFlag = 32;
+
+		private const int BlockReadFlag = 64;
+
+		private const int BlockWriteFlag = 128;
+
+		private const int BlockDeleteFlag = 256;
+
+		private const int SupportedAttributeMask = 47;
+
+		private readonly rrgvq largePacketPool;
+
+		private readonly rrgvq smallPacketPool;
+
+		private readonly string homeDirectory;
+
+		private readonly bool pathOption;
+
+		private readonly int maxProtocolVersion;
+
+		private readonly uint filePermissions;
+
+		private readonly uint writePermissions;
+
+		private readonly uint directoryPermissions;
+
+		private readonly tcqfe fileSystem;
+
+		private readonly tdyrg pathHelper;
+
+		private readonly dmyhc server;
+
+		private sevjh session;
+
+		private bool isWinScp;
+
+		private int protocolVersion;
+
+		private Encoding encoding;
+
+		private readonly List<HandleInfo> handles;
+
+		private bool handlesClosed;
+
+		public qkqzb(dmyhc server, tcqfe fileSystem)
+			: base("sftp", GetReceiveBufferSize(server), server)
+		{
+			// 65549 bytes is 65536 of data plus the 13-byte data-response header built in
+			// ProcessRead.
+			largePacketPool = new rrgvq(65549, 16);
+			smallPacketPool = new rrgvq(256, 16);
+			handles = new List<HandleInfo>();
+			this.server = server;
+			encoding = server.oryxd();
+			homeDirectory = server.otmbg();
+			pathOption = server.efxhk;
+			maxProtocolVersion = server.yimwc;
+			filePermissions = (uint)server.mlfoi;
+			writePermissions = (uint)server.wfqry;
+			directoryPermissions = (uint)server.gfdae;
+			this.fileSystem = fileSystem;
+			pathHelper = this.fileSystem.zhlxi();
+		}
+
+		private static int GetReceiveBufferSize(dmyhc server)
+		{
+			int size = server.eqczl;
+			// 524288 is the default size, so only a changed value is logged.
+			if (size != 524288)
+			{
+				server.tyrop(LogLevel.Verbose, "Receive buffer size: {0}", size);
+			}
+			return size;
+		}
+
+		protected override void ipjnl(sevjh p0)
+		{
+			session = p0;
+			isWinScp = p0.ppmde.StartsWith("WinSCP");
+		}
+
+		protected override void rymtd(Exception p0)
+		{
+			server.eemqy(session, p0);
+		}
+
+		/// <summary>
+		/// Runs when the session ends. The table is marked closed and emptied under the lock first,
+		/// so a concurrent AddHandle closes its new handle instead of adding it after this sweep.
+		/// </summary>
+		protected override void klnke()
+		{
+			try
+			{
+				HandleInfo[] array;
+				lock (handles)
+				{
+					handlesClosed = true;
+					array = handles.ToArray();
+					handles.Clear();
+				}
+				HandleInfo[] array2 = array;
+				foreach (HandleInfo info in array2)
+				{
+					if (info == null)
+					{
+						continue;
+					}
+					emyjj handle = info.Handle;
+					if (handle != null)
+					{
+						CloseHandleQuietly(handle);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				server.tyrop(LogLevel.Error, "Error while closing abandoned handles: {0}", ex);
+			}
+		}
+
+		/// <summary>
+		/// Close failures are reported and logged but never thrown, so one bad handle cannot stop
+		/// the rest from being closed.
+		/// </summary>
+		private void CloseHandleQuietly(emyjj handle)
+		{
+			try
+			{
+				handle.mxgbx(false);
+			}
+			catch (Exception ex)
+			{
+				rymtd(ex);
+				server.tyrop(LogLevel.Error, "Error while closing file system handle: {0}", ex);
+			}
+		}
+
+		/// <summary>
+		/// An empty path means the home directory. Paths the helper rejects with ArgumentException
+		/// are reported to the client as a protocol error.
+		/// </summary>
+		private string GetFullPath(string path)
+		{
+			if (path.Length == 0)
+			{
+				return homeDirectory;
+			}
+			try
+			{
+				return pathHelper.fogyx(homeDirectory, path);
+			}
+			catch (ArgumentException)
+			{
+				throw new SftpProtocolException("Invalid path.");
+			}
+		}
+
+		/// <summary>
+		/// Reuses the lowest free slot so handle ids stay small. Id 0 is taken if slot 0 is empty,
+		/// otherwise the table grows by one.
+		/// </summary>
+		private HandleInfo AddHandle(bool isFile, string path, emyjj handle, bool isAppend, bool isTextMode)
+		{
+			lock (handles)
+			{
+				if (!handlesClosed)
+				{
+					int id = -1;
+					for (int i = 0; i < handles.Count; i++)
+					{
+						if (handles[i] == null)
+						{
+							id = i;
+							break;
+						}
+					}
+					if (id < 0)
+					{
+						id = handles.Count;
+						handles.Add(null);
+					}
+					HandleInfo info = new HandleInfo(id, isFile, path, handle, isAppend, isTextMode);
+					handles[id] = info;
+					return info;
+				}
+			}
+			// This point is reached only after shutdown. The handle is closed here because nobody
+			// else owns it.
+			CloseHandleQuietly(handle);
+			throw new SftpProtocolException("SFTP subsystem already closed.");
+		}
+
+		/// <summary>
+		/// Handles are sent as 4-byte strings holding the slot index, so any other length is
+		/// invalid. A status is always sent before null is returned, so callers just return.
+		/// </summary>
+		private HandleInfo GetHandle(vhwst packet, int requestId, out emyjj handle)
+		{
+			if (packet.nsdqm() == 4)
+			{
+				int id = packet.nsdqm();
+				lock (handles)
+				{
+					if (id >= 0 && id < handles.Count)
+					{
+						HandleInfo info = handles[id];
+						if (info != null)
+						{
+							handle = info.Handle;
+							return info;
+						}
+					}
+				}
+			}
+			SendStatus(requestId, czzag.ptmee, "Invalid handle.");
+			handle = null;
+			return null;
+		}
+
+		private jvkxd GetDirectoryHandle(vhwst packet, int requestId)
+		{
+			emyjj handle;
+			HandleInfo info = GetHandle(packet, requestId, out handle);
+			if (info == null)
+			{
+				return null;
+			}
+			jvkxd directory = handle as jvkxd;
+			if (directory == null)
+			{
+				SendStatus(requestId, czzag.ptmee, "Not a directory handle.");
+			}
+			return directory;
+		}
+
+		private fflvo GetFileHandle(vhwst packet, int requestId, out HandleInfo info)
+		{
+			emyjj handle;
+			info = GetHandle(packet, requestId, out handle);
+			if (info == null)
+			{
+				return null;
+			}
+			fflvo file = handle as fflvo;
+			if (file == null)
+			{
+				SendStatus(requestId, czzag.ptmee, "Not a file handle.");
+			}
+			return file;
+		}
+
+		private gyuxc ToAttributes(gmree item)
+		{
+			// Size and permissions are always reported. Protocol 4 and later adds separate
+			// timestamp flags, while earlier versions use the combined time flag.
+			snorr flags = (snorr)5u;
+			flags |= ((protocolVersion >= 4) ? ((snorr)56u) : snorr.jiiyj);
+			// Write permission bits are granted only when the item lacks the read-only attribute.
+			uint permissions = (((item.gbpgu & mesmu.bifia) == 0) ? writePermissions : 0u);
+			frpzq type;
+			switch (item.mgebt)
+			{
+			case ItemType.Directory:
+				permissions |= 16384u;
+				permissions |= directoryPermissions;
+				type = frpzq.kjzht;
+				break;
+			case ItemType.File:
+				permissions |= 32768u;
+				permissions |= filePermissions;
+				type = frpzq.cwqnt;
+				break;
+			case ItemType.Device:
+				// Device and unknown types replace the accumulated bits with their own type bits,
+				// which drops the write bits set above.
+				permissions = 24576u;
+				permissions |= filePermissions;
+				type = frpzq.aalpf;
+				break;
+			default:
+				permissions = 0u;
+				permissions |= filePermissions;
+				type = frpzq.kqzuv;
+				break;
+			}
+			DateTime lastAccessTime = item.efdks;
+			DateTime lastWriteTime = item.ottkf;
+			DateTime creationTime = item.ygzwc;
+			return new gyuxc(protocolVersion, flags, item.rcxeg, 0L, 0L, null, null, permissions, type, creationTime, lastAccessTime, lastWriteTime);
+		}
+
+		private onirh ToNameEntry(gmree item, DateTime now)
+		{
+			// The ls-style long name exists only before protocol 4.
+			string longName = ((protocolVersion >= 4) ? null : xhxsd.zvsic(item, now, isWinScp, server, 1));
+			return new onirh(item.jifgb, longName, ToAttributes(item));
+		}
+
+		private static gmree FromAttributes(gyuxc attributes)
+		{
+			snorr flags = attributes.zmnnj;
+			DateTime? creationTime = null;
+			DateTime? lastAccessTime = null;
+			DateTime? lastWriteTime = null;
+			long? fileSize = null;
+			// Before version 4 the one time flag carries two values, which fill creation and
+			// last-write time.
+			if (attributes.ogjjn < 4)
+			{
+				if ((flags & snorr.jiiyj) != 0)
+				{
+					creationTime = new DateTime?(attributes.qcevy);
+					lastWriteTime = new DateTime?(attributes.nchxh);
+				}
+			}
+			else
+			{
+				if ((flags & snorr.jiiyj) != 0)
+				{
+					creationTime = new DateTime?(attributes.qcevy);
+				}
+				if ((flags & snorr.berhb) != 0)
+				{
+					lastAccessTime = new DateTime?(attributes.yhnxu);
+				}
+				if ((flags & snorr.mhiud) != 0)
+				{
+					lastWriteTime = new DateTime?(attributes.nchxh);
+				}
+			}
+			if ((flags & snorr.laizn) != 0)
+			{
+				fileSize = new long?(attributes.vntwm);
+			}
+			return new gmree(null, null, null, fileSize, lastAccessTime, lastWriteTime, creationTime);
+		}
+
+		/// <summary>
+		/// When the create flag is absent, truncate or exclusive is invalid and yields mode 0.
+		/// ProcessOpen rejects that mode.
+		/// </summary>
+		private static nupfh GetOpenMode(fhsgl flags)
+		{
+			if ((flags & fhsgl.gitft) != 0)
+			{
+				if ((flags & fhsgl.ynstw) != 0)
+				{
+					return nupfh.gandp;
+				}
+				if ((flags & fhsgl.odghq) != 0)
+				{
+					return nupfh.htkgw;
+				}
+				return nupfh.yuoup;
+			}
+			if ((flags & fhsgl.ynstw) != 0)
+			{
+				return (nupfh)0;
+			}
+			if ((flags & fhsgl.odghq) != 0)
+			{
+				return (nupfh)0;
+			}
+			return nupfh.qqekb;
+		}
+
+		private static szjgn GetAccessMode(fhsgl flags)
+		{
+			szjgn access = (szjgn)0;
+			if ((flags & fhsgl.heyaw) != 0)
+			{
+				access |= szjgn.defxb;
+			}
+			if ((flags & fhsgl.smjlq) != 0)
+			{
+				access |= szjgn.nqqkf;
+			}
+			return access;
+		}
+
+		protected override bool mlsfx(vhwst p0)
+		{
+			nchdd packetType = (nchdd)p0.yfvrh();
+			// Until INIT arrives, protocolVersion is 0. Any other packet returns false before a
+			// request id is read.
+			if (protocolVersion == 0)
+			{
+				if (packetType != nchdd.wszyc)
+				{
+					return false;
+				}
+				ProcessInit(p0);
+				return true;
+			}
+			int requestId = p0.nsdqm();
+			try
+			{
+				switch (packetType)
+				{
+				case nchdd.tnctb:
+					ProcessWrite(p0, requestId);
+					break;
+				case nchdd.tqcfl:
+				case nchdd.czpit:
+				case nchdd.owftj:
+					ProcessStat(p0, requestId, packetType);
+					break;
+				case nchdd.lltvo:
+					ProcessSetHandleAttributes(p0, requestId);
+					break;
+				case nchdd.rkxfj:
+					ProcessOpen(p0, requestId);
+					break;
+				case nchdd.wuyth:
+					ProcessClose(p0, requestId);
+					break;
+				case nchdd.wixej:
+					ProcessRead(p0, requestId);
+					break;
+				case nchdd.oujnm:
+					ProcessOpenDirectory(p0, requestId);
+					break;
+				case nchdd.uccta:
+					ProcessReadDirectory(p0, requestId);
+					break;
+				case nchdd.srdzh:
+					if (protocolVersion >= 2)
+					{
+						ProcessPathRequest(p0, requestId, packetType);
+					}
+					else
+					{
+						SendStatus(requestId, czzag.hielu, "Request not supported.");
+					}
+					break;
+				case nchdd.fbjue:
+				case nchdd.shjgk:
+				case nchdd.rvclj:
+				case nchdd.acdha:
+				case nchdd.fjksc:
+					ProcessPathRequest(p0, requestId, packetType);
+					break;
+				case nchdd.psigh:
+				case nchdd.eysno:
+					if (protocolVersion >= 3)
+					{
+						ProcessPathRequest(p0, requestId, packetType);
+					}
+					else
+					{
+						SendStatus(requestId, czzag.hielu, "Request not supported.");
+					}
+					break;
+				case nchdd.vvnbw:
+					ProcessExtended(p0, requestId, packetType);
+					break;
+				default:
+					SendStatus(requestId, czzag.hielu, "Request not supported.");
+					break;
+				}
+			}
+			catch (rxfle parserError)
+			{
+				server.tyrop(LogLevel.Debug, "SFTP packet parser error: {0}", parserError.Message);
+				SendStatus(requestId, czzag.bjfxf, "Error while parsing request.");
+			}
+			catch (SftpProtocolException protocolError)
+			{
+				server.tyrop(LogLevel.Debug, "SFTP protocol error: {0}", protocolError.Message);
+				SendStatus(requestId, czzag.ptmee, protocolError.Message);
+			}
+			catch (ahrwb fileSystemError)
+			{
+				string text = fileSystemError.Message;
+				string text2;
+				if (fileSystemError.InnerException != null)
+				{
+					// Dots are trimmed so the joined text ends in a single period, e.g. "Access
+					// denied: Path not found.".
+					text = fileSystemError.Message.TrimEnd('.');
+					text2 = ": " + fileSystemError.InnerException.Message.TrimEnd('\r', '\n', '.') + ".";
+				}
+				else
+				{
+					text2 = string.Empty;
+				}
+				if (fileSystemError.dljdc != 0 && fileSystemError.fglyj == dhdts.vogsa)
+				{
+					server.tyrop(LogLevel.Verbose, "Filesystem access error: {0} (0x{1:X8}){2}", text, fileSystemError.dljdc, text2);
+				}
+				else
+				{
+					server.tyrop(LogLevel.Verbose, "Filesystem access error: {0}{1}", text, text2);
+				}
+				SendFileSystemError(requestId, fileSystemError);
+			}
+			catch (Exception ex)
+			{
+				rymtd(ex);
+				try
+				{
+					SendStatus(requestId, czzag.ptmee, "Internal server error.");
+				}
+				catch
+				{
+					// Returning false is used here only when even the error status cannot be sent.
+					return false;
+				}
+			}
+			return true;
+		}
+
+		private void ProcessExtended(vhwst packet, int requestId, nchdd packetType)
+		{
+			string text = packet.tqwmj();
+			if (text == "fsync@openssh.com")
+			{
+				cccve(packet, requestId);
+			}
+			else if (text == "check-file-name")
+			{
+				ProcessCheckFileName(packet, requestId);
+			}
+			else if (text == "check-file-handle")
+			{
+				ProcessCheckFileHandle(packet, requestId);
+			}
+			else
+			{
+				SendStatus(requestId, czzag.hielu, "Extended request not supported.");
+			}
+		}
+
+		private void ProcessCheckFileHandle(vhwst packet, int requestId)
+		{
+			emyjj handle;
+			HandleInfo info = GetHandle(packet, requestId, out handle);
+			if (info == null)
+			{
+				return;
+			}
+			fflvo file = handle as fflvo;
+			if (file == null)
+			{
+				SendStatus(requestId, czzag.ptmee, "Handle does not belong to a file");
+			}
+			else
+			{
+				ProcessCheckFile(packet, requestId, file);
+			}
+		}
+
+		private void ProcessCheckFileName(vhwst packet, int requestId)
+		{
+			string path = ReadPath(packet);
+			fflvo file = fileSystem.obvik(path, nupfh.qqekb, szjgn.defxb);
+			try
+			{
+				ProcessCheckFile(packet, requestId, file);
+			}
+			finally
+			{
+				file.mxgbx(true);
+			}
+		}
+
+		private void ProcessCheckFile(vhwst packet, int requestId, fflvo file)
+		{
+			string text = packet.tqwmj();
+			ulong offset = packet.kmxgm();
+			ulong length = packet.kmxgm();
+			uint blockSize = packet.ekvep();
+			// A block size of 0 is allowed; any other value must be at least 256.
+			if (blockSize > 0 && blockSize < 256)
+			{
+				SendStatus(requestId, czzag.ptmee, "Block size must be at least 256 bytes");
+				return;
+			}
+			// The first client-listed algorithm that is supported is used. The list is in the
+			// client's order of preference.
+			HashingAlgorithmId hashingAlgorithmId = (from name in text.Split(',')
+				select oqnec.hkdoc(name) into id
+				where HashingAlgorithm.fcjqc(id, true)
+				select id).FirstOrDefault();
+			if (hashingAlgorithmId == default(HashingAlgorithmId))
+			{
+				SendStatus(requestId, czzag.ptmee, "No common hashing algorithms");
+				return;
+			}
+			// The offset is cast to long below, so larger values would turn negative.
+			if (offset > long.MaxValue)
+			{
+				throw new NotSupportedException("Offsets higher than " + long.MaxValue + " are not supported.");
+			}
+			ChecksumAlgorithm checksumAlgorithm = (ChecksumAlgorithm)hashingAlgorithmId;
+			long? startOffset = (long)offset;
+			byte[] hash = Checksum.jipff(file, checksumAlgorithm, startOffset, length, blockSize);
+			string algorithmName = oqnec.jgkrp(hashingAlgorithmId);
+			wszch response = new wszch(algorithmName, hash);
+			SendResponse(requestId, response);
+		}
+
+		private void ProcessInit(vhwst packet)
+		{
+			int clientVersion = packet.nsdqm();
+			// The version is clamped to the range 1 to the configured maximum, e.g. a client
+			// sending 6 against a maximum of 4 gets 4.
+			protocolVersion = Math.Max(1, Math.Min(clientVersion, maxProtocolVersion));
+			List<string> list = new List<string>();
+			if (protocolVersion <= 3)
+			{
+				list.Add("newline@sftp.ws");
+				list.Add(axzia.hkvtw);
+				list.Add("charset@sftp.ws");
+				list.Add(encoding.WebName);
+			}
+			else
+			{
+				// Version 4 and later always use UTF-8 and drop the charset extension.
+				encoding = Encoding.UTF8;
+				list.Add("newline");
+				list.Add(axzia.hkvtw);
+			}
+			if (pathHelper.xgtsy)
+			{
+				list.Add("fsync@openssh.com");
+				list.Add("1");
+			}
+			byte[] supported = null;
+			if (protocolVersion == 5)
+			{
+				// The 'supported' block for version 5: attribute mask, attribute bits, open-flag
+				// bits, access mask and maximum read size, followed by extension names.
+				vhwst supportedPacket = new vhwst();
+				supportedPacket.ttkzd(445u);
+				supportedPacket.ttkzd(0u);
+				supportedPacket.ttkzd(47u);
+				supportedPacket.ttkzd(3u);
+				supportedPacket.ttkzd(65536u);
+				supportedPacket.dwsho("check-file");
+				supported = supportedPacket.snnmo();
+			}
+			pxjgo versionResponse = new pxjgo(protocolVersion, list.ToArray(), supported);
+			packet.bfwql = encoding;
+			SendResponse(null, versionResponse);
+		}
+
+		private void ProcessOpenDirectory(vhwst packet, int requestId)
+		{
+			string path = ReadPath(packet);
+			path = GetFullPath(path);
+			jvkxd directory = fileSystem.uwjub(path, "*");
+			HandleInfo info = AddHandle(false, path, directory, false, false);
+			SendHandle(requestId, info.Id);
+		}
+
+		private void ProcessOpen(vhwst packet, int requestId)
+		{
+			string path = ReadPath(packet);
+			szjgn access;
+			nupfh mode;
+			bool append;
+			bool textMode;
+			if (protocolVersion <= 4)
+			{
+				fhsgl flags = (fhsgl)packet.ekvep();
+				// Only flag bits below 0x80 are accepted for versions up to 4.
+				if ((flags & (fhsgl)0xFFFFFF80u) != 0)
+				{
+					SendStatus(requestId, czzag.ptmee, "Unsupported file open mode.");
+					return;
+				}
+				mode = GetOpenMode(flags);
+				if (mode == (nupfh)0)
+				{
+					SendStatus(requestId, czzag.ptmee, "Invalid file open mode.");
+					return;
+				}
+				access = GetAccessMode(flags);
+				if (access == (szjgn)0)
+				{
+					SendStatus(requestId, czzag.ptmee, "Invalid file access mode.");
+					return;
+				}
+				append = (flags & fhsgl.gigsp) != 0;
+				textMode = (flags & fhsgl.agxtn) != 0;
+			}
+			else
+			{
+				access = (szjgn)packet.nsdqm();
+				int flags = packet.nsdqm();
+				append = (flags & 8) != 0;
+				textMode = (flags & 0x20) != 0;
+				// These clear bits 4, 128 and 256, i.e. the append-data and attribute access
+				// rights. Only read and write may remain.
+				access &= (szjgn)(-5);
+				access &= (szjgn)(-385);
+				if ((access & (szjgn)(-4)) != 0)
+				{
+					SendStatus(requestId, czzag.ptmee, "Unsupported file access mode.");
+					return;
+				}
+				// The disposition is 0 to 7 on the wire and is mapped to 1 to 8. Values above 5
+				// are rejected.
+				mode = (nupfh)(1 + (flags & 7));
+				if ((int)mode < 1 || (int)mode > 5)
+				{
+					SendStatus(requestId, czzag.ptmee, "Invalid file open mode.");
+					return;
+				}
+				if ((flags & 0x10) != 0 && (flags & 8) == 0)
+				{
+					SendStatus(requestId, czzag.ptmee, "Atomic append not supported.");
+					return;
+				}
+				if ((flags & 0x1C0) != 0)
+				{
+					SendStatus(requestId, czzag.ptmee, "File locks not supported.");
+					return;
+				}
+			}
+			// The attributes are parsed only to move past them in the packet and are otherwise
+			// ignored.
+			new gyuxc(packet, protocolVersion);
+			string fullPath = GetFullPath(path);
+			fflvo file = fileSystem.obvik(fullPath, mode, access);
+			HandleInfo info = AddHandle(true, fullPath, file, append, textMode);
+			SendHandle(requestId, info.Id);
+		}
+
+		private void ProcessClose(vhwst packet, int requestId)
+		{
+			emyjj handle;
+			HandleInfo info = GetHandle(packet, requestId, out handle);
+			if (info == null)
+			{
+				return;
+			}
+			try
+			{
+				handle.mxgbx(true);
+			}
+			finally
+			{
+				lock (handles)
+				{
+					// After shutdown the table is already cleared, and writing to it could go out
+					// of range.
+					if (!handlesClosed)
+					{
+						handles[info.Id] = null;
+					}
+				}
+			}
+			SendOk(requestId);
+		}
+
+		private void ProcessRead(vhwst packet, int requestId)
+		{
+			HandleInfo info;
+			fflvo file = GetFileHandle(packet, requestId, out info);
+			if (file == null)
+			{
+				return;
+			}
+			if (info.IsAppend)
+			{
+				SendStatus(requestId, czzag.ptmee, "Cannot read in append mode.");
+				return;
+			}
+			long offset = packet.mutqf();
+			// Text-mode handles ignore the offset and read sequentially.
+			if (!info.IsTextMode && offset != info.Position)
+			{
+				info.Position = file.jiddb(vfisf.emcgm, offset);
+			}
+			// At most 64 KiB is read per request, matching the large pool buffer.
+			int remaining = Math.Min(packet.nsdqm(), 65536);
+			vhwst response = largePacketPool.akiph();
+			response.eklel(13 + remaining);
+			byte[] array = response.drqll();
+			int total = 0;
+			bool endOfFile = false;
+			while (remaining > 0)
+			{
+				int read = file.fwxyt(array, 13 + total, remaining);
+				if (read == 0)
+				{
+					endOfFile = true;
+					break;
+				}
+				remaining -= read;
+				total += read;
+				info.Position += read;
+			}
+			if (endOfFile && total == 0)
+			{
+				SendStatus(requestId, czzag.eownu, "End of file.");
+				return;
+			}
+			// The header is written in place: length excludes its own 4 bytes, type 103 is DATA,
+			// then the request id and the data length.
+			ujfiz.ramli(array, 0, total + 9);
+			array[4] = 103;
+			ujfiz.ramli(array, 5, requestId);
+			ujfiz.ramli(array, 9, total);
+			response.iwpde = 13 + total;
+			SendPacket(response);
+		}
+
+		private void ProcessWrite(vhwst packet, int requestId)
+		{
+			HandleInfo info;
+			fflvo file = GetFileHandle(packet, requestId, out info);
+			if (file == null)
+			{
+				return;
+			}
+			long offset = packet.mutqf();
+			if (info.IsAppend)
+			{
+				// Append handles always write at the end, whatever offset is sent.
+				info.Position = file.jiddb(vfisf.ajglj, 0L);
+			}
+			else if (!info.IsTextMode && offset != info.Position)
+			{
+				info.Position = file.jiddb(vfisf.emcgm, offset);
+			}
+			int length = packet.nsdqm();
+			byte[] buffer = packet.drqll();
+			int start = packet.segvz;
+			int end = packet.iwpde;
+			int available = end - start;
+			// The declared data length must match exactly the bytes left in the packet.
+			if (length < 0 || length != available)
+			{
+				SendStatus(requestId, czzag.bjfxf, "Badly formed packet received.");
+				return;
+			}
+			file.yvpbe(buffer, start, length);
+			info.Position += length;
+			SendOk(requestId);
+		}
+
+		private void ProcessReadDirectory(vhwst packet, int requestId)
+		{
+			jvkxd directory = GetDirectoryHandle(packet, requestId);
+			if (directory == null)
+			{
+				return;
+			}
+			DateTime now = DateTime.Now;
+			List<onirh> list = new List<onirh>();
+			xiioa response = new xiioa(list);
+			int size = 0;
+			do
+			{
+				gmree item = directory.mnoqv();
+				if (item == null)
+				{
+					break;
+				}
+				onirh entry = ToNameEntry(item, now);
+				list.Add(entry);
+				size += entry.pclii;
+			}
+			while (list.Count <= 64 && size < 16384);
+			if (list.Count > 0)
+			{
+				SendResponse(requestId, response);
+			}
+			else
+			{
+				SendStatus(requestId, czzag.eownu, "End of directory.");
+			}
+		}
+
+		private void ProcessPathRequest(vhwst packet, int requestId, nchdd packetType)
+		{
+			string path = ReadPath(packet);
+			path = GetFullPath(path);
+			switch (packetType)
+			{
+			case nchdd.psigh:
+				SendStatus(requestId, czzag.ptmee, "Not a symlink.");
+				return;
+			case nchdd.eysno:
+				SendStatus(requestId, czzag.ptmee, "Symlinks not supported.");
+				return;
+			case nchdd.shjgk:
+				fileSystem.ubynl(path);
+				break;
+			case nchdd.rvclj:
+			{
+				gmree attributes = FromAttributes(new gyuxc(packet, protocolVersion));
+				if ((attributes.fcnuo & actbm.zkfte) != 0)
+				{
+					SendStatus(requestId, czzag.ptmee, "Cannot set specified flags.");
+					return;
+				}
+				fileSystem.sxvir(path);
+				break;
+			}
+			case nchdd.acdha:
+				fileSystem.rpsqu(path);
+				break;
+			case nchdd.fjksc:
+				SendResponse(requestId, new xiioa(new onirh(protocolVersion, path)));
+				return;
+			case nchdd.srdzh:
+			{
+				string newPath = ReadPath(packet);
+				newPath = GetFullPath(newPath);
+				if (protocolVersion >= 5)
+				{
+					uint flags = packet.ekvep();
+					// With the native flag set, other flags are not checked. Otherwise only
+					// overwrite and the atomic bit are allowed.
+					if ((flags & 4u) == 0)
+					{
+						if ((flags & 0xFFFFFFFAu) != 0)
+						{
+							SendStatus(requestId, czzag.hielu, "Unsupported rename flag.");
+							return;
+						}
+						if ((flags & 1u) != 0 && fileSystem.eqawq(newPath) != null)
+						{
+							SendStatus(requestId, czzag.vxvdc, "Already exists.");
+							return;
+						}
+					}
+				}
+				fileSystem.nound(path, newPath);
+				break;
+			}
+			case nchdd.fbjue:
+			{
+				gmree attributes = FromAttributes(new gyuxc(packet, protocolVersion));
+				fileSystem.lgoak(path, attributes);
+				break;
+			}
+			default:
+				SendStatus(requestId, czzag.ptmee, "Bad packet type.");
+				return;
+			}
+			SendOk(requestId);
+		}
+
+		private void ProcessStat(vhwst packet, int requestId, nchdd packetType)
+		{
+			string path;
+			switch (packetType)
+			{
+			case nchdd.czpit:
+			{
+				emyjj handle;
+				HandleInfo info = GetHandle(packet, requestId, out handle);
+				if (info == null)
+				{
+					return;
+				}
+				path = info.Path;
+				break;
+			}
+			case nchdd.tqcfl:
+			case nchdd.owftj:
+				path = ReadPath(packet);
+				path = GetFullPath(path);
+				break;
+			default:
+				SendStatus(requestId, czzag.ptmee, "Bad packet type.");
+				return;
+			}
+			if (protocolVersion >= 4)
+			{
+				// Version 4 and later send a flags word that is read here only to consume it.
+				packet.ekvep();
+			}
+			gmree item = fileSystem.eqawq(path);
+			if (item == null)
+			{
+				SendStatus(requestId, czzag.rtvav, "File not found.");
+				return;
+			}
+			gyuxc attributes = ToAttributes(item);
+			umbzc response = new umbzc(attributes);
+			SendResponse(requestId, response);
+		}
+
+		private void ProcessSetHandleAttributes(vhwst packet, int requestId)
+		{
+			emyjj handle;
+			HandleInfo info = GetHandle(packet, requestId, out handle);
+			if (info == null)
+			{
+				return;
+			}
+			gyuxc attributes = new gyuxc(packet, protocolVersion);
+			gmree item = FromAttributes(attributes);
+			handle.csmqj(item);
+			SendOk(requestId);
+		}
+
+		public void cccve(vhwst p0, int p1)
+		{
+			HandleInfo info;
+			fflvo file = GetFileHandle(p0, p1, out info);
+			if (file == null)
+			{
+				return;
+			}
+			try
+			{
+				file.wqnel();
+			}
+			catch (NotSupportedException)
+			{
+				SendStatus(p1, czzag.hielu, "Extended request not supported on this file system.");
+				return;
+			}
+			SendOk(p1);
+		}
+
+		private string ReadPath(vhwst packet)
+		{
+			string text = packet.txwcd();
+			server.tyrop(LogLevel.Verbose, "Resolving path: {0}", text);
+			text = xhxsd.dgysr(text, pathHelper, pathOption);
+			return text;
+		}
+
+		private void SendFileSystemError(int requestId, ahrwb error)
+		{
+			czzag status;
+			switch (error.fglyj)
+			{
+			case dhdts.mqwcp:
+			case dhdts.htjfw:
+				// For these errors, version 4 and later have a more specific code; older clients
+				// get the generic one.
+				status = ((protocolVersion >= 4) ? czzag.cbihy : czzag.rtvav);
+				break;
+			case dhdts.apyzn:
+				status = czzag.rtvav;
+				break;
+			case dhdts.xhzzc:
+			case dhdts.frvoo:
+				status = czzag.qjdxs;
+				break;
+			case dhdts.hxjvk:
+				status = czzag.frbss;
+				break;
+			case dhdts.ntzkq:
+				status = czzag.vxvdc;
+				break;
+			case dhdts.uobiw:
+				status = ((protocolVersion >= 5) ? czzag.pfzsy : czzag.ptmee);
+				break;
+			default:
+				status = czzag.ptmee;
+				break;
+			}
+			SendStatus(requestId, status, error.Message);
+		}
+
+		private void SendStatus(int requestId, czzag status, string message)
+		{
+			// Codes from 9 up don't exist before version 4, so they are downgraded to the generic
+			// failure.
+			if (protocolVersion < 4 && status >= (czzag)9)
+			{
+				status = czzag.ptmee;
+			}
+			SendResponse(requestId, new pjwpm(status, message));
+		}
+
+		private void SendHandle(int requestId, int handleId)
+		{
+			vhwst packet = smallPacketPool.akiph();
+			byte[] array = packet.drqll();
+			ujfiz.ramli(array, 0, 13);
+			array[4] = 102;
+			ujfiz.ramli(array, 5, requestId);
+			ujfiz.ramli(array, 9, 4);
+			ujfiz.ramli(array, 13, handleId);
+			packet.iwpde = 17;
+			SendPacket(packet);
+		}
+
+		private void SendOk(int requestId)
+		{
+			vhwst packet = smallPacketPool.akiph();
+			byte[] array = packet.drqll();
+			ujfiz.ramli(array, 0, 19);
+			array[4] = 101;
+			ujfiz.ramli(array, 5, requestId);
+			ujfiz.ramli(array, 9, 0);
+			ujfiz.ramli(array, 13, 2);
+			array[17] = 79;
+			array[18] = 75;
+			ujfiz.ramli(array, 19, 0);
+			packet.iwpde = 23;
+			SendPacket(packet);
+		}
+
+		private void SendResponse(int? requestId, lckwr response)
+		{
+			vhwst packet = largePacketPool.akiph();
+			packet.bfwql = encoding;
+			byte[] array = packet.drqll();
+			packet.iwpde = 0;
+			// A length placeholder goes first. Only the low three bytes are patched, so replies
+			// must stay under 16 MiB.
+			packet.bqpoz(0);
+			packet.oqtud((byte)response.ndalk);
+			if (requestId.HasValue)
+			{
+				packet.bqpoz(requestId.Value);
+			}
+			response.ckbjs(packet);
+			int length = packet.iwpde;
+			length -= 4;
+			array[1] = (byte)((uint)(length >> 16) & 0xFFu);
+			array[2] = (byte)((uint)(length >> 8) & 0xFFu);
+			array[3] = (byte)((uint)length & 0xFFu);
+			length += 4;
+			packet.iwpde = length;
+			SendPacket(packet);
+		}
+
+		private void SendPacket(vhwst packet)
+		{
+			byte[] array = packet.drqll();
+			// The pooled packet is returned only once the send finishes. Send errors are reported
+			// on another thread instead of in this callback.
+			yaxjl(new ArraySegment<byte>(array, 0, packet.iwpde), delegate(Exception error)
+			{
+				try
+				{
+					packet.Dispose();
+					if (error != null)
+					{
+						ibdmm.oxere(delegate
+						{
+							rymtd(error);
+						});
+					}
+				}
+				catch
+				{
+				}
+			});
+		}
+	}
+}

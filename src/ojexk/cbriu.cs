@@ -1,0 +1,119 @@
+using System;
+using System.Net.Sockets;
+using Rebex.Net.Protocols.Ssh;
+
+namespace ojexk
+{
+	/// <summary>
+	/// SSH worker.
+	/// </summary>
+	internal class cbriu : cxydz
+	{
+		private readonly kpqja provider;
+
+		private int number;
+		public int bfkjl
+		{
+			get { return number; }
+			set { number = value; }
+		}
+
+		private string text;
+		public string rghdu
+		{
+			get { return text; }
+			set { text = value; }
+		}
+
+		internal cbriu(Socket socket, Type logSourceType, int objectId, int option, kpqja provider)
+			: base(socket, logSourceType, objectId, option, obxui.cxqvc)
+		{
+			if (socket == null) throw new ArgumentNullException("socket");
+			if (provider == null) throw new ArgumentNullException("provider");
+
+			this.provider = provider;
+		}
+
+		internal override bool nlmmh
+		{
+			get { return provider.uesnj; }
+		}
+
+		internal override mcdul smgaj(string name, bool flag)
+		{
+			return new mcdul(provider.mahdd(), this, obxui.cxqvc, name, flag);
+		}
+
+		/// <summary>
+		/// Picks the key-exchange implementation for the negotiated algorithm names. The host key
+		/// is looked up first, so a missing key fails the exchange before any algorithm is
+		/// examined.
+		/// </summary>
+		internal override cxoye xmvog(string keyExchangeAlgorithm, string hostKeyAlgorithm)
+		{
+			bvsai keys = provider.mahdd();
+			sdcih serverKey = keys.dbncp(hostKeyAlgorithm);
+			if (serverKey == null)
+				throw new SshException(false, lelbs.rzfur, "Server key not found.");
+
+			// Unknown algorithm names return null rather than throwing, so the caller must handle
+			// a null result.
+			switch (keyExchangeAlgorithm)
+			{
+				case "ecdh-sha2-nistp256":
+					return new rvdrk(this, keys, serverKey, "1.2.840.10045.3.1.7", 256);
+				case "ecdh-sha2-nistp384":
+					return new rvdrk(this, keys, serverKey, "1.3.132.0.34", 384);
+				case "ecdh-sha2-nistp521":
+					return new rvdrk(this, keys, serverKey, "1.3.132.0.35", 521);
+				case "ecdh-sha2-1.3.132.0.10":
+					return new rvdrk(this, keys, serverKey, "1.3.132.0.10", 256);
+				case "curve25519-sha256":
+				case "curve25519-sha256@libssh.org":
+					// Both curve25519 names map to the same implementation and parameters.
+					return new rvdrk(this, keys, serverKey, "1.3.101.110", 256);
+				case "diffie-hellman-group-exchange-sha256":
+				// Group-exchange variants take no fixed group number, unlike the named groups
+				// below.
+				case "diffie-hellman-group-exchange-sha1":
+					return new gfeel(this, keys, serverKey);
+				case "diffie-hellman-group1-sha1":
+					return new gfeel(this, keys, serverKey, 2);
+				case "diffie-hellman-group14-sha256":
+				case "diffie-hellman-group14-sha1":
+					return new gfeel(this, keys, serverKey, 14);
+				case "diffie-hellman-group15-sha512":
+					return new gfeel(this, keys, serverKey, 15);
+				case "diffie-hellman-group16-sha512":
+					return new gfeel(this, keys, serverKey, 16);
+				case "diffie-hellman-group17-sha512":
+					return new gfeel(this, keys, serverKey, 17);
+				case "diffie-hellman-group18-sha512":
+					return new gfeel(this, keys, serverKey, 18);
+				default:
+					return null;
+			}
+		}
+
+		/// <summary>
+		/// The stored rghdu text is passed to the authentication object before it is returned.
+		/// </summary>
+		internal override mnqzf qygoe()
+		{
+			lkany authentication = new lkany(this, provider, null);
+			authentication.zxieh(text);
+			return authentication;
+		}
+
+		/// <summary>
+		/// Only "ssh-connection" is accepted; any other service name raises a public SshException.
+		/// </summary>
+		internal wmuya pnqkc(string serviceName, zzfdc session)
+		{
+			if (serviceName != "ssh-connection")
+				throw new SshException(true, lelbs.mpetx, "Service not supported by the server.");
+
+			return new xntic(session);
+		}
+	}
+}

@@ -1,0 +1,1180 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Reflection;
+using System.Text;
+using Rebex;
+using Rebex.Security.Cryptography;
+using Rebex.Net.Protocols.Ssh;
+using Rebex.Net;
+using System.Net;
+using System.Diagnostics;
+using System.Net.Sockets;
+
+namespace ojexk
+{
+    internal abstract class cxydz : fzkck, IDisposable {
+        public event EventHandler mhrfl {
+            add { for (EventHandler previous, current = this.initializedHandler; ; current = previous) { EventHandler combined = (EventHandler)Delegate.Combine(current, value); previous = Interlocked.CompareExchange(ref this.initializedHandler, combined, current); if (object.ReferenceEquals(previous, current)) { break; } } }
+            remove { for (EventHandler previous, current = this.initializedHandler; ; current = previous) { EventHandler reduced = (EventHandler)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.initializedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
+        }
+
+        public event EventHandler wkdcm {
+            add { for (EventHandler previous, current = this.authenticatedHandler; ; current = previous) { EventHandler combined = (EventHandler)Delegate.Combine(current, value); previous = Interlocked.CompareExchange(ref this.authenticatedHandler, combined, current); if (object.ReferenceEquals(previous, current)) { break; } } }
+            remove { for (EventHandler previous, current = this.authenticatedHandler; ; current = previous) { EventHandler reduced = (EventHandler)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.authenticatedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
+        }
+
+        public event EventHandler<eejoa<Exception>> pfbpq {
+            add { for (EventHandler<eejoa<Exception>> previous, current = this.closedHandler; ; current = previous) { EventHandler<eejoa<Exception>> combined = (EventHandler<eejoa<Exception>>)Delegate.Combine(current, value); previous = Interlocked.CompareExchange(ref this.closedHandler, combined, current); if (object.ReferenceEquals(previous, current)) { break; } } }
+            remove { for (EventHandler<eejoa<Exception>> previous, current = this.closedHandler; ; current = previous) { EventHandler<eejoa<Exception>> reduced = (EventHandler<eejoa<Exception>>)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.closedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
+        }
+        private const int TimerPeriod = 20000; // 20 s
+        private const int InitializationTimeout = 30; // 30 s
+        private const int KeyExchangeTimeout = 120; // 120 s
+        private readonly object syncRoot;
+        private readonly bjwzm socketChannel;
+        private readonly Type logSourceType;
+        private readonly int logObjectId;
+        private readonly obxui side;
+        private readonly Timer timer;
+        private readonly int sessionId;
+        private SshCipher cipher;
+        private readonly DateTime createdUtc;
+        private readonly EndPoint localEndPoint;
+        private readonly EndPoint remoteEndPoint;
+        private Thread processingThread;
+        private int pendingPacketLength;
+        private readonly vhwst receiveBuffer;
+        private qgkrr inboundCipher;
+        private readonly dnqdp keepAlivePacket;
+        private readonly vhwst sendBuffer;
+        private byte[] encryptedBuffer;
+        private qgkrr outboundCipher;
+        private qlpbs state;
+        private jcpsq status;
+        private string remoteVersion;
+        private string localVersionOverride;
+        private int maxPacketLength;
+        private bool pauseDuringRenegotiation;
+        private bool renegotiationDisabled;
+        private byte[] remoteVersionBytes;
+        private byte[] localVersionBytes;
+        private byte[] sessionIdentifier;
+        private neshg localKexInit;
+        private neshg remoteKexInit;
+        private mcdul keyExchange;
+        private mnqzf authentication;
+        private wmuya service;
+        private bool closed;
+        private int keyExchangeTime;
+        private int lastActivityTime;
+        private int lastDataTime;
+        private long bytesSinceKeyExchange;
+        private bool guessedKexFollows;
+        private bool expectingGuessedKexPacket;
+        private bool receivedNonKexPacket;
+        private bool firstKexInitReceived;
+        private ILogWriter logWriter;
+        private bool idleCountsDataOnly;
+        private int idleTimeout;
+        private int keepAliveInterval;
+        private int authenticationTimeout;
+        private int rekeyInterval;
+        private long rekeyByteLimit;
+        private bool rekeyImmediately;
+        private EventHandler initializedHandler;
+        private EventHandler authenticatedHandler;
+        private EventHandler<eejoa<Exception>> closedHandler;
+        private object tag;
+        private bool customFlag;
+
+        internal bjwzm tcngs
+        {
+            get
+            {
+                return this.socketChannel;
+            }
+        }
+
+        public object zrnsw {
+            get { return this.tag; }
+            set { this.tag = value; }
+        }
+
+        public string yypuy {
+            get { return this.remoteVersion; }
+        }
+
+        public byte[] anhow {
+            get { return this.sessionIdentifier; }
+        }
+
+        EndPoint fzkck.axvfv { get { return this.localEndPoint; } }
+        EndPoint fzkck.onrro { get { return this.remoteEndPoint; } }
+        lnied[] fzkck.sfbiv() { return ((this.service == null) ? new lnied[0] : this.service.jummn()); }
+        object fzkck.yirdv { get { xntic serviceState = this.service as xntic; return (serviceState == null) ? null : serviceState.eqhyr(); } }
+        jcpsq fzkck.uptoq { get { return this.status; } }
+        DateTime fzkck.lzaen { get { return this.createdUtc; } }
+
+        public ILogWriter xwlsj {
+            get { return this.logWriter; }
+            set { this.logWriter = value; }
+        }
+
+        public int trzzn {
+            get { return this.idleTimeout; }
+            set { this.idleTimeout = value; }
+        }
+
+        public bool ntlsn {
+            get { return this.idleCountsDataOnly; }
+            set { this.idleCountsDataOnly = value; }
+        }
+
+        public int evjvh
+        {
+            get { return this.keepAliveInterval; }
+            set { this.keepAliveInterval = value; }
+        }
+
+        public int sywft {
+            get { return this.authenticationTimeout; }
+            set { this.authenticationTimeout = value; }
+        }
+
+        public int fmnuk {
+            get { return this.rekeyInterval; }
+            set { this.rekeyInterval = value; }
+        }
+
+        public long mwjze
+        {
+            get { return this.rekeyByteLimit; }
+            set { this.rekeyByteLimit = value; }
+        }
+
+        public bool tfqzv
+        {
+            get { return this.rekeyImmediately; }
+            set { this.rekeyImmediately = value; }
+        }
+
+        public string xcbkp
+        {
+            get { return this.localVersionOverride; }
+            set { this.localVersionOverride = value; }
+        }
+
+        public int gvgts
+        {
+            get { return this.maxPacketLength; }
+            set { this.maxPacketLength = value; }
+        }
+
+        public bool qmzgj
+        {
+            get { return this.customFlag; }
+            set { this.customFlag = value; }
+        }
+
+        internal abstract bool nlmmh { get; }
+        internal abstract mcdul smgaj(string remoteVersion, bool guessedKexFollows);
+        internal abstract cxoye xmvog(string first, string second);
+        internal abstract mnqzf qygoe();
+
+        private static string GetPacketName(airhu packetType)
+        {
+            switch (packetType)
+            {
+                case airhu.xasto: return "SSH_MSG_DISCONNECT";
+                case airhu.jupbr: return "SSH_MSG_IGNORE";
+                case airhu.oveeq: return "SSH_MSG_UNIMPLEMENTED";
+                case airhu.rhknt: return "SSH_MSG_DEBUG";
+                case airhu.hhjlg: return "SSH_MSG_SERVICE_REQUEST";
+                case airhu.vgamz: return "SSH_MSG_SERVICE_ACCEPT";
+
+                case airhu.mlwxl: return "SSH_MSG_KEXINIT";
+                case airhu.ghaqm: return "SSH_MSG_NEWKEYS";
+
+                case airhu.qxuzt: return "SSH_MSG_KEXDH_INIT";
+                case airhu.rxyoa: return "SSH_MSG_KEXDH_REPLY";
+
+                case airhu.gqcpi: return "SSH_MSG_USERAUTH_REQUEST";
+                case airhu.qdlre: return "SSH_MSG_USERAUTH_FAILURE";
+                case airhu.binkn: return "SSH_MSG_USERAUTH_SUCCESS";
+                case airhu.pnnod: return "SSH_MSG_USERAUTH_BANNER";
+                case airhu.squxj: return "SSH_MSG_USERAUTH_INFO_RESPONSE";
+
+                case airhu.lfgap: return "SSH_MSG_GLOBAL_REQUEST";
+                case airhu.lgllg: return "SSH_MSG_REQUEST_SUCCESS";
+                case airhu.pjamx: return "SSH_MSG_REQUEST_FAILURE";
+
+                case airhu.kyvvp: return "SSH_MSG_CHANNEL_OPEN";
+                case airhu.jzrir: return "SSH_MSG_CHANNEL_OPEN_CONFIRMATION";
+                case airhu.fsnym: return "SSH_MSG_CHANNEL_OPEN_FAILURE";
+                case airhu.qwjut: return "SSH_MSG_CHANNEL_WINDOW_ADJUST";
+                case airhu.ztfgi: return "SSH_MSG_CHANNEL_DATA";
+                case airhu.jttjg: return "SSH_MSG_CHANNEL_EXTENDED_DATA";
+                case airhu.caids: return "SSH_MSG_CHANNEL_EOF";
+                case airhu.qoail: return "SSH_MSG_CHANNEL_CLOSE";
+                case airhu.gkvbf: return "SSH_MSG_CHANNEL_REQUEST";
+                case airhu.gjhwm: return "SSH_MSG_CHANNEL_SUCCESS";
+                case airhu.yuwbz: return "SSH_MSG_CHANNEL_FAILURE";
+
+                default: return "SSH_MSG_PACKET" + ((int)packetType).ToString();
+            }
+        }
+
+        private static SshException UnexpectedPacket(airhu packetType)
+        {
+            return new SshException(true, lelbs.khpaw, "Unexpected packet " + ((int)packetType).ToString() + ".");
+        }
+
+        public int mpfvv
+        {
+            get { return this.sessionId; }
+        }
+
+        public SshCipher ckqkj
+        {
+            get { return this.cipher ?? SshCipher.doipx; }
+        }
+
+        public void vgbgt(LogLevel level, string message)
+        {
+            if (this.logWriter == null) { return; }
+            if (level < this.logWriter.Level) { return; }
+            this.logWriter.Write(level, logSourceType, this.logObjectId, "SSH", yvwoe.brvyf("Session {0}: {1}", this.sessionId, message));
+        }
+
+        public void gmejx(LogLevel level, string format, params object[] args)
+        {
+            if (this.logWriter == null) { return; }
+            if (level < this.logWriter.Level) { return; }
+            this.vgbgt(level, yvwoe.pwrfh(format, args));
+        }
+
+        internal cxydz(System.Net.Sockets.Socket socket, Type logSourceType, int logObjectId, int sessionId, obxui side)
+        {
+            if (socket == null) { throw new ArgumentNullException("socket"); }
+            if (side != obxui.cxqvc && side != obxui.xzbvv) { throw new ArgumentOutOfRangeException("kind"); }
+            this.syncRoot = new object();
+            this.createdUtc = DateTime.Now.ToUniversalTime();
+            this.lastActivityTime = this.lastDataTime = this.keyExchangeTime = Environment.TickCount;
+            this.socketChannel = new bjwzm(socket);
+            this.logSourceType = logSourceType;
+            this.logObjectId = logObjectId;
+            this.side = side;
+            this.localEndPoint = this.socketChannel.xouyj;
+            this.remoteEndPoint = this.socketChannel.rhnnu;
+            this.sessionId = sessionId;
+            this.receiveBuffer = new vhwst();
+            this.inboundCipher = new gtmne();
+            this.sendBuffer = new vhwst();
+            this.encryptedBuffer = new byte[0];
+            this.outboundCipher = new gtmne();
+            this.keepAlivePacket = new dnqdp(null);
+            this.timer = new Timer(this.OnTimer, null, -1, cxydz.TimerPeriod);
+            this.status = jcpsq.zhcnt;
+            this.maxPacketLength = 128 * 1024; // 131 072 B
+        }
+
+        internal void dswpp(qgkrr cipher)
+        {
+            this.outboundCipher = cipher;
+        }
+
+        internal qgkrr aojpr
+        {
+            get { return this.outboundCipher; }
+        }
+
+        internal void fopkd(qgkrr cipher)
+        {
+            this.inboundCipher = cipher;
+        }
+
+        internal qgkrr oqntf
+        {
+            get { return this.inboundCipher; }
+        }
+
+        internal void spbrg(asvac packet, Action onSent = null)
+        {
+            bool ignored = false;
+            airhu packetType = default(airhu);
+            try
+            {
+                ILogWriter writer = this.logWriter;
+
+                packetType = packet.eksge;
+
+                byte[] packetData = null;
+                int packetLength = 0;
+                for (int j = 0; ; j++) {
+                    if (j > 0)
+                    {
+                        if (j == 1) { this.vgbgt(LogLevel.Debug, "Pausing data transmission due to renegotiation."); }
+                        else if (j > 300) { throw new SshException(false, lelbs.rzfur, "Renegotiation took too long."); }
+                        Thread.Sleep(100); // wait for 0.1 s
+                    }
+                    lock (this.syncRoot)
+                    {
+                        switch (this.state)
+                        {
+                        case qlpbs.vhhbm:
+                            if (this.pauseDuringRenegotiation && this.keyExchange != null && packetType >= airhu.gqcpi) { continue; }
+                            break;
+                        case qlpbs.gfxfl:
+                            if (packetType >= airhu.gqcpi) { throw new SshException(false, lelbs.rzfur, "Cannot send high-level protocol packet over unsecure channel."); }
+                            break;
+                        case qlpbs.xneqt:
+                            if (packetType != airhu.xasto) { ignored = true; return; }
+                            break;
+                        case qlpbs.jkghq:
+                            ignored = true;
+                            return;
+                        default:
+                            throw new SshException(false, lelbs.rzfur, "Cannot send packet over channel in invalid state.");
+                        }
+                        int now = Environment.TickCount;
+                        this.sendBuffer.dhrqt();
+                        packet.ylocr(this.sendBuffer);
+                        packetLength = this.sendBuffer.iwpde;
+                        if (packetLength >= 35000) { throw new SshException(false, lelbs.rzfur, "Outgoing packet is too long."); }
+
+                        if (this.encryptedBuffer.Length < packetLength + 8192) // 8 kB
+                        {
+                            this.encryptedBuffer = new byte[packetLength + 8192];
+                        }
+                        // we need to traverse snnmo() only if needed
+                        if (writer != null && writer.Level < LogLevel.Verbose)
+                        {
+                            packetData = this.sendBuffer.snnmo();
+                        }
+                        int encryptedLength = this.outboundCipher.vgggy(this.sendBuffer.drqll(), packetLength, this.encryptedBuffer);
+                        this.socketChannel.mtmff(this.encryptedBuffer, 0, encryptedLength);
+                        this.bytesSinceKeyExchange += packetLength;
+                        this.lastActivityTime = now;
+                        if (packetType == airhu.xasto) { this.socketChannel.psxjz(SocketShutdown.Send); }
+
+                        if (onSent != null) { onSent(); }
+                        break;
+                    }
+                }
+
+                if (writer != null && writer.Level <= LogLevel.Verbose)
+                {
+                    this.gmejx(LogLevel.Verbose, "Sent packet {0} ({1} bytes).", cxydz.GetPacketName(packetType), packetLength);
+
+                    if (packetData != null)
+                    {
+                        writer.Write((LogLevel)0, this.logSourceType, this.logObjectId, "SSH", "Sent packet data:", packetData, 0, packetData.Length);
+                    }
+                }
+            }
+            catch (SshException ex)
+            {
+                if (this.processingThread != Thread.CurrentThread) { this.gmejx(LogLevel.Error, "Error while sending packet: {0}", ex); }
+                throw new SshException(ex);
+            }
+            catch (SocketException ex)
+            {
+                if (this.processingThread != Thread.CurrentThread) {
+
+                    if (sqqrv.hwjfa(ex) == 10053)
+                    {
+                        this.vgbgt(LogLevel.Info, ex.Message);
+                    }
+                    else
+                    {
+                        this.gmejx(LogLevel.Error, "Error while sending packet data: {0}", ex);
+                    }
+
+                    if (packet.jpotv) { throw new SshException(false, lelbs.pvosj, "Error while sending packet data."); }
+                    else { return; }
+                } else { throw; }
+            }
+            catch (Exception ex)
+            {
+                if (this.processingThread != Thread.CurrentThread)
+                {
+                    if (!packet.jpotv && ex is System.ObjectDisposedException) { return; }
+
+                    this.gmejx(LogLevel.Error, "Error while sending packet: {0}", ex);
+                }
+                throw new SshException(false, lelbs.rzfur, "Error while sending packet.", ex);
+            }
+            finally
+            {
+                if (ignored) { this.gmejx(LogLevel.Debug, "Ignoring outgoing packet {0}.", cxydz.GetPacketName(packetType)); }
+            }
+        }
+
+        private void SendLocalVersion()
+        {
+            string localVersion;
+            if (this.localVersionOverride != null) { localVersion = this.localVersionOverride; }
+            else
+            {
+                localVersion = SshParameters.plutd();
+            }
+
+            this.gmejx(LogLevel.Debug, "Local SSH version: {0}", localVersion);
+            this.localVersionBytes = System.Text.Encoding.UTF8.GetBytes(localVersion);
+            byte[] versionLine = System.Text.Encoding.UTF8.GetBytes(localVersion + "\r\n");
+            this.socketChannel.mtmff(versionLine, 0, versionLine.Length);
+            if (this.rekeyImmediately) { this.qjwje(); } // rekeying immediately?
+        }
+
+        private void ReceiveAtLeast(int needed)
+        {
+            int writePosition = this.receiveBuffer.iwpde;
+            int readPosition = this.receiveBuffer.segvz;
+
+            if (writePosition - readPosition >= needed) { ibdmm.oxere(this.ProcessQueued); return; }
+
+            if (readPosition > 0)
+            {
+                if (writePosition == readPosition)
+                {
+                    this.receiveBuffer.dhrqt();
+                    writePosition = 0;
+                    readPosition = 0;
+                }
+                else if (readPosition > 36000)
+                {
+                    this.receiveBuffer.wxone(readPosition);
+                    writePosition = this.receiveBuffer.iwpde;
+                    readPosition = 0;
+                }
+            }
+
+            this.receiveBuffer.eklel(readPosition + needed);
+            byte[] buffer = this.receiveBuffer.drqll();
+
+            this.socketChannel.okxvz(buffer, writePosition, buffer.Length - writePosition, (error, count) =>
+            {
+                this.OnDataReceived(readPosition, writePosition, needed, count, error);
+            });
+        }
+
+        private void OnDataReceived(int readPosition, int writePosition, int needed, int count, System.Net.Sockets.SocketException error)
+        {
+            try
+            {
+                if (error != null)
+                {
+                    int errorCode = sqqrv.hwjfa(error);
+                    string errorMessage;
+                    switch (errorCode)
+                    {
+                    case 10060: errorMessage = "Connection timed out."; break;
+                    case 10058: errorMessage = "Connection already closed."; break;
+                    case 10053: case 995: errorMessage = "Connection aborted."; break;
+                    case 10054: errorMessage = "Connection reset by peer."; break;
+                    case 10004: errorMessage = "Connection terminated."; break;
+                    default: throw error;
+                    }
+                    this.vgbgt(LogLevel.Info, errorMessage);
+                    this.CloseOnError(null);
+                    return;
+                }
+
+                if (count == 0)
+                {
+                    this.vgbgt(LogLevel.Info, "Connection closed by the remote host.");
+                    this.CloseOnError(null);
+                    return;
+                }
+
+                if (this.state == qlpbs.vhhbm) { this.bytesSinceKeyExchange += count; }
+
+                writePosition += count;
+
+                if (writePosition - readPosition < needed)
+                {
+                    this.receiveBuffer.iwpde = writePosition;
+                    this.ReceiveAtLeast(needed);
+                    return;
+                }
+
+                this.receiveBuffer.iwpde = writePosition;
+                this.ProcessReceivedData();
+            }
+            catch (Exception ex)
+            {
+                this.HandleError(ex);
+            }
+        }
+
+        private void ProcessQueued(object state)
+        {
+            try { this.ProcessReceivedData(); }
+            catch (Exception ex) { this.HandleError(ex); }
+        }
+
+        private void HandleError(Exception error)
+        {
+            try
+            {
+                SshException sshError;
+                if ((sshError = (error as SshException)) == null) { this.gmejx(LogLevel.Error, "Error while processing packet: {0}", error); }
+                else if (sshError.IsSafe) { this.vgbgt(LogLevel.Info, error.Message); }
+                else { this.gmejx(LogLevel.Error, "{0} Error: {1}", error.Message, error); }
+            }
+            catch { }
+            this.CloseOnError(error);
+        }
+
+        private void ProcessVersionLine()
+        {
+            int i, n = this.receiveBuffer.iwpde;
+            bool flag = false;
+            for (i = 0; i < n; i++)
+            {
+                if (this.receiveBuffer[i] == 0x0A /*\n*/) { flag = true; break; }
+            }
+
+            if (!flag) { this.ReceiveAtLeast(this.receiveBuffer.iwpde + 1); return; }
+
+            string line = null;
+            byte[] lineBytes = null;
+            flag = false;
+
+            if (i > 3)
+            {
+                int lineLength = i;
+                if (this.receiveBuffer[lineLength - 1] == 0x0D /*\r*/) { lineLength--; }
+
+                lineBytes = this.receiveBuffer.azikn(lineLength);
+                line = EncodingTools.hjdva(System.Text.Encoding.UTF8, lineBytes, 0, lineLength);
+
+                if (line.StartsWith("SSH-"))
+                {
+                    this.receiveBuffer.kcnja((i + 1) - lineLength);
+                    flag = true;
+                }
+            }
+
+            if (!flag)
+            {
+                this.receiveBuffer.wxone(i + 1);
+                this.ReceiveAtLeast(this.receiveBuffer.iwpde + 1);
+                return;
+            }
+
+            this.remoteVersionBytes = lineBytes;
+            string welcome = line;
+            this.gmejx(LogLevel.Debug, "Remote SSH version: {0}", welcome);
+
+            this.state = qlpbs.gfxfl;
+
+            // SSH-1.99, SSH-2.0, SSH-2.1
+
+            if (!welcome.StartsWith("SSH-1.99") && !welcome.StartsWith("SSH-2."))
+            {
+                throw new SshException(true, lelbs.zshgr, "Unsupported protocol version.");
+            }
+
+            int index = welcome.IndexOf('-', 4) + 1;
+            if (index < 4 || index >= line.Length)
+            {
+                throw new SshException(true, lelbs.khpaw, "Invalid welcome message.");
+            }
+
+            this.remoteVersion = welcome.Substring(index);
+
+            if (this.remoteVersion.Length == 0)
+            {
+                throw new SshException(true, lelbs.khpaw, "Invalid welcome message.");
+            }
+
+            if (this.remoteVersion.StartsWith("Renci.SshNet.SshClient.0.0.1", StringComparison.Ordinal))
+            {
+                this.vgbgt(LogLevel.Debug, "Client is unable to receive data during renegotiation.");
+                this.pauseDuringRenegotiation = true;
+            }
+            else
+            if (this.remoteVersion.StartsWith("OpenSSH_4.", StringComparison.Ordinal) ||
+                this.remoteVersion.StartsWith("OpenSSH_5.", StringComparison.Ordinal) ||
+                this.remoteVersion.StartsWith("Sun_SSH_1.", StringComparison.Ordinal) ||
+                this.remoteVersion.StartsWith("JSCH-0.1.", StringComparison.Ordinal))
+            {
+                this.renegotiationDisabled = true;
+            }
+
+            this.qjwje();
+
+            this.ReceiveAtLeast(this.inboundCipher.svqua);
+        }
+
+        public void nxcuv()
+        {
+            lock (this.syncRoot)
+            {
+                if (this.state != qlpbs.pucet) { throw new InvalidOperationException("Session has already been started."); }
+            }
+            try
+            {
+                this.SendLocalVersion();
+
+                this.state = qlpbs.xruda;
+
+                this.timer.Change(cxydz.TimerPeriod, cxydz.TimerPeriod);
+
+                this.ReceiveAtLeast(1);
+            }
+            catch (Exception ex)
+            {
+                this.status = jcpsq.ztnkc;
+                this.state = qlpbs.jkghq;
+                this.socketChannel.mrgjz();
+                this.timer.Dispose();
+
+                if (ex is SocketException) { throw; }
+                throw new SshException(false, lelbs.rzfur, "Session initialization failure.", ex);
+            }
+        }
+
+        private void ProcessReceivedData()
+        {
+            switch (this.state)
+            {
+            case qlpbs.xruda:
+                this.ProcessVersionLine();
+                return;
+
+            case qlpbs.jkghq:
+                this.vgbgt(LogLevel.Info, "Session closed.");
+                return;
+            }
+
+            byte[] buffer = this.receiveBuffer.drqll();
+            int offset = this.receiveBuffer.segvz;
+
+            if (this.pendingPacketLength == 0)
+            {
+                // "decrypt" first cipher block to read packet data
+                int headerLength = this.inboundCipher.qgmhu(buffer, offset, this.inboundCipher.svqua);
+                this.pendingPacketLength = this.inboundCipher.loone(buffer, offset, headerLength);
+
+                if (this.pendingPacketLength > gvgts)
+                {
+                    throw new SshException(true, lelbs.khpaw, yvwoe.oqwzm("Packet is too long ({0} bytes).", this.pendingPacketLength));
+                }
+                if (this.pendingPacketLength < this.inboundCipher.svqua)
+                {
+                    throw new SshException(true, lelbs.khpaw, yvwoe.oqwzm("Packet is too short ({0} bytes).", this.pendingPacketLength));
+                }
+            }
+
+            if (this.pendingPacketLength > this.receiveBuffer.iwpde - this.receiveBuffer.segvz)
+            {
+                this.ReceiveAtLeast(this.pendingPacketLength);
+                return;
+            }
+
+            int payloadLength = this.inboundCipher.qyzuo(new System.ArraySegment<byte>(buffer, offset, this.pendingPacketLength), out byte[] payload);
+            int sequenceNumber = this.inboundCipher.cxbbn;
+
+            this.receiveBuffer.kcnja(this.pendingPacketLength);
+
+            bool keepRunning = this.ProcessPacket(payload, payloadLength, sequenceNumber);
+            this.pendingPacketLength = 0;
+            if (!keepRunning)
+            {
+                this.vgbgt(LogLevel.Info, "Connection close requested.");
+                this.CloseOnError(null);
+                return;
+            }
+
+            this.ReceiveAtLeast(this.inboundCipher.svqua);
+        }
+
+        private bool ProcessPacket(byte[] payload, int length, int sequenceNumber)
+        {
+            int now = Environment.TickCount;
+            this.lastActivityTime = now;
+
+            vhwst reader = new vhwst(payload, length);
+            airhu packetType = (airhu)reader.yfvrh();
+
+            switch (packetType)
+            {
+            case airhu.xasto:
+                this.status = jcpsq.jwvaz;
+                this.state = cxydz.qlpbs.xneqt;
+                break;
+
+            case airhu.ztfgi: case airhu.jttjg:
+                this.lastDataTime = now;
+                break;
+            }
+
+            ILogWriter writer = this.logWriter;
+
+            if (writer != null && writer.Level <= Rebex.LogLevel.Verbose)
+            {
+                this.gmejx(LogLevel.Verbose, "Received packet {0} ({1} bytes).", cxydz.GetPacketName(packetType), length);
+
+                if (writer.Level < LogLevel.Verbose)
+                {
+                    writer.Write((LogLevel)0, this.logSourceType, this.logObjectId, "SSH", "Received packet data:", reader.drqll(), 0, reader.iwpde);
+                }
+            }
+
+            // client or server can start pre-authentication communication immediately without waiting for
+            // KEXINIT message from other side, but if KEXINIT and other authentication packet would came
+            // in same chink, "reordered" flag would be set to true, causing problems, if other side uses
+            // OpenSSH. 
+            if (packetType != airhu.mlwxl && !this.firstKexInitReceived) { this.receivedNonKexPacket = true; }
+
+            this.processingThread = Thread.CurrentThread;
+            try
+            {
+                switch ((int)packetType / 10)
+                {
+                case 0: // section 11.1.
+                case 1: // section 11.2.
+                case 2: // section 11.3.
+                    return this.ProcessTransportPacket(packetType, reader, sequenceNumber);
+
+                case 3: // key exhange (section 8.)
+                case 4:
+                    if (this.keyExchange == null) { throw new SshException(true, lelbs.khpaw, "No negotiation in progress."); }
+                    this.keyExchange.pwozc(packetType, reader);
+                    return true;
+
+                case 5: // user authentication (section 6.)
+                case 6:
+                case 7:
+                    if (this.authentication == null) { throw new SshException(true, lelbs.khpaw, "No authentication in progress."); }
+                    if (this.keyExchange != null) { throw new SshException(true, lelbs.khpaw, "Authentication protocol packet received while negotiation was in progress."); }
+                    if (!this.authentication.bxbgk(packetType, reader)) { this.FinishAuthentication(); }
+                    return true; // continue
+
+                default:
+                    if (this.expectingGuessedKexPacket) { throw new SshException(true, lelbs.khpaw, "Unexpected packet " + ((int)packetType).ToString() + "."); }
+
+                    // user authentication service request processing (section 10.)
+                    if (this.service == null)
+                    {
+                        if (!Enum.IsDefined(typeof(airhu), packetType))
+                        {
+                            this.spbrg(new bxsue(sequenceNumber));
+                            return true;
+                        }
+                        throw new SshException(true, lelbs.khpaw, "Received packet " + ((int)packetType).ToString() + " but no service started yet.");
+                    }
+
+                    this.service.muekn(packetType, reader, sequenceNumber);
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                string message = yvwoe.oqwzm("Error while processing packet {0}.", cxydz.GetPacketName(packetType));
+                SshException sshError = ex as SshException;
+                if (sshError == null) { throw new SshException(false, lelbs.khpaw, message, ex); }
+                if (sshError.IsPublic) { throw new SshException(sshError); }
+                throw new SshException(false, sshError.Reason, message + " " + sshError.Message, sshError);
+            }
+            finally
+            {
+                this.processingThread = null;
+            }
+        }
+
+        private bool ProcessTransportPacket(airhu packetType, vhwst reader, int sequenceNumber)
+        {
+            switch (packetType)
+            {
+            case airhu.xasto: // section 11.1.
+
+                this.status = jcpsq.jwvaz;
+                this.state = qlpbs.xneqt;
+
+                new jfkbx(reader);
+
+                try { this.Disconnect("Disconnect requested by the remote side.", lelbs.rzfur); }
+                catch (SocketException) { }
+                return false; // break the loop
+
+            case airhu.jupbr:
+                if (this.expectingGuessedKexPacket)
+                {
+                    throw cxydz.UnexpectedPacket(packetType);
+                }
+                break;
+
+            case airhu.oveeq:
+                if (this.expectingGuessedKexPacket)
+                {
+                    throw cxydz.UnexpectedPacket(packetType);
+                }
+                new bxsue(reader);
+                throw new SshException(false, lelbs.rzfur, "Not implemented by the remote end.");
+            case airhu.rhknt:
+                if (this.expectingGuessedKexPacket)
+                {
+                    throw cxydz.UnexpectedPacket(packetType);
+                }
+                new adfwh(reader);
+                break;
+
+            case airhu.hhjlg:
+                if (this.expectingGuessedKexPacket)
+                {
+                    throw cxydz.UnexpectedPacket(packetType);
+                }
+
+                if (this.side != obxui.cxqvc) { throw new SshException(true, lelbs.khpaw, "Only the client can initiate an authentication."); }
+                if (this.state != qlpbs.vhhbm) { throw new SshException(true, lelbs.rzfur, "Authentication is only allowed over a secure channel."); }
+                if (this.authentication != null) { throw new SshException(true, lelbs.khpaw, "Authentication is already in progress."); }
+
+                var serviceRequest = new hafjr(reader);
+
+                if (serviceRequest.iaopc != "ssh-userauth") { throw new SshException(true, lelbs.mpetx, "Requested service not supported."); }
+                this.vgbgt(LogLevel.Debug, "Performing authentication.");
+                this.authentication = this.qygoe();
+                this.authentication.mdpyo();
+
+                var serviceAccept = new rcscb(serviceRequest.iaopc);
+                this.spbrg(serviceAccept, null);
+                break;
+
+            case airhu.vgamz:
+                if (this.expectingGuessedKexPacket)
+                {
+                    throw cxydz.UnexpectedPacket(packetType);
+                }
+                if (this.authentication == null) { throw new SshException(true, lelbs.khpaw, "No authentication in progress."); }
+                this.authentication.bxbgk(packetType, reader);
+                break;
+            case airhu.mlwxl: // section 9.1.
+                if (this.remoteKexInit != null) { throw new SshException(true, lelbs.khpaw, "Key exchange is already in progress."); }
+                this.remoteKexInit = new neshg(reader);
+                if (!this.firstKexInitReceived)
+                {
+                    this.firstKexInitReceived = true;
+                    if (this.remoteKexInit.gsbmj()/*firstKexPacketFollows*/)
+                    {
+                        if (this.receivedNonKexPacket) { throw new SshException(true, lelbs.khpaw, "SSH_MSG_KEX_INIT was not the first packet."); }
+                        this.guessedKexFollows = nlmmh;
+                        this.expectingGuessedKexPacket = true;
+                    }
+                }
+                this.cipher = this.StartKeyExchange();
+                break;
+
+            case airhu.ghaqm:
+                if (this.keyExchange == null) { throw new SshException(true, lelbs.khpaw, "No negotiation in progress."); }
+                this.keyExchange.pwozc(packetType, reader);
+                this.FinishKeyExchange();
+                break;
+
+            case airhu.kiiyi:
+                if (this.status != jcpsq.rvool || this.authentication != null)
+                {
+                    this.RejectPacket(packetType, sequenceNumber);
+                    break;
+                }
+                new hnlvp(reader);
+                vgbgt(LogLevel.Debug, "Received extension info.");
+                break;
+
+            default:
+                this.RejectPacket(packetType, sequenceNumber);
+                break;
+            }
+            return true;
+        }
+
+        private void RejectPacket(airhu packetType, int sequenceNumber)
+        {
+            if (this.expectingGuessedKexPacket || (int)packetType == 0)
+            {
+                throw cxydz.UnexpectedPacket(packetType);
+            }
+            this.spbrg(new bxsue(sequenceNumber));
+        }
+
+        public void qjwje()
+        {
+            lock (this.syncRoot)
+            {
+                if (this.keyExchange != null) { return; }
+
+                this.vgbgt(LogLevel.Debug, "Performing algorithm negotiation and key exchange.");
+                this.status = jcpsq.ysblz;
+
+                mcdul exchange = this.smgaj(this.remoteVersion, this.guessedKexFollows);
+                this.localKexInit = exchange.mpfyd();
+
+                this.spbrg(this.localKexInit, null);
+
+                this.bytesSinceKeyExchange = 0L;
+                this.keyExchange = exchange;
+            }
+        }
+
+        private SshCipher StartKeyExchange()
+        {
+            this.qjwje();
+            return this.keyExchange.ikkom(this.localVersionBytes, this.remoteVersionBytes, this.localKexInit, this.remoteKexInit);
+        }
+
+        private void FinishKeyExchange()
+        {
+            lock (this.syncRoot)
+            {
+                if (this.sessionIdentifier == null)
+                {
+                    this.sessionIdentifier = this.keyExchange.vbgso;
+                }
+                this.keyExchange = null;
+                this.remoteKexInit = null;
+                this.localKexInit = null;
+                this.state = qlpbs.vhhbm;
+                this.keyExchangeTime = Environment.TickCount;
+                this.bytesSinceKeyExchange = 0L;
+                this.expectingGuessedKexPacket = false;
+            }
+            this.vgbgt(LogLevel.Debug, "Key exchange finished.");
+
+            if (this.service != null)
+            {
+                this.status = jcpsq.hqaus; // auth done
+                return;
+            }
+            this.status = jcpsq.rvool;
+
+            try
+            {
+                var handler = this.initializedHandler;
+                if (handler != null) { handler(this, EventArgs.Empty); }
+            }
+            catch (Exception ex) { this.gmejx(LogLevel.Error, "Error while raising 'Initialized' event: {0}", ex); }
+
+            if (this.side == obxui.xzbvv && this.authentication == null)
+            {
+                this.authentication = this.qygoe();
+                this.authentication.mdpyo();
+            }
+        }
+
+        private void FinishAuthentication()
+        {
+            string userName;
+            lock (this.syncRoot)
+            {
+                userName = this.authentication.aljmw;
+                this.service = this.authentication.auhtx();
+                this.authentication = null;
+            }
+
+            if (this.side == obxui.cxqvc)
+            {
+                this.gmejx(LogLevel.Debug, "Authenticated as '{0}' for '{1}'.", userName, this.service.wejhy);
+            }
+            else
+            {
+                this.gmejx(LogLevel.Debug, "Authentication for '{0}' succeeded.", this.service.wejhy);
+            }
+
+            this.status = jcpsq.hqaus;
+            this.service.rbite(this);
+
+            try
+            {
+                var handler = this.authenticatedHandler;
+                if (handler != null) { handler(this, EventArgs.Empty); }
+            }
+            catch (Exception ex) { this.gmejx(LogLevel.Error, "Error while raising 'Authenticated' event: {0}", ex); }
+        }
+
+        private void OnTimer(object state)
+        {
+            try
+            {
+                int now = Environment.TickCount;
+                int inactiveSeconds = (now - this.lastActivityTime) / 1000;
+
+                if (this.state == qlpbs.xruda /*Initializing*/)
+                {
+                    if (inactiveSeconds >= cxydz.InitializationTimeout)
+                    {
+                        this.gmejx(LogLevel.Info, "Session initialization timed out after {0} seconds of inactivity.", inactiveSeconds);
+                        this.Disconnect("Session initialization timed out.", lelbs.rzfur);
+                    }
+                    return;
+                }
+
+                // is key exchange in progress?
+                if (this.keyExchange != null)
+                {
+                    if (inactiveSeconds >= cxydz.KeyExchangeTimeout)
+                    {
+                        this.gmejx(LogLevel.Info, "Key exchange timed out after {0} seconds of inactivity.", inactiveSeconds);
+                        this.Disconnect("Key exchange timed out.", lelbs.zvmbq);
+                    }
+                    return;
+                }
+
+                if (this.service == null)
+                {
+                    // is authentification in progress?
+                    int authenticationSeconds = (now - this.keyExchangeTime) / 1000;
+
+                    if (this.authenticationTimeout >= 10 && authenticationSeconds >= this.authenticationTimeout)
+                    {
+                        this.gmejx(LogLevel.Info, "Closing session because of incomplete authentication after {0} seconds.", authenticationSeconds);
+                        this.Disconnect("Closing session because of incomplete authentication.", lelbs.rzfur);
+                    }
+                    return;
+                }
+
+                if (this.idleTimeout >= 10)
+                {
+                    int idleSeconds;
+
+                    if (this.idleCountsDataOnly)
+                    {
+                        idleSeconds = (now - this.lastDataTime) / 1000;
+                    }
+                    else
+                    {
+                        idleSeconds = inactiveSeconds;
+                    }
+
+                    if (idleSeconds >= idleTimeout)
+                    {
+                        this.gmejx(LogLevel.Info, "Closing session because of inactivity after {0} seconds.", inactiveSeconds);
+                        this.Disconnect("Closing session because of inactivity.", lelbs.rzfur);
+                        return;
+                    }
+                }
+
+                if (!this.renegotiationDisabled)
+                {
+                    int keySeconds = (now - this.keyExchangeTime) / 1000;
+                    if ((this.rekeyInterval >= 10 && keySeconds >= this.rekeyInterval) || (this.rekeyByteLimit > 0 && bytesSinceKeyExchange >= rekeyByteLimit))
+                    {
+                        this.vgbgt(LogLevel.Debug, "Initiating renegotiation.");
+                        this.qjwje();
+                        return;
+                    }
+                }
+
+                if (this.keepAliveInterval >= 10 && inactiveSeconds >= this.keepAliveInterval)
+                {
+                    this.vgbgt(LogLevel.Debug, "Sending keep-alive packet.");
+                    this.spbrg(new dnqdp(CryptoHelper.GetRandomBytes(4)));
+                }
+            }
+            catch { }
+        }
+
+        public void jmddh()
+        {
+            lock (this.syncRoot)
+            {
+                this.Disconnect("Session closed.", lelbs.rzfur);
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Close(null);
+        }
+
+        private void Disconnect(string message, lelbs reason)
+        {
+            if (this.state != qlpbs.jkghq)
+            {
+                try
+                {
+                    switch (this.state)
+                    {
+                    case qlpbs.pucet: // disconnecting before algo negotiation
+                        byte[] messageBytes = System.Text.Encoding.ASCII.GetBytes(message);
+                        this.socketChannel.mtmff(messageBytes, 0, messageBytes.Length);
+                        break;
+
+                    case qlpbs.vhhbm: case qlpbs.gfxfl: case qlpbs.xneqt:
+                        var disconnectPacket = new jfkbx(reason, message);
+                        this.spbrg(disconnectPacket);
+                        break;
+                    }
+                }
+                catch (System.ObjectDisposedException)
+                {
+                    this.vgbgt(LogLevel.Debug, "Disconnect message not sent, session already closed.");
+                }
+                catch (System.Net.Sockets.SocketException ex)
+                {
+                    int errorCode = sqqrv.hwjfa(ex);
+                    if (errorCode != 10053)
+                    {
+                        throw new SocketException(errorCode);
+                    }
+                    this.vgbgt(LogLevel.Debug, "Disconnect message not sent, session already closed.");
+                }
+            }
+            this.Dispose();
+        }
+
+        private void CloseOnError(Exception error)
+        {
+            try
+            {
+                SshException sshError = error as SshException;
+
+                try
+                {
+                    if (error != null)
+                    {
+                        if (sshError != null && sshError.IsPublic) { this.Disconnect(sshError.Message, sshError.Reason); }
+                        else if (!(error is System.Net.Sockets.SocketException)) { this.Disconnect("Internal server error.", lelbs.rzfur); }
+                    }
+                }
+                catch { }
+
+                this.Close(error);
+            }
+            catch { }
+        }
+
+        private void Close(Exception error)
+        {
+            try
+            {
+                lock (this.syncRoot)
+                {
+                    if (this.closed) { return; }
+                    this.status = jcpsq.ztnkc;
+                    this.state = qlpbs.jkghq;
+                    this.socketChannel.mrgjz();
+                    this.timer.Dispose();
+                    this.closed = true;
+                }
+                if (this.service != null) { this.service.zthfv(); }
+            }
+            catch (Exception ex) { this.vgbgt(LogLevel.Error, ex.Message); }
+
+            try { var handler = this.closedHandler; if (handler != null) handler(this, new eejoa<Exception>(error)); }
+            catch (Exception ex) { this.gmejx(LogLevel.Error, "Error while raising 'Closed' event: {0}", ex); }
+        }
+
+        internal enum qlpbs
+        {
+            pucet = 0,
+            xruda = 1,
+            gfxfl = 2,
+            vhhbm = 3,
+            xneqt = 4,
+            jkghq = 5,
+        }
+    }
+}

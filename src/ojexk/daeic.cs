@@ -1,0 +1,15 @@
+using System;
+
+namespace ojexk
+{
+	/// <summary>
+	/// Raised for protocol and channel failures such as bad packet headers, a closed channel or a
+	/// send timeout.
+	/// </summary>
+	internal class daeic : Exception
+	{
+		public daeic(string message) : base(message)
+		{
+		}
+	}
+}

@@ -1,0 +1,543 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using Rebex;
+using Rebex.Net.Servers.Core;
+using Rebex.Net.Servers;
+
+namespace ojexk
+{
+	/// <summary>
+	/// Wraps a file system provider, authorizing each operation with the file server and logging its outcome.
+	/// </summary>
+	internal class AuthorizingFileSystemProvider : tcqfe
+	{
+		#region FileSystemProvider
+		private readonly FileServer fileServer;
+		private readonly ServerSession session;
+		private readonly zwtux provider;
+		private readonly FileServerUser user;
+		private readonly dmyhc logger;
+		private readonly bool showHiddenItems;
+		private readonly FileSystemOperation itemInfoOperation;
+
+		/// <summary>
+		/// Initializes a new instance that serves the files of the specified root directory.
+		/// </summary>
+		/// <param name="fileServer">The file server that authorizes the operations.</param>
+		/// <param name="session">Current client session instance.</param>
+		/// <param name="fsp">The underlying file system provider.</param>
+		/// <param name="rootDirectory">The path to the root directory.</param>
+		/// <param name="user">The user of the session.</param>
+		/// <param name="logger">The logger of the session.</param>
+		public AuthorizingFileSystemProvider(FileServer fileServer, ServerSession session, tcqfe fsp, string rootDirectory, FileServerUser user, dmyhc logger)
+		{
+			this.fileServer = fileServer;
+			this.session = session;
+			this.user = user;
+			this.logger = logger;
+			this.showHiddenItems = fileServer.Settings.ShowHiddenItems;
+			// Item info lookups need List permission or Read permission, depending on the server
+			// settings.
+			this.itemInfoOperation = fileServer.Settings.GetItemInfoRequiresListPermission ? FileSystemOperation.List : FileSystemOperation.Read;
+
+			// Builds the inner provider inside the session scope, as every other call into it
+			// does.
+			using (this.session.srfff())
+			{
+				this.provider = new zwtux(rootDirectory, fsp);
+			}
+		}
+
+		internal static string FormatResult(bool success)
+		{
+			if (success) return "success";
+			return "failure";
+		}
+
+		private void Authorize(string path, FileSystemOperation operation, FileServerAction action)
+		{
+			rgnty resolvedPath;
+			bool allowed;
+			try
+			{
+				resolvedPath = provider.xcoow(path);
+				allowed = fileServer.aajmq(session, user, resolvedPath, operation, action);
+			}
+			catch (Exception ex)
+			{
+				logger.tyrop(LogLevel.Error, "Error inside custom event handler: {0}.", ex);
+				allowed = false;
+			}
+
+			if (!allowed)
+			{
+				// Denial surfaces as an exception, so a caller sees a refused operation as a
+				// failure and the operation never runs.
+				throw new ahrwb(dhdts.xhzzc);
+			}
+		}
+
+		private void NotifyFileDownloaded(string path, long bytesRead, bool failed)
+		{
+			// Notification errors are logged and not rethrown, so a faulty handler cannot fail a
+			// transfer that has already finished.
+			try
+			{
+				rgnty resolvedPath = provider.xcoow(path);
+				fileServer.gsiaf(session, user, resolvedPath, bytesRead, failed);
+			}
+			catch (Exception ex)
+			{
+				logger.tyrop(LogLevel.Error, "Error inside custom event handler: {0}.", ex);
+			}
+		}
+
+		private void NotifyFileUploaded(string path, long bytesWritten, bool failed)
+		{
+			try
+			{
+				rgnty resolvedPath = provider.xcoow(path);
+				fileServer.pzdnv(session, user, resolvedPath, bytesWritten, failed);
+			}
+			catch (Exception ex)
+			{
+				logger.tyrop(LogLevel.Error, "Error inside custom event handler: {0}.", ex);
+			}
+		}
+
+		jvkxd tcqfe.uwjub(string path, string pattern)
+		{
+			using (session.srfff())
+			{
+				bool success = false;
+				try
+				{
+					Authorize(path, FileSystemOperation.List, FileServerAction.OpenDirectory);
+
+					jvkxd lister = provider.uwjub(path, pattern);
+					success = true;
+					return new DirectoryLister(this, lister, path);
+				}
+				finally
+				{
+					logger.tyrop(LogLevel.Debug, "Opening directory '{0}': {1}.", path, FormatResult(success));
+				}
+			}
+		}
+
+		fflvo tcqfe.obvik(string path, nupfh mode, szjgn access)
+		{
+			using (session.srfff())
+			{
+				FileSystemOperation operation = 0;
+				switch (access)
+				{
+					case szjgn.defxb: operation = FileSystemOperation.Read; break;
+					case szjgn.nqqkf: operation = FileSystemOperation.Write; break;
+					case szjgn.dcnqc: operation = FileSystemOperation.Read | FileSystemOperation.Write; break;
+				}
+
+				// null means it is not yet known whether this open creates the file.
+				bool? created;
+				created = default(bool?);
+				switch (mode)
+				{
+					case nupfh.gandp: operation |= FileSystemOperation.Create; created = true; break;
+					case nupfh.htkgw: operation |= FileSystemOperation.Write | FileSystemOperation.Create; created = true; break;
+					case nupfh.qqekb: created = false; break;
+					case nupfh.yuoup: operation |= FileSystemOperation.Create; break;
+					case nupfh.navta: operation |= FileSystemOperation.Write; created = true; break;
+				}
+
+				bool success = false;
+				try
+				{
+					Authorize(path, operation, FileServerAction.OpenFile);
+
+					// determine whether file exists
+					if (fileServer.fnadq && !created.HasValue)
+					{
+						gmree existing = provider.eqawq(path);
+						created = (existing == null);
+					}
+
+					fflvo file = provider.obvik(path, mode, access);
+					success = true;
+
+					return new FileWrapper(this, file, path, created ?? false);
+				}
+				finally
+				{
+					// The mode and access enums are cast to the System.IO types only to print
+					// readable names in the log.
+					logger.tyrop(LogLevel.Debug, "Opening file '{0}' ({1}, {2}): {3}.", path, (System.IO.FileMode)mode, (System.IO.FileAccess)access, FormatResult(success));
+				}
+			}
+		}
+
+		void tcqfe.sxvir(string path)
+		{
+			using (session.srfff())
+			{
+				bool success = false;
+				try
+				{
+					Authorize(path, FileSystemOperation.Create, FileServerAction.CreateDirectory);
+
+					provider.sxvir(path);
+					success = true;
+				}
+				finally
+				{
+					logger.tyrop(LogLevel.Debug, "Creating directory '{0}': {1}.", path, FormatResult(success));
+				}
+			}
+		}
+
+		void tcqfe.rpsqu(string path)
+		{
+			using (session.srfff())
+			{
+				bool success = false;
+				try
+				{
+					Authorize(path, FileSystemOperation.Delete, FileServerAction.DeleteDirectory);
+
+					provider.rpsqu(path);
+					success = true;
+				}
+				finally
+				{
+					logger.tyrop(LogLevel.Debug, "Removing directory '{0}': {1}.", path, FormatResult(success));
+				}
+			}
+		}
+
+		void tcqfe.ubynl(string path)
+		{
+			using (session.srfff())
+			{
+				bool success = false;
+				try
+				{
+					Authorize(path, FileSystemOperation.Delete, FileServerAction.DeleteFile);
+
+					provider.ubynl(path);
+					success = true;
+				}
+				finally
+				{
+					logger.tyrop(LogLevel.Debug, "Deleting file '{0}': {1}.", path, FormatResult(success));
+				}
+			}
+		}
+
+		gmree tcqfe.eqawq(string path)
+		{
+			using (session.srfff())
+			{
+				gmree info = null;
+				bool success = false;
+				try
+				{
+					Authorize(path, itemInfoOperation, FileServerAction.GetItemInfo);
+
+					info = provider.eqawq(path);
+					success = true;
+				}
+				finally
+				{
+					// A successful lookup that returns null is logged as "not found", not as a
+					// failure.
+					string s = (success && info == null) ? "not found" : FormatResult(success);
+					logger.tyrop(LogLevel.Debug, "Getting item info on '{0}': {1}.", path, s);
+				}
+				return info;
+			}
+		}
+
+		void tcqfe.lgoak(string path, gmree info)
+		{
+			using (session.srfff())
+			{
+				// Runs before the try block, so a denial here is not logged as a failed set.
+				Authorize(path, FileSystemOperation.Write, FileServerAction.SetItemInfo);
+				bool success = false;
+				try
+				{
+					provider.lgoak(path, info);
+					success = true;
+				}
+				finally
+				{
+					logger.tyrop(LogLevel.Debug, "Setting item info on '{0}': {1}.", path, FormatResult(success));
+				}
+			}
+		}
+
+		void tcqfe.ddldj(string sourcePath, string targetPath)
+		{
+			using (session.srfff())
+			{
+				bool success = false;
+				try
+				{
+					// Both paths are authorized before copying; if either is denied, nothing is
+					// copied.
+					Authorize(targetPath, FileSystemOperation.Write | FileSystemOperation.Create, FileServerAction.OpenFile);
+					Authorize(sourcePath, FileSystemOperation.Read, FileServerAction.OpenFile);
+
+					provider.ddldj(sourcePath, targetPath);
+
+					success = true;
+				}
+				finally
+				{
+					logger.tyrop(LogLevel.Debug, "Copying '{0}' to '{1}': {2}.", sourcePath, targetPath, FormatResult(success));
+				}
+			}
+		}
+
+		void tcqfe.nound(string sourcePath, string targetPath)
+		{
+			using (session.srfff())
+			{
+				bool success = false;
+				try
+				{
+					// Without this setting, rename runs with no authorization event at all.
+					if (fileServer.jrewr)
+					{
+						// determine whether source is a directory
+						gmree info = provider.eqawq(sourcePath);
+						if (info != null && info.mgebt == Rebex.IO.ItemType.Directory)
+						{
+							// rename directory -> requires creating the target and deleting the source directory
+							Authorize(targetPath, FileSystemOperation.Create, FileServerAction.CreateDirectory);
+							Authorize(sourcePath, FileSystemOperation.Delete, FileServerAction.DeleteDirectory);
+						}
+						else
+						{
+							// rename file -> requires writing the target and reading and deleting the source file
+							Authorize(targetPath, FileSystemOperation.Write | FileSystemOperation.Create, FileServerAction.OpenFile);
+							Authorize(sourcePath, FileSystemOperation.Read | FileSystemOperation.Delete, FileServerAction.DeleteFile);
+						}
+					}
+
+					provider.nound(sourcePath, targetPath);
+					success = true;
+				}
+				finally
+				{
+					logger.tyrop(LogLevel.Debug, "Renaming '{0}' to '{1}': {2}.", sourcePath, targetPath, FormatResult(success));
+				}
+			}
+		}
+		/// <summary>
+		/// Passes straight through, with no authorization, session scope or logging.
+		/// </summary>
+		tdyrg tcqfe.zhlxi()
+		{
+			return provider.zhlxi();
+		}
+		#endregion
+
+		#region Privates
+		private IDisposable EnterSession()
+		{
+			return session.srfff();
+		}
+		private void Log(LogLevel level, string format, params object[] args)
+		{
+			logger.tyrop(level, format, args);
+		}
+		#endregion
+
+		#region FileWrapper
+		private class FileWrapper : fflvo, emyjj
+		{
+			private AuthorizingFileSystemProvider owner;
+			private readonly fflvo inner;
+			private readonly string path;
+			private long bytesWritten;
+			private long? bytesRead;
+			private readonly bool created;
+
+			public fflvo fggot
+			{
+				get { return inner; }
+			}
+
+			public string woctx
+			{
+				get { return path; }
+			}
+
+
+			public FileWrapper(AuthorizingFileSystemProvider owner, fflvo inner, string path, bool created)
+			{
+				this.owner = owner;
+				this.inner = inner;
+				this.path = path;
+				this.created = created;
+			}
+
+			public int fwxyt(byte[] buffer, int offset, int count)
+			{
+				using (owner.EnterSession())
+				{
+					count = inner.fwxyt(buffer, offset, count);
+					// bytesRead stays null until the first read, which separates a file that was
+					// never read from a read of zero bytes.
+					bytesRead = bytesRead.GetValueOrDefault() + count;
+					return count;
+				}
+			}
+
+			public void yvpbe(byte[] buffer, int offset, int count)
+			{
+				using (owner.EnterSession())
+				{
+					inner.yvpbe(buffer, offset, count);
+					bytesWritten += count;
+				}
+			}
+
+			public long jiddb(vfisf origin, long offset)
+			{
+				using (owner.EnterSession())
+				{
+					return inner.jiddb(origin, offset);
+				}
+			}
+
+			public void csmqj(gmree info)
+			{
+				using (owner.EnterSession())
+				{
+					bool success = false;
+					try
+					{
+						inner.csmqj(info);
+						success = true;
+					}
+					finally
+					{
+						owner.Log(LogLevel.Debug, "Setting item info on '{0}': {1}.", path, FormatResult(success));
+					}
+				}
+			}
+
+			public void mxgbx(bool success)
+			{
+				bool closed = false;
+
+				try
+				{
+					using (owner.EnterSession())
+					{
+						inner.mxgbx(success);
+					}
+					closed = true;
+				}
+				finally
+				{
+					owner.Log(LogLevel.Debug, "Closing file '{0}': {1}.", path, FormatResult(closed));
+				}
+
+				// report transferred data
+				if (bytesRead != null)
+					owner.NotifyFileDownloaded(path, (long)bytesRead, !success);
+				if (created || bytesWritten > 0)
+					owner.NotifyFileUploaded(path, bytesWritten, !success);
+			}
+
+			public void wqnel()
+			{
+				inner.wqnel();
+			}
+		}
+		#endregion
+
+		#region DirectoryLister
+		private class DirectoryLister : jvkxd, emyjj
+		{
+			private readonly AuthorizingFileSystemProvider owner;
+			private readonly jvkxd inner;
+			private readonly string path;
+			private int itemCount;
+
+			public string ommst
+			{
+				get { return path; }
+			}
+
+
+			public DirectoryLister(AuthorizingFileSystemProvider fileSystemProvider, jvkxd realDirectoryLister, string path)
+			{
+				owner = fileSystemProvider;
+				inner = realDirectoryLister;
+				this.path = path;
+			}
+
+			public void csmqj(gmree info)
+			{
+				using (owner.EnterSession())
+				{
+					bool success = false;
+					try
+					{
+						inner.csmqj(info);
+						success = true;
+					}
+					finally
+					{
+						owner.Log(LogLevel.Debug, "Setting item info on '{0}': {1}.", path, FormatResult(success));
+					}
+				}
+			}
+
+			public gmree mnoqv()
+			{
+				bool showHidden = owner.showHiddenItems;
+				using (owner.EnterSession())
+				{
+					gmree info;
+					do
+					{
+						info = inner.mnoqv();
+						if (info == null)
+						{
+							return null;
+						}
+						// Hidden items that get skipped still add to itemCount, so the logged
+						// count can exceed the number of items returned.
+						itemCount++;
+					}
+					while (!showHidden && ((info.gbpgu & mesmu.zgoxe) != 0));
+					return info;
+				}
+			}
+
+			public void mxgbx(bool success)
+			{
+				bool closed = false;
+				try
+				{
+					using (owner.EnterSession())
+					{
+						inner.mxgbx(success);
+					}
+					closed = true;
+				}
+				finally
+				{
+					owner.Log(LogLevel.Debug, "Closing directory '{0}': {1} ({2} item{3} enumerated).", path, FormatResult(closed),
+										 itemCount, itemCount == 1 ? "" : "s");
+				}
+			}
+		}
+		#endregion
+	}
+}

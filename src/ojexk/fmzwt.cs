@@ -1,0 +1,634 @@
+using System;
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Protocols.Ssh;
+namespace ojexk
+{
+    /// <summary>
+    /// One channel of a session. Tracks the window in both directions, the EOF and close state
+    /// flags, and the subsystem attached to it. A single message object is reused for all outgoing
+    /// packets.
+    /// </summary>
+    internal class fmzwt : lnied, sevjh
+    {
+        private readonly int localChannelId;
+        private readonly int remoteChannelId;
+        private readonly ChannelMessage message;
+        private readonly cxydz session;
+        private readonly nocmc subsystemFactory;
+        private readonly DateTime createdAt;
+        private readonly uint maxPacketSize;
+        private long localWindow;
+        private long remoteWindow;
+        private long bytesReceived;
+        private long bytesSent;
+        private yhubp state;
+        private aclvu subsystem;
+        private string terminalType;
+        private int terminalWidth;
+        private int terminalHeight;
+        public int mduwg
+        {
+            get
+            {
+                return localChannelId;
+            }
+        }
+        public int yydnm
+        {
+            get
+            {
+                return remoteChannelId;
+            }
+        }
+        bool sevjh.tenxw
+        {
+            get
+            {
+                return (state & yhubp.sghzw) == yhubp.sghzw;
+            }
+        }
+        int sevjh.kgmqh
+        {
+            get
+            {
+                return localChannelId;
+            }
+        }
+        string lnied.ijfbp
+        {
+            get
+            {
+                if (subsystem == null)
+                {
+                    return "none";
+                }
+                return subsystem.nuevv;
+            }
+        }
+        aclvu lnied.trdnv
+        {
+            get
+            {
+                return subsystem;
+            }
+        }
+        DateTime lnied.zhbcx
+        {
+            get
+            {
+                return createdAt;
+            }
+        }
+        long lnied.lbigk
+        {
+            get
+            {
+                return bytesReceived;
+            }
+        }
+        long lnied.ngfcw
+        {
+            get
+            {
+                return bytesSent;
+            }
+        }
+        string sevjh.ppmde
+        {
+            get
+            {
+                return session.yypuy;
+            }
+        }
+        private object syncRoot = new object();
+        /// <summary>
+        /// Packet size is clamped to the range 256–32768. For example, a peer value of 100 gives
+        /// 256, and 65536 gives 32768. Which of the two messages supplies each ID and window
+        /// depends on which side opened the channel.
+        /// </summary>
+        internal fmzwt(cxydz session, nocmc subsystemFactory, uwmwk openRequest, wgytr confirmation, bool openedLocally)
+        {
+            createdAt = DateTime.Now.ToUniversalTime();
+            if (openedLocally)
+            {
+                remoteChannelId = confirmation.ixylb;
+                remoteWindow = confirmation.xffqi;
+                localChannelId = openRequest.trxkn;
+                localWindow = openRequest.ljrgl;
+                maxPacketSize = Math.Min(32768u, Math.Max(confirmation.hwhch, 256u));
+            }
+            else
+            {
+                remoteChannelId = openRequest.trxkn;
+                remoteWindow = openRequest.ljrgl;
+                localChannelId = confirmation.ixylb;
+                localWindow = confirmation.xffqi;
+                maxPacketSize = Math.Min(32768u, Math.Max(openRequest.sftqw, 256u));
+            }
+            message = new ChannelMessage(remoteChannelId);
+            this.session = session;
+            this.subsystemFactory = subsystemFactory;
+        }
+        /// <summary>
+        /// Sends an optional exit status and then a close, at most once. Nothing is sent after the
+        /// channel is marked as torn down.
+        /// </summary>
+        public void htlbk(int? exitStatus)
+        {
+            lock (syncRoot)
+            {
+                if ((state & yhubp.hxapo) == yhubp.hxapo)
+                {
+                    return;
+                }
+                if ((state & yhubp.kcigs) == yhubp.kcigs)
+                {
+                    return;
+                }
+                state |= yhubp.hxapo;
+                if (exitStatus.HasValue)
+                {
+                    SendRequest(new wkpbm("exit-status", exitStatus.Value));
+                }
+                SendMessage(airhu.qoail);
+            }
+        }
+        /// <summary>
+        /// Sends EOF at most once, and never after teardown.
+        /// </summary>
+        public void frwau()
+        {
+            lock (syncRoot)
+            {
+                if ((state & yhubp.egxft) == yhubp.egxft)
+                {
+                    return;
+                }
+                if ((state & yhubp.kcigs) == yhubp.kcigs)
+                {
+                    return;
+                }
+                state |= yhubp.egxft;
+                SendMessage(airhu.caids);
+            }
+        }
+        /// <summary>
+        /// Sends data in pieces no larger than the packet size or the remote window. It returns a
+        /// short count when the window is used up. After teardown, the whole count is reported as
+        /// sent and nothing is sent. Sending before the subsystem has started, or after our EOF,
+        /// throws.
+        /// </summary>
+        public int jeqfy(int dataType, byte[] buffer, int offset, int count)
+        {
+            axzia.skzrc(buffer, offset, count);
+            int sent = 0;
+            while (count > 0)
+            {
+                int chunk;
+                lock (syncRoot)
+                {
+                    if ((state & yhubp.kcigs) == yhubp.kcigs)
+                    {
+                        return sent + count;
+                    }
+                    if ((state & (yhubp.xsces | yhubp.egxft)) != yhubp.xsces)
+                    {
+                        throw new SshException(false, lelbs.rzfur, "Data cannot be sent in the current channel state.");
+                    }
+                    if (remoteWindow == 0)
+                    {
+                        return sent;
+                    }
+                    // Example: with a packet size of 32768, a count of 100000 and a remote window
+                    // of 5000, the chunk is 5000 and the window becomes 0.
+                    chunk = (int)Math.Min(Math.Min(maxPacketSize, count), remoteWindow);
+                    remoteWindow -= chunk;
+                }
+                // The shared message object is locked while it is filled and sent, so two threads
+                // can't mix their data in it.
+                lock (message)
+                {
+                    message.SetData(dataType, buffer, offset, chunk);
+                    session.spbrg(message, null);
+                }
+                sent += chunk;
+                bytesSent += chunk;
+                offset += chunk;
+                count -= chunk;
+            }
+            return sent;
+        }
+        public int ptgix(byte[] buffer, int offset, int count)
+        {
+            return jeqfy(-1, buffer, offset, count);
+        }
+        private void SendMessage(airhu messageType)
+        {
+            lock (message)
+            {
+                message.SetType(messageType);
+                session.spbrg(message, null);
+            }
+        }
+        private void SendRequest(fvbyr request)
+        {
+            lock (message)
+            {
+                message.SetRequest(request);
+                session.spbrg(message, null);
+            }
+        }
+        private void OnDataReceived(byte[] buffer, int offset, int count)
+        {
+            subsystem.odctr(buffer, offset, count);
+            cpxfx();
+        }
+        /// <summary>
+        /// Grows the local window up to the subsystem's free buffer space, but only once the window
+        /// has fallen below half of that space. For example, with 64000 available and a window of
+        /// 20000, it sends an increment of 44000.
+        /// </summary>
+        public void cpxfx()
+        {
+            lock (syncRoot)
+            {
+                uint increment = 0;
+                int available = subsystem.saxdz;
+                if (available >= localWindow && localWindow < available / 2)
+                {
+                    increment = (uint)(available - localWindow);
+                    localWindow = available;
+                }
+                if (increment > 0)
+                {
+                    SendRequest(new ijoiv(increment));
+                }
+            }
+        }
+        /// <summary>
+        /// The channel accepts one shell, exec or subsystem request, and only while the state is
+        /// still empty. The terminal settings from any earlier pty request are passed to the
+        /// subsystem before it starts.
+        /// </summary>
+        private bool StartSubsystem(string subsystemName, string command, bool wantReply)
+        {
+            lock (syncRoot)
+            {
+                if (state != 0)
+                {
+                    return false;
+                }
+                if (subsystem != null)
+                {
+                    return false;
+                }
+            }
+            bool started;
+            string error;
+            try
+            {
+                subsystem = subsystemFactory.tvlhx(subsystemName, command, out error);
+                if (subsystem != null)
+                {
+                    subsystem.iumod(terminalType, terminalWidth, terminalHeight);
+                    subsystem.bpebn(this, command);
+                    started = true;
+                }
+                else
+                {
+                    started = false;
+                }
+            }
+            catch (Exception ex)
+            {
+                error = ex.ToString();
+                started = false;
+            }
+            if (!started)
+            {
+                session.gmejx(LogLevel.Error, "Error while initializing subsystem ({0}{1}{2}): {3}", new object[] { subsystemName, command == null ? "" : ", ", command, error });
+                if (wantReply)
+                {
+                    SendMessage(airhu.yuwbz);
+                }
+                return false;
+            }
+            // Marks the channel started before the subsystem starts, so data can flow at once. The
+            // first window adjustment and the success reply are sent under the same lock.
+            lock (syncRoot)
+            {
+                state |= yhubp.xsces;
+                subsystem.nokse();
+                cpxfx();
+                if (wantReply)
+                {
+                    SendMessage(airhu.gjhwm);
+                }
+            }
+            return true;
+        }
+        /// <summary>
+        /// Attaches a subsystem created outside this channel. The same rules apply as for a started
+        /// one.
+        /// </summary>
+        internal bool oqmlg(aclvu subsystem)
+        {
+            if (subsystem == null)
+            {
+                throw new ArgumentNullException("subsystem");
+            }
+            lock (syncRoot)
+            {
+                if (state != 0)
+                {
+                    return false;
+                }
+                if (this.subsystem != null)
+                {
+                    return false;
+                }
+            }
+            this.subsystem = subsystem;
+            lock (syncRoot)
+            {
+                state |= yhubp.xsces;
+                this.subsystem.nokse();
+                cpxfx();
+            }
+            return true;
+        }
+        /// <summary>
+        /// Handles one packet addressed to this channel. Any packet after teardown is fatal.
+        /// </summary>
+        internal void yzneb(airhu messageType, vhwst reader, int sequenceNumber)
+        {
+            if ((state & yhubp.kcigs) == yhubp.kcigs)
+            {
+                throw new SshException(true, lelbs.rzfur, "Received packet in an unsuitable channel state.");
+            }
+            switch (messageType)
+            {
+                case airhu.qwjut:
+                    {
+                        uint increment = reader.ekvep();
+                        lock (syncRoot)
+                        {
+                            // The window can't go past 2^32−1. A larger sum is treated as a
+                            // protocol error.
+                            remoteWindow += increment;
+                            if (remoteWindow > 4294967295u)
+                            {
+                                throw new SshException(true, lelbs.khpaw, "Remote window size overflow.");
+                            }
+                        }
+                        return;
+                    }
+                // Extended data has its type code skipped first. Both kinds of data then share the
+                // length handling at the end.
+                case airhu.jttjg:
+                    reader.nsdqm();
+                    break;
+                case airhu.ztfgi:
+                    break;
+                // A second EOF is fatal. Without a subsystem, the channel is closed at once.
+                case airhu.caids:
+                    lock (syncRoot)
+                    {
+                        if ((state & yhubp.rvgpk) == yhubp.rvgpk)
+                        {
+                            throw new SshException(true, lelbs.khpaw, "Received EOF in an unsuitable channel state.");
+                        }
+                        state |= yhubp.rvgpk;
+                        if (subsystem == null)
+                        {
+                            htlbk(null);
+                            return;
+                        }
+                    }
+                    subsystem.fnchs();
+                    return;
+                // A second close is fatal. Close is only forwarded to the subsystem if one exists.
+                case airhu.qoail:
+                    lock (syncRoot)
+                    {
+                        if ((state & yhubp.sghzw) == yhubp.sghzw)
+                        {
+                            throw new SshException(true, lelbs.khpaw, "Received EOF in an unsuitable channel state.");
+                        }
+                        state |= yhubp.sghzw;
+                        if (subsystem == null)
+                        {
+                            return;
+                        }
+                    }
+                    subsystem.hpkym();
+                    return;
+                case airhu.gkvbf:
+                    {
+                        wkpbm request = new wkpbm(reader);
+                        session.gmejx(LogLevel.Debug, "Received SSH_MSG_CHANNEL_REQUEST: {0}('{1}').", new object[] { request.ymihp, request.sjhwc });
+                        switch (request.ymihp)
+                        {
+                            case "shell":
+                                if (!StartSubsystem(null, null, request.lqdfp))
+                                {
+                                    break;
+                                }
+                                return;
+                            case "exec":
+                                if (!StartSubsystem(null, request.sjhwc, request.lqdfp))
+                                {
+                                    break;
+                                }
+                                return;
+                            case "subsystem":
+                                if (!StartSubsystem(request.sjhwc, null, request.lqdfp))
+                                {
+                                    break;
+                                }
+                                return;
+                            // A pty request is refused once a subsystem exists. A window change
+                            // needs an earlier pty request.
+                            case "pty-req":
+                                if (subsystem != null || !ParseTerminalSize(request))
+                                {
+                                    break;
+                                }
+                                terminalType = request.sjhwc;
+                                if (request.lqdfp)
+                                {
+                                    SendMessage(airhu.gjhwm);
+                                }
+                                return;
+                            case "window-change":
+                                if (terminalType != null && ParseTerminalSize(request))
+                                {
+                                    if (subsystem != null)
+                                    {
+                                        subsystem.iumod(terminalType, terminalWidth, terminalHeight);
+                                    }
+                                    if (request.lqdfp)
+                                    {
+                                        SendMessage(airhu.gjhwm);
+                                    }
+                                    return;
+                                }
+                                break;
+                        }
+                        if (request.lqdfp)
+                        {
+                            SendMessage(airhu.yuwbz);
+                        }
+                        return;
+                    }
+                case airhu.gjhwm:
+                case airhu.yuwbz:
+                    throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+                // Message types this channel does not handle are answered with an "unimplemented"
+                // reply that carries the sequence number.
+                default:
+                    session.spbrg(new bxsue(sequenceNumber), null);
+                    return;
+            }
+            int length = reader.nsdqm();
+            if (length == 0)
+            {
+                return;
+            }
+            lock (syncRoot)
+            {
+                // Data is allowed only after the subsystem has started and before the peer's EOF,
+                // and never beyond the local window.
+                if ((state & (yhubp.xsces | yhubp.rvgpk)) != yhubp.xsces)
+                {
+                    throw new SshException(true, lelbs.khpaw, "Received data in an unsuitable channel state.");
+                }
+                if (length > localWindow)
+                {
+                    throw new SshException(true, lelbs.khpaw, "Received too much data, exceeding the local window size.");
+                }
+                localWindow -= length;
+                bytesReceived += length;
+            }
+            OnDataReceived(reader.drqll(), reader.segvz, length);
+            reader.kcnja(length);
+        }
+        /// <summary>
+        /// Both dimensions must be in the range 0–999. A value of 0 or 1 is replaced by the 25×80
+        /// default.
+        /// </summary>
+        private bool ParseTerminalSize(wkpbm request)
+        {
+            int rows = request.atwbh;
+            int columns = request.zjoin;
+            if (rows < 0 || rows > 999 || columns < 0 || columns > 999)
+            {
+                return false;
+            }
+            terminalHeight = ((rows <= 1) ? 25 : rows);
+            terminalWidth = ((columns <= 1) ? 80 : columns);
+            return true;
+        }
+        /// <summary>
+        /// Marks the channel as torn down, so later sends do nothing. A subsystem, if present, is
+        /// told the channel closed.
+        /// </summary>
+        internal void sqhbt()
+        {
+            lock (syncRoot)
+            {
+                state |= yhubp.kcigs;
+                if (subsystem == null)
+                {
+                    return;
+                }
+            }
+            subsystem.hpkym();
+        }
+        private class ChannelMessage : asvac
+        {
+            private readonly int recipientChannel;
+            private fvbyr request;
+            private int dataType;
+            private byte[] data;
+            private int offset;
+            private int count;
+            /// <summary>
+            /// Writes the recipient channel first, then either the request body or the data. The
+            /// type code is written only for extended data, not when dataType is -1.
+            /// </summary>
+            protected override void eroyp(vhwst writer)
+            {
+                writer.bqpoz(recipientChannel);
+                if (request != null)
+                {
+                    request.ymumz(writer);
+                    return;
+                }
+                if (data != null)
+                {
+                    if (dataType != -1)
+                    {
+                        writer.bqpoz(dataType);
+                    }
+                    writer.vphaj(data, offset, count);
+                }
+            }
+            public ChannelMessage(int recipientChannel)
+                : base(default(airhu))
+            {
+                this.recipientChannel = recipientChannel;
+            }
+            public void SetRequest(fvbyr request)
+            {
+                this.request = request;
+                data = null;
+                eksge = request.fjhvx;
+            }
+            public void SetType(airhu messageType)
+            {
+                request = null;
+                data = null;
+                eksge = messageType;
+            }
+            public void SetData(int dataType, byte[] buffer, int offset, int count)
+            {
+                axzia.skzrc(buffer, offset, count);
+                request = null;
+                this.dataType = dataType;
+                data = buffer;
+                this.offset = offset;
+                this.count = count;
+                if (dataType == -1)
+                {
+                    eksge = airhu.ztfgi;
+                }
+                else
+                {
+                    eksge = airhu.jttjg;
+                }
+            }
+            /// <summary>
+            /// Requests that don't ask for a reply report false here. Every other message reports
+            /// true.
+            /// </summary>
+            public override bool jpotv
+            {
+                get
+                {
+                    if (request == null)
+                    {
+                        return true;
+                    }
+                    wkpbm channelRequest = request as wkpbm;
+                    if (channelRequest == null)
+                    {
+                        return true;
+                    }
+                    return channelRequest.lqdfp;
+                }
+            }
+        }
+    }
+}

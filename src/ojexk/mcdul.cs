@@ -1,0 +1,341 @@
+namespace ojexk {
+    using Rebex;
+    using Rebex.Security.Cryptography;
+    using Rebex.Net;
+    using Rebex.Net.Protocols.Ssh;
+    using System;
+
+    internal class mcdul {
+        private readonly bvsai settings;
+
+        private readonly cxydz session;
+
+        private readonly obxui side;
+
+        private readonly string profile;
+
+        private byte[] clientVersion;
+
+        private byte[] serverVersion;
+
+        private byte[] serverKexInit;
+
+        private byte[] clientKexInit;
+
+        private SshCipher cipher;
+
+        private byamo clientToServerEncryption;
+
+        private byamo serverToClientEncryption;
+
+        private lvxwv clientToServerMac;
+
+        private lvxwv serverToClientMac;
+
+        private string clientToServerCompression;
+
+        private string serverToClientCompression;
+
+        private bool sendExtensionInfo;
+
+        private bool strictKeyExchange;
+
+        private cxoye keyExchange;
+
+        private HashingAlgorithm hashAlgorithm;
+
+        private bool newKeysSent;
+
+        private bool ignoreGuessedPacket;
+
+        private Action activateIncoming;
+
+        private byte[] exchangeHash;
+
+        public byte[] vbgso {
+            get {
+                return exchangeHash;
+            }
+        }
+
+        public bool prnen {
+            get {
+                return strictKeyExchange;
+            }
+        }
+
+        public mcdul(bvsai settings, cxydz session, obxui side, string profile, bool strictKeyExchange) {
+            this.settings = settings;
+            this.session = session;
+            this.side = side;
+            this.profile = profile;
+            this.strictKeyExchange = strictKeyExchange;
+        }
+
+        public neshg mpfyd() {
+            string[] keyExchangeAlgorithms = this.settings.ulipy(this.profile);
+            string[] encryptionAlgorithms = this.settings.ayfhk();
+            string[] macAlgorithms = this.settings.sixpq();
+            string[] hostKeyAlgorithms = this.settings.uqdwk(this.profile);
+            string[] compressionAlgorithms = this.settings.bfydl();
+            return new neshg(keyExchangeAlgorithms, encryptionAlgorithms, macAlgorithms, hostKeyAlgorithms, compressionAlgorithms);
+        }
+
+        /// <summary>
+        /// Assigns client and server roles from the local side, so both KEXINIT payloads and
+        /// version strings enter the exchange hash in the same client/server order on either end,
+        /// whichever end runs this.
+        /// </summary>
+        public SshCipher ikkom(byte[] localVersion, byte[] remoteVersion, neshg localInit, neshg remoteInit) {
+            neshg clientInit;
+            neshg serverInit;
+            if (this.side == obxui.cxqvc) {
+                this.clientVersion = remoteVersion;
+                this.serverVersion = localVersion;
+                clientInit = remoteInit;
+                serverInit = localInit;
+            }
+            else {
+                this.clientVersion = localVersion;
+                this.serverVersion = remoteVersion;
+                clientInit = localInit;
+                serverInit = remoteInit;
+            }
+            // Both KEXINIT messages are serialized once here and kept as raw bytes, because the
+            // key exchange hashes these exact bytes. The writer is reset between uses so the two
+            // payloads stay separate.
+            vhwst writer = new vhwst();
+            writer.mpeih(serverInit);
+            this.serverKexInit = writer.snnmo();
+            writer.dhrqt();
+            writer.mpeih(clientInit);
+            this.clientKexInit = writer.snnmo();
+            writer.dhrqt();
+            // Extension info and strict key exchange are negotiated only on the first exchange,
+            // before a session id exists. On a re-key the values chosen first are kept.
+            if (this.session.anhow == null) {
+                this.sendExtensionInfo = serverInit.dqyjf(clientInit);
+                this.strictKeyExchange = serverInit.ezwfq(clientInit);
+            }
+            string keyExchangeAlgorithm = serverInit.gsnte(clientInit);
+            string hostKeyAlgorithm = serverInit.wymbr(clientInit);
+            if (hostKeyAlgorithm != null && keyExchangeAlgorithm != null) {
+                this.keyExchange = this.session.xmvog(keyExchangeAlgorithm, hostKeyAlgorithm);
+            }
+            string clientToServerCipherName = serverInit.rjrhe(clientInit);
+            string serverToClientCipherName = serverInit.vcyds(clientInit);
+            string clientToServerMacName = serverInit.xfueu(clientInit);
+            string serverToClientMacName = serverInit.qumgz(clientInit);
+            // The boolean differs per direction so that each cipher is built for encrypting or
+            // decrypting to match this side's role.
+            this.clientToServerEncryption = this.settings.cmkgx(clientToServerCipherName, !(this.side == obxui.cxqvc));
+            this.serverToClientEncryption = this.settings.cmkgx(serverToClientCipherName, this.side == obxui.cxqvc);
+            // Ciphers that report axkjo need no separate MAC, so none is looked up for that
+            // direction. The MAC checks below skip such ciphers for the same reason.
+            this.clientToServerMac = this.clientToServerEncryption != null && this.clientToServerEncryption.axkjo ? null : this.settings.aispb(clientToServerMacName);
+            this.serverToClientMac = this.serverToClientEncryption != null && this.serverToClientEncryption.axkjo ? null : this.settings.aispb(serverToClientMacName);
+            this.clientToServerCompression = serverInit.kwqri(clientInit);
+            this.serverToClientCompression = serverInit.bjmsu(clientInit);
+            // The MAC and compression names are resolved before these checks run, so the first
+            // failing category decides the error. Each failure logs the client's list for that
+            // category before the connection is refused.
+            if (hostKeyAlgorithm == null) {
+                this.session.gmejx(LogLevel.Debug, "Client supports server host key algorithms: {0}", new object[] { string.Join(",", clientInit.plrew) });
+                throw new SshException(true, true, lelbs.zvmbq, "No common host key algorithms.");
+            }
+            if (keyExchangeAlgorithm == null || this.keyExchange == null) {
+                this.session.gmejx(LogLevel.Debug, "Client supports key exchange algorithms: {0}", new object[] { string.Join(",", clientInit.ghwve) });
+                throw new SshException(true, true, lelbs.zvmbq, "No common key exchange algorithms.");
+            }
+            if (this.clientToServerEncryption == null) {
+                this.session.gmejx(LogLevel.Debug, "Client supports client-to-server encryption algorithms: {0}", new object[] { string.Join(",", clientInit.nnupd) });
+                throw new SshException(true, true, lelbs.zvmbq, "No common cipher algorithms.");
+            }
+            if (this.serverToClientEncryption == null) {
+                this.session.gmejx(LogLevel.Debug, "Client supports server-to-client encryption algorithms: {0}", new object[] { string.Join(",", clientInit.ymbwy) });
+                throw new SshException(true, true, lelbs.zvmbq, "No common cipher algorithms.");
+            }
+            if (this.clientToServerMac == null && !this.clientToServerEncryption.axkjo) {
+                this.session.gmejx(LogLevel.Debug, "Client supports client-to-server MAC algorithms: {0}", new object[] { string.Join(",", clientInit.yhdhd) });
+                throw new SshException(true, true, lelbs.zvmbq, "No common MAC algorithms.");
+            }
+            if (this.serverToClientMac == null && !this.serverToClientEncryption.axkjo) {
+                this.session.gmejx(LogLevel.Debug, "Client supports server-to-client MAC algorithms: {0}", new object[] { string.Join(",", clientInit.iuwoq) });
+                throw new SshException(true, true, lelbs.zvmbq, "No common MAC algorithms.");
+            }
+            if (this.clientToServerCompression == null) {
+                this.session.gmejx(LogLevel.Debug, "Client supports client-to-server compression algorithms: {0}", new object[] { string.Join(",", clientInit.sbhhs) });
+                throw new SshException(true, true, lelbs.zvmbq, "No common compression algorithms.");
+            }
+            if (this.serverToClientCompression == null) {
+                this.session.gmejx(LogLevel.Debug, "Client supports server-to-client compression algorithms: {0}", new object[] { string.Join(",", clientInit.lqicx) });
+                throw new SshException(true, true, lelbs.zvmbq, "No common compression algorithms.");
+            }
+            // A guessed first packet counts as wrong when the two sides' first choices differ in
+            // either the fiwrn list or the fboom list. It is then discarded only if the remote
+            // side actually sent one.
+            bool guessWrong = serverInit.fiwrn != clientInit.fiwrn || serverInit.fboom != clientInit.fboom;
+            this.ignoreGuessedPacket = remoteInit.qexam & guessWrong;
+            this.hashAlgorithm = this.settings.clpuf(keyExchangeAlgorithm);
+            // A key exchange name that passed negotiation but has no hash mapping is still
+            // rejected here.
+            if (this.hashAlgorithm == null) {
+                throw new SshException(false, lelbs.zvmbq, "Wrong key exchange algorithms.");
+            }
+            HashingAlgorithmId hashId;
+            int firstSize;
+            int secondSize;
+            string groupName;
+            SshKeyExchangeAlgorithm keyExchangeKind = SshCipher.xpxsw(keyExchangeAlgorithm, out hashId, out firstSize, out secondSize, out groupName);
+            SshHostKeyAlgorithm hostKeyKind = SshCipher.caifg(hostKeyAlgorithm);
+            // Compression is flagged per direction as active for any negotiated name other than
+            // "none".
+            this.cipher = new SshCipher(this.serverToClientMac, this.clientToServerMac, this.serverToClientEncryption, this.clientToServerEncryption, keyExchangeKind, keyExchangeAlgorithm, hostKeyKind, hostKeyAlgorithm, this.serverToClientCompression != "none", this.clientToServerCompression != "none", this.strictKeyExchange);
+            this.session.gmejx(LogLevel.Debug, "Performing key exchange using {0} with {1}.", new object[] { keyExchangeAlgorithm, hostKeyAlgorithm });
+            // The key exchange starts only after every algorithm has been chosen, since it hashes
+            // the version strings and KEXINIT payloads recorded above.
+            this.keyExchange.bidqw(this.hashAlgorithm, this.clientVersion, this.serverVersion, this.clientKexInit, this.serverKexInit);
+            return this.cipher;
+        }
+
+        /// <summary>
+        /// Runs once the key exchange has no more messages to process. It derives the keys for both
+        /// directions and sends NEWKEYS. Outgoing keys take effect as that message is sent, and
+        /// incoming keys wait for the peer's NEWKEYS.
+        /// </summary>
+        private void CompleteKeyExchange() {
+            KeyActivation activation = new KeyActivation();
+            activation.owner = this;
+            byte[] sharedSecret = ujfiz.kcwrr(this.keyExchange.ibhzk);
+            this.exchangeHash = this.keyExchange.eiexv;
+            // The session id is the first exchange hash and does not change on re-keys, so later
+            // key derivations reuse it.
+            byte[] sessionId = this.session.anhow;
+            if (sessionId == null) {
+                sessionId = this.exchangeHash;
+            }
+            uzwyl derivation = new uzwyl(new tifwq(this.hashAlgorithm.Algorithm, sharedSecret), this.exchangeHash, sessionId);
+            // Letters 'A' to 'F' label the derived IVs, the encryption keys and the MAC keys for
+            // each direction. A value that is swapped between directions or letters gives keys
+            // that do not match the peer's.
+            this.clientToServerEncryption.ixywv(derivation.vyxmn('A', this.clientToServerEncryption.xewzp));
+            this.serverToClientEncryption.ixywv(derivation.vyxmn('B', this.serverToClientEncryption.xewzp));
+            this.clientToServerEncryption.bixok(derivation.vyxmn('C', this.clientToServerEncryption.rohjx));
+            this.serverToClientEncryption.bixok(derivation.vyxmn('D', this.serverToClientEncryption.rohjx));
+            // MAC keys are derived only when a MAC object exists, which is exactly when the cipher
+            // lacks axkjo.
+            if (!this.clientToServerEncryption.axkjo) {
+                this.clientToServerMac.psjti = derivation.vyxmn('E', this.clientToServerMac.kapml);
+            }
+            if (!this.serverToClientEncryption.axkjo) {
+                this.serverToClientMac.psjti = derivation.vyxmn('F', this.serverToClientMac.kapml);
+            }
+            // Maps the client/server directions onto outgoing and incoming for this side. On the
+            // cxqvc side, outgoing traffic is server-to-client.
+            if (this.side == obxui.cxqvc) {
+                activation.outgoingCompression = this.serverToClientCompression;
+                activation.incomingCompression = this.clientToServerCompression;
+                activation.outgoingCipher = this.serverToClientEncryption;
+                activation.incomingCipher = this.clientToServerEncryption;
+                activation.outgoingMac = this.serverToClientMac;
+                activation.incomingMac = this.clientToServerMac;
+            }
+            else {
+                activation.outgoingCompression = this.clientToServerCompression;
+                activation.incomingCompression = this.serverToClientCompression;
+                activation.outgoingCipher = this.clientToServerEncryption;
+                activation.incomingCipher = this.serverToClientEncryption;
+                activation.outgoingMac = this.clientToServerMac;
+                activation.incomingMac = this.serverToClientMac;
+            }
+            jufsb newKeys = new jufsb();
+            this.session.spbrg(newKeys, new Action(activation.ActivateOutgoing));
+            this.session.gmejx(LogLevel.Debug, "Cipher info: {0}", new object[] { this.cipher });
+            // Incoming keys are held back until the peer's NEWKEYS arrives, because packets before
+            // it still use the old keys.
+            this.activateIncoming = new Action(activation.ActivateIncoming);
+            this.newKeysSent = true;
+        }
+
+        internal void pwozc(airhu messageType, vhwst packet) {
+            try {
+                if (messageType == airhu.ghaqm) {
+                    // A NEWKEYS received before this side has sent its own falls through to the
+                    // "Unexpected packet received." error.
+                    if (this.newKeysSent) {
+                        jufsb newKeys = new jufsb(packet);
+                        this.activateIncoming();
+                        this.activateIncoming = null;
+                        return;
+                    }
+                }
+                else if (!this.newKeysSent && (int)messageType >= 30 && (int)messageType <= 49) {
+                    // Drops exactly one packet, the peer's wrongly guessed first key exchange
+                    // message.
+                    if (this.ignoreGuessedPacket) {
+                        this.ignoreGuessedPacket = false;
+                    }
+                    else if (!this.keyExchange.qogvq(messageType, packet)) {
+                        this.CompleteKeyExchange();
+                    }
+                    return;
+                }
+            }
+            catch (SshException error) {
+                // SSH errors are rewrapped, and any other failure is reported as a failed key
+                // exchange.
+                throw new SshException(error);
+            }
+            catch (Exception error) {
+                throw new SshException(false, lelbs.zvmbq, "Key exchange failed.", error);
+            }
+            throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+        }
+
+        private sealed class KeyActivation {
+            public byamo outgoingCipher;
+            public mcdul owner;
+            public lvxwv outgoingMac;
+            public string outgoingCompression;
+            public byamo incomingCipher;
+            public lvxwv incomingMac;
+            public string incomingCompression;
+            public KeyActivation() {
+            }
+            /// <summary>
+            /// Runs when NEWKEYS is sent. Extension info is queued after the new outgoing state is
+            /// installed, so it goes out under the new keys.
+            /// </summary>
+            internal void ActivateOutgoing() {
+                byamo cipher = this.outgoingCipher;
+                qgkrr channel = this.owner.session.aojpr;
+                lvxwv mac = this.outgoingMac;
+                qgkrr outgoing = cipher.fqzdy(channel, mac, (this.outgoingCompression == "none") ? default(int?) : this.owner.settings.vxtib(this.outgoingCompression));
+                // Under strict key exchange the packet state is reset through mqhwx at each
+                // activation.
+                if (this.owner.strictKeyExchange) {
+                    outgoing.mqhwx();
+                }
+                outgoing.enzul();
+                this.owner.session.dswpp(outgoing);
+                if (this.owner.sendExtensionInfo && this.owner.side == obxui.cxqvc) {
+                    string[] extensions = this.owner.settings.nfwti();
+                    hnlvp extensionInfo = new hnlvp();
+                    extensionInfo.alcyy(extensions);
+                    this.owner.session.spbrg(extensionInfo, null);
+                }
+                outgoing.twbew();
+            }
+            internal void ActivateIncoming() {
+                // Incoming decompression is only switched on or off here, while outgoing
+                // compression also takes a setting from vxtib.
+                qgkrr incoming = this.incomingCipher.nqxjj(this.owner.session.oqntf, this.incomingMac, this.incomingCompression != "none");
+                if (this.owner.strictKeyExchange) {
+                    incoming.mqhwx();
+                }
+                incoming.enzul();
+                this.owner.session.fopkd(incoming);
+            }
+        }
+    }
+}

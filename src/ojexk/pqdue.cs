@@ -1,0 +1,221 @@
+using System;
+using System.Text;
+using System.Threading;
+using Rebex;
+using Rebex.Net.Servers;
+using Rebex.Net.Servers.Core;
+
+namespace ojexk
+{
+	/// <summary>
+	/// Context for one subsystem instance. It binds the server, module, host, session and user, and
+	/// supplies settings, encoding and logging.
+	/// </summary>
+	internal class pqdue : dmyhc
+	{
+		private readonly string userName;
+
+		private readonly FileServer server;
+
+		private readonly ServerModule module;
+
+		private readonly ServerModuleHost host;
+
+		private readonly ServerSession session;
+
+		private readonly FileServerUser user;
+
+		private readonly Encoding encoding;
+
+		private readonly int id;
+
+		private readonly ILogWriter logWriter;
+
+		private static int lastId;
+
+		public int ejmle
+		{
+			get
+			{
+				return this.id;
+			}
+		}
+
+		public pqdue(Server server, ServerModule module, ServerModuleHost host, ServerSession session, ServerUser user)
+		{
+			// Ids come from a shared static counter that is incremented atomically, so instances
+			// get distinct ids across threads, starting at 1.
+			this.id = kjmup();
+			// A server that is not a FileServer leaves this null. Encoding then falls back to
+			// UTF-8 and no log writer is set.
+			this.server = (server as FileServer);
+			this.module = module;
+			this.host = host;
+			this.session = session;
+			this.user = FileServerUser.wlvnv(user);
+			// The user must not be null, because its Name is read here.
+			this.userName = user.Name;
+			if (this.server != null)
+			{
+				this.encoding = this.server.kqdwn(module);
+				this.logWriter = this.server.LogWriter;
+				return;
+			}
+			this.encoding = Encoding.UTF8;
+		}
+
+		public static int kjmup()
+		{
+			return Interlocked.Increment(ref lastId);
+		}
+
+		T dmyhc.ybzpl<T>(ishtt key, T defaultValue)
+		{
+			T result = defaultValue;
+			// Only string settings are looked up. Any other T, a missing server or a null setting
+			// yields defaultValue.
+			if (this.server != null && typeof(T) == typeof(string))
+			{
+				string text = this.server.plsob(key);
+				if (text != null)
+				{
+					result = (T)((object)text);
+				}
+			}
+			return result;
+		}
+
+		tcqfe dmyhc.yuria()
+		{
+			if (this.server == null)
+			{
+				return null;
+			}
+			return this.user.ktcia(this.server, this.session, this);
+		}
+
+		string dmyhc.otmbg()
+		{
+			return this.user.fswnk();
+		}
+
+		string dmyhc.hftaw
+		{
+			get
+			{
+				return this.userName;
+			}
+		}
+
+		object dmyhc.fmuuf
+		{
+			get
+			{
+				return this.user.ndrej();
+			}
+		}
+
+		int dmyhc.yimwc
+		{
+			get
+			{
+				// These values are read from the FileServer settings on each access and are not
+				// cached.
+				return this.server.Settings.SftpMaxVersion;
+			}
+		}
+
+		int dmyhc.fegml
+		{
+			get
+			{
+				return this.server.Settings.SftpMaxSendQueueLength;
+			}
+		}
+
+		int dmyhc.eqczl
+		{
+			get
+			{
+				return this.server.Settings.nubbg;
+			}
+		}
+
+		bool dmyhc.efxhk
+		{
+			get
+			{
+				return this.server.Settings.AcceptWindowsPaths;
+			}
+		}
+
+		int dmyhc.mlfoi
+		{
+			get
+			{
+				return this.server.Settings.wbjch;
+			}
+		}
+
+		int dmyhc.wfqry
+		{
+			get
+			{
+				return this.server.Settings.eokpi;
+			}
+		}
+
+		int dmyhc.gfdae
+		{
+			get
+			{
+				return this.server.Settings.zfcxp;
+			}
+		}
+
+		bool dmyhc.nvsig(mmslx shell, ylqkb console, string command, ufeha arguments, out int exitCode, out knrdc commandHandler)
+		{
+			exitCode = 0;
+			commandHandler = null;
+			if (this.server == null)
+			{
+				return false;
+			}
+			ShellCommandEventArgs shellCommandEventArgs = new ShellCommandEventArgs(this.user.ndrej(), command, arguments, this.session, console, shell.xdufn);
+			// When xoylw returns false, the command counts as not handled and exitCode stays 0.
+			if (!this.server.xoylw(this.session, shellCommandEventArgs))
+			{
+				return false;
+			}
+			exitCode = shellCommandEventArgs.ExitCode;
+			// An Action supplied by the handler takes priority: it is wrapped in vwxdo and
+			// reported as handled. Otherwise rnvcc decides.
+			if (shellCommandEventArgs.Action != null)
+			{
+				commandHandler = new vwxdo(shell, command, shellCommandEventArgs.Arguments, shellCommandEventArgs.Action);
+				return true;
+			}
+			return shellCommandEventArgs.rnvcc;
+		}
+
+		Encoding dmyhc.oryxd()
+		{
+			return this.encoding;
+		}
+
+		void dmyhc.eemqy(sevjh channel, Exception error)
+		{
+			this.server.grihp(this.session, this.module.GetType(), error);
+		}
+
+		void dmyhc.tyrop(LogLevel level, string format, params object[] args)
+		{
+			// Entries below the writer's level are skipped before formatting, so pwrfh runs only
+			// for entries that are written.
+			if (this.logWriter != null && this.logWriter.Level <= level)
+			{
+				this.logWriter.Write(level, this.module.GetType(), this.session.Id, this.module.Name, yvwoe.pwrfh(format, args));
+			}
+		}
+	}
+}

@@ -1,0 +1,1111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Protocols.Ssh;
+using Rebex.Net.Protocols.Ssh.Packets;
+using Rebex.Security.Authentication;
+using Rebex.Security.Cryptography;
+
+namespace ojexk
+{
+	/// <summary>
+	/// Server-side SSH connection service: owns the channel table keyed by local channel id and
+	/// forwards tunnel and command requests to the provider. All table access goes through
+	/// syncRoot.
+	/// </summary>
+	internal abstract class nocmc : wmuya
+	{
+		private readonly object syncRoot;
+		private cxydz session;
+		private readonly Dictionary<int, fmzwt> channels;
+		private readonly zzfdc provider;
+		private int nextChannelId;
+		public override string wejhy
+		{
+			get
+			{
+				return "ssh-connection";
+			}
+		}
+		public override lnied[] jummn()
+		{
+			List<lnied> list = new List<lnied>();
+			Monitor.Enter(this.syncRoot);
+			try
+			{
+				foreach (lnied current in this.channels.Values)
+				{
+					list.Add(current);
+				}
+			}
+			finally
+			{
+				Monitor.Exit(this.syncRoot);
+			}
+			return list.ToArray();
+		}
+		public nocmc(zzfdc provider)
+		{
+			this.syncRoot = new object();
+			this.channels = new Dictionary<int, fmzwt>();
+			this.provider = provider;
+		}
+		/// <summary>
+		/// Reserves the next free local channel id by storing a null placeholder, so two callers
+		/// never get the same id even before the channel object exists. Ids that are still in use
+		/// are skipped, so after the counter wraps past int.MaxValue, live ids are not reused.
+		/// </summary>
+		internal int toyoo()
+		{
+			Monitor.Enter(this.syncRoot);
+			try
+			{
+				int channelId;
+				do
+				{
+					channelId = this.nextChannelId;
+					this.nextChannelId++;
+				}
+				while (this.channels.ContainsKey(channelId));
+				// The null entry keeps the id taken until ochnt stores the real channel; enmtf
+				// must remove it if setup fails.
+				this.channels.Add(channelId, null);
+				return channelId;
+			}
+			finally
+			{
+				Monitor.Exit(this.syncRoot);
+			}
+		}
+		internal void ochnt(int channelId, fmzwt channel)
+		{
+			Monitor.Enter(this.syncRoot);
+			try
+			{
+				this.channels[channelId] = channel;
+			}
+			finally
+			{
+				Monitor.Exit(this.syncRoot);
+			}
+		}
+		/// <summary>
+		/// Removes a channel from the table and throws if the id is unknown, so a second close of
+		/// the same id is a protocol error.
+		/// </summary>
+		internal void enmtf(int channelId)
+		{
+			Monitor.Enter(this.syncRoot);
+			try
+			{
+				fmzwt channel;
+				if (!this.channels.TryGetValue(channelId, out channel))
+				{
+					throw new SshException(true, lelbs.khpaw, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
+				}
+				this.channels.Remove(channelId);
+				// The entry may still be the null placeholder when a failed setup calls this, in
+				// which case reading yydnm throws inside the lock.
+				this.session.gmejx(LogLevel.Debug, "Shutting down channel {0}.", new object[] { channel.yydnm });
+			}
+			finally
+			{
+				Monitor.Exit(this.syncRoot);
+			}
+		}
+		/// <summary>
+		/// Looks up a channel by local id and throws if it is absent. The result may be null while
+		/// the id is only reserved.
+		/// </summary>
+		internal fmzwt nuksl(int channelId)
+		{
+			Monitor.Enter(this.syncRoot);
+			fmzwt result;
+			try
+			{
+				fmzwt channel;
+				if (!this.channels.TryGetValue(channelId, out channel))
+				{
+					throw new SshException(true, lelbs.khpaw, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
+				}
+				result = channel;
+			}
+			finally
+			{
+				Monitor.Exit(this.syncRoot);
+			}
+			return result;
+		}
+		protected internal override void rbite(cxydz session)
+		{
+			this.session = session;
+		}
+		/// <summary>
+		/// Closes every fully created channel and empties the table. Reserved ids with null
+		/// placeholders are only dropped.
+		/// </summary>
+		protected internal override void zthfv()
+		{
+			this.session.vgbgt(LogLevel.Debug, "Shutting down session.");
+			Monitor.Enter(this.syncRoot);
+			try
+			{
+				foreach (fmzwt current in this.channels.Values)
+				{
+					if (current != null)
+					{
+						this.session.gmejx(LogLevel.Debug, "Shutting down channel {0}.", new object[] { current.yydnm });
+						current.sqhbt();
+					}
+				}
+				this.channels.Clear();
+			}
+			finally
+			{
+				Monitor.Exit(this.syncRoot);
+			}
+		}
+		internal aclvu tvlhx(string path, string command, out string resolved)
+		{
+			return this.provider.hhgeb(path, command, out resolved);
+		}
+		protected bool geguu(string host, int port, Action<aclvu> callback)
+		{
+			return this.provider.bvsow(host, port, callback);
+		}
+		protected bool grnor(string host, int port)
+		{
+			return this.provider.zmyvm(host, port);
+		}
+		protected bool xnqvx(Socket socket, out int tag)
+		{
+			return this.provider.ufepg(socket, out tag);
+		}
+		protected uiqxu mzahw(Socket socket, int tag)
+		{
+			return this.provider.lpojt(socket, tag);
+		}
+		internal object eqhyr()
+		{
+			return this.provider.rvyrx();
+		}
+	}
+	/// <summary>
+	/// Adds request handling on top of the channel table: session and direct-tcpip channels, plus
+	/// reverse tcpip-forward listeners whose accepted sockets wait in pendingForwards until the
+	/// client confirms or refuses the forwarded channel.
+	/// </summary>
+	internal class xntic : nocmc
+	{
+		private cxydz connection;
+		private readonly Dictionary<Tuple<string, int>, gdrle> reverseListeners;
+		private readonly Dictionary<int, Tuple<uwmwk, Socket, int>> pendingForwards;
+		public xntic(zzfdc provider)
+			: base(provider)
+		{
+			this.reverseListeners = new Dictionary<Tuple<string, int>, gdrle>();
+			this.pendingForwards = new Dictionary<int, Tuple<uwmwk, Socket, int>>();
+		}
+		protected internal override void rbite(cxydz session)
+		{
+			base.rbite(session);
+			this.connection = session;
+		}
+		/// <summary>
+		/// Snapshots and clears both tables under their locks, then disposes outside the locks. A
+		/// listener callback that takes the same lock therefore cannot deadlock with shutdown, and
+		/// an error on one listener does not stop the others from closing.
+		/// </summary>
+		protected internal override void zthfv()
+		{
+			IDictionary<Tuple<string, int>, gdrle> dictionary = this.reverseListeners;
+			Tuple<uwmwk, Socket, int>[] forwards;
+			gdrle[] listeners;
+			Monitor.Enter(dictionary);
+			try
+			{
+				listeners = this.reverseListeners.Values.ToArray<gdrle>();
+				this.reverseListeners.Clear();
+			}
+			finally
+			{
+				Monitor.Exit(dictionary);
+			}
+			IDictionary<int, Tuple<uwmwk, Socket, int>> dictionary2 = this.pendingForwards;
+			Monitor.Enter(dictionary2);
+			try
+			{
+				forwards = this.pendingForwards.Values.ToArray<Tuple<uwmwk, Socket, int>>();
+				this.pendingForwards.Clear();
+			}
+			finally
+			{
+				Monitor.Exit(dictionary2);
+			}
+			for (int i = 0; i < listeners.Length; i++)
+			{
+				gdrle listener = listeners[i];
+				try
+				{
+					listener.Dispose();
+				}
+				catch (Exception ex)
+				{
+					this.connection.gmejx(LogLevel.Error, "Error while closing reverse tunnel listener: {0}", new object[] { ex });
+				}
+			}
+			for (int i = 0; i < forwards.Length; i++)
+			{
+				Tuple<uwmwk, Socket, int> tuple = forwards[i];
+				Socket itemSocket = tuple.Item2;
+				if (itemSocket != null)
+				{
+					try
+					{
+						itemSocket.Close();
+					}
+					catch (Exception ex2)
+					{
+						this.connection.gmejx(LogLevel.Error, "Error while closing reverse tunnel socket: {0}", new object[] { ex2 });
+					}
+				}
+			}
+			// The base shutdown runs last, so channels are closed only after no new forwarded
+			// connections can arrive.
+			base.zthfv();
+		}
+		protected internal override void muekn(airhu messageType, vhwst packet, int sequence)
+		{
+			switch (messageType)
+			{
+				case airhu.lfgap:
+					{
+						// Global request. An unknown name, or a forward that cannot be started or
+						// stopped, falls through to the failure reply, but only when the client
+						// asked for a reply.
+						yrstu request = new yrstu(packet);
+						if (request.zutfd == "tcpip-forward")
+						{
+							vhwst data = request.nrrex();
+							string host = data.tqwmj();
+							int port = data.nsdqm();
+							if (this.StartReverseTunnel(host, port, request.mwepr))
+							{
+								this.connection.gmejx(LogLevel.Info, "Started reverse tunnel listener at {0}:{1}", new object[] { host, port });
+								return;
+							}
+							this.connection.gmejx(LogLevel.Debug, "Rejected attempt to start reverse tunnel listener at {0}:{1}", new object[] { host, port });
+						}
+						else if (request.zutfd == "cancel-tcpip-forward")
+						{
+							vhwst data = request.nrrex();
+							string host2 = data.tqwmj();
+							int port2 = data.nsdqm();
+							if (this.StopReverseTunnel(host2, port2, request.mwepr))
+							{
+								this.connection.gmejx(LogLevel.Info, "Stopped reverse tunnel listener at {0}:{1}", new object[] { host2, port2 });
+								return;
+							}
+						}
+						// A successful start or stop has already sent its own success reply and
+						// returned above, so only failures reach this point.
+						if (request.mwepr)
+						{
+							this.connection.spbrg(new qwowq(), null);
+							return;
+						}
+						return;
+					}
+				case airhu.lgllg:
+					throw new SshException(true, lelbs.khpaw, "Unexpected SSH_MSG_REQUEST_SUCCESS packet received.");
+				case airhu.pjamx:
+					throw new SshException(true, lelbs.khpaw, "Unexpected SSH_MSG_REQUEST_FAILURE packet received.");
+				// Open confirmation for a forwarded-tcpip channel this server opened. The
+				// recipient id is our local id, which keys pendingForwards. The entry is removed
+				// under the lock, so a duplicate confirmation finds nothing and ends the session.
+				case airhu.jzrir:
+					{
+						wgytr confirmation = new wgytr(packet);
+						int channelId = confirmation.tcypi;
+						Tuple<uwmwk, Socket, int> pending;
+						IDictionary<int, Tuple<uwmwk, Socket, int>> dictionary = this.pendingForwards;
+						Monitor.Enter(dictionary);
+						try
+						{
+							if (this.pendingForwards.TryGetValue(channelId, out pending))
+							{
+								this.pendingForwards.Remove(channelId);
+							}
+						}
+						finally
+						{
+							Monitor.Exit(dictionary);
+						}
+						if (pending == null)
+						{
+							throw new SshException(true, lelbs.khpaw, "Unexpected SSH_MSG_CHANNEL_OPEN_CONFIRMATION packet received.");
+						}
+						this.OpenForwardedChannel(pending.Item1, confirmation, pending.Item2, pending.Item3);
+						return;
+					}
+				// The client refused a forwarded channel. The pending entry is dropped, but its
+				// socket is not closed here.
+				case airhu.fsnym:
+					{
+						kaeuz failure = new kaeuz(packet);
+						int channelId2 = failure.uptrt;
+						Tuple<uwmwk, Socket, int> pending2;
+						IDictionary<int, Tuple<uwmwk, Socket, int>> dictionary2 = this.pendingForwards;
+						Monitor.Enter(dictionary2);
+						try
+						{
+							if (this.pendingForwards.TryGetValue(channelId2, out pending2))
+							{
+								this.pendingForwards.Remove(channelId2);
+							}
+						}
+						finally
+						{
+							Monitor.Exit(dictionary2);
+						}
+						if (pending2 == null)
+						{
+							throw new SshException(true, lelbs.khpaw, "Unexpected SSH_MSG_CHANNEL_OPEN_FAILURE packet received.");
+						}
+						this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} rejected by the client: {2}", new object[] { pending2.Item2.RemoteEndPoint, pending2.Item2.LocalEndPoint, failure.xytwk() });
+						return;
+					}
+				case airhu.kyvvp:
+					{
+						uwmwk open = new uwmwk(packet);
+						string channelType = open.xjzec;
+						if (channelType != null && channelType == "session")
+						{
+							this.CreateChannel(open);
+							return;
+						}
+						if (channelType != null && channelType == "direct-tcpip")
+						{
+							this.OpenDirectTunnel(open);
+							return;
+						}
+						this.RejectChannel(open, SSH_OPEN_RESULT.SSH_OPEN_UNKNOWN_CHANNEL_TYPE, "Unsupported channel type.");
+						return;
+					}
+				// Channel messages all start with the recipient channel id, which is the local id
+				// in our table. An unknown id throws from nuksl. The message handled by qoail also
+				// removes the channel after it has been delivered.
+				case airhu.qwjut:
+				case airhu.ztfgi:
+				case airhu.jttjg:
+				case airhu.caids:
+				case airhu.qoail:
+				case airhu.gkvbf:
+				case airhu.gjhwm:
+				case airhu.yuwbz:
+					{
+						int remoteChannelId;
+						try
+						{
+							remoteChannelId = packet.nsdqm();
+						}
+						catch (Exception innerException)
+						{
+							throw new SshException(false, lelbs.khpaw, "Error while parsing packet.", innerException);
+						}
+						this.nuksl(remoteChannelId).yzneb(messageType, packet, sequence);
+						if (messageType == airhu.qoail)
+						{
+							this.enmtf(remoteChannelId);
+							return;
+						}
+						return;
+					}
+				default:
+					// Any other message type gets an unimplemented-style reply carrying the
+					// sequence number of the message.
+					this.connection.spbrg(new bxsue(sequence), null);
+					break;
+			}
+		}
+		/// <summary>
+		/// Returns false so that the caller sends the failure reply; on success, the success reply
+		/// is sent here.
+		/// </summary>
+		private bool StartReverseTunnel(string host, int port, bool replyRequested)
+		{
+			if (!this.grnor(host, port))
+			{
+				return false;
+			}
+			Tuple<string, int> key = xntic.MakeKey(host, port);
+			IDictionary<Tuple<string, int>, gdrle> dictionary = this.reverseListeners;
+			Monitor.Enter(dictionary);
+			try
+			{
+				// This first check is done before a listener is created. It is repeated under the
+				// lock below, because another request for the same key may have been added in
+				// between.
+				if (this.reverseListeners.ContainsKey(key))
+				{
+					return false;
+				}
+			}
+			finally
+			{
+				Monitor.Exit(dictionary);
+			}
+			// The handler keeps the host exactly as requested, not the mapped address, so
+			// forwarded-tcpip opens report what the client asked for.
+			xntic.ReverseTunnelHandler innerEventHandler = new xntic.ReverseTunnelHandler(this, host, port);
+			if (host == "")
+			{
+				host = "0.0.0.0";
+			}
+			else if (host == "localhost")
+			{
+				host = "127.0.0.1";
+			}
+			IPAddress iPAddress;
+			if (!IPAddress.TryParse(host, out iPAddress))
+			{
+				return false;
+			}
+			IPEndPoint localEP = new IPEndPoint(iPAddress, port);
+			gdrle listener = new gdrle(localEP, null, innerEventHandler);
+			dictionary = this.reverseListeners;
+			Monitor.Enter(dictionary);
+			try
+			{
+				if (this.reverseListeners.ContainsKey(key))
+				{
+					listener.Dispose();
+					return false;
+				}
+				// The listener is started while holding the lock, so it is in the table before any
+				// other request can test the key.
+				listener.vupbu();
+				this.reverseListeners.Add(key, listener);
+			}
+			finally
+			{
+				Monitor.Exit(dictionary);
+			}
+			if (replyRequested)
+			{
+				// The reply carries the port as requested. A request for port 0 therefore gets 0
+				// back, not the port that was actually bound.
+				ntmjn reply = new ntmjn(port);
+				this.connection.spbrg(reply, null);
+			}
+			return true;
+		}
+		private bool StopReverseTunnel(string host, int port, bool replyRequested)
+		{
+			Tuple<string, int> key = xntic.MakeKey(host, port);
+			gdrle listener;
+			IDictionary<Tuple<string, int>, gdrle> listeners = this.reverseListeners;
+			Monitor.Enter(listeners);
+			try
+			{
+				this.reverseListeners.TryGetValue(key, out listener);
+				if (listener == null)
+				{
+					return false;
+				}
+				this.reverseListeners.Remove(key);
+			}
+			finally
+			{
+				Monitor.Exit(listeners);
+			}
+			listener.Dispose();
+			if (replyRequested)
+			{
+				ntmjn reply = new ntmjn();
+				this.connection.spbrg(reply, null);
+			}
+			return true;
+		}
+		/// <summary>
+		/// Runs on the listener callback for each accepted socket. The provider either vets it, or
+		/// it is closed. Otherwise a forwarded-tcpip open is sent to the client and the socket is
+		/// parked until the answer arrives.
+		/// </summary>
+		private void OnIncomingConnection(Socket socket, string host, int port)
+		{
+			int tag;
+			if (!this.xnqvx(socket, out tag))
+			{
+				this.connection.gmejx(LogLevel.Debug, "Rejected incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
+				socket.Close();
+				return;
+			}
+			this.connection.gmejx(LogLevel.Debug, "Accepted incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
+			int channelId = this.toyoo();
+			bool success = false;
+			try
+			{
+				IPEndPoint iPEndPoint = (socket.RemoteEndPoint as IPEndPoint) ?? new IPEndPoint(IPAddress.None, 0);
+				// The initial window is 1 or 0 depending on the connection flag, never a real
+				// buffer size.
+				uint windowSize = this.connection.qmzgj ? 1u : 0u;
+				uwmwk open = new uwmwk("forwarded-tcpip", channelId, windowSize, host, port, iPEndPoint);
+				// The open goes out before the pending entry is added, so a very fast confirmation
+				// can arrive before the entry exists and will then be treated as unexpected.
+				this.connection.spbrg(open, null);
+				IDictionary<int, Tuple<uwmwk, Socket, int>> dictionary = this.pendingForwards;
+				Monitor.Enter(dictionary);
+				try
+				{
+					this.pendingForwards.Add(channelId, new Tuple<uwmwk, Socket, int>(open, socket, tag));
+				}
+				finally
+				{
+					Monitor.Exit(dictionary);
+				}
+				success = true;
+			}
+			finally
+			{
+				// If sending fails, the reserved id is released so that it does not stay as a null
+				// placeholder.
+				if (!success)
+				{
+					this.enmtf(channelId);
+				}
+			}
+		}
+		/// <summary>
+		/// If the provider returns no stream, the channel stays confirmed on the client side but is
+		/// never added to the table here.
+		/// </summary>
+		private void OpenForwardedChannel(uwmwk open, wgytr confirmation, Socket socket, int tag)
+		{
+			aclvu stream = this.mzahw(socket, tag);
+			if (stream == null)
+			{
+				return;
+			}
+			this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.tcypi });
+			fmzwt channel = new fmzwt(this.connection, this, open, confirmation, true);
+			// open.trxkn is the id chosen by toyoo in OnIncomingConnection, so this replaces that
+			// reservation's placeholder.
+			this.ochnt(open.trxkn, channel);
+			stream.bpebn(channel, null);
+			channel.oqmlg(stream);
+		}
+		private static Tuple<string, int> MakeKey(string host, int port)
+		{
+			Tuple<string, int> result = new Tuple<string, int>(host, port);
+			return result;
+		}
+		private void OpenDirectTunnel(uwmwk open)
+		{
+			// The provider may call back later with null when the connection fails; the client
+			// then gets a connect-failed rejection. A false return means the provider refused the
+			// request outright.
+			Action<aclvu> callback = delegate(aclvu stream)
+			{
+				if (stream == null)
+				{
+					this.RejectChannel(open, SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED, "Unable to start tunnel.");
+					return;
+				}
+				fmzwt channel = this.CreateChannel(open);
+				stream.bpebn(channel, null);
+				channel.oqmlg(stream);
+			};
+			if (!this.geguu(open.qcrue, open.vbifw, callback))
+			{
+				this.RejectChannel(open, SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED, "Unable to start tunnel.");
+			}
+		}
+		/// <summary>
+		/// Registers the channel before sending the confirmation, so that channel data arriving
+		/// right after the confirmation finds it in the table.
+		/// </summary>
+		private fmzwt CreateChannel(uwmwk open)
+		{
+			this.connection.gmejx(LogLevel.Debug, "Creating channel {0}.", new object[] { open.trxkn });
+			int channelId = this.toyoo();
+			bool success = false;
+			fmzwt result;
+			try
+			{
+				uint windowSize = this.connection.qmzgj ? 1u : 0u;
+				wgytr confirmation = new wgytr(open.trxkn, channelId, windowSize);
+				fmzwt channel = new fmzwt(this.connection, this, open, confirmation, false);
+				this.ochnt(channelId, channel);
+				this.connection.spbrg(confirmation, null);
+				success = true;
+				result = channel;
+			}
+			finally
+			{
+				if (!success)
+				{
+					this.enmtf(channelId);
+				}
+			}
+			return result;
+		}
+		private void RejectChannel(uwmwk open, SSH_OPEN_RESULT reason, string description)
+		{
+			kaeuz failure = new kaeuz(open.trxkn, reason, description);
+			this.connection.spbrg(failure, null);
+		}
+		/// <summary>
+		/// Listener callback that routes accepted sockets to the owning service, together with the
+		/// host and port the forward was requested with. Listener log messages are discarded.
+		/// </summary>
+		private class ReverseTunnelHandler : kmhas
+		{
+			private readonly xntic owner;
+			private readonly string host;
+			private readonly int port;
+			public ReverseTunnelHandler(xntic owner, string host, int port)
+			{
+				this.owner = owner;
+				this.host = host;
+				this.port = port;
+			}
+			void kmhas.afvtn(LogLevel level, string message, Exception error)
+			{
+			}
+			void kmhas.jksuj(Socket socket)
+			{
+				this.owner.OnIncomingConnection(socket, this.host, this.port);
+			}
+		}
+	}
+	/// <summary>
+	/// Authentication settings: either a provider, or a non-empty list of further methods that
+	/// turns on lpzka. The two constructors exclude each other.
+	/// </summary>
+	internal class dsfgv
+	{
+		public zzfdc aowdk
+		{
+			private set;
+			get;
+		}
+		public bool lpzka
+		{
+			private set;
+			get;
+		}
+		public IEnumerable<string> klosv
+		{
+			private set;
+			get;
+		}
+		public dsfgv(zzfdc provider)
+		{
+			if (provider == null)
+			{
+				throw new ArgumentNullException("provider");
+			}
+			this.aowdk = provider;
+		}
+		public dsfgv(IList<string> additionalAuthenticationMethods)
+		{
+			if (additionalAuthenticationMethods == null)
+			{
+				throw new ArgumentNullException("additionalAuthenticationMethods");
+			}
+			if (additionalAuthenticationMethods.Count == 0)
+			{
+				throw new ArgumentException("No additional authentication method specified.");
+			}
+			this.klosv = additionalAuthenticationMethods;
+			this.lpzka = true;
+		}
+	}
+
+	/// <summary>
+	/// Base for key-exchange methods. bidqw must be called before any packet is handled, since the
+	/// exchange hash reads the stored version strings and KEXINIT payloads.
+	/// </summary>
+	internal abstract class cxoye
+	{
+		protected HashingAlgorithm wgalj;
+		protected byte[] vzmxg;
+		protected byte[] tndfi;
+		protected byte[] cehjc;
+		protected byte[] dtzrk;
+		public abstract byte[] ibhzk
+		{
+			get;
+		}
+		public abstract byte[] eiexv
+		{
+			get;
+		}
+		/// <summary>
+		/// Returns true while more packets are expected, and false once the reply has been sent.
+		/// </summary>
+		public abstract bool qogvq(airhu messageType, vhwst packet);
+		public virtual void bidqw(HashingAlgorithm hashAlgorithm, byte[] clientVersion, byte[] serverVersion, byte[] clientKexInit, byte[] serverKexInit)
+		{
+			this.wgalj = hashAlgorithm;
+			this.vzmxg = clientVersion;
+			this.tndfi = serverVersion;
+			this.cehjc = clientKexInit;
+			this.dtzrk = serverKexInit;
+		}
+	}
+	/// <summary>
+	/// Group exchange with the hash signed through SSPI rather than a host key. The host key is
+	/// empty, and token round trips continue until SSPI reports completion.
+	/// </summary>
+	internal class pzwtn : gfeel
+	{
+		private byte[] clientPublic;
+		private byte[] serverPublic;
+		private byte[] hostKey;
+		private SspiAuthentication sspi;
+		public pzwtn(cbriu connection, xdyiq sspiProvider, bvsai groupProvider, sdcih hostKeyProvider, int keySize)
+			: base(connection, groupProvider, hostKeyProvider, keySize)
+		{
+			this.sspi = sspiProvider.xkcdo();
+		}
+		public pzwtn(cbriu connection, xdyiq sspiProvider, bvsai groupProvider, sdcih hostKeyProvider)
+			: base(connection, groupProvider, hostKeyProvider)
+		{
+			this.sspi = sspiProvider.xkcdo();
+		}
+		public override bool qogvq(airhu messageType, vhwst packet)
+		{
+			bool result;
+			try
+			{
+				byte[] token;
+				bool complete;
+				switch (messageType)
+				{
+					case airhu.qxuzt:
+						{
+							if (this.clientPublic != null || this.serverPublic != null)
+							{
+								throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+							}
+							// The empty host key goes into the exchange hash as a zero-length
+							// string.
+							this.hostKey = new byte[0];
+							owkjr init = new owkjr(packet);
+							this.kxned(init, out this.clientPublic, out this.serverPublic);
+							token = this.sspi.GetNextMessage(init.xwftm, out complete);
+							break;
+						}
+					case airhu.rxyoa:
+						{
+							// A continuation is accepted only after the init has set up both
+							// public values.
+							if (this.clientPublic == null || this.serverPublic == null || this.hostKey == null)
+							{
+								throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+							}
+							msfev continuation = new msfev(packet);
+							token = this.sspi.GetNextMessage(continuation.qdsfp, out complete);
+							break;
+						}
+					// This message type is the group request and is handed to the base class. It
+					// is valid only as the first step of group exchange.
+					case airhu.mkvim:
+						result = base.qogvq(messageType, packet);
+						return result;
+					default:
+						throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+				}
+				asvac reply;
+				if (complete)
+				{
+					this.naglo(this.hostKey, this.clientPublic, this.serverPublic);
+					byte[] signature = this.sspi.MakeSignature(this.eiexv);
+					reply = new bfsam(this.serverPublic, signature, token);
+				}
+				else
+				{
+					reply = new msfev(token);
+				}
+				this.pfhcd.spbrg(reply, null);
+				// Returns true while SSPI still needs more tokens, so the caller keeps passing
+				// packets to this method.
+				result = !complete;
+			}
+			catch (SspiException ex)
+			{
+				string text = "Error during SSPI key exchange. ";
+				this.pfhcd.gmejx(LogLevel.Error, "{0} Exception: {1}", new object[] { text, ex });
+				// Sends a disconnect with the reason text before throwing, so that the client sees
+				// why the session ended.
+				this.pfhcd.spbrg(new nycgm(0, 0, text), null);
+				throw new SshException(true, lelbs.rzfur, text);
+			}
+			return result;
+		}
+	}
+	/// <summary>
+	/// Diffie-Hellman key exchange. With a key size the group is fixed and one init packet finishes
+	/// the exchange. Without one, the client first requests a group size, and the init packet comes
+	/// second.
+	/// </summary>
+	internal class gfeel : cxoye
+	{
+		private readonly bool isGroupExchange;
+		private readonly bvsai groupProvider;
+		protected readonly cbriu pfhcd;
+		protected readonly sdcih sxuxn;
+		private int step;
+		private DiffieHellmanParameters parameters;
+		private byte[] sharedSecret;
+		private byte[] exchangeHash;
+		private lvhtv groupRequest;
+		public override byte[] ibhzk
+		{
+			get
+			{
+				return this.sharedSecret;
+			}
+		}
+		public override byte[] eiexv
+		{
+			get
+			{
+				return this.exchangeHash;
+			}
+		}
+		public gfeel(cbriu connection, bvsai groupProvider, sdcih hostKeyProvider, int keySize)
+			: this(connection, groupProvider, hostKeyProvider)
+		{
+			this.isGroupExchange = false;
+			this.parameters = AsymmetricKeyAlgorithm.yexcc(keySize);
+		}
+		public gfeel(cbriu connection, bvsai groupProvider, sdcih hostKeyProvider)
+		{
+			this.isGroupExchange = true;
+			this.pfhcd = connection;
+			this.groupProvider = groupProvider;
+			this.sxuxn = hostKeyProvider;
+		}
+		public override bool qogvq(airhu messageType, vhwst packet)
+		{
+			if (this.step == 0 && this.isGroupExchange)
+			{
+				airhu replyType;
+				switch (messageType)
+				{
+					case airhu.qxuzt:
+					case airhu.ldqof:
+						replyType = airhu.rxyoa;
+						break;
+					case airhu.mkvim:
+						replyType = airhu.xcrnf;
+						break;
+					default:
+						throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+				}
+				this.groupRequest = new lvhtv(packet, messageType);
+				int[] sizes = this.groupProvider.krxwh();
+				int preferred = this.groupRequest.hqrlx;
+				// Chooses the first offered size that is at least the preferred size and lies
+				// within [min,max]; otherwise the largest offered size within range. For example,
+				// with offered sizes {1024,2048,4096}, a range of 1024..8192 and a preferred size
+				// of 3000, the choice is 4096. Falling back to the largest in range assumes the
+				// sizes are listed in ascending order.
+				int selected = 0;
+				int i = 0;
+				int count = sizes.Length;
+				while (i < count)
+				{
+					int size = sizes[i];
+					if (this.groupRequest.wyhyu <= size && size <= this.groupRequest.zccjv)
+					{
+						selected = size;
+						if (selected >= preferred)
+						{
+							break;
+						}
+					}
+					i++;
+				}
+				// A size of 0 means no offered size lies within the client's range.
+				if (selected == 0 || !this.groupProvider.mccir(selected, out this.parameters))
+				{
+					throw new SshException(true, lelbs.khpaw, "Requested key size is not supported.");
+				}
+				vprbc group = new vprbc(this.parameters.P, this.parameters.G, replyType);
+				this.pfhcd.spbrg(group, null);
+				this.step++;
+				return true;
+			}
+			else
+			{
+				beijs init;
+				if (this.isGroupExchange)
+				{
+					if (messageType != airhu.cnrii)
+					{
+						throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+					}
+					init = new qqrtk(packet);
+				}
+				else
+				{
+					if (messageType != airhu.qxuzt)
+					{
+						throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+					}
+					init = new mnqoz(packet);
+				}
+				byte[] clientPublic;
+				byte[] serverPublic;
+				this.kxned(init, out clientPublic, out serverPublic);
+				byte[] hostKey = this.sxuxn.jpphk();
+				this.naglo(hostKey, clientPublic, serverPublic);
+				byte[] signature = this.sxuxn.ckflr(this.eiexv);
+				wewzi reply;
+				if (this.isGroupExchange)
+				{
+					reply = new cnurc(hostKey, serverPublic, signature);
+				}
+				else
+				{
+					reply = new zkhdy(hostKey, serverPublic, signature);
+				}
+				this.pfhcd.spbrg(reply, null);
+				return false;
+			}
+		}
+		protected void kxned(beijs init, out byte[] clientPublic, out byte[] serverPublic)
+		{
+			using (AsymmetricKeyAlgorithm asymmetricKeyAlgorithm = new AsymmetricKeyAlgorithm())
+			{
+				asymmetricKeyAlgorithm.ImportKey(this.parameters);
+				clientPublic = init.wqesn;
+				this.sharedSecret = asymmetricKeyAlgorithm.htxjt(clientPublic);
+				serverPublic = asymmetricKeyAlgorithm.elgfg();
+			}
+		}
+		/// <summary>
+		/// The exchange hash covers the version strings, the KEXINIT payloads and the host key. For
+		/// group exchange it also covers the request sizes (only the preferred size in the older
+		/// single-value form), then p and g, then both public values and the shared secret as
+		/// mpints. The order has to match the client, or the signature check fails.
+		/// </summary>
+		protected void naglo(byte[] hostKey, byte[] clientPublic, byte[] serverPublic)
+		{
+			vhwst data = new vhwst();
+			data.ibhyz(this.vzmxg);
+			data.ibhyz(this.tndfi);
+			data.ibhyz(this.cehjc);
+			data.ibhyz(this.dtzrk);
+			data.ibhyz(hostKey);
+			if (this.isGroupExchange)
+			{
+				if (!this.groupRequest.vprmi)
+				{
+					data.bqpoz(this.groupRequest.wyhyu);
+				}
+				data.bqpoz(this.groupRequest.hqrlx);
+				if (!this.groupRequest.vprmi)
+				{
+					data.bqpoz(this.groupRequest.zccjv);
+				}
+				data.hlgla(this.parameters.P);
+				data.hlgla(this.parameters.G);
+			}
+			data.hlgla(clientPublic);
+			data.hlgla(serverPublic);
+			data.hlgla(this.sharedSecret);
+			this.exchangeHash = this.wgalj.ComputeHash(data.snnmo());
+		}
+	}
+	/// <summary>
+	/// Elliptic-curve Diffie-Hellman exchange: a single init packet produces the reply, so the
+	/// result is always false. The message type is not checked.
+	/// </summary>
+	internal class rvdrk : cxoye
+	{
+		private readonly bvsai groupProvider;
+		protected readonly cbriu wshom;
+		protected readonly sdcih kdgqs;
+		private readonly string curve;
+		private readonly int keySize;
+		private byte[] sharedSecret;
+		private byte[] exchangeHash;
+		public override byte[] ibhzk
+		{
+			get
+			{
+				return this.sharedSecret;
+			}
+		}
+		public override byte[] eiexv
+		{
+			get
+			{
+				return this.exchangeHash;
+			}
+		}
+		public rvdrk(cbriu connection, bvsai groupProvider, sdcih hostKeyProvider, string curve, int keySize)
+		{
+			this.wshom = connection;
+			this.groupProvider = groupProvider;
+			this.kdgqs = hostKeyProvider;
+			this.curve = curve;
+			this.keySize = keySize;
+		}
+		public override bool qogvq(airhu messageType, vhwst packet)
+		{
+			qvjfq init = new qvjfq(packet);
+			byte[] clientPublic;
+			byte[] serverPublic;
+			this.osmau(init, out clientPublic, out serverPublic);
+			byte[] hostKey = this.kdgqs.jpphk();
+			this.uyaci(hostKey, clientPublic, serverPublic);
+			byte[] signature = this.kdgqs.ckflr(this.eiexv);
+			mhgje reply = new mhgje(hostKey, serverPublic, signature);
+			this.wshom.spbrg(reply, null);
+			return false;
+		}
+		protected void osmau(qvjfq init, out byte[] clientPublic, out byte[] serverPublic)
+		{
+			using (AsymmetricKeyAlgorithm asymmetricKeyAlgorithm = new AsymmetricKeyAlgorithm())
+			{
+				asymmetricKeyAlgorithm.GenerateKey(AsymmetricKeyAlgorithmId.ECDH, this.curve);
+				clientPublic = init.wmoka();
+				serverPublic = asymmetricKeyAlgorithm.elgfg();
+				this.sharedSecret = asymmetricKeyAlgorithm.htxjt(clientPublic);
+			}
+		}
+		/// <summary>
+		/// Unlike the DH hash, the public points go in as strings rather than mpints; only the
+		/// shared secret is an mpint.
+		/// </summary>
+		protected void uyaci(byte[] hostKey, byte[] clientPublic, byte[] serverPublic)
+		{
+			vhwst data = new vhwst();
+			data.ibhyz(this.vzmxg);
+			data.ibhyz(this.tndfi);
+			data.ibhyz(this.cehjc);
+			data.ibhyz(this.dtzrk);
+			data.ibhyz(hostKey);
+			data.ibhyz(clientPublic);
+			data.ibhyz(serverPublic);
+			data.hlgla(this.sharedSecret);
+			this.exchangeHash = this.wgalj.ComputeHash(data.snnmo());
+		}
+	}
+
+	internal abstract class olptw
+	{
+		public abstract bool wnyub(SshPublicKey key);
+	}
+}
