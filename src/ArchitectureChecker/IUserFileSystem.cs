@@ -1,4 +1,5 @@
 using System;
+using ojexk;
 
 namespace ArchitectureChecker
 {
@@ -6,81 +7,81 @@ namespace ArchitectureChecker
 	/// This wraps another file service so each call runs inside the supplied impersonation
 	/// delegate. The delegate returns object, so results are cast back.
 	/// </summary>
-	internal class UserFileSystemRunAs : ISystemFileService
+	internal class UserFileSystemRunAs : tcqfe
 	{
-		private readonly ISystemFileService m_innerFileSystem;
+		private readonly tcqfe m_innerFileSystem;
 		private Func<Func<object>, object> m_impersonateFunc;
 
-		public UserFileSystemRunAs(ISystemFileService innerFileSystem, Func<Func<object>, object> impersonateFunc)
+		public UserFileSystemRunAs(tcqfe innerFileSystem, Func<Func<object>, object> impersonateFunc)
 		{
 			m_innerFileSystem = innerFileSystem;
 			m_impersonateFunc = impersonateFunc;
 		}
 
-		VirtualDirectory ISystemFileService.GetVirtualRootDirectory(string path, string relativePath)
+		jvkxd tcqfe.uwjub(string path, string relativePath)
 		{
 			// The root directory is fetched under impersonation and then wrapped, so its own later
 			// calls are impersonated too.
 			return new UserDirectoryRunAs(
-				(VirtualDirectory)m_impersonateFunc(() => m_innerFileSystem.GetVirtualRootDirectory(path, relativePath)),
+				(jvkxd)m_impersonateFunc(() => m_innerFileSystem.uwjub(path, relativePath)),
 				m_impersonateFunc);
 		}
 
-		VirtualFile ISystemFileService.GetVirtualFile(string path, FileAccess access, FileServerServices services)
+		fflvo tcqfe.obvik(string path, nupfh access, szjgn services)
 		{
-			return ((VirtualFile)m_impersonateFunc(() => m_innerFileSystem.GetVirtualFile(path, access, services)));
+			return ((fflvo)m_impersonateFunc(() => m_innerFileSystem.obvik(path, access, services)));
 		}
 
-		void ISystemFileService.CreateVirtualDirectory(string path)
+		void tcqfe.sxvir(string path)
 		{
 			// Methods that return void hand back null so they fit the Func<object> shape the
 			// delegate requires.
-			m_impersonateFunc(() => { m_innerFileSystem.CreateVirtualDirectory(path); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.sxvir(path); return null; });
 		}
 
-		void ISystemFileService.DeleteVirtualDirectory(string path)
+		void tcqfe.rpsqu(string path)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.DeleteVirtualDirectory(path); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.rpsqu(path); return null; });
 		}
 
-		void ISystemFileService.DeleteVirtualFile(string path)
+		void tcqfe.ubynl(string path)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.DeleteVirtualFile(path); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.ubynl(path); return null; });
 		}
 
-		FileMetadata ISystemFileService.GetVirtualItemInfo(string path)
+		gmree tcqfe.eqawq(string path)
 		{
-			return ((FileMetadata)m_impersonateFunc(() => m_innerFileSystem.GetVirtualItemInfo(path)));
+			return ((gmree)m_impersonateFunc(() => m_innerFileSystem.eqawq(path)));
 		}
 
-		void ISystemFileService.SetVirtualItemInfo(string path, FileMetadata info)
+		void tcqfe.lgoak(string path, gmree info)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.SetVirtualItemInfo(path, info); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.lgoak(path, info); return null; });
 		}
 
-		void ISystemFileService.MoveFile(string sourcePath, string destinationPath)
+		void tcqfe.nound(string sourcePath, string destinationPath)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.MoveFile(sourcePath, destinationPath); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.nound(sourcePath, destinationPath); return null; });
 		}
 
-		void ISystemFileService.CopyFile(string sourcePath, string destinationPath)
+		void tcqfe.ddldj(string sourcePath, string destinationPath)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.CopyFile(sourcePath, destinationPath); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.ddldj(sourcePath, destinationPath); return null; });
 		}
 
-		FileSystemSettings ISystemFileService.GetDefaultSettings()
+		tdyrg tcqfe.zhlxi()
 		{
 			// Default settings are read directly, without impersonation.
-			return m_innerFileSystem.GetDefaultSettings();
+			return m_innerFileSystem.zhlxi();
 		}
 	}
 
-	internal class UserDirectoryRunAs : VirtualDirectory, RunAs
+	internal class UserDirectoryRunAs : jvkxd, emyjj
 	{
 		private readonly Func<Func<object>, object> m_impersonateFunc;
-		private readonly VirtualDirectory m_innerDirectory;
+		private readonly jvkxd m_innerDirectory;
 
-		public UserDirectoryRunAs(VirtualDirectory innerDirectory, Func<Func<object>, object> impersonateFunc)
+		public UserDirectoryRunAs(jvkxd innerDirectory, Func<Func<object>, object> impersonateFunc)
 		{
 			if (innerDirectory == null)
 				throw new ArgumentNullException("innerDirectory");
@@ -91,27 +92,27 @@ namespace ArchitectureChecker
 			m_impersonateFunc = impersonateFunc;
 		}
 
-		public void Close(bool waitForScheduledOperations)
+		public void mxgbx(bool waitForScheduledOperations)
 		{
 			// Close is forwarded without impersonation, unlike GetInfo.
-			m_innerDirectory.Close(waitForScheduledOperations);
+			m_innerDirectory.mxgbx(waitForScheduledOperations);
 		}
 
 		/// <summary>
 		/// This method is empty, so the supplied info is not applied.
 		/// </summary>
-		public void SetInfo(FileMetadata info)
+		public void csmqj(gmree info)
 		{
 		}
 
-		public FileMetadata GetInfo()
+		public gmree mnoqv()
 		{
-			return ((FileMetadata)m_impersonateFunc(GetInfo_Private));
+			return ((gmree)m_impersonateFunc(GetInfo_Private));
 		}
 
 		private object GetInfo_Private()
 		{
-			return m_innerDirectory.GetInfo();
+			return m_innerDirectory.mnoqv();
 		}
 	}
 }

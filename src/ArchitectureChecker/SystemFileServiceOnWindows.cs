@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using ojexk;
 using Rebex.IO;
 
 #endregion
@@ -11,73 +12,73 @@ namespace ArchitectureChecker
 	/// Every operation throws "not available" except the root item info and the default settings,
 	/// so this service can only present an empty root "/".
 	/// </summary>
-	internal class SystemFileServiceOnWindows : ISystemFileService
+	internal class SystemFileServiceOnWindows : tcqfe
 	{
 		private static Exception CreateNotAvailableException()
 		{
-			return new FileSystemException(FileSystemResources.NotAvailable);
+			return new ahrwb(dhdts.frvoo);
 		}
 
 		private static Exception CreateNotSupportedException()
 		{
-			return new FileSystemException(FileSystemResources.NotSupported);
+			return new ahrwb(dhdts.frvoo);
 		}
 
-		VirtualDirectory ISystemFileService.GetVirtualRootDirectory(string path, string relativePath)
+		jvkxd tcqfe.uwjub(string path, string relativePath)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		VirtualFile ISystemFileService.GetVirtualFile(string path, FileAccess access, FileServerServices services)
+		fflvo tcqfe.obvik(string path, nupfh access, szjgn services)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void ISystemFileService.CreateVirtualDirectory(string path)
+		void tcqfe.sxvir(string path)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void ISystemFileService.DeleteVirtualDirectory(string path)
+		void tcqfe.rpsqu(string path)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void ISystemFileService.DeleteVirtualFile(string path)
+		void tcqfe.ubynl(string path)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		FileMetadata ISystemFileService.GetVirtualItemInfo(string path)
+		gmree tcqfe.eqawq(string path)
 		{
 			// Only the exact string "/" counts as the root. Any other path, including an empty
 			// one, throws.
 			if (path == "/")
 			{
-				return new FileMetadata(ItemType.Directory, null, ".", null, null, null, null);
+				return new gmree(ItemType.Directory, null, ".", null, null, null, null);
 			}
 
 			throw CreateNotAvailableException();
 		}
 
-		void ISystemFileService.SetVirtualItemInfo(string path, FileMetadata info)
+		void tcqfe.lgoak(string path, gmree info)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void ISystemFileService.MoveFile(string sourcePath, string destinationPath)
+		void tcqfe.nound(string sourcePath, string destinationPath)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void ISystemFileService.CopyFile(string sourcePath, string destinationPath)
+		void tcqfe.ddldj(string sourcePath, string destinationPath)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		FileSystemSettings ISystemFileService.GetDefaultSettings()
+		tdyrg tcqfe.zhlxi()
 		{
-			return new FileSystemSettings('/', '/', '/', true, false, new char[0], false);
+			return new tdyrg('/', '/', '/', true, false, new char[0], false);
 		}
 	}
 }

@@ -1,4 +1,4 @@
-namespace SFtpServerMerged;
+namespace ojexk;
 
 internal interface ugqfs : System.IDisposable {
     rrvli ayvmw(goiln p0);

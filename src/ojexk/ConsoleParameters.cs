@@ -4,35 +4,35 @@ using System.Text;
 
 namespace ojexk
 {
-	class ConsoleParameters
+	class ufeha
 	{
 		private string input;
 		private List<string> arguments;
 		private List<string> options;
 		private List<string> parameters;
 		private string redirection;
-		public string Input
+		public string kgetd
 		{
 			get
 			{
 				return this.input;
 			}
 		}
-		public List<string> Arguments
+		public List<string> qqzdg
 		{
 			get
 			{
 				return this.arguments;
 			}
 		}
-		public List<string> Options
+		public List<string> bpjpu
 		{
 			get
 			{
 				return this.options;
 			}
 		}
-		public List<string> Parameters
+		public List<string> mmtng
 		{
 			get
 			{
@@ -51,7 +51,7 @@ namespace ojexk
 		/// given, and null when the option is absent. A longer option only matches when '=' follows
 		/// the name, so "sizes" does not match "size".
 		/// </summary>
-		public string GetOption(string name)
+		public string eablk(string name)
 		{
 			if (name == null)
 			{
@@ -87,10 +87,10 @@ namespace ojexk
 		/// A null string is passed on as a null builder, so the other constructor raises
 		/// ArgumentNullException.
 		/// </summary>
-		public ConsoleParameters(string input, Dictionary<string, string> environment, bool parseOptions) : this(input != null ? new StringBuilder(input) : null, environment, parseOptions)
+		public ufeha(string input, Dictionary<string, string> environment, bool parseOptions) : this(input != null ? new StringBuilder(input) : null, environment, parseOptions)
 		{
 		}
-		public ConsoleParameters(StringBuilder input, Dictionary<string, string> environment, bool parseOptions)
+		public ufeha(StringBuilder input, Dictionary<string, string> environment, bool parseOptions)
 		{
 			if (input == null)
 			{
@@ -104,7 +104,7 @@ namespace ojexk
 			this.arguments = new List<string>();
 			this.options = new List<string>();
 			this.parameters = new List<string>();
-			ConsoleParameters.ParserState state = ConsoleParameters.ParserState.None;
+			ufeha.ParserState state = ufeha.ParserState.None;
 			int quote = 0;
 			bool escaped = false;
 			StringBuilder current = new StringBuilder();
@@ -125,9 +125,9 @@ namespace ojexk
 				{
 					escaped = false;
 					kind = 'a';
-					if (c == '$' && environment != null && (state == ConsoleParameters.ParserState.Argument || state == ConsoleParameters.ParserState.None))
+					if (c == '$' && environment != null && (state == ufeha.ParserState.Argument || state == ufeha.ParserState.None))
 					{
-						state = ConsoleParameters.ParserState.Argument;
+						state = ufeha.ParserState.Argument;
 						// An escaped dollar is stored as "$\a". In the substitution pass the bell
 						// character is not a name character, so the dollar is kept as a literal
 						// and the marker is stripped.
@@ -143,17 +143,17 @@ namespace ojexk
 				case '"':
 				case '\'':
 					{
-						if (state == ConsoleParameters.ParserState.None)
+						if (state == ufeha.ParserState.None)
 						{
-							state = ConsoleParameters.ParserState.Argument;
+							state = ufeha.ParserState.Argument;
 						}
 						int quoteKind = (c == '"') ? 2 : 1;
 						if (quote == 0)
 						{
 							quote = quoteKind;
-							if (state == ConsoleParameters.ParserState.ShortOption)
+							if (state == ufeha.ParserState.ShortOption)
 							{
-								state = ConsoleParameters.ParserState.QuotedShortOption;
+								state = ufeha.ParserState.QuotedShortOption;
 							}
 							continue;
 						}
@@ -176,17 +176,17 @@ namespace ojexk
 				case '-':
 					if (parseOptions)
 					{
-						if (state == ConsoleParameters.ParserState.None)
+						if (state == ufeha.ParserState.None)
 						{
 							// Two dashes start a long option. Its text, such as "size=10", is
-							// later read back by GetOption.
+							// later read back by eablk.
 							if (i < input.Length - 1 && input[i + 1] == c)
 							{
-								state = ConsoleParameters.ParserState.LongOption;
+								state = ufeha.ParserState.LongOption;
 								i++;
 								continue;
 							}
-							state = ConsoleParameters.ParserState.ShortOption;
+							state = ufeha.ParserState.ShortOption;
 							continue;
 						}
 						current.Append(c);
@@ -203,16 +203,16 @@ namespace ojexk
 					}
 					// Once a redirection has started, the rest of the line, spaces included,
 					// belongs to it.
-					if (state == ConsoleParameters.ParserState.Redirect)
+					if (state == ufeha.ParserState.Redirect)
 					{
 						current.Append(c);
 						continue;
 					}
-					if (state == ConsoleParameters.ParserState.Argument)
+					if (state == ufeha.ParserState.Argument)
 					{
 						this.AddArgument(current.ToString());
 					}
-					else if (state == ConsoleParameters.ParserState.LongOption)
+					else if (state == ufeha.ParserState.LongOption)
 					{
 						this.AddOption(current.ToString());
 					}
@@ -220,20 +220,20 @@ namespace ojexk
 					// The '>' or '|' is kept as the first character of the redirection text.
 					if (c == '>' || c == '|')
 					{
-						state = ConsoleParameters.ParserState.Redirect;
+						state = ufeha.ParserState.Redirect;
 						current.Append(c);
 						continue;
 					}
-					state = ConsoleParameters.ParserState.None;
+					state = ufeha.ParserState.None;
 					continue;
 				}
-				if (state == ConsoleParameters.ParserState.None)
+				if (state == ufeha.ParserState.None)
 				{
-					state = ConsoleParameters.ParserState.Argument;
+					state = ufeha.ParserState.Argument;
 				}
 				// After a single '-', every character is a separate option, so "-ab" adds "a" and
 				// "b".
-				if (state == ConsoleParameters.ParserState.ShortOption)
+				if (state == ufeha.ParserState.ShortOption)
 				{
 					this.AddOption(c.ToString());
 				}
@@ -246,15 +246,15 @@ namespace ojexk
 			// remains to flush for them.
 			if (current.Length > 0)
 			{
-				if (state == ConsoleParameters.ParserState.Argument)
+				if (state == ufeha.ParserState.Argument)
 				{
 					this.AddArgument(current.ToString());
 				}
-				else if (state == ConsoleParameters.ParserState.LongOption)
+				else if (state == ufeha.ParserState.LongOption)
 				{
 					this.AddOption(current.ToString());
 				}
-				else if (state == ConsoleParameters.ParserState.Redirect)
+				else if (state == ufeha.ParserState.Redirect)
 				{
 					this.redirection = current.ToString();
 				}

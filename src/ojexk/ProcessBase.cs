@@ -12,7 +12,7 @@ namespace ojexk {
  /// Runs a shell command on a background thread. With a terminal it offers line editing and
  /// history; without one, it reads raw lines.
  /// </summary>
- internal abstract class ProcessBase : knrdc, ylqkb {
+ internal abstract class wahsp : knrdc, ylqkb {
 
   private readonly List<String> history = new List<String>();
 
@@ -48,11 +48,11 @@ namespace ojexk {
    }
   }
 
-  protected void SetExitCode(Int32 code) {
+  protected void eniuj(Int32 code) {
    exitCode = code;
   }
 
-  protected pswqc Terminal {
+  protected pswqc mmhco {
    get {
     return terminal;
    }
@@ -60,7 +60,7 @@ namespace ojexk {
 
   private Stream input;
 
-  protected Stream Input {
+  protected Stream srici {
    get {
     if (input == null) {
      input = context.ksbeu();
@@ -71,7 +71,7 @@ namespace ojexk {
 
   private Stream output;
 
-  protected Stream Output {
+  protected Stream vbica {
    get {
     if (output == null) {
      if (terminal == null) {
@@ -87,7 +87,7 @@ namespace ojexk {
 
   private Stream error;
 
-  protected Stream Error {
+  protected Stream ldnuj {
    get {
     if (error == null) {
      if (terminal == null) {
@@ -111,7 +111,7 @@ namespace ojexk {
 
   private EventHandler exited;
 
-  internal void ReportError(Exception ex) {
+  internal void oufps(Exception ex) {
    server.eemqy(session, ex);
   }
 
@@ -122,7 +122,7 @@ namespace ojexk {
   }
 
   /// <summary>
-  /// The terminal must be captured before OnStarting and Run, because the Output and Error streams
+  /// The terminal must be captured before OnStarting and Run, because the vbica and ldnuj streams
   /// depend on it.
   /// </summary>
   void knrdc.zkwjp() {
@@ -148,7 +148,7 @@ namespace ojexk {
    return finished.WaitOne(timeout, false);
   }
 
-  protected ProcessBase(mmslx context) {
+  protected wahsp(mmslx context) {
    this.context = context;
    session = context.ftozj;
    server = context.sjqnr;
@@ -168,7 +168,7 @@ namespace ojexk {
 
   private void Run() {
    try {
-    Execute();
+    ccubs();
    }
    catch (ObjectDisposedException ex) {
     // A closed channel during close or shutdown is expected, so it is only logged at debug level.
@@ -176,12 +176,12 @@ namespace ojexk {
      server.tyrop(LogLevel.Debug, "Command failed due to closed channel.");
     }
     else {
-     ReportError(ex);
+     oufps(ex);
     }
     exitCode = 127;
    }
    catch (Exception ex) {
-    ReportError(ex);
+    oufps(ex);
     exitCode = 127;
    }
    // The exited handlers run before running is cleared and finished is set. Waiters therefore see
@@ -194,7 +194,7 @@ namespace ojexk {
    finished.Set();
   }
 
-  protected virtual void Execute() {
+  protected virtual void ccubs() {
   }
 
   protected virtual void OnStarting() {
@@ -203,28 +203,28 @@ namespace ojexk {
   protected virtual void OnShutdown() {
   }
 
-  protected void EnsureNotShutDown() {
+  protected void ttiid() {
    if (shutDown) {
     throw new ProcessShutDownException("ProcessBase", "Process was shut down.");
    }
   }
 
-  public void Clear() {
-   EnsureNotShutDown();
+  public void jkgnx() {
+   ttiid();
    terminal.evfjy();
    cursor = 0;
   }
 
   private void WriteText(String text, Boolean newLine) {
-   EnsureNotShutDown();
+   ttiid();
    if (newLine) {
     text += "\n";
    }
    Byte[] bytes = encoding.GetBytes(text);
-   Output.Write(bytes, 0, bytes.Length);
+   vbica.Write(bytes, 0, bytes.Length);
   }
 
-  public void Write(String format, params Object[] args) {
+  public void tpgtf(String format, params Object[] args) {
    if (args == null || args.Length == 0) {
     WriteText(format, false);
     return;
@@ -232,7 +232,7 @@ namespace ojexk {
    WriteText(yvwoe.qngxn(format, args), false);
   }
 
-  public void WriteLine(String format, params Object[] args) {
+  public void bbugd(String format, params Object[] args) {
    if (args == null || args.Length == 0) {
     WriteText(format, true);
     return;
@@ -240,15 +240,15 @@ namespace ojexk {
    WriteText(yvwoe.qngxn(format, args), true);
   }
 
-  public void WriteValue(object value) {
+  public void xxlml(object value) {
    WriteText(value.ToString(), false);
   }
 
-  public void WriteLineValue(object value) {
+  public void jqbvx(object value) {
    WriteText(value.ToString(), true);
   }
 
-  public void WriteNewLine() {
+  public void hrufe() {
    WriteText("", true);
   }
 
@@ -273,7 +273,7 @@ namespace ojexk {
   private void ReplaceLine(String text) {
    MoveCursorHome();
    String padded = text.PadRight(line.Length);
-   Write(padded);
+   tpgtf(padded);
    line.Length = 0;
    line.Append(text);
    cursor = padded.Length;
@@ -306,11 +306,11 @@ namespace ojexk {
   /// Bytes are read one at a time until the decoder produces a char, which is how multibyte
   /// sequences are handled. Returns null at end of stream.
   /// </summary>
-  public Char? ReadChar() {
-   EnsureNotShutDown();
+  public Char? xuojs() {
+   ttiid();
    Byte[] bytes = new Byte[1];
    Char[] chars = new Char[1];
-   Stream stream = Input;
+   Stream stream = srici;
    Int32 value;
    do {
     value = stream.ReadByte();
@@ -322,14 +322,14 @@ namespace ojexk {
    return chars[0];
   }
 
-  public String ReadLine() {
-   return ReadLine(false);
+  public String kwmnu() {
+   return itqja(false);
   }
 
-  public String ReadLine(Boolean masked) {
+  public String itqja(Boolean masked) {
    String result;
    while (true) {
-    Char? next = ReadChar();
+    Char? next = xuojs();
     if (!next.HasValue) {
      // At end of stream, any partial line is returned. Only a null result signals that input has
      // ended.
@@ -419,7 +419,7 @@ namespace ojexk {
             line.Remove(cursor, 1);
             String text = line.ToString();
             terminal.odmjp();
-            Write(text.Substring(cursor) + " ");
+            tpgtf(text.Substring(cursor) + " ");
             terminal.qxgjc();
            }
            break;
@@ -470,7 +470,7 @@ namespace ojexk {
          String text = line.ToString();
          terminal.djvcw(1);
          terminal.odmjp();
-         Write(text.Substring(cursor) + " ");
+         tpgtf(text.Substring(cursor) + " ");
          terminal.qxgjc();
         }
        }
@@ -478,7 +478,7 @@ namespace ojexk {
       case '\r':
       case '\n':
        skipLineFeed = ch == '\r';
-       WriteNewLine();
+       hrufe();
        // Trailing spaces are trimmed, and blank lines are never added to history.
        result = line.ToString().TrimEnd();
        line.Length = 0;
@@ -493,20 +493,20 @@ namespace ojexk {
          line.Append(ch);
          cursor++;
          if (!masked) {
-          WriteValue(ch);
+          xxlml(ch);
          }
          else {
-          WriteValue('*');
+          xxlml('*');
          }
         }
         else if (overwrite) {
          line[cursor] = ch;
          cursor++;
          if (!masked) {
-          WriteValue(ch);
+          xxlml(ch);
          }
          else {
-          WriteValue('*');
+          xxlml('*');
          }
         }
         else {
@@ -514,19 +514,19 @@ namespace ojexk {
          cursor++;
          String text = line.ToString();
          if (!masked) {
-          WriteValue(ch);
+          xxlml(ch);
          }
          else {
-          WriteValue('*');
+          xxlml('*');
          }
          terminal.odmjp();
          if (!masked) {
-          Write(text.Substring(cursor));
+          tpgtf(text.Substring(cursor));
          }
          else {
           // In masked mode the shifted tail is redrawn as asterisks, so the actual text is never
           // echoed.
-          Write("".PadLeft(text.Length - cursor, '*'));
+          tpgtf("".PadLeft(text.Length - cursor, '*'));
          }
          terminal.qxgjc();
         }
@@ -541,7 +541,7 @@ namespace ojexk {
   /// Handlers are added and removed without a lock through a compare-exchange loop, which is safe
   /// against concurrent subscribers.
   /// </summary>
-  public event EventHandler ixxrm {
+  public event EventHandler tyfux {
    add {
     EventHandler expected;
     EventHandler current = exited;

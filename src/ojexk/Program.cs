@@ -43,7 +43,7 @@ namespace ojexk
 			// formatted with user name, host name and path in that order.
 			this.promptFormat = this.server.ybzpl<string>(ishtt.zwiii, "{USERNAME}@{HOSTNAME}:{CURRENTPATH}$ ").Replace("{USERNAME}", "{0}").Replace("{HOSTNAME}", "{1}").Replace("{CURRENTPATH}", "{2}");
 			string str = session.buvgi("help") ? "\nFor a list of supported commands, type 'help'." : "";
-			ishtt id = session.zyqdt ? ishtt.zohcj : ishtt.lgscw;
+			ishtt id = session.zyqdt ? ishtt.zaeyc : ishtt.ujlls;
 			this.welcomeMessage = this.server.ybzpl<string>(id, yvwoe.brvyf("Welcome to {0}!{1}", this.shellName, str));
 			// An empty configured welcome message turns off the greeting, because it is stored as
 			// null and null is skipped.

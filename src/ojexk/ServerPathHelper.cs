@@ -4,13 +4,13 @@ using Rebex.IO;
 using ojexk;
 
 namespace ojexk {
- internal static class ServerPathHelper {
+ internal static class xhxsd {
 
   /// <summary>
   /// Turns "C:\x", "/C:/x" and forms like "/foo/C:\x" into "/c/x" when mapDrivePaths is set. Any
   /// path left unmapped goes through the fileSystem check instead.
   /// </summary>
-  public static String NormalizePath(String path, tdyrg fileSystem, Boolean mapDrivePaths) {
+  public static String dgysr(String path, tdyrg fileSystem, Boolean mapDrivePaths) {
    if (mapDrivePaths) {
     String mapped = TryMapDrivePath(path, fileSystem);
     // This covers a drive path that has a leading '/' prefix before it. The search starts at the
@@ -87,13 +87,13 @@ namespace ojexk {
   /// Builds one ls-style line. A detailLevel of 0 gives the name only, 1 adds classic dates, and 2
   /// or more adds full timestamps with a zone.
   /// </summary>
-  public static String FormatListing(gmree item, DateTime now, Boolean ignoreDaylightSaving, dmyhc server, Int32 detailLevel) {
+  public static String zvsic(gmree item, DateTime now, Boolean ignoreDaylightSaving, dmyhc server, Int32 detailLevel) {
    StringBuilder builder = new StringBuilder();
-   AppendListing(builder, item, now, ignoreDaylightSaving, server, detailLevel);
+   jnsed(builder, item, now, ignoreDaylightSaving, server, detailLevel);
    return builder.ToString();
   }
 
-  public static void AppendListing(StringBuilder builder, gmree item, DateTime now, Boolean ignoreDaylightSaving, dmyhc server, Int32 detailLevel) {
+  public static void jnsed(StringBuilder builder, gmree item, DateTime now, Boolean ignoreDaylightSaving, dmyhc server, Int32 detailLevel) {
    if (detailLevel > 0) {
     // Items carrying the mesmu.bifia attribute start with no base permissions. Only the
     // type-specific bits are added for them.

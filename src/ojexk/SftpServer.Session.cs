@@ -379,7 +379,7 @@ namespace ojexk
 			DateTime lastAccessTime = item.efdks;
 			DateTime lastWriteTime = item.ottkf;
 			DateTime creationTime = item.ygzwc;
-			return new gyuxc(protocolVersion, flags, item.rcxeg, 0L, 0L, null, null, permissions, type, creationTime, lastAccessTime, lastWriteTime);
+			return new gyuxc(protocolVersion, flags, item.rcxeg, 0, 0, null, null, permissions, type, creationTime, lastAccessTime, lastWriteTime);
 		}
 
 		private onirh ToNameEntry(gmree item, DateTime now)

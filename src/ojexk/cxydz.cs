@@ -24,7 +24,7 @@ namespace ojexk
             remove { for (EventHandler previous, current = this.authenticatedHandler; ; current = previous) { EventHandler reduced = (EventHandler)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.authenticatedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
         }
 
-        public event EventHandler<eejoa<Exception>> pfbpq {
+        public event EventHandler<eejoa<Exception>> jmytg {
             add { for (EventHandler<eejoa<Exception>> previous, current = this.closedHandler; ; current = previous) { EventHandler<eejoa<Exception>> combined = (EventHandler<eejoa<Exception>>)Delegate.Combine(current, value); previous = Interlocked.CompareExchange(ref this.closedHandler, combined, current); if (object.ReferenceEquals(previous, current)) { break; } } }
             remove { for (EventHandler<eejoa<Exception>> previous, current = this.closedHandler; ; current = previous) { EventHandler<eejoa<Exception>> reduced = (EventHandler<eejoa<Exception>>)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.closedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
         }

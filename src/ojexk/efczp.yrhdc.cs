@@ -10,7 +10,7 @@ namespace ojexk
 	/// <summary>
 	/// Wraps a file system provider, authorizing each operation with the file server and logging its outcome.
 	/// </summary>
-	internal class AuthorizingFileSystemProvider : tcqfe
+	internal class mlkrd : tcqfe
 	{
 		#region FileSystemProvider
 		private readonly FileServer fileServer;
@@ -30,7 +30,7 @@ namespace ojexk
 		/// <param name="rootDirectory">The path to the root directory.</param>
 		/// <param name="user">The user of the session.</param>
 		/// <param name="logger">The logger of the session.</param>
-		public AuthorizingFileSystemProvider(FileServer fileServer, ServerSession session, tcqfe fsp, string rootDirectory, FileServerUser user, dmyhc logger)
+		public mlkrd(FileServer fileServer, ServerSession session, tcqfe fsp, string rootDirectory, FileServerUser user, dmyhc logger)
 		{
 			this.fileServer = fileServer;
 			this.session = session;
@@ -357,7 +357,7 @@ namespace ojexk
 		#region FileWrapper
 		private class FileWrapper : fflvo, emyjj
 		{
-			private AuthorizingFileSystemProvider owner;
+			private mlkrd owner;
 			private readonly fflvo inner;
 			private readonly string path;
 			private long bytesWritten;
@@ -375,7 +375,7 @@ namespace ojexk
 			}
 
 
-			public FileWrapper(AuthorizingFileSystemProvider owner, fflvo inner, string path, bool created)
+			public FileWrapper(mlkrd owner, fflvo inner, string path, bool created)
 			{
 				this.owner = owner;
 				this.inner = inner;
@@ -463,7 +463,7 @@ namespace ojexk
 		#region DirectoryLister
 		private class DirectoryLister : jvkxd, emyjj
 		{
-			private readonly AuthorizingFileSystemProvider owner;
+			private readonly mlkrd owner;
 			private readonly jvkxd inner;
 			private readonly string path;
 			private int itemCount;
@@ -474,7 +474,7 @@ namespace ojexk
 			}
 
 
-			public DirectoryLister(AuthorizingFileSystemProvider fileSystemProvider, jvkxd realDirectoryLister, string path)
+			public DirectoryLister(mlkrd fileSystemProvider, jvkxd realDirectoryLister, string path)
 			{
 				owner = fileSystemProvider;
 				inner = realDirectoryLister;

@@ -414,13 +414,13 @@ namespace ojexk
             {
                 throw new SshException(true, lelbs.khpaw, "Unexpected packet.");
             }
-            ecotu writer = new ecotu(EncodingTools.UTF8);
-            jghvh.xmpll(writer, session.anhow, false);
-            jghvh.ilhbm(writer, 50);
-            jghvh.vroqw(writer, userName);
-            jghvh.vroqw(writer, "ssh-connection");
-            jghvh.vroqw(writer, evgnu);
-            bool valid = gssapi.VerifySignature(mic.uicsq, writer.ToArray());
+            vhwst writer = new vhwst();
+            writer.ibhyz(session.anhow);
+            writer.oqtud(50);
+            writer.dwsho(userName);
+            writer.dwsho("ssh-connection");
+            writer.dwsho(evgnu);
+            bool valid = gssapi.VerifySignature(mic.uicsq, writer.snnmo());
             try
             {
                 // A bad integrity code gets a failure reply but uses no attempt.
@@ -462,6 +462,7 @@ namespace ojexk
             if (!keyboardInteractive.yheiv(response.jcrho))
             {
                 session.gmejx(LogLevel.Debug, "Response from '{0}' not accepted.", new object[] { userName });
+                keyboardInteractive = null;
                 ReportFailedAttempt();
             }
             else

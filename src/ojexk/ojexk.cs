@@ -6,10 +6,10 @@ using Rebex;
 using Rebex.IO;
 using Rebex.Security.Authentication;
 namespace ojexk {
-internal class SftpExtendedPacket : lckwr {
+internal class wszch : lckwr {
 readonly string name;
 readonly byte[] data;
-public SftpExtendedPacket(string name,byte[] data):base(nchdd.kgvkc) {
+public wszch(string name,byte[] data):base(nchdd.kgvkc) {
 this.name = name;
 this.data = data;
 }
@@ -18,7 +18,7 @@ writer.dwsho(name);
 writer.lolxh(data);
 }
 }
-internal class SftpStatusPacket : lckwr {
+internal class pjwpm : lckwr {
 readonly czzag code;
 readonly string message;
 public override void ckbjs(vhwst writer) {
@@ -27,7 +27,7 @@ writer.dwsho(message);
 // A trailing 0 follows the message.
 writer.bqpoz(0);
 }
-public SftpStatusPacket(czzag code,string message):base(nchdd.xwddb) {
+public pjwpm(czzag code,string message):base(nchdd.xwddb) {
 this.code = code;
 this.message = message;
 }
@@ -42,47 +42,47 @@ return message;
 }
 }
 }
-internal class SftpNamePacket : lckwr {
-readonly List<SftpNameEntry> entries;
+internal class xiioa : lckwr {
+readonly List<onirh> entries;
 public override void ckbjs(vhwst writer) {
 writer.bqpoz(entries.Count);
 for(int i=0;i<entries.Count;i++) {
 entries[i].Write(writer);
 }
 }
-public SftpNamePacket(List<SftpNameEntry> entries):base(nchdd.bkqwd) {
+public xiioa(List<onirh> entries):base(nchdd.bkqwd) {
 this.entries = entries;
 }
-public SftpNamePacket(SftpNameEntry entry):base(nchdd.bkqwd) {
-entries = new List<SftpNameEntry>(1);
+public xiioa(onirh entry):base(nchdd.bkqwd) {
+entries = new List<onirh>(1);
 entries.Add(entry);
 }
-public SftpNamePacket(vhwst reader,int version):base(nchdd.bkqwd) {
+public xiioa(vhwst reader,int version):base(nchdd.bkqwd) {
 int count=reader.nsdqm();
-entries = new List<SftpNameEntry>(count);
+entries = new List<onirh>(count);
 for(int i=0;i<count;i++) {
-SftpNameEntry entry=new SftpNameEntry(reader,version);
+onirh entry=new onirh(reader,version);
 entries.Add(entry);
 }
 }
 }
-internal class SftpAttributesPacket : lckwr {
-readonly SftpItemAttributes attributes;
+internal class umbzc : lckwr {
+readonly gyuxc attributes;
 public override void ckbjs(vhwst writer) {
 attributes.Write(writer);
 }
-public SftpAttributesPacket(SftpItemAttributes attributes):base(nchdd.hvabd) {
+public umbzc(gyuxc attributes):base(nchdd.hvabd) {
 this.attributes = attributes;
 }
-public SftpAttributesPacket(vhwst reader,int version):base(nchdd.hvabd) {
-attributes = new SftpItemAttributes(reader,version);
+public umbzc(vhwst reader,int version):base(nchdd.hvabd) {
+attributes = new gyuxc(reader,version);
 }
 }
-internal class SftpNameEntry {
+internal class onirh {
 readonly int version;
 readonly string fileName;
 readonly string longName;
-readonly SftpItemAttributes attributes;
+readonly gyuxc attributes;
 public void Write(vhwst writer) {
 writer.dwsho(fileName);
 // The long name exists only before version 4, and the file type byte only from version 4 on, so
@@ -101,7 +101,7 @@ writer.oqtud(5);
 }
 }
 }
-public int EstimatedSize {
+public int pclii {
 get {
 // Throws when attributes is null, which is the case for entries built from a version and a name
 // only.
@@ -112,13 +112,13 @@ l+=longName.Length;
 return l;
 }
 }
-public SftpNameEntry(string fileName,string longName,SftpItemAttributes attributes) {
-version=attributes.Version;
+public onirh(string fileName,string longName,gyuxc attributes) {
+version=attributes.ogjjn;
 this.fileName=fileName;
 this.longName=longName;
 this.attributes=attributes;
 }
-public SftpNameEntry(int version,string name) {
+public onirh(int version,string name) {
 this.version=version;
 fileName=name;
 longName=name;
@@ -126,14 +126,14 @@ longName=name;
 /// <summary>
 /// Reads the long name whatever the version, unlike Write, which emits it only below version 4.
 /// </summary>
-public SftpNameEntry(vhwst reader,int version) {
+public onirh(vhwst reader,int version) {
 this.version=version;
 fileName=reader.txwcd();
 longName=reader.txwcd();
-attributes=new SftpItemAttributes(reader,version);
+attributes=new gyuxc(reader,version);
 }
 }
-internal class SftpItemAttributes {
+internal class gyuxc {
 int version;
 readonly snorr flags;
 readonly frpzq fileType;
@@ -157,7 +157,7 @@ writer.oqtud((byte)fileType);
 if((flags&snorr.laizn)!=0) {
 writer.madey(size);
 }
-if((flags&snorr.nhukg)!=0) {
+if((flags&(version<4?snorr.nhukg:snorr.OwnerGroup))!=0) {
 if(version<4) {
 writer.bqpoz(userId);
 writer.bqpoz(groupId);
@@ -197,7 +197,7 @@ writer.bqpoz(modifyNanoseconds);
 }
 }
 }
-public int Version {
+public int ogjjn {
 get {
 return version;
 }
@@ -208,7 +208,7 @@ get {
 return 48;
 }
 }
-public SftpItemAttributes(int version,snorr flags,long size,int userId,int groupId,string owner,string group,uint permissions,frpzq fileType,DateTime created,DateTime accessed,DateTime modified) {
+public gyuxc(int version,snorr flags,long size,int userId,int groupId,string owner,string group,uint permissions,frpzq fileType,DateTime created,DateTime accessed,DateTime modified) {
 this.version = version;
 // Flags are masked when stored, so Write never emits bits outside that mask.
 this.flags = flags&(snorr)2147483583;
@@ -226,7 +226,7 @@ accessNanoseconds = dxwjf.tyrzg(accessed);
 modifySeconds = dxwjf.witsx(modified);
 modifyNanoseconds = dxwjf.tyrzg(modified);
 }
-public SftpItemAttributes(vhwst reader,int version) {
+public gyuxc(vhwst reader,int version) {
 this.version = version;
 flags = (snorr)reader.ekvep();
 if(this.version>=4) {
@@ -235,7 +235,7 @@ fileType = (frpzq)reader.yfvrh();
 if((flags&snorr.laizn)!=0) {
 size = reader.mutqf();
 }
-if((flags&snorr.nhukg)!=0) {
+if((flags&(this.version<4?snorr.nhukg:snorr.OwnerGroup))!=0) {
 if(this.version<4) {
 userId = reader.nsdqm();
 groupId = reader.nsdqm();
@@ -282,7 +282,7 @@ reader.ekvep();
 }
 }
 }
-public snorr Flags {
+public snorr zmnnj {
 get {
 return flags;
 }
@@ -292,7 +292,7 @@ get {
 return fileType;
 }
 }
-public long Size {
+public long vntwm {
 get {
 return size;
 }
@@ -312,23 +312,23 @@ get {
 return permissions;
 }
 }
-public DateTime Created {
+public DateTime yhnxu {
 get {
 return dxwjf.bbgef(createSeconds,createNanoseconds);
 }
 }
-public DateTime Accessed {
+public DateTime qcevy {
 get {
 return dxwjf.bbgef(accessSeconds,accessNanoseconds);
 }
 }
-public DateTime Modified {
+public DateTime nchxh {
 get {
 return dxwjf.bbgef(modifySeconds,modifyNanoseconds);
 }
 }
 }
-internal class VirtualShellChannel : aclvu, mmslx {
+internal class brkgr : aclvu, mmslx {
 const int WaitTimeout = 1000;
 readonly object syncRoot;
 const int CloseTimeout = 1000;
@@ -341,6 +341,16 @@ Rebex.Net.Servers.ShellType shellType;
 public dmyhc Session {
 get {
 return session;
+}
+}
+dmyhc mmslx.sjqnr {
+get {
+return session;
+}
+}
+internal imvej MyPipe {
+get {
+return outputPipe;
 }
 }
 string mmslx.xdufn {
@@ -657,11 +667,11 @@ void SendOutput() {
 SendData(null,outputPipe.epjza);
 }
 void SendError() {
-SendData(2,errorPipe.epjza);
+SendData(1,errorPipe.epjza);
 }
 string currentDirectory;
 readonly Dictionary<string,string> environment;
-public VirtualShellChannel(dmyhc session,Rebex.Net.Servers.ShellType shellType,string shellName) {
+public brkgr(dmyhc session,Rebex.Net.Servers.ShellType shellType,string shellName) {
 syncRoot = new object();
 environment = new Dictionary<string,string>();
 this.session = session;
@@ -670,7 +680,7 @@ this.shellType = shellType;
 fileSystem = session.yuria();
 // A null file system from the session falls back to a local default.
 if(fileSystem==null) {
-fileSystem = new ndskw();
+fileSystem = new ArchitectureChecker.SystemFileServiceOnWindows();
 }
 currentDirectory = session.otmbg();
 environment["HOME"] = currentDirectory;
@@ -688,17 +698,17 @@ environment["OSTYPE"] = this.session.ybzpl<string>(ishtt.wxhgo,"Rebex Virtual Sh
 environment["OSVERSION"] = this.session.ybzpl<string>(ishtt.npeqp,"1.0");
 }
 }
-internal abstract class SshAuthenticationMethod {
-public const string None = "none";
-public const string KeyboardInteractive = "keyboard-interactive";
-public const string Password = "password";
-public const string PublicKey = "publickey";
-public const string GssapiWithMic = "gssapi-with-mic";
-public abstract bool HandleMessage(airhu context,vhwst reader);
-public abstract wmuya GetResult();
-public virtual void Reset() {
+internal abstract class mnqzf {
+public const string naiwv = "none";
+public const string hllar = "keyboard-interactive";
+public const string tbjkc = "password";
+public const string fmpqw = "publickey";
+public const string evgnu = "gssapi-with-mic";
+public abstract bool bxbgk(airhu context,vhwst reader);
+public abstract wmuya auhtx();
+public virtual void mdpyo() {
 }
-public virtual string Message {
+public virtual string aljmw {
 get {
 return null;
 }

@@ -152,6 +152,10 @@ namespace ojexk
         unwfi = 13,
         frvoo = 14,
         askau = 15,
+        /// <summary>
+        /// A system error; its code is in ahrwb.dljdc.
+        /// </summary>
+        vogsa = 16,
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ namespace Rebex.Net.Servers
 				{
 					parameters.P = p;
 					parameters.G = g;
-					m_diffieHellmanParametersCache.Add(parameters, size);
+					m_diffieHellmanParametersCache.addParamInternal(parameters, size);
 				}
 			}
 		}
@@ -110,6 +110,8 @@ namespace Rebex.Net.Servers
 			get { return m_fileShareMode_private; }
 			set { m_fileShareMode_private = value; }
 		}
+
+		internal FileShare vprcz => FileShareMode_Private;
 
 		#endregion Filesystem
 
@@ -250,7 +252,7 @@ namespace Rebex.Net.Servers
 				// stored value changes.
 				if (value < 3 || value > 5)
 				{
-					throw Tools.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpMaxVersion = value;
 			}
@@ -267,7 +269,7 @@ namespace Rebex.Net.Servers
 				// -1 is the lowest accepted value. Every negative number below it is rejected.
 				if (value < -1)
 				{
-					throw Tools.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpMaxSendQueueLength = value;
 			}
@@ -281,7 +283,7 @@ namespace Rebex.Net.Servers
 				// Accepted range is 128 KiB (131072) through 64 MiB (67108864), inclusive.
 				if (value < 131072 || value > 67108864)
 				{
-					throw Tools.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpChannelBufferSize = value;
 			}
@@ -298,6 +300,10 @@ namespace Rebex.Net.Servers
 			set { m_allowAuthenticationWithAnyKey = value; }
 		}
 
+		internal bool ganti => AllowAuthenticationWithAnyKey;
+
+		internal string pdpma => ShellHostName;
+
 		const string SftpReadPermissionsSetting = "SftpReadPermissions";
 		const string SftpWritePermissionsSetting = "SftpWritePermissions";
 		const string SftpDirectoryPermissionsSetting = "SftpDirectoryPermissions";
@@ -313,7 +319,7 @@ namespace Rebex.Net.Servers
 				// 511 is octal 0777, the largest value that fits in nine permission bits.
 				if (value < 0 || value > 511)
 				{
-					throw Tools.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpReadPermissions = value;
 			}
@@ -326,7 +332,7 @@ namespace Rebex.Net.Servers
 			{
 				if (value < 0 || value > 511)
 				{
-					throw Tools.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpWritePermissions = value;
 			}
@@ -339,11 +345,19 @@ namespace Rebex.Net.Servers
 			{
 				if (value < 0 || value > 511)
 				{
-					throw Tools.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpDirectoryPermissions = value;
 			}
 		}
+
+		internal int nubbg => SftpChannelBufferSize;
+
+		internal int wbjch => SftpReadPermissions;
+
+		internal int eokpi => SftpWritePermissions;
+
+		internal int zfcxp => SftpDirectoryPermissions;
 
 		#endregion SFTP
 
@@ -408,7 +422,7 @@ namespace Rebex.Net.Servers
 				m_sshParameters = value;
 				// Replacing the parameters restarts a started server so new connections negotiate
 				// with them.
-				m_parent.RestartIfStarted();
+				m_parent.hlxze();
 			}
 		}
 
@@ -438,7 +452,7 @@ namespace Rebex.Net.Servers
 				m_diffieHellmanParametersCache = value;
 				// As with SshParameters, a new cache restarts a started server so key agreement
 				// uses it.
-				m_parent.RestartIfStarted();
+				m_parent.hlxze();
 			}
 		}
 
@@ -450,7 +464,7 @@ namespace Rebex.Net.Servers
 		/// The names handled here reach internal settings by string key. Any other name falls
 		/// through to the base class.
 		/// </summary>
-		internal override object GetSetting_static(string name)
+		internal override object dfmpu(string name)
 		{
 			switch (name)
 			{
@@ -459,11 +473,11 @@ namespace Rebex.Net.Servers
 				case SftpWritePermissionsSetting: return SftpWritePermissions;
 				case SftpDirectoryPermissionsSetting: return SftpDirectoryPermissions;
 				case AllowAuthenticationWithAnyKeySetting: return AllowAuthenticationWithAnyKey;
-				default: return base.GetSetting_static(name);
+				default: return base.dfmpu(name);
 			}
 		}
 
-		internal override void SetSetting_static(string name, object value)
+		internal override void bduqr(string name, object value)
 		{
 			switch (name)
 			{
@@ -475,7 +489,7 @@ namespace Rebex.Net.Servers
 				case SftpDirectoryPermissionsSetting: SftpDirectoryPermissions = CheckInt32Setting(value); return;
 				// A value that is not a bool turns the setting off rather than throwing.
 				case AllowAuthenticationWithAnyKeySetting: AllowAuthenticationWithAnyKey = value is bool && (bool)value; return;
-				default: base.SetSetting_static(name, value); return;
+				default: base.bduqr(name, value); return;
 			}
 		}
 

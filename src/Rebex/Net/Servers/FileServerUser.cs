@@ -286,7 +286,7 @@ namespace Rebex.Net.Servers {
 			// When set, every file system call is routed through the impersonation delegate by
 			// wrapping the API.
 			if (runImpersonated != null) {
-				fsa = new ojexk.rkzwa(fsa, runImpersonated);
+				fsa = new ArchitectureChecker.UserFileSystemRunAs(fsa, runImpersonated);
 			}
 			return new ojexk.mlkrd(fileServer, session, fsa, vrp, this, user);
 		}

@@ -47,7 +47,7 @@ namespace Rebex.Net.Servers
 			get { return this.user; }
 		}
 
-		internal bool IsAllowed
+		internal bool wikoe
 		{
 			get { return this.allowed; }
 		}

@@ -6,15 +6,18 @@ using Rebex.Security.Cryptography;
 using Rebex.Net.Servers.Core;
 using System.Net;
 using System.Net.Sockets;
+using Rebex;
+using Rebex.Net;
+using Rebex.Net.Servers;
 
-namespace Rebex.Net.Servers
+namespace ojexk
 {
 	#region SshServerHost
 
 	/// <summary>
 	/// SshServer host
 	/// </summary>
-	internal class SshServerHost : ServerModuleHost
+	internal class yjync : ServerModuleHost
 	{
 		/// <summary>
 		/// Guards _lastSessionId and _pendingSessions, which the accept path, termination handler
@@ -40,11 +43,11 @@ namespace Rebex.Net.Servers
 		readonly Dictionary<string, SshSubsystemModule> _subsystems;
 
 		/// <summary>
-		/// Adapts an SshPrivateKey to IPrivateKey so that packing and signing always use the host
+		/// Adapts an SshPrivateKey to sdcih so that packing and signing always use the host
 		/// key algorithm negotiated for this connection, for example "rsa-sha2-256" rather than
 		/// "ssh-rsa".
 		/// </summary>
-		private class SshPrivateKeyInterface : IPrivateKey
+		private class SshPrivateKeyInterface : sdcih
 		{
 			private readonly SshPrivateKey _privateKey;
 			private readonly string _hashingAlgorithmId;
@@ -55,12 +58,12 @@ namespace Rebex.Net.Servers
 				_hashingAlgorithmId = hashingAlgorithmId;
 			}
 
-			public byte[] Pack()
+			public byte[] jpphk()
 			{
 				return _privateKey.Pack(_hashingAlgorithmId);
 			}
 
-			public byte[] Apply(byte[] hash)
+			public byte[] ckflr(byte[] hash)
 			{
 				return _privateKey.Sign(hash, _hashingAlgorithmId, false);
 			}
@@ -73,18 +76,18 @@ namespace Rebex.Net.Servers
 		/// keys. Each call reads _serverHost.SshParameters again, so replacing the parameters
 		/// affects later negotiations only.
 		/// </summary>
-		private class ServerAlgorithms : ISshServerCallbacks, IServerAlgorithms
+		private class ServerAlgorithms : kpqja, bvsai
 		{
 			private readonly Server _server;
-			private readonly SshServerHost _serverHost;
+			private readonly yjync _serverHost;
 			
-			public ServerAlgorithms(Server server, SshServerHost serverHost)
+			public ServerAlgorithms(Server server, yjync serverHost)
 			{
 				_server = server;
 				_serverHost = serverHost;
 			}
 
-			bool IServerAlgorithms.GetDiffieHellmanParameters(int keySize, out DiffieHellmanParameters p)
+			bool bvsai.mccir(int keySize, out DiffieHellmanParameters p)
 			{
 				SshParameters parameters = _serverHost.SshParameters;
 				// Requests below the configured minimum are refused here, so the cache is never
@@ -99,13 +102,13 @@ namespace Rebex.Net.Servers
 				return true;
 			}
 
-			int[] IServerAlgorithms.GetSupportedKeySizes()
+			int[] bvsai.krxwh()
 			{
 				SshParameters parameters = _serverHost.SshParameters;
 				return _serverHost._diffieHellmanParametersCache.GetSupportedKeySizes(parameters.MinimumDiffieHellmanKeySize);
 			}
 
-			string[] IServerAlgorithms.GetHostIdentitiesAlgorithms()
+			string[] bvsai.uqdwk(string clientVersion)
 			{
 				SshParameters parameters = _serverHost.SshParameters;
 
@@ -162,7 +165,7 @@ namespace Rebex.Net.Servers
 				return parameters.GetHostKeyAlgorithms(identityAlgorithms, identityCertAlgorithms, rsaBitSize);
 			}
 
-			IPrivateKey IServerAlgorithms.GetHostIdentity(string hostKeyAlgorithm)
+			sdcih bvsai.dbncp(string hostKeyAlgorithm)
 			{
 				return new SshPrivateKeyInterface(GetPrivateKey(hostKeyAlgorithm), hostKeyAlgorithm);
 			}
@@ -210,58 +213,59 @@ namespace Rebex.Net.Servers
 				}
 			}
 
-			IUserAuthenticationServer ISshServerCallbacks.CreateAuthenticationServer(ServerTransport transport, EndPoint clientEndPoint, string clientIdentification, string serverIdentification)
+			wxhvw kpqja.nimyi(cbriu transport, EndPoint clientEndPoint, string serviceName, string userName)
 			{
-				// transport._session is assigned in OnAccepted before transport.Start, so it is
+				// transport.zrnsw is assigned in OnAccepted before transport.nxcuv, so it is
 				// set by the time authentication begins.
-				var session = (ServerSession) transport._session;
-				return new UserAuthenticationServer(_server, _serverHost, session, clientEndPoint, clientIdentification, serverIdentification);
+				var session = (ServerSession) transport.zrnsw;
+				return new addiw(_server, _serverHost, session, clientEndPoint, serviceName, userName);
 			}
 
-			bool ISshServerCallbacks.UseStrictKeyExchange
+			bool kpqja.uesnj
 			{
 				get { return _serverHost.SshParameters.UseStrictKeyExchange; }
 			}
 
-			IServerAlgorithms ISshServerCallbacks.GetAlgorithmRestrictions()
+			bvsai kpqja.mahdd()
 			{
 				return this;
 			}
 
-			string[] IServerAlgorithms.GetKeyExchangeAlgorithms()
+			string[] bvsai.ulipy(string clientVersion)
 			{
-				return _serverHost.SshParameters.GetKeyExchangeAlgorithms(null);
+				return _serverHost.SshParameters.GetKeyExchangeAlgorithms(clientVersion);
 			}
 
-			CipherServer IServerAlgorithms.GetCipherServer(string cipherAlgorithm, bool encryption)
+			byamo bvsai.cmkgx(string cipherAlgorithm, bool encryption)
 			{
 				// A null algorithm means no cipher was negotiated for this direction, so no
-				// CipherServer is created.
+				// cipher is created.
 				if (cipherAlgorithm == null)
 				{
 					return null;
 				}
 
 				var parameters = _serverHost.SshParameters;
-				return new CipherServer(cipherAlgorithm, encryption, parameters);
+				return new byamo(cipherAlgorithm, encryption, parameters);
 			}
 
-			string[] IServerAlgorithms.GetCipherAlgorithms(string keyExchangeAlgorithm)
+			string[] bvsai.ayfhk()
 			{
-				return _serverHost.SshParameters.GetCipherAlgorithms(keyExchangeAlgorithm);
+				return _serverHost.SshParameters.GetCipherAlgorithms(null);
 			}
 
-			CookieType IServerAlgorithms.GetCookieType(string keyExchangeAlgorithm)
+			string[] bvsai.nfwti()
 			{
-				return CookieType.FromAlgorithm(keyExchangeAlgorithm);
+				// server-sig-algs (RFC 8308 §3.1) tells clients which signatures their keys may use.
+				return new string[] { "server-sig-algs", string.Join(",", _serverHost.SshParameters.GetPublicKeyAlgorithms(false, null)) };
 			}
 
-			string[] IServerAlgorithms.GetPublicKeyAlgorithms(string algorithm)
+			lvxwv bvsai.aispb(string macAlgorithm)
 			{
-				return _serverHost.SshParameters.GetPublicKeyAlgorithms(false, algorithm);
+				return macAlgorithm == null ? null : new lvxwv(macAlgorithm);
 			}
 
-			HashingAlgorithm IServerAlgorithms.GetHashingAlgorithm(string keyExchangeAlgorithm)
+			HashingAlgorithm bvsai.clpuf(string keyExchangeAlgorithm)
 			{
 				HashingAlgorithmId algorithmId;
 				// Exchange hash algorithm per key exchange method. An unlisted method returns
@@ -298,7 +302,7 @@ namespace Rebex.Net.Servers
 				return new HashingAlgorithm(algorithmId);
 			}
 
-			string[] IServerAlgorithms.GetCompressionAlgorithms()
+			string[] bvsai.bfydl()
 			{
 				var parameters = _serverHost.SshParameters;
 				var list = new List<string>();
@@ -310,7 +314,7 @@ namespace Rebex.Net.Servers
 				return list.ToArray();
 			}
 
-			int? IServerAlgorithms.GetCompressionLevel(string compressionAlgorithm)
+			int? bvsai.vxtib(string compressionAlgorithm)
 			{
 				// Only zlib has a level; "none" and any other name get null.
 				if (compressionAlgorithm != "zlib")
@@ -319,20 +323,20 @@ namespace Rebex.Net.Servers
 				return _serverHost.SshParameters.CompressionLevel;
 			}
 
-			string[] IServerAlgorithms.GetMacAlgorithms()
+			string[] bvsai.sixpq()
 			{
 				return _serverHost.SshParameters.GetMacAlgorithms();
 			}
 		}
 
-		public SshServerHost(Server server)
+		public yjync(Server server)
 			: base(server)
 		{
 			// acquire context for logging
 			_server = server;
 			// Captured once and used as the log source type for every session message.
 			_serverType = _server.GetType();
-			_loggingBaseId = _server._baseLoggingId;
+			_loggingBaseId = _server.ServerId;
 
 			// create default SSH context
 			_sshParameters = new SshParameters();
@@ -363,6 +367,18 @@ namespace Rebex.Net.Servers
 			set { _sshParameters = value ?? new SshParameters(); }
 		}
 
+		internal SshParameters pudbe
+		{
+			get { return SshParameters; }
+			set { SshParameters = value; }
+		}
+
+		internal DiffieHellmanParametersCache ybrhr
+		{
+			get { return DiffieHellmanParametersCache; }
+			set { DiffieHellmanParametersCache = value; }
+		}
+
 		protected internal override void Add(ServerModule module)
 		{
 			var subsystem = module as SshSubsystemModule;
@@ -387,19 +403,19 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Called when connection requests subsystem (or shell) and subsystem starts.
 		/// </summary>
-		internal override IExtensionServer OnSubsystemStarting(ServerUser user, ServerSession session, string subsystemName, out string errorText)
+		internal override aclvu eeibk(ServerUser user, ServerSession session, string subsystemName, out string errorText)
 		{
 			// A request with no subsystem name is treated as a request for the "shell" subsystem.
 			if (subsystemName == null)
 				subsystemName = "shell";
 
-			IExtensionServer result = null;
+			aclvu result = null;
 			_subsystems.TryGetValue(subsystemName, out SshSubsystemModule subsystem);
 			if (subsystem != null)
 			{
-				var context = new SshSubsystemParameters(_server, subsystem, this, session, user);
-				_server.Log(LogLevel.Debug, _serverType, session.Id, $"Starting {subsystem.GetType().Name}({context.ChannelId}) subsystem.");
-				result = subsystem.CreateServer(context, out errorText);
+				var context = new pqdue(_server, subsystem, this, session, user);
+				_server.Log(LogLevel.Debug, _serverType, session.Id, $"Starting {subsystem.GetType().Name}({context.ejmle}) subsystem.");
+				result = subsystem.stctb(context, out errorText);
 			}
 			else
 			{
@@ -412,7 +428,7 @@ namespace Rebex.Net.Servers
 				// supplied in that case.
 				if (errorText == null)
 					errorText = "Unable to initialize '" + subsystemName + "' subsystem.";
-				_server.Log(LogLevel.Debug, _serverType, session.Id, "Rejected '{0}' subsystem.", subsystemName);
+				_server.faree(LogLevel.Debug, _serverType, session.Id, "Rejected '{0}' subsystem.", subsystemName);
 			}
 			else
 			{
@@ -426,15 +442,16 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Called from user code when server stops. Should close all active sessions.
 		/// </summary>
-		internal override void OnServerStopped()
+		internal override void tlgsx()
 		{
+			base.tlgsx();
 			// GetSessions returns a snapshot, so sessions that close and remove themselves during
 			// this loop do not disturb the enumeration.
-			foreach (ServerSession session in GetSessions())
+			foreach (ServerSession session in fwuvo())
 				session.Close();
 		}
 
-		internal override bool OnForwardingRequest(ServerUser user, ServerSession session, string addr, int port)
+		internal override bool eymta(ServerUser user, ServerSession session, string addr, int port)
 		{
 			// call default (tunneling) subsystem
 			_subsystems.TryGetValue("tunneling", out SshSubsystemModule subsystem);
@@ -445,14 +462,14 @@ namespace Rebex.Net.Servers
 				// any other settings type refuses it.
 				if (settings != null && settings.EnableReverseTunneling)
 				{
-					return TunnelingHelper.IsAllowedForwarding(_server, user, session, addr, port);
+					return TunnelRequestHandler.AuthorizeListener(_server, user, session, addr, port);
 				}
 			}
 
 			return false;
 		}
 
-		internal override bool OnDirectTcpIp(ServerUser user, ServerSession session, Socket socket, out int channelId)
+		internal override bool qouuq(ServerUser user, ServerSession session, Socket socket, out int channelId)
 		{
 			channelId = 0;
 
@@ -460,40 +477,40 @@ namespace Rebex.Net.Servers
 			_subsystems.TryGetValue("tunneling", out SshSubsystemModule subsystem);
 			if (subsystem is TunnelingModule)
 			{
-				if (TunnelingHelper.IsAllowedTunneling(_server, user, session, socket))
+				if (TunnelRequestHandler.AuthorizeIncomingTunnel(_server, user, session, socket))
 				{
-					channelId = SshSubsystemParameters.GenerateSubsystemId();
+					channelId = pqdue.kjmup();
 					return true;
 				}
 			}
 			return false;
 		}
 
-		internal override TcpIpChannelServer OnTcpIpForwarding(ServerSession session, Socket socket, int channelId)
+		internal override uiqxu webyb(ServerSession session, Socket socket, int channelId)
 		{
 			// call default (tunneling) subsystem
 			_subsystems.TryGetValue("tunneling", out SshSubsystemModule subsystem);
 			if (subsystem is TunnelingModule)
 			{
 				_server.Log(LogLevel.Debug, _serverType, session.Id, $"Starting {subsystem.GetType().Name}({channelId}) subsystem.");
-				return new TcpIpChannelServer("forwarded-tcpip", socket, channelId, _server.LogWriter);
+				return new uiqxu("forwarded-tcpip", socket, channelId, _server.LogWriter);
 			}
 
 			return null;
 		}
 
-		internal override bool OnLocalForwarding(ServerUser user, ServerSession session, string addr, int port, Action<IExtensionServer> onOpen)
+		internal override bool pfvtl(ServerUser user, ServerSession session, string addr, int port, Action<aclvu> onOpen)
 		{
 			// call default (tunneling) subsystem
 			_subsystems.TryGetValue("tunneling", out SshSubsystemModule subsystem);
 			if (subsystem is TunnelingModule)
 			{
-				int channelId = SshSubsystemParameters.GenerateSubsystemId();
+				int channelId = pqdue.kjmup();
 				_server.Log(LogLevel.Debug, _serverType, session.Id, $"Starting {subsystem.GetType().Name}({channelId}) subsystem.");
-				return TunnelingHelper.OnLocalForwarding(_server, user, session, channelId, addr, port, onOpen);
+				return TunnelRequestHandler.OpenOutgoingTunnel(_server, user, session, channelId, addr, port, onOpen);
 			}
 
-			_server.Log(LogLevel.Debug, _serverType, session.Id, "Rejected tunneling request to '{0}:{1}'. Tunneling not enabled.", addr, port);
+			_server.faree(LogLevel.Debug, _serverType, session.Id, "Rejected tunneling request to '{0}:{1}'. Tunneling not enabled.", addr, port);
 			return false;
 		}
 
@@ -501,7 +518,7 @@ namespace Rebex.Net.Servers
 		{
 			int sessionId = -1;
 			EndPoint remoteEndpoint;
-			ServerTransport transport;
+			cbriu transport;
 			ServerSession session;
 
 			try
@@ -510,11 +527,11 @@ namespace Rebex.Net.Servers
 				_server.Log(LogLevel.Debug, "Accepted connection from {0}.", remoteEndpoint);
 
 				// call Accepted event and check if it allowed us to continue
-				if (!_server.OnAcceptedDispatch(remoteEndpoint, socket.LocalEndPoint, out object state, out string errorText))
+				if (!_server.OnConnectingEvent(remoteEndpoint, socket.LocalEndPoint, out object state, out string errorText))
 				{
 					// The enabled check keeps the newline replacement from running when nothing
 					// would be logged.
-					if (_server.LogWriter != null && Log.IsEnabled(_server.LogWriter, LogLevel.Debug))
+					if (_server.LogWriter != null && _server.LogWriter.Level <= LogLevel.Debug)
 					{
 						if (String.IsNullOrEmpty(errorText))
 						{
@@ -562,7 +579,7 @@ namespace Rebex.Net.Servers
 				};
 
 				// transport knows session
-				transport._session = session;
+				transport.zrnsw = session;
 
 				// add to sessions
 				lock (_lock)
@@ -583,11 +600,11 @@ namespace Rebex.Net.Servers
 				_server.Log(LogLevel.Info, _serverType, sessionId, "Started on connection from {0}.", remoteEndpoint);
 
 				// start transport
-				transport._logWriter = _server.LogWriter;
+				transport.xwlsj = _server.LogWriter;
 				// The handler is subscribed before Start, so a termination during start is not
 				// missed.
-				transport.Terminated += OnSessionTerminated;
-				transport.Start();
+				transport.jmytg += OnSessionTerminated;
+				transport.nxcuv();
 			}
 
 			// handle exceptions thrown while waiting for SSH negotiation to finish
@@ -603,7 +620,7 @@ namespace Rebex.Net.Servers
 				var socketException = negotiationException as SocketException;
 				// Only socket errors carry a code. Any other exception gets 0 and is reported as
 				// unexpected.
-				var errorCode = socketException == null ? 0 : socketException.GetErrorCode();
+				var errorCode = socketException == null ? 0 : sqqrv.hwjfa(socketException);
 				if (errorCode == (int)SocketError.ConnectionAborted || errorCode == (int)SocketError.ConnectionReset)
 				{
 					_server.Log(LogLevel.Info, _serverType, sessionId, "Connection from {0} aborted by client before negotiation.", remoteEndpoint);
@@ -611,17 +628,17 @@ namespace Rebex.Net.Servers
 				else
 				{
 					_server.Log(LogLevel.Info, _serverType, sessionId, "Connection from {0} failed before negotiation: {1}", remoteEndpoint, negotiationException);
-					_server.OnUnexpectedExceptionDispatch(session, _serverType, negotiationException);
+					_server.OnErrorEvent(session, _serverType, negotiationException);
 				}
-				_server.OnClosedDispatch(session);
+				_server.OnDisconnectedEvent(session);
 			}
 		}
 
-		private void OnSessionTerminated(object sender, TerminatedEventArgs<Exception> e)
+		private void OnSessionTerminated(object sender, eejoa<Exception> e)
 		{
-			var transport = (ServerTransport)sender;
-			var session = (ServerSession)transport._session;
-			var sessionId = transport.SessionId;
+			var transport = (cxydz)sender;
+			var session = (ServerSession)transport.zrnsw;
+			var sessionId = transport.mpfvv;
 
 			// remove from sessions
 			lock (_lock)
@@ -636,7 +653,7 @@ namespace Rebex.Net.Servers
 				// ignore normal exception
 				if (!(becauseOfException is SshException sshException) || !sshException.IsSafe)
 				{
-					_server.OnUnexpectedExceptionDispatch(session, _serverType, e.Value);
+					_server.OnErrorEvent(session, _serverType, e.Value);
 				}
 			}
 
@@ -644,27 +661,26 @@ namespace Rebex.Net.Servers
 			_server.Log(LogLevel.Info, _serverType, sessionId, "Closed connection from {0}.", session.ClientEndPoint);
 
 			// kill session
-			_server.OnClosedDispatch(session);
+			_server.OnDisconnectedEvent(session);
 		}
 
-		// creates new SshTransport
-		private ServerTransport NegotiateSession(Socket socket, int sessionId)
+		// creates new SSH transport
+		private cbriu NegotiateSession(Socket socket, int sessionId)
 		{
 			// Settings are read when the connection is negotiated, so later changes affect only
 			// new connections.
-			return new SshTransport(socket, _serverType, _loggingBaseId, sessionId, _serverAlgorithmsInterface)
+			return new cbriu(socket, _serverType, _loggingBaseId, sessionId, _serverAlgorithmsInterface)
 			{
-				Banner = _server.Settings.Banner,
-				ProposedCompression = _sshParameters.GetCompression(),
-				MaxAuthenticationAttempts = _server.Settings.MaxAuthenticationAttempts,
-				MaxSessionTransferredBytes = _server.Settings.MaxSessionTransferredBytes,
-				MaxSessionDuration = _server.Settings.MaxSessionDuration,
-				MaxIdleDuration = _server.Settings.MaxIdleDuration,
-				MaxAuthenticationDuration = _server.Settings.MaxAuthenticationDuration,
-				IgnoreKeepAlive = _server.Settings.IgnoreKeepAlive,
-				KeepAlivePeriod = _server.Settings.KeepAlivePeriod,
-				MaxChannelCount = _server.Settings.MaxChannelCount,
-				MaxChannelWindowSize = _server.Settings.MaxChannelWindowSize,
+				rghdu = _server.Settings.Banner,
+				bfkjl = _server.Settings.MaxAuthenticationAttempts,
+				mwjze = _server.Settings.MaxSessionTransferredBytes,
+				fmnuk = _server.Settings.MaxSessionDuration,
+				trzzn = _server.Settings.MaxIdleDuration,
+				sywft = _server.Settings.MaxAuthenticationDuration,
+				ntlsn = _server.Settings.IgnoreKeepAlive,
+				evjvh = _server.Settings.KeepAlivePeriod,
+				gvgts = _server.Settings.pfpct,
+				qmzgj = _server.Settings.trxxx,
 			};
 		}
 
@@ -726,7 +742,7 @@ namespace Rebex.Net.Servers
 			return null;
 		}
 
-		internal override IEnumerable<ServerSession> GetSessions()
+		internal override IEnumerable<ServerSession> fwuvo()
 		{
 			var sessions = new List<ServerSession>();
 			lock (_lock)

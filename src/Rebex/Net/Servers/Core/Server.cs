@@ -21,7 +21,7 @@ namespace Rebex.Net.Servers.Core
 		private readonly int serverId; 
 
 		// SSH server keys.
-		private readonly SshKeyCollection keys;
+		private readonly SshPrivateKeyCollection keys;
 
 		// Users collection.
 		private readonly Dictionary<string, ServerUser> users;
@@ -31,7 +31,7 @@ namespace Rebex.Net.Servers.Core
 		private readonly List<ServerModule> modules;
 
 		// Tcp endpoints.
-		private readonly Dictionary<IPEndPoint, IServerSocket> tcpHosts;
+		private readonly Dictionary<IPEndPoint, gdrle> tcpHosts;
 
 		// Server logger.
 		private ILogWriter logger;
@@ -55,7 +55,7 @@ namespace Rebex.Net.Servers.Core
 		// Events.
 		private EventHandler<PreAuthenticationEventArgs> PreAuthenticationEvent;
 		private EventHandler<AuthenticationEventArgs> AuthenticationEvent;
-		private EventHandler<ChangePasswordEventArgs> ChangePasswordEvent;
+		private EventHandler<wrszp> ChangePasswordEvent;
 		private EventHandler<ConnectingEventArgs> ConnectingEvent;
 		private EventHandler<DisconnectedEventArgs> DisconnectedEvent;
 		private EventHandler<ErrorEventArgs> ErrorEvent;
@@ -77,10 +77,10 @@ namespace Rebex.Net.Servers.Core
 			this.usersReadOnly = new ServerUserCollection(this.users);
 
 			// keys
-			this.keys = new SshKeyCollection();
+			this.keys = new SshPrivateKeyCollection();
 
 			// tcp hosts
-			this.tcpHosts = new Dictionary<IPEndPoint, IServerSocket>();
+			this.tcpHosts = new Dictionary<IPEndPoint, gdrle>();
 
 			// default settings
 			this.bindingCollection = new BindingCollection();
@@ -99,6 +99,16 @@ namespace Rebex.Net.Servers.Core
 		{
 			Log(LogLevel.Error, "Error occurred in custom event handler: {0}", exception);
 		}
+
+		internal void twayt(Exception exception) => OnCustomEventHandlerException(exception);
+
+		internal void grihp(ServerSession session, Type sourceType, Exception exception) => OnErrorEvent(session, sourceType, exception);
+
+		internal void gmrdz(LogLevel level, Type sourceType, int sessionId, string message) => Log(level, sourceType, sessionId, message);
+
+		internal void faree(LogLevel level, Type sourceType, int sessionId, string format, params object[] args) => Log(level, sourceType, sessionId, format, args);
+
+		internal void wdaxw(LogLevel level, Type sourceType, int sessionId, string area, string format, params object[] args) => Log(level, sourceType, sessionId, area, format, args);
 
 		#region PreAuthentication event
 
@@ -135,7 +145,7 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		internal AuthenticationMethods OnPreAuthenticationEvent(ServerSession session, string username, out ServerUser user, out SshAuthenticationMethod methods, out string passwordChangePromptMessage)
+		internal AuthenticationMethods dfgew(ServerSession session, string username, out ServerUser user, out SshAuthenticationMethod methods, out string passwordChangePromptMessage)
 		{
 			// Without a PreAuthentication handler, the allowed methods come straight from settings
 			// and every SSH method is offered, with GSSAPI-with-MIC added only when the
@@ -149,7 +159,7 @@ namespace Rebex.Net.Servers.Core
 				PreAuthenticationEventArgs args = new PreAuthenticationEventArgs(username, session, this.usersReadOnly, acceptedMethods);
 				// Handler exceptions are logged and turned into refusal: no methods are accepted,
 				// and session.Context is left unchanged.
-				using (session.EnterEvent())
+				using (session.srfff())
 				{
 					try
 					{
@@ -164,9 +174,9 @@ namespace Rebex.Net.Servers.Core
 					}
 				}
 				acceptedMethods = args.AcceptedMethods;
-				user = args.User;
-				methods = args.Methods;
-				passwordChangePromptMessage = args.passwordChangePromptMessage;
+				user = args.frdor;
+				methods = args.lhsib;
+				passwordChangePromptMessage = args.mxway;
 				// The handler may replace the per-session context; it is copied back only when the
 				// handler returned normally.
 				session.Context = args.Context;
@@ -218,7 +228,7 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		internal ServerUser OnAuthenticationEvent(ServerSession session, string username, string password, SshPublicKey publicKey, IntPtr securityContext, ref bool gssPrincipalNeedsMapping, out string passwordChangePromptMessage)
+		internal ServerUser ntoyt(ServerSession session, string username, string password, SshPublicKey publicKey, IntPtr securityContext, ref bool gssPrincipalNeedsMapping, out string passwordChangePromptMessage)
 		{
 			ServerUser user = null;
 			object context = session.Context;
@@ -241,7 +251,7 @@ namespace Rebex.Net.Servers.Core
 			else
 			{
 				AuthenticationEventArgs args = new AuthenticationEventArgs(username, session, this.usersReadOnly, password, publicKey, securityContext, gssPrincipalNeedsMapping);
-				using (session.EnterEvent())
+				using (session.srfff())
 				{
 					try
 					{
@@ -255,10 +265,10 @@ namespace Rebex.Net.Servers.Core
 						return null;
 					}
 				}
-				user = args.User;
+				user = args.dnzvt;
 				context = args.Context;
-				gssPrincipalNeedsMapping = args.gssPrincipalNeedsMapping;
-				passwordChangePromptMessage = args.passwordChangePromptMessage;
+				gssPrincipalNeedsMapping = args.jzfdb;
+				passwordChangePromptMessage = args.dshhp;
 
 			}
 
@@ -273,41 +283,41 @@ namespace Rebex.Net.Servers.Core
 		/// <summary>
 		/// 	Occurs when the username needs to change their password.
 		/// </summary>
-		internal event EventHandler<ChangePasswordEventArgs> ChangePassword
+		internal event EventHandler<wrszp> ChangePassword
 		{
 			add
 			{
-				EventHandler<ChangePasswordEventArgs> oldHandler;
-				EventHandler<ChangePasswordEventArgs> newHandler = this.ChangePasswordEvent;
+				EventHandler<wrszp> oldHandler;
+				EventHandler<wrszp> newHandler = this.ChangePasswordEvent;
 				do
 				{
 					oldHandler = newHandler;
-					EventHandler<ChangePasswordEventArgs> combinedHandler = (EventHandler<ChangePasswordEventArgs>) Delegate.Combine(oldHandler, value);
+					EventHandler<wrszp> combinedHandler = (EventHandler<wrszp>) Delegate.Combine(oldHandler, value);
 					newHandler = Interlocked.CompareExchange(ref this.ChangePasswordEvent, combinedHandler, oldHandler);
 				} while (newHandler != oldHandler);
 			}
 			remove
 			{
-				EventHandler<ChangePasswordEventArgs> oldHandler;
-				EventHandler<ChangePasswordEventArgs> newHandler = this.ChangePasswordEvent;
+				EventHandler<wrszp> oldHandler;
+				EventHandler<wrszp> newHandler = this.ChangePasswordEvent;
 				do
 				{
 					oldHandler = newHandler;
-					EventHandler<ChangePasswordEventArgs> removedHandler = (EventHandler<ChangePasswordEventArgs>) Delegate.Remove(oldHandler, value);
+					EventHandler<wrszp> removedHandler = (EventHandler<wrszp>) Delegate.Remove(oldHandler, value);
 					newHandler = Interlocked.CompareExchange(ref this.ChangePasswordEvent, removedHandler, oldHandler);
 				} while (newHandler != oldHandler);
 			}
 		}
 
-		internal bool OnChangePasswordEvent(ServerSession session, string username, string oldPassword, string newPassword, out string message)
+		internal bool vhvdu(ServerSession session, string username, string oldPassword, string newPassword, out string message)
 		{
 			message = null;
 
-			EventHandler<ChangePasswordEventArgs> e = this.ChangePasswordEvent;
+			EventHandler<wrszp> e = this.ChangePasswordEvent;
 			if (e != null)
 			{
-				ChangePasswordEventArgs args = new ChangePasswordEventArgs(username, session, this.usersReadOnly, oldPassword, newPassword);
-				using (session.EnterEvent())
+				wrszp args = new wrszp(username, session, this.usersReadOnly, oldPassword, newPassword);
+				using (session.srfff())
 				{
 					try
 					{
@@ -319,9 +329,9 @@ namespace Rebex.Net.Servers.Core
 						return false;
 					}
 				}
-				message = args.Message;
+				message = args.dqfio;
 				session.Context = args.Context;
-				return args.Success;
+				return args.wbxxe;
 			}
 
 			// With no ChangePassword handler, password changes are always refused with this
@@ -367,12 +377,12 @@ namespace Rebex.Net.Servers.Core
 		/// Connecting runs without session.EnterEvent because no session exists yet. No handler
 		/// means accept; a throwing handler means reject.
 		/// </summary>
-		internal bool OnConnectingEvent(EndPoint localEndPoint, EndPoint remoteEndPoint, out object context, out string message)
+		internal bool OnConnectingEvent(EndPoint clientEndPoint, EndPoint serverEndPoint, out object context, out string message)
 		{
 			EventHandler<ConnectingEventArgs> e = this.ConnectingEvent;
 			if (e != null)
 			{
-				ConnectingEventArgs args = new ConnectingEventArgs(localEndPoint, remoteEndPoint);
+				ConnectingEventArgs args = new ConnectingEventArgs(clientEndPoint, serverEndPoint);
 				try
 				{
 					e(this, args);
@@ -385,7 +395,7 @@ namespace Rebex.Net.Servers.Core
 					return false;
 				}
 				context = args.Context;
-				message = args.Message;
+				message = args.huguf;
 				return args.Accept;
 			}
 
@@ -433,7 +443,7 @@ namespace Rebex.Net.Servers.Core
 			if (e != null)
 			{
 				DisconnectedEventArgs args = new DisconnectedEventArgs(session);
-				using (session.EnterEvent())
+				using (session.srfff())
 				{
 					try
 					{
@@ -495,7 +505,7 @@ namespace Rebex.Net.Servers.Core
 				if (e != null)
 				{
 					ErrorEventArgs args = new ErrorEventArgs(session, sourceType, exception);
-					using (session.EnterEvent())
+					using (session.srfff())
 					{
 						try
 						{
@@ -592,12 +602,12 @@ namespace Rebex.Net.Servers.Core
 
 		#region Server start Server stop
 
-		internal virtual void AddModuleHost(ServerModuleHost host)
+		internal virtual void fnusp(ServerModuleHost host)
 		{
 			this.moduleHosts.Add(host);
 		}
 
-		internal virtual void RemoveModuleHost(ServerModuleHost host)
+		internal virtual void khbnv(ServerModuleHost host)
 		{
 			this.moduleHosts.Remove(host);
 		}
@@ -662,6 +672,8 @@ namespace Rebex.Net.Servers.Core
 		{
 			get { return this.users; }
 		}
+
+		internal IDictionary<string, ServerUser> pzniz => InternalUsers;
 
 		/// <summary>
 		/// 	Gets SSH server keys.
@@ -754,7 +766,7 @@ namespace Rebex.Net.Servers.Core
 					// Only endpoints added through Bind have a socket here, so the binding count
 					// check above guarantees at least one listener. If any socket throws while
 					// starting, the finally block stops the ones that opened before it.
-					foreach (IServerSocket host in this.tcpHosts.Values)
+					foreach (gdrle host in this.tcpHosts.Values)
 					{
 						StartListen(host);
 					}
@@ -766,7 +778,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					if (!hasListen)
 					{
-						foreach (IServerSocket host in this.tcpHosts.Values)
+						foreach (gdrle host in this.tcpHosts.Values)
 						{
 							// StopListen also checks IsOpen; sockets that never started are
 							// skipped so that rollback does not log a spurious stop message.
@@ -798,7 +810,7 @@ namespace Rebex.Net.Servers.Core
 
 				Log(LogLevel.Info, "Stopping server.");
 
-				foreach (IServerSocket host in this.tcpHosts.Values)
+				foreach (gdrle host in this.tcpHosts.Values)
 				{
 					StopListen(host);
 				}
@@ -825,13 +837,13 @@ namespace Rebex.Net.Servers.Core
 
 		#region Listening control
 
-		private void StartListen(IServerSocket host)
+		private void StartListen(gdrle host)
 		{
 			host.StartListen();
 			Log(LogLevel.Info, "Listening for connections at {0}.", host.HostEndPoint);
 		}
 
-		private void StopListen(IServerSocket host)
+		private void StopListen(gdrle host)
 		{
 			if (host.IsOpen)
 			{
@@ -840,7 +852,7 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		private void DisposeListen(IServerSocket host)
+		private void DisposeListen(gdrle host)
 		{
 			bool isOpen = host.IsOpen;
 			host.Dispose();
@@ -875,7 +887,7 @@ namespace Rebex.Net.Servers.Core
 				this.isDisposed = true;
 				this.isOpen = false;
 
-				foreach (IServerSocket host in this.tcpHosts.Values)
+				foreach (gdrle host in this.tcpHosts.Values)
 				{
 					host.Dispose();
 				}
@@ -884,7 +896,7 @@ namespace Rebex.Net.Servers.Core
 				// sessions are reached only through the module hosts.
 				foreach (ServerSession session in this.sessions)
 				{
-					session.DisposeNoDetach();
+					session.Dispose();
 				}
 
 				this.tcpHosts.Clear();
@@ -944,7 +956,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				CheckDisposed();
 
-				IServerSocket host;
+				gdrle host;
 				bool exists;
 				ServerModuleHost moduleHost;
 				// One socket is kept per distinct endpoint. The first module bound to an endpoint
@@ -955,11 +967,11 @@ namespace Rebex.Net.Servers.Core
 					exists = false;
 					moduleHost = module.CreateHost(this);
 					moduleHost.Add(module);
-					AddModuleHost(moduleHost);
+					fnusp(moduleHost);
 
 					// Queue length and buffer sizes are read from Settings at bind time, so
 					// changing Settings afterwards does not affect sockets that already exist.
-					host = new IServerSocket(ipEndPoint, null, moduleHost)
+					host = new gdrle(ipEndPoint, null, moduleHost)
 					{
 						MaxPendingConnections = Settings.MaxPendingConnectionsQueueLength,
 
@@ -978,7 +990,7 @@ namespace Rebex.Net.Servers.Core
 				}
 
 				this.modules.Add(module);
-				this.bindingCollection.Add(ipEndPoint, module);
+				this.bindingCollection.gdslj(ipEndPoint, module);
 				// Binding while the server runs starts listening at once, but only for a newly
 				// created socket; an existing socket is already listening.
 				if (!exists && this.isOpen)
@@ -1064,7 +1076,7 @@ namespace Rebex.Net.Servers.Core
 		public void Unbind()
 		{
 			// Unlike the other overloads, this one tolerates having no bindings and does nothing.
-			BindingCollection bindings = this.bindingCollection.GetAllBindings();
+			BindingCollection bindings = this.bindingCollection.fxmza();
 			if (bindings.Count > 0)
 			{
 				Unbind(bindings);
@@ -1073,7 +1085,7 @@ namespace Rebex.Net.Servers.Core
 
 		private void Unbind(BindingCollection bindingsToRemove)
 		{
-			List<IServerSocket> hostsToRemove = new List<IServerSocket>();
+			List<gdrle> hostsToRemove = new List<gdrle>();
 			List<ServerModuleHost> moduleHostsToRemove = new List<ServerModuleHost>();
 
 			// Bindings are removed under the lock, but sockets and module hosts are disposed after
@@ -1094,7 +1106,7 @@ namespace Rebex.Net.Servers.Core
 						throw new InvalidOperationException("Unsupported endpoint.");
 
 					// get the host
-					IServerSocket host;
+					gdrle host;
 					if (!this.tcpHosts.TryGetValue(ipEndPoint, out host))
 						throw new InvalidOperationException("Binding not found.");
 
@@ -1108,11 +1120,11 @@ namespace Rebex.Net.Servers.Core
 						throw new InvalidOperationException("Module not found.");
 
 					// remove binding
-					if (!this.bindingCollection.Remove(binding))
+					if (!this.bindingCollection.jntny(binding))
 						throw new InvalidOperationException("Unable to remove binding.");
 
 					// if host does not hold any modules, mark the host for removal
-					if (!moduleHost.CanBeClosed)
+					if (!moduleHost.meosl)
 					{
 						tcpHosts.Remove(ipEndPoint);
 						hostsToRemove.Add(host);
@@ -1122,7 +1134,7 @@ namespace Rebex.Net.Servers.Core
 			}
 
 			// remove empty hosts
-			foreach (IServerSocket host in hostsToRemove)
+			foreach (gdrle host in hostsToRemove)
 			{
 				DisposeListen(host);
 			}
@@ -1130,14 +1142,16 @@ namespace Rebex.Net.Servers.Core
 			// remove module hosts that are no longer usable
 			foreach (ServerModuleHost host in moduleHostsToRemove)
 			{
-				host.Close();
-				RemoveModuleHost(host);
+				host.Dispose();
+				khbnv(host);
 			}
 		}
 
 		#endregion
 
 		#region Module hosts
+
+		internal IEnumerable<ServerModuleHost> kwujk() => GetModuleHosts();
 
 		internal IEnumerable<ServerModuleHost> GetModuleHosts()
 		{
@@ -1195,7 +1209,7 @@ namespace Rebex.Net.Servers.Core
 
 			foreach (var host in GetModuleHosts())
 			{
-				foreach (ServerSession session in host.GetSessions())
+				foreach (ServerSession session in host.fwuvo())
 				{
 					// Only send sessions that were started
 					if (session.State != SessionState.Initializing)

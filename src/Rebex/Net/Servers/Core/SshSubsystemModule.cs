@@ -83,8 +83,8 @@ namespace Rebex.Net.Servers.Core
 			{
 				server = new FileServer();
 			}
-			// This context has no host and no session.
-			pqdue context = new pqdue(server, this, null, null, user);
+			// This context has no host, and its session has no connection behind it.
+			pqdue context = new pqdue(server, this, null, new ServerSession(null), user);
 			string errorMessage;
 			aclvu subsystem = this.stctb(context, out errorMessage);
 			if (subsystem == null)

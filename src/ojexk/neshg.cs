@@ -1,0 +1,115 @@
+using System;
+using System.Text;
+using Rebex.Security.Cryptography;
+
+namespace ojexk
+{
+	/// <summary>
+	/// SSH_MSG_KEXINIT (RFC 4253 §7.1). The body is kept byte for byte as sent or received,
+	/// because the exchange hash covers it. The choosers are called on the server's message with
+	/// the client's: each returns the first name of the client's list that the server also offers.
+	/// </summary>
+	internal class neshg : asvac
+	{
+		private readonly byte[] body;
+		private readonly string[][] lists;
+		private readonly bool firstKexPacketFollows;
+
+		public neshg(vhwst reader)
+			: base(airhu.mlwxl)
+		{
+			body = reader.xgwxu();
+			vhwst parser = new vhwst(body);
+			parser.kcnja(16);
+			lists = new string[10][];
+			for (int i = 0; i < lists.Length; i++)
+				lists[i] = parser.alqsp();
+			firstKexPacketFollows = parser.qogec();
+			parser.ekvep();
+		}
+
+		public neshg(string[] keyExchange, string[] encryption, string[] mac, string[] hostKey, string[] compression)
+			: base(airhu.mlwxl)
+		{
+			lists = new string[][] { keyExchange, hostKey, encryption, encryption, mac, mac, compression, compression, new string[0], new string[0] };
+			vhwst writer = new vhwst();
+			writer.lolxh(CryptoHelper.GetRandomBytes(16));
+			foreach (string[] list in lists)
+				writer.hjbnk(list);
+			writer.tjvsw(false);
+			writer.ttkzd(0);
+			body = writer.snnmo();
+		}
+
+		protected override void eroyp(vhwst writer)
+		{
+			writer.lolxh(body);
+		}
+
+		private string Choose(int index, neshg client)
+		{
+			foreach (string name in client.lists[index])
+			{
+				if (IsMarker(name))
+					continue;
+				if (Array.IndexOf(lists[index], name) >= 0)
+					return name;
+			}
+			return null;
+		}
+
+		private static bool IsMarker(string name)
+		{
+			return name == hrhdt.quxts || name == hrhdt.ebahb || name == hrhdt.yxmvb || name == hrhdt.dinzw;
+		}
+
+		public string gsnte(neshg client) { return Choose(0, client); }
+		public string wymbr(neshg client) { return Choose(1, client); }
+		public string rjrhe(neshg client) { return Choose(2, client); }
+		public string vcyds(neshg client) { return Choose(3, client); }
+		public string xfueu(neshg client) { return Choose(4, client); }
+		public string qumgz(neshg client) { return Choose(5, client); }
+		public string kwqri(neshg client) { return Choose(6, client); }
+		public string bjmsu(neshg client) { return Choose(7, client); }
+
+		/// <summary>
+		/// The client asks for SSH_MSG_EXT_INFO (RFC 8308).
+		/// </summary>
+		public bool dqyjf(neshg client)
+		{
+			return Array.IndexOf(client.lists[0], hrhdt.quxts) >= 0;
+		}
+
+		/// <summary>
+		/// Both sides offer strict key exchange.
+		/// </summary>
+		public bool ezwfq(neshg client)
+		{
+			return Array.IndexOf(client.lists[0], hrhdt.yxmvb) >= 0 && Array.IndexOf(lists[0], hrhdt.dinzw) >= 0;
+		}
+
+		private static string First(string[] list)
+		{
+			return list.Length == 0 ? null : list[0];
+		}
+
+		public string fiwrn { get { return First(lists[0]); } }
+		public string fboom { get { return First(lists[1]); } }
+
+		public bool qexam { get { return firstKexPacketFollows; } }
+
+		public bool gsbmj()
+		{
+			return firstKexPacketFollows;
+		}
+
+		public string[] ghwve { get { return lists[0]; } }
+		public string[] plrew { get { return lists[1]; } }
+		public string[] nnupd { get { return lists[2]; } }
+		public string[] ymbwy { get { return lists[3]; } }
+		public string[] yhdhd { get { return lists[4]; } }
+		public string[] iuwoq { get { return lists[5]; } }
+		public string[] sbhhs { get { return lists[6]; } }
+		public string[] lqicx { get { return lists[7]; } }
+	}
+}
