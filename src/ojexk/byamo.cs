@@ -80,7 +80,7 @@ namespace ojexk
 		{
 			qgkrr protector = Create(previous, mac);
 			if (compressionLevel != null)
-				protector.SetCompression(compressionLevel);
+				protector.SetCompression(compressionLevel.Value);
 			return protector;
 		}
 

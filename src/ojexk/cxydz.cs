@@ -70,7 +70,7 @@ namespace ojexk
         private int lastActivityTime;
         private int lastDataTime;
         private long bytesSinceKeyExchange;
-        private bool guessedKexFollows;
+        private bool strictKeyExchange;
         private bool expectingGuessedKexPacket;
         private bool receivedNonKexPacket;
         private bool firstKexInitReceived;
@@ -178,7 +178,7 @@ namespace ojexk
         }
 
         internal abstract bool nlmmh { get; }
-        internal abstract mcdul smgaj(string remoteVersion, bool guessedKexFollows);
+        internal abstract mcdul smgaj(string remoteVersion, bool strictKeyExchange);
         internal abstract cxoye xmvog(string first, string second);
         internal abstract mnqzf qygoe();
 
@@ -861,7 +861,7 @@ namespace ojexk
                     if (this.remoteKexInit.gsbmj()/*firstKexPacketFollows*/)
                     {
                         if (this.receivedNonKexPacket) { throw new SshException(true, lelbs.khpaw, "SSH_MSG_KEX_INIT was not the first packet."); }
-                        this.guessedKexFollows = nlmmh;
+                        this.strictKeyExchange = nlmmh;
                         this.expectingGuessedKexPacket = true;
                     }
                 }
@@ -909,7 +909,7 @@ namespace ojexk
                 this.vgbgt(LogLevel.Debug, "Performing algorithm negotiation and key exchange.");
                 this.status = jcpsq.ysblz;
 
-                mcdul exchange = this.smgaj(this.remoteVersion, this.guessedKexFollows);
+                mcdul exchange = this.smgaj(this.remoteVersion, this.strictKeyExchange);
                 this.localKexInit = exchange.mpfyd();
 
                 this.spbrg(this.localKexInit, null);
@@ -933,6 +933,8 @@ namespace ojexk
                 {
                     this.sessionIdentifier = this.keyExchange.vbgso;
                 }
+                // Strict key exchange, once negotiated, holds for every later re-key.
+                this.strictKeyExchange = this.keyExchange.prnen;
                 this.keyExchange = null;
                 this.remoteKexInit = null;
                 this.localKexInit = null;

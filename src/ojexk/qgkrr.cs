@@ -74,10 +74,10 @@ namespace ojexk
 		{
 		}
 
-		internal void SetCompression(int? level)
+		internal void SetCompression(int level)
 		{
 			compressed = new MemoryStream();
-			CompressionLevel compressionLevel = level == null ? CompressionLevel.Optimal : level <= 0 ? CompressionLevel.NoCompression : level < 6 ? CompressionLevel.Fastest : level < 9 ? CompressionLevel.Optimal : CompressionLevel.SmallestSize;
+			CompressionLevel compressionLevel = level <= 0 ? CompressionLevel.NoCompression : level < 6 ? CompressionLevel.Fastest : level < 9 ? CompressionLevel.Optimal : CompressionLevel.SmallestSize;
 			compressor = new ZLibStream(compressed, compressionLevel, true);
 		}
 

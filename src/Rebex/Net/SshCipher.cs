@@ -67,7 +67,16 @@ namespace Rebex.Net
 			if (name.StartsWith("diffie-hellman-group"))
 			{
 				group = name.Substring("diffie-hellman-group".Length, name.IndexOf('-', "diffie-hellman-group".Length) - "diffie-hellman-group".Length);
-				minimumKeySize = maximumKeySize = AsymmetricKeyAlgorithm.yexcc(int.Parse(group)).P.Length * 8;
+				switch (group)
+				{
+					case "1": minimumKeySize = 1024; break;
+					case "14": minimumKeySize = 2048; break;
+					case "15": minimumKeySize = 3072; break;
+					case "16": minimumKeySize = 4096; break;
+					case "17": minimumKeySize = 6144; break;
+					case "18": minimumKeySize = 8192; break;
+				}
+				maximumKeySize = minimumKeySize;
 				return SshKeyExchangeAlgorithm.DiffieHellman;
 			}
 			return SshKeyExchangeAlgorithm.None;

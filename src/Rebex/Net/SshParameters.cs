@@ -12,6 +12,7 @@ namespace Rebex.Net
 			MinimumDiffieHellmanKeySize = 2048;
 			UseStrictKeyExchange = true;
 			Compression = true;
+			CompressionLevel = 6;
 			AuthenticationMethods = SshAuthenticationMethod.Any;
 		}
 
@@ -31,7 +32,7 @@ namespace Rebex.Net
 		public bool Compression { get; set; }
 
 		/// <summary>
-		/// The zlib level, or null for the default.
+		/// The zlib level (0 to 9) of what the server sends.
 		/// </summary>
 		public int? CompressionLevel { get; set; }
 
