@@ -85,7 +85,7 @@ namespace ojexk
 					{
 						if (exitCommand != null)
 						{
-							this.session.lfmot(exitCommand);
+							this.eniuj(this.session.lfmot(exitCommand));
 						}
 						else
 						{

@@ -468,9 +468,14 @@ namespace ojexk
 				while (length > 0)
 				{
 					// Reads at most one buffer at a time. If the stream ends early, Read returns 0
-					// and the loop never finishes.
+					// and the transfer is refused.
 					int count = (int)Math.Min(length, buffer.Length);
 					count = srici.Read(buffer, 0, count);
+					if (count == 0)
+					{
+						SendStatus(2, null, "Unexpected end of data.");
+						return false;
+					}
 					stream.yvpbe(buffer, 0, count);
 					length -= count;
 				}

@@ -1,0 +1,144 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Rebex.Net.Servers;
+using Rebex.Net.Servers.Core;
+using Renci.SshNet;
+using Renci.SshNet.Common;
+using Xunit;
+
+namespace Security.Tests
+{
+	public class SftpTests
+	{
+		[Fact]
+		public void SftpClientManagesFilesInTheUsersRoot()
+		{
+			using (TestServer server = new TestServer().Listen())
+			using (SftpClient client = new SftpClient(server.Connection()))
+			{
+				client.Connect();
+				Assert.Equal("/", client.WorkingDirectory);
+				byte[] data = RandomNumberGenerator.GetBytes(300000);
+				client.CreateDirectory("dir");
+				client.UploadFile(new MemoryStream(data), "dir/file.bin");
+				Assert.Equal(data, File.ReadAllBytes(Path.Combine(server.Root, "dir", "file.bin")));
+				Assert.Equal(new[] { "file.bin" }, client.ListDirectory("dir").Select(f => f.Name).Where(n => n != "." && n != "..").ToArray());
+				Assert.Equal(300000, client.GetAttributes("dir/file.bin").Size);
+				client.RenameFile("dir/file.bin", "moved.bin");
+				MemoryStream downloaded = new MemoryStream();
+				client.DownloadFile("moved.bin", downloaded);
+				Assert.Equal(data, downloaded.ToArray());
+				DateTime written = new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc);
+				DateTime accessed = new DateTime(2002, 2, 3, 4, 5, 6, DateTimeKind.Utc);
+				client.SetLastWriteTimeUtc("moved.bin", written);
+				client.SetLastAccessTimeUtc("moved.bin", accessed);
+				Assert.Equal(written, File.GetLastWriteTimeUtc(Path.Combine(server.Root, "moved.bin")));
+				Assert.Equal(accessed, File.GetLastAccessTimeUtc(Path.Combine(server.Root, "moved.bin")));
+				client.DeleteFile("moved.bin");
+				client.DeleteDirectory("dir");
+				Assert.Empty(Directory.GetFileSystemEntries(server.Root));
+			}
+		}
+
+		[Fact]
+		public void PathsStayInsideTheRootAndErrorsMapToStatusCodes()
+		{
+			using (TestServer server = new TestServer().Listen())
+			using (SftpClient client = new SftpClient(server.Connection()))
+			{
+				client.Connect();
+				client.ChangeDirectory("../..");
+				Assert.Equal("/", client.WorkingDirectory);
+				client.UploadFile(new MemoryStream(new byte[] { 1 }), "../../escape.txt");
+				Assert.True(File.Exists(Path.Combine(server.Root, "escape.txt")));
+				Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(server.Root), "escape.txt")));
+				Assert.Throws<SftpPathNotFoundException>(() => client.DownloadFile("missing.txt", new MemoryStream()));
+				Assert.ThrowsAny<SshException>(() => client.CreateDirectory("escape.txt"));
+				Assert.ThrowsAny<SshException>(() => client.DeleteDirectory("escape.txt"));
+			}
+		}
+
+		[Fact]
+		public void TransferEventsFireAndPathAccessAuthorizationRefusesAPath()
+		{
+			using (TestServer server = new TestServer().Listen())
+			using (SftpClient client = new SftpClient(server.Connection()))
+			{
+				string uploaded = null;
+				long downloadedBytes = -1;
+				server.FileUploaded += (sender, e) => uploaded = e.Path + " " + e.BytesTransferred + " " + e.FullPath;
+				server.FileDownloaded += (sender, e) => downloadedBytes = e.BytesTransferred;
+				server.PathAccessAuthorization += (sender, e) =>
+				{
+					if (e.Path.StartsWith("/secret"))
+						e.Deny();
+				};
+				File.WriteAllText(Path.Combine(server.Root, "secret.txt"), "x");
+				client.Connect();
+				client.UploadFile(new MemoryStream(new byte[10]), "up.bin");
+				client.DownloadFile("up.bin", new MemoryStream());
+				Assert.Equal("/up.bin 10 " + Path.Combine(server.Root, "up.bin"), uploaded);
+				Assert.Equal(10, downloadedBytes);
+				Assert.Throws<SftpPermissionDeniedException>(() => client.DownloadFile("secret.txt", new MemoryStream()));
+				Assert.Throws<SftpPermissionDeniedException>(() => client.DeleteFile("secret.txt"));
+			}
+		}
+
+		private static void Send(Stream stream, params Action<ojexk.vhwst>[] parts)
+		{
+			ojexk.vhwst body = new ojexk.vhwst();
+			foreach (Action<ojexk.vhwst> part in parts)
+				part(body);
+			ojexk.vhwst packet = new ojexk.vhwst();
+			packet.ibhyz(body.snnmo());
+			stream.Write(packet.snnmo());
+		}
+
+		private static ojexk.vhwst Receive(Stream stream)
+		{
+			byte[] length = new byte[4];
+			stream.ReadExactly(length);
+			byte[] body = new byte[length[0] << 24 | length[1] << 16 | length[2] << 8 | length[3]];
+			stream.ReadExactly(body);
+			return new ojexk.vhwst(body);
+		}
+
+		/// <summary>
+		/// The subsystem stream of SshSubsystemModule.GetSubsystem answers SFTP without SSH, here
+		/// INIT and a check-file-name request.
+		/// </summary>
+		[Fact]
+		public void GetSubsystemStreamSpeaksSftp()
+		{
+			string root = Directory.CreateTempSubdirectory().FullName;
+			File.WriteAllText(Path.Combine(root, "a.txt"), "hello");
+			using (FileServer server = new FileServer())
+			using (Stream stream = new SftpModule().GetSubsystem(server, new FileServerUser("user", "pass", root)))
+			{
+				Send(stream, w => w.oqtud(1), w => w.bqpoz(3));
+				ojexk.vhwst version = Receive(stream);
+				Assert.Equal(2, version.yfvrh());
+				Assert.Equal(3, version.nsdqm());
+				Send(stream, w => w.oqtud(200), w => w.bqpoz(7), w => w.dwsho("check-file-name"), w => w.dwsho("/a.txt"), w => w.dwsho("md5,sha256"), w => w.madey(0L), w => w.madey(0L), w => w.bqpoz(0));
+				ojexk.vhwst reply = Receive(stream);
+				Assert.Equal(201, reply.yfvrh());
+				Assert.Equal(7, reply.nsdqm());
+				Assert.Equal("md5", reply.tqwmj());
+				Assert.Equal(MD5.HashData(Encoding.ASCII.GetBytes("hello")), reply.xgwxu());
+			}
+		}
+
+		private class OtherProvider : Rebex.IO.FileSystem.FileSystemProvider
+		{
+		}
+
+		[Fact]
+		public void AnUnsupportedFileSystemProviderIsRefused()
+		{
+			Assert.Throws<InvalidOperationException>(() => new FileServerUser("user", "pass", new OtherProvider(), "/"));
+		}
+	}
+}

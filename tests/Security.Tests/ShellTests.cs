@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using Renci.SshNet;
+using Xunit;
+
+namespace Security.Tests
+{
+	public class ShellTests
+	{
+		[Fact]
+		public void ExecRunsACommandAndAnUnknownOneExitsWith127()
+		{
+			using (TestServer server = new TestServer().Listen())
+			using (SshClient client = new SshClient(server.Connection()))
+			{
+				File.WriteAllText(Path.Combine(server.Root, "listed.txt"), "x");
+				client.Connect();
+				SshCommand ls = client.RunCommand("ls");
+				Assert.Equal(0, ls.ExitStatus);
+				Assert.Contains("listed.txt", ls.Result);
+				SshCommand unknown = client.RunCommand("foo");
+				Assert.Equal(127, unknown.ExitStatus);
+				Assert.Contains("Command 'foo' not supported.", unknown.Result);
+			}
+		}
+
+		[Fact]
+		public void InteractiveShellWithATerminalGreetsPromptsAndRunsCommands()
+		{
+			using (TestServer server = new TestServer().Listen())
+			using (SshClient client = new SshClient(server.Connection()))
+			{
+				server.Settings.ShellHostName = "testhost";
+				client.Connect();
+				using (ShellStream shell = client.CreateShellStream("xterm", 80, 24, 800, 600, 1024))
+				{
+					Assert.NotNull(shell.Expect(new Regex("Welcome to .*"), TimeSpan.FromSeconds(10)));
+					Assert.NotNull(shell.Expect("user@testhost:/$ ", TimeSpan.FromSeconds(10)));
+					shell.WriteLine("mkdir work");
+					shell.WriteLine("cd work");
+					Assert.NotNull(shell.Expect("user@testhost:/work$ ", TimeSpan.FromSeconds(10)));
+					shell.WriteLine("pwd");
+					Assert.NotNull(shell.Expect("/work\r\n", TimeSpan.FromSeconds(10)));
+					shell.WriteLine("echo home=$HOME");
+					Assert.NotNull(shell.Expect("home=/\r\n", TimeSpan.FromSeconds(10)));
+					shell.WriteLine("exit");
+					Assert.NotNull(shell.Expect("Disconnecting...", TimeSpan.FromSeconds(10)));
+				}
+				Assert.True(Directory.Exists(Path.Combine(server.Root, "work")));
+			}
+		}
+
+		[Fact]
+		public void AShellCommandHandlerServesACommandOfItsOwn()
+		{
+			using (TestServer server = new TestServer().Listen())
+			using (SshClient client = new SshClient(server.Connection()))
+			{
+				server.ShellCommand += (sender, e) =>
+				{
+					if (e.Command == "greet")
+					{
+						e.WriteLine("hello {0}", string.Join(" ", e.Arguments));
+						e.ExitCode = 5;
+					}
+					if (e.Command == "warn")
+					{
+						e.Action = (arguments, console) =>
+						{
+							byte[] text = Encoding.ASCII.GetBytes("careful\n");
+							console.GetErrorStream().Write(text, 0, text.Length);
+							return 2;
+						};
+					}
+				};
+				client.Connect();
+				SshCommand greet = client.RunCommand("greet big world");
+				Assert.Equal("hello big world\n", greet.Result);
+				Assert.Equal(5, greet.ExitStatus);
+				Assert.Equal(0, client.RunCommand("pwd").ExitStatus);
+				SshCommand warn = client.RunCommand("warn");
+				Assert.Equal("careful\n", warn.Error);
+				Assert.Equal(2, warn.ExitStatus);
+			}
+		}
+	}
+}
