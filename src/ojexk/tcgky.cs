@@ -498,9 +498,9 @@ namespace ojexk
 			}
 			if (replyRequested)
 			{
-				// The reply carries the port as requested. A request for port 0 therefore gets 0
-				// back, not the port that was actually bound.
-				ntmjn reply = new ntmjn(port);
+				// The reply carries the port that was bound, which a request for port 0 needs to
+				// learn (RFC 4254 §7.1).
+				ntmjn reply = new ntmjn(((IPEndPoint)listener.HostEndPoint).Port);
 				this.connection.spbrg(reply, null);
 			}
 			return true;
@@ -662,25 +662,23 @@ namespace ojexk
 		}
 		/// <summary>
 		/// Listener callback that routes accepted sockets to the owning service, together with the
-		/// host and port the forward was requested with. Listener log messages are discarded.
+		/// host the forward was requested with and the port it listens on. Listener log messages are discarded.
 		/// </summary>
 		private class ReverseTunnelHandler : kmhas
 		{
 			private readonly xntic owner;
 			private readonly string host;
-			private readonly int port;
 			public ReverseTunnelHandler(xntic owner, string host, int port)
 			{
 				this.owner = owner;
 				this.host = host;
-				this.port = port;
 			}
 			void kmhas.afvtn(LogLevel level, string message, Exception error)
 			{
 			}
 			void kmhas.jksuj(Socket socket)
 			{
-				this.owner.OnIncomingConnection(socket, this.host, this.port);
+				this.owner.OnIncomingConnection(socket, this.host, ((IPEndPoint)socket.LocalEndPoint).Port);
 			}
 		}
 	}
