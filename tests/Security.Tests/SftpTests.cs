@@ -87,7 +87,7 @@ namespace Security.Tests
 			}
 		}
 
-		private static void Send(Stream stream, params Action<ojexk.vhwst>[] parts)
+		internal static void Send(Stream stream, params Action<ojexk.vhwst>[] parts)
 		{
 			ojexk.vhwst body = new ojexk.vhwst();
 			foreach (Action<ojexk.vhwst> part in parts)
@@ -97,7 +97,7 @@ namespace Security.Tests
 			stream.Write(packet.snnmo());
 		}
 
-		private static ojexk.vhwst Receive(Stream stream)
+		internal static ojexk.vhwst Receive(Stream stream)
 		{
 			byte[] length = new byte[4];
 			stream.ReadExactly(length);

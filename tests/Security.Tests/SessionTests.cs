@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Rebex;
+using Rebex.Net.Servers;
+using Renci.SshNet;
+using Renci.SshNet.Common;
+using Xunit;
+
+namespace Security.Tests
+{
+	public class SessionTests
+	{
+		private static bool Eventually(Func<bool> condition)
+		{
+			for (int i = 0; i < 100 && !condition(); i++)
+				Thread.Sleep(50);
+			return condition();
+		}
+
+		[Fact]
+		public void ConnectingCanRefuseAnAddressAndSeesBothEnds()
+		{
+			using (TestServer server = new TestServer().Listen())
+			{
+				EndPoint client = null;
+				EndPoint local = null;
+				server.Connecting += (sender, e) =>
+				{
+					client = e.ClientEndPoint;
+					local = e.ServerEndPoint;
+					e.Accept = !IPAddress.IsLoopback(e.ClientAddress);
+				};
+				using (SshClient ssh = new SshClient(server.Connection()))
+					Assert.ThrowsAny<Exception>(() => ssh.Connect());
+				Assert.Equal(server.Port, ((IPEndPoint)local).Port);
+				Assert.NotEqual(server.Port, ((IPEndPoint)client).Port);
+			}
+		}
+
+		[Fact]
+		public void SessionsListLiveSessionsAndDisconnectedFiresWhenTheClientLeaves()
+		{
+			using (TestServer server = new TestServer().Listen())
+			{
+				string disconnected = null;
+				server.Disconnected += (sender, e) => disconnected = e.Session.UserName;
+				using (SshClient client = new SshClient(server.Connection()))
+				{
+					client.Connect();
+					ServerSession session = server.Sessions.Single();
+					Assert.Equal("user", session.UserName);
+					Assert.True(IPAddress.IsLoopback(session.ClientAddress));
+					Assert.Contains("curve25519-sha256", session.Cipher.ToString());
+				}
+				Assert.True(Eventually(() => disconnected == "user"));
+				Assert.Empty(server.Sessions);
+			}
+		}
+
+		/// <summary>
+		/// A write to a file opened for reading fails inside the SFTP session, which goes on.
+		/// </summary>
+		[Fact]
+		public void ErrorOccurredReportsAnErrorInsideASession()
+		{
+			using (TestServer server = new TestServer())
+			{
+				Exception error = null;
+				server.ErrorOccurred += (sender, e) => error = e.Error;
+				File.WriteAllText(Path.Combine(server.Root, "a.txt"), "text");
+				using (Stream stream = new Rebex.Net.Servers.Core.SftpModule().GetSubsystem(server, server.Users["user"]))
+				{
+					SftpTests.Send(stream, w => w.oqtud(1), w => w.bqpoz(3));
+					SftpTests.Receive(stream);
+					SftpTests.Send(stream, w => w.oqtud(3), w => w.bqpoz(1), w => w.dwsho("/a.txt"), w => w.bqpoz(1), w => w.bqpoz(0));
+					ojexk.vhwst handle = SftpTests.Receive(stream);
+					Assert.Equal(102, handle.yfvrh());
+					handle.nsdqm();
+					byte[] id = handle.gfvoq();
+					SftpTests.Send(stream, w => w.oqtud(6), w => w.bqpoz(2), w => w.ibhyz(id), w => w.madey(0L), w => w.ibhyz(new byte[] { 1 }));
+					ojexk.vhwst status = SftpTests.Receive(stream);
+					Assert.Equal(101, status.yfvrh());
+					Assert.Equal(2, status.nsdqm());
+					Assert.Equal(4, status.nsdqm());
+				}
+				Assert.IsType<NotSupportedException>(error);
+			}
+		}
+
+		private class Collector : ILogWriter
+		{
+			public readonly List<string> Entries = new List<string>();
+
+			public LogLevel Level { get; set; }
+
+			public void Write(LogLevel level, Type objectType, int objectId, string area, string message)
+			{
+				lock (Entries)
+					Entries.Add(area + ": " + message);
+			}
+
+			public void Write(LogLevel level, Type objectType, int objectId, string area, string message, byte[] buffer, int offset, int length)
+			{
+				Write(level, objectType, objectId, area, message);
+			}
+		}
+
+		[Fact]
+		public void LogWriterReceivesTheServersAndTheSessionsEntries()
+		{
+			using (TestServer server = new TestServer().Listen())
+			using (SshClient client = new SshClient(server.Connection()))
+			{
+				Collector log = new Collector { Level = LogLevel.Debug };
+				server.LogWriter = log;
+				client.Connect();
+				client.RunCommand("pwd");
+				lock (log.Entries)
+				{
+					Assert.Contains(log.Entries, e => e.StartsWith("Server: Accepted connection from 127.0.0.1"));
+					Assert.Contains(log.Entries, e => e.StartsWith("SSH: Session ") && e.Contains("Key exchange finished."));
+					Assert.Contains(log.Entries, e => e.Contains("Authentication for 'user' succeeded."));
+				}
+			}
+		}
+
+		[Fact]
+		public void UsersGetTheirInitialPathShellTypeAndShellSettings()
+		{
+			using (TestServer server = new TestServer().Listen())
+			{
+				Directory.CreateDirectory(Path.Combine(server.Root, "home"));
+				server.Users.Add(new FileServerUser("limited", "pw", server.Root, ShellType.FileSystem));
+				server.Users.Add("plain", "pw", server.Root, "home");
+				server.Settings.ShellPrompt = "[{USERNAME} {CURRENTPATH}] ";
+				using (SshClient limited = new SshClient(server.Connection("pw", "limited")))
+				using (SftpClient sftp = new SftpClient(server.Connection("pw", "plain")))
+				{
+					limited.Connect();
+					Assert.Equal(127, limited.RunCommand("ls").ExitStatus);
+					sftp.Connect();
+					Assert.Equal("/home", sftp.WorkingDirectory);
+				}
+				server.Settings.ShellWelcomeMessage = "Hi there.";
+				using (SshClient plain = new SshClient(server.Connection("pw", "plain")))
+				{
+					plain.Connect();
+					using (ShellStream shell = plain.CreateShellStream("xterm", 80, 24, 800, 600, 1024))
+					{
+						Assert.NotNull(shell.Expect("Hi there.", TimeSpan.FromSeconds(10)));
+						Assert.NotNull(shell.Expect("[plain /home] ", TimeSpan.FromSeconds(10)));
+					}
+				}
+			}
+		}
+	}
+}
