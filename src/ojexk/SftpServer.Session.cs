@@ -396,13 +396,13 @@ namespace ojexk
 			DateTime? lastAccessTime = null;
 			DateTime? lastWriteTime = null;
 			long? fileSize = null;
-			// Before version 4 the one time flag carries two values, which fill creation and
+			// Before version 4 the one time flag carries two values, which fill last-access and
 			// last-write time.
 			if (attributes.ogjjn < 4)
 			{
 				if ((flags & snorr.jiiyj) != 0)
 				{
-					creationTime = new DateTime?(attributes.qcevy);
+					lastAccessTime = new DateTime?(attributes.qcevy);
 					lastWriteTime = new DateTime?(attributes.nchxh);
 				}
 			}
@@ -410,11 +410,11 @@ namespace ojexk
 			{
 				if ((flags & snorr.jiiyj) != 0)
 				{
-					creationTime = new DateTime?(attributes.qcevy);
+					lastAccessTime = new DateTime?(attributes.qcevy);
 				}
 				if ((flags & snorr.berhb) != 0)
 				{
-					lastAccessTime = new DateTime?(attributes.yhnxu);
+					creationTime = new DateTime?(attributes.yhnxu);
 				}
 				if ((flags & snorr.mhiud) != 0)
 				{
@@ -425,7 +425,7 @@ namespace ojexk
 			{
 				fileSize = new long?(attributes.vntwm);
 			}
-			return new gmree(null, null, null, fileSize, lastAccessTime, lastWriteTime, creationTime);
+			return new gmree(null, null, null, fileSize, creationTime, lastWriteTime, lastAccessTime);
 		}
 
 		/// <summary>

@@ -108,7 +108,7 @@ namespace Security.Tests
 
 		/// <summary>
 		/// The subsystem stream of SshSubsystemModule.GetSubsystem answers SFTP without SSH, here
-		/// INIT and a check-file-name request.
+		/// INIT (capped at SftpMaxVersion) and a check-file-name request.
 		/// </summary>
 		[Fact]
 		public void GetSubsystemStreamSpeaksSftp()
@@ -118,10 +118,11 @@ namespace Security.Tests
 			using (FileServer server = new FileServer())
 			using (Stream stream = new SftpModule().GetSubsystem(server, new FileServerUser("user", "pass", root)))
 			{
-				Send(stream, w => w.oqtud(1), w => w.bqpoz(3));
+				server.Settings.SftpMaxVersion = 4;
+				Send(stream, w => w.oqtud(1), w => w.bqpoz(6));
 				ojexk.vhwst version = Receive(stream);
 				Assert.Equal(2, version.yfvrh());
-				Assert.Equal(3, version.nsdqm());
+				Assert.Equal(4, version.nsdqm());
 				Send(stream, w => w.oqtud(200), w => w.bqpoz(7), w => w.dwsho("check-file-name"), w => w.dwsho("/a.txt"), w => w.dwsho("md5,sha256"), w => w.madey(0L), w => w.madey(0L), w => w.bqpoz(0));
 				ojexk.vhwst reply = Receive(stream);
 				Assert.Equal(201, reply.yfvrh());

@@ -69,18 +69,18 @@ namespace Rebex.Net.Servers
 					break;
 
 				case SshHostKeyAlgorithm.ECDsaNistP256:
-					// Each NIST curve case passes the same OID string to the support check.
+					// Each NIST curve case passes its own curve OID to the support check.
 					if (!AsymmetricKeyAlgorithm.IsSupported(AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7", 0))
 						throw new NotSupportedException("NIST P-256 ECDSA keys are not supported on this platform.");
 					goto case SshHostKeyAlgorithm.RSA;
 
 				case SshHostKeyAlgorithm.ECDsaNistP384:
-					if (!AsymmetricKeyAlgorithm.IsSupported(AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7", 0))
+					if (!AsymmetricKeyAlgorithm.IsSupported(AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.34", 0))
 						throw new NotSupportedException("NIST P-384 ECDSA keys are not supported on this platform.");
 					goto case SshHostKeyAlgorithm.RSA;
 
 				case SshHostKeyAlgorithm.ECDsaNistP521:
-					if (!AsymmetricKeyAlgorithm.IsSupported(AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7", 0))
+					if (!AsymmetricKeyAlgorithm.IsSupported(AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.35", 0))
 						throw new NotSupportedException("NIST P-521 ECDSA keys are not supported on this platform.");
 					goto case SshHostKeyAlgorithm.RSA;
 
