@@ -53,8 +53,8 @@ namespace Security.Tests
 				using (SshClient client = new SshClient(server.Connection()))
 				{
 					client.Connect();
+					Assert.True(Eventually(() => server.Sessions.Single().UserName == "user"));
 					ServerSession session = server.Sessions.Single();
-					Assert.Equal("user", session.UserName);
 					Assert.True(IPAddress.IsLoopback(session.ClientAddress));
 					Assert.Contains("curve25519-sha256", session.Cipher.ToString());
 				}
@@ -155,6 +155,7 @@ namespace Security.Tests
 					{
 						Assert.NotNull(shell.Expect("Hi there.", TimeSpan.FromSeconds(10)));
 						Assert.NotNull(shell.Expect("[plain /home] ", TimeSpan.FromSeconds(10)));
+						ShellTests.Exit(shell);
 					}
 				}
 			}

@@ -116,9 +116,9 @@ namespace Security.Tests
 			string root = Directory.CreateTempSubdirectory().FullName;
 			File.WriteAllText(Path.Combine(root, "a.txt"), "hello");
 			using (FileServer server = new FileServer())
-			using (Stream stream = new SftpModule().GetSubsystem(server, new FileServerUser("user", "pass", root)))
 			{
 				server.Settings.SftpMaxVersion = 4;
+				Stream stream = new SftpModule().GetSubsystem(server, new FileServerUser("user", "pass", root));
 				Send(stream, w => w.oqtud(1), w => w.bqpoz(6));
 				ojexk.vhwst version = Receive(stream);
 				Assert.Equal(2, version.yfvrh());

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Renci.SshNet;
 using Xunit;
 
@@ -9,6 +10,19 @@ namespace Security.Tests
 {
 	public class ShellTests
 	{
+		/// <summary>
+		/// Ends the shell and waits until the server has closed the channel, since SSH.NET can
+		/// deadlock when a ShellStream is disposed while the server closes it.
+		/// </summary>
+		internal static void Exit(ShellStream shell)
+		{
+			ManualResetEventSlim closed = new ManualResetEventSlim();
+			shell.Closed += (sender, e) => closed.Set();
+			shell.WriteLine("exit");
+			Assert.NotNull(shell.Expect("Disconnecting...", TimeSpan.FromSeconds(10)));
+			Assert.True(closed.Wait(TimeSpan.FromSeconds(10)));
+		}
+
 		[Fact]
 		public void ExecRunsACommandAndAnUnknownOneExitsWith127()
 		{
@@ -45,8 +59,7 @@ namespace Security.Tests
 					Assert.NotNull(shell.Expect("/work\r\n", TimeSpan.FromSeconds(10)));
 					shell.WriteLine("echo home=$HOME");
 					Assert.NotNull(shell.Expect("home=/\r\n", TimeSpan.FromSeconds(10)));
-					shell.WriteLine("exit");
-					Assert.NotNull(shell.Expect("Disconnecting...", TimeSpan.FromSeconds(10)));
+					Exit(shell);
 				}
 				Assert.True(Directory.Exists(Path.Combine(server.Root, "work")));
 			}
