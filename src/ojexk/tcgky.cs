@@ -462,7 +462,7 @@ namespace ojexk
 			}
 			// The handler keeps the host exactly as requested, not the mapped address, so
 			// forwarded-tcpip opens report what the client asked for.
-			xntic.ReverseTunnelHandler innerEventHandler = new xntic.ReverseTunnelHandler(this, host, port);
+			xntic.ReverseTunnelHandler innerEventHandler = new xntic.ReverseTunnelHandler(this, host);
 			if (host == "")
 			{
 				host = "0.0.0.0";
@@ -668,7 +668,7 @@ namespace ojexk
 		{
 			private readonly xntic owner;
 			private readonly string host;
-			public ReverseTunnelHandler(xntic owner, string host, int port)
+			public ReverseTunnelHandler(xntic owner, string host)
 			{
 				this.owner = owner;
 				this.host = host;

@@ -154,7 +154,7 @@ namespace Rebex.Net
 						return signer.VerifySignature(signature);
 					default:
 						vhwst numbers = new vhwst(signature);
-						int size = (ecdsa.Q.X.Length);
+						int size = ecdsa.Q.X.Length;
 						byte[] fixedField = new byte[2 * size];
 						byte[] r = Unsigned(numbers.gfvoq());
 						byte[] s = Unsigned(numbers.gfvoq());
