@@ -304,7 +304,15 @@ namespace ojexk
 		public void sxvir(string path) { inner.sxvir(ToInner(path)); }
 		public void rpsqu(string path) { inner.rpsqu(ToInner(path)); }
 		public void ubynl(string path) { inner.ubynl(ToInner(path)); }
-		public gmree eqawq(string path) { return inner.eqawq(ToInner(path)); }
+		public gmree eqawq(string path)
+		{
+			gmree item = inner.eqawq(ToInner(path));
+			if (item == null || rules.fogyx("/", path) != "/")
+				return item;
+			// The virtual root has no name of its own: it is named "/", as a disk's root is.
+			return new gmree(item.mgebt, item.gbpgu, "/", item.rcxeg, item.ygzwc, item.ottkf, item.efdks);
+		}
+
 		public void lgoak(string path, gmree info) { inner.lgoak(ToInner(path), info); }
 		public void ddldj(string sourcePath, string targetPath) { inner.ddldj(ToInner(sourcePath), ToInner(targetPath)); }
 		public void nound(string sourcePath, string targetPath) { inner.nound(ToInner(sourcePath), ToInner(targetPath)); }

@@ -57,6 +57,12 @@ namespace Security.Tests
 					Assert.NotNull(shell.Expect("user@testhost:/work$ ", TimeSpan.FromSeconds(10)));
 					shell.WriteLine("pwd");
 					Assert.NotNull(shell.Expect("/work\r\n", TimeSpan.FromSeconds(10)));
+					shell.WriteLine("cd ..");
+					Assert.NotNull(shell.Expect("user@testhost:/$ ", TimeSpan.FromSeconds(10)));
+					shell.WriteLine("cd work");
+					shell.WriteLine("cd /");
+					shell.WriteLine("pwd");
+					Assert.NotNull(shell.Expect("\n/\r\n", TimeSpan.FromSeconds(10)));
 					shell.WriteLine("echo home=$HOME");
 					Assert.NotNull(shell.Expect("home=/\r\n", TimeSpan.FromSeconds(10)));
 					Exit(shell);
