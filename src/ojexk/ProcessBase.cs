@@ -24,6 +24,8 @@ namespace ojexk {
 
   private readonly Encoding encoding;
 
+  private readonly Decoder decoder;
+
   private readonly mmslx context;
 
   private readonly dmyhc server;
@@ -153,6 +155,7 @@ namespace ojexk {
    session = context.ftozj;
    server = context.sjqnr;
    encoding = context.sjqnr.oryxd();
+   decoder = encoding.GetDecoder();
    finished = new ManualResetEvent(false);
   }
 
@@ -318,7 +321,7 @@ namespace ojexk {
      return null;
     }
     bytes[0] = (Byte) value;
-   } while (encoding.GetChars(bytes, 0, 1, chars, 0) == 0);
+   } while (decoder.GetChars(bytes, 0, 1, chars, 0) == 0);
    return chars[0];
   }
 
@@ -331,12 +334,14 @@ namespace ojexk {
    while (true) {
     Char? next = xuojs();
     if (!next.HasValue) {
-     // At end of stream, any partial line is returned. Only a null result signals that input has
-     // ended.
+     // At end of stream, any partial line is returned once. Only a null result signals that
+     // input has ended.
      if (line.Length == 0) {
       return null;
      }
-     return line.ToString();
+     result = line.ToString();
+     line.Length = 0;
+     return result;
     }
     Char ch = next.Value;
     if (terminal == null) {

@@ -53,8 +53,8 @@ namespace ojexk
 			}
 			string client;
 			session.qhfge.TryGetValue("SSH_CLIENT", out client);
-			// This client wraps each command in begin and end markers, so they are stripped before
-			// execution.
+			// This client wraps each command in begin and end markers, which are stripped in the log
+			// only: the client reads their output, the end marker's with the exit status.
 			if (client != null && client.StartsWith("WinSCP"))
 			{
 				this.isWinScp = true;
@@ -196,34 +196,27 @@ namespace ojexk
 			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
 			int position = 0;
 			result = 0;
-			// Parsing works on the original str and not on the stripped text, so the stripped text
-			// is used only in the log.
-			while (position < str.Length)
+			while (position < text.Length)
 			{
-				while (position < str.Length && str[position] == ' ')
+				while (position < text.Length && text[position] == ' ')
 				{
 					position++;
 				}
-				// The name ends at the first space anywhere after position. A ';' is used only
-				// when no space follows, so in "pwd;ls x" the name is "pwd;ls".
-				int end = str.IndexOf(' ', position);
+				// The name ends at the first space or ';' after position.
+				int end = text.IndexOfAny(new[] { ' ', ';' }, position);
 				if (end < 0)
 				{
-					end = str.IndexOf(';', position);
+					end = text.Length;
 				}
-				if (end < 0)
-				{
-					end = str.Length;
-				}
-				string commandName = str.Substring(position, end - position);
+				string commandName = text.Substring(position, end - position);
 				bool quoted = false;
 				stringBuilder.Length = 0;
-				// Skips the separator character. If end is str.Length, position goes past the end
-				// and the argument loop does not run.
-				position = end + 1;
-				while (position < str.Length)
+				// Skips a space after the name; a ';' is left for the argument loop, which ends the
+				// command there. If end is text.Length, the argument loop does not run.
+				position = end < text.Length && text[end] == ' ' ? end + 1 : end;
+				while (position < text.Length)
 				{
-					char c = str[position];
+					char c = text[position];
 					position++;
 					bool endOfCommand = false;
 					switch (c)

@@ -646,6 +646,7 @@ namespace ojexk
 		private void ProcessCheckFileName(vhwst packet, int requestId)
 		{
 			string path = ReadPath(packet);
+			path = GetFullPath(path);
 			fflvo file = fileSystem.obvik(path, nupfh.qqekb, szjgn.defxb);
 			try
 			{
@@ -888,6 +889,7 @@ namespace ojexk
 			}
 			if (endOfFile && total == 0)
 			{
+				response.Dispose();
 				SendStatus(requestId, czzag.eownu, "End of file.");
 				return;
 			}
@@ -1016,7 +1018,7 @@ namespace ojexk
 							SendStatus(requestId, czzag.hielu, "Unsupported rename flag.");
 							return;
 						}
-						if ((flags & 1u) != 0 && fileSystem.eqawq(newPath) != null)
+						if ((flags & 1u) == 0 && fileSystem.eqawq(newPath) != null)
 						{
 							SendStatus(requestId, czzag.vxvdc, "Already exists.");
 							return;

@@ -596,7 +596,8 @@ namespace ojexk
 						if (itemPattern == null)
 							itemPattern = "*";
 
-						if (recursive)
+						// A pattern's matches are listed even without recursion.
+						if (recursive || contentsOnly)
 						{
 							jvkxd list = fileSystem.uwjub(path, itemPattern);
 							try
@@ -608,8 +609,8 @@ namespace ojexk
 										break;
 
 									// Items with flag pfvyt or reparse points are not descended
-									// into.
-									if ((item.gbpgu & (mesmu.pfvyt | mesmu.wqvoy)) == 0 && !SendItem(item, pathHelper.fogyx(path, item.jifgb), null, contentsOnly: false))
+									// into, nor folders matched without recursion.
+									if ((item.gbpgu & (mesmu.pfvyt | mesmu.wqvoy)) == 0 && (recursive || item.mgebt == Rebex.IO.ItemType.File) && !SendItem(item, pathHelper.fogyx(path, item.jifgb), null, contentsOnly: false))
 										return false;
 								}
 							}

@@ -124,12 +124,14 @@ fileName=name;
 longName=name;
 }
 /// <summary>
-/// Reads the long name whatever the version, unlike Write, which emits it only below version 4.
+/// Reads the long name only below version 4, as Write emits it.
 /// </summary>
 public onirh(vhwst reader,int version) {
 this.version=version;
 fileName=reader.txwcd();
+if(version<4) {
 longName=reader.txwcd();
+}
 attributes=new gyuxc(reader,version);
 }
 }
@@ -512,6 +514,10 @@ break;
 // Sleeping briefly when nothing was accepted avoids a busy spin while the window is full.
 Thread.Sleep(1);
 }
+}
+// A give-up in the inner loop stops the sender too.
+if(closed) {
+break;
 }
 }
 // Only the last sender to finish closes the channel and reports the exit code. The counter and

@@ -195,9 +195,8 @@ namespace ojexk
 		public void evfjy()
 		{
 			this.WriteAscii("\u001B[2J\u001B[H");
-			// This resets the column to 0, while the constructor and CR/FF use 1, so the next line
-			// is 1-based again only after a line break or CR.
-			this.column = 0;
+			// The cursor is now home, at column 1 as after CR/FF.
+			this.column = 1;
 			this.row = 0;
 		}
 

@@ -435,9 +435,8 @@ namespace ojexk
 				if (recursive || skippedDirectory == null)
 					return true;
 
-				// Listed entries are named relative to the listed directory, so "../name" is
-				// joined relative to the pattern's directory.
-				path = pathHelper.fogyx(path, "../" + skippedDirectory.jifgb);
+				// Listed entries are named relative to the listed directory.
+				path = pathHelper.fogyx(path, skippedDirectory.jifgb);
 				info = skippedDirectory;
 			}
 
@@ -446,6 +445,10 @@ namespace ojexk
 
 			if (info == null)
 			{
+				// With force, a missing item is ignored.
+				if (force)
+					return true;
+
 				errorMessage = "cannot remove `" + path + "': No such file or directory";
 				return false;
 			}

@@ -35,6 +35,9 @@ namespace Security.Tests
 				string copy = Directory.CreateTempSubdirectory().FullName;
 				client.Download("/tree", new DirectoryInfo(copy));
 				Assert.Equal("leaf", File.ReadAllText(Path.Combine(copy, "sub", "leaf.txt")));
+				MemoryStream matched = new MemoryStream();
+				client.Download("/tree/sub/*.txt", matched);
+				Assert.Equal("leaf", System.Text.Encoding.ASCII.GetString(matched.ToArray()));
 			}
 		}
 

@@ -108,22 +108,23 @@ namespace Security.Tests
 
 		/// <summary>
 		/// The subsystem stream of SshSubsystemModule.GetSubsystem answers SFTP without SSH, here
-		/// INIT (capped at SftpMaxVersion) and a check-file-name request.
+		/// INIT (capped at SftpMaxVersion) and a check-file-name request relative to the home folder.
 		/// </summary>
 		[Fact]
 		public void GetSubsystemStreamSpeaksSftp()
 		{
 			string root = Directory.CreateTempSubdirectory().FullName;
-			File.WriteAllText(Path.Combine(root, "a.txt"), "hello");
+			Directory.CreateDirectory(Path.Combine(root, "home"));
+			File.WriteAllText(Path.Combine(root, "home", "a.txt"), "hello");
 			using (FileServer server = new FileServer())
 			{
 				server.Settings.SftpMaxVersion = 4;
-				Stream stream = new SftpModule().GetSubsystem(server, new FileServerUser("user", "pass", root));
+				Stream stream = new SftpModule().GetSubsystem(server, new FileServerUser("user", "pass", root, "home"));
 				Send(stream, w => w.oqtud(1), w => w.bqpoz(6));
 				ojexk.vhwst version = Receive(stream);
 				Assert.Equal(2, version.yfvrh());
 				Assert.Equal(4, version.nsdqm());
-				Send(stream, w => w.oqtud(200), w => w.bqpoz(7), w => w.dwsho("check-file-name"), w => w.dwsho("/a.txt"), w => w.dwsho("md5,sha256"), w => w.madey(0L), w => w.madey(0L), w => w.bqpoz(0));
+				Send(stream, w => w.oqtud(200), w => w.bqpoz(7), w => w.dwsho("check-file-name"), w => w.dwsho("a.txt"), w => w.dwsho("md5,sha256"), w => w.madey(0L), w => w.madey(0L), w => w.bqpoz(0));
 				ojexk.vhwst reply = Receive(stream);
 				Assert.Equal(201, reply.yfvrh());
 				Assert.Equal(7, reply.nsdqm());

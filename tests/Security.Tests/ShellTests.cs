@@ -37,6 +37,11 @@ namespace Security.Tests
 				SshCommand unknown = client.RunCommand("foo");
 				Assert.Equal(127, unknown.ExitStatus);
 				Assert.Contains("Command 'foo' not supported.", unknown.Result);
+				SshCommand two = client.RunCommand("pwd;echo x; echo y");
+				Assert.Equal("/\nx\ny\n", two.Result);
+				Assert.Equal(0, two.ExitStatus);
+				Assert.Equal(0, client.RunCommand("rm -f missing.txt").ExitStatus);
+				Assert.Equal(1, client.RunCommand("rm missing.txt").ExitStatus);
 			}
 		}
 
@@ -47,6 +52,16 @@ namespace Security.Tests
 			using (SshClient client = new SshClient(server.Connection()))
 			{
 				server.Settings.ShellHostName = "testhost";
+				server.ShellCommand += (sender, e) =>
+				{
+					if (e.Command == "wide")
+						e.Action = (arguments, console) =>
+						{
+							console.Clear();
+							console.Write(new string('x', 80));
+							return 0;
+						};
+				};
 				client.Connect();
 				using (ShellStream shell = client.CreateShellStream("xterm", 80, 24, 800, 600, 1024))
 				{
@@ -65,6 +80,9 @@ namespace Security.Tests
 					Assert.NotNull(shell.Expect("\n/\r\n", TimeSpan.FromSeconds(10)));
 					shell.WriteLine("echo home=$HOME");
 					Assert.NotNull(shell.Expect("home=/\r\n", TimeSpan.FromSeconds(10)));
+					// After a clear the cursor is at column 1, so 80 characters fill an 80-column line.
+					shell.WriteLine("wide");
+					Assert.NotNull(shell.Expect("\u001B[H" + new string('x', 80) + "\r\n", TimeSpan.FromSeconds(10)));
 					Exit(shell);
 				}
 				Assert.True(Directory.Exists(Path.Combine(server.Root, "work")));
@@ -84,6 +102,16 @@ namespace Security.Tests
 						e.WriteLine("hello {0}", string.Join(" ", e.Arguments));
 						e.ExitCode = 5;
 					}
+					if (e.Command == "lines")
+					{
+						e.Action = (arguments, console) =>
+						{
+							string line;
+							while ((line = console.ReadLine()) != null)
+								console.Write(line + "|");
+							return 0;
+						};
+					}
 					if (e.Command == "warn")
 					{
 						e.Action = (arguments, console) =>
@@ -102,6 +130,15 @@ namespace Security.Tests
 				SshCommand warn = client.RunCommand("warn");
 				Assert.Equal("careful\n", warn.Error);
 				Assert.Equal(2, warn.ExitStatus);
+				// Multibyte characters decode whole, and a last line without a newline is read once.
+				using (SshCommand lines = client.CreateCommand("lines"))
+				{
+					System.Threading.Tasks.Task run = lines.ExecuteAsync();
+					using (Stream input = lines.CreateInputStream())
+						input.Write(Encoding.UTF8.GetBytes("h\u00e9llo\ntwo"));
+					Assert.True(run.Wait(TimeSpan.FromSeconds(10)));
+					Assert.Equal("h\u00e9llo|two|", lines.Result);
+				}
 			}
 		}
 	}
