@@ -325,6 +325,7 @@ namespace ojexk
                         case qlpbs.vhhbm:
                             if (this.pauseDuringRenegotiation && this.keyExchange != null && packetType >= airhu.gqcpi) { continue; }
                             break;
+                        case qlpbs.xruda:
                         case qlpbs.gfxfl:
                             if (packetType >= airhu.gqcpi) { throw new SshException(false, lelbs.rzfur, "Cannot send high-level protocol packet over unsecure channel."); }
                             break;
@@ -617,9 +618,9 @@ namespace ojexk
             }
             try
             {
-                this.SendLocalVersion();
-
                 this.state = qlpbs.xruda;
+
+                this.SendLocalVersion();
 
                 this.timer.Change(cxydz.TimerPeriod, cxydz.TimerPeriod);
 
@@ -1052,7 +1053,7 @@ namespace ojexk
 
                     if (idleSeconds >= idleTimeout)
                     {
-                        this.gmejx(LogLevel.Info, "Closing session because of inactivity after {0} seconds.", inactiveSeconds);
+                        this.gmejx(LogLevel.Info, "Closing session because of inactivity after {0} seconds.", idleSeconds);
                         this.Disconnect("Closing session because of inactivity.", lelbs.rzfur);
                         return;
                     }

@@ -213,7 +213,7 @@ namespace ojexk
                     session.spbrg(message, null);
                 }
                 sent += chunk;
-                bytesSent += chunk;
+                System.Threading.Interlocked.Add(ref bytesSent, chunk);
                 offset += chunk;
                 count -= chunk;
             }

@@ -57,7 +57,8 @@ namespace ojexk
 		{
 			get
 			{
-				return this.ended;
+				// Complete once data has been delivered, even before the end method is called.
+				return this.ended || this.completedEvent.WaitOne(0);
 			}
 		}
 
@@ -100,6 +101,8 @@ namespace ojexk
 				{
 					return 0;
 				}
+				// The read is claimed under the lock, so a concurrent delivery finds it taken.
+				this.waitingForData = false;
 			}
 			// Copies at most the space left. Example: a 100-byte read and a 250-byte delivery copy
 			// 100 and return 100, so the sender still holds 150.
@@ -108,7 +111,6 @@ namespace ojexk
 			this.offset += num;
 			this.remaining -= num;
 			this.bytesRead += num;
-			this.waitingForData = false;
 			this.completedEvent.Set();
 			// The callback runs on the delivering thread.
 			if (this.callback != null)

@@ -240,6 +240,8 @@ namespace ojexk
                         }
                         ObjectIdentifier mechanism;
                         gssapi = authenticator.abhzb(request.zsscp, out mechanism);
+                        // A new exchange starts incomplete, whatever an earlier one reached.
+                        gssapiComplete = false;
                         if (gssapi == null)
                         {
                             ReportFailedAttempt();
@@ -477,6 +479,8 @@ namespace ojexk
                     remainingMethods.Remove(hllar);
                     if (result.lpzka)
                     {
+                        // The finished exchange is closed, so later tokens are not routed to it.
+                        keyboardInteractive = null;
                         session.gmejx(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
                         session.spbrg(new fgvto(true, result.klosv), null);
                     }

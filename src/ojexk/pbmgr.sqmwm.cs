@@ -90,13 +90,18 @@ namespace ojexk
 				TunnelRequestedEventArgs ea = new TunnelRequestedEventArgs(user, sess, hostName, port, TunnelRequestType.OutgoingTunnel);
 				bool handled = fs.hmvhc(sess, ea);
 
-				// When the server is not a FileServer, no event is raised and the tunnel opens
-				// without approval.
 				if (!ea.Accept || !handled)
 				{
 					server.wdaxw(LogLevel.Debug, moduleType, channelRequestHandlerPort, st, "Rejected tunneling request to '{0}:{1}'.", hostName, port);
 					return false;
 				}
+			}
+			else
+			{
+				// When the server is not a FileServer, no event is raised and the tunnel is
+				// rejected, as on the other tunnel paths.
+				server.wdaxw(LogLevel.Debug, moduleType, channelRequestHandlerPort, st, "Rejected tunneling request to '{0}:{1}'.", hostName, port);
+				return false;
 			}
 
 			try
@@ -201,6 +206,7 @@ namespace ojexk
 					catch (Exception ex)
 					{
 						server.wdaxw(LogLevel.Info, moduleType, port, "Tunnel", "Unable to connect to '{0}:{1}': {2}", hostName, destinationPort, ex);
+						sock.Close();
 						// pass null to callback to send "channel open" error
 						channelRequestHandler(null);
 						return;

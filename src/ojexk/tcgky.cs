@@ -109,9 +109,9 @@ namespace ojexk
 					throw new SshException(true, lelbs.khpaw, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
 				}
 				this.channels.Remove(channelId);
-				// The entry may still be the null placeholder when a failed setup calls this, in
-				// which case reading yydnm throws inside the lock.
-				this.session.gmejx(LogLevel.Debug, "Shutting down channel {0}.", new object[] { channel.yydnm });
+				// The entry may still be the null placeholder when a failed setup calls this, so
+				// the id is logged from the argument.
+				this.session.gmejx(LogLevel.Debug, "Shutting down channel {0}.", new object[] { channelId });
 			}
 			finally
 			{
@@ -353,8 +353,8 @@ namespace ojexk
 						this.OpenForwardedChannel(pending.Item1, confirmation, pending.Item2, pending.Item3);
 						return;
 					}
-				// The client refused a forwarded channel. The pending entry is dropped, but its
-				// socket is not closed here.
+				// The client refused a forwarded channel. The pending entry is dropped, its socket
+				// closed and its reserved id released.
 				case airhu.fsnym:
 					{
 						kaeuz failure = new kaeuz(packet);
@@ -378,6 +378,8 @@ namespace ojexk
 							throw new SshException(true, lelbs.khpaw, "Unexpected SSH_MSG_CHANNEL_OPEN_FAILURE packet received.");
 						}
 						this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} rejected by the client: {2}", new object[] { pending2.Item2.RemoteEndPoint, pending2.Item2.LocalEndPoint, failure.xytwk() });
+						pending2.Item2.Close();
+						this.enmtf(channelId2);
 						return;
 					}
 				case airhu.kyvvp:
@@ -556,9 +558,8 @@ namespace ojexk
 				// buffer size.
 				uint windowSize = this.connection.qmzgj ? 1u : 0u;
 				uwmwk open = new uwmwk("forwarded-tcpip", channelId, windowSize, host, port, iPEndPoint);
-				// The open goes out before the pending entry is added, so a very fast confirmation
-				// can arrive before the entry exists and will then be treated as unexpected.
-				this.connection.spbrg(open, null);
+				// The pending entry is added before the open goes out, so even a very fast
+				// confirmation finds it.
 				IDictionary<int, Tuple<uwmwk, Socket, int>> dictionary = this.pendingForwards;
 				Monitor.Enter(dictionary);
 				try
@@ -569,27 +570,36 @@ namespace ojexk
 				{
 					Monitor.Exit(dictionary);
 				}
+				this.connection.spbrg(open, null);
 				success = true;
 			}
 			finally
 			{
-				// If sending fails, the reserved id is released so that it does not stay as a null
-				// placeholder.
+				// If sending fails, the pending entry and the reserved id are released so that the
+				// id does not stay as a null placeholder.
 				if (!success)
 				{
+					lock (this.pendingForwards)
+					{
+						this.pendingForwards.Remove(channelId);
+					}
 					this.enmtf(channelId);
 				}
 			}
 		}
 		/// <summary>
-		/// If the provider returns no stream, the channel stays confirmed on the client side but is
-		/// never added to the table here.
+		/// If the provider returns no stream, the channel the client has confirmed is closed again,
+		/// and the socket with it.
 		/// </summary>
 		private void OpenForwardedChannel(uwmwk open, wgytr confirmation, Socket socket, int tag)
 		{
 			aclvu stream = this.mzahw(socket, tag);
 			if (stream == null)
 			{
+				socket.Close();
+				fmzwt refused = new fmzwt(this.connection, this, open, confirmation, true);
+				this.ochnt(open.trxkn, refused);
+				refused.htlbk(null);
 				return;
 			}
 			this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.tcypi });

@@ -440,9 +440,9 @@ namespace ojexk
 				Tuple<ArraySegment<byte>, Action<Exception>> next = null;
 				try
 				{
+					int tickCount = Environment.TickCount;
 					for (; ; )
 					{
-						int tickCount = Environment.TickCount;
 						lock (Owner.sendLock)
 						{
 							if (Owner.closed)
@@ -496,11 +496,12 @@ namespace ojexk
 							Offset = Segment.Offset;
 							Remaining = Segment.Count;
 							next = null;
+							tickCount = Environment.TickCount;
 						}
 						else
 						{
-							// The timer restarts on every pass, so this measures one call and
-							// sleep, not the whole time without progress.
+							// The timer starts with each segment, so this measures the whole time
+							// spent pushing it.
 							if (Environment.TickCount - tickCount > 180000)
 							{
 								Callback(new daeic("Timed out while sending data."));

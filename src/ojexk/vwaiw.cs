@@ -91,6 +91,8 @@ namespace ojexk
 		private void MarkClosed()
 		{
 			this.closed = true;
+			// A pending read ends with no data, as at the end of the stream.
+			this.pendingRead.frlfz(Array.Empty<byte>(), 0, 0);
 			base.Close();
 		}
 
@@ -99,6 +101,11 @@ namespace ojexk
 			// One goiya is reused for every read, so only one read can be outstanding; a second
 			// BeginRead throws.
 			this.pendingRead.xxlov(buffer, offset, count, callback, state);
+			// A read begun after the close ends at once with no data.
+			if (this.closed)
+			{
+				this.pendingRead.frlfz(Array.Empty<byte>(), 0, 0);
+			}
 			return this.pendingRead;
 		}
 

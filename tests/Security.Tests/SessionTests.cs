@@ -138,6 +138,8 @@ namespace Security.Tests
 				Directory.CreateDirectory(Path.Combine(server.Root, "home"));
 				server.Users.Add(new FileServerUser("limited", "pw", server.Root, ShellType.FileSystem));
 				server.Users.Add("plain", "pw", server.Root, "home");
+				((Rebex.Net.Servers.Core.Server)server).Users.Add("base", "pw");
+				Assert.Contains("base", server.Users.ToArray().Select(u => u.Name));
 				server.Settings.ShellPrompt = "[{USERNAME} {CURRENTPATH}] ";
 				using (SshClient limited = new SshClient(server.Connection("pw", "limited")))
 				using (SftpClient sftp = new SftpClient(server.Connection("pw", "plain")))

@@ -108,7 +108,8 @@ namespace Security.Tests
 
 		/// <summary>
 		/// The subsystem stream of SshSubsystemModule.GetSubsystem answers SFTP without SSH, here
-		/// INIT (capped at SftpMaxVersion) and a check-file-name request relative to the home folder.
+		/// INIT (capped at SftpMaxVersion) and a check-file-name request relative to the home folder;
+		/// the shell's stream ends when the shell exits.
 		/// </summary>
 		[Fact]
 		public void GetSubsystemStreamSpeaksSftp()
@@ -130,6 +131,16 @@ namespace Security.Tests
 				Assert.Equal(7, reply.nsdqm());
 				Assert.Equal("md5", reply.tqwmj());
 				Assert.Equal(MD5.HashData(Encoding.ASCII.GetBytes("hello")), reply.xgwxu());
+				Stream shell = new ShellModule().GetSubsystem(server, new FileServerUser("user", "pass", root));
+				byte[] first = new byte[1];
+				IAsyncResult pending = shell.BeginRead(first, 0, 1, null, null);
+				shell.Write(Encoding.ASCII.GetBytes("echo hi\n"));
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => pending.IsCompleted, TimeSpan.FromSeconds(10)));
+				Assert.Equal(1, shell.EndRead(pending));
+				System.Threading.Tasks.Task<string> output = System.Threading.Tasks.Task.Run(() => new StreamReader(shell).ReadToEnd());
+				shell.Write(Encoding.ASCII.GetBytes("exit\n"));
+				Assert.True(output.Wait(TimeSpan.FromSeconds(10)));
+				Assert.StartsWith("i\n", output.Result);
 			}
 		}
 
@@ -141,6 +152,7 @@ namespace Security.Tests
 		public void AnUnsupportedFileSystemProviderIsRefused()
 		{
 			Assert.Throws<InvalidOperationException>(() => new FileServerUser("user", "pass", new OtherProvider(), "/"));
+			Assert.Throws<InvalidOperationException>(() => new FileServerUser("user", "pass", new OtherProvider(), null));
 		}
 	}
 }

@@ -139,9 +139,9 @@ namespace Rebex.Net.Servers {
 			FileSystemProvider provider, string virtualRootPath, string initialVirtualPath, ShellType shellType)
 			: base(userName, password) {
 
-			// Without a root path the user gets no file system and no start folder, and the shell
-			// type later resolves to Empty no matter what was asked for here.
-			if (virtualRootPath != null) {
+			// Without a provider or a root path the user gets no file system and no start folder,
+			// and the shell type later resolves to Empty no matter what was asked for here.
+			if (virtualRootPath != null || provider != null) {
 				SetFileSystem(provider, virtualRootPath);
 
 				// A null or empty start folder becomes "/"; backslashes become forward slashes, so

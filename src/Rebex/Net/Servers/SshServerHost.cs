@@ -590,6 +590,7 @@ namespace ojexk
 				_server.Log(LogLevel.Info, "Error while initializing session: {0}", initializationException);
 				lock (_lock)
 					_pendingSessions.Remove(sessionId);
+				socket.Close();
 				return;
 			}
 

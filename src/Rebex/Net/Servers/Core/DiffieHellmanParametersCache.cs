@@ -144,9 +144,9 @@ namespace Rebex.Net.Servers.Core
             }
 
             // One counter is shared by all key sizes, so the index it yields for one size moves on
-            // whenever any size is served. The modulo keeps it within the list; once the int wraps
-            // negative the remainder turns negative.
-            return keyList[keySelItr++ % keyList.Count];
+            // whenever any size is served. The modulo is taken unsigned, so it stays within the list
+            // after the int wraps negative.
+            return keyList[(int)((uint)keySelItr++ % (uint)keyList.Count)];
         }
 
         /// <summary>

@@ -602,14 +602,17 @@ namespace Rebex.Net.Servers.Core
 
 		#region Server start Server stop
 
+		// The list is changed under the lock that GetModuleHosts copies it under.
 		internal virtual void fnusp(ServerModuleHost host)
 		{
-			this.moduleHosts.Add(host);
+			lock (this.moduleHosts)
+				this.moduleHosts.Add(host);
 		}
 
 		internal virtual void khbnv(ServerModuleHost host)
 		{
-			this.moduleHosts.Remove(host);
+			lock (this.moduleHosts)
+				this.moduleHosts.Remove(host);
 		}
 
 		/// <summary>
@@ -900,7 +903,8 @@ namespace Rebex.Net.Servers.Core
 				}
 
 				this.tcpHosts.Clear();
-				this.moduleHosts.Clear();
+				lock (this.moduleHosts)
+					this.moduleHosts.Clear();
 			}
 		}
 

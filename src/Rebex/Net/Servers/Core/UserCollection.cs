@@ -83,7 +83,11 @@ namespace Rebex.Net.Servers.Core
 
 		void ICollection<T>.CopyTo(T[] array, int arrayIndex)
 		{
-			this.users.Values.CopyTo(array, arrayIndex);
+			// Entries are converted like the indexer does.
+			foreach (T user in this)
+			{
+				array[arrayIndex++] = user;
+			}
 		}
 
 		public int Count
