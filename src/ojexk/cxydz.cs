@@ -1053,7 +1053,7 @@ namespace ojexk
 
                     if (idleSeconds >= idleTimeout)
                     {
-                        this.gmejx(LogLevel.Info, "Closing session because of inactivity after {0} seconds.", idleSeconds);
+                        this.gmejx(LogLevel.Info, "Closing session because of inactivity after {0} seconds.", inactiveSeconds);
                         this.Disconnect("Closing session because of inactivity.", lelbs.rzfur);
                         return;
                     }
