@@ -84,22 +84,19 @@ namespace ojexk
 			const string st = "Tunnel";
 			var moduleType = typeof(TunnelingModule);
 
+			// When the server is not a FileServer, no event is raised and the tunnel is rejected,
+			// as on the other tunnel paths.
+			bool accepted = false;
 			FileServer fs = server as FileServer;
 			if (fs != null)
 			{
 				TunnelRequestedEventArgs ea = new TunnelRequestedEventArgs(user, sess, hostName, port, TunnelRequestType.OutgoingTunnel);
 				bool handled = fs.hmvhc(sess, ea);
-
-				if (!ea.Accept || !handled)
-				{
-					server.wdaxw(LogLevel.Debug, moduleType, channelRequestHandlerPort, st, "Rejected tunneling request to '{0}:{1}'.", hostName, port);
-					return false;
-				}
+				accepted = ea.Accept && handled;
 			}
-			else
+
+			if (!accepted)
 			{
-				// When the server is not a FileServer, no event is raised and the tunnel is
-				// rejected, as on the other tunnel paths.
 				server.wdaxw(LogLevel.Debug, moduleType, channelRequestHandlerPort, st, "Rejected tunneling request to '{0}:{1}'.", hostName, port);
 				return false;
 			}

@@ -594,19 +594,17 @@ namespace ojexk
 		private void OpenForwardedChannel(uwmwk open, wgytr confirmation, Socket socket, int tag)
 		{
 			aclvu stream = this.mzahw(socket, tag);
-			if (stream == null)
-			{
-				socket.Close();
-				fmzwt refused = new fmzwt(this.connection, this, open, confirmation, true);
-				this.ochnt(open.trxkn, refused);
-				refused.htlbk(null);
-				return;
-			}
-			this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.tcypi });
 			fmzwt channel = new fmzwt(this.connection, this, open, confirmation, true);
 			// open.trxkn is the id chosen by toyoo in OnIncomingConnection, so this replaces that
 			// reservation's placeholder.
 			this.ochnt(open.trxkn, channel);
+			if (stream == null)
+			{
+				socket.Close();
+				channel.htlbk(null);
+				return;
+			}
+			this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.tcypi });
 			stream.bpebn(channel, null);
 			channel.oqmlg(stream);
 		}
