@@ -14,18 +14,18 @@ namespace ojexk {
  
   private readonly Int32 maxPooled;
  
-  private readonly Stack<vhwst> pool;
+  private readonly Stack<SshBuffer> pool;
  
   public rrgvq(Int32 bufferSize, Int32 maxPooled) {
    this.bufferSize = bufferSize;
    this.maxPooled = maxPooled;
-   pool = new Stack<vhwst>();
+   pool = new Stack<SshBuffer>();
   }
  
   /// <summary>
   /// An empty pool never blocks. It allocates a new buffer that still belongs to this pool.
   /// </summary>
-  public vhwst akiph() {
+  public SshBuffer akiph() {
    lock (pool) {
     if (pool.Count > 0) {
      return pool.Pop();
@@ -42,13 +42,13 @@ namespace ojexk {
      pool.Push(buffer);
      // The two fields are reset so the next renter starts from an empty state. This happens under
      // the same lock as the push.
-     buffer.segvz = 0;
-     buffer.iwpde = 0;
+     buffer.Position = 0;
+     buffer.Length = 0;
     }
    }
   }
  
-  private class PooledBuffer : vhwst {
+  private class PooledBuffer : SshBuffer {
   
    private readonly rrgvq owner;
   

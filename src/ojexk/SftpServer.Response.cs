@@ -11,7 +11,7 @@ namespace ojexk
 			this.packetType = packetType;
 		}
 
-		public abstract void ckbjs(vhwst p0);
+		public abstract void ckbjs(SshBuffer p0);
 	}
 	/// <summary>
 	/// SSH_FXP_VERSION reply. Extensions are name and value pairs, so an odd count is rejected.
@@ -26,26 +26,26 @@ namespace ojexk
 
 		public int lbenh => version;
 
-		public override void ckbjs(vhwst p0)
+		public override void ckbjs(SshBuffer p0)
 		{
-			p0.bqpoz(version);
+			p0.WriteInt32(version);
 			string[] array = extensions;
 			foreach (string text in array)
 			{
 				if (text == null)
 				{
-					p0.dwsho(string.Empty);
+					p0.WriteString(string.Empty);
 				}
 				else
 				{
-					p0.dwsho(text);
+					p0.WriteString(text);
 				}
 			}
 			// The 'supported' block is written only for version 5.
 			if (version == 5 && supported != null)
 			{
-				p0.dwsho("supported");
-				p0.ibhyz(supported);
+				p0.WriteString("supported");
+				p0.WriteByteString(supported);
 			}
 		}
 
@@ -61,10 +61,10 @@ namespace ojexk
 			this.supported = supported;
 		}
 
-		public pxjgo(vhwst packet)
+		public pxjgo(SshBuffer packet)
 			: base(nchdd.ypolg)
 		{
-			version = packet.nsdqm();
+			version = packet.ReadInt32();
 		}
 	}
 }

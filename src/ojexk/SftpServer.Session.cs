@@ -287,11 +287,11 @@ namespace ojexk
 		/// Handles are sent as 4-byte strings holding the slot index, so any other length is
 		/// invalid. A status is always sent before null is returned, so callers just return.
 		/// </summary>
-		private HandleInfo GetHandle(vhwst packet, int requestId, out emyjj handle)
+		private HandleInfo GetHandle(SshBuffer packet, int requestId, out emyjj handle)
 		{
-			if (packet.nsdqm() == 4)
+			if (packet.ReadInt32() == 4)
 			{
-				int id = packet.nsdqm();
+				int id = packet.ReadInt32();
 				lock (handles)
 				{
 					if (id >= 0 && id < handles.Count)
@@ -310,7 +310,7 @@ namespace ojexk
 			return null;
 		}
 
-		private jvkxd GetDirectoryHandle(vhwst packet, int requestId)
+		private jvkxd GetDirectoryHandle(SshBuffer packet, int requestId)
 		{
 			emyjj handle;
 			HandleInfo info = GetHandle(packet, requestId, out handle);
@@ -326,7 +326,7 @@ namespace ojexk
 			return directory;
 		}
 
-		private fflvo GetFileHandle(vhwst packet, int requestId, out HandleInfo info)
+		private fflvo GetFileHandle(SshBuffer packet, int requestId, out HandleInfo info)
 		{
 			emyjj handle;
 			info = GetHandle(packet, requestId, out handle);
@@ -471,9 +471,9 @@ namespace ojexk
 			return access;
 		}
 
-		protected override bool mlsfx(vhwst p0)
+		protected override bool mlsfx(SshBuffer p0)
 		{
-			nchdd packetType = (nchdd)p0.yfvrh();
+			nchdd packetType = (nchdd)p0.ReadByte();
 			// Until INIT arrives, protocolVersion is 0. Any other packet returns false before a
 			// request id is read.
 			if (protocolVersion == 0)
@@ -485,7 +485,7 @@ namespace ojexk
 				ProcessInit(p0);
 				return true;
 			}
-			int requestId = p0.nsdqm();
+			int requestId = p0.ReadInt32();
 			try
 			{
 				switch (packetType)
@@ -603,9 +603,9 @@ namespace ojexk
 			return true;
 		}
 
-		private void ProcessExtended(vhwst packet, int requestId, nchdd packetType)
+		private void ProcessExtended(SshBuffer packet, int requestId, nchdd packetType)
 		{
-			string text = packet.tqwmj();
+			string text = packet.ReadUtf8String();
 			if (text == "fsync@openssh.com")
 			{
 				cccve(packet, requestId);
@@ -624,7 +624,7 @@ namespace ojexk
 			}
 		}
 
-		private void ProcessCheckFileHandle(vhwst packet, int requestId)
+		private void ProcessCheckFileHandle(SshBuffer packet, int requestId)
 		{
 			emyjj handle;
 			HandleInfo info = GetHandle(packet, requestId, out handle);
@@ -643,7 +643,7 @@ namespace ojexk
 			}
 		}
 
-		private void ProcessCheckFileName(vhwst packet, int requestId)
+		private void ProcessCheckFileName(SshBuffer packet, int requestId)
 		{
 			string path = ReadPath(packet);
 			path = GetFullPath(path);
@@ -658,12 +658,12 @@ namespace ojexk
 			}
 		}
 
-		private void ProcessCheckFile(vhwst packet, int requestId, fflvo file)
+		private void ProcessCheckFile(SshBuffer packet, int requestId, fflvo file)
 		{
-			string text = packet.tqwmj();
-			ulong offset = packet.kmxgm();
-			ulong length = packet.kmxgm();
-			uint blockSize = packet.ekvep();
+			string text = packet.ReadUtf8String();
+			ulong offset = packet.ReadUInt64();
+			ulong length = packet.ReadUInt64();
+			uint blockSize = packet.ReadUInt32();
 			// A block size of 0 is allowed; any other value must be at least 256.
 			if (blockSize > 0 && blockSize < 256)
 			{
@@ -694,9 +694,9 @@ namespace ojexk
 			SendResponse(requestId, response);
 		}
 
-		private void ProcessInit(vhwst packet)
+		private void ProcessInit(SshBuffer packet)
 		{
-			int clientVersion = packet.nsdqm();
+			int clientVersion = packet.ReadInt32();
 			// The version is clamped to the range 1 to the configured maximum, e.g. a client
 			// sending 6 against a maximum of 4 gets 4.
 			protocolVersion = Math.Max(1, Math.Min(clientVersion, maxProtocolVersion));
@@ -725,21 +725,21 @@ namespace ojexk
 			{
 				// The 'supported' block for version 5: attribute mask, attribute bits, open-flag
 				// bits, access mask and maximum read size, followed by extension names.
-				vhwst supportedPacket = new vhwst();
-				supportedPacket.ttkzd(445u);
-				supportedPacket.ttkzd(0u);
-				supportedPacket.ttkzd(47u);
-				supportedPacket.ttkzd(3u);
-				supportedPacket.ttkzd(65536u);
-				supportedPacket.dwsho("check-file");
-				supported = supportedPacket.snnmo();
+				SshBuffer supportedPacket = new SshBuffer();
+				supportedPacket.WriteUInt32(445u);
+				supportedPacket.WriteUInt32(0u);
+				supportedPacket.WriteUInt32(47u);
+				supportedPacket.WriteUInt32(3u);
+				supportedPacket.WriteUInt32(65536u);
+				supportedPacket.WriteString("check-file");
+				supported = supportedPacket.ToArray();
 			}
 			pxjgo versionResponse = new pxjgo(protocolVersion, list.ToArray(), supported);
-			packet.bfwql = encoding;
+			packet.Encoding = encoding;
 			SendResponse(null, versionResponse);
 		}
 
-		private void ProcessOpenDirectory(vhwst packet, int requestId)
+		private void ProcessOpenDirectory(SshBuffer packet, int requestId)
 		{
 			string path = ReadPath(packet);
 			path = GetFullPath(path);
@@ -748,7 +748,7 @@ namespace ojexk
 			SendHandle(requestId, info.Id);
 		}
 
-		private void ProcessOpen(vhwst packet, int requestId)
+		private void ProcessOpen(SshBuffer packet, int requestId)
 		{
 			string path = ReadPath(packet);
 			szjgn access;
@@ -757,7 +757,7 @@ namespace ojexk
 			bool textMode;
 			if (protocolVersion <= 4)
 			{
-				fhsgl flags = (fhsgl)packet.ekvep();
+				fhsgl flags = (fhsgl)packet.ReadUInt32();
 				// Only flag bits below 0x80 are accepted for versions up to 4.
 				if ((flags & (fhsgl)0xFFFFFF80u) != 0)
 				{
@@ -781,8 +781,8 @@ namespace ojexk
 			}
 			else
 			{
-				access = (szjgn)packet.nsdqm();
-				int flags = packet.nsdqm();
+				access = (szjgn)packet.ReadInt32();
+				int flags = packet.ReadInt32();
 				append = (flags & 8) != 0;
 				textMode = (flags & 0x20) != 0;
 				// These clear bits 4, 128 and 256, i.e. the append-data and attribute access
@@ -822,7 +822,7 @@ namespace ojexk
 			SendHandle(requestId, info.Id);
 		}
 
-		private void ProcessClose(vhwst packet, int requestId)
+		private void ProcessClose(SshBuffer packet, int requestId)
 		{
 			emyjj handle;
 			HandleInfo info = GetHandle(packet, requestId, out handle);
@@ -849,7 +849,7 @@ namespace ojexk
 			SendOk(requestId);
 		}
 
-		private void ProcessRead(vhwst packet, int requestId)
+		private void ProcessRead(SshBuffer packet, int requestId)
 		{
 			HandleInfo info;
 			fflvo file = GetFileHandle(packet, requestId, out info);
@@ -862,17 +862,17 @@ namespace ojexk
 				SendStatus(requestId, czzag.ptmee, "Cannot read in append mode.");
 				return;
 			}
-			long offset = packet.mutqf();
+			long offset = packet.ReadInt64();
 			// Text-mode handles ignore the offset and read sequentially.
 			if (!info.IsTextMode && offset != info.Position)
 			{
 				info.Position = file.jiddb(vfisf.emcgm, offset);
 			}
 			// At most 64 KiB is read per request, matching the large pool buffer.
-			int remaining = Math.Min(packet.nsdqm(), 65536);
-			vhwst response = largePacketPool.akiph();
-			response.eklel(13 + remaining);
-			byte[] array = response.drqll();
+			int remaining = Math.Min(packet.ReadInt32(), 65536);
+			SshBuffer response = largePacketPool.akiph();
+			response.EnsureCapacity(13 + remaining);
+			byte[] array = response.GetBuffer();
 			int total = 0;
 			bool endOfFile = false;
 			while (remaining > 0)
@@ -899,11 +899,11 @@ namespace ojexk
 			array[4] = 103;
 			ujfiz.ramli(array, 5, requestId);
 			ujfiz.ramli(array, 9, total);
-			response.iwpde = 13 + total;
+			response.Length = 13 + total;
 			SendPacket(response);
 		}
 
-		private void ProcessWrite(vhwst packet, int requestId)
+		private void ProcessWrite(SshBuffer packet, int requestId)
 		{
 			HandleInfo info;
 			fflvo file = GetFileHandle(packet, requestId, out info);
@@ -911,7 +911,7 @@ namespace ojexk
 			{
 				return;
 			}
-			long offset = packet.mutqf();
+			long offset = packet.ReadInt64();
 			if (info.IsAppend)
 			{
 				// Append handles always write at the end, whatever offset is sent.
@@ -921,10 +921,10 @@ namespace ojexk
 			{
 				info.Position = file.jiddb(vfisf.emcgm, offset);
 			}
-			int length = packet.nsdqm();
-			byte[] buffer = packet.drqll();
-			int start = packet.segvz;
-			int end = packet.iwpde;
+			int length = packet.ReadInt32();
+			byte[] buffer = packet.GetBuffer();
+			int start = packet.Position;
+			int end = packet.Length;
 			int available = end - start;
 			// The declared data length must match exactly the bytes left in the packet.
 			if (length < 0 || length != available)
@@ -937,7 +937,7 @@ namespace ojexk
 			SendOk(requestId);
 		}
 
-		private void ProcessReadDirectory(vhwst packet, int requestId)
+		private void ProcessReadDirectory(SshBuffer packet, int requestId)
 		{
 			jvkxd directory = GetDirectoryHandle(packet, requestId);
 			if (directory == null)
@@ -970,7 +970,7 @@ namespace ojexk
 			}
 		}
 
-		private void ProcessPathRequest(vhwst packet, int requestId, nchdd packetType)
+		private void ProcessPathRequest(SshBuffer packet, int requestId, nchdd packetType)
 		{
 			string path = ReadPath(packet);
 			path = GetFullPath(path);
@@ -1008,7 +1008,7 @@ namespace ojexk
 				newPath = GetFullPath(newPath);
 				if (protocolVersion >= 5)
 				{
-					uint flags = packet.ekvep();
+					uint flags = packet.ReadUInt32();
 					// With the native flag set, other flags are not checked. Otherwise only
 					// overwrite and the atomic bit are allowed.
 					if ((flags & 4u) == 0)
@@ -1041,7 +1041,7 @@ namespace ojexk
 			SendOk(requestId);
 		}
 
-		private void ProcessStat(vhwst packet, int requestId, nchdd packetType)
+		private void ProcessStat(SshBuffer packet, int requestId, nchdd packetType)
 		{
 			string path;
 			switch (packetType)
@@ -1069,7 +1069,7 @@ namespace ojexk
 			if (protocolVersion >= 4)
 			{
 				// Version 4 and later send a flags word that is read here only to consume it.
-				packet.ekvep();
+				packet.ReadUInt32();
 			}
 			gmree item = fileSystem.eqawq(path);
 			if (item == null)
@@ -1082,7 +1082,7 @@ namespace ojexk
 			SendResponse(requestId, response);
 		}
 
-		private void ProcessSetHandleAttributes(vhwst packet, int requestId)
+		private void ProcessSetHandleAttributes(SshBuffer packet, int requestId)
 		{
 			emyjj handle;
 			HandleInfo info = GetHandle(packet, requestId, out handle);
@@ -1096,7 +1096,7 @@ namespace ojexk
 			SendOk(requestId);
 		}
 
-		public void cccve(vhwst p0, int p1)
+		public void cccve(SshBuffer p0, int p1)
 		{
 			HandleInfo info;
 			fflvo file = GetFileHandle(p0, p1, out info);
@@ -1116,9 +1116,9 @@ namespace ojexk
 			SendOk(p1);
 		}
 
-		private string ReadPath(vhwst packet)
+		private string ReadPath(SshBuffer packet)
 		{
-			string text = packet.txwcd();
+			string text = packet.ReadString();
 			server.tyrop(LogLevel.Verbose, "Resolving path: {0}", text);
 			text = xhxsd.dgysr(text, pathHelper, pathOption);
 			return text;
@@ -1171,21 +1171,21 @@ namespace ojexk
 
 		private void SendHandle(int requestId, int handleId)
 		{
-			vhwst packet = smallPacketPool.akiph();
-			byte[] array = packet.drqll();
+			SshBuffer packet = smallPacketPool.akiph();
+			byte[] array = packet.GetBuffer();
 			ujfiz.ramli(array, 0, 13);
 			array[4] = 102;
 			ujfiz.ramli(array, 5, requestId);
 			ujfiz.ramli(array, 9, 4);
 			ujfiz.ramli(array, 13, handleId);
-			packet.iwpde = 17;
+			packet.Length = 17;
 			SendPacket(packet);
 		}
 
 		private void SendOk(int requestId)
 		{
-			vhwst packet = smallPacketPool.akiph();
-			byte[] array = packet.drqll();
+			SshBuffer packet = smallPacketPool.akiph();
+			byte[] array = packet.GetBuffer();
 			ujfiz.ramli(array, 0, 19);
 			array[4] = 101;
 			ujfiz.ramli(array, 5, requestId);
@@ -1194,41 +1194,41 @@ namespace ojexk
 			array[17] = 79;
 			array[18] = 75;
 			ujfiz.ramli(array, 19, 0);
-			packet.iwpde = 23;
+			packet.Length = 23;
 			SendPacket(packet);
 		}
 
 		private void SendResponse(int? requestId, lckwr response)
 		{
-			vhwst packet = largePacketPool.akiph();
-			packet.bfwql = encoding;
-			byte[] array = packet.drqll();
-			packet.iwpde = 0;
+			SshBuffer packet = largePacketPool.akiph();
+			packet.Encoding = encoding;
+			byte[] array = packet.GetBuffer();
+			packet.Length = 0;
 			// A length placeholder goes first. Only the low three bytes are patched, so replies
 			// must stay under 16 MiB.
-			packet.bqpoz(0);
-			packet.oqtud((byte)response.ndalk);
+			packet.WriteInt32(0);
+			packet.WriteByte((byte)response.ndalk);
 			if (requestId.HasValue)
 			{
-				packet.bqpoz(requestId.Value);
+				packet.WriteInt32(requestId.Value);
 			}
 			response.ckbjs(packet);
-			int length = packet.iwpde;
+			int length = packet.Length;
 			length -= 4;
 			array[1] = (byte)((uint)(length >> 16) & 0xFFu);
 			array[2] = (byte)((uint)(length >> 8) & 0xFFu);
 			array[3] = (byte)((uint)length & 0xFFu);
 			length += 4;
-			packet.iwpde = length;
+			packet.Length = length;
 			SendPacket(packet);
 		}
 
-		private void SendPacket(vhwst packet)
+		private void SendPacket(SshBuffer packet)
 		{
-			byte[] array = packet.drqll();
+			byte[] array = packet.GetBuffer();
 			// The pooled packet is returned only once the send finishes. Send errors are reported
 			// on another thread instead of in this callback.
-			yaxjl(new ArraySegment<byte>(array, 0, packet.iwpde), delegate(Exception error)
+			yaxjl(new ArraySegment<byte>(array, 0, packet.Length), delegate(Exception error)
 			{
 				try
 				{

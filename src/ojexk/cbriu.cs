@@ -26,7 +26,7 @@ namespace ojexk
 		}
 
 		internal cbriu(Socket socket, Type logSourceType, int objectId, int option, kpqja provider)
-			: base(socket, logSourceType, objectId, option, obxui.cxqvc)
+			: base(socket, logSourceType, objectId, option, ConnectionSide.Server)
 		{
 			if (socket == null) throw new ArgumentNullException("socket");
 			if (provider == null) throw new ArgumentNullException("provider");
@@ -41,7 +41,7 @@ namespace ojexk
 
 		internal override mcdul smgaj(string name, bool flag)
 		{
-			return new mcdul(provider.mahdd(), this, obxui.cxqvc, name, flag);
+			return new mcdul(provider.mahdd(), this, ConnectionSide.Server, name, flag);
 		}
 
 		/// <summary>
@@ -54,7 +54,7 @@ namespace ojexk
 			bvsai keys = provider.mahdd();
 			sdcih serverKey = keys.dbncp(hostKeyAlgorithm);
 			if (serverKey == null)
-				throw new SshException(false, lelbs.rzfur, "Server key not found.");
+				throw new SshException(false, DisconnectReason.ByApplication, "Server key not found.");
 
 			// Unknown algorithm names return null rather than throwing, so the caller must handle
 			// a null result.
@@ -111,7 +111,7 @@ namespace ojexk
 		internal wmuya pnqkc(string serviceName, zzfdc session)
 		{
 			if (serviceName != "ssh-connection")
-				throw new SshException(true, lelbs.mpetx, "Service not supported by the server.");
+				throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Service not supported by the server.");
 
 			return new xntic(session);
 		}

@@ -35,7 +35,7 @@ namespace ojexk
         private readonly bjwzm socketChannel;
         private readonly Type logSourceType;
         private readonly int logObjectId;
-        private readonly obxui side;
+        private readonly ConnectionSide side;
         private readonly Timer timer;
         private readonly int sessionId;
         private SshCipher cipher;
@@ -44,10 +44,10 @@ namespace ojexk
         private readonly EndPoint remoteEndPoint;
         private Thread processingThread;
         private int pendingPacketLength;
-        private readonly vhwst receiveBuffer;
+        private readonly SshBuffer receiveBuffer;
         private qgkrr inboundCipher;
-        private readonly dnqdp keepAlivePacket;
-        private readonly vhwst sendBuffer;
+        private readonly IgnoreMessage keepAlivePacket;
+        private readonly SshBuffer sendBuffer;
         private byte[] encryptedBuffer;
         private qgkrr outboundCipher;
         private qlpbs state;
@@ -182,52 +182,52 @@ namespace ojexk
         internal abstract cxoye xmvog(string first, string second);
         internal abstract mnqzf qygoe();
 
-        private static string GetPacketName(airhu packetType)
+        private static string GetPacketName(MessageType packetType)
         {
             switch (packetType)
             {
-                case airhu.xasto: return "SSH_MSG_DISCONNECT";
-                case airhu.jupbr: return "SSH_MSG_IGNORE";
-                case airhu.oveeq: return "SSH_MSG_UNIMPLEMENTED";
-                case airhu.rhknt: return "SSH_MSG_DEBUG";
-                case airhu.hhjlg: return "SSH_MSG_SERVICE_REQUEST";
-                case airhu.vgamz: return "SSH_MSG_SERVICE_ACCEPT";
+                case MessageType.Disconnect: return "SSH_MSG_DISCONNECT";
+                case MessageType.Ignore: return "SSH_MSG_IGNORE";
+                case MessageType.Unimplemented: return "SSH_MSG_UNIMPLEMENTED";
+                case MessageType.Debug: return "SSH_MSG_DEBUG";
+                case MessageType.ServiceRequest: return "SSH_MSG_SERVICE_REQUEST";
+                case MessageType.ServiceAccept: return "SSH_MSG_SERVICE_ACCEPT";
 
-                case airhu.mlwxl: return "SSH_MSG_KEXINIT";
-                case airhu.ghaqm: return "SSH_MSG_NEWKEYS";
+                case MessageType.KexInit: return "SSH_MSG_KEXINIT";
+                case MessageType.NewKeys: return "SSH_MSG_NEWKEYS";
 
-                case airhu.qxuzt: return "SSH_MSG_KEXDH_INIT";
-                case airhu.rxyoa: return "SSH_MSG_KEXDH_REPLY";
+                case MessageType.KexDhInit: return "SSH_MSG_KEXDH_INIT";
+                case MessageType.KexDhReply: return "SSH_MSG_KEXDH_REPLY";
 
-                case airhu.gqcpi: return "SSH_MSG_USERAUTH_REQUEST";
-                case airhu.qdlre: return "SSH_MSG_USERAUTH_FAILURE";
-                case airhu.binkn: return "SSH_MSG_USERAUTH_SUCCESS";
-                case airhu.pnnod: return "SSH_MSG_USERAUTH_BANNER";
-                case airhu.squxj: return "SSH_MSG_USERAUTH_INFO_RESPONSE";
+                case MessageType.UserAuthRequest: return "SSH_MSG_USERAUTH_REQUEST";
+                case MessageType.UserAuthFailure: return "SSH_MSG_USERAUTH_FAILURE";
+                case MessageType.UserAuthSuccess: return "SSH_MSG_USERAUTH_SUCCESS";
+                case MessageType.UserAuthBanner: return "SSH_MSG_USERAUTH_BANNER";
+                case MessageType.UserAuthInfoResponse: return "SSH_MSG_USERAUTH_INFO_RESPONSE";
 
-                case airhu.lfgap: return "SSH_MSG_GLOBAL_REQUEST";
-                case airhu.lgllg: return "SSH_MSG_REQUEST_SUCCESS";
-                case airhu.pjamx: return "SSH_MSG_REQUEST_FAILURE";
+                case MessageType.GlobalRequest: return "SSH_MSG_GLOBAL_REQUEST";
+                case MessageType.RequestSuccess: return "SSH_MSG_REQUEST_SUCCESS";
+                case MessageType.RequestFailure: return "SSH_MSG_REQUEST_FAILURE";
 
-                case airhu.kyvvp: return "SSH_MSG_CHANNEL_OPEN";
-                case airhu.jzrir: return "SSH_MSG_CHANNEL_OPEN_CONFIRMATION";
-                case airhu.fsnym: return "SSH_MSG_CHANNEL_OPEN_FAILURE";
-                case airhu.qwjut: return "SSH_MSG_CHANNEL_WINDOW_ADJUST";
-                case airhu.ztfgi: return "SSH_MSG_CHANNEL_DATA";
-                case airhu.jttjg: return "SSH_MSG_CHANNEL_EXTENDED_DATA";
-                case airhu.caids: return "SSH_MSG_CHANNEL_EOF";
-                case airhu.qoail: return "SSH_MSG_CHANNEL_CLOSE";
-                case airhu.gkvbf: return "SSH_MSG_CHANNEL_REQUEST";
-                case airhu.gjhwm: return "SSH_MSG_CHANNEL_SUCCESS";
-                case airhu.yuwbz: return "SSH_MSG_CHANNEL_FAILURE";
+                case MessageType.ChannelOpen: return "SSH_MSG_CHANNEL_OPEN";
+                case MessageType.ChannelOpenConfirmation: return "SSH_MSG_CHANNEL_OPEN_CONFIRMATION";
+                case MessageType.ChannelOpenFailure: return "SSH_MSG_CHANNEL_OPEN_FAILURE";
+                case MessageType.ChannelWindowAdjust: return "SSH_MSG_CHANNEL_WINDOW_ADJUST";
+                case MessageType.ChannelData: return "SSH_MSG_CHANNEL_DATA";
+                case MessageType.ChannelExtendedData: return "SSH_MSG_CHANNEL_EXTENDED_DATA";
+                case MessageType.ChannelEof: return "SSH_MSG_CHANNEL_EOF";
+                case MessageType.ChannelClose: return "SSH_MSG_CHANNEL_CLOSE";
+                case MessageType.ChannelRequest: return "SSH_MSG_CHANNEL_REQUEST";
+                case MessageType.ChannelSuccess: return "SSH_MSG_CHANNEL_SUCCESS";
+                case MessageType.ChannelFailure: return "SSH_MSG_CHANNEL_FAILURE";
 
                 default: return "SSH_MSG_PACKET" + ((int)packetType).ToString();
             }
         }
 
-        private static SshException UnexpectedPacket(airhu packetType)
+        private static SshException UnexpectedPacket(MessageType packetType)
         {
-            return new SshException(true, lelbs.khpaw, "Unexpected packet " + ((int)packetType).ToString() + ".");
+            return new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet " + ((int)packetType).ToString() + ".");
         }
 
         public int mpfvv
@@ -254,10 +254,10 @@ namespace ojexk
             this.vgbgt(level, yvwoe.pwrfh(format, args));
         }
 
-        internal cxydz(System.Net.Sockets.Socket socket, Type logSourceType, int logObjectId, int sessionId, obxui side)
+        internal cxydz(System.Net.Sockets.Socket socket, Type logSourceType, int logObjectId, int sessionId, ConnectionSide side)
         {
             if (socket == null) { throw new ArgumentNullException("socket"); }
-            if (side != obxui.cxqvc && side != obxui.xzbvv) { throw new ArgumentOutOfRangeException("kind"); }
+            if (side != ConnectionSide.Server && side != ConnectionSide.Client) { throw new ArgumentOutOfRangeException("kind"); }
             this.syncRoot = new object();
             this.createdUtc = DateTime.Now.ToUniversalTime();
             this.lastActivityTime = this.lastDataTime = this.keyExchangeTime = Environment.TickCount;
@@ -268,12 +268,12 @@ namespace ojexk
             this.localEndPoint = this.socketChannel.xouyj;
             this.remoteEndPoint = this.socketChannel.rhnnu;
             this.sessionId = sessionId;
-            this.receiveBuffer = new vhwst();
+            this.receiveBuffer = new SshBuffer();
             this.inboundCipher = new gtmne();
-            this.sendBuffer = new vhwst();
+            this.sendBuffer = new SshBuffer();
             this.encryptedBuffer = new byte[0];
             this.outboundCipher = new gtmne();
-            this.keepAlivePacket = new dnqdp(null);
+            this.keepAlivePacket = new IgnoreMessage(null);
             this.timer = new Timer(this.OnTimer, null, -1, cxydz.TimerPeriod);
             this.status = jcpsq.zhcnt;
             this.maxPacketLength = 128 * 1024; // 131 072 B
@@ -299,15 +299,15 @@ namespace ojexk
             get { return this.inboundCipher; }
         }
 
-        internal void spbrg(asvac packet, Action onSent = null)
+        internal void spbrg(SshMessage packet, Action onSent = null)
         {
             bool ignored = false;
-            airhu packetType = default(airhu);
+            MessageType packetType = default(MessageType);
             try
             {
                 ILogWriter writer = this.logWriter;
 
-                packetType = packet.eksge;
+                packetType = packet.MessageType;
 
                 byte[] packetData = null;
                 int packetLength = 0;
@@ -315,7 +315,7 @@ namespace ojexk
                     if (j > 0)
                     {
                         if (j == 1) { this.vgbgt(LogLevel.Debug, "Pausing data transmission due to renegotiation."); }
-                        else if (j > 300) { throw new SshException(false, lelbs.rzfur, "Renegotiation took too long."); }
+                        else if (j > 300) { throw new SshException(false, DisconnectReason.ByApplication, "Renegotiation took too long."); }
                         Thread.Sleep(100); // wait for 0.1 s
                     }
                     lock (this.syncRoot)
@@ -323,41 +323,41 @@ namespace ojexk
                         switch (this.state)
                         {
                         case qlpbs.vhhbm:
-                            if (this.pauseDuringRenegotiation && this.keyExchange != null && packetType >= airhu.gqcpi) { continue; }
+                            if (this.pauseDuringRenegotiation && this.keyExchange != null && packetType >= MessageType.UserAuthRequest) { continue; }
                             break;
                         case qlpbs.xruda:
                         case qlpbs.gfxfl:
-                            if (packetType >= airhu.gqcpi) { throw new SshException(false, lelbs.rzfur, "Cannot send high-level protocol packet over unsecure channel."); }
+                            if (packetType >= MessageType.UserAuthRequest) { throw new SshException(false, DisconnectReason.ByApplication, "Cannot send high-level protocol packet over unsecure channel."); }
                             break;
                         case qlpbs.xneqt:
-                            if (packetType != airhu.xasto) { ignored = true; return; }
+                            if (packetType != MessageType.Disconnect) { ignored = true; return; }
                             break;
                         case qlpbs.jkghq:
                             ignored = true;
                             return;
                         default:
-                            throw new SshException(false, lelbs.rzfur, "Cannot send packet over channel in invalid state.");
+                            throw new SshException(false, DisconnectReason.ByApplication, "Cannot send packet over channel in invalid state.");
                         }
                         int now = Environment.TickCount;
-                        this.sendBuffer.dhrqt();
-                        packet.ylocr(this.sendBuffer);
-                        packetLength = this.sendBuffer.iwpde;
-                        if (packetLength >= 35000) { throw new SshException(false, lelbs.rzfur, "Outgoing packet is too long."); }
+                        this.sendBuffer.Reset();
+                        packet.WriteTo(this.sendBuffer);
+                        packetLength = this.sendBuffer.Length;
+                        if (packetLength >= 35000) { throw new SshException(false, DisconnectReason.ByApplication, "Outgoing packet is too long."); }
 
                         if (this.encryptedBuffer.Length < packetLength + 8192) // 8 kB
                         {
                             this.encryptedBuffer = new byte[packetLength + 8192];
                         }
-                        // we need to traverse snnmo() only if needed
+                        // we need to traverse ToArray() only if needed
                         if (writer != null && writer.Level < LogLevel.Verbose)
                         {
-                            packetData = this.sendBuffer.snnmo();
+                            packetData = this.sendBuffer.ToArray();
                         }
-                        int encryptedLength = this.outboundCipher.vgggy(this.sendBuffer.drqll(), packetLength, this.encryptedBuffer);
+                        int encryptedLength = this.outboundCipher.vgggy(this.sendBuffer.GetBuffer(), packetLength, this.encryptedBuffer);
                         this.socketChannel.mtmff(this.encryptedBuffer, 0, encryptedLength);
                         this.bytesSinceKeyExchange += packetLength;
                         this.lastActivityTime = now;
-                        if (packetType == airhu.xasto) { this.socketChannel.psxjz(SocketShutdown.Send); }
+                        if (packetType == MessageType.Disconnect) { this.socketChannel.psxjz(SocketShutdown.Send); }
 
                         if (onSent != null) { onSent(); }
                         break;
@@ -392,7 +392,7 @@ namespace ojexk
                         this.gmejx(LogLevel.Error, "Error while sending packet data: {0}", ex);
                     }
 
-                    if (packet.jpotv) { throw new SshException(false, lelbs.pvosj, "Error while sending packet data."); }
+                    if (packet.ReportSendFailure) { throw new SshException(false, DisconnectReason.ConnectionLost, "Error while sending packet data."); }
                     else { return; }
                 } else { throw; }
             }
@@ -400,11 +400,11 @@ namespace ojexk
             {
                 if (this.processingThread != Thread.CurrentThread)
                 {
-                    if (!packet.jpotv && ex is System.ObjectDisposedException) { return; }
+                    if (!packet.ReportSendFailure && ex is System.ObjectDisposedException) { return; }
 
                     this.gmejx(LogLevel.Error, "Error while sending packet: {0}", ex);
                 }
-                throw new SshException(false, lelbs.rzfur, "Error while sending packet.", ex);
+                throw new SshException(false, DisconnectReason.ByApplication, "Error while sending packet.", ex);
             }
             finally
             {
@@ -430,8 +430,8 @@ namespace ojexk
 
         private void ReceiveAtLeast(int needed)
         {
-            int writePosition = this.receiveBuffer.iwpde;
-            int readPosition = this.receiveBuffer.segvz;
+            int writePosition = this.receiveBuffer.Length;
+            int readPosition = this.receiveBuffer.Position;
 
             if (writePosition - readPosition >= needed) { ibdmm.oxere(this.ProcessQueued); return; }
 
@@ -439,20 +439,20 @@ namespace ojexk
             {
                 if (writePosition == readPosition)
                 {
-                    this.receiveBuffer.dhrqt();
+                    this.receiveBuffer.Reset();
                     writePosition = 0;
                     readPosition = 0;
                 }
                 else if (readPosition > 36000)
                 {
-                    this.receiveBuffer.wxone(readPosition);
-                    writePosition = this.receiveBuffer.iwpde;
+                    this.receiveBuffer.DiscardFront(readPosition);
+                    writePosition = this.receiveBuffer.Length;
                     readPosition = 0;
                 }
             }
 
-            this.receiveBuffer.eklel(readPosition + needed);
-            byte[] buffer = this.receiveBuffer.drqll();
+            this.receiveBuffer.EnsureCapacity(readPosition + needed);
+            byte[] buffer = this.receiveBuffer.GetBuffer();
 
             this.socketChannel.okxvz(buffer, writePosition, buffer.Length - writePosition, (error, count) =>
             {
@@ -495,12 +495,12 @@ namespace ojexk
 
                 if (writePosition - readPosition < needed)
                 {
-                    this.receiveBuffer.iwpde = writePosition;
+                    this.receiveBuffer.Length = writePosition;
                     this.ReceiveAtLeast(needed);
                     return;
                 }
 
-                this.receiveBuffer.iwpde = writePosition;
+                this.receiveBuffer.Length = writePosition;
                 this.ProcessReceivedData();
             }
             catch (Exception ex)
@@ -530,14 +530,14 @@ namespace ojexk
 
         private void ProcessVersionLine()
         {
-            int i, n = this.receiveBuffer.iwpde;
+            int i, n = this.receiveBuffer.Length;
             bool flag = false;
             for (i = 0; i < n; i++)
             {
                 if (this.receiveBuffer[i] == 0x0A /*\n*/) { flag = true; break; }
             }
 
-            if (!flag) { this.ReceiveAtLeast(this.receiveBuffer.iwpde + 1); return; }
+            if (!flag) { this.ReceiveAtLeast(this.receiveBuffer.Length + 1); return; }
 
             string line = null;
             byte[] lineBytes = null;
@@ -548,20 +548,20 @@ namespace ojexk
                 int lineLength = i;
                 if (this.receiveBuffer[lineLength - 1] == 0x0D /*\r*/) { lineLength--; }
 
-                lineBytes = this.receiveBuffer.azikn(lineLength);
+                lineBytes = this.receiveBuffer.ReadBytes(lineLength);
                 line = EncodingTools.hjdva(System.Text.Encoding.UTF8, lineBytes, 0, lineLength);
 
                 if (line.StartsWith("SSH-"))
                 {
-                    this.receiveBuffer.kcnja((i + 1) - lineLength);
+                    this.receiveBuffer.Skip((i + 1) - lineLength);
                     flag = true;
                 }
             }
 
             if (!flag)
             {
-                this.receiveBuffer.wxone(i + 1);
-                this.ReceiveAtLeast(this.receiveBuffer.iwpde + 1);
+                this.receiveBuffer.DiscardFront(i + 1);
+                this.ReceiveAtLeast(this.receiveBuffer.Length + 1);
                 return;
             }
 
@@ -575,20 +575,20 @@ namespace ojexk
 
             if (!welcome.StartsWith("SSH-1.99") && !welcome.StartsWith("SSH-2."))
             {
-                throw new SshException(true, lelbs.zshgr, "Unsupported protocol version.");
+                throw new SshException(true, DisconnectReason.ProtocolVersionNotSupported, "Unsupported protocol version.");
             }
 
             int index = welcome.IndexOf('-', 4) + 1;
             if (index < 4 || index >= line.Length)
             {
-                throw new SshException(true, lelbs.khpaw, "Invalid welcome message.");
+                throw new SshException(true, DisconnectReason.ProtocolError, "Invalid welcome message.");
             }
 
             this.remoteVersion = welcome.Substring(index);
 
             if (this.remoteVersion.Length == 0)
             {
-                throw new SshException(true, lelbs.khpaw, "Invalid welcome message.");
+                throw new SshException(true, DisconnectReason.ProtocolError, "Invalid welcome message.");
             }
 
             if (this.remoteVersion.StartsWith("Renci.SshNet.SshClient.0.0.1", StringComparison.Ordinal))
@@ -634,7 +634,7 @@ namespace ojexk
                 this.timer.Dispose();
 
                 if (ex is SocketException) { throw; }
-                throw new SshException(false, lelbs.rzfur, "Session initialization failure.", ex);
+                throw new SshException(false, DisconnectReason.ByApplication, "Session initialization failure.", ex);
             }
         }
 
@@ -651,8 +651,8 @@ namespace ojexk
                 return;
             }
 
-            byte[] buffer = this.receiveBuffer.drqll();
-            int offset = this.receiveBuffer.segvz;
+            byte[] buffer = this.receiveBuffer.GetBuffer();
+            int offset = this.receiveBuffer.Position;
 
             if (this.pendingPacketLength == 0)
             {
@@ -662,15 +662,15 @@ namespace ojexk
 
                 if (this.pendingPacketLength > gvgts)
                 {
-                    throw new SshException(true, lelbs.khpaw, yvwoe.oqwzm("Packet is too long ({0} bytes).", this.pendingPacketLength));
+                    throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Packet is too long ({0} bytes).", this.pendingPacketLength));
                 }
                 if (this.pendingPacketLength < this.inboundCipher.svqua)
                 {
-                    throw new SshException(true, lelbs.khpaw, yvwoe.oqwzm("Packet is too short ({0} bytes).", this.pendingPacketLength));
+                    throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Packet is too short ({0} bytes).", this.pendingPacketLength));
                 }
             }
 
-            if (this.pendingPacketLength > this.receiveBuffer.iwpde - this.receiveBuffer.segvz)
+            if (this.pendingPacketLength > this.receiveBuffer.Length - this.receiveBuffer.Position)
             {
                 this.ReceiveAtLeast(this.pendingPacketLength);
                 return;
@@ -679,7 +679,7 @@ namespace ojexk
             int payloadLength = this.inboundCipher.qyzuo(new System.ArraySegment<byte>(buffer, offset, this.pendingPacketLength), out byte[] payload);
             int sequenceNumber = this.inboundCipher.cxbbn;
 
-            this.receiveBuffer.kcnja(this.pendingPacketLength);
+            this.receiveBuffer.Skip(this.pendingPacketLength);
 
             bool keepRunning = this.ProcessPacket(payload, payloadLength, sequenceNumber);
             this.pendingPacketLength = 0;
@@ -698,17 +698,17 @@ namespace ojexk
             int now = Environment.TickCount;
             this.lastActivityTime = now;
 
-            vhwst reader = new vhwst(payload, length);
-            airhu packetType = (airhu)reader.yfvrh();
+            SshBuffer reader = new SshBuffer(payload, length);
+            MessageType packetType = (MessageType)reader.ReadByte();
 
             switch (packetType)
             {
-            case airhu.xasto:
+            case MessageType.Disconnect:
                 this.status = jcpsq.jwvaz;
                 this.state = cxydz.qlpbs.xneqt;
                 break;
 
-            case airhu.ztfgi: case airhu.jttjg:
+            case MessageType.ChannelData: case MessageType.ChannelExtendedData:
                 this.lastDataTime = now;
                 break;
             }
@@ -721,7 +721,7 @@ namespace ojexk
 
                 if (writer.Level < LogLevel.Verbose)
                 {
-                    writer.Write((LogLevel)0, this.logSourceType, this.logObjectId, "SSH", "Received packet data:", reader.drqll(), 0, reader.iwpde);
+                    writer.Write((LogLevel)0, this.logSourceType, this.logObjectId, "SSH", "Received packet data:", reader.GetBuffer(), 0, reader.Length);
                 }
             }
 
@@ -729,7 +729,7 @@ namespace ojexk
             // KEXINIT message from other side, but if KEXINIT and other authentication packet would came
             // in same chink, "reordered" flag would be set to true, causing problems, if other side uses
             // OpenSSH. 
-            if (packetType != airhu.mlwxl && !this.firstKexInitReceived) { this.receivedNonKexPacket = true; }
+            if (packetType != MessageType.KexInit && !this.firstKexInitReceived) { this.receivedNonKexPacket = true; }
 
             this.processingThread = Thread.CurrentThread;
             try
@@ -743,30 +743,30 @@ namespace ojexk
 
                 case 3: // key exhange (section 8.)
                 case 4:
-                    if (this.keyExchange == null) { throw new SshException(true, lelbs.khpaw, "No negotiation in progress."); }
+                    if (this.keyExchange == null) { throw new SshException(true, DisconnectReason.ProtocolError, "No negotiation in progress."); }
                     this.keyExchange.pwozc(packetType, reader);
                     return true;
 
                 case 5: // user authentication (section 6.)
                 case 6:
                 case 7:
-                    if (this.authentication == null) { throw new SshException(true, lelbs.khpaw, "No authentication in progress."); }
-                    if (this.keyExchange != null) { throw new SshException(true, lelbs.khpaw, "Authentication protocol packet received while negotiation was in progress."); }
+                    if (this.authentication == null) { throw new SshException(true, DisconnectReason.ProtocolError, "No authentication in progress."); }
+                    if (this.keyExchange != null) { throw new SshException(true, DisconnectReason.ProtocolError, "Authentication protocol packet received while negotiation was in progress."); }
                     if (!this.authentication.bxbgk(packetType, reader)) { this.FinishAuthentication(); }
                     return true; // continue
 
                 default:
-                    if (this.expectingGuessedKexPacket) { throw new SshException(true, lelbs.khpaw, "Unexpected packet " + ((int)packetType).ToString() + "."); }
+                    if (this.expectingGuessedKexPacket) { throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet " + ((int)packetType).ToString() + "."); }
 
                     // user authentication service request processing (section 10.)
                     if (this.service == null)
                     {
-                        if (!Enum.IsDefined(typeof(airhu), packetType))
+                        if (!Enum.IsDefined(typeof(MessageType), packetType))
                         {
-                            this.spbrg(new bxsue(sequenceNumber));
+                            this.spbrg(new UnimplementedMessage(sequenceNumber));
                             return true;
                         }
-                        throw new SshException(true, lelbs.khpaw, "Received packet " + ((int)packetType).ToString() + " but no service started yet.");
+                        throw new SshException(true, DisconnectReason.ProtocolError, "Received packet " + ((int)packetType).ToString() + " but no service started yet.");
                     }
 
                     this.service.muekn(packetType, reader, sequenceNumber);
@@ -777,7 +777,7 @@ namespace ojexk
             {
                 string message = yvwoe.oqwzm("Error while processing packet {0}.", cxydz.GetPacketName(packetType));
                 SshException sshError = ex as SshException;
-                if (sshError == null) { throw new SshException(false, lelbs.khpaw, message, ex); }
+                if (sshError == null) { throw new SshException(false, DisconnectReason.ProtocolError, message, ex); }
                 if (sshError.IsPublic) { throw new SshException(sshError); }
                 throw new SshException(false, sshError.Reason, message + " " + sshError.Message, sshError);
             }
@@ -787,81 +787,81 @@ namespace ojexk
             }
         }
 
-        private bool ProcessTransportPacket(airhu packetType, vhwst reader, int sequenceNumber)
+        private bool ProcessTransportPacket(MessageType packetType, SshBuffer reader, int sequenceNumber)
         {
             switch (packetType)
             {
-            case airhu.xasto: // section 11.1.
+            case MessageType.Disconnect: // section 11.1.
 
                 this.status = jcpsq.jwvaz;
                 this.state = qlpbs.xneqt;
 
-                new jfkbx(reader);
+                new DisconnectMessage(reader);
 
-                try { this.Disconnect("Disconnect requested by the remote side.", lelbs.rzfur); }
+                try { this.Disconnect("Disconnect requested by the remote side.", DisconnectReason.ByApplication); }
                 catch (SocketException) { }
                 return false; // break the loop
 
-            case airhu.jupbr:
+            case MessageType.Ignore:
                 if (this.expectingGuessedKexPacket)
                 {
                     throw cxydz.UnexpectedPacket(packetType);
                 }
                 break;
 
-            case airhu.oveeq:
+            case MessageType.Unimplemented:
                 if (this.expectingGuessedKexPacket)
                 {
                     throw cxydz.UnexpectedPacket(packetType);
                 }
-                new bxsue(reader);
-                throw new SshException(false, lelbs.rzfur, "Not implemented by the remote end.");
-            case airhu.rhknt:
+                new UnimplementedMessage(reader);
+                throw new SshException(false, DisconnectReason.ByApplication, "Not implemented by the remote end.");
+            case MessageType.Debug:
                 if (this.expectingGuessedKexPacket)
                 {
                     throw cxydz.UnexpectedPacket(packetType);
                 }
-                new adfwh(reader);
+                new DebugMessage(reader);
                 break;
 
-            case airhu.hhjlg:
+            case MessageType.ServiceRequest:
                 if (this.expectingGuessedKexPacket)
                 {
                     throw cxydz.UnexpectedPacket(packetType);
                 }
 
-                if (this.side != obxui.cxqvc) { throw new SshException(true, lelbs.khpaw, "Only the client can initiate an authentication."); }
-                if (this.state != qlpbs.vhhbm) { throw new SshException(true, lelbs.rzfur, "Authentication is only allowed over a secure channel."); }
-                if (this.authentication != null) { throw new SshException(true, lelbs.khpaw, "Authentication is already in progress."); }
+                if (this.side != ConnectionSide.Server) { throw new SshException(true, DisconnectReason.ProtocolError, "Only the client can initiate an authentication."); }
+                if (this.state != qlpbs.vhhbm) { throw new SshException(true, DisconnectReason.ByApplication, "Authentication is only allowed over a secure channel."); }
+                if (this.authentication != null) { throw new SshException(true, DisconnectReason.ProtocolError, "Authentication is already in progress."); }
 
-                var serviceRequest = new hafjr(reader);
+                var serviceRequest = new ServiceRequestMessage(reader);
 
-                if (serviceRequest.iaopc != "ssh-userauth") { throw new SshException(true, lelbs.mpetx, "Requested service not supported."); }
+                if (serviceRequest.ServiceName != "ssh-userauth") { throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Requested service not supported."); }
                 this.vgbgt(LogLevel.Debug, "Performing authentication.");
                 this.authentication = this.qygoe();
                 this.authentication.mdpyo();
 
-                var serviceAccept = new rcscb(serviceRequest.iaopc);
+                var serviceAccept = new ServiceAcceptMessage(serviceRequest.ServiceName);
                 this.spbrg(serviceAccept, null);
                 break;
 
-            case airhu.vgamz:
+            case MessageType.ServiceAccept:
                 if (this.expectingGuessedKexPacket)
                 {
                     throw cxydz.UnexpectedPacket(packetType);
                 }
-                if (this.authentication == null) { throw new SshException(true, lelbs.khpaw, "No authentication in progress."); }
+                if (this.authentication == null) { throw new SshException(true, DisconnectReason.ProtocolError, "No authentication in progress."); }
                 this.authentication.bxbgk(packetType, reader);
                 break;
-            case airhu.mlwxl: // section 9.1.
-                if (this.remoteKexInit != null) { throw new SshException(true, lelbs.khpaw, "Key exchange is already in progress."); }
+            case MessageType.KexInit: // section 9.1.
+                if (this.remoteKexInit != null) { throw new SshException(true, DisconnectReason.ProtocolError, "Key exchange is already in progress."); }
                 this.remoteKexInit = new neshg(reader);
                 if (!this.firstKexInitReceived)
                 {
                     this.firstKexInitReceived = true;
                     if (this.remoteKexInit.gsbmj()/*firstKexPacketFollows*/)
                     {
-                        if (this.receivedNonKexPacket) { throw new SshException(true, lelbs.khpaw, "SSH_MSG_KEX_INIT was not the first packet."); }
+                        if (this.receivedNonKexPacket) { throw new SshException(true, DisconnectReason.ProtocolError, "SSH_MSG_KEX_INIT was not the first packet."); }
                         this.strictKeyExchange = nlmmh;
                         this.expectingGuessedKexPacket = true;
                     }
@@ -869,19 +869,19 @@ namespace ojexk
                 this.cipher = this.StartKeyExchange();
                 break;
 
-            case airhu.ghaqm:
-                if (this.keyExchange == null) { throw new SshException(true, lelbs.khpaw, "No negotiation in progress."); }
+            case MessageType.NewKeys:
+                if (this.keyExchange == null) { throw new SshException(true, DisconnectReason.ProtocolError, "No negotiation in progress."); }
                 this.keyExchange.pwozc(packetType, reader);
                 this.FinishKeyExchange();
                 break;
 
-            case airhu.kiiyi:
+            case MessageType.ExtInfo:
                 if (this.status != jcpsq.rvool || this.authentication != null)
                 {
                     this.RejectPacket(packetType, sequenceNumber);
                     break;
                 }
-                new hnlvp(reader);
+                new ExtInfoMessage(reader);
                 vgbgt(LogLevel.Debug, "Received extension info.");
                 break;
 
@@ -892,13 +892,13 @@ namespace ojexk
             return true;
         }
 
-        private void RejectPacket(airhu packetType, int sequenceNumber)
+        private void RejectPacket(MessageType packetType, int sequenceNumber)
         {
             if (this.expectingGuessedKexPacket || (int)packetType == 0)
             {
                 throw cxydz.UnexpectedPacket(packetType);
             }
-            this.spbrg(new bxsue(sequenceNumber));
+            this.spbrg(new UnimplementedMessage(sequenceNumber));
         }
 
         public void qjwje()
@@ -960,7 +960,7 @@ namespace ojexk
             }
             catch (Exception ex) { this.gmejx(LogLevel.Error, "Error while raising 'Initialized' event: {0}", ex); }
 
-            if (this.side == obxui.xzbvv && this.authentication == null)
+            if (this.side == ConnectionSide.Client && this.authentication == null)
             {
                 this.authentication = this.qygoe();
                 this.authentication.mdpyo();
@@ -977,7 +977,7 @@ namespace ojexk
                 this.authentication = null;
             }
 
-            if (this.side == obxui.cxqvc)
+            if (this.side == ConnectionSide.Server)
             {
                 this.gmejx(LogLevel.Debug, "Authenticated as '{0}' for '{1}'.", userName, this.service.wejhy);
             }
@@ -1009,7 +1009,7 @@ namespace ojexk
                     if (inactiveSeconds >= cxydz.InitializationTimeout)
                     {
                         this.gmejx(LogLevel.Info, "Session initialization timed out after {0} seconds of inactivity.", inactiveSeconds);
-                        this.Disconnect("Session initialization timed out.", lelbs.rzfur);
+                        this.Disconnect("Session initialization timed out.", DisconnectReason.ByApplication);
                     }
                     return;
                 }
@@ -1020,7 +1020,7 @@ namespace ojexk
                     if (inactiveSeconds >= cxydz.KeyExchangeTimeout)
                     {
                         this.gmejx(LogLevel.Info, "Key exchange timed out after {0} seconds of inactivity.", inactiveSeconds);
-                        this.Disconnect("Key exchange timed out.", lelbs.zvmbq);
+                        this.Disconnect("Key exchange timed out.", DisconnectReason.KeyExchangeFailed);
                     }
                     return;
                 }
@@ -1033,7 +1033,7 @@ namespace ojexk
                     if (this.authenticationTimeout >= 10 && authenticationSeconds >= this.authenticationTimeout)
                     {
                         this.gmejx(LogLevel.Info, "Closing session because of incomplete authentication after {0} seconds.", authenticationSeconds);
-                        this.Disconnect("Closing session because of incomplete authentication.", lelbs.rzfur);
+                        this.Disconnect("Closing session because of incomplete authentication.", DisconnectReason.ByApplication);
                     }
                     return;
                 }
@@ -1054,7 +1054,7 @@ namespace ojexk
                     if (idleSeconds >= idleTimeout)
                     {
                         this.gmejx(LogLevel.Info, "Closing session because of inactivity after {0} seconds.", inactiveSeconds);
-                        this.Disconnect("Closing session because of inactivity.", lelbs.rzfur);
+                        this.Disconnect("Closing session because of inactivity.", DisconnectReason.ByApplication);
                         return;
                     }
                 }
@@ -1073,7 +1073,7 @@ namespace ojexk
                 if (this.keepAliveInterval >= 10 && inactiveSeconds >= this.keepAliveInterval)
                 {
                     this.vgbgt(LogLevel.Debug, "Sending keep-alive packet.");
-                    this.spbrg(new dnqdp(CryptoHelper.GetRandomBytes(4)));
+                    this.spbrg(new IgnoreMessage(CryptoHelper.GetRandomBytes(4)));
                 }
             }
             catch { }
@@ -1083,7 +1083,7 @@ namespace ojexk
         {
             lock (this.syncRoot)
             {
-                this.Disconnect("Session closed.", lelbs.rzfur);
+                this.Disconnect("Session closed.", DisconnectReason.ByApplication);
             }
         }
 
@@ -1092,7 +1092,7 @@ namespace ojexk
             this.Close(null);
         }
 
-        private void Disconnect(string message, lelbs reason)
+        private void Disconnect(string message, DisconnectReason reason)
         {
             if (this.state != qlpbs.jkghq)
             {
@@ -1106,7 +1106,7 @@ namespace ojexk
                         break;
 
                     case qlpbs.vhhbm: case qlpbs.gfxfl: case qlpbs.xneqt:
-                        var disconnectPacket = new jfkbx(reason, message);
+                        var disconnectPacket = new DisconnectMessage(reason, message);
                         this.spbrg(disconnectPacket);
                         break;
                     }
@@ -1139,7 +1139,7 @@ namespace ojexk
                     if (error != null)
                     {
                         if (sshError != null && sshError.IsPublic) { this.Disconnect(sshError.Message, sshError.Reason); }
-                        else if (!(error is System.Net.Sockets.SocketException)) { this.Disconnect("Internal server error.", lelbs.rzfur); }
+                        else if (!(error is System.Net.Sockets.SocketException)) { this.Disconnect("Internal server error.", DisconnectReason.ByApplication); }
                     }
                 }
                 catch { }

@@ -107,24 +107,24 @@ namespace ojexk
         /// 256, and 65536 gives 32768. Which of the two messages supplies each ID and window
         /// depends on which side opened the channel.
         /// </summary>
-        internal fmzwt(cxydz session, nocmc subsystemFactory, uwmwk openRequest, wgytr confirmation, bool openedLocally)
+        internal fmzwt(cxydz session, nocmc subsystemFactory, ChannelOpenMessage openRequest, ChannelOpenConfirmationMessage confirmation, bool openedLocally)
         {
             createdAt = DateTime.Now.ToUniversalTime();
             if (openedLocally)
             {
-                remoteChannelId = confirmation.ixylb;
-                remoteWindow = confirmation.xffqi;
-                localChannelId = openRequest.trxkn;
-                localWindow = openRequest.ljrgl;
-                maxPacketSize = Math.Min(32768u, Math.Max(confirmation.hwhch, 256u));
+                remoteChannelId = confirmation.SenderChannel;
+                remoteWindow = confirmation.WindowSize;
+                localChannelId = openRequest.SenderChannel;
+                localWindow = openRequest.WindowSize;
+                maxPacketSize = Math.Min(32768u, Math.Max(confirmation.MaxPacketSize, 256u));
             }
             else
             {
-                remoteChannelId = openRequest.trxkn;
-                remoteWindow = openRequest.ljrgl;
-                localChannelId = confirmation.ixylb;
-                localWindow = confirmation.xffqi;
-                maxPacketSize = Math.Min(32768u, Math.Max(openRequest.sftqw, 256u));
+                remoteChannelId = openRequest.SenderChannel;
+                remoteWindow = openRequest.WindowSize;
+                localChannelId = confirmation.SenderChannel;
+                localWindow = confirmation.WindowSize;
+                maxPacketSize = Math.Min(32768u, Math.Max(openRequest.MaxPacketSize, 256u));
             }
             message = new ChannelMessage(remoteChannelId);
             this.session = session;
@@ -149,9 +149,9 @@ namespace ojexk
                 state |= yhubp.hxapo;
                 if (exitStatus.HasValue)
                 {
-                    SendRequest(new wkpbm("exit-status", exitStatus.Value));
+                    SendRequest(new ChannelRequestMessage("exit-status", exitStatus.Value));
                 }
-                SendMessage(airhu.qoail);
+                SendMessage(MessageType.ChannelClose);
             }
         }
         /// <summary>
@@ -170,7 +170,7 @@ namespace ojexk
                     return;
                 }
                 state |= yhubp.egxft;
-                SendMessage(airhu.caids);
+                SendMessage(MessageType.ChannelEof);
             }
         }
         /// <summary>
@@ -194,7 +194,7 @@ namespace ojexk
                     }
                     if ((state & (yhubp.xsces | yhubp.egxft)) != yhubp.xsces)
                     {
-                        throw new SshException(false, lelbs.rzfur, "Data cannot be sent in the current channel state.");
+                        throw new SshException(false, DisconnectReason.ByApplication, "Data cannot be sent in the current channel state.");
                     }
                     if (remoteWindow == 0)
                     {
@@ -223,7 +223,7 @@ namespace ojexk
         {
             return jeqfy(-1, buffer, offset, count);
         }
-        private void SendMessage(airhu messageType)
+        private void SendMessage(MessageType messageType)
         {
             lock (message)
             {
@@ -231,7 +231,7 @@ namespace ojexk
                 session.spbrg(message, null);
             }
         }
-        private void SendRequest(fvbyr request)
+        private void SendRequest(ChannelPayload request)
         {
             lock (message)
             {
@@ -262,7 +262,7 @@ namespace ojexk
                 }
                 if (increment > 0)
                 {
-                    SendRequest(new ijoiv(increment));
+                    SendRequest(new ChannelWindowAdjustMessage(increment));
                 }
             }
         }
@@ -310,7 +310,7 @@ namespace ojexk
                 session.gmejx(LogLevel.Error, "Error while initializing subsystem ({0}{1}{2}): {3}", new object[] { subsystemName, command == null ? "" : ", ", command, error });
                 if (wantReply)
                 {
-                    SendMessage(airhu.yuwbz);
+                    SendMessage(MessageType.ChannelFailure);
                 }
                 return false;
             }
@@ -323,7 +323,7 @@ namespace ojexk
                 cpxfx();
                 if (wantReply)
                 {
-                    SendMessage(airhu.gjhwm);
+                    SendMessage(MessageType.ChannelSuccess);
                 }
             }
             return true;
@@ -361,17 +361,17 @@ namespace ojexk
         /// <summary>
         /// Handles one packet addressed to this channel. Any packet after teardown is fatal.
         /// </summary>
-        internal void yzneb(airhu messageType, vhwst reader, int sequenceNumber)
+        internal void yzneb(MessageType messageType, SshBuffer reader, int sequenceNumber)
         {
             if ((state & yhubp.kcigs) == yhubp.kcigs)
             {
-                throw new SshException(true, lelbs.rzfur, "Received packet in an unsuitable channel state.");
+                throw new SshException(true, DisconnectReason.ByApplication, "Received packet in an unsuitable channel state.");
             }
             switch (messageType)
             {
-                case airhu.qwjut:
+                case MessageType.ChannelWindowAdjust:
                     {
-                        uint increment = reader.ekvep();
+                        uint increment = reader.ReadUInt32();
                         lock (syncRoot)
                         {
                             // The window can't go past 2^32−1. A larger sum is treated as a
@@ -379,25 +379,25 @@ namespace ojexk
                             remoteWindow += increment;
                             if (remoteWindow > 4294967295u)
                             {
-                                throw new SshException(true, lelbs.khpaw, "Remote window size overflow.");
+                                throw new SshException(true, DisconnectReason.ProtocolError, "Remote window size overflow.");
                             }
                         }
                         return;
                     }
                 // Extended data has its type code skipped first. Both kinds of data then share the
                 // length handling at the end.
-                case airhu.jttjg:
-                    reader.nsdqm();
+                case MessageType.ChannelExtendedData:
+                    reader.ReadInt32();
                     break;
-                case airhu.ztfgi:
+                case MessageType.ChannelData:
                     break;
                 // A second EOF is fatal. Without a subsystem, the channel is closed at once.
-                case airhu.caids:
+                case MessageType.ChannelEof:
                     lock (syncRoot)
                     {
                         if ((state & yhubp.rvgpk) == yhubp.rvgpk)
                         {
-                            throw new SshException(true, lelbs.khpaw, "Received EOF in an unsuitable channel state.");
+                            throw new SshException(true, DisconnectReason.ProtocolError, "Received EOF in an unsuitable channel state.");
                         }
                         state |= yhubp.rvgpk;
                         if (subsystem == null)
@@ -409,12 +409,12 @@ namespace ojexk
                     subsystem.fnchs();
                     return;
                 // A second close is fatal. Close is only forwarded to the subsystem if one exists.
-                case airhu.qoail:
+                case MessageType.ChannelClose:
                     lock (syncRoot)
                     {
                         if ((state & yhubp.sghzw) == yhubp.sghzw)
                         {
-                            throw new SshException(true, lelbs.khpaw, "Received EOF in an unsuitable channel state.");
+                            throw new SshException(true, DisconnectReason.ProtocolError, "Received EOF in an unsuitable channel state.");
                         }
                         state |= yhubp.sghzw;
                         if (subsystem == null)
@@ -424,26 +424,26 @@ namespace ojexk
                     }
                     subsystem.hpkym();
                     return;
-                case airhu.gkvbf:
+                case MessageType.ChannelRequest:
                     {
-                        wkpbm request = new wkpbm(reader);
-                        session.gmejx(LogLevel.Debug, "Received SSH_MSG_CHANNEL_REQUEST: {0}('{1}').", new object[] { request.ymihp, request.sjhwc });
-                        switch (request.ymihp)
+                        ChannelRequestMessage request = new ChannelRequestMessage(reader);
+                        session.gmejx(LogLevel.Debug, "Received SSH_MSG_CHANNEL_REQUEST: {0}('{1}').", new object[] { request.RequestType, request.Argument });
+                        switch (request.RequestType)
                         {
                             case "shell":
-                                if (!StartSubsystem(null, null, request.lqdfp))
+                                if (!StartSubsystem(null, null, request.WantReply))
                                 {
                                     break;
                                 }
                                 return;
                             case "exec":
-                                if (!StartSubsystem(null, request.sjhwc, request.lqdfp))
+                                if (!StartSubsystem(null, request.Argument, request.WantReply))
                                 {
                                     break;
                                 }
                                 return;
                             case "subsystem":
-                                if (!StartSubsystem(request.sjhwc, null, request.lqdfp))
+                                if (!StartSubsystem(request.Argument, null, request.WantReply))
                                 {
                                     break;
                                 }
@@ -455,10 +455,10 @@ namespace ojexk
                                 {
                                     break;
                                 }
-                                terminalType = request.sjhwc;
-                                if (request.lqdfp)
+                                terminalType = request.Argument;
+                                if (request.WantReply)
                                 {
-                                    SendMessage(airhu.gjhwm);
+                                    SendMessage(MessageType.ChannelSuccess);
                                 }
                                 return;
                             case "window-change":
@@ -468,30 +468,30 @@ namespace ojexk
                                     {
                                         subsystem.iumod(terminalType, terminalWidth, terminalHeight);
                                     }
-                                    if (request.lqdfp)
+                                    if (request.WantReply)
                                     {
-                                        SendMessage(airhu.gjhwm);
+                                        SendMessage(MessageType.ChannelSuccess);
                                     }
                                     return;
                                 }
                                 break;
                         }
-                        if (request.lqdfp)
+                        if (request.WantReply)
                         {
-                            SendMessage(airhu.yuwbz);
+                            SendMessage(MessageType.ChannelFailure);
                         }
                         return;
                     }
-                case airhu.gjhwm:
-                case airhu.yuwbz:
-                    throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+                case MessageType.ChannelSuccess:
+                case MessageType.ChannelFailure:
+                    throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
                 // Message types this channel does not handle are answered with an "unimplemented"
                 // reply that carries the sequence number.
                 default:
-                    session.spbrg(new bxsue(sequenceNumber), null);
+                    session.spbrg(new UnimplementedMessage(sequenceNumber), null);
                     return;
             }
-            int length = reader.nsdqm();
+            int length = reader.ReadInt32();
             if (length == 0)
             {
                 return;
@@ -502,26 +502,26 @@ namespace ojexk
                 // and never beyond the local window.
                 if ((state & (yhubp.xsces | yhubp.rvgpk)) != yhubp.xsces)
                 {
-                    throw new SshException(true, lelbs.khpaw, "Received data in an unsuitable channel state.");
+                    throw new SshException(true, DisconnectReason.ProtocolError, "Received data in an unsuitable channel state.");
                 }
                 if (length > localWindow)
                 {
-                    throw new SshException(true, lelbs.khpaw, "Received too much data, exceeding the local window size.");
+                    throw new SshException(true, DisconnectReason.ProtocolError, "Received too much data, exceeding the local window size.");
                 }
                 localWindow -= length;
                 bytesReceived += length;
             }
-            OnDataReceived(reader.drqll(), reader.segvz, length);
-            reader.kcnja(length);
+            OnDataReceived(reader.GetBuffer(), reader.Position, length);
+            reader.Skip(length);
         }
         /// <summary>
         /// Both dimensions must be in the range 0–999. A value of 0 or 1 is replaced by the 25×80
         /// default.
         /// </summary>
-        private bool ParseTerminalSize(wkpbm request)
+        private bool ParseTerminalSize(ChannelRequestMessage request)
         {
-            int rows = request.atwbh;
-            int columns = request.zjoin;
+            int rows = request.Height;
+            int columns = request.Width;
             if (rows < 0 || rows > 999 || columns < 0 || columns > 999)
             {
                 return false;
@@ -546,10 +546,10 @@ namespace ojexk
             }
             subsystem.hpkym();
         }
-        private class ChannelMessage : asvac
+        private class ChannelMessage : SshMessage
         {
             private readonly int recipientChannel;
-            private fvbyr request;
+            private ChannelPayload request;
             private int dataType;
             private byte[] data;
             private int offset;
@@ -558,39 +558,39 @@ namespace ojexk
             /// Writes the recipient channel first, then either the request body or the data. The
             /// type code is written only for extended data, not when dataType is -1.
             /// </summary>
-            protected override void eroyp(vhwst writer)
+            protected override void WriteBody(SshBuffer writer)
             {
-                writer.bqpoz(recipientChannel);
+                writer.WriteInt32(recipientChannel);
                 if (request != null)
                 {
-                    request.ymumz(writer);
+                    request.Write(writer);
                     return;
                 }
                 if (data != null)
                 {
                     if (dataType != -1)
                     {
-                        writer.bqpoz(dataType);
+                        writer.WriteInt32(dataType);
                     }
-                    writer.vphaj(data, offset, count);
+                    writer.WriteByteString(data, offset, count);
                 }
             }
             public ChannelMessage(int recipientChannel)
-                : base(default(airhu))
+                : base(default(MessageType))
             {
                 this.recipientChannel = recipientChannel;
             }
-            public void SetRequest(fvbyr request)
+            public void SetRequest(ChannelPayload request)
             {
                 this.request = request;
                 data = null;
-                eksge = request.fjhvx;
+                MessageType = request.MessageType;
             }
-            public void SetType(airhu messageType)
+            public void SetType(MessageType messageType)
             {
                 request = null;
                 data = null;
-                eksge = messageType;
+                MessageType = messageType;
             }
             public void SetData(int dataType, byte[] buffer, int offset, int count)
             {
@@ -602,18 +602,18 @@ namespace ojexk
                 this.count = count;
                 if (dataType == -1)
                 {
-                    eksge = airhu.ztfgi;
+                    MessageType = MessageType.ChannelData;
                 }
                 else
                 {
-                    eksge = airhu.jttjg;
+                    MessageType = MessageType.ChannelExtendedData;
                 }
             }
             /// <summary>
             /// Requests that don't ask for a reply report false here. Every other message reports
             /// true.
             /// </summary>
-            public override bool jpotv
+            public override bool ReportSendFailure
             {
                 get
                 {
@@ -621,12 +621,12 @@ namespace ojexk
                     {
                         return true;
                     }
-                    wkpbm channelRequest = request as wkpbm;
+                    ChannelRequestMessage channelRequest = request as ChannelRequestMessage;
                     if (channelRequest == null)
                     {
                         return true;
                     }
-                    return channelRequest.lqdfp;
+                    return channelRequest.WantReply;
                 }
             }
         }

@@ -64,9 +64,9 @@ namespace ojexk
 		/// </summary>
 		public static byte[] kcwrr(byte[] value)
 		{
-			vhwst writer = new vhwst();
-			writer.hlgla(value);
-			return writer.snnmo();
+			SshBuffer writer = new SshBuffer();
+			writer.WriteMpint(value);
+			return writer.ToArray();
 		}
 
 		public static void ramli(byte[] buffer, int offset, int value)

@@ -57,7 +57,7 @@ namespace ojexk
         {
             if (authenticatedUser == null)
             {
-                throw new SshException(true, lelbs.rzfur, "Not authenticated yet.");
+                throw new SshException(true, DisconnectReason.ByApplication, "Not authenticated yet.");
             }
             return session.pnqkc(serviceName, authenticatedUser);
         }
@@ -90,50 +90,50 @@ namespace ojexk
         /// unexpected and fatal. The return value is true while authentication continues and false
         /// once it has succeeded.
         /// </summary>
-        public override bool bxbgk(airhu messageType, vhwst reader)
+        public override bool bxbgk(MessageType messageType, SshBuffer reader)
         {
             switch (messageType)
             {
-                case airhu.gqcpi:
-                    bwiki request = new bwiki(reader);
+                case MessageType.UserAuthRequest:
+                    UserAuthRequestMessage request = new UserAuthRequestMessage(reader);
                     return ProcessRequest(request);
-                case airhu.squxj:
+                case MessageType.UserAuthInfoResponse:
                     if (keyboardInteractive != null)
                     {
-                        egxoz response = new egxoz(reader);
+                        UserAuthInfoResponseMessage response = new UserAuthInfoResponseMessage(reader);
                         return ProcessInfoResponse(response);
                     }
                     if (gssapi != null)
                     {
-                        vwnja token = new vwnja(reader);
+                        GssApiTokenMessage token = new GssApiTokenMessage(reader);
                         return ProcessGssapiToken(token);
                     }
                     break;
-                case airhu.foazz:
+                case MessageType.UserAuthGssApiMic:
                     {
-                        wehmu mic = new wehmu(reader);
+                        GssApiMicMessage mic = new GssApiMicMessage(reader);
                         return ProcessGssapiMic(mic);
                     }
-                case airhu.epwcc:
+                case MessageType.UserAuthGssApiExchangeComplete:
                     return true;
             }
-            throw new SshException(true, lelbs.khpaw, "Unexpected packet.");
+            throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet.");
         }
-        private bool ProcessRequest(bwiki request)
+        private bool ProcessRequest(UserAuthRequestMessage request)
         {
             EndPoint remoteEndPoint = session.tcngs.rhnnu;
             // A change of user or service name starts over with a fresh authenticator and method
             // list. Any pending prompt or GSS-API context is discarded so it cannot complete for
             // the new name.
-            if (userName != request.rrvqs || serviceName != request.zepmf)
+            if (userName != request.UserName || serviceName != request.ServiceName)
             {
-                authenticator = authenticatorFactory.nimyi(session, remoteEndPoint, request.zepmf, request.rrvqs);
+                authenticator = authenticatorFactory.nimyi(session, remoteEndPoint, request.ServiceName, request.UserName);
                 if (authenticator == null)
                 {
-                    throw new SshException(true, lelbs.rzfur, "Authentication is not possible.");
+                    throw new SshException(true, DisconnectReason.ByApplication, "Authentication is not possible.");
                 }
-                userName = request.rrvqs;
-                serviceName = request.zepmf;
+                userName = request.UserName;
+                serviceName = request.ServiceName;
                 if (keyboardInteractive != null)
                 {
                     keyboardInteractive.mxbyy();
@@ -151,21 +151,21 @@ namespace ojexk
             // unsupported service always ends the session.
             if (!authenticator.abhcq())
             {
-                throw new SshException(true, lelbs.mpetx, "Unsupported service.");
+                throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Unsupported service.");
             }
-            pgqxu bannerMessage;
+            UserAuthBannerMessage bannerMessage;
             // The banner goes out at most once per session, before the first reply to any request.
             // bannerSent is set even when there is no banner, so a banner set later is never sent.
             if (!bannerSent)
             {
                 if (banner != null)
                 {
-                    bannerMessage = new pgqxu(banner);
+                    bannerMessage = new UserAuthBannerMessage(banner);
                     session.spbrg(bannerMessage, null);
                 }
                 bannerSent = true;
             }
-            string method = request.fdfha;
+            string method = request.Method;
             // A method that is not in the remaining list is turned into the empty string. That
             // value falls to the default branch and gets a plain failure reply, which does not use
             // up an attempt. A null method reaches the null case, which does use one.
@@ -177,12 +177,12 @@ namespace ojexk
             {
                 case tbjkc:
                     {
-                        string password = request.onbma;
+                        string password = request.Password;
                         // For a password change, the old password must be accepted by the change
                         // call. The new password is then checked as the current one.
-                        if (request.vwoyd != null)
+                        if (request.NewPassword != null)
                         {
-                            string newPassword = request.vwoyd;
+                            string newPassword = request.NewPassword;
                             if (!authenticator.dyzua(password, newPassword))
                             {
                                 ReportFailedAttempt();
@@ -205,11 +205,11 @@ namespace ojexk
                         if (result.lpzka)
                         {
                             session.gmejx(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
-                            session.spbrg(new fgvto(true, result.klosv), null);
+                            session.spbrg(new UserAuthFailureMessage(true, result.klosv), null);
                             return true;
                         }
                         authenticatedUser = result.aowdk;
-                        session.spbrg(new cazmz(), null);
+                        session.spbrg(new UserAuthSuccessMessage(), null);
                         return false;
                     }
                 case hllar:
@@ -239,7 +239,7 @@ namespace ojexk
                             return true;
                         }
                         ObjectIdentifier mechanism;
-                        gssapi = authenticator.abhzb(request.zsscp, out mechanism);
+                        gssapi = authenticator.abhzb(request.Mechanisms, out mechanism);
                         // A new exchange starts incomplete, whatever an earlier one reached.
                         gssapiComplete = false;
                         if (gssapi == null)
@@ -247,7 +247,7 @@ namespace ojexk
                             ReportFailedAttempt();
                             return true;
                         }
-                        session.spbrg(new lcbiu(mechanism), null);
+                        session.spbrg(new GssApiResponseMessage(mechanism), null);
                         return true;
                     }
                 case fmpqw:
@@ -255,7 +255,7 @@ namespace ojexk
                         // Key types the local crypto provider can't handle get a plain failure
                         // reply, with no attempt used. The elliptic-curve and EdDSA cases are
                         // checked at run time by curve identifier.
-                        SshHostKeyAlgorithm algorithm = SshPublicKey.tflug(request.xjadl);
+                        SshHostKeyAlgorithm algorithm = SshPublicKey.tflug(request.KeyAlgorithm);
                         bool supported;
                         switch (algorithm)
                         {
@@ -288,17 +288,17 @@ namespace ojexk
                             SendFailure();
                             return true;
                         }
-                        byte[] keyBlob = request.jjwfj;
+                        byte[] keyBlob = request.KeyBlob;
                         SshPublicKey key;
                         // A certificate blob must really yield a certificate. For a plain key, the
                         // algorithm inside the blob must match the algorithm the client named. A
                         // mismatch in either case is a protocol error and fatal.
                         if (algorithm == SshHostKeyAlgorithm.Certificate)
                         {
-                            key = SshPublicKey.aecic(keyBlob, request.xjadl);
+                            key = SshPublicKey.aecic(keyBlob, request.KeyAlgorithm);
                             if ((key != null ? key.GetCertificate() : null) == null)
                             {
-                                throw new SshException(true, lelbs.khpaw, "Unexpected key algorithm.");
+                                throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected key algorithm.");
                             }
                         }
                         else
@@ -306,10 +306,10 @@ namespace ojexk
                             key = new SshPublicKey(keyBlob);
                             if (key.KeyAlgorithm != algorithm)
                             {
-                                throw new SshException(true, lelbs.khpaw, "Unexpected key algorithm.");
+                                throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected key algorithm.");
                             }
                         }
-                        byte[] signature = request.llhfn;
+                        byte[] signature = request.Signature;
                         // Without a signature this is only a query about whether the key would be
                         // accepted. An accepted key gets the "key OK" reply and uses no attempt.
                         if (signature == null)
@@ -319,23 +319,23 @@ namespace ojexk
                                 SendFailure();
                                 return true;
                             }
-                            session.spbrg(new kiree(request.xjadl, keyBlob), null);
+                            session.spbrg(new UserAuthPkOkMessage(request.KeyAlgorithm, keyBlob), null);
                             return true;
                         }
                         // Rebuilds the data the client signed: session identifier, message number
                         // 50, user, service, method, the true flag, algorithm name and key blob.
                         // Any change in order or content makes valid signatures fail.
-                        vhwst writer = new vhwst();
-                        writer.ibhyz(session.anhow);
-                        writer.oqtud(50);
-                        writer.dwsho(userName);
-                        writer.dwsho(serviceName);
-                        writer.dwsho(request.fdfha);
-                        writer.tjvsw(true);
-                        writer.dwsho(request.xjadl);
-                        writer.ibhyz(keyBlob);
-                        byte[] signedData = writer.snnmo();
-                        dsfgv result = authenticator.sqfvu(key, signedData, signature, request.xjadl);
+                        SshBuffer writer = new SshBuffer();
+                        writer.WriteByteString(session.anhow);
+                        writer.WriteByte(50);
+                        writer.WriteString(userName);
+                        writer.WriteString(serviceName);
+                        writer.WriteString(request.Method);
+                        writer.WriteBoolean(true);
+                        writer.WriteString(request.KeyAlgorithm);
+                        writer.WriteByteString(keyBlob);
+                        byte[] signedData = writer.ToArray();
+                        dsfgv result = authenticator.sqfvu(key, signedData, signature, request.KeyAlgorithm);
                         if (result == null)
                         {
                             session.gmejx(LogLevel.Debug, "Unable to authenticate '{0}' using a private key.", new object[] { userName });
@@ -346,11 +346,11 @@ namespace ojexk
                         if (result.lpzka)
                         {
                             session.gmejx(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
-                            session.spbrg(new fgvto(true, result.klosv), null);
+                            session.spbrg(new UserAuthFailureMessage(true, result.klosv), null);
                             return true;
                         }
                         authenticatedUser = result.aowdk;
-                        session.spbrg(new cazmz(), null);
+                        session.spbrg(new UserAuthSuccessMessage(), null);
                         return false;
                     }
                 // This method succeeds only if the authenticator returns a user without any
@@ -362,7 +362,7 @@ namespace ojexk
                         SendFailure();
                         return true;
                     }
-                    session.spbrg(new cazmz(), null);
+                    session.spbrg(new UserAuthSuccessMessage(), null);
                     return false;
                 case null:
                     ReportFailedAttempt();
@@ -374,7 +374,7 @@ namespace ojexk
         }
         private void SendFailure()
         {
-            session.spbrg(new fgvto(false, remainingMethods), null);
+            session.spbrg(new UserAuthFailureMessage(false, remainingMethods), null);
         }
         /// <summary>
         /// Every counted failure goes through here. When the counter reaches zero the session is
@@ -385,7 +385,7 @@ namespace ojexk
             attemptsLeft--;
             if (attemptsLeft <= 0)
             {
-                throw new SshException(true, true, lelbs.rzfur, "Too many authentication attempts.");
+                throw new SshException(true, true, DisconnectReason.ByApplication, "Too many authentication attempts.");
             }
             SendFailure();
         }
@@ -393,36 +393,36 @@ namespace ojexk
         /// Tokens are accepted only while the context is open and not yet complete. Empty output
         /// tokens are not sent back.
         /// </summary>
-        private bool ProcessGssapiToken(vwnja token)
+        private bool ProcessGssapiToken(GssApiTokenMessage token)
         {
             if (gssapi == null || gssapiComplete)
             {
-                throw new SshException(true, lelbs.khpaw, "Unexpected packet.");
+                throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet.");
             }
-            byte[] input = token.azifg;
+            byte[] input = token.Token;
             byte[] output = gssapi.GetNextMessage(input, out gssapiComplete);
             if (output.Length != 0L)
             {
-                session.spbrg(new vwnja(output), null);
+                session.spbrg(new GssApiTokenMessage(output), null);
             }
             return true;
         }
-        private bool ProcessGssapiMic(wehmu mic)
+        private bool ProcessGssapiMic(GssApiMicMessage mic)
         {
             // The integrity code is checked only after the context has completed. The signed data
             // uses the fixed service name "ssh-connection", not serviceName. The finally block
             // disposes the context in every outcome, so a new exchange can start afterwards.
             if (gssapi == null || !gssapiComplete)
             {
-                throw new SshException(true, lelbs.khpaw, "Unexpected packet.");
+                throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet.");
             }
-            vhwst writer = new vhwst();
-            writer.ibhyz(session.anhow);
-            writer.oqtud(50);
-            writer.dwsho(userName);
-            writer.dwsho("ssh-connection");
-            writer.dwsho(evgnu);
-            bool valid = gssapi.VerifySignature(mic.uicsq, writer.snnmo());
+            SshBuffer writer = new SshBuffer();
+            writer.WriteByteString(session.anhow);
+            writer.WriteByte(50);
+            writer.WriteString(userName);
+            writer.WriteString("ssh-connection");
+            writer.WriteString(evgnu);
+            bool valid = gssapi.VerifySignature(mic.Mic, writer.ToArray());
             try
             {
                 // A bad integrity code gets a failure reply but uses no attempt.
@@ -442,11 +442,11 @@ namespace ojexk
                 if (result.lpzka)
                 {
                     session.gmejx(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
-                    session.spbrg(new fgvto(true, result.klosv), null);
+                    session.spbrg(new UserAuthFailureMessage(true, result.klosv), null);
                     return true;
                 }
                 authenticatedUser = result.aowdk;
-                session.spbrg(new cazmz(), null);
+                session.spbrg(new UserAuthSuccessMessage(), null);
                 return false;
             }
             finally
@@ -459,9 +459,9 @@ namespace ojexk
         /// A rejected response uses an attempt. If the responses are accepted but no result is
         /// ready yet, another prompt round is sent, as when a second code is still needed.
         /// </summary>
-        private bool ProcessInfoResponse(egxoz response)
+        private bool ProcessInfoResponse(UserAuthInfoResponseMessage response)
         {
-            if (!keyboardInteractive.yheiv(response.jcrho))
+            if (!keyboardInteractive.yheiv(response.Responses))
             {
                 session.gmejx(LogLevel.Debug, "Response from '{0}' not accepted.", new object[] { userName });
                 keyboardInteractive = null;
@@ -482,12 +482,12 @@ namespace ojexk
                         // The finished exchange is closed, so later tokens are not routed to it.
                         keyboardInteractive = null;
                         session.gmejx(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
-                        session.spbrg(new fgvto(true, result.klosv), null);
+                        session.spbrg(new UserAuthFailureMessage(true, result.klosv), null);
                     }
                     else
                     {
                         authenticatedUser = result.aowdk;
-                        session.spbrg(new cazmz(), null);
+                        session.spbrg(new UserAuthSuccessMessage(), null);
                         return false;
                     }
                 }
@@ -501,7 +501,7 @@ namespace ojexk
             string[] prompts;
             bool[] echo;
             keyboardInteractive.tdxtz(out name, out instruction, out prompts, out echo);
-            session.spbrg(new nrful(name, instruction, prompts, echo), null);
+            session.spbrg(new UserAuthInfoRequestMessage(name, instruction, prompts, echo), null);
         }
         /// <summary>
         /// Asks for the password first. If the user then has a code verifier, it asks for one code.

@@ -10,7 +10,7 @@ namespace ojexk {
 
         private readonly cxydz session;
 
-        private readonly obxui side;
+        private readonly ConnectionSide side;
 
         private readonly string profile;
 
@@ -64,7 +64,7 @@ namespace ojexk {
             }
         }
 
-        public mcdul(bvsai settings, cxydz session, obxui side, string profile, bool strictKeyExchange) {
+        public mcdul(bvsai settings, cxydz session, ConnectionSide side, string profile, bool strictKeyExchange) {
             this.settings = settings;
             this.session = session;
             this.side = side;
@@ -89,7 +89,7 @@ namespace ojexk {
         public SshCipher ikkom(byte[] localVersion, byte[] remoteVersion, neshg localInit, neshg remoteInit) {
             neshg clientInit;
             neshg serverInit;
-            if (this.side == obxui.cxqvc) {
+            if (this.side == ConnectionSide.Server) {
                 this.clientVersion = remoteVersion;
                 this.serverVersion = localVersion;
                 clientInit = remoteInit;
@@ -104,13 +104,13 @@ namespace ojexk {
             // Both KEXINIT messages are serialized once here and kept as raw bytes, because the
             // key exchange hashes these exact bytes. The writer is reset between uses so the two
             // payloads stay separate.
-            vhwst writer = new vhwst();
-            writer.mpeih(serverInit);
-            this.serverKexInit = writer.snnmo();
-            writer.dhrqt();
-            writer.mpeih(clientInit);
-            this.clientKexInit = writer.snnmo();
-            writer.dhrqt();
+            SshBuffer writer = new SshBuffer();
+            writer.WriteMessage(serverInit);
+            this.serverKexInit = writer.ToArray();
+            writer.Reset();
+            writer.WriteMessage(clientInit);
+            this.clientKexInit = writer.ToArray();
+            writer.Reset();
             // Extension info and strict key exchange are negotiated only on the first exchange,
             // before a session id exists. On a re-key the values chosen first are kept.
             if (this.session.anhow == null) {
@@ -128,8 +128,8 @@ namespace ojexk {
             string serverToClientMacName = serverInit.qumgz(clientInit);
             // The boolean differs per direction so that each cipher is built for encrypting or
             // decrypting to match this side's role.
-            this.clientToServerEncryption = this.settings.cmkgx(clientToServerCipherName, !(this.side == obxui.cxqvc));
-            this.serverToClientEncryption = this.settings.cmkgx(serverToClientCipherName, this.side == obxui.cxqvc);
+            this.clientToServerEncryption = this.settings.cmkgx(clientToServerCipherName, !(this.side == ConnectionSide.Server));
+            this.serverToClientEncryption = this.settings.cmkgx(serverToClientCipherName, this.side == ConnectionSide.Server);
             // Ciphers that report axkjo need no separate MAC, so none is looked up for that
             // direction. The MAC checks below skip such ciphers for the same reason.
             this.clientToServerMac = this.clientToServerEncryption != null && this.clientToServerEncryption.axkjo ? null : this.settings.aispb(clientToServerMacName);
@@ -141,35 +141,35 @@ namespace ojexk {
             // category before the connection is refused.
             if (hostKeyAlgorithm == null) {
                 this.session.gmejx(LogLevel.Debug, "Client supports server host key algorithms: {0}", new object[] { string.Join(",", clientInit.plrew) });
-                throw new SshException(true, true, lelbs.zvmbq, "No common host key algorithms.");
+                throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common host key algorithms.");
             }
             if (keyExchangeAlgorithm == null || this.keyExchange == null) {
                 this.session.gmejx(LogLevel.Debug, "Client supports key exchange algorithms: {0}", new object[] { string.Join(",", clientInit.ghwve) });
-                throw new SshException(true, true, lelbs.zvmbq, "No common key exchange algorithms.");
+                throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common key exchange algorithms.");
             }
             if (this.clientToServerEncryption == null) {
                 this.session.gmejx(LogLevel.Debug, "Client supports client-to-server encryption algorithms: {0}", new object[] { string.Join(",", clientInit.nnupd) });
-                throw new SshException(true, true, lelbs.zvmbq, "No common cipher algorithms.");
+                throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common cipher algorithms.");
             }
             if (this.serverToClientEncryption == null) {
                 this.session.gmejx(LogLevel.Debug, "Client supports server-to-client encryption algorithms: {0}", new object[] { string.Join(",", clientInit.ymbwy) });
-                throw new SshException(true, true, lelbs.zvmbq, "No common cipher algorithms.");
+                throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common cipher algorithms.");
             }
             if (this.clientToServerMac == null && !this.clientToServerEncryption.axkjo) {
                 this.session.gmejx(LogLevel.Debug, "Client supports client-to-server MAC algorithms: {0}", new object[] { string.Join(",", clientInit.yhdhd) });
-                throw new SshException(true, true, lelbs.zvmbq, "No common MAC algorithms.");
+                throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common MAC algorithms.");
             }
             if (this.serverToClientMac == null && !this.serverToClientEncryption.axkjo) {
                 this.session.gmejx(LogLevel.Debug, "Client supports server-to-client MAC algorithms: {0}", new object[] { string.Join(",", clientInit.iuwoq) });
-                throw new SshException(true, true, lelbs.zvmbq, "No common MAC algorithms.");
+                throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common MAC algorithms.");
             }
             if (this.clientToServerCompression == null) {
                 this.session.gmejx(LogLevel.Debug, "Client supports client-to-server compression algorithms: {0}", new object[] { string.Join(",", clientInit.sbhhs) });
-                throw new SshException(true, true, lelbs.zvmbq, "No common compression algorithms.");
+                throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common compression algorithms.");
             }
             if (this.serverToClientCompression == null) {
                 this.session.gmejx(LogLevel.Debug, "Client supports server-to-client compression algorithms: {0}", new object[] { string.Join(",", clientInit.lqicx) });
-                throw new SshException(true, true, lelbs.zvmbq, "No common compression algorithms.");
+                throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common compression algorithms.");
             }
             // A guessed first packet counts as wrong when the two sides' first choices differ in
             // either the fiwrn list or the fboom list. It is then discarded only if the remote
@@ -180,7 +180,7 @@ namespace ojexk {
             // A key exchange name that passed negotiation but has no hash mapping is still
             // rejected here.
             if (this.hashAlgorithm == null) {
-                throw new SshException(false, lelbs.zvmbq, "Wrong key exchange algorithms.");
+                throw new SshException(false, DisconnectReason.KeyExchangeFailed, "Wrong key exchange algorithms.");
             }
             HashingAlgorithmId hashId;
             int firstSize;
@@ -231,8 +231,8 @@ namespace ojexk {
                 this.serverToClientMac.psjti = derivation.vyxmn('F', this.serverToClientMac.kapml);
             }
             // Maps the client/server directions onto outgoing and incoming for this side. On the
-            // cxqvc side, outgoing traffic is server-to-client.
-            if (this.side == obxui.cxqvc) {
+            // Server side, outgoing traffic is server-to-client.
+            if (this.side == ConnectionSide.Server) {
                 activation.outgoingCompression = this.serverToClientCompression;
                 activation.incomingCompression = this.clientToServerCompression;
                 activation.outgoingCipher = this.serverToClientEncryption;
@@ -248,7 +248,7 @@ namespace ojexk {
                 activation.outgoingMac = this.clientToServerMac;
                 activation.incomingMac = this.serverToClientMac;
             }
-            jufsb newKeys = new jufsb();
+            NewKeysMessage newKeys = new NewKeysMessage();
             this.session.spbrg(newKeys, new Action(activation.ActivateOutgoing));
             this.session.gmejx(LogLevel.Debug, "Cipher info: {0}", new object[] { this.cipher });
             // Incoming keys are held back until the peer's NEWKEYS arrives, because packets before
@@ -257,13 +257,13 @@ namespace ojexk {
             this.newKeysSent = true;
         }
 
-        internal void pwozc(airhu messageType, vhwst packet) {
+        internal void pwozc(MessageType messageType, SshBuffer packet) {
             try {
-                if (messageType == airhu.ghaqm) {
+                if (messageType == MessageType.NewKeys) {
                     // A NEWKEYS received before this side has sent its own falls through to the
                     // "Unexpected packet received." error.
                     if (this.newKeysSent) {
-                        jufsb newKeys = new jufsb(packet);
+                        NewKeysMessage newKeys = new NewKeysMessage(packet);
                         this.activateIncoming();
                         this.activateIncoming = null;
                         return;
@@ -287,9 +287,9 @@ namespace ojexk {
                 throw new SshException(error);
             }
             catch (Exception error) {
-                throw new SshException(false, lelbs.zvmbq, "Key exchange failed.", error);
+                throw new SshException(false, DisconnectReason.KeyExchangeFailed, "Key exchange failed.", error);
             }
-            throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+            throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
         }
 
         private sealed class KeyActivation {
@@ -318,10 +318,10 @@ namespace ojexk {
                 }
                 outgoing.enzul();
                 this.owner.session.dswpp(outgoing);
-                if (this.owner.sendExtensionInfo && this.owner.side == obxui.cxqvc) {
+                if (this.owner.sendExtensionInfo && this.owner.side == ConnectionSide.Server) {
                     string[] extensions = this.owner.settings.nfwti();
-                    hnlvp extensionInfo = new hnlvp();
-                    extensionInfo.alcyy(extensions);
+                    ExtInfoMessage extensionInfo = new ExtInfoMessage();
+                    extensionInfo.SetExtensions(extensions);
                     this.owner.session.spbrg(extensionInfo, null);
                 }
                 outgoing.twbew();

@@ -91,7 +91,7 @@ namespace ojexk
 {
 	internal interface ykyrc
 	{
-		Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo rotue(vhwst source, string password);
+		Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo rotue(SshBuffer source, string password);
 		tkwck jgudd(Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo privateKey);
 	}
 }

@@ -8,159 +8,159 @@ namespace ojexk
 	/// <summary>
 	/// SSH_MSG_DISCONNECT (RFC 4253 §11.1).
 	/// </summary>
-	internal class jfkbx : asvac
+	internal class DisconnectMessage : SshMessage
 	{
-		private readonly lelbs reason;
+		private readonly DisconnectReason reason;
 		private readonly string description;
 
-		public jfkbx(vhwst reader)
-			: base(airhu.xasto)
+		public DisconnectMessage(SshBuffer reader)
+			: base(MessageType.Disconnect)
 		{
-			reason = (lelbs)reader.nsdqm();
-			description = reader.tqwmj();
+			reason = (DisconnectReason)reader.ReadInt32();
+			description = reader.ReadUtf8String();
 		}
 
-		public jfkbx(lelbs reason, string description)
-			: base(airhu.xasto)
+		public DisconnectMessage(DisconnectReason reason, string description)
+			: base(MessageType.Disconnect)
 		{
 			this.reason = reason;
 			this.description = description;
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.bqpoz((int)reason);
-			writer.dwsho(description);
-			writer.dwsho("");
+			writer.WriteInt32((int)reason);
+			writer.WriteString(description);
+			writer.WriteString("");
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_IGNORE (RFC 4253 §11.2).
 	/// </summary>
-	internal class dnqdp : asvac
+	internal class IgnoreMessage : SshMessage
 	{
 		private readonly byte[] data;
 
-		public dnqdp(byte[] data)
-			: base(airhu.jupbr)
+		public IgnoreMessage(byte[] data)
+			: base(MessageType.Ignore)
 		{
 			this.data = data ?? new byte[0];
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.ibhyz(data);
+			writer.WriteByteString(data);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_UNIMPLEMENTED (RFC 4253 §11.4): the sequence number of the rejected packet.
 	/// </summary>
-	internal class bxsue : asvac
+	internal class UnimplementedMessage : SshMessage
 	{
 		private readonly int sequenceNumber;
 
-		public bxsue(int sequenceNumber)
-			: base(airhu.oveeq)
+		public UnimplementedMessage(int sequenceNumber)
+			: base(MessageType.Unimplemented)
 		{
 			this.sequenceNumber = sequenceNumber;
 		}
 
-		public bxsue(vhwst reader)
-			: base(airhu.oveeq)
+		public UnimplementedMessage(SshBuffer reader)
+			: base(MessageType.Unimplemented)
 		{
-			sequenceNumber = reader.nsdqm();
+			sequenceNumber = reader.ReadInt32();
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.bqpoz(sequenceNumber);
+			writer.WriteInt32(sequenceNumber);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_DEBUG (RFC 4253 §11.3), only ever received.
 	/// </summary>
-	internal class adfwh : asvac
+	internal class DebugMessage : SshMessage
 	{
 		private readonly bool display;
 		private readonly string message;
 
-		public adfwh(vhwst reader)
-			: base(airhu.rhknt)
+		public DebugMessage(SshBuffer reader)
+			: base(MessageType.Debug)
 		{
-			display = reader.qogec();
-			message = reader.tqwmj();
+			display = reader.ReadBoolean();
+			message = reader.ReadUtf8String();
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.tjvsw(display);
-			writer.dwsho(message);
-			writer.dwsho("");
+			writer.WriteBoolean(display);
+			writer.WriteString(message);
+			writer.WriteString("");
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_SERVICE_REQUEST (RFC 4253 §10).
 	/// </summary>
-	internal class hafjr : asvac
+	internal class ServiceRequestMessage : SshMessage
 	{
-		public hafjr(vhwst reader)
-			: base(airhu.hhjlg)
+		public ServiceRequestMessage(SshBuffer reader)
+			: base(MessageType.ServiceRequest)
 		{
-			iaopc = reader.tqwmj();
+			ServiceName = reader.ReadUtf8String();
 		}
 
-		public string iaopc { get; private set; }
+		public string ServiceName { get; private set; }
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.dwsho(iaopc);
+			writer.WriteString(ServiceName);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_SERVICE_ACCEPT (RFC 4253 §10).
 	/// </summary>
-	internal class rcscb : asvac
+	internal class ServiceAcceptMessage : SshMessage
 	{
 		private readonly string serviceName;
 
-		public rcscb(string serviceName)
-			: base(airhu.vgamz)
+		public ServiceAcceptMessage(string serviceName)
+			: base(MessageType.ServiceAccept)
 		{
 			this.serviceName = serviceName;
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.dwsho(serviceName);
+			writer.WriteString(serviceName);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_EXT_INFO (RFC 8308 §2.3): extension names and values.
 	/// </summary>
-	internal class hnlvp : asvac
+	internal class ExtInfoMessage : SshMessage
 	{
 		private string[] extensions = new string[0];
 
-		public hnlvp()
-			: base(airhu.kiiyi)
+		public ExtInfoMessage()
+			: base(MessageType.ExtInfo)
 		{
 		}
 
-		public hnlvp(vhwst reader)
-			: base(airhu.kiiyi)
+		public ExtInfoMessage(SshBuffer reader)
+			: base(MessageType.ExtInfo)
 		{
-			int count = reader.nsdqm();
+			int count = reader.ReadInt32();
 			List<string> list = new List<string>();
 			for (int i = 0; i < count; i++)
 			{
-				list.Add(reader.tqwmj());
-				list.Add(reader.tqwmj());
+				list.Add(reader.ReadUtf8String());
+				list.Add(reader.ReadUtf8String());
 			}
 			extensions = list.ToArray();
 		}
@@ -168,35 +168,35 @@ namespace ojexk
 		/// <summary>
 		/// Sets the extensions as alternating names and values.
 		/// </summary>
-		public void alcyy(string[] namesAndValues)
+		public void SetExtensions(string[] namesAndValues)
 		{
 			extensions = namesAndValues;
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.bqpoz(extensions.Length / 2);
+			writer.WriteInt32(extensions.Length / 2);
 			foreach (string item in extensions)
-				writer.dwsho(item);
+				writer.WriteString(item);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_NEWKEYS (RFC 4253 §7.3).
 	/// </summary>
-	internal class jufsb : asvac
+	internal class NewKeysMessage : SshMessage
 	{
-		public jufsb()
-			: base(airhu.ghaqm)
+		public NewKeysMessage()
+			: base(MessageType.NewKeys)
 		{
 		}
 
-		public jufsb(vhwst reader)
+		public NewKeysMessage(SshBuffer reader)
 			: this()
 		{
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
 		}
 	}
@@ -204,70 +204,70 @@ namespace ojexk
 	/// <summary>
 	/// A client message that carries the client's public value e (or Q_C) as an mpint.
 	/// </summary>
-	internal abstract class beijs : asvac
+	internal abstract class KexClientValueMessage : SshMessage
 	{
-		protected beijs(airhu messageType)
+		protected KexClientValueMessage(MessageType messageType)
 			: base(messageType)
 		{
 		}
 
-		public byte[] wqesn { get; protected set; }
+		public byte[] ClientPublic { get; protected set; }
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.hlgla(wqesn);
+			writer.WriteMpint(ClientPublic);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_KEXDH_INIT (RFC 4253 §8).
 	/// </summary>
-	internal class mnqoz : beijs
+	internal class KexDhInitMessage : KexClientValueMessage
 	{
-		public mnqoz(vhwst reader)
-			: base(airhu.qxuzt)
+		public KexDhInitMessage(SshBuffer reader)
+			: base(MessageType.KexDhInit)
 		{
-			wqesn = reader.gfvoq();
+			ClientPublic = reader.ReadByteString();
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_KEX_DH_GEX_INIT (RFC 4419 §3).
 	/// </summary>
-	internal class qqrtk : beijs
+	internal class KexDhGexInitMessage : KexClientValueMessage
 	{
-		public qqrtk(vhwst reader)
-			: base(airhu.cnrii)
+		public KexDhGexInitMessage(SshBuffer reader)
+			: base(MessageType.KexDhGexInit)
 		{
-			wqesn = reader.gfvoq();
+			ClientPublic = reader.ReadByteString();
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_KEXGSS_INIT (RFC 4462 §2.1): the client's token, then e.
 	/// </summary>
-	internal class owkjr : beijs
+	internal class KexGssInitMessage : KexClientValueMessage
 	{
-		public owkjr(vhwst reader)
-			: base(airhu.qxuzt)
+		public KexGssInitMessage(SshBuffer reader)
+			: base(MessageType.KexDhInit)
 		{
-			xwftm = reader.gfvoq();
-			wqesn = reader.gfvoq();
+			Token = reader.ReadByteString();
+			ClientPublic = reader.ReadByteString();
 		}
 
-		public byte[] xwftm { get; private set; }
+		public byte[] Token { get; private set; }
 	}
 
 	/// <summary>
 	/// A Diffie-Hellman reply: host key, f and the signature of the exchange hash.
 	/// </summary>
-	internal abstract class wewzi : asvac
+	internal abstract class KexReplyMessage : SshMessage
 	{
 		private readonly byte[] hostKey;
 		private readonly byte[] serverPublic;
 		private readonly byte[] signature;
 
-		protected wewzi(airhu messageType, byte[] hostKey, byte[] serverPublic, byte[] signature)
+		protected KexReplyMessage(MessageType messageType, byte[] hostKey, byte[] serverPublic, byte[] signature)
 			: base(messageType)
 		{
 			this.hostKey = hostKey;
@@ -275,21 +275,21 @@ namespace ojexk
 			this.signature = signature;
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.ibhyz(hostKey);
-			writer.hlgla(serverPublic);
-			writer.ibhyz(signature);
+			writer.WriteByteString(hostKey);
+			writer.WriteMpint(serverPublic);
+			writer.WriteByteString(signature);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_KEXDH_REPLY (RFC 4253 §8).
 	/// </summary>
-	internal class zkhdy : wewzi
+	internal class KexDhReplyMessage : KexReplyMessage
 	{
-		public zkhdy(byte[] hostKey, byte[] serverPublic, byte[] signature)
-			: base(airhu.rxyoa, hostKey, serverPublic, signature)
+		public KexDhReplyMessage(byte[] hostKey, byte[] serverPublic, byte[] signature)
+			: base(MessageType.KexDhReply, hostKey, serverPublic, signature)
 		{
 		}
 	}
@@ -297,10 +297,10 @@ namespace ojexk
 	/// <summary>
 	/// SSH_MSG_KEX_DH_GEX_REPLY (RFC 4419 §3), message 33.
 	/// </summary>
-	internal class cnurc : wewzi
+	internal class KexDhGexReplyMessage : KexReplyMessage
 	{
-		public cnurc(byte[] hostKey, byte[] serverPublic, byte[] signature)
-			: base((airhu)33, hostKey, serverPublic, signature)
+		public KexDhGexReplyMessage(byte[] hostKey, byte[] serverPublic, byte[] signature)
+			: base((MessageType)33, hostKey, serverPublic, signature)
 		{
 		}
 	}
@@ -309,66 +309,66 @@ namespace ojexk
 	/// A group request: SSH_MSG_KEX_DH_GEX_REQUEST_OLD (preferred size only), or
 	/// SSH_MSG_KEX_DH_GEX_REQUEST and SSH_MSG_KEXGSS_GROUPREQ (minimum, preferred, maximum).
 	/// </summary>
-	internal class lvhtv
+	internal class GroupRequest
 	{
-		public lvhtv(vhwst reader, airhu messageType)
+		public GroupRequest(SshBuffer reader, MessageType messageType)
 		{
-			vprmi = messageType == airhu.qxuzt;
-			if (vprmi)
+			IsOldRequest = messageType == MessageType.KexDhInit;
+			if (IsOldRequest)
 			{
-				hqrlx = reader.nsdqm();
-				wyhyu = 1024;
-				zccjv = 8192;
+				Preferred = reader.ReadInt32();
+				Minimum = 1024;
+				Maximum = 8192;
 			}
 			else
 			{
-				wyhyu = reader.nsdqm();
-				hqrlx = reader.nsdqm();
-				zccjv = reader.nsdqm();
+				Minimum = reader.ReadInt32();
+				Preferred = reader.ReadInt32();
+				Maximum = reader.ReadInt32();
 			}
 		}
 
-		public int wyhyu { get; private set; }
-		public int hqrlx { get; private set; }
-		public int zccjv { get; private set; }
-		public bool vprmi { get; private set; }
+		public int Minimum { get; private set; }
+		public int Preferred { get; private set; }
+		public int Maximum { get; private set; }
+		public bool IsOldRequest { get; private set; }
 	}
 
 	/// <summary>
 	/// SSH_MSG_KEX_DH_GEX_GROUP or SSH_MSG_KEXGSS_GROUP: p and g.
 	/// </summary>
-	internal class vprbc : asvac
+	internal class KexGroupMessage : SshMessage
 	{
 		private readonly byte[] p;
 		private readonly byte[] g;
 
-		public vprbc(byte[] p, byte[] g, airhu messageType)
+		public KexGroupMessage(byte[] p, byte[] g, MessageType messageType)
 			: base(messageType)
 		{
 			this.p = p;
 			this.g = g;
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.hlgla(p);
-			writer.hlgla(g);
+			writer.WriteMpint(p);
+			writer.WriteMpint(g);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_KEX_ECDH_INIT (RFC 5656 §4): the client's public point Q_C.
 	/// </summary>
-	internal class qvjfq
+	internal class KexEcdhInitMessage
 	{
 		private readonly byte[] clientPublic;
 
-		public qvjfq(vhwst reader)
+		public KexEcdhInitMessage(SshBuffer reader)
 		{
-			clientPublic = reader.gfvoq();
+			clientPublic = reader.ReadByteString();
 		}
 
-		public byte[] wmoka()
+		public byte[] GetClientPublic()
 		{
 			return clientPublic;
 		}
@@ -377,150 +377,150 @@ namespace ojexk
 	/// <summary>
 	/// SSH_MSG_KEX_ECDH_REPLY (RFC 5656 §4): host key, Q_S and the signature, all as strings.
 	/// </summary>
-	internal class mhgje : asvac
+	internal class KexEcdhReplyMessage : SshMessage
 	{
 		private readonly byte[] hostKey;
 		private readonly byte[] serverPublic;
 		private readonly byte[] signature;
 
-		public mhgje(byte[] hostKey, byte[] serverPublic, byte[] signature)
-			: base(airhu.rxyoa)
+		public KexEcdhReplyMessage(byte[] hostKey, byte[] serverPublic, byte[] signature)
+			: base(MessageType.KexDhReply)
 		{
 			this.hostKey = hostKey;
 			this.serverPublic = serverPublic;
 			this.signature = signature;
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.ibhyz(hostKey);
-			writer.ibhyz(serverPublic);
-			writer.ibhyz(signature);
+			writer.WriteByteString(hostKey);
+			writer.WriteByteString(serverPublic);
+			writer.WriteByteString(signature);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_KEXGSS_CONTINUE (RFC 4462 §2.1).
 	/// </summary>
-	internal class msfev : asvac
+	internal class KexGssContinueMessage : SshMessage
 	{
-		public msfev(vhwst reader)
-			: base(airhu.rxyoa)
+		public KexGssContinueMessage(SshBuffer reader)
+			: base(MessageType.KexDhReply)
 		{
-			qdsfp = reader.gfvoq();
+			Token = reader.ReadByteString();
 		}
 
-		public msfev(byte[] token)
-			: base(airhu.rxyoa)
+		public KexGssContinueMessage(byte[] token)
+			: base(MessageType.KexDhReply)
 		{
-			qdsfp = token;
+			Token = token;
 		}
 
-		public byte[] qdsfp { get; private set; }
+		public byte[] Token { get; private set; }
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.ibhyz(qdsfp);
+			writer.WriteByteString(Token);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_KEXGSS_COMPLETE (RFC 4462 §2.1): f, the MIC and an optional last token.
 	/// </summary>
-	internal class bfsam : asvac
+	internal class KexGssCompleteMessage : SshMessage
 	{
 		private readonly byte[] serverPublic;
 		private readonly byte[] mic;
 		private readonly byte[] token;
 
-		public bfsam(byte[] serverPublic, byte[] mic, byte[] token)
-			: base(airhu.cnrii)
+		public KexGssCompleteMessage(byte[] serverPublic, byte[] mic, byte[] token)
+			: base(MessageType.KexDhGexInit)
 		{
 			this.serverPublic = serverPublic;
 			this.mic = mic;
 			this.token = token;
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.hlgla(serverPublic);
-			writer.ibhyz(mic);
-			writer.tjvsw(token != null && token.Length > 0);
+			writer.WriteMpint(serverPublic);
+			writer.WriteByteString(mic);
+			writer.WriteBoolean(token != null && token.Length > 0);
 			if (token != null && token.Length > 0)
-				writer.ibhyz(token);
+				writer.WriteByteString(token);
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_KEXGSS_ERROR (RFC 4462 §2.1).
 	/// </summary>
-	internal class nycgm : asvac
+	internal class KexGssErrorMessage : SshMessage
 	{
 		private readonly int majorStatus;
 		private readonly int minorStatus;
 		private readonly string message;
 
-		public nycgm(int majorStatus, int minorStatus, string message)
-			: base(airhu.ldqof)
+		public KexGssErrorMessage(int majorStatus, int minorStatus, string message)
+			: base(MessageType.KexDhGexRequest)
 		{
 			this.majorStatus = majorStatus;
 			this.minorStatus = minorStatus;
 			this.message = message;
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.bqpoz(majorStatus);
-			writer.bqpoz(minorStatus);
-			writer.dwsho(message);
-			writer.dwsho("");
+			writer.WriteInt32(majorStatus);
+			writer.WriteInt32(minorStatus);
+			writer.WriteString(message);
+			writer.WriteString("");
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_CHANNEL_OPEN_FAILURE (RFC 4254 §5.1).
 	/// </summary>
-	internal class kaeuz : asvac
+	internal class ChannelOpenFailureMessage : SshMessage
 	{
 		private readonly SSH_OPEN_RESULT reason;
 		private readonly string description;
 
-		public kaeuz(vhwst reader)
-			: base(airhu.fsnym)
+		public ChannelOpenFailureMessage(SshBuffer reader)
+			: base(MessageType.ChannelOpenFailure)
 		{
 			try
 			{
-				uptrt = reader.nsdqm();
-				reason = (SSH_OPEN_RESULT)reader.ekvep();
-				description = reader.tqwmj();
+				RecipientChannel = reader.ReadInt32();
+				reason = (SSH_OPEN_RESULT)reader.ReadUInt32();
+				description = reader.ReadUtf8String();
 			}
 			catch (Exception e)
 			{
-				throw new SshException(false, lelbs.khpaw, "Error while parsing packet.", e);
+				throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", e);
 			}
 		}
 
-		public kaeuz(int recipientChannel, SSH_OPEN_RESULT reason, string description)
-			: base(airhu.fsnym)
+		public ChannelOpenFailureMessage(int recipientChannel, SSH_OPEN_RESULT reason, string description)
+			: base(MessageType.ChannelOpenFailure)
 		{
-			uptrt = recipientChannel;
+			RecipientChannel = recipientChannel;
 			this.reason = reason;
 			this.description = description;
 		}
 
-		public int uptrt { get; private set; }
+		public int RecipientChannel { get; private set; }
 
-		public string xytwk()
+		public string GetDescription()
 		{
 			return description;
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.bqpoz(uptrt);
-			writer.ttkzd((uint)reason);
-			writer.dwsho(description);
-			writer.dwsho("");
+			writer.WriteInt32(RecipientChannel);
+			writer.WriteUInt32((uint)reason);
+			writer.WriteString(description);
+			writer.WriteString("");
 		}
 	}
 }

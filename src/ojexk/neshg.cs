@@ -9,41 +9,41 @@ namespace ojexk
 	/// because the exchange hash covers it. The choosers are called on the server's message with
 	/// the client's: each returns the first name of the client's list that the server also offers.
 	/// </summary>
-	internal class neshg : asvac
+	internal class neshg : SshMessage
 	{
 		private readonly byte[] body;
 		private readonly string[][] lists;
 		private readonly bool firstKexPacketFollows;
 
-		public neshg(vhwst reader)
-			: base(airhu.mlwxl)
+		public neshg(SshBuffer reader)
+			: base(MessageType.KexInit)
 		{
-			body = reader.xgwxu();
-			vhwst parser = new vhwst(body);
-			parser.kcnja(16);
+			body = reader.ReadRemaining();
+			SshBuffer parser = new SshBuffer(body);
+			parser.Skip(16);
 			lists = new string[10][];
 			for (int i = 0; i < lists.Length; i++)
-				lists[i] = parser.alqsp();
-			firstKexPacketFollows = parser.qogec();
-			parser.ekvep();
+				lists[i] = parser.ReadNameList();
+			firstKexPacketFollows = parser.ReadBoolean();
+			parser.ReadUInt32();
 		}
 
 		public neshg(string[] keyExchange, string[] encryption, string[] mac, string[] hostKey, string[] compression)
-			: base(airhu.mlwxl)
+			: base(MessageType.KexInit)
 		{
 			lists = new string[][] { keyExchange, hostKey, encryption, encryption, mac, mac, compression, compression, new string[0], new string[0] };
-			vhwst writer = new vhwst();
-			writer.lolxh(CryptoHelper.GetRandomBytes(16));
+			SshBuffer writer = new SshBuffer();
+			writer.WriteBytes(CryptoHelper.GetRandomBytes(16));
 			foreach (string[] list in lists)
-				writer.hjbnk(list);
-			writer.tjvsw(false);
-			writer.ttkzd(0);
-			body = writer.snnmo();
+				writer.WriteNameList(list);
+			writer.WriteBoolean(false);
+			writer.WriteUInt32(0);
+			body = writer.ToArray();
 		}
 
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.lolxh(body);
+			writer.WriteBytes(body);
 		}
 
 		private string Choose(int index, neshg client)

@@ -13,19 +13,19 @@ public wszch(string name,byte[] data):base(nchdd.kgvkc) {
 this.name = name;
 this.data = data;
 }
-public override void ckbjs(vhwst writer) {
-writer.dwsho(name);
-writer.lolxh(data);
+public override void ckbjs(SshBuffer writer) {
+writer.WriteString(name);
+writer.WriteBytes(data);
 }
 }
 internal class pjwpm : lckwr {
 readonly czzag code;
 readonly string message;
-public override void ckbjs(vhwst writer) {
-writer.bqpoz((int)code);
-writer.dwsho(message);
+public override void ckbjs(SshBuffer writer) {
+writer.WriteInt32((int)code);
+writer.WriteString(message);
 // A trailing 0 follows the message.
-writer.bqpoz(0);
+writer.WriteInt32(0);
 }
 public pjwpm(czzag code,string message):base(nchdd.xwddb) {
 this.code = code;
@@ -44,8 +44,8 @@ return message;
 }
 internal class xiioa : lckwr {
 readonly List<onirh> entries;
-public override void ckbjs(vhwst writer) {
-writer.bqpoz(entries.Count);
+public override void ckbjs(SshBuffer writer) {
+writer.WriteInt32(entries.Count);
 for(int i=0;i<entries.Count;i++) {
 entries[i].Write(writer);
 }
@@ -57,8 +57,8 @@ public xiioa(onirh entry):base(nchdd.bkqwd) {
 entries = new List<onirh>(1);
 entries.Add(entry);
 }
-public xiioa(vhwst reader,int version):base(nchdd.bkqwd) {
-int count=reader.nsdqm();
+public xiioa(SshBuffer reader,int version):base(nchdd.bkqwd) {
+int count=reader.ReadInt32();
 entries = new List<onirh>(count);
 for(int i=0;i<count;i++) {
 onirh entry=new onirh(reader,version);
@@ -68,13 +68,13 @@ entries.Add(entry);
 }
 internal class umbzc : lckwr {
 readonly gyuxc attributes;
-public override void ckbjs(vhwst writer) {
+public override void ckbjs(SshBuffer writer) {
 attributes.Write(writer);
 }
 public umbzc(gyuxc attributes):base(nchdd.hvabd) {
 this.attributes = attributes;
 }
-public umbzc(vhwst reader,int version):base(nchdd.hvabd) {
+public umbzc(SshBuffer reader,int version):base(nchdd.hvabd) {
 attributes = new gyuxc(reader,version);
 }
 }
@@ -83,21 +83,21 @@ readonly int version;
 readonly string fileName;
 readonly string longName;
 readonly gyuxc attributes;
-public void Write(vhwst writer) {
-writer.dwsho(fileName);
+public void Write(SshBuffer writer) {
+writer.WriteString(fileName);
 // The long name exists only before version 4, and the file type byte only from version 4 on, so
 // one entry encodes differently per version.
 if(version<4) {
-writer.dwsho(longName);
+writer.WriteString(longName);
 }
 if(attributes!=null) {
 attributes.Write(writer);
 } else {
 // Without attributes, an empty flag word is written, plus a file type byte for version 4 and
 // above, so the entry still parses.
-writer.ttkzd(0);
+writer.WriteUInt32(0);
 if(version>=4) {
-writer.oqtud(5);
+writer.WriteByte(5);
 }
 }
 }
@@ -126,11 +126,11 @@ longName=name;
 /// <summary>
 /// Reads the long name only below version 4, as Write emits it.
 /// </summary>
-public onirh(vhwst reader,int version) {
+public onirh(SshBuffer reader,int version) {
 this.version=version;
-fileName=reader.txwcd();
+fileName=reader.ReadString();
 if(version<4) {
-longName=reader.txwcd();
+longName=reader.ReadString();
 }
 attributes=new gyuxc(reader,version);
 }
@@ -151,50 +151,50 @@ readonly long createSeconds;
 readonly int createNanoseconds;
 readonly long modifySeconds;
 readonly int modifyNanoseconds;
-public void Write(vhwst writer) {
-writer.ttkzd((uint)flags);
+public void Write(SshBuffer writer) {
+writer.WriteUInt32((uint)flags);
 if(version>=4) {
-writer.oqtud((byte)fileType);
+writer.WriteByte((byte)fileType);
 }
 if((flags&snorr.laizn)!=0) {
-writer.madey(size);
+writer.WriteInt64(size);
 }
 if((flags&(version<4?snorr.nhukg:snorr.OwnerGroup))!=0) {
 if(version<4) {
-writer.bqpoz(userId);
-writer.bqpoz(groupId);
+writer.WriteInt32(userId);
+writer.WriteInt32(groupId);
 } else {
-writer.dwsho(owner);
-writer.dwsho(group);
+writer.WriteString(owner);
+writer.WriteString(group);
 }
 }
 if((flags&snorr.pwniw)!=0) {
-writer.ttkzd(permissions);
+writer.WriteUInt32(permissions);
 }
 if(version<4) {
 if((flags&snorr.jiiyj)!=0) {
 // Version 3 carries times as unsigned 32-bit seconds, so values are clamped to 0..4294967295; a
 // negative time becomes 0 and a later one saturates instead of wrapping.
-writer.ttkzd((uint)Math.Min(4294967295L,Math.Max(0L,accessSeconds)));
-writer.ttkzd((uint)Math.Min(4294967295L,Math.Max(0L,modifySeconds)));
+writer.WriteUInt32((uint)Math.Min(4294967295L,Math.Max(0L,accessSeconds)));
+writer.WriteUInt32((uint)Math.Min(4294967295L,Math.Max(0L,modifySeconds)));
 }
 } else {
 if((flags&snorr.jiiyj)!=0) {
-writer.madey(accessSeconds);
+writer.WriteInt64(accessSeconds);
 if((flags&snorr.bttzk)!=0) {
-writer.bqpoz(accessNanoseconds);
+writer.WriteInt32(accessNanoseconds);
 }
 }
 if((flags&snorr.berhb)!=0) {
-writer.madey(createSeconds);
+writer.WriteInt64(createSeconds);
 if((flags&snorr.bttzk)!=0) {
-writer.bqpoz(createNanoseconds);
+writer.WriteInt32(createNanoseconds);
 }
 }
 if((flags&snorr.mhiud)!=0) {
-writer.madey(modifySeconds);
+writer.WriteInt64(modifySeconds);
 if((flags&snorr.bttzk)!=0) {
-writer.bqpoz(modifyNanoseconds);
+writer.WriteInt32(modifyNanoseconds);
 }
 }
 }
@@ -228,59 +228,59 @@ accessNanoseconds = dxwjf.tyrzg(accessed);
 modifySeconds = dxwjf.witsx(modified);
 modifyNanoseconds = dxwjf.tyrzg(modified);
 }
-public gyuxc(vhwst reader,int version) {
+public gyuxc(SshBuffer reader,int version) {
 this.version = version;
-flags = (snorr)reader.ekvep();
+flags = (snorr)reader.ReadUInt32();
 if(this.version>=4) {
-fileType = (frpzq)reader.yfvrh();
+fileType = (frpzq)reader.ReadByte();
 }
 if((flags&snorr.laizn)!=0) {
-size = reader.mutqf();
+size = reader.ReadInt64();
 }
 if((flags&(this.version<4?snorr.nhukg:snorr.OwnerGroup))!=0) {
 if(this.version<4) {
-userId = reader.nsdqm();
-groupId = reader.nsdqm();
+userId = reader.ReadInt32();
+groupId = reader.ReadInt32();
 } else {
-owner = reader.tqwmj();
-group = reader.tqwmj();
+owner = reader.ReadUtf8String();
+group = reader.ReadUtf8String();
 }
 }
 if((flags&snorr.pwniw)!=0) {
-permissions = reader.ekvep();
+permissions = reader.ReadUInt32();
 }
 if(this.version<4) {
 if((flags&snorr.jiiyj)!=0) {
-accessSeconds = reader.ekvep();
-modifySeconds = reader.ekvep();
+accessSeconds = reader.ReadUInt32();
+modifySeconds = reader.ReadUInt32();
 }
 } else {
 if((flags&snorr.jiiyj)!=0) {
-accessSeconds = reader.mutqf();
+accessSeconds = reader.ReadInt64();
 if((flags&snorr.bttzk)!=0) {
 // Nanosecond fields are clamped to 999999999 before the cast, so an out-of-range value cannot turn
 // negative as int.
-accessNanoseconds = (int)Math.Min(reader.ekvep(),999999999u);
+accessNanoseconds = (int)Math.Min(reader.ReadUInt32(),999999999u);
 }
 }
 if((flags&snorr.berhb)!=0) {
-createSeconds = reader.mutqf();
+createSeconds = reader.ReadInt64();
 if((flags&snorr.bttzk)!=0) {
-createNanoseconds = (int)Math.Min(reader.ekvep(),999999999u);
+createNanoseconds = (int)Math.Min(reader.ReadUInt32(),999999999u);
 }
 }
 if((flags&snorr.mhiud)!=0) {
-modifySeconds = reader.mutqf();
+modifySeconds = reader.ReadInt64();
 if((flags&snorr.bttzk)!=0) {
-modifyNanoseconds = (int)Math.Min(reader.ekvep(),999999999u);
+modifyNanoseconds = (int)Math.Min(reader.ReadUInt32(),999999999u);
 }
 }
 // These fields are read only to advance the reader past them; their values are discarded.
 if((flags&snorr.xcopn)!=0) {
-reader.gfvoq();
+reader.ReadByteString();
 }
 if((flags&snorr.jvllj)!=0) {
-reader.ekvep();
+reader.ReadUInt32();
 }
 }
 }
@@ -710,7 +710,7 @@ public const string hllar = "keyboard-interactive";
 public const string tbjkc = "password";
 public const string fmpqw = "publickey";
 public const string evgnu = "gssapi-with-mic";
-public abstract bool bxbgk(airhu context,vhwst reader);
+public abstract bool bxbgk(MessageType context,SshBuffer reader);
 public abstract wmuya auhtx();
 public virtual void mdpyo() {
 }

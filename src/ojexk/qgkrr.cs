@@ -145,7 +145,7 @@ namespace ojexk
 			int padding = packet.Array[packet.Offset + 4];
 			int length = packetLength - padding - 1;
 			if (padding < 4 || length < 0)
-				throw new SshException(true, lelbs.khpaw, "Invalid packet padding.");
+				throw new SshException(true, DisconnectReason.ProtocolError, "Invalid packet padding.");
 			payload = new byte[length];
 			Buffer.BlockCopy(packet.Array, packet.Offset + 5, payload, 0, length);
 			if (decompressor != null)
@@ -165,7 +165,7 @@ namespace ojexk
 
 		protected static SshException MacError()
 		{
-			return new SshException(true, lelbs.khpaw, "Message authentication code is not valid.");
+			return new SshException(true, DisconnectReason.ProtocolError, "Message authentication code is not valid.");
 		}
 
 		/// <summary>

@@ -106,7 +106,7 @@ namespace ojexk
 				fmzwt channel;
 				if (!this.channels.TryGetValue(channelId, out channel))
 				{
-					throw new SshException(true, lelbs.khpaw, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
+					throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
 				}
 				this.channels.Remove(channelId);
 				// The entry may still be the null placeholder when a failed setup calls this, so
@@ -131,7 +131,7 @@ namespace ojexk
 				fmzwt channel;
 				if (!this.channels.TryGetValue(channelId, out channel))
 				{
-					throw new SshException(true, lelbs.khpaw, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
+					throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
 				}
 				result = channel;
 			}
@@ -204,12 +204,12 @@ namespace ojexk
 	{
 		private cxydz connection;
 		private readonly Dictionary<Tuple<string, int>, gdrle> reverseListeners;
-		private readonly Dictionary<int, Tuple<uwmwk, Socket, int>> pendingForwards;
+		private readonly Dictionary<int, Tuple<ChannelOpenMessage, Socket, int>> pendingForwards;
 		public xntic(zzfdc provider)
 			: base(provider)
 		{
 			this.reverseListeners = new Dictionary<Tuple<string, int>, gdrle>();
-			this.pendingForwards = new Dictionary<int, Tuple<uwmwk, Socket, int>>();
+			this.pendingForwards = new Dictionary<int, Tuple<ChannelOpenMessage, Socket, int>>();
 		}
 		protected internal override void rbite(cxydz session)
 		{
@@ -224,7 +224,7 @@ namespace ojexk
 		protected internal override void zthfv()
 		{
 			IDictionary<Tuple<string, int>, gdrle> dictionary = this.reverseListeners;
-			Tuple<uwmwk, Socket, int>[] forwards;
+			Tuple<ChannelOpenMessage, Socket, int>[] forwards;
 			gdrle[] listeners;
 			Monitor.Enter(dictionary);
 			try
@@ -236,11 +236,11 @@ namespace ojexk
 			{
 				Monitor.Exit(dictionary);
 			}
-			IDictionary<int, Tuple<uwmwk, Socket, int>> dictionary2 = this.pendingForwards;
+			IDictionary<int, Tuple<ChannelOpenMessage, Socket, int>> dictionary2 = this.pendingForwards;
 			Monitor.Enter(dictionary2);
 			try
 			{
-				forwards = this.pendingForwards.Values.ToArray<Tuple<uwmwk, Socket, int>>();
+				forwards = this.pendingForwards.Values.ToArray<Tuple<ChannelOpenMessage, Socket, int>>();
 				this.pendingForwards.Clear();
 			}
 			finally
@@ -261,7 +261,7 @@ namespace ojexk
 			}
 			for (int i = 0; i < forwards.Length; i++)
 			{
-				Tuple<uwmwk, Socket, int> tuple = forwards[i];
+				Tuple<ChannelOpenMessage, Socket, int> tuple = forwards[i];
 				Socket itemSocket = tuple.Item2;
 				if (itemSocket != null)
 				{
@@ -279,34 +279,34 @@ namespace ojexk
 			// connections can arrive.
 			base.zthfv();
 		}
-		protected internal override void muekn(airhu messageType, vhwst packet, int sequence)
+		protected internal override void muekn(MessageType messageType, SshBuffer packet, int sequence)
 		{
 			switch (messageType)
 			{
-				case airhu.lfgap:
+				case MessageType.GlobalRequest:
 					{
 						// Global request. An unknown name, or a forward that cannot be started or
 						// stopped, falls through to the failure reply, but only when the client
 						// asked for a reply.
-						yrstu request = new yrstu(packet);
-						if (request.zutfd == "tcpip-forward")
+						GlobalRequestMessage request = new GlobalRequestMessage(packet);
+						if (request.RequestName == "tcpip-forward")
 						{
-							vhwst data = request.nrrex();
-							string host = data.tqwmj();
-							int port = data.nsdqm();
-							if (this.StartReverseTunnel(host, port, request.mwepr))
+							SshBuffer data = request.GetDataReader();
+							string host = data.ReadUtf8String();
+							int port = data.ReadInt32();
+							if (this.StartReverseTunnel(host, port, request.WantReply))
 							{
 								this.connection.gmejx(LogLevel.Info, "Started reverse tunnel listener at {0}:{1}", new object[] { host, port });
 								return;
 							}
 							this.connection.gmejx(LogLevel.Debug, "Rejected attempt to start reverse tunnel listener at {0}:{1}", new object[] { host, port });
 						}
-						else if (request.zutfd == "cancel-tcpip-forward")
+						else if (request.RequestName == "cancel-tcpip-forward")
 						{
-							vhwst data = request.nrrex();
-							string host2 = data.tqwmj();
-							int port2 = data.nsdqm();
-							if (this.StopReverseTunnel(host2, port2, request.mwepr))
+							SshBuffer data = request.GetDataReader();
+							string host2 = data.ReadUtf8String();
+							int port2 = data.ReadInt32();
+							if (this.StopReverseTunnel(host2, port2, request.WantReply))
 							{
 								this.connection.gmejx(LogLevel.Info, "Stopped reverse tunnel listener at {0}:{1}", new object[] { host2, port2 });
 								return;
@@ -314,26 +314,26 @@ namespace ojexk
 						}
 						// A successful start or stop has already sent its own success reply and
 						// returned above, so only failures reach this point.
-						if (request.mwepr)
+						if (request.WantReply)
 						{
-							this.connection.spbrg(new qwowq(), null);
+							this.connection.spbrg(new RequestFailureMessage(), null);
 							return;
 						}
 						return;
 					}
-				case airhu.lgllg:
-					throw new SshException(true, lelbs.khpaw, "Unexpected SSH_MSG_REQUEST_SUCCESS packet received.");
-				case airhu.pjamx:
-					throw new SshException(true, lelbs.khpaw, "Unexpected SSH_MSG_REQUEST_FAILURE packet received.");
+				case MessageType.RequestSuccess:
+					throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected SSH_MSG_REQUEST_SUCCESS packet received.");
+				case MessageType.RequestFailure:
+					throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected SSH_MSG_REQUEST_FAILURE packet received.");
 				// Open confirmation for a forwarded-tcpip channel this server opened. The
 				// recipient id is our local id, which keys pendingForwards. The entry is removed
 				// under the lock, so a duplicate confirmation finds nothing and ends the session.
-				case airhu.jzrir:
+				case MessageType.ChannelOpenConfirmation:
 					{
-						wgytr confirmation = new wgytr(packet);
-						int channelId = confirmation.tcypi;
-						Tuple<uwmwk, Socket, int> pending;
-						IDictionary<int, Tuple<uwmwk, Socket, int>> dictionary = this.pendingForwards;
+						ChannelOpenConfirmationMessage confirmation = new ChannelOpenConfirmationMessage(packet);
+						int channelId = confirmation.RecipientChannel;
+						Tuple<ChannelOpenMessage, Socket, int> pending;
+						IDictionary<int, Tuple<ChannelOpenMessage, Socket, int>> dictionary = this.pendingForwards;
 						Monitor.Enter(dictionary);
 						try
 						{
@@ -348,19 +348,19 @@ namespace ojexk
 						}
 						if (pending == null)
 						{
-							throw new SshException(true, lelbs.khpaw, "Unexpected SSH_MSG_CHANNEL_OPEN_CONFIRMATION packet received.");
+							throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected SSH_MSG_CHANNEL_OPEN_CONFIRMATION packet received.");
 						}
 						this.OpenForwardedChannel(pending.Item1, confirmation, pending.Item2, pending.Item3);
 						return;
 					}
 				// The client refused a forwarded channel. The pending entry is dropped, its socket
 				// closed and its reserved id released.
-				case airhu.fsnym:
+				case MessageType.ChannelOpenFailure:
 					{
-						kaeuz failure = new kaeuz(packet);
-						int channelId2 = failure.uptrt;
-						Tuple<uwmwk, Socket, int> pending2;
-						IDictionary<int, Tuple<uwmwk, Socket, int>> dictionary2 = this.pendingForwards;
+						ChannelOpenFailureMessage failure = new ChannelOpenFailureMessage(packet);
+						int channelId2 = failure.RecipientChannel;
+						Tuple<ChannelOpenMessage, Socket, int> pending2;
+						IDictionary<int, Tuple<ChannelOpenMessage, Socket, int>> dictionary2 = this.pendingForwards;
 						Monitor.Enter(dictionary2);
 						try
 						{
@@ -375,17 +375,17 @@ namespace ojexk
 						}
 						if (pending2 == null)
 						{
-							throw new SshException(true, lelbs.khpaw, "Unexpected SSH_MSG_CHANNEL_OPEN_FAILURE packet received.");
+							throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected SSH_MSG_CHANNEL_OPEN_FAILURE packet received.");
 						}
-						this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} rejected by the client: {2}", new object[] { pending2.Item2.RemoteEndPoint, pending2.Item2.LocalEndPoint, failure.xytwk() });
+						this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} rejected by the client: {2}", new object[] { pending2.Item2.RemoteEndPoint, pending2.Item2.LocalEndPoint, failure.GetDescription() });
 						pending2.Item2.Close();
 						this.enmtf(channelId2);
 						return;
 					}
-				case airhu.kyvvp:
+				case MessageType.ChannelOpen:
 					{
-						uwmwk open = new uwmwk(packet);
-						string channelType = open.xjzec;
+						ChannelOpenMessage open = new ChannelOpenMessage(packet);
+						string channelType = open.ChannelType;
 						if (channelType != null && channelType == "session")
 						{
 							this.CreateChannel(open);
@@ -400,28 +400,28 @@ namespace ojexk
 						return;
 					}
 				// Channel messages all start with the recipient channel id, which is the local id
-				// in our table. An unknown id throws from nuksl. The message handled by qoail also
+				// in our table. An unknown id throws from nuksl. The message handled by ChannelClose also
 				// removes the channel after it has been delivered.
-				case airhu.qwjut:
-				case airhu.ztfgi:
-				case airhu.jttjg:
-				case airhu.caids:
-				case airhu.qoail:
-				case airhu.gkvbf:
-				case airhu.gjhwm:
-				case airhu.yuwbz:
+				case MessageType.ChannelWindowAdjust:
+				case MessageType.ChannelData:
+				case MessageType.ChannelExtendedData:
+				case MessageType.ChannelEof:
+				case MessageType.ChannelClose:
+				case MessageType.ChannelRequest:
+				case MessageType.ChannelSuccess:
+				case MessageType.ChannelFailure:
 					{
 						int remoteChannelId;
 						try
 						{
-							remoteChannelId = packet.nsdqm();
+							remoteChannelId = packet.ReadInt32();
 						}
 						catch (Exception innerException)
 						{
-							throw new SshException(false, lelbs.khpaw, "Error while parsing packet.", innerException);
+							throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", innerException);
 						}
 						this.nuksl(remoteChannelId).yzneb(messageType, packet, sequence);
-						if (messageType == airhu.qoail)
+						if (messageType == MessageType.ChannelClose)
 						{
 							this.enmtf(remoteChannelId);
 							return;
@@ -431,7 +431,7 @@ namespace ojexk
 				default:
 					// Any other message type gets an unimplemented-style reply carrying the
 					// sequence number of the message.
-					this.connection.spbrg(new bxsue(sequence), null);
+					this.connection.spbrg(new UnimplementedMessage(sequence), null);
 					break;
 			}
 		}
@@ -502,7 +502,7 @@ namespace ojexk
 			{
 				// The reply carries the port that was bound, which a request for port 0 needs to
 				// learn (RFC 4254 §7.1).
-				ntmjn reply = new ntmjn(((IPEndPoint)listener.HostEndPoint).Port);
+				RequestSuccessMessage reply = new RequestSuccessMessage(((IPEndPoint)listener.HostEndPoint).Port);
 				this.connection.spbrg(reply, null);
 			}
 			return true;
@@ -529,7 +529,7 @@ namespace ojexk
 			listener.Dispose();
 			if (replyRequested)
 			{
-				ntmjn reply = new ntmjn();
+				RequestSuccessMessage reply = new RequestSuccessMessage();
 				this.connection.spbrg(reply, null);
 			}
 			return true;
@@ -557,14 +557,14 @@ namespace ojexk
 				// The initial window is 1 or 0 depending on the connection flag, never a real
 				// buffer size.
 				uint windowSize = this.connection.qmzgj ? 1u : 0u;
-				uwmwk open = new uwmwk("forwarded-tcpip", channelId, windowSize, host, port, iPEndPoint);
+				ChannelOpenMessage open = new ChannelOpenMessage("forwarded-tcpip", channelId, windowSize, host, port, iPEndPoint);
 				// The pending entry is added before the open goes out, so even a very fast
 				// confirmation finds it.
-				IDictionary<int, Tuple<uwmwk, Socket, int>> dictionary = this.pendingForwards;
+				IDictionary<int, Tuple<ChannelOpenMessage, Socket, int>> dictionary = this.pendingForwards;
 				Monitor.Enter(dictionary);
 				try
 				{
-					this.pendingForwards.Add(channelId, new Tuple<uwmwk, Socket, int>(open, socket, tag));
+					this.pendingForwards.Add(channelId, new Tuple<ChannelOpenMessage, Socket, int>(open, socket, tag));
 				}
 				finally
 				{
@@ -591,20 +591,20 @@ namespace ojexk
 		/// If the provider returns no stream, the channel the client has confirmed is closed again,
 		/// and the socket with it.
 		/// </summary>
-		private void OpenForwardedChannel(uwmwk open, wgytr confirmation, Socket socket, int tag)
+		private void OpenForwardedChannel(ChannelOpenMessage open, ChannelOpenConfirmationMessage confirmation, Socket socket, int tag)
 		{
 			aclvu stream = this.mzahw(socket, tag);
 			fmzwt channel = new fmzwt(this.connection, this, open, confirmation, true);
-			// open.trxkn is the id chosen by toyoo in OnIncomingConnection, so this replaces that
+			// open.SenderChannel is the id chosen by toyoo in OnIncomingConnection, so this replaces that
 			// reservation's placeholder.
-			this.ochnt(open.trxkn, channel);
+			this.ochnt(open.SenderChannel, channel);
 			if (stream == null)
 			{
 				socket.Close();
 				channel.htlbk(null);
 				return;
 			}
-			this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.tcypi });
+			this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.RecipientChannel });
 			stream.bpebn(channel, null);
 			channel.oqmlg(stream);
 		}
@@ -613,7 +613,7 @@ namespace ojexk
 			Tuple<string, int> result = new Tuple<string, int>(host, port);
 			return result;
 		}
-		private void OpenDirectTunnel(uwmwk open)
+		private void OpenDirectTunnel(ChannelOpenMessage open)
 		{
 			// The provider may call back later with null when the connection fails; the client
 			// then gets a connect-failed rejection. A false return means the provider refused the
@@ -629,7 +629,7 @@ namespace ojexk
 				stream.bpebn(channel, null);
 				channel.oqmlg(stream);
 			};
-			if (!this.geguu(open.qcrue, open.vbifw, callback))
+			if (!this.geguu(open.Host, open.Port, callback))
 			{
 				this.RejectChannel(open, SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED, "Unable to start tunnel.");
 			}
@@ -638,16 +638,16 @@ namespace ojexk
 		/// Registers the channel before sending the confirmation, so that channel data arriving
 		/// right after the confirmation finds it in the table.
 		/// </summary>
-		private fmzwt CreateChannel(uwmwk open)
+		private fmzwt CreateChannel(ChannelOpenMessage open)
 		{
-			this.connection.gmejx(LogLevel.Debug, "Creating channel {0}.", new object[] { open.trxkn });
+			this.connection.gmejx(LogLevel.Debug, "Creating channel {0}.", new object[] { open.SenderChannel });
 			int channelId = this.toyoo();
 			bool success = false;
 			fmzwt result;
 			try
 			{
 				uint windowSize = this.connection.qmzgj ? 1u : 0u;
-				wgytr confirmation = new wgytr(open.trxkn, channelId, windowSize);
+				ChannelOpenConfirmationMessage confirmation = new ChannelOpenConfirmationMessage(open.SenderChannel, channelId, windowSize);
 				fmzwt channel = new fmzwt(this.connection, this, open, confirmation, false);
 				this.ochnt(channelId, channel);
 				this.connection.spbrg(confirmation, null);
@@ -663,9 +663,9 @@ namespace ojexk
 			}
 			return result;
 		}
-		private void RejectChannel(uwmwk open, SSH_OPEN_RESULT reason, string description)
+		private void RejectChannel(ChannelOpenMessage open, SSH_OPEN_RESULT reason, string description)
 		{
-			kaeuz failure = new kaeuz(open.trxkn, reason, description);
+			ChannelOpenFailureMessage failure = new ChannelOpenFailureMessage(open.SenderChannel, reason, description);
 			this.connection.spbrg(failure, null);
 		}
 		/// <summary>
@@ -756,7 +756,7 @@ namespace ojexk
 		/// <summary>
 		/// Returns true while more packets are expected, and false once the reply has been sent.
 		/// </summary>
-		public abstract bool qogvq(airhu messageType, vhwst packet);
+		public abstract bool qogvq(MessageType messageType, SshBuffer packet);
 		public virtual void bidqw(HashingAlgorithm hashAlgorithm, byte[] clientVersion, byte[] serverVersion, byte[] clientKexInit, byte[] serverKexInit)
 		{
 			this.wgalj = hashAlgorithm;
@@ -786,7 +786,7 @@ namespace ojexk
 		{
 			this.sspi = sspiProvider.xkcdo();
 		}
-		public override bool qogvq(airhu messageType, vhwst packet)
+		public override bool qogvq(MessageType messageType, SshBuffer packet)
 		{
 			bool result;
 			try
@@ -795,50 +795,50 @@ namespace ojexk
 				bool complete;
 				switch (messageType)
 				{
-					case airhu.qxuzt:
+					case MessageType.KexDhInit:
 						{
 							if (this.clientPublic != null || this.serverPublic != null)
 							{
-								throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+								throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
 							}
 							// The empty host key goes into the exchange hash as a zero-length
 							// string.
 							this.hostKey = new byte[0];
-							owkjr init = new owkjr(packet);
+							KexGssInitMessage init = new KexGssInitMessage(packet);
 							this.kxned(init, out this.clientPublic, out this.serverPublic);
-							token = this.sspi.GetNextMessage(init.xwftm, out complete);
+							token = this.sspi.GetNextMessage(init.Token, out complete);
 							break;
 						}
-					case airhu.rxyoa:
+					case MessageType.KexDhReply:
 						{
 							// A continuation is accepted only after the init has set up both
 							// public values.
 							if (this.clientPublic == null || this.serverPublic == null || this.hostKey == null)
 							{
-								throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+								throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
 							}
-							msfev continuation = new msfev(packet);
-							token = this.sspi.GetNextMessage(continuation.qdsfp, out complete);
+							KexGssContinueMessage continuation = new KexGssContinueMessage(packet);
+							token = this.sspi.GetNextMessage(continuation.Token, out complete);
 							break;
 						}
 					// This message type is the group request and is handed to the base class. It
 					// is valid only as the first step of group exchange.
-					case airhu.mkvim:
+					case MessageType.KexGssGroupReq:
 						result = base.qogvq(messageType, packet);
 						return result;
 					default:
-						throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+						throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
 				}
-				asvac reply;
+				SshMessage reply;
 				if (complete)
 				{
 					this.naglo(this.hostKey, this.clientPublic, this.serverPublic);
 					byte[] signature = this.sspi.MakeSignature(this.eiexv);
-					reply = new bfsam(this.serverPublic, signature, token);
+					reply = new KexGssCompleteMessage(this.serverPublic, signature, token);
 				}
 				else
 				{
-					reply = new msfev(token);
+					reply = new KexGssContinueMessage(token);
 				}
 				this.pfhcd.spbrg(reply, null);
 				// Returns true while SSPI still needs more tokens, so the caller keeps passing
@@ -851,8 +851,8 @@ namespace ojexk
 				this.pfhcd.gmejx(LogLevel.Error, "{0} Exception: {1}", new object[] { text, ex });
 				// Sends a disconnect with the reason text before throwing, so that the client sees
 				// why the session ended.
-				this.pfhcd.spbrg(new nycgm(0, 0, text), null);
-				throw new SshException(true, lelbs.rzfur, text);
+				this.pfhcd.spbrg(new KexGssErrorMessage(0, 0, text), null);
+				throw new SshException(true, DisconnectReason.ByApplication, text);
 			}
 			return result;
 		}
@@ -872,7 +872,7 @@ namespace ojexk
 		private DiffieHellmanParameters parameters;
 		private byte[] sharedSecret;
 		private byte[] exchangeHash;
-		private lvhtv groupRequest;
+		private GroupRequest groupRequest;
 		public override byte[] ibhzk
 		{
 			get
@@ -900,26 +900,26 @@ namespace ojexk
 			this.groupProvider = groupProvider;
 			this.sxuxn = hostKeyProvider;
 		}
-		public override bool qogvq(airhu messageType, vhwst packet)
+		public override bool qogvq(MessageType messageType, SshBuffer packet)
 		{
 			if (this.step == 0 && this.isGroupExchange)
 			{
-				airhu replyType;
+				MessageType replyType;
 				switch (messageType)
 				{
-					case airhu.qxuzt:
-					case airhu.ldqof:
-						replyType = airhu.rxyoa;
+					case MessageType.KexDhInit:
+					case MessageType.KexDhGexRequest:
+						replyType = MessageType.KexDhReply;
 						break;
-					case airhu.mkvim:
-						replyType = airhu.xcrnf;
+					case MessageType.KexGssGroupReq:
+						replyType = MessageType.KexGssGroup;
 						break;
 					default:
-						throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+						throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
 				}
-				this.groupRequest = new lvhtv(packet, messageType);
+				this.groupRequest = new GroupRequest(packet, messageType);
 				int[] sizes = this.groupProvider.krxwh();
-				int preferred = this.groupRequest.hqrlx;
+				int preferred = this.groupRequest.Preferred;
 				// Chooses the first offered size that is at least the preferred size and lies
 				// within [min,max]; otherwise the largest offered size within range. For example,
 				// with offered sizes {1024,2048,4096}, a range of 1024..8192 and a preferred size
@@ -931,7 +931,7 @@ namespace ojexk
 				while (i < count)
 				{
 					int size = sizes[i];
-					if (this.groupRequest.wyhyu <= size && size <= this.groupRequest.zccjv)
+					if (this.groupRequest.Minimum <= size && size <= this.groupRequest.Maximum)
 					{
 						selected = size;
 						if (selected >= preferred)
@@ -944,31 +944,31 @@ namespace ojexk
 				// A size of 0 means no offered size lies within the client's range.
 				if (selected == 0 || !this.groupProvider.mccir(selected, out this.parameters))
 				{
-					throw new SshException(true, lelbs.khpaw, "Requested key size is not supported.");
+					throw new SshException(true, DisconnectReason.ProtocolError, "Requested key size is not supported.");
 				}
-				vprbc group = new vprbc(this.parameters.P, this.parameters.G, replyType);
+				KexGroupMessage group = new KexGroupMessage(this.parameters.P, this.parameters.G, replyType);
 				this.pfhcd.spbrg(group, null);
 				this.step++;
 				return true;
 			}
 			else
 			{
-				beijs init;
+				KexClientValueMessage init;
 				if (this.isGroupExchange)
 				{
-					if (messageType != airhu.cnrii)
+					if (messageType != MessageType.KexDhGexInit)
 					{
-						throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+						throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
 					}
-					init = new qqrtk(packet);
+					init = new KexDhGexInitMessage(packet);
 				}
 				else
 				{
-					if (messageType != airhu.qxuzt)
+					if (messageType != MessageType.KexDhInit)
 					{
-						throw new SshException(true, lelbs.khpaw, "Unexpected packet received.");
+						throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
 					}
-					init = new mnqoz(packet);
+					init = new KexDhInitMessage(packet);
 				}
 				byte[] clientPublic;
 				byte[] serverPublic;
@@ -976,25 +976,25 @@ namespace ojexk
 				byte[] hostKey = this.sxuxn.jpphk();
 				this.naglo(hostKey, clientPublic, serverPublic);
 				byte[] signature = this.sxuxn.ckflr(this.eiexv);
-				wewzi reply;
+				KexReplyMessage reply;
 				if (this.isGroupExchange)
 				{
-					reply = new cnurc(hostKey, serverPublic, signature);
+					reply = new KexDhGexReplyMessage(hostKey, serverPublic, signature);
 				}
 				else
 				{
-					reply = new zkhdy(hostKey, serverPublic, signature);
+					reply = new KexDhReplyMessage(hostKey, serverPublic, signature);
 				}
 				this.pfhcd.spbrg(reply, null);
 				return false;
 			}
 		}
-		protected void kxned(beijs init, out byte[] clientPublic, out byte[] serverPublic)
+		protected void kxned(KexClientValueMessage init, out byte[] clientPublic, out byte[] serverPublic)
 		{
 			using (AsymmetricKeyAlgorithm asymmetricKeyAlgorithm = new AsymmetricKeyAlgorithm())
 			{
 				asymmetricKeyAlgorithm.ImportKey(this.parameters);
-				clientPublic = init.wqesn;
+				clientPublic = init.ClientPublic;
 				this.sharedSecret = asymmetricKeyAlgorithm.htxjt(clientPublic);
 				serverPublic = asymmetricKeyAlgorithm.elgfg();
 			}
@@ -1007,30 +1007,30 @@ namespace ojexk
 		/// </summary>
 		protected void naglo(byte[] hostKey, byte[] clientPublic, byte[] serverPublic)
 		{
-			vhwst data = new vhwst();
-			data.ibhyz(this.vzmxg);
-			data.ibhyz(this.tndfi);
-			data.ibhyz(this.cehjc);
-			data.ibhyz(this.dtzrk);
-			data.ibhyz(hostKey);
+			SshBuffer data = new SshBuffer();
+			data.WriteByteString(this.vzmxg);
+			data.WriteByteString(this.tndfi);
+			data.WriteByteString(this.cehjc);
+			data.WriteByteString(this.dtzrk);
+			data.WriteByteString(hostKey);
 			if (this.isGroupExchange)
 			{
-				if (!this.groupRequest.vprmi)
+				if (!this.groupRequest.IsOldRequest)
 				{
-					data.bqpoz(this.groupRequest.wyhyu);
+					data.WriteInt32(this.groupRequest.Minimum);
 				}
-				data.bqpoz(this.groupRequest.hqrlx);
-				if (!this.groupRequest.vprmi)
+				data.WriteInt32(this.groupRequest.Preferred);
+				if (!this.groupRequest.IsOldRequest)
 				{
-					data.bqpoz(this.groupRequest.zccjv);
+					data.WriteInt32(this.groupRequest.Maximum);
 				}
-				data.hlgla(this.parameters.P);
-				data.hlgla(this.parameters.G);
+				data.WriteMpint(this.parameters.P);
+				data.WriteMpint(this.parameters.G);
 			}
-			data.hlgla(clientPublic);
-			data.hlgla(serverPublic);
-			data.hlgla(this.sharedSecret);
-			this.exchangeHash = this.wgalj.ComputeHash(data.snnmo());
+			data.WriteMpint(clientPublic);
+			data.WriteMpint(serverPublic);
+			data.WriteMpint(this.sharedSecret);
+			this.exchangeHash = this.wgalj.ComputeHash(data.ToArray());
 		}
 	}
 	/// <summary>
@@ -1068,25 +1068,25 @@ namespace ojexk
 			this.curve = curve;
 			this.keySize = keySize;
 		}
-		public override bool qogvq(airhu messageType, vhwst packet)
+		public override bool qogvq(MessageType messageType, SshBuffer packet)
 		{
-			qvjfq init = new qvjfq(packet);
+			KexEcdhInitMessage init = new KexEcdhInitMessage(packet);
 			byte[] clientPublic;
 			byte[] serverPublic;
 			this.osmau(init, out clientPublic, out serverPublic);
 			byte[] hostKey = this.kdgqs.jpphk();
 			this.uyaci(hostKey, clientPublic, serverPublic);
 			byte[] signature = this.kdgqs.ckflr(this.eiexv);
-			mhgje reply = new mhgje(hostKey, serverPublic, signature);
+			KexEcdhReplyMessage reply = new KexEcdhReplyMessage(hostKey, serverPublic, signature);
 			this.wshom.spbrg(reply, null);
 			return false;
 		}
-		protected void osmau(qvjfq init, out byte[] clientPublic, out byte[] serverPublic)
+		protected void osmau(KexEcdhInitMessage init, out byte[] clientPublic, out byte[] serverPublic)
 		{
 			using (AsymmetricKeyAlgorithm asymmetricKeyAlgorithm = new AsymmetricKeyAlgorithm())
 			{
 				asymmetricKeyAlgorithm.GenerateKey(AsymmetricKeyAlgorithmId.ECDH, this.curve);
-				clientPublic = init.wmoka();
+				clientPublic = init.GetClientPublic();
 				serverPublic = asymmetricKeyAlgorithm.elgfg();
 				this.sharedSecret = asymmetricKeyAlgorithm.htxjt(clientPublic);
 			}
@@ -1097,16 +1097,16 @@ namespace ojexk
 		/// </summary>
 		protected void uyaci(byte[] hostKey, byte[] clientPublic, byte[] serverPublic)
 		{
-			vhwst data = new vhwst();
-			data.ibhyz(this.vzmxg);
-			data.ibhyz(this.tndfi);
-			data.ibhyz(this.cehjc);
-			data.ibhyz(this.dtzrk);
-			data.ibhyz(hostKey);
-			data.ibhyz(clientPublic);
-			data.ibhyz(serverPublic);
-			data.hlgla(this.sharedSecret);
-			this.exchangeHash = this.wgalj.ComputeHash(data.snnmo());
+			SshBuffer data = new SshBuffer();
+			data.WriteByteString(this.vzmxg);
+			data.WriteByteString(this.tndfi);
+			data.WriteByteString(this.cehjc);
+			data.WriteByteString(this.dtzrk);
+			data.WriteByteString(hostKey);
+			data.WriteByteString(clientPublic);
+			data.WriteByteString(serverPublic);
+			data.WriteMpint(this.sharedSecret);
+			this.exchangeHash = this.wgalj.ComputeHash(data.ToArray());
 		}
 	}
 

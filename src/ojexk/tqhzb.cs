@@ -20,7 +20,7 @@ namespace ojexk
 
 		private int remainingPacketBytes;
 
-		private readonly vhwst packetBuffer;
+		private readonly SshBuffer packetBuffer;
 
 		private int bufferedLength;
 
@@ -54,7 +54,7 @@ namespace ojexk
 
 		private readonly dmyhc server;
 
-		protected abstract bool mlsfx(vhwst packet);
+		protected abstract bool mlsfx(SshBuffer packet);
 
 		protected virtual void ipjnl(sevjh channel)
 		{
@@ -73,8 +73,8 @@ namespace ojexk
 			this.name = name;
 			this.maximumPacketSize = maximumPacketSize;
 			this.headerBuffer = new byte[4];
-			this.packetBuffer = new vhwst(new byte[maximumPacketSize]);
-			this.packetBuffer.iwpde = 0;
+			this.packetBuffer = new SshBuffer(new byte[maximumPacketSize]);
+			this.packetBuffer.Length = 0;
 			this.receiveLock = new object();
 			this.sendLock = new object();
 			this.throttleLock = new object();
@@ -181,12 +181,12 @@ namespace ojexk
 						}
 						length = this.pendingPackets.Dequeue();
 					}
-					// Packets sit back to back in the buffer. segvz marks the start of the current
-					// packet and iwpde its end.
-					this.packetBuffer.iwpde = this.packetBuffer.segvz + length;
+					// Packets sit back to back in the buffer. Position marks the start of the current
+					// packet and Length its end.
+					this.packetBuffer.Length = this.packetBuffer.Position + length;
 					bool keepOpen = this.mlsfx(this.packetBuffer);
 					int consumed;
-					this.packetBuffer.segvz = consumed = this.packetBuffer.iwpde;
+					this.packetBuffer.Position = consumed = this.packetBuffer.Length;
 					if (!keepOpen)
 					{
 						this.CloseChannel();
@@ -194,7 +194,7 @@ namespace ojexk
 					}
 					lock (this.receiveLock)
 					{
-						byte[] data = this.packetBuffer.drqll();
+						byte[] data = this.packetBuffer.GetBuffer();
 						// While more packets are waiting and under half the buffer is used up,
 						// compaction and the window update are put off.
 						if (this.pendingPackets.Count > 0 && consumed < this.maximumPacketSize / 2)
@@ -213,8 +213,8 @@ namespace ojexk
 						{
 							this.bufferedLength = 0;
 						}
-						this.packetBuffer.segvz = 0;
-						this.packetBuffer.iwpde = 0;
+						this.packetBuffer.Position = 0;
+						this.packetBuffer.Length = 0;
 						lock (this.sendLock)
 						{
 							// Called under the send lock so it does not interleave with writes to
@@ -250,12 +250,12 @@ namespace ojexk
 						{
 							// The buffer grows if the chunk does not fit, with 16384 bytes of
 							// extra room.
-							if (this.packetBuffer.iwpde - this.bufferedLength < chunk)
+							if (this.packetBuffer.Length - this.bufferedLength < chunk)
 							{
 								var size = this.bufferedLength + chunk + 16384;
-								this.packetBuffer.eklel(size);
+								this.packetBuffer.EnsureCapacity(size);
 							}
-							Array.Copy(buffer, offset, this.packetBuffer.drqll(), this.bufferedLength, chunk);
+							Array.Copy(buffer, offset, this.packetBuffer.GetBuffer(), this.bufferedLength, chunk);
 							this.bufferedLength += chunk;
 							offset += chunk;
 							count -= chunk;

@@ -10,7 +10,7 @@ namespace ojexk {
 
         protected internal abstract void rbite(cxydz session);
 
-        protected internal abstract void muekn(airhu messageType, vhwst packet, int count);
+        protected internal abstract void muekn(MessageType messageType, SshBuffer packet, int count);
 
         protected internal abstract void zthfv();
     }

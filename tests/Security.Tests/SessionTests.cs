@@ -76,18 +76,18 @@ namespace Security.Tests
 				File.WriteAllText(Path.Combine(server.Root, "a.txt"), "text");
 				using (Stream stream = new Rebex.Net.Servers.Core.SftpModule().GetSubsystem(server, server.Users["user"]))
 				{
-					SftpTests.Send(stream, w => w.oqtud(1), w => w.bqpoz(3));
+					SftpTests.Send(stream, w => w.WriteByte(1), w => w.WriteInt32(3));
 					SftpTests.Receive(stream);
-					SftpTests.Send(stream, w => w.oqtud(3), w => w.bqpoz(1), w => w.dwsho("/a.txt"), w => w.bqpoz(1), w => w.bqpoz(0));
-					ojexk.vhwst handle = SftpTests.Receive(stream);
-					Assert.Equal(102, handle.yfvrh());
-					handle.nsdqm();
-					byte[] id = handle.gfvoq();
-					SftpTests.Send(stream, w => w.oqtud(6), w => w.bqpoz(2), w => w.ibhyz(id), w => w.madey(0L), w => w.ibhyz(new byte[] { 1 }));
-					ojexk.vhwst status = SftpTests.Receive(stream);
-					Assert.Equal(101, status.yfvrh());
-					Assert.Equal(2, status.nsdqm());
-					Assert.Equal(4, status.nsdqm());
+					SftpTests.Send(stream, w => w.WriteByte(3), w => w.WriteInt32(1), w => w.WriteString("/a.txt"), w => w.WriteInt32(1), w => w.WriteInt32(0));
+					ojexk.SshBuffer handle = SftpTests.Receive(stream);
+					Assert.Equal(102, handle.ReadByte());
+					handle.ReadInt32();
+					byte[] id = handle.ReadByteString();
+					SftpTests.Send(stream, w => w.WriteByte(6), w => w.WriteInt32(2), w => w.WriteByteString(id), w => w.WriteInt64(0L), w => w.WriteByteString(new byte[] { 1 }));
+					ojexk.SshBuffer status = SftpTests.Receive(stream);
+					Assert.Equal(101, status.ReadByte());
+					Assert.Equal(2, status.ReadInt32());
+					Assert.Equal(4, status.ReadInt32());
 				}
 				Assert.IsType<NotSupportedException>(error);
 			}

@@ -87,23 +87,23 @@ namespace Security.Tests
 			}
 		}
 
-		internal static void Send(Stream stream, params Action<ojexk.vhwst>[] parts)
+		internal static void Send(Stream stream, params Action<ojexk.SshBuffer>[] parts)
 		{
-			ojexk.vhwst body = new ojexk.vhwst();
-			foreach (Action<ojexk.vhwst> part in parts)
+			ojexk.SshBuffer body = new ojexk.SshBuffer();
+			foreach (Action<ojexk.SshBuffer> part in parts)
 				part(body);
-			ojexk.vhwst packet = new ojexk.vhwst();
-			packet.ibhyz(body.snnmo());
-			stream.Write(packet.snnmo());
+			ojexk.SshBuffer packet = new ojexk.SshBuffer();
+			packet.WriteByteString(body.ToArray());
+			stream.Write(packet.ToArray());
 		}
 
-		internal static ojexk.vhwst Receive(Stream stream)
+		internal static ojexk.SshBuffer Receive(Stream stream)
 		{
 			byte[] length = new byte[4];
 			stream.ReadExactly(length);
 			byte[] body = new byte[length[0] << 24 | length[1] << 16 | length[2] << 8 | length[3]];
 			stream.ReadExactly(body);
-			return new ojexk.vhwst(body);
+			return new ojexk.SshBuffer(body);
 		}
 
 		/// <summary>
@@ -121,16 +121,16 @@ namespace Security.Tests
 			{
 				server.Settings.SftpMaxVersion = 4;
 				Stream stream = new SftpModule().GetSubsystem(server, new FileServerUser("user", "pass", root, "home"));
-				Send(stream, w => w.oqtud(1), w => w.bqpoz(6));
-				ojexk.vhwst version = Receive(stream);
-				Assert.Equal(2, version.yfvrh());
-				Assert.Equal(4, version.nsdqm());
-				Send(stream, w => w.oqtud(200), w => w.bqpoz(7), w => w.dwsho("check-file-name"), w => w.dwsho("a.txt"), w => w.dwsho("md5,sha256"), w => w.madey(0L), w => w.madey(0L), w => w.bqpoz(0));
-				ojexk.vhwst reply = Receive(stream);
-				Assert.Equal(201, reply.yfvrh());
-				Assert.Equal(7, reply.nsdqm());
-				Assert.Equal("md5", reply.tqwmj());
-				Assert.Equal(MD5.HashData(Encoding.ASCII.GetBytes("hello")), reply.xgwxu());
+				Send(stream, w => w.WriteByte(1), w => w.WriteInt32(6));
+				ojexk.SshBuffer version = Receive(stream);
+				Assert.Equal(2, version.ReadByte());
+				Assert.Equal(4, version.ReadInt32());
+				Send(stream, w => w.WriteByte(200), w => w.WriteInt32(7), w => w.WriteString("check-file-name"), w => w.WriteString("a.txt"), w => w.WriteString("md5,sha256"), w => w.WriteInt64(0L), w => w.WriteInt64(0L), w => w.WriteInt32(0));
+				ojexk.SshBuffer reply = Receive(stream);
+				Assert.Equal(201, reply.ReadByte());
+				Assert.Equal(7, reply.ReadInt32());
+				Assert.Equal("md5", reply.ReadUtf8String());
+				Assert.Equal(MD5.HashData(Encoding.ASCII.GetBytes("hello")), reply.ReadRemaining());
 				Stream shell = new ShellModule().GetSubsystem(server, new FileServerUser("user", "pass", root));
 				byte[] first = new byte[1];
 				IAsyncResult pending = shell.BeginRead(first, 0, 1, null, null);

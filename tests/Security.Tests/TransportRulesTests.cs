@@ -35,20 +35,20 @@ namespace Security.Tests
 		public void ParsedKexInitKeepsItsBytesForTheExchangeHash()
 		{
 			neshg sent = Init(new[] { "curve25519-sha256" }, new[] { "aes128-ctr" });
-			vhwst first = new vhwst();
-			first.mpeih(sent);
-			vhwst reader = new vhwst(first.snnmo());
-			reader.yfvrh();
-			vhwst second = new vhwst();
-			second.mpeih(new neshg(reader));
-			Assert.Equal(first.snnmo(), second.snnmo());
+			SshBuffer first = new SshBuffer();
+			first.WriteMessage(sent);
+			SshBuffer reader = new SshBuffer(first.ToArray());
+			reader.ReadByte();
+			SshBuffer second = new SshBuffer();
+			second.WriteMessage(new neshg(reader));
+			Assert.Equal(first.ToArray(), second.ToArray());
 		}
 
-		private static string Hex(Action<vhwst> write)
+		private static string Hex(Action<SshBuffer> write)
 		{
-			vhwst writer = new vhwst();
+			SshBuffer writer = new SshBuffer();
 			write(writer);
-			return Convert.ToHexString(writer.snnmo());
+			return Convert.ToHexString(writer.ToArray());
 		}
 
 		/// <summary>
@@ -57,15 +57,15 @@ namespace Security.Tests
 		[Fact]
 		public void MpintAndNameListEncodeAsRfc4251Shows()
 		{
-			Assert.Equal("00000000", Hex(w => w.hlgla(new byte[0])));
-			Assert.Equal("00000000", Hex(w => w.hlgla(new byte[] { 0, 0 })));
-			Assert.Equal("0000000809A378F9B2E332A7", Hex(w => w.hlgla(Convert.FromHexString("09A378F9B2E332A7"))));
-			Assert.Equal("000000020080", Hex(w => w.hlgla(new byte[] { 0x80 })));
-			Assert.Equal("00000000", Hex(w => w.hjbnk(new string[0])));
-			Assert.Equal("000000047A6C6962", Hex(w => w.hjbnk(new[] { "zlib" })));
-			Assert.Equal("000000097A6C69622C6E6F6E65", Hex(w => w.hjbnk(new[] { "zlib", "none" })));
-			Assert.Equal(new[] { "zlib", "none" }, new vhwst(Convert.FromHexString("000000097A6C69622C6E6F6E65")).alqsp());
-			Assert.Throws<rxfle>(() => new vhwst(Convert.FromHexString("00000009")).tqwmj());
+			Assert.Equal("00000000", Hex(w => w.WriteMpint(new byte[0])));
+			Assert.Equal("00000000", Hex(w => w.WriteMpint(new byte[] { 0, 0 })));
+			Assert.Equal("0000000809A378F9B2E332A7", Hex(w => w.WriteMpint(Convert.FromHexString("09A378F9B2E332A7"))));
+			Assert.Equal("000000020080", Hex(w => w.WriteMpint(new byte[] { 0x80 })));
+			Assert.Equal("00000000", Hex(w => w.WriteNameList(new string[0])));
+			Assert.Equal("000000047A6C6962", Hex(w => w.WriteNameList(new[] { "zlib" })));
+			Assert.Equal("000000097A6C69622C6E6F6E65", Hex(w => w.WriteNameList(new[] { "zlib", "none" })));
+			Assert.Equal(new[] { "zlib", "none" }, new SshBuffer(Convert.FromHexString("000000097A6C69622C6E6F6E65")).ReadNameList());
+			Assert.Throws<rxfle>(() => new SshBuffer(Convert.FromHexString("00000009")).ReadUtf8String());
 		}
 
 		/// <summary>

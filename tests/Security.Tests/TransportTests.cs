@@ -81,10 +81,10 @@ namespace Security.Tests
 				byte[] version = Encoding.ASCII.GetBytes("SSH-2.0-Test\r\n");
 				stream.Write(version);
 				ojexk.neshg init = new ojexk.neshg(new[] { "curve25519-sha256" }, new[] { "aes128-cbc" }, new[] { "hmac-sha2-256" }, new[] { "ecdsa-sha2-nistp256" }, new[] { "none" });
-				ojexk.vhwst payload = new ojexk.vhwst();
-				init.ylocr(payload);
-				byte[] packet = new byte[payload.iwpde + 64];
-				int length = new ojexk.gtmne().vgggy(payload.drqll(), payload.iwpde, packet);
+				ojexk.SshBuffer payload = new ojexk.SshBuffer();
+				init.WriteTo(payload);
+				byte[] packet = new byte[payload.Length + 64];
+				int length = new ojexk.gtmne().vgggy(payload.GetBuffer(), payload.Length, packet);
 				stream.Write(packet, 0, length);
 				string received = Encoding.ASCII.GetString(ReadAll(stream));
 				Assert.Contains("No common cipher algorithms.", received);

@@ -95,28 +95,28 @@ namespace Rebex.Net
 		/// </summary>
 		internal byte[] Pack(string hostKeyAlgorithm)
 		{
-			vhwst writer = new vhwst();
+			SshBuffer writer = new SshBuffer();
 			if (rsa != null)
 			{
 				RSAParameters parameters = rsa.ExportParameters(false);
-				writer.dwsho("ssh-rsa");
-				writer.hlgla(parameters.Exponent);
-				writer.hlgla(parameters.Modulus);
+				writer.WriteString("ssh-rsa");
+				writer.WriteMpint(parameters.Exponent);
+				writer.WriteMpint(parameters.Modulus);
 			}
 			else if (ecdsa != null)
 			{
 				ECParameters parameters = ecdsa.ExportParameters(false);
 				string curve = SshKeyFormat.GetCurveName(algorithm);
-				writer.dwsho("ecdsa-sha2-" + curve);
-				writer.dwsho(curve);
-				writer.ibhyz(AsymmetricKeyAlgorithm.EncodePoint(parameters.Q, (ecdsa.KeySize + 7) / 8));
+				writer.WriteString("ecdsa-sha2-" + curve);
+				writer.WriteString(curve);
+				writer.WriteByteString(AsymmetricKeyAlgorithm.EncodePoint(parameters.Q, (ecdsa.KeySize + 7) / 8));
 			}
 			else
 			{
-				writer.dwsho("ssh-ed25519");
-				writer.ibhyz(ed25519.GeneratePublicKey().GetEncoded());
+				writer.WriteString("ssh-ed25519");
+				writer.WriteByteString(ed25519.GeneratePublicKey().GetEncoded());
 			}
-			return writer.snnmo();
+			return writer.ToArray();
 		}
 
 		/// <summary>
@@ -125,29 +125,29 @@ namespace Rebex.Net
 		/// </summary>
 		internal byte[] Sign(byte[] data, string hostKeyAlgorithm, bool flag)
 		{
-			vhwst writer = new vhwst();
-			writer.dwsho(hostKeyAlgorithm);
+			SshBuffer writer = new SshBuffer();
+			writer.WriteString(hostKeyAlgorithm);
 			if (rsa != null)
 			{
-				writer.ibhyz(rsa.SignData(data, SshKeyFormat.GetRsaHash(hostKeyAlgorithm), RSASignaturePadding.Pkcs1));
+				writer.WriteByteString(rsa.SignData(data, SshKeyFormat.GetRsaHash(hostKeyAlgorithm), RSASignaturePadding.Pkcs1));
 			}
 			else if (ecdsa != null)
 			{
 				byte[] signature = ecdsa.SignData(data, SshKeyFormat.GetCurveHash(algorithm), DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
 				int half = signature.Length / 2;
-				vhwst numbers = new vhwst();
-				numbers.hlgla(signature.AsSpan(0, half).ToArray());
-				numbers.hlgla(signature.AsSpan(half).ToArray());
-				writer.ibhyz(numbers.snnmo());
+				SshBuffer numbers = new SshBuffer();
+				numbers.WriteMpint(signature.AsSpan(0, half).ToArray());
+				numbers.WriteMpint(signature.AsSpan(half).ToArray());
+				writer.WriteByteString(numbers.ToArray());
 			}
 			else
 			{
 				Ed25519Signer signer = new Ed25519Signer();
 				signer.Init(true, ed25519);
 				signer.BlockUpdate(data, 0, data.Length);
-				writer.ibhyz(signer.GenerateSignature());
+				writer.WriteByteString(signer.GenerateSignature());
 			}
-			return writer.snnmo();
+			return writer.ToArray();
 		}
 	}
 

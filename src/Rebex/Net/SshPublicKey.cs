@@ -24,35 +24,35 @@ namespace Rebex.Net
 		public SshPublicKey(byte[] blob)
 		{
 			this.blob = (byte[])blob.Clone();
-			vhwst reader = new vhwst(this.blob);
-			string type = reader.tqwmj();
+			SshBuffer reader = new SshBuffer(this.blob);
+			string type = reader.ReadUtf8String();
 			switch (type)
 			{
 				case "ssh-rsa":
 					algorithm = SshHostKeyAlgorithm.RSA;
-					rsa.Exponent = Unsigned(reader.gfvoq());
-					rsa.Modulus = Unsigned(reader.gfvoq());
+					rsa.Exponent = Unsigned(reader.ReadByteString());
+					rsa.Modulus = Unsigned(reader.ReadByteString());
 					break;
 				case "ssh-dss":
 					algorithm = SshHostKeyAlgorithm.DSS;
-					dsa.P = Unsigned(reader.gfvoq());
-					dsa.Q = Unsigned(reader.gfvoq());
-					dsa.G = Unsigned(reader.gfvoq());
-					dsa.Y = Unsigned(reader.gfvoq());
+					dsa.P = Unsigned(reader.ReadByteString());
+					dsa.Q = Unsigned(reader.ReadByteString());
+					dsa.G = Unsigned(reader.ReadByteString());
+					dsa.Y = Unsigned(reader.ReadByteString());
 					break;
 				case "ssh-ed25519":
 					algorithm = SshHostKeyAlgorithm.ED25519;
-					ed25519 = reader.gfvoq();
+					ed25519 = reader.ReadByteString();
 					break;
 				default:
 					if (!type.StartsWith("ecdsa-sha2-", StringComparison.Ordinal))
 						throw new NotSupportedException("Unsupported key algorithm.");
-					string curve = reader.tqwmj();
+					string curve = reader.ReadUtf8String();
 					if (type != "ecdsa-sha2-" + curve)
 						throw new FormatException("Key curve does not match its algorithm.");
 					ecdsa.Curve = ECCurve.CreateFromValue(SshKeyFormat.GetCurveOid(curve));
 					algorithm = tflug(type);
-					byte[] point = reader.gfvoq();
+					byte[] point = reader.ReadByteString();
 					ecdsa.Q = AsymmetricKeyAlgorithm.DecodePoint(point, (point.Length - 1) / 2);
 					break;
 			}
@@ -135,10 +135,10 @@ namespace Rebex.Net
 		{
 			try
 			{
-				vhwst reader = new vhwst(signatureBlob);
-				if (reader.tqwmj() != algorithmName || tflug(algorithmName) != algorithm)
+				SshBuffer reader = new SshBuffer(signatureBlob);
+				if (reader.ReadUtf8String() != algorithmName || tflug(algorithmName) != algorithm)
 					return false;
-				byte[] signature = reader.gfvoq();
+				byte[] signature = reader.ReadByteString();
 				switch (algorithm)
 				{
 					case SshHostKeyAlgorithm.RSA:
@@ -153,11 +153,11 @@ namespace Rebex.Net
 						signer.BlockUpdate(data, 0, data.Length);
 						return signer.VerifySignature(signature);
 					default:
-						vhwst numbers = new vhwst(signature);
+						SshBuffer numbers = new SshBuffer(signature);
 						int size = ecdsa.Q.X.Length;
 						byte[] fixedField = new byte[2 * size];
-						byte[] r = Unsigned(numbers.gfvoq());
-						byte[] s = Unsigned(numbers.gfvoq());
+						byte[] r = Unsigned(numbers.ReadByteString());
+						byte[] s = Unsigned(numbers.ReadByteString());
 						if (r.Length > size || s.Length > size)
 							return false;
 						Buffer.BlockCopy(r, 0, fixedField, size - r.Length, r.Length);

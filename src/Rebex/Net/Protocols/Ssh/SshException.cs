@@ -22,8 +22,8 @@ namespace Rebex.Net.Protocols.Ssh
 			get { return isSafe; }
 		}
 
-		private readonly lelbs reason;
-		public lelbs Reason
+		private readonly DisconnectReason reason;
+		public DisconnectReason Reason
 		{
 			get { return reason; }
 		}
@@ -38,7 +38,7 @@ namespace Rebex.Net.Protocols.Ssh
 			this.isSafe = innerException.IsSafe;
 		}
 
-		public SshException(bool isPublic, lelbs reason, String message)
+		public SshException(bool isPublic, DisconnectReason reason, String message)
 			: this(isPublic, reason, message, null)
 		{
 		}
@@ -46,13 +46,13 @@ namespace Rebex.Net.Protocols.Ssh
 		/// <summary>
 		/// isSafe is set after the chained constructor runs. Other constructors leave it false.
 		/// </summary>
-		public SshException(bool isPublic, bool isSafe, lelbs reason, String message)
+		public SshException(bool isPublic, bool isSafe, DisconnectReason reason, String message)
 			: this(isPublic, reason, message, null)
 		{
 			this.isSafe = isSafe;
 		}
 
-		public SshException(bool isPublic, lelbs reason, String message, Exception innerException)
+		public SshException(bool isPublic, DisconnectReason reason, String message, Exception innerException)
 			: base(message, innerException)
 		{
 			this.isPublic = isPublic;

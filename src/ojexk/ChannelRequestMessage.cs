@@ -3,34 +3,34 @@ using Rebex.Net.Protocols.Ssh;
 
 namespace ojexk
 {
-	internal class wkpbm : fvbyr
+	internal class ChannelRequestMessage : ChannelPayload
 	{
 		private String requestType;
-		public String ymihp
+		public String RequestType
 		{
 			get { return requestType; }
 		}
 
 		private String argument;
-		public String sjhwc
+		public String Argument
 		{
 			get { return argument; }
 		}
 
 		private bool wantReply;
-		public bool lqdfp
+		public bool WantReply
 		{
 			get { return wantReply; }
 		}
 
 		private int width;
-		public int zjoin
+		public int Width
 		{
 			get { return width; }
 		}
 
 		private int height;
-		public int atwbh
+		public int Height
 		{
 			get { return height; }
 		}
@@ -41,42 +41,42 @@ namespace ojexk
 		/// Optional fields are written only when set, so a request carries either an argument or a
 		/// status.
 		/// </summary>
-		public override void ymumz(vhwst writer)
+		public override void Write(SshBuffer writer)
 		{
-			writer.dwsho(requestType);
-			writer.tjvsw(wantReply);
+			writer.WriteString(requestType);
+			writer.WriteBoolean(wantReply);
 
 			if (argument != null)
-				writer.dwsho(argument);
+				writer.WriteString(argument);
 			if (status != null)
-				writer.bqpoz(status.Value);
+				writer.WriteInt32(status.Value);
 		}
 
-		public wkpbm(vhwst reader)
-			: base(airhu.gkvbf)
+		public ChannelRequestMessage(SshBuffer reader)
+			: base(MessageType.ChannelRequest)
 		{
 			try
 			{
-				requestType = reader.tqwmj();
-				wantReply = reader.qogec();
+				requestType = reader.ReadUtf8String();
+				wantReply = reader.ReadBoolean();
 
 				switch (requestType)
 				{
 					case "exec":
 					case "subsystem":
-						argument = reader.tqwmj();
+						argument = reader.ReadUtf8String();
 						break;
 					case "pty-req":
-						argument = reader.tqwmj();
-						this.width = reader.nsdqm();
-						this.height = reader.nsdqm();
+						argument = reader.ReadUtf8String();
+						this.width = reader.ReadInt32();
+						this.height = reader.ReadInt32();
 						break;
 					case "window-change":
-						this.width = reader.nsdqm();
-						this.height = reader.nsdqm();
+						this.width = reader.ReadInt32();
+						this.height = reader.ReadInt32();
 						// The two remaining dimension values are read and discarded.
-						reader.nsdqm();
-						reader.nsdqm();
+						reader.ReadInt32();
+						reader.ReadInt32();
 						break;
 					// Unknown request types read only the name and the reply flag.
 					case "shell":
@@ -85,12 +85,12 @@ namespace ojexk
 			}
 			catch (Exception e)
 			{
-				throw new SshException(false, lelbs.khpaw, "Error while parsing packet.", e);
+				throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", e);
 			}
 		}
 
-		public wkpbm(String requestType, String argument)
-			: base(airhu.gkvbf)
+		public ChannelRequestMessage(String requestType, String argument)
+			: base(MessageType.ChannelRequest)
 		{
 			this.requestType = requestType;
 			this.argument = argument;
@@ -100,8 +100,8 @@ namespace ojexk
 		/// <summary>
 		/// Status requests never ask for a reply.
 		/// </summary>
-		public wkpbm(String requestType, int status)
-			: base(airhu.gkvbf)
+		public ChannelRequestMessage(String requestType, int status)
+			: base(MessageType.ChannelRequest)
 		{
 			this.requestType = requestType;
 			wantReply = false;

@@ -6,26 +6,26 @@ namespace ojexk
 {
 	/// <summary>
 	/// SSH data reader and writer over a growable byte array (RFC 4251 §5 types). Reads start at
-	/// segvz; writes append at iwpde, which is also the end of the readable data.
+	/// Position; writes append at Length, which is also the end of the readable data.
 	/// </summary>
-	internal class vhwst : IDisposable
+	internal class SshBuffer : IDisposable
 	{
 		private byte[] buffer;
 		private int position;
 		private int length;
 		private Encoding encoding = Encoding.UTF8;
 
-		public vhwst()
+		public SshBuffer()
 		{
 			buffer = new byte[256];
 		}
 
-		public vhwst(byte[] data)
+		public SshBuffer(byte[] data)
 			: this(data, data.Length)
 		{
 		}
 
-		public vhwst(byte[] data, int length)
+		public SshBuffer(byte[] data, int length)
 		{
 			buffer = data;
 			this.length = length;
@@ -34,7 +34,7 @@ namespace ojexk
 		/// <summary>
 		/// End of the data, which is also where the next write goes.
 		/// </summary>
-		public int iwpde
+		public int Length
 		{
 			get { return length; }
 			set { length = value; }
@@ -43,7 +43,7 @@ namespace ojexk
 		/// <summary>
 		/// Read position.
 		/// </summary>
-		public int segvz
+		public int Position
 		{
 			get { return position; }
 			set { position = value; }
@@ -55,26 +55,26 @@ namespace ojexk
 		}
 
 		/// <summary>
-		/// Encoding of the strings read by txwcd and written by dwsho.
+		/// Encoding of the strings read by ReadString and written by WriteString.
 		/// </summary>
-		public Encoding bfwql
+		public Encoding Encoding
 		{
 			get { return encoding; }
 			set { encoding = value; }
 		}
 
-		public byte[] drqll()
+		public byte[] GetBuffer()
 		{
 			return buffer;
 		}
 
-		public void dhrqt()
+		public void Reset()
 		{
 			position = 0;
 			length = 0;
 		}
 
-		public void eklel(int capacity)
+		public void EnsureCapacity(int capacity)
 		{
 			if (buffer.Length >= capacity)
 				return;
@@ -86,20 +86,20 @@ namespace ojexk
 		/// <summary>
 		/// Removes count bytes from the front and moves the rest down.
 		/// </summary>
-		public void wxone(int count)
+		public void DiscardFront(int count)
 		{
 			Buffer.BlockCopy(buffer, count, buffer, 0, length - count);
 			length -= count;
 			position = Math.Max(0, position - count);
 		}
 
-		public void kcnja(int count)
+		public void Skip(int count)
 		{
 			Need(count);
 			position += count;
 		}
 
-		public byte[] azikn(int count)
+		public byte[] ReadBytes(int count)
 		{
 			Need(count);
 			byte[] data = new byte[count];
@@ -108,7 +108,7 @@ namespace ojexk
 			return data;
 		}
 
-		public byte[] snnmo()
+		public byte[] ToArray()
 		{
 			byte[] data = new byte[length];
 			Buffer.BlockCopy(buffer, 0, data, 0, length);
@@ -121,18 +121,18 @@ namespace ojexk
 				throw new rxfle("Unexpected end of data.");
 		}
 
-		public byte yfvrh()
+		public byte ReadByte()
 		{
 			Need(1);
 			return buffer[position++];
 		}
 
-		public bool qogec()
+		public bool ReadBoolean()
 		{
-			return yfvrh() != 0;
+			return ReadByte() != 0;
 		}
 
-		public uint ekvep()
+		public uint ReadUInt32()
 		{
 			Need(4);
 			uint value = (uint)(buffer[position] << 24 | buffer[position + 1] << 16 | buffer[position + 2] << 8 | buffer[position + 3]);
@@ -140,62 +140,62 @@ namespace ojexk
 			return value;
 		}
 
-		public int nsdqm()
+		public int ReadInt32()
 		{
-			return (int)ekvep();
+			return (int)ReadUInt32();
 		}
 
-		public ulong kmxgm()
+		public ulong ReadUInt64()
 		{
-			ulong high = ekvep();
-			return high << 32 | ekvep();
+			ulong high = ReadUInt32();
+			return high << 32 | ReadUInt32();
 		}
 
-		public long mutqf()
+		public long ReadInt64()
 		{
-			return (long)kmxgm();
+			return (long)ReadUInt64();
 		}
 
-		public byte[] gfvoq()
+		public byte[] ReadByteString()
 		{
-			return azikn(nsdqm());
+			return ReadBytes(ReadInt32());
 		}
 
-		public string tqwmj()
+		public string ReadUtf8String()
 		{
-			return Encoding.UTF8.GetString(gfvoq());
+			return Encoding.UTF8.GetString(ReadByteString());
 		}
 
-		public string txwcd()
+		public string ReadString()
 		{
-			return encoding.GetString(gfvoq());
+			return encoding.GetString(ReadByteString());
 		}
 
-		public byte[] xgwxu()
+		public byte[] ReadRemaining()
 		{
-			return azikn(length - position);
+			return ReadBytes(length - position);
 		}
 
-		public string[] alqsp()
+		public string[] ReadNameList()
 		{
-			string list = tqwmj();
+			string list = ReadUtf8String();
 			return list.Length == 0 ? new string[0] : list.Split(',');
 		}
 
-		public void oqtud(byte value)
+		public void WriteByte(byte value)
 		{
-			eklel(length + 1);
+			EnsureCapacity(length + 1);
 			buffer[length++] = value;
 		}
 
-		public void tjvsw(bool value)
+		public void WriteBoolean(bool value)
 		{
-			oqtud(value ? (byte)1 : (byte)0);
+			WriteByte(value ? (byte)1 : (byte)0);
 		}
 
-		public void ttkzd(uint value)
+		public void WriteUInt32(uint value)
 		{
-			eklel(length + 4);
+			EnsureCapacity(length + 4);
 			buffer[length] = (byte)(value >> 24);
 			buffer[length + 1] = (byte)(value >> 16);
 			buffer[length + 2] = (byte)(value >> 8);
@@ -203,76 +203,76 @@ namespace ojexk
 			length += 4;
 		}
 
-		public void bqpoz(int value)
+		public void WriteInt32(int value)
 		{
-			ttkzd((uint)value);
+			WriteUInt32((uint)value);
 		}
 
-		public void madey(ulong value)
+		public void WriteUInt64(ulong value)
 		{
-			ttkzd((uint)(value >> 32));
-			ttkzd((uint)value);
+			WriteUInt32((uint)(value >> 32));
+			WriteUInt32((uint)value);
 		}
 
-		public void madey(long value)
+		public void WriteInt64(long value)
 		{
-			madey((ulong)value);
+			WriteUInt64((ulong)value);
 		}
 
-		public void lolxh(byte[] data)
+		public void WriteBytes(byte[] data)
 		{
 			if (data == null)
 				return;
-			eklel(length + data.Length);
+			EnsureCapacity(length + data.Length);
 			Buffer.BlockCopy(data, 0, buffer, length, data.Length);
 			length += data.Length;
 		}
 
-		public void vphaj(byte[] data, int offset, int count)
+		public void WriteByteString(byte[] data, int offset, int count)
 		{
-			bqpoz(count);
-			eklel(length + count);
+			WriteInt32(count);
+			EnsureCapacity(length + count);
 			Buffer.BlockCopy(data, offset, buffer, length, count);
 			length += count;
 		}
 
-		public void ibhyz(byte[] data)
+		public void WriteByteString(byte[] data)
 		{
-			vphaj(data, 0, data.Length);
+			WriteByteString(data, 0, data.Length);
 		}
 
-		public void dwsho(string value)
+		public void WriteString(string value)
 		{
-			ibhyz(encoding.GetBytes(value));
+			WriteByteString(encoding.GetBytes(value));
 		}
 
 		/// <summary>
 		/// Writes an unsigned big-endian number as an mpint: leading zeros are dropped, and a zero
 		/// byte is put in front when the top bit is set.
 		/// </summary>
-		public void hlgla(byte[] magnitude)
+		public void WriteMpint(byte[] magnitude)
 		{
 			int start = 0;
 			while (start < magnitude.Length && magnitude[start] == 0)
 				start++;
 			int count = magnitude.Length - start;
 			bool pad = count > 0 && (magnitude[start] & 0x80) != 0;
-			bqpoz(count + (pad ? 1 : 0));
+			WriteInt32(count + (pad ? 1 : 0));
 			if (pad)
-				oqtud(0);
-			eklel(length + count);
+				WriteByte(0);
+			EnsureCapacity(length + count);
 			Buffer.BlockCopy(magnitude, start, buffer, length, count);
 			length += count;
 		}
 
-		public void hjbnk(IEnumerable<string> names)
+		public void WriteNameList(IEnumerable<string> names)
 		{
-			ibhyz(Encoding.ASCII.GetBytes(string.Join(",", names)));
+			WriteByteString(Encoding.ASCII.GetBytes(string.Join(",", names)));
 		}
 
-		public void mpeih(asvac packet)
+		public void WriteMessage(SshMessage packet)
 		{
-			packet.ylocr(this);
+			packet.WriteTo(this);
 		}
 
 		public virtual void Dispose()

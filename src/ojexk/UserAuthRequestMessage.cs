@@ -5,7 +5,7 @@ using Rebex.Security.Cryptography;
 
 namespace ojexk
 {
-	internal class bwiki : asvac
+	internal class UserAuthRequestMessage : SshMessage
 	{
 		private String userName; // user name
 		private String serviceName; // service name
@@ -28,57 +28,57 @@ namespace ojexk
 		/// Writes the fields in the order the reader constructor parses them. Any unknown method is
 		/// written as "none".
 		/// </summary>
-		protected override void eroyp(vhwst writer)
+		protected override void WriteBody(SshBuffer writer)
 		{
-			writer.dwsho(userName);
-			writer.dwsho(serviceName);
+			writer.WriteString(userName);
+			writer.WriteString(serviceName);
 
 			switch (authMethod)
 			{
 				case "password":
-					writer.dwsho(authMethod);
+					writer.WriteString(authMethod);
 					// The flag is written before the password, matching the read order.
-					writer.tjvsw(newPassword != null);
-					writer.dwsho(password);
+					writer.WriteBoolean(newPassword != null);
+					writer.WriteString(password);
 					if (newPassword != null)
-						writer.dwsho(newPassword);
+						writer.WriteString(newPassword);
 
 					break;
 				case "publickey":
-					writer.dwsho(authMethod);
+					writer.WriteString(authMethod);
 					// The flag tells whether a signature follows. False makes this a key query
 					// without a signature.
-					writer.tjvsw(signature != null);
-					writer.dwsho(keyAlgorithm);
-					writer.ibhyz(keyBlob);
+					writer.WriteBoolean(signature != null);
+					writer.WriteString(keyAlgorithm);
+					writer.WriteByteString(keyBlob);
 					if (signature != null)
-						writer.ibhyz(signature);
+						writer.WriteByteString(signature);
 
 					break;
 				case "keyboard-interactive":
-					writer.dwsho(authMethod);
+					writer.WriteString(authMethod);
 					// Writes an empty language tag, then the responses list.
-					writer.dwsho("");
-					writer.hjbnk(responses);
+					writer.WriteString("");
+					writer.WriteNameList(responses);
 					break;
 				case "gssapi-keyex":
-					writer.dwsho(authMethod);
-					writer.ibhyz(mechanismData);
+					writer.WriteString(authMethod);
+					writer.WriteByteString(mechanismData);
 					break;
 				case "gssapi-with-mic":
-					writer.dwsho(authMethod);
-					writer.bqpoz(mechanisms.Length);
+					writer.WriteString(authMethod);
+					writer.WriteInt32(mechanisms.Length);
 					foreach (var mechanism in mechanisms)
-						writer.ibhyz(mechanism.Encode());
+						writer.WriteByteString(mechanism.Encode());
 					break;
 				default:
-					writer.dwsho("none");
+					writer.WriteString("none");
 					break;
 			}
 		}
 
-		public bwiki(String userName, String serviceName)
-			: base(airhu.gqcpi)
+		public UserAuthRequestMessage(String userName, String serviceName)
+			: base(MessageType.UserAuthRequest)
 		{
 			this.userName = userName;
 			this.serviceName = serviceName;
@@ -89,13 +89,13 @@ namespace ojexk
 		/// Factory method, because its parameter list would clash with the other constructors'
 		/// overloads.
 		/// </summary>
-		public static bwiki ososi(String userName, String serviceName, ObjectIdentifier[] mechanisms)
+		public static UserAuthRequestMessage CreateGssApiWithMic(String userName, String serviceName, ObjectIdentifier[] mechanisms)
 		{
-			return new bwiki(userName, serviceName) { authMethod = "gssapi-with-mic", mechanisms = mechanisms };
+			return new UserAuthRequestMessage(userName, serviceName) { authMethod = "gssapi-with-mic", mechanisms = mechanisms };
 		}
 
-		public bwiki(String userName, String serviceName, String password)
-			: base(airhu.gqcpi)
+		public UserAuthRequestMessage(String userName, String serviceName, String password)
+			: base(MessageType.UserAuthRequest)
 		{
 			this.userName = userName;
 			this.serviceName = serviceName;
@@ -103,8 +103,8 @@ namespace ojexk
 			this.password = password;
 		}
 
-		public bwiki(String userName, String serviceName, byte[] mechanismData)
-			: base(airhu.gqcpi)
+		public UserAuthRequestMessage(String userName, String serviceName, byte[] mechanismData)
+			: base(MessageType.UserAuthRequest)
 		{
 			this.userName = userName;
 			this.serviceName = serviceName;
@@ -112,8 +112,8 @@ namespace ojexk
 			this.mechanismData = mechanismData;
 		}
 
-		public bwiki(String userName, String serviceName, String[] responses)
-			: base(airhu.gqcpi)
+		public UserAuthRequestMessage(String userName, String serviceName, String[] responses)
+			: base(MessageType.UserAuthRequest)
 		{
 			this.userName = userName;
 			this.serviceName = serviceName;
@@ -121,8 +121,8 @@ namespace ojexk
 			this.responses = responses;
 		}
 
-		public bwiki(String userName, String serviceName, String keyAlgorithm, byte[] keyBlob, byte[] signature)
-			: base(airhu.gqcpi)
+		public UserAuthRequestMessage(String userName, String serviceName, String keyAlgorithm, byte[] keyBlob, byte[] signature)
+			: base(MessageType.UserAuthRequest)
 		{
 			this.userName = userName;
 			this.serviceName = serviceName;
@@ -136,43 +136,43 @@ namespace ojexk
 		/// Any parse failure, including a truncated packet, is rethrown as a non-public
 		/// SshException. Unknown methods leave only the three common fields set.
 		/// </summary>
-		public bwiki(vhwst reader)
-			: base(airhu.gqcpi)
+		public UserAuthRequestMessage(SshBuffer reader)
+			: base(MessageType.UserAuthRequest)
 		{
 			try
 			{
-				this.userName = reader.tqwmj();
-				this.serviceName = reader.tqwmj();
-				this.authMethod = reader.tqwmj();
+				this.userName = reader.ReadUtf8String();
+				this.serviceName = reader.ReadUtf8String();
+				this.authMethod = reader.ReadUtf8String();
 
 				switch (this.authMethod)
 				{
 					case "password":
-						var hasNewPassword = reader.qogec();
-						this.password = reader.tqwmj();
+						var hasNewPassword = reader.ReadBoolean();
+						this.password = reader.ReadUtf8String();
 						if (hasNewPassword)
-							this.newPassword = reader.tqwmj();
+							this.newPassword = reader.ReadUtf8String();
 						break;
 					case "publickey":
-						var hasSignature = reader.qogec();
-						this.keyAlgorithm = reader.tqwmj();
-						this.keyBlob = reader.gfvoq();
+						var hasSignature = reader.ReadBoolean();
+						this.keyAlgorithm = reader.ReadUtf8String();
+						this.keyBlob = reader.ReadByteString();
 						if (hasSignature)
-							this.signature = reader.gfvoq();
+							this.signature = reader.ReadByteString();
 						break;
 					case "gssapi-keyex":
-						this.mechanismData = reader.gfvoq();
+						this.mechanismData = reader.ReadByteString();
 						break;
 					case "gssapi-with-mic":
-						var count = reader.nsdqm();
+						var count = reader.ReadInt32();
 						// Limits allocation from a count supplied by the peer.
 						if (count > 255)
-							throw new SshException(false, lelbs.khpaw, "Too many mechanisms.");
+							throw new SshException(false, DisconnectReason.ProtocolError, "Too many mechanisms.");
 
 						this.mechanisms = new ObjectIdentifier[count];
 						for (int i = 0; i < count; i++)
 						{
-							var data = reader.gfvoq();
+							var data = reader.ReadByteString();
 							this.mechanisms[i] = ObjectIdentifier.Parse(data);
 						}
 						break;
@@ -180,56 +180,56 @@ namespace ojexk
 			}
 			catch (Exception e)
 			{
-				throw new SshException(false, lelbs.khpaw, "Error while parsing packet.", e);
+				throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", e);
 			}
 		}
 
-		public String rrvqs
+		public String UserName
 		{
 			get { return userName; }
 		}
 
-		public String zepmf
+		public String ServiceName
 		{
 			get { return serviceName; }
 		}
 
-		public String fdfha
+		public String Method
 		{
 			get { return authMethod; }
 		}
 
-		public String onbma
+		public String Password
 		{
 			get { return password; }
 		}
 
-		public String vwoyd
+		public String NewPassword
 		{
 			get { return newPassword; }
 		}
 
-		public String xjadl
+		public String KeyAlgorithm
 		{
 			get { return keyAlgorithm; }
 		}
 
-		public byte[] jjwfj
+		public byte[] KeyBlob
 		{
 			get { return keyBlob; }
 		}
 
-		public byte[] llhfn
+		public byte[] Signature
 		{
 			get { return signature; }
 		}
 
-		public byte[] lzfab
+		public byte[] MechanismData
 		{
 			get { return mechanismData; }
 		}
 
-		public System.Collections.Generic.IEnumerable<ObjectIdentifier> zsscp
+		public System.Collections.Generic.IEnumerable<ObjectIdentifier> Mechanisms
 		{
 			get { return mechanisms; }
 		}
