@@ -7,7 +7,7 @@ namespace Rebex
 		LogLevel Level { get; set; }
 
 		/// <summary>
-		/// objectId is 0 from ServerModuleHost and the session id from pqdue.
+		/// objectId is 0 from ServerModuleHost and the session id from SshSubsystemParameters.
 		/// </summary>
 		void Write(LogLevel level, Type objectType, int objectId, string area, string message);
 

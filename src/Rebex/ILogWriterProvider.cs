@@ -3,7 +3,7 @@ namespace Rebex
 	internal interface ILogWriterProvider
 	{
 		/// <summary>
-		/// pqdue accepts a null writer and then writes no entries.
+		/// SshSubsystemParameters accepts a null writer and then writes no entries.
 		/// </summary>
 		ILogWriter LogWriter { get; }
 	}

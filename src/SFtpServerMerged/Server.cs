@@ -124,7 +124,7 @@ internal enum wrvem : ushort {
     bqgtl = 771,
     husze = 772,
 }
-internal interface wxhvw {
+internal interface IUserAuthenticationServer {
     bool abhcq();
     bool szpdm(Rebex.Net.SshPublicKey p0);
     zzfdc jlbwf();

@@ -28,7 +28,7 @@ namespace ojexk {
 
   private readonly mmslx context;
 
-  private readonly dmyhc server;
+  private readonly ISubsystemContext server;
 
   private readonly sevjh session;
 
@@ -114,7 +114,7 @@ namespace ojexk {
   private EventHandler exited;
 
   internal void oufps(Exception ex) {
-   server.eemqy(session, ex);
+   server.ReportError(session, ex);
   }
 
   bool knrdc.ywspu {
@@ -154,7 +154,7 @@ namespace ojexk {
    this.context = context;
    session = context.ftozj;
    server = context.sjqnr;
-   encoding = context.sjqnr.oryxd();
+   encoding = context.sjqnr.GetEncoding();
    decoder = encoding.GetDecoder();
    finished = new ManualResetEvent(false);
   }
@@ -176,7 +176,7 @@ namespace ojexk {
    catch (ObjectDisposedException ex) {
     // A closed channel during close or shutdown is expected, so it is only logged at debug level.
     if (closing || ex is ProcessShutDownException) {
-     server.tyrop(LogLevel.Debug, "Command failed due to closed channel.");
+     server.Log(LogLevel.Debug, "Command failed due to closed channel.");
     }
     else {
      oufps(ex);

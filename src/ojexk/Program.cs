@@ -12,7 +12,7 @@ namespace ojexk
 
 		private readonly string command;
 
-		private readonly dmyhc server;
+		private readonly ISubsystemContext server;
 
 		private readonly tcqfe fileSystem;
 
@@ -37,14 +37,14 @@ namespace ojexk
 			this.pathHelper = this.fileSystem.zhlxi();
 			// Host name, shell name, prompt format and welcome text come from server settings, and
 			// each falls back to the built-in default shown.
-			this.hostName = this.server.ybzpl<string>(ishtt.mryzq, "localhost");
-			this.shellName = this.server.ybzpl<string>(ishtt.wxhgo, "Rebex Virtual Shell");
+			this.hostName = this.server.GetSetting<string>(ShellSetting.HostName, "localhost");
+			this.shellName = this.server.GetSetting<string>(ShellSetting.SystemType, "Rebex Virtual Shell");
 			// Named placeholders are rewritten to positional format slots, so the prompt is
 			// formatted with user name, host name and path in that order.
-			this.promptFormat = this.server.ybzpl<string>(ishtt.zwiii, "{USERNAME}@{HOSTNAME}:{CURRENTPATH}$ ").Replace("{USERNAME}", "{0}").Replace("{HOSTNAME}", "{1}").Replace("{CURRENTPATH}", "{2}");
+			this.promptFormat = this.server.GetSetting<string>(ShellSetting.Prompt, "{USERNAME}@{HOSTNAME}:{CURRENTPATH}$ ").Replace("{USERNAME}", "{0}").Replace("{HOSTNAME}", "{1}").Replace("{CURRENTPATH}", "{2}");
 			string str = session.buvgi("help") ? "\nFor a list of supported commands, type 'help'." : "";
-			ishtt id = session.zyqdt ? ishtt.zaeyc : ishtt.ujlls;
-			this.welcomeMessage = this.server.ybzpl<string>(id, yvwoe.brvyf("Welcome to {0}!{1}", this.shellName, str));
+			ShellSetting id = session.zyqdt ? ShellSetting.WelcomeMessage : ShellSetting.ForcedWelcomeMessage;
+			this.welcomeMessage = this.server.GetSetting<string>(id, yvwoe.brvyf("Welcome to {0}!{1}", this.shellName, str));
 			// An empty configured welcome message turns off the greeting, because it is stored as
 			// null and null is skipped.
 			if (this.welcomeMessage == string.Empty)
@@ -81,7 +81,7 @@ namespace ojexk
 					knrdc exitCommand;
 					// The server can take over the whole shell session; a returned command runs in
 					// its place, otherwise the returned code ends the session.
-					if (this.server.nvsig(this.session, this, "sh", null, out num, out exitCommand))
+					if (this.server.TryRunShellCommand(this.session, this, "sh", null, out num, out exitCommand))
 					{
 						if (exitCommand != null)
 						{
@@ -134,7 +134,7 @@ namespace ojexk
 			}
 			catch (ahrwb ex)
 			{
-				this.server.tyrop(Rebex.LogLevel.Debug, "Filesystem access error: {0}", new object[]
+				this.server.Log(Rebex.LogLevel.Debug, "Filesystem access error: {0}", new object[]
 				{
 					ex.Message
 				});
@@ -155,7 +155,7 @@ namespace ojexk
 				}
 				this.tpgtf(this.promptFormat, new object[]
 				{
-					this.server.hftaw,
+					this.server.UserName,
 					this.hostName,
 					text
 				});
@@ -181,14 +181,14 @@ namespace ojexk
 				{
 					text = text.Substring(prefix.Length);
 				}
-				this.server.tyrop(Rebex.LogLevel.Debug, "Executing command (WinSCP): {0}", new object[]
+				this.server.Log(Rebex.LogLevel.Debug, "Executing command (WinSCP): {0}", new object[]
 				{
 					text
 				});
 			}
 			else
 			{
-				this.server.tyrop(Rebex.LogLevel.Debug, "Executing command: {0}", new object[]
+				this.server.Log(Rebex.LogLevel.Debug, "Executing command: {0}", new object[]
 				{
 					text
 				});
@@ -245,7 +245,7 @@ namespace ojexk
 				var arguments1 = new ufeha(stringBuilder, this.session.qhfge, true);
 				var arguments2 = new ufeha(stringBuilder, this.session.qhfge, false);
 				knrdc exitCommand = null;
-				if (!this.server.nvsig(this.session, this, commandName, arguments2, out exitCode, out exitCommand))
+				if (!this.server.TryRunShellCommand(this.session, this, commandName, arguments2, out exitCode, out exitCommand))
 				{
 					string requestedName = commandName;
 					// Commands the session does not allow become null, so they fall to the "not
@@ -287,7 +287,7 @@ namespace ojexk
 						break;
 
 					case "whoami":
-						this.bbugd(this.session.sjqnr.hftaw, new object[0]);
+						this.bbugd(this.session.sjqnr.UserName, new object[0]);
 						break;
 
 					case "groups":
@@ -382,7 +382,7 @@ namespace ojexk
 				if (arguments.qqzdg.Count == 0)
 				{
 					// With no argument, cd goes to the server-provided home directory.
-					text = this.server.otmbg();
+					text = this.server.GetInitialPath();
 				}
 				else
 				{

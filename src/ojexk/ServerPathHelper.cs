@@ -87,33 +87,33 @@ namespace ojexk {
   /// Builds one ls-style line. A detailLevel of 0 gives the name only, 1 adds classic dates, and 2
   /// or more adds full timestamps with a zone.
   /// </summary>
-  public static String zvsic(gmree item, DateTime now, Boolean ignoreDaylightSaving, dmyhc server, Int32 detailLevel) {
+  public static String zvsic(gmree item, DateTime now, Boolean ignoreDaylightSaving, ISubsystemContext server, Int32 detailLevel) {
    StringBuilder builder = new StringBuilder();
    jnsed(builder, item, now, ignoreDaylightSaving, server, detailLevel);
    return builder.ToString();
   }
 
-  public static void jnsed(StringBuilder builder, gmree item, DateTime now, Boolean ignoreDaylightSaving, dmyhc server, Int32 detailLevel) {
+  public static void jnsed(StringBuilder builder, gmree item, DateTime now, Boolean ignoreDaylightSaving, ISubsystemContext server, Int32 detailLevel) {
    if (detailLevel > 0) {
     // Items carrying the mesmu.bifia attribute start with no base permissions. Only the
     // type-specific bits are added for them.
-    Int32 mode = (item.gbpgu & mesmu.bifia) == 0 ? server.wfqry : 0;
+    Int32 mode = (item.gbpgu & mesmu.bifia) == 0 ? server.SftpWritePermissions : 0;
     Int32 linkCount = 1;
     switch (item.mgebt) {
      case ItemType.Directory:
       builder.Append("d");
-      mode |= server.gfdae;
+      mode |= server.SftpDirectoryPermissions;
       // A directory reports 2 links, standing for itself and ".".
       linkCount = 2;
       break;
      case ItemType.Device:
       builder.Append("b");
-      mode |= server.mlfoi;
+      mode |= server.SftpReadPermissions;
       break;
      case ItemType.File:
      default:
       builder.Append("-");
-      mode |= server.mlfoi;
+      mode |= server.SftpReadPermissions;
       break;
     }
     // 0x100 is the owner read bit. The loop emits rwx for owner, group and other, shifting one bit
@@ -127,7 +127,7 @@ namespace ojexk {
      builder.Append((mode & mask) != 0 ? 'x' : '-');
      mask >>= 1;
     }
-    bdofu.ntkqx(builder, " {0} {1} {2} ", linkCount, server.hftaw, "users");
+    bdofu.ntkqx(builder, " {0} {1} {2} ", linkCount, server.UserName, "users");
     builder.Append(Convert.ToString(item.rcxeg).PadLeft(10));
     builder.Append(" ");
     DateTime modified = item.ottkf;

@@ -120,7 +120,7 @@ namespace ojexk
 
 		private readonly tdyrg pathHelper;
 
-		private readonly dmyhc server;
+		private readonly ISubsystemContext server;
 
 		private sevjh session;
 
@@ -134,7 +134,7 @@ namespace ojexk
 
 		private bool handlesClosed;
 
-		public qkqzb(dmyhc server, tcqfe fileSystem)
+		public qkqzb(ISubsystemContext server, tcqfe fileSystem)
 			: base("sftp", GetReceiveBufferSize(server), server)
 		{
 			// 65549 bytes is 65536 of data plus the 13-byte data-response header built in
@@ -143,24 +143,24 @@ namespace ojexk
 			smallPacketPool = new rrgvq(256, 16);
 			handles = new List<HandleInfo>();
 			this.server = server;
-			encoding = server.oryxd();
-			homeDirectory = server.otmbg();
-			pathOption = server.efxhk;
-			maxProtocolVersion = server.yimwc;
-			filePermissions = (uint)server.mlfoi;
-			writePermissions = (uint)server.wfqry;
-			directoryPermissions = (uint)server.gfdae;
+			encoding = server.GetEncoding();
+			homeDirectory = server.GetInitialPath();
+			pathOption = server.AcceptWindowsPaths;
+			maxProtocolVersion = server.SftpMaxVersion;
+			filePermissions = (uint)server.SftpReadPermissions;
+			writePermissions = (uint)server.SftpWritePermissions;
+			directoryPermissions = (uint)server.SftpDirectoryPermissions;
 			this.fileSystem = fileSystem;
 			pathHelper = this.fileSystem.zhlxi();
 		}
 
-		private static int GetReceiveBufferSize(dmyhc server)
+		private static int GetReceiveBufferSize(ISubsystemContext server)
 		{
-			int size = server.eqczl;
+			int size = server.SftpChannelBufferSize;
 			// 524288 is the default size, so only a changed value is logged.
 			if (size != 524288)
 			{
-				server.tyrop(LogLevel.Verbose, "Receive buffer size: {0}", size);
+				server.Log(LogLevel.Verbose, "Receive buffer size: {0}", size);
 			}
 			return size;
 		}
@@ -173,7 +173,7 @@ namespace ojexk
 
 		protected override void rymtd(Exception p0)
 		{
-			server.eemqy(session, p0);
+			server.ReportError(session, p0);
 		}
 
 		/// <summary>
@@ -207,7 +207,7 @@ namespace ojexk
 			}
 			catch (Exception ex)
 			{
-				server.tyrop(LogLevel.Error, "Error while closing abandoned handles: {0}", ex);
+				server.Log(LogLevel.Error, "Error while closing abandoned handles: {0}", ex);
 			}
 		}
 
@@ -224,7 +224,7 @@ namespace ojexk
 			catch (Exception ex)
 			{
 				rymtd(ex);
-				server.tyrop(LogLevel.Error, "Error while closing file system handle: {0}", ex);
+				server.Log(LogLevel.Error, "Error while closing file system handle: {0}", ex);
 			}
 		}
 
@@ -554,12 +554,12 @@ namespace ojexk
 			}
 			catch (rxfle parserError)
 			{
-				server.tyrop(LogLevel.Debug, "SFTP packet parser error: {0}", parserError.Message);
+				server.Log(LogLevel.Debug, "SFTP packet parser error: {0}", parserError.Message);
 				SendStatus(requestId, czzag.bjfxf, "Error while parsing request.");
 			}
 			catch (SftpProtocolException protocolError)
 			{
-				server.tyrop(LogLevel.Debug, "SFTP protocol error: {0}", protocolError.Message);
+				server.Log(LogLevel.Debug, "SFTP protocol error: {0}", protocolError.Message);
 				SendStatus(requestId, czzag.ptmee, protocolError.Message);
 			}
 			catch (ahrwb fileSystemError)
@@ -579,11 +579,11 @@ namespace ojexk
 				}
 				if (fileSystemError.dljdc != 0 && fileSystemError.fglyj == dhdts.vogsa)
 				{
-					server.tyrop(LogLevel.Verbose, "Filesystem access error: {0} (0x{1:X8}){2}", text, fileSystemError.dljdc, text2);
+					server.Log(LogLevel.Verbose, "Filesystem access error: {0} (0x{1:X8}){2}", text, fileSystemError.dljdc, text2);
 				}
 				else
 				{
-					server.tyrop(LogLevel.Verbose, "Filesystem access error: {0}{1}", text, text2);
+					server.Log(LogLevel.Verbose, "Filesystem access error: {0}{1}", text, text2);
 				}
 				SendFileSystemError(requestId, fileSystemError);
 			}
@@ -1119,7 +1119,7 @@ namespace ojexk
 		private string ReadPath(SshBuffer packet)
 		{
 			string text = packet.ReadString();
-			server.tyrop(LogLevel.Verbose, "Resolving path: {0}", text);
+			server.Log(LogLevel.Verbose, "Resolving path: {0}", text);
 			text = xhxsd.dgysr(text, pathHelper, pathOption);
 			return text;
 		}

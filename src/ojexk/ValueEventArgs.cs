@@ -6,7 +6,7 @@ namespace ojexk {
  /// <summary>
  /// Immutable event payload that carries a single value of any type.
  /// </summary>
- internal class eejoa<T0> : EventArgs {
+ internal class ValueEventArgs<T0> : EventArgs {
 
   private readonly T0 value;
 
@@ -16,13 +16,7 @@ namespace ojexk {
    }
   }
 
-  public T0 zbauh {
-   get {
-    return value;
-   }
-  }
-
-  public eejoa(T0 value) {
+  public ValueEventArgs(T0 value) {
    this.value = value;
   }
  }

@@ -17,7 +17,7 @@ namespace ojexk
 		private readonly ServerSession session;
 		private readonly zwtux provider;
 		private readonly FileServerUser user;
-		private readonly dmyhc logger;
+		private readonly ISubsystemContext logger;
 		private readonly bool showHiddenItems;
 		private readonly FileSystemOperation itemInfoOperation;
 
@@ -30,7 +30,7 @@ namespace ojexk
 		/// <param name="rootDirectory">The path to the root directory.</param>
 		/// <param name="user">The user of the session.</param>
 		/// <param name="logger">The logger of the session.</param>
-		public mlkrd(FileServer fileServer, ServerSession session, tcqfe fsp, string rootDirectory, FileServerUser user, dmyhc logger)
+		public mlkrd(FileServer fileServer, ServerSession session, tcqfe fsp, string rootDirectory, FileServerUser user, ISubsystemContext logger)
 		{
 			this.fileServer = fileServer;
 			this.session = session;
@@ -43,7 +43,7 @@ namespace ojexk
 
 			// Builds the inner provider inside the session scope, as every other call into it
 			// does.
-			using (this.session.srfff())
+			using (this.session.AttachCurrent())
 			{
 				this.provider = new zwtux(rootDirectory, fsp);
 			}
@@ -62,11 +62,11 @@ namespace ojexk
 			try
 			{
 				resolvedPath = provider.xcoow(path);
-				allowed = fileServer.aajmq(session, user, resolvedPath, operation, action);
+				allowed = fileServer.OnPathAccessAuthorization(session, user, resolvedPath, operation, action);
 			}
 			catch (Exception ex)
 			{
-				logger.tyrop(LogLevel.Error, "Error inside custom event handler: {0}.", ex);
+				logger.Log(LogLevel.Error, "Error inside custom event handler: {0}.", ex);
 				allowed = false;
 			}
 
@@ -85,11 +85,11 @@ namespace ojexk
 			try
 			{
 				rgnty resolvedPath = provider.xcoow(path);
-				fileServer.gsiaf(session, user, resolvedPath, bytesRead, failed);
+				fileServer.OnFileDownloaded(session, user, resolvedPath, bytesRead, failed);
 			}
 			catch (Exception ex)
 			{
-				logger.tyrop(LogLevel.Error, "Error inside custom event handler: {0}.", ex);
+				logger.Log(LogLevel.Error, "Error inside custom event handler: {0}.", ex);
 			}
 		}
 
@@ -98,17 +98,17 @@ namespace ojexk
 			try
 			{
 				rgnty resolvedPath = provider.xcoow(path);
-				fileServer.pzdnv(session, user, resolvedPath, bytesWritten, failed);
+				fileServer.OnFileUploaded(session, user, resolvedPath, bytesWritten, failed);
 			}
 			catch (Exception ex)
 			{
-				logger.tyrop(LogLevel.Error, "Error inside custom event handler: {0}.", ex);
+				logger.Log(LogLevel.Error, "Error inside custom event handler: {0}.", ex);
 			}
 		}
 
 		jvkxd tcqfe.uwjub(string path, string pattern)
 		{
-			using (session.srfff())
+			using (session.AttachCurrent())
 			{
 				bool success = false;
 				try
@@ -121,14 +121,14 @@ namespace ojexk
 				}
 				finally
 				{
-					logger.tyrop(LogLevel.Debug, "Opening directory '{0}': {1}.", path, FormatResult(success));
+					logger.Log(LogLevel.Debug, "Opening directory '{0}': {1}.", path, FormatResult(success));
 				}
 			}
 		}
 
 		fflvo tcqfe.obvik(string path, nupfh mode, szjgn access)
 		{
-			using (session.srfff())
+			using (session.AttachCurrent())
 			{
 				FileSystemOperation operation = 0;
 				switch (access)
@@ -156,7 +156,7 @@ namespace ojexk
 					Authorize(path, operation, FileServerAction.OpenFile);
 
 					// determine whether file exists
-					if (fileServer.fnadq && !created.HasValue)
+					if (fileServer.HasFileUploadedHandler && !created.HasValue)
 					{
 						gmree existing = provider.eqawq(path);
 						created = (existing == null);
@@ -171,14 +171,14 @@ namespace ojexk
 				{
 					// The mode and access enums are cast to the System.IO types only to print
 					// readable names in the log.
-					logger.tyrop(LogLevel.Debug, "Opening file '{0}' ({1}, {2}): {3}.", path, (System.IO.FileMode)mode, (System.IO.FileAccess)access, FormatResult(success));
+					logger.Log(LogLevel.Debug, "Opening file '{0}' ({1}, {2}): {3}.", path, (System.IO.FileMode)mode, (System.IO.FileAccess)access, FormatResult(success));
 				}
 			}
 		}
 
 		void tcqfe.sxvir(string path)
 		{
-			using (session.srfff())
+			using (session.AttachCurrent())
 			{
 				bool success = false;
 				try
@@ -190,14 +190,14 @@ namespace ojexk
 				}
 				finally
 				{
-					logger.tyrop(LogLevel.Debug, "Creating directory '{0}': {1}.", path, FormatResult(success));
+					logger.Log(LogLevel.Debug, "Creating directory '{0}': {1}.", path, FormatResult(success));
 				}
 			}
 		}
 
 		void tcqfe.rpsqu(string path)
 		{
-			using (session.srfff())
+			using (session.AttachCurrent())
 			{
 				bool success = false;
 				try
@@ -209,14 +209,14 @@ namespace ojexk
 				}
 				finally
 				{
-					logger.tyrop(LogLevel.Debug, "Removing directory '{0}': {1}.", path, FormatResult(success));
+					logger.Log(LogLevel.Debug, "Removing directory '{0}': {1}.", path, FormatResult(success));
 				}
 			}
 		}
 
 		void tcqfe.ubynl(string path)
 		{
-			using (session.srfff())
+			using (session.AttachCurrent())
 			{
 				bool success = false;
 				try
@@ -228,14 +228,14 @@ namespace ojexk
 				}
 				finally
 				{
-					logger.tyrop(LogLevel.Debug, "Deleting file '{0}': {1}.", path, FormatResult(success));
+					logger.Log(LogLevel.Debug, "Deleting file '{0}': {1}.", path, FormatResult(success));
 				}
 			}
 		}
 
 		gmree tcqfe.eqawq(string path)
 		{
-			using (session.srfff())
+			using (session.AttachCurrent())
 			{
 				gmree info = null;
 				bool success = false;
@@ -251,7 +251,7 @@ namespace ojexk
 					// A successful lookup that returns null is logged as "not found", not as a
 					// failure.
 					string s = (success && info == null) ? "not found" : FormatResult(success);
-					logger.tyrop(LogLevel.Debug, "Getting item info on '{0}': {1}.", path, s);
+					logger.Log(LogLevel.Debug, "Getting item info on '{0}': {1}.", path, s);
 				}
 				return info;
 			}
@@ -259,7 +259,7 @@ namespace ojexk
 
 		void tcqfe.lgoak(string path, gmree info)
 		{
-			using (session.srfff())
+			using (session.AttachCurrent())
 			{
 				// Runs before the try block, so a denial here is not logged as a failed set.
 				Authorize(path, FileSystemOperation.Write, FileServerAction.SetItemInfo);
@@ -271,14 +271,14 @@ namespace ojexk
 				}
 				finally
 				{
-					logger.tyrop(LogLevel.Debug, "Setting item info on '{0}': {1}.", path, FormatResult(success));
+					logger.Log(LogLevel.Debug, "Setting item info on '{0}': {1}.", path, FormatResult(success));
 				}
 			}
 		}
 
 		void tcqfe.ddldj(string sourcePath, string targetPath)
 		{
-			using (session.srfff())
+			using (session.AttachCurrent())
 			{
 				bool success = false;
 				try
@@ -294,20 +294,20 @@ namespace ojexk
 				}
 				finally
 				{
-					logger.tyrop(LogLevel.Debug, "Copying '{0}' to '{1}': {2}.", sourcePath, targetPath, FormatResult(success));
+					logger.Log(LogLevel.Debug, "Copying '{0}' to '{1}': {2}.", sourcePath, targetPath, FormatResult(success));
 				}
 			}
 		}
 
 		void tcqfe.nound(string sourcePath, string targetPath)
 		{
-			using (session.srfff())
+			using (session.AttachCurrent())
 			{
 				bool success = false;
 				try
 				{
 					// Without this setting, rename runs with no authorization event at all.
-					if (fileServer.jrewr)
+					if (fileServer.HasPathAccessAuthorizationHandler)
 					{
 						// determine whether source is a directory
 						gmree info = provider.eqawq(sourcePath);
@@ -330,7 +330,7 @@ namespace ojexk
 				}
 				finally
 				{
-					logger.tyrop(LogLevel.Debug, "Renaming '{0}' to '{1}': {2}.", sourcePath, targetPath, FormatResult(success));
+					logger.Log(LogLevel.Debug, "Renaming '{0}' to '{1}': {2}.", sourcePath, targetPath, FormatResult(success));
 				}
 			}
 		}
@@ -346,11 +346,11 @@ namespace ojexk
 		#region Privates
 		private IDisposable EnterSession()
 		{
-			return session.srfff();
+			return session.AttachCurrent();
 		}
 		private void Log(LogLevel level, string format, params object[] args)
 		{
-			logger.tyrop(level, format, args);
+			logger.Log(level, format, args);
 		}
 		#endregion
 

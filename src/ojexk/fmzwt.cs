@@ -14,7 +14,7 @@ namespace ojexk
         private readonly int localChannelId;
         private readonly int remoteChannelId;
         private readonly ChannelMessage message;
-        private readonly cxydz session;
+        private readonly ServerTransport session;
         private readonly nocmc subsystemFactory;
         private readonly DateTime createdAt;
         private readonly uint maxPacketSize;
@@ -23,7 +23,7 @@ namespace ojexk
         private long bytesReceived;
         private long bytesSent;
         private yhubp state;
-        private aclvu subsystem;
+        private IExtensionServer subsystem;
         private string terminalType;
         private int terminalWidth;
         private int terminalHeight;
@@ -66,7 +66,7 @@ namespace ojexk
                 return subsystem.nuevv;
             }
         }
-        aclvu lnied.trdnv
+        IExtensionServer lnied.trdnv
         {
             get
             {
@@ -98,7 +98,7 @@ namespace ojexk
         {
             get
             {
-                return session.yypuy;
+                return session.ClientVersion;
             }
         }
         private object syncRoot = new object();
@@ -107,7 +107,7 @@ namespace ojexk
         /// 256, and 65536 gives 32768. Which of the two messages supplies each ID and window
         /// depends on which side opened the channel.
         /// </summary>
-        internal fmzwt(cxydz session, nocmc subsystemFactory, ChannelOpenMessage openRequest, ChannelOpenConfirmationMessage confirmation, bool openedLocally)
+        internal fmzwt(ServerTransport session, nocmc subsystemFactory, ChannelOpenMessage openRequest, ChannelOpenConfirmationMessage confirmation, bool openedLocally)
         {
             createdAt = DateTime.Now.ToUniversalTime();
             if (openedLocally)
@@ -332,7 +332,7 @@ namespace ojexk
         /// Attaches a subsystem created outside this channel. The same rules apply as for a started
         /// one.
         /// </summary>
-        internal bool oqmlg(aclvu subsystem)
+        internal bool oqmlg(IExtensionServer subsystem)
         {
             if (subsystem == null)
             {

@@ -17,10 +17,10 @@ namespace ojexk
     /// </summary>
     internal class lkany : mnqzf
     {
-        private readonly cbriu session;
-        private readonly kpqja authenticatorFactory;
-        private readonly xdyiq settings;
-        private wxhvw authenticator;
+        private readonly SshTransport session;
+        private readonly ISshServerCallbacks authenticatorFactory;
+        private readonly ISspiProvider settings;
+        private IUserAuthenticationServer authenticator;
         private string userName;
         private string serviceName;
         private IList<string> remainingMethods;
@@ -72,7 +72,7 @@ namespace ojexk
         /// A non-positive attempt limit from the session means effectively unlimited, so the
         /// counter starts at 32767 instead.
         /// </summary>
-        public lkany(cbriu session, kpqja authenticatorFactory, xdyiq settings)
+        public lkany(SshTransport session, ISshServerCallbacks authenticatorFactory, ISspiProvider settings)
         {
             this.session = session;
             this.authenticatorFactory = authenticatorFactory;
@@ -121,13 +121,13 @@ namespace ojexk
         }
         private bool ProcessRequest(UserAuthRequestMessage request)
         {
-            EndPoint remoteEndPoint = session.tcngs.rhnnu;
+            EndPoint remoteEndPoint = session.tcngs.RemoteEndPoint;
             // A change of user or service name starts over with a fresh authenticator and method
             // list. Any pending prompt or GSS-API context is discarded so it cannot complete for
             // the new name.
             if (userName != request.UserName || serviceName != request.ServiceName)
             {
-                authenticator = authenticatorFactory.nimyi(session, remoteEndPoint, request.ServiceName, request.UserName);
+                authenticator = authenticatorFactory.CreateAuthenticationServer(session, remoteEndPoint, request.ServiceName, request.UserName);
                 if (authenticator == null)
                 {
                     throw new SshException(true, DisconnectReason.ByApplication, "Authentication is not possible.");
@@ -509,14 +509,14 @@ namespace ojexk
         /// </summary>
         private class PasswordPrompt : eevnx
         {
-            private readonly wxhvw authenticator;
+            private readonly IUserAuthenticationServer authenticator;
             private readonly string serviceName;
             private readonly string userName;
             private bool prompted;
             private dsfgv result;
             private Func<string, bool?> codeVerifier;
             private IDictionary<string, object> codeOptions;
-            public PasswordPrompt(wxhvw authenticator, string serviceName, string userName)
+            public PasswordPrompt(IUserAuthenticationServer authenticator, string serviceName, string userName)
             {
                 this.authenticator = authenticator;
                 this.serviceName = serviceName;
@@ -623,7 +623,7 @@ namespace ojexk
                         if (fileServerUser != null)
                         {
                             IDictionary<string, object> options;
-                            Func<string, bool?> verifier = fileServerUser.ifavq(out options);
+                            Func<string, bool?> verifier = fileServerUser.GetMfaProvider(out options);
                             if (verifier != null)
                             {
                                 codeVerifier = verifier;

@@ -6,9 +6,9 @@ namespace ojexk {
     using System;
 
     internal class mcdul {
-        private readonly bvsai settings;
+        private readonly IServerAlgorithms settings;
 
-        private readonly cxydz session;
+        private readonly ServerTransport session;
 
         private readonly ConnectionSide side;
 
@@ -64,7 +64,7 @@ namespace ojexk {
             }
         }
 
-        public mcdul(bvsai settings, cxydz session, ConnectionSide side, string profile, bool strictKeyExchange) {
+        public mcdul(IServerAlgorithms settings, ServerTransport session, ConnectionSide side, string profile, bool strictKeyExchange) {
             this.settings = settings;
             this.session = session;
             this.side = side;
@@ -73,11 +73,11 @@ namespace ojexk {
         }
 
         public neshg mpfyd() {
-            string[] keyExchangeAlgorithms = this.settings.ulipy(this.profile);
-            string[] encryptionAlgorithms = this.settings.ayfhk();
-            string[] macAlgorithms = this.settings.sixpq();
-            string[] hostKeyAlgorithms = this.settings.uqdwk(this.profile);
-            string[] compressionAlgorithms = this.settings.bfydl();
+            string[] keyExchangeAlgorithms = this.settings.GetKeyExchangeAlgorithms(this.profile);
+            string[] encryptionAlgorithms = this.settings.GetCipherAlgorithms();
+            string[] macAlgorithms = this.settings.GetMacAlgorithms();
+            string[] hostKeyAlgorithms = this.settings.GetHostIdentitiesAlgorithms(this.profile);
+            string[] compressionAlgorithms = this.settings.GetCompressionAlgorithms();
             return new neshg(keyExchangeAlgorithms, encryptionAlgorithms, macAlgorithms, hostKeyAlgorithms, compressionAlgorithms);
         }
 
@@ -128,12 +128,12 @@ namespace ojexk {
             string serverToClientMacName = serverInit.qumgz(clientInit);
             // The boolean differs per direction so that each cipher is built for encrypting or
             // decrypting to match this side's role.
-            this.clientToServerEncryption = this.settings.cmkgx(clientToServerCipherName, !(this.side == ConnectionSide.Server));
-            this.serverToClientEncryption = this.settings.cmkgx(serverToClientCipherName, this.side == ConnectionSide.Server);
+            this.clientToServerEncryption = this.settings.GetCipherServer(clientToServerCipherName, !(this.side == ConnectionSide.Server));
+            this.serverToClientEncryption = this.settings.GetCipherServer(serverToClientCipherName, this.side == ConnectionSide.Server);
             // Ciphers that report axkjo need no separate MAC, so none is looked up for that
             // direction. The MAC checks below skip such ciphers for the same reason.
-            this.clientToServerMac = this.clientToServerEncryption != null && this.clientToServerEncryption.axkjo ? null : this.settings.aispb(clientToServerMacName);
-            this.serverToClientMac = this.serverToClientEncryption != null && this.serverToClientEncryption.axkjo ? null : this.settings.aispb(serverToClientMacName);
+            this.clientToServerMac = this.clientToServerEncryption != null && this.clientToServerEncryption.axkjo ? null : this.settings.GetMac(clientToServerMacName);
+            this.serverToClientMac = this.serverToClientEncryption != null && this.serverToClientEncryption.axkjo ? null : this.settings.GetMac(serverToClientMacName);
             this.clientToServerCompression = serverInit.kwqri(clientInit);
             this.serverToClientCompression = serverInit.bjmsu(clientInit);
             // The MAC and compression names are resolved before these checks run, so the first
@@ -176,7 +176,7 @@ namespace ojexk {
             // side actually sent one.
             bool guessWrong = serverInit.fiwrn != clientInit.fiwrn || serverInit.fboom != clientInit.fboom;
             this.ignoreGuessedPacket = remoteInit.qexam & guessWrong;
-            this.hashAlgorithm = this.settings.clpuf(keyExchangeAlgorithm);
+            this.hashAlgorithm = this.settings.GetHashingAlgorithm(keyExchangeAlgorithm);
             // A key exchange name that passed negotiation but has no hash mapping is still
             // rejected here.
             if (this.hashAlgorithm == null) {
@@ -310,7 +310,7 @@ namespace ojexk {
                 byamo cipher = this.outgoingCipher;
                 qgkrr channel = this.owner.session.aojpr;
                 lvxwv mac = this.outgoingMac;
-                qgkrr outgoing = cipher.fqzdy(channel, mac, (this.outgoingCompression == "none") ? default(int?) : this.owner.settings.vxtib(this.outgoingCompression));
+                qgkrr outgoing = cipher.fqzdy(channel, mac, (this.outgoingCompression == "none") ? default(int?) : this.owner.settings.GetCompressionLevel(this.outgoingCompression));
                 // Under strict key exchange the packet state is reset through mqhwx at each
                 // activation.
                 if (this.owner.strictKeyExchange) {
@@ -319,7 +319,7 @@ namespace ojexk {
                 outgoing.enzul();
                 this.owner.session.dswpp(outgoing);
                 if (this.owner.sendExtensionInfo && this.owner.side == ConnectionSide.Server) {
-                    string[] extensions = this.owner.settings.nfwti();
+                    string[] extensions = this.owner.settings.GetExtensions();
                     ExtInfoMessage extensionInfo = new ExtInfoMessage();
                     extensionInfo.SetExtensions(extensions);
                     this.owner.session.spbrg(extensionInfo, null);
@@ -328,7 +328,7 @@ namespace ojexk {
             }
             internal void ActivateIncoming() {
                 // Incoming decompression is only switched on or off here, while outgoing
-                // compression also takes a setting from vxtib.
+                // compression also takes a setting from GetCompressionLevel.
                 qgkrr incoming = this.incomingCipher.nqxjj(this.owner.session.oqntf, this.incomingMac, this.incomingCompression != "none");
                 if (this.owner.strictKeyExchange) {
                     incoming.mqhwx();

@@ -376,15 +376,15 @@ namespace ojexk
 		/// Failure is reported through the out error string. The port is passed as text here, while
 		/// the other members take an int.
 		/// </summary>
-		aclvu hhgeb(string host, string port, out string error);
+		IExtensionServer hhgeb(string host, string port, out string error);
 		bool zmyvm(string host, int port);
 		/// <summary>
 		/// This is a try-style member. The bool reports success, and value is meaningful only when
 		/// it returns true.
 		/// </summary>
 		bool ufepg(Socket socket, out int value);
-		uiqxu lpojt(Socket socket, int port);
-		bool bvsow(string host, int port, Action<aclvu> callback);
+		TcpIpChannelServer lpojt(Socket socket, int port);
+		bool bvsow(string host, int port, Action<IExtensionServer> callback);
 	}
 }
 namespace ojexk

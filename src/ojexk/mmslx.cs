@@ -9,7 +9,7 @@ namespace ojexk
 	/// </summary>
 	internal interface mmslx
 	{
-		dmyhc sjqnr { get; }
+		ISubsystemContext sjqnr { get; }
 
 		/// <summary>
 		/// The shell's name.

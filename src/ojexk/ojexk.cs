@@ -330,22 +330,22 @@ return dxwjf.bbgef(modifySeconds,modifyNanoseconds);
 }
 }
 }
-internal class brkgr : aclvu, mmslx {
+internal class brkgr : IExtensionServer, mmslx {
 const int WaitTimeout = 1000;
 readonly object syncRoot;
 const int CloseTimeout = 1000;
 readonly string shellName;
-readonly dmyhc session;
+readonly ISubsystemContext session;
 imvej inputPipe;
 Stream inputWriter;
 Stream inputReader;
 Rebex.Net.Servers.ShellType shellType;
-public dmyhc Session {
+public ISubsystemContext Session {
 get {
 return session;
 }
 }
-dmyhc mmslx.sjqnr {
+ISubsystemContext mmslx.sjqnr {
 get {
 return session;
 }
@@ -360,12 +360,12 @@ get {
 return shellName;
 }
 }
-string aclvu.nuevv {
+string IExtensionServer.nuevv {
 get {
 return "shell";
 }
 }
-int aclvu.saxdz {
+int IExtensionServer.saxdz {
 get {
 return inputPipe.jlxtc;
 }
@@ -380,7 +380,7 @@ get {
 return channel;
 }
 }
-void aclvu.iumod(string terminalType,int columns,int rows) {
+void IExtensionServer.iumod(string terminalType,int columns,int rows) {
 this.terminalType = terminalType;
 this.columns = columns;
 this.rows = rows;
@@ -396,7 +396,7 @@ environment["COLUMNS"] = columns.ToString();
 environment["ROWS"] = rows.ToString();
 }
 }
-void aclvu.bpebn(sevjh channel,string command) {
+void IExtensionServer.bpebn(sevjh channel,string command) {
 this.channel = channel;
 environment["SSH_CLIENT"] = this.channel.ppmde;
 inputPipe = new imvej(131072);
@@ -406,9 +406,9 @@ inputReader = inputPipe.epjza;
 // The command object is created only once; a second start request reuses it.
 if(this.command==null) {
 if(command==null) {
-session.tyrop(LogLevel.Debug,"Starting 'shell' subsystem.");
+session.Log(LogLevel.Debug,"Starting 'shell' subsystem.");
 } else {
-session.tyrop(LogLevel.Debug,"Starting 'exec' subsystem for: {0}.",command);
+session.Log(LogLevel.Debug,"Starting 'exec' subsystem for: {0}.",command);
 }
 this.command = new wmdht(this,command);
 }
@@ -419,7 +419,7 @@ terminal = new pswqc(this);
 UpdateTerminal();
 }
 }
-void aclvu.nokse() {
+void IExtensionServer.nokse() {
 command.tyfux += new EventHandler(OnCommandExited);
 command.zkwjp();
 }
@@ -499,7 +499,7 @@ int elapsed=Environment.TickCount-start;
 // After 180000 ms (three minutes) of trying to push one buffer, the sender gives up and treats its
 // stream as closed.
 if(elapsed>180000) {
-session.tyrop(LogLevel.Info,"Timed out while sending data, closing channel.");
+session.Log(LogLevel.Info,"Timed out while sending data, closing channel.");
 closed = true;
 break;
 }
@@ -507,7 +507,7 @@ if(num==0) {
 // When nothing is accepted for more than 5 seconds on a half-closed channel, waiting is abandoned
 // early.
 if(elapsed>5000&&channel.tenxw) {
-session.tyrop(LogLevel.Info,"Timed out while sending data through half-closed channel.");
+session.Log(LogLevel.Info,"Timed out while sending data through half-closed channel.");
 closed = true;
 break;
 }
@@ -539,10 +539,10 @@ channel.htlbk(code);
 }
 }
 } catch(Exception ex) {
-session.eemqy(channel,ex);
+session.ReportError(channel,ex);
 }
 }
-void aclvu.odctr(byte[] data,int offset,int count) {
+void IExtensionServer.odctr(byte[] data,int offset,int count) {
 axzia.skzrc(data,offset,count);
 // Input writes and closing share a lock on inputWriter, so no data is written after the close flag
 // is set.
@@ -552,13 +552,13 @@ inputWriter.Write(data,offset,count);
 }
 }
 }
-void aclvu.fnchs() {
+void IExtensionServer.fnchs() {
 lock(inputWriter) {
 inputClosed = true;
 }
 inputWriter.Close();
 }
-void aclvu.hpkym() {
+void IExtensionServer.hpkym() {
 // Setting aborted under the same lock makes SendData stop retrying partial sends on its next pass.
 lock(inputWriter) {
 inputClosed = true;
@@ -677,18 +677,18 @@ SendData(1,errorPipe.epjza);
 }
 string currentDirectory;
 readonly Dictionary<string,string> environment;
-public brkgr(dmyhc session,Rebex.Net.Servers.ShellType shellType,string shellName) {
+public brkgr(ISubsystemContext session,Rebex.Net.Servers.ShellType shellType,string shellName) {
 syncRoot = new object();
 environment = new Dictionary<string,string>();
 this.session = session;
 this.shellName = shellName;
 this.shellType = shellType;
-fileSystem = session.yuria();
+fileSystem = session.GetFileSystem();
 // A null file system from the session falls back to a local default.
 if(fileSystem==null) {
 fileSystem = new ArchitectureChecker.SystemFileServiceOnWindows();
 }
-currentDirectory = session.otmbg();
+currentDirectory = session.GetInitialPath();
 environment["HOME"] = currentDirectory;
 gmree home=fileSystem.eqawq(currentDirectory);
 // HOME keeps the session value even when it is missing or not a directory; only the working
@@ -696,12 +696,12 @@ gmree home=fileSystem.eqawq(currentDirectory);
 if(home==null||home.mgebt!=ItemType.Directory) {
 currentDirectory = "/";
 }
-environment["USER"] = this.session.hftaw;
-environment["SHELL"] = this.session.ybzpl<string>(ishtt.zicor,"bash");
-environment["HOSTNAME"] = this.session.ybzpl<string>(ishtt.mryzq,"localhost");
+environment["USER"] = this.session.UserName;
+environment["SHELL"] = this.session.GetSetting<string>(ShellSetting.Name,"bash");
+environment["HOSTNAME"] = this.session.GetSetting<string>(ShellSetting.HostName,"localhost");
 environment["PWD"] = currentDirectory;
-environment["OSTYPE"] = this.session.ybzpl<string>(ishtt.wxhgo,"Rebex Virtual Shell");
-environment["OSVERSION"] = this.session.ybzpl<string>(ishtt.npeqp,"1.0");
+environment["OSTYPE"] = this.session.GetSetting<string>(ShellSetting.SystemType,"Rebex Virtual Shell");
+environment["OSVERSION"] = this.session.GetSetting<string>(ShellSetting.SystemVersion,"1.0");
 }
 }
 internal abstract class mnqzf {

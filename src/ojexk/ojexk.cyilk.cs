@@ -11,7 +11,7 @@ namespace ojexk
 		private readonly mmslx channel;
 		private readonly string commandName;
 		private readonly string[] arguments;
-		private readonly dmyhc connection;
+		private readonly ISubsystemContext connection;
 		private readonly string terminal;
 		private readonly tcqfe options;
 		private string errorMessage;

@@ -24,7 +24,7 @@ namespace ojexk
 				TunnelRequestedEventArgs ea = new TunnelRequestedEventArgs(user, sess, hostName, port, TunnelRequestType.StartListening);
 				// Both the handler result and Accept must be true; without a FileServer, or when
 				// the handler returns false, the request falls through to rejection.
-				bool handled = fs.hmvhc(sess, ea);
+				bool handled = fs.OnTunnelRequested(sess, ea);
 
 				if (ea.Accept && handled)
 				{
@@ -32,7 +32,7 @@ namespace ojexk
 				}
 			}
 
-			server.wdaxw(LogLevel.Debug, moduleType, 0, st, "Rejected request to start reverse tunnel listener at '{0}:{1}'.", hostName, port);
+			server.Log(LogLevel.Debug, moduleType, 0, st, "Rejected request to start reverse tunnel listener at '{0}:{1}'.", hostName, port);
 			return false;
 		}
 
@@ -61,7 +61,7 @@ namespace ojexk
 			if (fs != null)
 			{
 				TunnelRequestedEventArgs ea = new TunnelRequestedEventArgs(user, sess, hostName, port, TunnelRequestType.IncomingTunnel);
-				bool handled = fs.hmvhc(sess, ea);
+				bool handled = fs.OnTunnelRequested(sess, ea);
 
 				if (ea.Accept && handled)
 				{
@@ -69,7 +69,7 @@ namespace ojexk
 				}
 			}
 
-			server.wdaxw(LogLevel.Debug, moduleType, 0, st, "Rejected reverse tunneling request from '{0}:{1}'.", hostName, port);
+			server.Log(LogLevel.Debug, moduleType, 0, st, "Rejected reverse tunneling request from '{0}:{1}'.", hostName, port);
 			return false;
 		}
 		
@@ -79,7 +79,7 @@ namespace ojexk
 		//   port: Remote port from the channel request.
 		//   channelRequestHandler: A callback method that processes the response tunnel channel.
 		// Returns: Whether the tunneling request was accepted. 
-		public static bool OpenOutgoingTunnel(Server server, ServerUser user, ServerSession sess, int channelRequestHandlerPort, string hostName, int port, Action<aclvu> channelRequestHandler)
+		public static bool OpenOutgoingTunnel(Server server, ServerUser user, ServerSession sess, int channelRequestHandlerPort, string hostName, int port, Action<IExtensionServer> channelRequestHandler)
 		{
 			const string st = "Tunnel";
 			var moduleType = typeof(TunnelingModule);
@@ -91,13 +91,13 @@ namespace ojexk
 			if (fs != null)
 			{
 				TunnelRequestedEventArgs ea = new TunnelRequestedEventArgs(user, sess, hostName, port, TunnelRequestType.OutgoingTunnel);
-				bool handled = fs.hmvhc(sess, ea);
+				bool handled = fs.OnTunnelRequested(sess, ea);
 				accepted = ea.Accept && handled;
 			}
 
 			if (!accepted)
 			{
-				server.wdaxw(LogLevel.Debug, moduleType, channelRequestHandlerPort, st, "Rejected tunneling request to '{0}:{1}'.", hostName, port);
+				server.Log(LogLevel.Debug, moduleType, channelRequestHandlerPort, st, "Rejected tunneling request to '{0}:{1}'.", hostName, port);
 				return false;
 			}
 
@@ -108,7 +108,7 @@ namespace ojexk
 				IPEndPoint ep = sqqrv.tdlhl(hostName, port);
 
 				// errors raised by the callback are logged only
-				Action<aclvu> safeHandler = delegate(aclvu channel)
+				Action<IExtensionServer> safeHandler = delegate(IExtensionServer channel)
 				{
 					try
 					{
@@ -116,7 +116,7 @@ namespace ojexk
 					}
 					catch (Exception ex)
 					{
-						server.wdaxw(LogLevel.Info, moduleType, channelRequestHandlerPort, st, "Error while processing channel request: {0}", ex);
+						server.Log(LogLevel.Info, moduleType, channelRequestHandlerPort, st, "Error while processing channel request: {0}", ex);
 					}
 				};
 
@@ -133,7 +133,7 @@ namespace ojexk
 						}
 						catch (Exception ex)
 						{
-							server.wdaxw(LogLevel.Info, moduleType, channelRequestHandlerPort, st, "Unable to resolve host name '{0}': {1}", hostName, ex);
+							server.Log(LogLevel.Info, moduleType, channelRequestHandlerPort, st, "Unable to resolve host name '{0}': {1}", hostName, ex);
 							// Passing null tells the callback to refuse the channel; every path
 							// through this delegate calls safeHandler exactly once.
 							safeHandler(null);
@@ -160,7 +160,7 @@ namespace ojexk
 			{
 				// Reports the error through the server, which can see the session; on this path
 				// the callback is never called.
-				server.grihp(sess, moduleType, ex);
+				server.OnErrorEvent(sess, moduleType, ex);
 				return false;
 			}
 			
@@ -169,7 +169,7 @@ namespace ojexk
 		}
 
 		// Accepts the port-forwarding tunnel request from a client.
-		private static bool QueueTunnel(Server server, Type moduleType, int port, string hostName, int destinationPort, Action<aclvu> channelRequestHandler, IPEndPoint destination)
+		private static bool QueueTunnel(Server server, Type moduleType, int port, string hostName, int destinationPort, Action<IExtensionServer> channelRequestHandler, IPEndPoint destination)
 		{
 			try
 			{
@@ -179,30 +179,30 @@ namespace ojexk
 				// such as creating the socket or starting the connect.
 				sock.BeginConnect(destination, delegate(IAsyncResult ar)
 				{
-					uiqxu ch;
+					TcpIpChannelServer ch;
 					try
 					{
 						sock.EndConnect(ar);
 
 						// create channel instance that will take care of tunneling
-						ch = new uiqxu("direct-tcpip", sock, port, server.LogWriter);
+						ch = new TcpIpChannelServer("direct-tcpip", sock, port, server.LogWriter);
 						// Logs when the tunnel stops, including the cause if it ended with an
 						// error.
-						ch.kypqo += delegate(object sender, eejoa<Exception> e)
+						ch.kypqo += delegate(object sender, ValueEventArgs<Exception> e)
 						{
-							if (e.zbauh != null)
+							if (e.Value != null)
 							{
-								server.wdaxw(LogLevel.Debug, moduleType, port, "Tunnel", "Stopped tunnel to '{0}:{1}': {2}", hostName, destinationPort, e.zbauh);
+								server.Log(LogLevel.Debug, moduleType, port, "Tunnel", "Stopped tunnel to '{0}:{1}': {2}", hostName, destinationPort, e.Value);
 							}
 							else
 							{
-								server.wdaxw(LogLevel.Debug, moduleType, port, "Tunnel", "Stopped tunnel to '{0}:{1}'.", hostName, destinationPort);
+								server.Log(LogLevel.Debug, moduleType, port, "Tunnel", "Stopped tunnel to '{0}:{1}'.", hostName, destinationPort);
 							}
 						};
 					}
 					catch (Exception ex)
 					{
-						server.wdaxw(LogLevel.Info, moduleType, port, "Tunnel", "Unable to connect to '{0}:{1}': {2}", hostName, destinationPort, ex);
+						server.Log(LogLevel.Info, moduleType, port, "Tunnel", "Unable to connect to '{0}:{1}': {2}", hostName, destinationPort, ex);
 						sock.Close();
 						// pass null to callback to send "channel open" error
 						channelRequestHandler(null);
@@ -211,12 +211,12 @@ namespace ojexk
 
 					// send channel to our client request handler
 					channelRequestHandler(ch);
-					server.wdaxw(LogLevel.Debug, moduleType, port, "Tunnel", "Started tunnel to '{0}:{1}'.", hostName, destinationPort);
+					server.Log(LogLevel.Debug, moduleType, port, "Tunnel", "Started tunnel to '{0}:{1}'.", hostName, destinationPort);
 				}, null);
 			}
 			catch (Exception ex)
 			{
-				server.wdaxw(LogLevel.Info, moduleType, port, "Tunnel", "Unable to connect to '{0}:{1}': {2}", hostName, destinationPort, ex);
+				server.Log(LogLevel.Info, moduleType, port, "Tunnel", "Unable to connect to '{0}:{1}': {2}", hostName, destinationPort, ex);
 				return false;
 			}
 

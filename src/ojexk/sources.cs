@@ -176,38 +176,38 @@ namespace ojexk
     }
 
     /// <summary>
-    /// ybzpl takes a key and a fallback of type T. The fallback is what the caller supplies for a
-    /// lookup keyed by ishtt.
+    /// GetSetting takes a key and a fallback of type T. The fallback is what the caller supplies for a
+    /// lookup keyed by ShellSetting.
     /// </summary>
-    internal interface dmyhc
+    internal interface ISubsystemContext
     {
-        T ybzpl<T>(ishtt p0, T p1);
+        T GetSetting<T>(ShellSetting p0, T p1);
 
-        int yimwc { get; }
-        int fegml { get; }
-        int eqczl { get; }
-        int mlfoi { get; }
-        int wfqry { get; }
-        int gfdae { get; }
-        bool efxhk { get; }
+        int SftpMaxVersion { get; }
+        int SftpMaxSendQueueLength { get; }
+        int SftpChannelBufferSize { get; }
+        int SftpReadPermissions { get; }
+        int SftpWritePermissions { get; }
+        int SftpDirectoryPermissions { get; }
+        bool AcceptWindowsPaths { get; }
 
-        tcqfe yuria();
+        tcqfe GetFileSystem();
 
-        string otmbg();
+        string GetInitialPath();
 
-        object fmuuf { get; }
-        string hftaw { get; }
+        object User { get; }
+        string UserName { get; }
 
         /// <summary>
         /// Returns its results through the two out parameters. Read p4 and p5 only as the method
         /// leaves them.
         /// </summary>
-        bool nvsig(mmslx p0, ylqkb p1, string p2, ufeha p3, out int p4, out knrdc p5);
+        bool TryRunShellCommand(mmslx p0, ylqkb p1, string p2, ufeha p3, out int p4, out knrdc p5);
 
-        System.Text.Encoding oryxd();
-        void eemqy(sevjh p0, System.Exception p1);
+        System.Text.Encoding GetEncoding();
+        void ReportError(sevjh p0, System.Exception p1);
 
-        void tyrop(Rebex.LogLevel p0, string p1, params object[] p2);
+        void Log(Rebex.LogLevel p0, string p1, params object[] p2);
     }
 
     internal interface doyzu
@@ -422,26 +422,26 @@ namespace ojexk
     }
 
     /// <summary>
-    /// Disposable session-like object. jmytg reports exceptions through an event, so handlers may
+    /// Disposable session-like object. Terminated reports exceptions through an event, so handlers may
     /// run on whatever thread raises it.
     /// </summary>
-    internal interface fzkck : System.IDisposable
+    internal interface ServerSessionCore : System.IDisposable
     {
-        int mpfvv { get; }
-        object zrnsw { get; set; }
-        object yirdv { get; }
-        System.Net.EndPoint axvfv { get; }
-        string yypuy { get; }
-        System.Net.EndPoint onrro { get; }
-        Rebex.ILogWriter xwlsj { get; set; }
-        lnied[] sfbiv();
-        void nxcuv();
-        void jmddh();
+        int Id { get; }
+        object Session { get; set; }
+        object User { get; }
+        System.Net.EndPoint LocalEndPoint { get; }
+        string ClientVersion { get; }
+        System.Net.EndPoint RemoteEndPoint { get; }
+        Rebex.ILogWriter LogWriter { get; set; }
+        lnied[] GetChannels();
+        void Start();
+        void Close();
 
-        event System.EventHandler<eejoa<System.Exception>> jmytg;
+        event System.EventHandler<ValueEventArgs<System.Exception>> Terminated;
 
-        jcpsq uptoq { get; }
-        System.DateTime lzaen { get; }
+        TransportState State { get; }
+        System.DateTime StartTime { get; }
     }
 
     /// <summary>
@@ -1013,15 +1013,15 @@ namespace ojexk
     /// <summary>
     /// Starts at 1, so the default value 0 is unnamed.
     /// </summary>
-    internal enum ishtt : int
+    internal enum ShellSetting : int
     {
-        zicor = 1,
-        mryzq = 2,
-        wxhgo = 3,
-        npeqp = 4,
-        zaeyc = 5,
-        zwiii = 6,
-        ujlls = 7,
+        Name = 1,
+        HostName = 2,
+        SystemType = 3,
+        SystemVersion = 4,
+        WelcomeMessage = 5,
+        Prompt = 6,
+        ForcedWelcomeMessage = 7,
     }
 
     /// <summary>
@@ -1051,14 +1051,14 @@ namespace ojexk
         rhndh = 3,
     }
 
-    internal enum jcpsq : int
+    internal enum TransportState : int
     {
-        ztnkc = 0,
-        zhcnt = 1,
-        ysblz = 2,
-        rvool = 3,
-        hqaus = 4,
-        jwvaz = 5,
+        Closed = 0,
+        Initializing = 1,
+        Negotiating = 2,
+        Authenticating = 3,
+        Authenticated = 4,
+        Disconnecting = 5,
     }
 
     /// <summary>
@@ -1245,9 +1245,9 @@ namespace ojexk
         string kqjcw { get; set; }
     }
 
-    internal interface kmhas
+    internal interface ISocketHandler
     {
-        void jksuj(System.Net.Sockets.Socket p0);
-        void afvtn(Rebex.LogLevel p0, string p1, System.Exception p2);
+        void HandleSocket(System.Net.Sockets.Socket p0);
+        void Log(Rebex.LogLevel p0, string p1, System.Exception p2);
     }
 }

@@ -21,7 +21,7 @@ namespace ojexk
 	internal abstract class nocmc : wmuya
 	{
 		private readonly object syncRoot;
-		private cxydz session;
+		private ServerTransport session;
 		private readonly Dictionary<int, fmzwt> channels;
 		private readonly zzfdc provider;
 		private int nextChannelId;
@@ -141,7 +141,7 @@ namespace ojexk
 			}
 			return result;
 		}
-		protected internal override void rbite(cxydz session)
+		protected internal override void rbite(ServerTransport session)
 		{
 			this.session = session;
 		}
@@ -170,11 +170,11 @@ namespace ojexk
 				Monitor.Exit(this.syncRoot);
 			}
 		}
-		internal aclvu tvlhx(string path, string command, out string resolved)
+		internal IExtensionServer tvlhx(string path, string command, out string resolved)
 		{
 			return this.provider.hhgeb(path, command, out resolved);
 		}
-		protected bool geguu(string host, int port, Action<aclvu> callback)
+		protected bool geguu(string host, int port, Action<IExtensionServer> callback)
 		{
 			return this.provider.bvsow(host, port, callback);
 		}
@@ -186,7 +186,7 @@ namespace ojexk
 		{
 			return this.provider.ufepg(socket, out tag);
 		}
-		protected uiqxu mzahw(Socket socket, int tag)
+		protected TcpIpChannelServer mzahw(Socket socket, int tag)
 		{
 			return this.provider.lpojt(socket, tag);
 		}
@@ -202,16 +202,16 @@ namespace ojexk
 	/// </summary>
 	internal class xntic : nocmc
 	{
-		private cxydz connection;
-		private readonly Dictionary<Tuple<string, int>, gdrle> reverseListeners;
+		private ServerTransport connection;
+		private readonly Dictionary<Tuple<string, int>, ServerSocket> reverseListeners;
 		private readonly Dictionary<int, Tuple<ChannelOpenMessage, Socket, int>> pendingForwards;
 		public xntic(zzfdc provider)
 			: base(provider)
 		{
-			this.reverseListeners = new Dictionary<Tuple<string, int>, gdrle>();
+			this.reverseListeners = new Dictionary<Tuple<string, int>, ServerSocket>();
 			this.pendingForwards = new Dictionary<int, Tuple<ChannelOpenMessage, Socket, int>>();
 		}
-		protected internal override void rbite(cxydz session)
+		protected internal override void rbite(ServerTransport session)
 		{
 			base.rbite(session);
 			this.connection = session;
@@ -223,13 +223,13 @@ namespace ojexk
 		/// </summary>
 		protected internal override void zthfv()
 		{
-			IDictionary<Tuple<string, int>, gdrle> dictionary = this.reverseListeners;
+			IDictionary<Tuple<string, int>, ServerSocket> dictionary = this.reverseListeners;
 			Tuple<ChannelOpenMessage, Socket, int>[] forwards;
-			gdrle[] listeners;
+			ServerSocket[] listeners;
 			Monitor.Enter(dictionary);
 			try
 			{
-				listeners = this.reverseListeners.Values.ToArray<gdrle>();
+				listeners = this.reverseListeners.Values.ToArray<ServerSocket>();
 				this.reverseListeners.Clear();
 			}
 			finally
@@ -249,7 +249,7 @@ namespace ojexk
 			}
 			for (int i = 0; i < listeners.Length; i++)
 			{
-				gdrle listener = listeners[i];
+				ServerSocket listener = listeners[i];
 				try
 				{
 					listener.Dispose();
@@ -446,7 +446,7 @@ namespace ojexk
 				return false;
 			}
 			Tuple<string, int> key = xntic.MakeKey(host, port);
-			IDictionary<Tuple<string, int>, gdrle> dictionary = this.reverseListeners;
+			IDictionary<Tuple<string, int>, ServerSocket> dictionary = this.reverseListeners;
 			Monitor.Enter(dictionary);
 			try
 			{
@@ -479,7 +479,7 @@ namespace ojexk
 				return false;
 			}
 			IPEndPoint localEP = new IPEndPoint(iPAddress, port);
-			gdrle listener = new gdrle(localEP, null, innerEventHandler);
+			ServerSocket listener = new ServerSocket(localEP, null, innerEventHandler);
 			dictionary = this.reverseListeners;
 			Monitor.Enter(dictionary);
 			try
@@ -491,7 +491,7 @@ namespace ojexk
 				}
 				// The listener is started while holding the lock, so it is in the table before any
 				// other request can test the key.
-				listener.vupbu();
+				listener.StartListen();
 				this.reverseListeners.Add(key, listener);
 			}
 			finally
@@ -510,8 +510,8 @@ namespace ojexk
 		private bool StopReverseTunnel(string host, int port, bool replyRequested)
 		{
 			Tuple<string, int> key = xntic.MakeKey(host, port);
-			gdrle listener;
-			IDictionary<Tuple<string, int>, gdrle> listeners = this.reverseListeners;
+			ServerSocket listener;
+			IDictionary<Tuple<string, int>, ServerSocket> listeners = this.reverseListeners;
 			Monitor.Enter(listeners);
 			try
 			{
@@ -593,7 +593,7 @@ namespace ojexk
 		/// </summary>
 		private void OpenForwardedChannel(ChannelOpenMessage open, ChannelOpenConfirmationMessage confirmation, Socket socket, int tag)
 		{
-			aclvu stream = this.mzahw(socket, tag);
+			IExtensionServer stream = this.mzahw(socket, tag);
 			fmzwt channel = new fmzwt(this.connection, this, open, confirmation, true);
 			// open.SenderChannel is the id chosen by toyoo in OnIncomingConnection, so this replaces that
 			// reservation's placeholder.
@@ -618,7 +618,7 @@ namespace ojexk
 			// The provider may call back later with null when the connection fails; the client
 			// then gets a connect-failed rejection. A false return means the provider refused the
 			// request outright.
-			Action<aclvu> callback = delegate(aclvu stream)
+			Action<IExtensionServer> callback = delegate(IExtensionServer stream)
 			{
 				if (stream == null)
 				{
@@ -672,7 +672,7 @@ namespace ojexk
 		/// Listener callback that routes accepted sockets to the owning service, together with the
 		/// host the forward was requested with and the port it listens on. Listener log messages are discarded.
 		/// </summary>
-		private class ReverseTunnelHandler : kmhas
+		private class ReverseTunnelHandler : ISocketHandler
 		{
 			private readonly xntic owner;
 			private readonly string host;
@@ -681,10 +681,10 @@ namespace ojexk
 				this.owner = owner;
 				this.host = host;
 			}
-			void kmhas.afvtn(LogLevel level, string message, Exception error)
+			void ISocketHandler.Log(LogLevel level, string message, Exception error)
 			{
 			}
-			void kmhas.jksuj(Socket socket)
+			void ISocketHandler.HandleSocket(Socket socket)
 			{
 				this.owner.OnIncomingConnection(socket, this.host, ((IPEndPoint)socket.LocalEndPoint).Port);
 			}
@@ -776,15 +776,15 @@ namespace ojexk
 		private byte[] serverPublic;
 		private byte[] hostKey;
 		private SspiAuthentication sspi;
-		public pzwtn(cbriu connection, xdyiq sspiProvider, bvsai groupProvider, sdcih hostKeyProvider, int keySize)
+		public pzwtn(SshTransport connection, ISspiProvider sspiProvider, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int keySize)
 			: base(connection, groupProvider, hostKeyProvider, keySize)
 		{
-			this.sspi = sspiProvider.xkcdo();
+			this.sspi = sspiProvider.GetSspi();
 		}
-		public pzwtn(cbriu connection, xdyiq sspiProvider, bvsai groupProvider, sdcih hostKeyProvider)
+		public pzwtn(SshTransport connection, ISspiProvider sspiProvider, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider)
 			: base(connection, groupProvider, hostKeyProvider)
 		{
-			this.sspi = sspiProvider.xkcdo();
+			this.sspi = sspiProvider.GetSspi();
 		}
 		public override bool qogvq(MessageType messageType, SshBuffer packet)
 		{
@@ -865,9 +865,9 @@ namespace ojexk
 	internal class gfeel : cxoye
 	{
 		private readonly bool isGroupExchange;
-		private readonly bvsai groupProvider;
-		protected readonly cbriu pfhcd;
-		protected readonly sdcih sxuxn;
+		private readonly IServerAlgorithms groupProvider;
+		protected readonly SshTransport pfhcd;
+		protected readonly IPrivateKey sxuxn;
 		private int step;
 		private DiffieHellmanParameters parameters;
 		private byte[] sharedSecret;
@@ -887,13 +887,13 @@ namespace ojexk
 				return this.exchangeHash;
 			}
 		}
-		public gfeel(cbriu connection, bvsai groupProvider, sdcih hostKeyProvider, int keySize)
+		public gfeel(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int keySize)
 			: this(connection, groupProvider, hostKeyProvider)
 		{
 			this.isGroupExchange = false;
 			this.parameters = AsymmetricKeyAlgorithm.yexcc(keySize);
 		}
-		public gfeel(cbriu connection, bvsai groupProvider, sdcih hostKeyProvider)
+		public gfeel(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider)
 		{
 			this.isGroupExchange = true;
 			this.pfhcd = connection;
@@ -918,7 +918,7 @@ namespace ojexk
 						throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
 				}
 				this.groupRequest = new GroupRequest(packet, messageType);
-				int[] sizes = this.groupProvider.krxwh();
+				int[] sizes = this.groupProvider.GetSupportedKeySizes();
 				int preferred = this.groupRequest.Preferred;
 				// Chooses the first offered size that is at least the preferred size and lies
 				// within [min,max]; otherwise the largest offered size within range. For example,
@@ -942,7 +942,7 @@ namespace ojexk
 					i++;
 				}
 				// A size of 0 means no offered size lies within the client's range.
-				if (selected == 0 || !this.groupProvider.mccir(selected, out this.parameters))
+				if (selected == 0 || !this.groupProvider.GetDiffieHellmanParameters(selected, out this.parameters))
 				{
 					throw new SshException(true, DisconnectReason.ProtocolError, "Requested key size is not supported.");
 				}
@@ -973,9 +973,9 @@ namespace ojexk
 				byte[] clientPublic;
 				byte[] serverPublic;
 				this.kxned(init, out clientPublic, out serverPublic);
-				byte[] hostKey = this.sxuxn.jpphk();
+				byte[] hostKey = this.sxuxn.Pack();
 				this.naglo(hostKey, clientPublic, serverPublic);
-				byte[] signature = this.sxuxn.ckflr(this.eiexv);
+				byte[] signature = this.sxuxn.Sign(this.eiexv);
 				KexReplyMessage reply;
 				if (this.isGroupExchange)
 				{
@@ -1039,9 +1039,9 @@ namespace ojexk
 	/// </summary>
 	internal class rvdrk : cxoye
 	{
-		private readonly bvsai groupProvider;
-		protected readonly cbriu wshom;
-		protected readonly sdcih kdgqs;
+		private readonly IServerAlgorithms groupProvider;
+		protected readonly SshTransport wshom;
+		protected readonly IPrivateKey kdgqs;
 		private readonly string curve;
 		private readonly int keySize;
 		private byte[] sharedSecret;
@@ -1060,7 +1060,7 @@ namespace ojexk
 				return this.exchangeHash;
 			}
 		}
-		public rvdrk(cbriu connection, bvsai groupProvider, sdcih hostKeyProvider, string curve, int keySize)
+		public rvdrk(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, string curve, int keySize)
 		{
 			this.wshom = connection;
 			this.groupProvider = groupProvider;
@@ -1074,9 +1074,9 @@ namespace ojexk
 			byte[] clientPublic;
 			byte[] serverPublic;
 			this.osmau(init, out clientPublic, out serverPublic);
-			byte[] hostKey = this.kdgqs.jpphk();
+			byte[] hostKey = this.kdgqs.Pack();
 			this.uyaci(hostKey, clientPublic, serverPublic);
-			byte[] signature = this.kdgqs.ckflr(this.eiexv);
+			byte[] signature = this.kdgqs.Sign(this.eiexv);
 			KexEcdhReplyMessage reply = new KexEcdhReplyMessage(hostKey, serverPublic, signature);
 			this.wshom.spbrg(reply, null);
 			return false;

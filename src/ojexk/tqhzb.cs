@@ -8,7 +8,7 @@ namespace ojexk
 	/// Channel base that splits incoming data into packets with a 4-byte length prefix, hands them
 	/// to mlsfx on a worker thread, and queues outgoing data with back-pressure.
 	/// </summary>
-	internal abstract class tqhzb : aclvu
+	internal abstract class tqhzb : IExtensionServer
 	{
 		private readonly int maximumPacketSize;
 
@@ -52,7 +52,7 @@ namespace ojexk
 
 		private readonly int sendQueueLimit;
 
-		private readonly dmyhc server;
+		private readonly ISubsystemContext server;
 
 		protected abstract bool mlsfx(SshBuffer packet);
 
@@ -68,7 +68,7 @@ namespace ojexk
 		{
 		}
 
-		public tqhzb(string name, int maximumPacketSize, dmyhc server)
+		public tqhzb(string name, int maximumPacketSize, ISubsystemContext server)
 		{
 			this.name = name;
 			this.maximumPacketSize = maximumPacketSize;
@@ -81,7 +81,7 @@ namespace ojexk
 			this.pendingPackets = new Queue<int>();
 			this.sendQueue = new Queue<Tuple<ArraySegment<byte>, Action<Exception>>>();
 			this.server = server;
-			this.sendQueueLimit = server.fegml;
+			this.sendQueueLimit = server.SftpMaxSendQueueLength;
 			// Small nonzero limits are raised to 16; 0 or less turns throttling off.
 			if (this.sendQueueLimit > 0 && this.sendQueueLimit < 8)
 			{
@@ -105,7 +105,7 @@ namespace ojexk
 			}
 		}
 
-		string aclvu.nuevv
+		string IExtensionServer.nuevv
 		{
 			get
 			{
@@ -113,7 +113,7 @@ namespace ojexk
 			}
 		}
 
-		int aclvu.saxdz
+		int IExtensionServer.saxdz
 		{
 			get
 			{
@@ -127,16 +127,16 @@ namespace ojexk
 			}
 		}
 
-		void aclvu.iumod(string terminalType, int columns, int rows)
+		void IExtensionServer.iumod(string terminalType, int columns, int rows)
 		{
 		}
 
-		void aclvu.bpebn(sevjh channel, string channelName)
+		void IExtensionServer.bpebn(sevjh channel, string channelName)
 		{
 			this.channel = channel;
 		}
 
-		void aclvu.nokse()
+		void IExtensionServer.nokse()
 		{
 			this.ipjnl(this.channel);
 			this.started = true;
@@ -236,7 +236,7 @@ namespace ojexk
 			}
 		}
 
-		void aclvu.odctr(byte[] buffer, int offset, int count)
+		void IExtensionServer.odctr(byte[] buffer, int offset, int count)
 		{
 			axzia.skzrc(buffer, offset, count);
 			try
@@ -344,7 +344,7 @@ namespace ojexk
 			}
 			catch (Exception ex)
 			{
-				this.server.tyrop(Rebex.LogLevel.Error, "Error while closing SSH channel: {0}", new object[]
+				this.server.Log(Rebex.LogLevel.Error, "Error while closing SSH channel: {0}", new object[]
 				{
 					ex
 				});
@@ -352,12 +352,12 @@ namespace ojexk
 			this.klnke();
 		}
 
-		void aclvu.fnchs()
+		void IExtensionServer.fnchs()
 		{
 			this.Shutdown();
 		}
 
-		void aclvu.hpkym()
+		void IExtensionServer.hpkym()
 		{
 			this.Shutdown();
 		}

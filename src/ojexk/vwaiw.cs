@@ -9,7 +9,7 @@ namespace ojexk
 	/// </summary>
 	internal class vwaiw : Stream, sevjh
 	{
-		private readonly aclvu subsystem;
+		private readonly IExtensionServer subsystem;
 
 		private readonly string clientSoftwareIdentifier;
 
@@ -33,7 +33,7 @@ namespace ojexk
 			}
 		}
 
-		public vwaiw(aclvu subsystem, string clientSoftwareIdentifier)
+		public vwaiw(IExtensionServer subsystem, string clientSoftwareIdentifier)
 		{
 			this.subsystem = subsystem;
 			// A null identifier is stored as a string, so ppmde never returns null.

@@ -8,7 +8,7 @@ namespace ojexk {
 
         public abstract lnied[] jummn();
 
-        protected internal abstract void rbite(cxydz session);
+        protected internal abstract void rbite(ServerTransport session);
 
         protected internal abstract void muekn(MessageType messageType, SshBuffer packet, int count);
 

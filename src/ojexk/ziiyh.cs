@@ -18,7 +18,7 @@ namespace ojexk
 		private readonly mmslx session;
 		private readonly string command;
 		private readonly ufeha arguments;
-		private readonly dmyhc listingSettings;
+		private readonly ISubsystemContext listingSettings;
 
 		private readonly string currentDirectory;
 		private readonly tcqfe fileSystem;

@@ -60,7 +60,7 @@ namespace Rebex.Net.Servers
 		/// Internal carrier for the rejection reason; it is stored only and has no public accessor,
 		/// so handlers cannot read it back.
 		/// </summary>
-		internal string huguf
+		internal string RejectionReason
 		{
 			get => rejectionReason;
 			set => rejectionReason = value;

@@ -29,7 +29,7 @@ namespace Rebex.Net.Servers
 			ojexk.axzia.uvpfn();
 			fileServerSettings = new FileServerSettings(this);
 			base.Settings = fileServerSettings;
-			users = new FileServerUserCollection(pzniz);
+			users = new FileServerUserCollection(InternalUsers);
 		}
 
 		/// <summary>
@@ -73,10 +73,10 @@ namespace Rebex.Net.Servers
 			if (modules == null)
 				throw new ArgumentException("Collection cannot be empty.");
 
-			var moduleHost = new ojexk.yjync(this);
+			var moduleHost = new ojexk.SshServerHost(this);
 			// Settings are applied before modules are added, so each module joins a host that
 			// already has its SSH parameters.
-			fnusp(moduleHost);
+			AddModuleHost(moduleHost);
 
 			foreach (var module in modules)
 			{
@@ -86,7 +86,7 @@ namespace Rebex.Net.Servers
 
 			// The host reports back through this callback; the lambda keeps a reference to both
 			// server and host for as long as the host holds it.
-			moduleHost.eyqgn += () => khbnv(moduleHost);
+			moduleHost.Disposing += () => RemoveModuleHost(moduleHost);
 
 			return moduleHost;
 		}
@@ -101,13 +101,13 @@ namespace Rebex.Net.Servers
 		/// Non-SSH hosts get only the base setup; SSH hosts also share the server's current SSH
 		/// parameters and Diffie-Hellman cache objects.
 		/// </summary>
-		internal override void fnusp(ServerModuleHost host)
+		internal override void AddModuleHost(ServerModuleHost host)
 		{
-			base.fnusp(host);
-			if (host is ojexk.yjync sshModuleHost)
+			base.AddModuleHost(host);
+			if (host is ojexk.SshServerHost sshModuleHost)
 			{
-				sshModuleHost.pudbe = fileServerSettings.SshParameters;
-				sshModuleHost.ybrhr = fileServerSettings.DiffieHellmanParametersCache;
+				sshModuleHost.SshParameters = fileServerSettings.SshParameters;
+				sshModuleHost.DiffieHellmanParametersCache = fileServerSettings.DiffieHellmanParametersCache;
 			}
 		}
 
@@ -146,7 +146,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal virtual void gsiaf(ServerSession session, FileServerUser user, ojexk.rgnty remotePath, long length, bool failed)
+		internal virtual void OnFileDownloaded(ServerSession session, FileServerUser user, ojexk.rgnty remotePath, long length, bool failed)
 		{
 			// Failed transfers raise no event unless the settings enable it; successful ones
 			// always do when a handler exists.
@@ -159,17 +159,17 @@ namespace Rebex.Net.Servers
 			if (fileTransferredEvent != null)
 			{
 				var args = new FileTransferredEventArgs(session, user, remotePath, length, failed);
-				using (session.srfff())
+				using (session.AttachCurrent())
 				{
 					try
 					{
-						// Handler exceptions are passed to twayt and do not reach the transfer
+						// Handler exceptions are passed to OnCustomEventHandlerException and do not reach the transfer
 						// code; a failing download handler does not fail the transfer.
 						fileTransferredEvent(this, args);
 					}
 					catch (Exception exception)
 					{
-						twayt(exception);
+						OnCustomEventHandlerException(exception);
 					}
 				}
 			}
@@ -206,7 +206,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal virtual void pzdnv(ServerSession session, FileServerUser user, ojexk.rgnty remotePath, long length, bool failed)
+		internal virtual void OnFileUploaded(ServerSession session, FileServerUser user, ojexk.rgnty remotePath, long length, bool failed)
 		{
 			if (!fileServerSettings.EnableEventsForFailedTransfers && failed)
 				return;
@@ -215,7 +215,7 @@ namespace Rebex.Net.Servers
 			if (fileTransferredEvent != null)
 			{
 				var args = new FileTransferredEventArgs(session, user, remotePath, length, failed);
-				using (session.srfff())
+				using (session.AttachCurrent())
 				{
 					try
 					{
@@ -223,7 +223,7 @@ namespace Rebex.Net.Servers
 					}
 					catch (Exception exception)
 					{
-						twayt(exception);
+						OnCustomEventHandlerException(exception);
 					}
 				}
 			}
@@ -232,7 +232,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Lets callers skip work that only the upload event needs when nobody subscribed.
 		/// </summary>
-		internal bool fnadq => uploadingEvent != null;
+		internal bool HasFileUploadedHandler => uploadingEvent != null;
 
 		/// <summary>
 		/// Occurs when a user attempts to read or write a file, or any directory operation occurs.
@@ -269,13 +269,13 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal virtual bool aajmq(ServerSession session, FileServerUser user, ojexk.rgnty path, FileSystemOperation operation, FileServerAction action)
+		internal virtual bool OnPathAccessAuthorization(ServerSession session, FileServerUser user, ojexk.rgnty path, FileSystemOperation operation, FileServerAction action)
 		{
 			EventHandler<PathAccessAuthorizationEventArgs> onPathAuthorization = pathAccessAuthorizationEvent;
 			if (onPathAuthorization != null)
 			{
 				var args = new PathAccessAuthorizationEventArgs(session, user, path, operation, action);
-				using (session.srfff())
+				using (session.AttachCurrent())
 				{
 					try
 					{
@@ -285,16 +285,16 @@ namespace Rebex.Net.Servers
 					}
 					catch (Exception exception)
 					{
-						twayt(exception);
+						OnCustomEventHandlerException(exception);
 						return false;
 					}
-					return args.wikoe;
+					return args.IsAllowed;
 				}
 			}
 			return true;
 		}
 
-		internal bool jrewr => pathAccessAuthorizationEvent != null;
+		internal bool HasPathAccessAuthorizationHandler => pathAccessAuthorizationEvent != null;
 
 		/// <summary>
 		/// Occurs when a user enters a command in shell subsystem on client.
@@ -331,12 +331,12 @@ namespace Rebex.Net.Servers
 		/// Returns true only if a handler ran and finished; no handler or an exception both give
 		/// false, so callers cannot tell them apart.
 		/// </summary>
-		internal virtual bool xoylw(ServerSession session, ShellCommandEventArgs args)
+		internal virtual bool OnShellCommand(ServerSession session, ShellCommandEventArgs args)
 		{
 			EventHandler<ShellCommandEventArgs> shellCmdEvent = shellCommandEvent;
 			if (shellCmdEvent != null)
 			{
-				using (session.srfff())
+				using (session.AttachCurrent())
 				{
 					try
 					{
@@ -344,7 +344,7 @@ namespace Rebex.Net.Servers
 					}
 					catch (Exception exception)
 					{
-						twayt(exception);
+						OnCustomEventHandlerException(exception);
 						return false;
 					}
 					return true;
@@ -388,12 +388,12 @@ namespace Rebex.Net.Servers
 		/// Unlike the shell event, tunnels are allowed when no handler is attached; only a throwing
 		/// handler gives false. Acceptance by a handler is left in the args, not in this result.
 		/// </summary>
-		internal bool hmvhc(ServerSession session, TunnelRequestedEventArgs args)
+		internal bool OnTunnelRequested(ServerSession session, TunnelRequestedEventArgs args)
 		{
 			EventHandler<TunnelRequestedEventArgs> onReceive = tunnelRequestedEvent;
 			if (onReceive != null)
 			{
-				using (session.srfff())
+				using (session.AttachCurrent())
 				{
 					try
 					{
@@ -401,7 +401,7 @@ namespace Rebex.Net.Servers
 					}
 					catch (Exception exception)
 					{
-						twayt(exception);
+						OnCustomEventHandlerException(exception);
 						return false;
 					}
 					return true;
@@ -412,57 +412,57 @@ namespace Rebex.Net.Servers
 
 		/// <summary>
 		/// Re-pushes settings to all existing SSH hosts so changes apply to hosts already bound,
-		/// not just future ones; it mirrors fnusp and both must stay in step.
+		/// not just future ones; it mirrors AddModuleHost and both must stay in step.
 		/// </summary>
-		internal void hlxze()
+		internal void UpdateHostSettings()
 		{
 			SshParameters sshParameters = fileServerSettings.SshParameters;
 			DiffieHellmanParametersCache diffieHellmanParametersCache = fileServerSettings.DiffieHellmanParametersCache;
-			foreach (ServerModuleHost host in kwujk())
-				if (host is ojexk.yjync sshModuleHost)
+			foreach (ServerModuleHost host in GetModuleHosts())
+				if (host is ojexk.SshServerHost sshModuleHost)
 				{
-					sshModuleHost.pudbe = sshParameters;
-					sshModuleHost.ybrhr = diffieHellmanParametersCache;
+					sshModuleHost.SshParameters = sshParameters;
+					sshModuleHost.DiffieHellmanParametersCache = diffieHellmanParametersCache;
 				}
 		}
 
-		internal string plsob(ojexk.ishtt property)
+		internal string GetShellSetting(ojexk.ShellSetting property)
 		{
 			switch (property)
 			{
-				case ojexk.ishtt.zicor:
+				case ojexk.ShellSetting.Name:
 					return fileServerSettings.ShellName;
-				case ojexk.ishtt.mryzq:
+				case ojexk.ShellSetting.HostName:
 					// Null settings fall back to computed values; other properties return the
 					// setting as is, possibly null.
 					return fileServerSettings.ShellHostName ?? ojexk.sqqrv.slfqt();
-				case ojexk.ishtt.wxhgo:
+				case ojexk.ShellSetting.SystemType:
 					return fileServerSettings.ShellSystemType;
-				case ojexk.ishtt.npeqp:
+				case ojexk.ShellSetting.SystemVersion:
 					return fileServerSettings.ShellSystemVersion ?? ojexk.axzia.xlwrz(GetType()).ToString();
-				case ojexk.ishtt.zaeyc:
+				case ojexk.ShellSetting.WelcomeMessage:
 					return fileServerSettings.ShellWelcomeMessage;
-				case ojexk.ishtt.ujlls:
+				case ojexk.ShellSetting.ForcedWelcomeMessage:
 					// Yields the welcome message only when forcing is on, otherwise an empty
 					// string rather than null.
 					return fileServerSettings.ForceShellWelcomeMessage ? fileServerSettings.ShellWelcomeMessage : string.Empty;
-				case ojexk.ishtt.zwiii:
+				case ojexk.ShellSetting.Prompt:
 					return fileServerSettings.ShellPrompt;
 			}
 			// Unrecognized properties return null.
 			return null;
 		}
 
-		internal ojexk.tcqfe mxfql()
+		internal ojexk.tcqfe CreateFileSystem()
 		{
 			// The native file system is used only when both platform flags are false and the
 			// setting asks for it; otherwise the other implementation is chosen.
 			return !ojexk.axzia.ogjqh && !ojexk.axzia.uipal && fileServerSettings.UseNativeFilesystem ?
-					(ojexk.tcqfe)new ojexk.wheqd(fileServerSettings.FileShareMode, fileServerSettings.vprcz) :
-					new ojexk.hrybr(fileServerSettings.FileShareMode, fileServerSettings.vprcz);
+					(ojexk.tcqfe)new ojexk.wheqd(fileServerSettings.FileShareMode, fileServerSettings.FileShareMode_Private) :
+					new ojexk.hrybr(fileServerSettings.FileShareMode, fileServerSettings.FileShareMode_Private);
 		}
 
-		internal Encoding kqdwn(ServerModule module)
+		internal Encoding GetEncoding(ServerModule module)
 		{
 			// Non-subsystem modules always use UTF-8; subsystem protocols other than SFTP, SCP and
 			// shell fall back to ISO-8859-1.
@@ -489,7 +489,7 @@ namespace Rebex.Net.Servers
 	{
 		internal FileServerUserCollection(IDictionary<string, ServerUser> users) : base(users) { }
 
-		internal override FileServerUser yzvwr(ServerUser user) => FileServerUser.wlvnv(user);
+		internal override FileServerUser ConvertToUser(ServerUser user) => FileServerUser.FromUser(user);
 
 		/// <summary>
 		/// Adds a user with a specified name and password to a collection.
@@ -506,7 +506,7 @@ namespace Rebex.Net.Servers
 		/// <param name="physicalRootPath">
 		/// The root path of the virtual file system. Alternatively, you can set <c>null</c>.
 		/// </param>
-		public FileServerUser Add(string userName, string password, string physicalRootPath) => lvowb(userName, password, physicalRootPath, null, ShellType.Default);
+		public FileServerUser Add(string userName, string password, string physicalRootPath) => AddUser(userName, password, physicalRootPath, null, ShellType.Default);
 
 		/// <summary>
 		/// Adds a user with a specified name, password and shell type to a collection.
@@ -514,7 +514,7 @@ namespace Rebex.Net.Servers
 		/// <param name="userName">The user name to be added.</param>
 		/// <param name="password">The password to be added.</param>
 		/// <param name="shellType">The shell type.</param>
-		public FileServerUser Add(string userName, string password, ShellType shellType) => lvowb(userName, password, null, null, shellType);
+		public FileServerUser Add(string userName, string password, ShellType shellType) => AddUser(userName, password, null, null, shellType);
 
 		/// <summary>
 		/// Adds a user with a specified name, password, root path and shell type to a collection.
@@ -525,7 +525,7 @@ namespace Rebex.Net.Servers
 		/// The root path of the virtual file system. Alternatively, you can set <c>null</c>.
 		/// </param>
 		/// <param name="shellType">The shell type.</param>
-		public FileServerUser Add(string userName, string password, string physicalRootPath, ShellType shellType) => lvowb(userName, password, physicalRootPath, null, shellType);
+		public FileServerUser Add(string userName, string password, string physicalRootPath, ShellType shellType) => AddUser(userName, password, physicalRootPath, null, shellType);
 
 		/// <summary>
 		/// Adds a user with a specified name, password, root path and initial virtual path to a collection
@@ -536,14 +536,14 @@ namespace Rebex.Net.Servers
 		/// <param name="initialVirtualPath">
 		/// The initial path of the virtual file system. Alternatively, you can set <c>null</c>.
 		/// </param>
-		public FileServerUser Add(string userName, string password, string physicalRootPath, string initialVirtualPath) => lvowb(userName, password, physicalRootPath, initialVirtualPath, ShellType.Default);
+		public FileServerUser Add(string userName, string password, string physicalRootPath, string initialVirtualPath) => AddUser(userName, password, physicalRootPath, initialVirtualPath, ShellType.Default);
 
 		/// <summary>
 		/// All Add overloads go through here; the plain two-argument one calls a four-argument Add
 		/// with two nulls, which resolves to the string overload and so reaches this with
 		/// ShellType.Default.
 		/// </summary>
-		internal FileServerUser lvowb(string userName, string password, string physicalRootPath, string initialVirtualPath, ShellType shellType)
+		internal FileServerUser AddUser(string userName, string password, string physicalRootPath, string initialVirtualPath, ShellType shellType)
 		{
 			var user = new FileServerUser(userName, password, physicalRootPath, initialVirtualPath, shellType);
 			Add(user);

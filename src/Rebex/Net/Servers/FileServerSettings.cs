@@ -111,8 +111,6 @@ namespace Rebex.Net.Servers
 			set { m_fileShareMode_private = value; }
 		}
 
-		internal FileShare vprcz => FileShareMode_Private;
-
 		#endregion Filesystem
 
 		#region Shell
@@ -300,10 +298,6 @@ namespace Rebex.Net.Servers
 			set { m_allowAuthenticationWithAnyKey = value; }
 		}
 
-		internal bool ganti => AllowAuthenticationWithAnyKey;
-
-		internal string pdpma => ShellHostName;
-
 		const string SftpReadPermissionsSetting = "SftpReadPermissions";
 		const string SftpWritePermissionsSetting = "SftpWritePermissions";
 		const string SftpDirectoryPermissionsSetting = "SftpDirectoryPermissions";
@@ -350,14 +344,6 @@ namespace Rebex.Net.Servers
 				m_sftpDirectoryPermissions = value;
 			}
 		}
-
-		internal int nubbg => SftpChannelBufferSize;
-
-		internal int wbjch => SftpReadPermissions;
-
-		internal int eokpi => SftpWritePermissions;
-
-		internal int zfcxp => SftpDirectoryPermissions;
 
 		#endregion SFTP
 
@@ -422,7 +408,7 @@ namespace Rebex.Net.Servers
 				m_sshParameters = value;
 				// Replacing the parameters restarts a started server so new connections negotiate
 				// with them.
-				m_parent.hlxze();
+				m_parent.UpdateHostSettings();
 			}
 		}
 
@@ -452,7 +438,7 @@ namespace Rebex.Net.Servers
 				m_diffieHellmanParametersCache = value;
 				// As with SshParameters, a new cache restarts a started server so key agreement
 				// uses it.
-				m_parent.hlxze();
+				m_parent.UpdateHostSettings();
 			}
 		}
 
@@ -464,7 +450,7 @@ namespace Rebex.Net.Servers
 		/// The names handled here reach internal settings by string key. Any other name falls
 		/// through to the base class.
 		/// </summary>
-		internal override object dfmpu(string name)
+		internal override object GetSetting(string name)
 		{
 			switch (name)
 			{
@@ -473,11 +459,11 @@ namespace Rebex.Net.Servers
 				case SftpWritePermissionsSetting: return SftpWritePermissions;
 				case SftpDirectoryPermissionsSetting: return SftpDirectoryPermissions;
 				case AllowAuthenticationWithAnyKeySetting: return AllowAuthenticationWithAnyKey;
-				default: return base.dfmpu(name);
+				default: return base.GetSetting(name);
 			}
 		}
 
-		internal override void bduqr(string name, object value)
+		internal override void SetSetting(string name, object value)
 		{
 			switch (name)
 			{
@@ -489,7 +475,7 @@ namespace Rebex.Net.Servers
 				case SftpDirectoryPermissionsSetting: SftpDirectoryPermissions = CheckInt32Setting(value); return;
 				// A value that is not a bool turns the setting off rather than throwing.
 				case AllowAuthenticationWithAnyKeySetting: AllowAuthenticationWithAnyKey = value is bool && (bool)value; return;
-				default: base.bduqr(name, value); return;
+				default: base.SetSetting(name, value); return;
 			}
 		}
 

@@ -7,7 +7,7 @@ namespace Rebex.Net.Servers {
 	/// <summary>
 	/// Represents configuration of a FileServer user.
 	/// </summary>
-	public class FileServerUser : ServerUser, ojexk.snqpe {
+	public class FileServerUser : ServerUser, ojexk.INamedOptions {
 
 		private ojexk.tcqfe fileSystemApi;
 		private string rootPath;
@@ -158,7 +158,7 @@ namespace Rebex.Net.Servers {
 			}
 
 			// Only these three values are accepted from callers; Empty is never stored, it is only
-			// derived by efpue when no root path is set.
+			// derived by EffectiveShellType when no root path is set.
 			switch (shellType) {
 				case ShellType.Default:
 				case ShellType.FileSystem:
@@ -183,7 +183,7 @@ namespace Rebex.Net.Servers {
 		/// An existing FileServerUser is returned as is, so settings already made on it are kept;
 		/// any other ServerUser is wrapped in a new instance with no root path.
 		/// </summary>
-		internal static FileServerUser wlvnv(ServerUser that) {
+		internal static FileServerUser FromUser(ServerUser that) {
 			return that as FileServerUser ?? new FileServerUser(that);
 		}
 
@@ -222,7 +222,7 @@ namespace Rebex.Net.Servers {
 		/// <exception cref="System.ArgumentException">Invalid <paramref name="virtualRootPath"/>.</exception>
 		/// <exception cref="System.InvalidOperationException"><paramref name="provider"/> is <c>null</c>, or does not support the required API.</exception>
 		public void SetFileSystem(FileSystemProvider provider, string virtualRootPath = null) {
-			// Stays null when no provider is given; ktcia then falls back to the file server's own
+			// Stays null when no provider is given; GetFileSystem then falls back to the file server's own
 			// file system API.
 			ojexk.tcqfe fsa = null;
 			if (provider == null) {
@@ -254,7 +254,7 @@ namespace Rebex.Net.Servers {
 					throw new InvalidOperationException("The specified file system provider does not support the required API.");
 				}
 			}
-			// Both fields are swapped under one lock so that ktcia never reads an API paired with
+			// Both fields are swapped under one lock so that GetFileSystem never reads an API paired with
 			// another call's root path.
 			lock (syncRoot) {
 				this.fileSystemApi = fsa;
@@ -262,7 +262,7 @@ namespace Rebex.Net.Servers {
 			}
 		}
 
-		internal ojexk.tcqfe ktcia(FileServer fileServer, ServerSession session, ojexk.dmyhc user) {
+		internal ojexk.tcqfe GetFileSystem(FileServer fileServer, ServerSession session, ojexk.ISubsystemContext user) {
 			ojexk.tcqfe fsa;
 			string vrp;
 			// A consistent pair is copied under the lock; the work after it uses only the local
@@ -277,7 +277,7 @@ namespace Rebex.Net.Servers {
 				return null;
 			}
 			if (fsa == null) {
-				fsa = fileServer.mxfql();
+				fsa = fileServer.CreateFileSystem();
 				if (fsa == null) {
 					return null;
 				}
@@ -295,7 +295,7 @@ namespace Rebex.Net.Servers {
 		/// Read side of the named options; any name outside the five constants throws
 		/// InvalidOperationException.
 		/// </summary>
-		object ojexk.snqpe.nrozt(string name) {
+		object ojexk.INamedOptions.GetOption(string name) {
 			switch (name) {
 				case RunImpersonatedFuncOption:
 					return this.runImpersonatedFunc;
@@ -312,7 +312,7 @@ namespace Rebex.Net.Servers {
 			}
 		}
 
-		void ojexk.snqpe.jpgar(string name, object value) {
+		void ojexk.INamedOptions.SetOption(string name, object value) {
 			switch (name) {
 				case RunImpersonatedFuncOption:
 					// Null clears the delegate; any value of another type is rejected rather than
@@ -367,13 +367,13 @@ namespace Rebex.Net.Servers {
 		/// the "getCallbackFunc" entry in mfaSettings tried, pairing with mfaSettings. Both null
 		/// when neither yields a callback.
 		/// </summary>
-		internal Func<string, bool?> ifavq(out IDictionary<string, object> settings) {
+		internal Func<string, bool?> GetMfaProvider(out IDictionary<string, object> settings) {
 			var getProvider = this.getMfaProviderFunc;
 			if (getProvider != null) {
 				settings = this.mfaOptions;
 				return getProvider();
 			}
-			var gcf1 = this.ugrbx<Func<System.Func<string, System.Threading.Tasks.Task<bool?>>>>("getCallbackFunc");
+			var gcf1 = this.GetMfaSetting<Func<System.Func<string, System.Threading.Tasks.Task<bool?>>>>("getCallbackFunc");
 			if (gcf1 != null) {
 				var cbf2 = gcf1();
 				if (cbf2 != null) {
@@ -391,8 +391,8 @@ namespace Rebex.Net.Servers {
 		/// Reads only the "getCallbackFunc" entry and ignores the synchronous provider set through
 		/// GetMfaProviderFunc.
 		/// </summary>
-		internal Func<string, System.Threading.Tasks.Task<bool?>> rxefo() {
-			var gcf1 = this.ugrbx<Func<System.Func<string, System.Threading.Tasks.Task<bool?>>>>("getCallbackFunc");
+		internal Func<string, System.Threading.Tasks.Task<bool?>> GetMfaCallback() {
+			var gcf1 = this.GetMfaSetting<Func<System.Func<string, System.Threading.Tasks.Task<bool?>>>>("getCallbackFunc");
 			if (gcf1 != null) return gcf1();
 			return null;
 		}
@@ -401,7 +401,7 @@ namespace Rebex.Net.Servers {
 		/// Null when no settings are set or the name is absent, so a stored null and a missing key
 		/// look alike.
 		/// </summary>
-		internal object duwui(string name) {
+		internal object GetMfaSetting(string name) {
 			object r;
 			return (this.mfaSettings != null && this.mfaSettings.TryGetValue(name, out r)) ? r : null;
 		}
@@ -409,14 +409,14 @@ namespace Rebex.Net.Servers {
 		/// <summary>
 		/// Also null when the stored value is of another type than T.
 		/// </summary>
-		internal T ugrbx<T>(string name) where T : class {
-			return duwui(name) as T;
+		internal T GetMfaSetting<T>(string name) where T : class {
+			return GetMfaSetting(name) as T;
 		}
 
 		/// <summary>
 		/// Users built without a root path have no start folder and get "/".
 		/// </summary>
-		internal string fswnk() {
+		internal string GetInitialPath() {
 			return this.initialPath ?? "/";
 		}
 
@@ -424,7 +424,7 @@ namespace Rebex.Net.Servers {
 		/// Default becomes Scp once a root path exists; without a root path the shell is Empty
 		/// whatever type was chosen.
 		/// </summary>
-		internal ShellType efpue {
+		internal ShellType EffectiveShellType {
 			get {
 				ShellType st = this.shellType;
 				if (this.rootPath != null) {

@@ -47,7 +47,7 @@ namespace Rebex.Net.Servers
 			get { return this.user; }
 		}
 
-		internal bool wikoe
+		internal bool IsAllowed
 		{
 			get { return this.allowed; }
 		}

@@ -33,7 +33,7 @@ namespace Rebex.Net.Servers
 			private set => key = value;
 		}
 
-		internal string dshhp
+		internal string PasswordChangePromptMessage
 		{
 			get => response;
 			set => response = value;
@@ -42,13 +42,13 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// An opaque pointer representing client's/server's security context.
 		/// </summary>
-		internal IntPtr zdwbb
+		internal IntPtr SecurityContext
 		{
 			get => securityContext;
 			private set => securityContext = value;
 		}
 
-		internal ServerUser dnzvt
+		internal ServerUser User
 		{
 			get => user;
 			private set => user = value;
@@ -63,7 +63,7 @@ namespace Rebex.Net.Servers
 			private set => partiallyAccepted = value;
 		}
 
-		internal bool jzfdb
+		internal bool AcceptedPartially
 		{
 			get => acceptedPartially;
 			private set => acceptedPartially = value;
@@ -74,8 +74,8 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public void Accept(ServerUser user)
 		{
-			dnzvt = user;
-			jzfdb = false;
+			User = user;
+			AcceptedPartially = false;
 		}
 
 		/// <summary>
@@ -103,8 +103,8 @@ namespace Rebex.Net.Servers
 
 			// A partial acceptance clears any user that was accepted before, so the two outcomes
 			// never exist together.
-			dnzvt = null;
-			jzfdb = true;
+			User = null;
+			AcceptedPartially = true;
 		}
 
 		/// <summary>
@@ -124,8 +124,8 @@ namespace Rebex.Net.Servers
 		{
 			// Rejecting clears both outcomes, so the last call among Accept, AcceptPartially and
 			// Reject is the one that counts.
-			dnzvt = null;
-			jzfdb = false;
+			User = null;
+			AcceptedPartially = false;
 		}
 
 		internal AuthenticationEventArgs(string userName, ServerSession session, ServerUserCollection users, string password, SshPublicKey key,
@@ -133,7 +133,7 @@ namespace Rebex.Net.Servers
 		{
 			Password = password;
 			Key = key;
-			zdwbb = securityContext;
+			SecurityContext = securityContext;
 			PartiallyAccepted = partiallyAccepted;
 		}
 	}

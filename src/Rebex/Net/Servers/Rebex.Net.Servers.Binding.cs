@@ -28,7 +28,7 @@ namespace Rebex.Net.Servers
 			Module = module;
 		}
 
-		internal IPAddress kqaln
+		internal IPAddress Address
 		{
 			get
 			{
@@ -42,7 +42,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal int vbqto
+		internal int Port
 		{
 			get
 			{

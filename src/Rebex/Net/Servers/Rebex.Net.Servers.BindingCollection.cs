@@ -21,12 +21,12 @@ namespace Rebex.Net.Servers
 			items = new List<Binding>();
 		}
 
-		internal void gdslj(EndPoint endPoint, Core.ServerModule module)
+		internal void Add(EndPoint endPoint, Core.ServerModule module)
 		{
 			items.Add(new Binding(endPoint, module));
 		}
 
-		internal bool jntny(Binding binding)
+		internal bool Remove(Binding binding)
 		{
 			return items.Remove(binding);
 		}
@@ -104,7 +104,7 @@ namespace Rebex.Net.Servers
 			return Filter(null, -1, module);
 		}
 
-		internal BindingCollection fxmza()
+		internal BindingCollection GetAllBindings()
 		{
 			// This is a new list holding the same Binding instances, so later Bind or Unbind calls
 			// leave the copy as it was.
@@ -123,8 +123,8 @@ namespace Rebex.Net.Servers
 				// A null module, a null address or a negative port each act as a wildcard; all the
 				// given criteria must match.
 				if (module == null || binding.Module == module)
-					if (address == null || address.Equals(binding.kqaln))
-						if (port < 0 || binding.vbqto == port)
+					if (address == null || address.Equals(binding.Address))
+						if (port < 0 || binding.Port == port)
 							result.items.Add(binding);
 			}
 

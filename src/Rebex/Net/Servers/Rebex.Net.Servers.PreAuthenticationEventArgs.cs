@@ -76,7 +76,7 @@ namespace Rebex.Net.Servers
 			this.session = session;
 			serverEndPoint = session.ServerEndPoint;
 			clientEndPoint = session.ClientEndPoint;
-			clientSoftwareIdentifier = session.hgkia;
+			clientSoftwareIdentifier = session.ClientVersion;
 			this.users = users;
 			Context = session.Context;
 		}
@@ -85,7 +85,7 @@ namespace Rebex.Net.Servers
 	/// <summary>
 	/// Contains event data for the <see cref="SshServer.PreAuthentication">PreAuthentication</see> event of the <see cref="SshServer"/> class.
 	/// </summary>
-	public class PreAuthenticationEventArgs : AuthenticationBaseEventArgs, snqpe
+	public class PreAuthenticationEventArgs : AuthenticationBaseEventArgs, INamedOptions
 	{
 		/// <summary>
 		/// Accept always masks the requested methods with these, so a handler cannot grant a method
@@ -98,7 +98,7 @@ namespace Rebex.Net.Servers
 		private SshAuthenticationMethod sshMethods;
 		private const string SshMethodsOption = "SshAuthenticationMethods";
 
-		internal ServerUser frdor
+		internal ServerUser User
 		{
 			get => user;
 			private set => user = value;
@@ -117,7 +117,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets and sets a string. By default, the value is <b>Null</b>.
 		/// </summary>
-		internal string mxway
+		internal string PasswordChangePromptMessage
 		{
 			get => text;
 			set => text = value;
@@ -184,10 +184,10 @@ namespace Rebex.Net.Servers
 		/// <param name="context">An object to be associated with the connection that is going to be accepted.</param>
 		public void AcceptWithoutAuthentication(ServerUser user, object context)
 		{
-			// External stands for acceptance without any sign-in method. frdor carries the user,
+			// External stands for acceptance without any sign-in method. User carries the user,
 			// and Context is replaced even when it is null.
 			acceptedMethods = AuthenticationMethods.External;
-			frdor = user;
+			User = user;
 			Context = context;
 		}
 
@@ -197,24 +197,24 @@ namespace Rebex.Net.Servers
 			this.allowedMethods = allowedMethods;
 			// The SSH method flags start at Any, and the starting state is rejected until a
 			// handler accepts.
-			lhsib = SshAuthenticationMethod.Any;
+			Methods = SshAuthenticationMethod.Any;
 			Reject();
 		}
 
-		internal SshAuthenticationMethod lhsib
+		internal SshAuthenticationMethod Methods
 		{
 			get => sshMethods;
 			private set => sshMethods = value;
 		}
 
-		object snqpe.nrozt(string name)
+		object INamedOptions.GetOption(string name)
 		{
 			if (name != SshMethodsOption)
 				throw new InvalidOperationException("Unsupported option.");
-			return lhsib;
+			return Methods;
 		}
 
-		void snqpe.jpgar(string name, object value)
+		void INamedOptions.SetOption(string name, object value)
 		{
 			if (name != SshMethodsOption)
 				throw new InvalidOperationException("Unsupported option.");
@@ -222,7 +222,7 @@ namespace Rebex.Net.Servers
 			// throws.
 			if (value is SshAuthenticationMethod)
 			{
-				lhsib = (SshAuthenticationMethod)value;
+				Methods = (SshAuthenticationMethod)value;
 				return;
 			}
 			throw new ArgumentException("Invalid argument.", "value");

@@ -33,7 +33,7 @@ namespace Rebex.Net.Servers
 		/// Attaches this session to the current thread unless a session is already attached.
 		/// </summary>
 		/// <exception cref="System.Exception">When a different session is already attached to the current thread.</exception>
-		internal IDisposable srfff()
+		internal IDisposable AttachCurrent()
 		{
 			// Throws if another session is already attached, so a thread never silently switches
 			// sessions.
@@ -68,9 +68,9 @@ namespace Rebex.Net.Servers
 
 		#region Internal state, system-dependants or critical parts
 
-		private ojexk.fzkck m_session;
+		private ojexk.ServerSessionCore m_session;
 
-		internal ServerSession(ojexk.fzkck session)
+		internal ServerSession(ojexk.ServerSessionCore session)
 		{
 			m_session = session;
 		}
@@ -80,7 +80,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public int Id
 		{
-			get { return m_session == null ? 0 : m_session.mpfvv; }
+			get { return m_session == null ? 0 : m_session.Id; }
 		}
 
 		/// <summary>
@@ -94,7 +94,7 @@ namespace Rebex.Net.Servers
 		/// <returns>Information about the current session state.</returns>
 		public SessionState State
 		{
-			get { return ( SessionState ) m_session.uptoq; }
+			get { return ( SessionState ) m_session.State; }
 		}
 
 		/// <summary>
@@ -104,7 +104,7 @@ namespace Rebex.Net.Servers
 		{
 			get
 			{
-				var sshSession = m_session as ojexk.cxydz;
+				var sshSession = m_session as ojexk.ServerTransport;
 				// Non-SSH sessions report SshCipher.Empty instead of null.
 				if (sshSession == null) return SshCipher.Empty;
 				return sshSession.ckqkj;
@@ -133,7 +133,7 @@ namespace Rebex.Net.Servers
 			{
 				// Returns null both before authentication and when the core user is not a
 				// ServerUser.
-				var mergedUser = m_session.yirdv as ServerUser;
+				var mergedUser = m_session.User as ServerUser;
 				if (mergedUser == null) return null;
 				return mergedUser;
 			}
@@ -144,7 +144,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public IPAddress ClientAddress
 		{
-			get { return ojexk.ppupn.jhqvp(m_session.onrro); }
+			get { return ojexk.ppupn.jhqvp(m_session.RemoteEndPoint); }
 		}
 
 		/// <summary>
@@ -152,7 +152,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public EndPoint ClientEndPoint
 		{
-			get { return m_session.onrro; }
+			get { return m_session.RemoteEndPoint; }
 		}
 
 		/// <summary>
@@ -160,7 +160,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public IPAddress ServerAddress
 		{
-			get { return ojexk.ppupn.jhqvp(m_session.axvfv); }
+			get { return ojexk.ppupn.jhqvp(m_session.LocalEndPoint); }
 		}
 
 		/// <summary>
@@ -168,7 +168,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public EndPoint ServerEndPoint
 		{
-			get { return m_session.axvfv; }
+			get { return m_session.LocalEndPoint; }
 		}
 
 		/// <summary>
@@ -177,17 +177,17 @@ namespace Rebex.Net.Servers
 		public System.TimeSpan Duration
 		{
 			// StartTime is compared with UtcNow, so it is assumed to be in UTC.
-			get { return DateTime.UtcNow - m_session.lzaen; }
+			get { return DateTime.UtcNow - m_session.StartTime; }
 		}
 
-		internal ojexk.fzkck ServerSessionService
+		internal ojexk.ServerSessionCore ServerSessionService
 		{
 			get { return this.m_session; }
 		}
 
-		internal string hgkia
+		internal string ClientVersion
 		{
-			get { return m_session.yypuy; }
+			get { return m_session.ClientVersion; }
 		}
 
 		#endregion Internal state, system-dependants or critical parts
@@ -199,7 +199,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public void Close()
 		{
-			m_session.jmddh();
+			m_session.Close();
 		}
 
 		internal void Dispose()
@@ -221,7 +221,7 @@ namespace Rebex.Net.Servers
 
 			// Only channels whose handler is a SessionChannelIO with a pipe receive the message.
 			// Others are skipped without error.
-			var other = this.m_session.sfbiv();
+			var other = this.m_session.GetChannels();
 
 			foreach (var otherChannel in other)
 			{

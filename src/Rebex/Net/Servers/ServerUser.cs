@@ -23,7 +23,7 @@ namespace Rebex.Net.Servers
 			private set { m_name = value; }
 		}
 
-		internal ServerUser ndrej()
+		internal ServerUser ToOriginalUser()
 		{
 			return m_originalUser ?? this;
 		}
@@ -47,7 +47,7 @@ namespace Rebex.Net.Servers
 
 		/// <summary>
 		/// A copy shares the salt and hash arrays with the original and remembers it, so
-		/// ndrej can return the original.
+		/// ToOriginalUser can return the original.
 		/// </summary>
 		internal ServerUser(ServerUser originalUser)
 		{

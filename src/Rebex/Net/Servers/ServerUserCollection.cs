@@ -16,7 +16,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// The collection already holds ServerUser values, so no conversion is needed.
 		/// </summary>
-		internal override ServerUser yzvwr(ServerUser user)
+		internal override ServerUser ConvertToUser(ServerUser user)
 		{
 			return user;
 		}

@@ -78,7 +78,7 @@ namespace Rebex.Net.Servers
 			set => exitCode = value;
 		}
 
-		internal bool rnvcc
+		internal bool HasOutput
 		{
 			get => @out;
 			private set => @out = value;
@@ -91,14 +91,14 @@ namespace Rebex.Net.Servers
 		{
 			// Every write sets this flag first, even if the write then fails, so the caller can
 			// tell the handler produced output.
-			rnvcc = true;
+			HasOutput = true;
 			try
 			{
 				sshOutput.xxlml(value);
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.cjlil();
+				throw SshConsole.CreateShutDownException();
 			}
 		}
 
@@ -108,14 +108,14 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public void WriteLine(object value)
 		{
-			rnvcc = true;
+			HasOutput = true;
 			try
 			{
 				sshOutput.jqbvx(value);
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.cjlil();
+				throw SshConsole.CreateShutDownException();
 			}
 		}
 
@@ -125,14 +125,14 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public void Write(string format, params object[] args)
 		{
-			rnvcc = true;
+			HasOutput = true;
 			try
 			{
 				sshOutput.tpgtf(format, args);
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.cjlil();
+				throw SshConsole.CreateShutDownException();
 			}
 		}
 
@@ -142,14 +142,14 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public void WriteLine(string format, params object[] args)
 		{
-			rnvcc = true;
+			HasOutput = true;
 			try
 			{
 				sshOutput.bbugd(format, args);
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.cjlil();
+				throw SshConsole.CreateShutDownException();
 			}
 		}
 
@@ -158,14 +158,14 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public void WriteLine()
 		{
-			rnvcc = true;
+			HasOutput = true;
 			try
 			{
 				sshOutput.hrufe();
 			}
 			catch (ObjectDisposedException)
 			{
-				throw SshConsole.cjlil();
+				throw SshConsole.CreateShutDownException();
 			}
 		}
 

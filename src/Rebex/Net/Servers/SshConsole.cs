@@ -9,22 +9,22 @@ namespace Rebex.Net.Servers {
 	public class SshConsole {
 
 		private readonly vwxdo channel;
-		private readonly dmyhc user;
+		private readonly ISubsystemContext user;
 		/// <summary>
 		/// Fixed at construction; it does not follow later changes to the terminal.
 		/// </summary>
-		private readonly bool fthxx;
+		private readonly bool hasPseudoTerminal;
 		/// <summary>
 		/// Snapshot taken when the console was created; later directory changes in the session do
 		/// not update it.
 		/// </summary>
-		private readonly string qonjf;
+		private readonly string currentPath;
 
-		internal SshConsole(vwxdo channel, dmyhc user, bool hasPseudoTerm, string currentPath) {
+		internal SshConsole(vwxdo channel, ISubsystemContext user, bool hasPseudoTerm, string currentPath) {
 			this.channel = channel;
 			this.user = user;
-			this.fthxx = hasPseudoTerm;
-			this.qonjf = currentPath;
+			this.hasPseudoTerminal = hasPseudoTerm;
+			this.currentPath = currentPath;
 		}
 		/// <summary>
 		/// Gets the <see cref="ServerUser"/> instance assigned to the user.
@@ -33,7 +33,7 @@ namespace Rebex.Net.Servers {
 		public ServerUser User {
 			get {
 				// Null when the session's user object is not a ServerUser.
-				return (this.user.fmuuf as ServerUser);
+				return (this.user.User as ServerUser);
 			}
 		}
 
@@ -43,7 +43,7 @@ namespace Rebex.Net.Servers {
 		/// <value><b>true</b> if a pseudo-terminal was allocated for the current session; otherwise <b>false</b>.</value>
 		public bool HasPseudoTerminal {
 			get {
-				return this.fthxx;
+				return this.hasPseudoTerminal;
 			}
 		}
 
@@ -53,7 +53,7 @@ namespace Rebex.Net.Servers {
 		/// <value>The current working directory.</value>
 		public string CurrentPath {
 			get {
-				return this.qonjf;
+				return this.currentPath;
 			}
 		}
 
@@ -67,7 +67,7 @@ namespace Rebex.Net.Servers {
 			} catch (ObjectDisposedException) {
 				// A shut-down channel surfaces to shell code as IOException, not
 				// ObjectDisposedException; every read and write method below does the same.
-				throw cjlil();
+				throw CreateShutDownException();
 			}
 		}
 
@@ -80,7 +80,7 @@ namespace Rebex.Net.Servers {
 			try {
 				this.channel.tpgtf(format, args);
 			} catch (ObjectDisposedException) {
-				throw cjlil();
+				throw CreateShutDownException();
 			}
 		}
 
@@ -93,7 +93,7 @@ namespace Rebex.Net.Servers {
 			try {
 				this.channel.bbugd(format, args);
 			} catch (ObjectDisposedException) {
-				throw cjlil();
+				throw CreateShutDownException();
 			}
 		}
 
@@ -105,7 +105,7 @@ namespace Rebex.Net.Servers {
 			try {
 				this.channel.xxlml(value);
 			} catch (ObjectDisposedException) {
-				throw cjlil();
+				throw CreateShutDownException();
 			}
 		}
 
@@ -117,7 +117,7 @@ namespace Rebex.Net.Servers {
 			try {
 				this.channel.jqbvx(value);
 			} catch (ObjectDisposedException) {
-				throw cjlil();
+				throw CreateShutDownException();
 			}
 		}
 
@@ -128,7 +128,7 @@ namespace Rebex.Net.Servers {
 			try {
 				this.channel.hrufe();
 			} catch (ObjectDisposedException) {
-				throw cjlil();
+				throw CreateShutDownException();
 			}
 		}
 
@@ -142,7 +142,7 @@ namespace Rebex.Net.Servers {
 				// Null is a possible result, shown by the nullable return type.
 				return this.channel.xuojs();
 			} catch (ObjectDisposedException) {
-				throw cjlil();
+				throw CreateShutDownException();
 			}
 		}
 
@@ -156,7 +156,7 @@ namespace Rebex.Net.Servers {
 				// Same as ReadLine(false): typed characters are echoed as they are, not masked.
 				return this.channel.itqja(false);
 			} catch (ObjectDisposedException) {
-				throw cjlil();
+				throw CreateShutDownException();
 			}
 		}
 
@@ -170,16 +170,16 @@ namespace Rebex.Net.Servers {
 			try {
 				return this.channel.itqja(passwordMode);
 			} catch (ObjectDisposedException) {
-				throw cjlil();
+				throw CreateShutDownException();
 			}
 		}
 
 
 		/// <summary>
-		/// Returned rather than thrown so callers write "throw cjlil()", which lets the compiler
+		/// Returned rather than thrown so callers write "throw CreateShutDownException()", which lets the compiler
 		/// see that the catch block never falls through.
 		/// </summary>
-		internal static IOException cjlil() {
+		internal static IOException CreateShutDownException() {
 			return new IOException("Channel has been shut down.");
 		}
 

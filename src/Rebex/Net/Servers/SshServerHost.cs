@@ -17,7 +17,7 @@ namespace ojexk
 	/// <summary>
 	/// SshServer host
 	/// </summary>
-	internal class yjync : ServerModuleHost
+	internal class SshServerHost : ServerModuleHost
 	{
 		/// <summary>
 		/// Guards _lastSessionId and _pendingSessions, which the accept path, termination handler
@@ -43,11 +43,11 @@ namespace ojexk
 		readonly Dictionary<string, SshSubsystemModule> _subsystems;
 
 		/// <summary>
-		/// Adapts an SshPrivateKey to sdcih so that packing and signing always use the host
+		/// Adapts an SshPrivateKey to IPrivateKey so that packing and signing always use the host
 		/// key algorithm negotiated for this connection, for example "rsa-sha2-256" rather than
 		/// "ssh-rsa".
 		/// </summary>
-		private class SshPrivateKeyInterface : sdcih
+		private class SshPrivateKeyInterface : IPrivateKey
 		{
 			private readonly SshPrivateKey _privateKey;
 			private readonly string _hashingAlgorithmId;
@@ -58,12 +58,12 @@ namespace ojexk
 				_hashingAlgorithmId = hashingAlgorithmId;
 			}
 
-			public byte[] jpphk()
+			public byte[] Pack()
 			{
 				return _privateKey.Pack(_hashingAlgorithmId);
 			}
 
-			public byte[] ckflr(byte[] hash)
+			public byte[] Sign(byte[] hash)
 			{
 				return _privateKey.Sign(hash, _hashingAlgorithmId, false);
 			}
@@ -76,18 +76,18 @@ namespace ojexk
 		/// keys. Each call reads _serverHost.SshParameters again, so replacing the parameters
 		/// affects later negotiations only.
 		/// </summary>
-		private class ServerAlgorithms : kpqja, bvsai
+		private class ServerAlgorithms : ISshServerCallbacks, IServerAlgorithms
 		{
 			private readonly Server _server;
-			private readonly yjync _serverHost;
+			private readonly SshServerHost _serverHost;
 			
-			public ServerAlgorithms(Server server, yjync serverHost)
+			public ServerAlgorithms(Server server, SshServerHost serverHost)
 			{
 				_server = server;
 				_serverHost = serverHost;
 			}
 
-			bool bvsai.mccir(int keySize, out DiffieHellmanParameters p)
+			bool IServerAlgorithms.GetDiffieHellmanParameters(int keySize, out DiffieHellmanParameters p)
 			{
 				SshParameters parameters = _serverHost.SshParameters;
 				// Requests below the configured minimum are refused here, so the cache is never
@@ -102,13 +102,13 @@ namespace ojexk
 				return true;
 			}
 
-			int[] bvsai.krxwh()
+			int[] IServerAlgorithms.GetSupportedKeySizes()
 			{
 				SshParameters parameters = _serverHost.SshParameters;
 				return _serverHost._diffieHellmanParametersCache.GetSupportedKeySizes(parameters.MinimumDiffieHellmanKeySize);
 			}
 
-			string[] bvsai.uqdwk(string clientVersion)
+			string[] IServerAlgorithms.GetHostIdentitiesAlgorithms(string clientVersion)
 			{
 				SshParameters parameters = _serverHost.SshParameters;
 
@@ -165,7 +165,7 @@ namespace ojexk
 				return parameters.GetHostKeyAlgorithms(identityAlgorithms, identityCertAlgorithms, rsaBitSize);
 			}
 
-			sdcih bvsai.dbncp(string hostKeyAlgorithm)
+			IPrivateKey IServerAlgorithms.GetHostIdentity(string hostKeyAlgorithm)
 			{
 				return new SshPrivateKeyInterface(GetPrivateKey(hostKeyAlgorithm), hostKeyAlgorithm);
 			}
@@ -213,30 +213,30 @@ namespace ojexk
 				}
 			}
 
-			wxhvw kpqja.nimyi(cbriu transport, EndPoint clientEndPoint, string serviceName, string userName)
+			IUserAuthenticationServer ISshServerCallbacks.CreateAuthenticationServer(SshTransport transport, EndPoint clientEndPoint, string serviceName, string userName)
 			{
-				// transport.zrnsw is assigned in OnAccepted before transport.nxcuv, so it is
+				// transport.Session is assigned in OnAccepted before transport.Start, so it is
 				// set by the time authentication begins.
-				var session = (ServerSession) transport.zrnsw;
-				return new addiw(_server, _serverHost, session, clientEndPoint, serviceName, userName);
+				var session = (ServerSession) transport.Session;
+				return new UserAuthenticationServer(_server, _serverHost, session, clientEndPoint, serviceName, userName);
 			}
 
-			bool kpqja.uesnj
+			bool ISshServerCallbacks.UseStrictKeyExchange
 			{
 				get { return _serverHost.SshParameters.UseStrictKeyExchange; }
 			}
 
-			bvsai kpqja.mahdd()
+			IServerAlgorithms ISshServerCallbacks.GetAlgorithmRestrictions()
 			{
 				return this;
 			}
 
-			string[] bvsai.ulipy(string clientVersion)
+			string[] IServerAlgorithms.GetKeyExchangeAlgorithms(string clientVersion)
 			{
 				return _serverHost.SshParameters.GetKeyExchangeAlgorithms(clientVersion);
 			}
 
-			byamo bvsai.cmkgx(string cipherAlgorithm, bool encryption)
+			byamo IServerAlgorithms.GetCipherServer(string cipherAlgorithm, bool encryption)
 			{
 				// A null algorithm means no cipher was negotiated for this direction, so no
 				// cipher is created.
@@ -249,23 +249,23 @@ namespace ojexk
 				return new byamo(cipherAlgorithm, encryption, parameters);
 			}
 
-			string[] bvsai.ayfhk()
+			string[] IServerAlgorithms.GetCipherAlgorithms()
 			{
 				return _serverHost.SshParameters.GetCipherAlgorithms(null);
 			}
 
-			string[] bvsai.nfwti()
+			string[] IServerAlgorithms.GetExtensions()
 			{
 				// server-sig-algs (RFC 8308 §3.1) tells clients which signatures their keys may use.
 				return new string[] { "server-sig-algs", string.Join(",", _serverHost.SshParameters.GetPublicKeyAlgorithms(false, null)) };
 			}
 
-			lvxwv bvsai.aispb(string macAlgorithm)
+			lvxwv IServerAlgorithms.GetMac(string macAlgorithm)
 			{
 				return macAlgorithm == null ? null : new lvxwv(macAlgorithm);
 			}
 
-			HashingAlgorithm bvsai.clpuf(string keyExchangeAlgorithm)
+			HashingAlgorithm IServerAlgorithms.GetHashingAlgorithm(string keyExchangeAlgorithm)
 			{
 				HashingAlgorithmId algorithmId;
 				// Exchange hash algorithm per key exchange method. An unlisted method returns
@@ -302,7 +302,7 @@ namespace ojexk
 				return new HashingAlgorithm(algorithmId);
 			}
 
-			string[] bvsai.bfydl()
+			string[] IServerAlgorithms.GetCompressionAlgorithms()
 			{
 				var parameters = _serverHost.SshParameters;
 				var list = new List<string>();
@@ -314,7 +314,7 @@ namespace ojexk
 				return list.ToArray();
 			}
 
-			int? bvsai.vxtib(string compressionAlgorithm)
+			int? IServerAlgorithms.GetCompressionLevel(string compressionAlgorithm)
 			{
 				// Only zlib has a level; "none" and any other name get null.
 				if (compressionAlgorithm != "zlib")
@@ -323,13 +323,13 @@ namespace ojexk
 				return _serverHost.SshParameters.CompressionLevel;
 			}
 
-			string[] bvsai.sixpq()
+			string[] IServerAlgorithms.GetMacAlgorithms()
 			{
 				return _serverHost.SshParameters.GetMacAlgorithms();
 			}
 		}
 
-		public yjync(Server server)
+		public SshServerHost(Server server)
 			: base(server)
 		{
 			// acquire context for logging
@@ -367,18 +367,6 @@ namespace ojexk
 			set { _sshParameters = value ?? new SshParameters(); }
 		}
 
-		internal SshParameters pudbe
-		{
-			get { return SshParameters; }
-			set { SshParameters = value; }
-		}
-
-		internal DiffieHellmanParametersCache ybrhr
-		{
-			get { return DiffieHellmanParametersCache; }
-			set { DiffieHellmanParametersCache = value; }
-		}
-
 		protected internal override void Add(ServerModule module)
 		{
 			var subsystem = module as SshSubsystemModule;
@@ -403,19 +391,19 @@ namespace ojexk
 		/// <summary>
 		/// Called when connection requests subsystem (or shell) and subsystem starts.
 		/// </summary>
-		internal override aclvu eeibk(ServerUser user, ServerSession session, string subsystemName, out string errorText)
+		internal override IExtensionServer OnSubsystemStarting(ServerUser user, ServerSession session, string subsystemName, out string errorText)
 		{
 			// A request with no subsystem name is treated as a request for the "shell" subsystem.
 			if (subsystemName == null)
 				subsystemName = "shell";
 
-			aclvu result = null;
+			IExtensionServer result = null;
 			_subsystems.TryGetValue(subsystemName, out SshSubsystemModule subsystem);
 			if (subsystem != null)
 			{
-				var context = new pqdue(_server, subsystem, this, session, user);
-				_server.Log(LogLevel.Debug, _serverType, session.Id, $"Starting {subsystem.GetType().Name}({context.ejmle}) subsystem.");
-				result = subsystem.stctb(context, out errorText);
+				var context = new SshSubsystemParameters(_server, subsystem, this, session, user);
+				_server.Log(LogLevel.Debug, _serverType, session.Id, $"Starting {subsystem.GetType().Name}({context.ChannelId}) subsystem.");
+				result = subsystem.CreateServer(context, out errorText);
 			}
 			else
 			{
@@ -428,7 +416,7 @@ namespace ojexk
 				// supplied in that case.
 				if (errorText == null)
 					errorText = "Unable to initialize '" + subsystemName + "' subsystem.";
-				_server.faree(LogLevel.Debug, _serverType, session.Id, "Rejected '{0}' subsystem.", subsystemName);
+				_server.LogFormat(LogLevel.Debug, _serverType, session.Id, "Rejected '{0}' subsystem.", subsystemName);
 			}
 			else
 			{
@@ -442,16 +430,16 @@ namespace ojexk
 		/// <summary>
 		/// Called from user code when server stops. Should close all active sessions.
 		/// </summary>
-		internal override void tlgsx()
+		internal override void OnServerStopped()
 		{
-			base.tlgsx();
+			base.OnServerStopped();
 			// GetSessions returns a snapshot, so sessions that close and remove themselves during
 			// this loop do not disturb the enumeration.
-			foreach (ServerSession session in fwuvo())
+			foreach (ServerSession session in GetSessions())
 				session.Close();
 		}
 
-		internal override bool eymta(ServerUser user, ServerSession session, string addr, int port)
+		internal override bool OnForwardingRequest(ServerUser user, ServerSession session, string addr, int port)
 		{
 			// call default (tunneling) subsystem
 			_subsystems.TryGetValue("tunneling", out SshSubsystemModule subsystem);
@@ -469,7 +457,7 @@ namespace ojexk
 			return false;
 		}
 
-		internal override bool qouuq(ServerUser user, ServerSession session, Socket socket, out int channelId)
+		internal override bool OnDirectTcpIp(ServerUser user, ServerSession session, Socket socket, out int channelId)
 		{
 			channelId = 0;
 
@@ -479,38 +467,38 @@ namespace ojexk
 			{
 				if (TunnelRequestHandler.AuthorizeIncomingTunnel(_server, user, session, socket))
 				{
-					channelId = pqdue.kjmup();
+					channelId = SshSubsystemParameters.GenerateSubsystemId();
 					return true;
 				}
 			}
 			return false;
 		}
 
-		internal override uiqxu webyb(ServerSession session, Socket socket, int channelId)
+		internal override TcpIpChannelServer OnTcpIpForwarding(ServerSession session, Socket socket, int channelId)
 		{
 			// call default (tunneling) subsystem
 			_subsystems.TryGetValue("tunneling", out SshSubsystemModule subsystem);
 			if (subsystem is TunnelingModule)
 			{
 				_server.Log(LogLevel.Debug, _serverType, session.Id, $"Starting {subsystem.GetType().Name}({channelId}) subsystem.");
-				return new uiqxu("forwarded-tcpip", socket, channelId, _server.LogWriter);
+				return new TcpIpChannelServer("forwarded-tcpip", socket, channelId, _server.LogWriter);
 			}
 
 			return null;
 		}
 
-		internal override bool pfvtl(ServerUser user, ServerSession session, string addr, int port, Action<aclvu> onOpen)
+		internal override bool OnLocalForwarding(ServerUser user, ServerSession session, string addr, int port, Action<IExtensionServer> onOpen)
 		{
 			// call default (tunneling) subsystem
 			_subsystems.TryGetValue("tunneling", out SshSubsystemModule subsystem);
 			if (subsystem is TunnelingModule)
 			{
-				int channelId = pqdue.kjmup();
+				int channelId = SshSubsystemParameters.GenerateSubsystemId();
 				_server.Log(LogLevel.Debug, _serverType, session.Id, $"Starting {subsystem.GetType().Name}({channelId}) subsystem.");
 				return TunnelRequestHandler.OpenOutgoingTunnel(_server, user, session, channelId, addr, port, onOpen);
 			}
 
-			_server.faree(LogLevel.Debug, _serverType, session.Id, "Rejected tunneling request to '{0}:{1}'. Tunneling not enabled.", addr, port);
+			_server.LogFormat(LogLevel.Debug, _serverType, session.Id, "Rejected tunneling request to '{0}:{1}'. Tunneling not enabled.", addr, port);
 			return false;
 		}
 
@@ -518,7 +506,7 @@ namespace ojexk
 		{
 			int sessionId = -1;
 			EndPoint remoteEndpoint;
-			cbriu transport;
+			SshTransport transport;
 			ServerSession session;
 
 			try
@@ -579,7 +567,7 @@ namespace ojexk
 				};
 
 				// transport knows session
-				transport.zrnsw = session;
+				transport.Session = session;
 
 				// add to sessions
 				lock (_lock)
@@ -601,11 +589,11 @@ namespace ojexk
 				_server.Log(LogLevel.Info, _serverType, sessionId, "Started on connection from {0}.", remoteEndpoint);
 
 				// start transport
-				transport.xwlsj = _server.LogWriter;
+				transport.LogWriter = _server.LogWriter;
 				// The handler is subscribed before Start, so a termination during start is not
 				// missed.
-				transport.jmytg += OnSessionTerminated;
-				transport.nxcuv();
+				transport.Terminated += OnSessionTerminated;
+				transport.Start();
 			}
 
 			// handle exceptions thrown while waiting for SSH negotiation to finish
@@ -635,11 +623,11 @@ namespace ojexk
 			}
 		}
 
-		private void OnSessionTerminated(object sender, eejoa<Exception> e)
+		private void OnSessionTerminated(object sender, ValueEventArgs<Exception> e)
 		{
-			var transport = (cxydz)sender;
-			var session = (ServerSession)transport.zrnsw;
-			var sessionId = transport.mpfvv;
+			var transport = (ServerTransport)sender;
+			var session = (ServerSession)transport.Session;
+			var sessionId = transport.Id;
 
 			// remove from sessions
 			lock (_lock)
@@ -666,11 +654,11 @@ namespace ojexk
 		}
 
 		// creates new SSH transport
-		private cbriu NegotiateSession(Socket socket, int sessionId)
+		private SshTransport NegotiateSession(Socket socket, int sessionId)
 		{
 			// Settings are read when the connection is negotiated, so later changes affect only
 			// new connections.
-			return new cbriu(socket, _serverType, _loggingBaseId, sessionId, _serverAlgorithmsInterface)
+			return new SshTransport(socket, _serverType, _loggingBaseId, sessionId, _serverAlgorithmsInterface)
 			{
 				rghdu = _server.Settings.Banner,
 				bfkjl = _server.Settings.MaxAuthenticationAttempts,
@@ -680,8 +668,8 @@ namespace ojexk
 				sywft = _server.Settings.MaxAuthenticationDuration,
 				ntlsn = _server.Settings.IgnoreKeepAlive,
 				evjvh = _server.Settings.KeepAlivePeriod,
-				gvgts = _server.Settings.pfpct,
-				qmzgj = _server.Settings.trxxx,
+				gvgts = _server.Settings.MaxPacketLength,
+				qmzgj = _server.Settings.NonZeroInitialWindowSize,
 			};
 		}
 
@@ -743,7 +731,7 @@ namespace ojexk
 			return null;
 		}
 
-		internal override IEnumerable<ServerSession> fwuvo()
+		internal override IEnumerable<ServerSession> GetSessions()
 		{
 			var sessions = new List<ServerSession>();
 			lock (_lock)

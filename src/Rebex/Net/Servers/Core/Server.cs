@@ -31,7 +31,7 @@ namespace Rebex.Net.Servers.Core
 		private readonly List<ServerModule> modules;
 
 		// Tcp endpoints.
-		private readonly Dictionary<IPEndPoint, gdrle> tcpHosts;
+		private readonly Dictionary<IPEndPoint, ServerSocket> tcpHosts;
 
 		// Server logger.
 		private ILogWriter logger;
@@ -80,7 +80,7 @@ namespace Rebex.Net.Servers.Core
 			this.keys = new SshPrivateKeyCollection();
 
 			// tcp hosts
-			this.tcpHosts = new Dictionary<IPEndPoint, gdrle>();
+			this.tcpHosts = new Dictionary<IPEndPoint, ServerSocket>();
 
 			// default settings
 			this.bindingCollection = new BindingCollection();
@@ -100,15 +100,7 @@ namespace Rebex.Net.Servers.Core
 			Log(LogLevel.Error, "Error occurred in custom event handler: {0}", exception);
 		}
 
-		internal void twayt(Exception exception) => OnCustomEventHandlerException(exception);
-
-		internal void grihp(ServerSession session, Type sourceType, Exception exception) => OnErrorEvent(session, sourceType, exception);
-
-		internal void gmrdz(LogLevel level, Type sourceType, int sessionId, string message) => Log(level, sourceType, sessionId, message);
-
-		internal void faree(LogLevel level, Type sourceType, int sessionId, string format, params object[] args) => Log(level, sourceType, sessionId, format, args);
-
-		internal void wdaxw(LogLevel level, Type sourceType, int sessionId, string area, string format, params object[] args) => Log(level, sourceType, sessionId, area, format, args);
+		internal void LogFormat(LogLevel level, Type sourceType, int sessionId, string format, params object[] args) => Log(level, sourceType, sessionId, format, args);
 
 		#region PreAuthentication event
 
@@ -145,7 +137,7 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		internal AuthenticationMethods dfgew(ServerSession session, string username, out ServerUser user, out SshAuthenticationMethod methods, out string passwordChangePromptMessage)
+		internal AuthenticationMethods OnPreAuthenticationEvent(ServerSession session, string username, out ServerUser user, out SshAuthenticationMethod methods, out string passwordChangePromptMessage)
 		{
 			// Without a PreAuthentication handler, the allowed methods come straight from settings
 			// and every SSH method is offered, with GSSAPI-with-MIC added only when the
@@ -159,7 +151,7 @@ namespace Rebex.Net.Servers.Core
 				PreAuthenticationEventArgs args = new PreAuthenticationEventArgs(username, session, this.usersReadOnly, acceptedMethods);
 				// Handler exceptions are logged and turned into refusal: no methods are accepted,
 				// and session.Context is left unchanged.
-				using (session.srfff())
+				using (session.AttachCurrent())
 				{
 					try
 					{
@@ -174,9 +166,9 @@ namespace Rebex.Net.Servers.Core
 					}
 				}
 				acceptedMethods = args.AcceptedMethods;
-				user = args.frdor;
-				methods = args.lhsib;
-				passwordChangePromptMessage = args.mxway;
+				user = args.User;
+				methods = args.Methods;
+				passwordChangePromptMessage = args.PasswordChangePromptMessage;
 				// The handler may replace the per-session context; it is copied back only when the
 				// handler returned normally.
 				session.Context = args.Context;
@@ -228,7 +220,7 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		internal ServerUser ntoyt(ServerSession session, string username, string password, SshPublicKey publicKey, IntPtr securityContext, ref bool gssPrincipalNeedsMapping, out string passwordChangePromptMessage)
+		internal ServerUser OnAuthenticationEvent(ServerSession session, string username, string password, SshPublicKey publicKey, IntPtr securityContext, ref bool gssPrincipalNeedsMapping, out string passwordChangePromptMessage)
 		{
 			ServerUser user = null;
 			object context = session.Context;
@@ -251,7 +243,7 @@ namespace Rebex.Net.Servers.Core
 			else
 			{
 				AuthenticationEventArgs args = new AuthenticationEventArgs(username, session, this.usersReadOnly, password, publicKey, securityContext, gssPrincipalNeedsMapping);
-				using (session.srfff())
+				using (session.AttachCurrent())
 				{
 					try
 					{
@@ -265,10 +257,10 @@ namespace Rebex.Net.Servers.Core
 						return null;
 					}
 				}
-				user = args.dnzvt;
+				user = args.User;
 				context = args.Context;
-				gssPrincipalNeedsMapping = args.jzfdb;
-				passwordChangePromptMessage = args.dshhp;
+				gssPrincipalNeedsMapping = args.AcceptedPartially;
+				passwordChangePromptMessage = args.PasswordChangePromptMessage;
 
 			}
 
@@ -309,7 +301,7 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		internal bool vhvdu(ServerSession session, string username, string oldPassword, string newPassword, out string message)
+		internal bool OnChangePasswordEvent(ServerSession session, string username, string oldPassword, string newPassword, out string message)
 		{
 			message = null;
 
@@ -317,7 +309,7 @@ namespace Rebex.Net.Servers.Core
 			if (e != null)
 			{
 				wrszp args = new wrszp(username, session, this.usersReadOnly, oldPassword, newPassword);
-				using (session.srfff())
+				using (session.AttachCurrent())
 				{
 					try
 					{
@@ -395,7 +387,7 @@ namespace Rebex.Net.Servers.Core
 					return false;
 				}
 				context = args.Context;
-				message = args.huguf;
+				message = args.RejectionReason;
 				return args.Accept;
 			}
 
@@ -443,7 +435,7 @@ namespace Rebex.Net.Servers.Core
 			if (e != null)
 			{
 				DisconnectedEventArgs args = new DisconnectedEventArgs(session);
-				using (session.srfff())
+				using (session.AttachCurrent())
 				{
 					try
 					{
@@ -505,7 +497,7 @@ namespace Rebex.Net.Servers.Core
 				if (e != null)
 				{
 					ErrorEventArgs args = new ErrorEventArgs(session, sourceType, exception);
-					using (session.srfff())
+					using (session.AttachCurrent())
 					{
 						try
 						{
@@ -569,13 +561,13 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		internal void Log(LogLevel level, Type sourceType, int sessionId, string format, string text, params object[] args)
+		internal void Log(LogLevel level, Type sourceType, int sessionId, string area, string format, params object[] args)
 		{
 			if (this.logger != null && this.logger.Level <= level)
 			{
 				// Unlike the other overloads, this one passes the session ID where the server ID
-				// goes and the caller's format in place of the fixed "Server" label.
-				logger.Write(level, sourceType, sessionId, format, ojexk.yvwoe.pwrfh(text, args));
+				// goes and the caller's area in place of the fixed "Server" label.
+				logger.Write(level, sourceType, sessionId, area, ojexk.yvwoe.pwrfh(format, args));
 			}
 		}
 
@@ -603,13 +595,13 @@ namespace Rebex.Net.Servers.Core
 		#region Server start Server stop
 
 		// The list is changed under the lock that GetModuleHosts copies it under.
-		internal virtual void fnusp(ServerModuleHost host)
+		internal virtual void AddModuleHost(ServerModuleHost host)
 		{
 			lock (this.moduleHosts)
 				this.moduleHosts.Add(host);
 		}
 
-		internal virtual void khbnv(ServerModuleHost host)
+		internal virtual void RemoveModuleHost(ServerModuleHost host)
 		{
 			lock (this.moduleHosts)
 				this.moduleHosts.Remove(host);
@@ -675,8 +667,6 @@ namespace Rebex.Net.Servers.Core
 		{
 			get { return this.users; }
 		}
-
-		internal IDictionary<string, ServerUser> pzniz => InternalUsers;
 
 		/// <summary>
 		/// 	Gets SSH server keys.
@@ -769,7 +759,7 @@ namespace Rebex.Net.Servers.Core
 					// Only endpoints added through Bind have a socket here, so the binding count
 					// check above guarantees at least one listener. If any socket throws while
 					// starting, the finally block stops the ones that opened before it.
-					foreach (gdrle host in this.tcpHosts.Values)
+					foreach (ServerSocket host in this.tcpHosts.Values)
 					{
 						StartListen(host);
 					}
@@ -781,7 +771,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					if (!hasListen)
 					{
-						foreach (gdrle host in this.tcpHosts.Values)
+						foreach (ServerSocket host in this.tcpHosts.Values)
 						{
 							// StopListen also checks IsOpen; sockets that never started are
 							// skipped so that rollback does not log a spurious stop message.
@@ -813,7 +803,7 @@ namespace Rebex.Net.Servers.Core
 
 				Log(LogLevel.Info, "Stopping server.");
 
-				foreach (gdrle host in this.tcpHosts.Values)
+				foreach (ServerSocket host in this.tcpHosts.Values)
 				{
 					StopListen(host);
 				}
@@ -840,13 +830,13 @@ namespace Rebex.Net.Servers.Core
 
 		#region Listening control
 
-		private void StartListen(gdrle host)
+		private void StartListen(ServerSocket host)
 		{
 			host.StartListen();
 			Log(LogLevel.Info, "Listening for connections at {0}.", host.HostEndPoint);
 		}
 
-		private void StopListen(gdrle host)
+		private void StopListen(ServerSocket host)
 		{
 			if (host.IsOpen)
 			{
@@ -855,7 +845,7 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		private void DisposeListen(gdrle host)
+		private void DisposeListen(ServerSocket host)
 		{
 			bool isOpen = host.IsOpen;
 			host.Dispose();
@@ -890,7 +880,7 @@ namespace Rebex.Net.Servers.Core
 				this.isDisposed = true;
 				this.isOpen = false;
 
-				foreach (gdrle host in this.tcpHosts.Values)
+				foreach (ServerSocket host in this.tcpHosts.Values)
 				{
 					host.Dispose();
 				}
@@ -960,7 +950,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				CheckDisposed();
 
-				gdrle host;
+				ServerSocket host;
 				bool exists;
 				ServerModuleHost moduleHost;
 				// One socket is kept per distinct endpoint. The first module bound to an endpoint
@@ -971,11 +961,11 @@ namespace Rebex.Net.Servers.Core
 					exists = false;
 					moduleHost = module.CreateHost(this);
 					moduleHost.Add(module);
-					fnusp(moduleHost);
+					AddModuleHost(moduleHost);
 
 					// Queue length and buffer sizes are read from Settings at bind time, so
 					// changing Settings afterwards does not affect sockets that already exist.
-					host = new gdrle(ipEndPoint, null, moduleHost)
+					host = new ServerSocket(ipEndPoint, null, moduleHost)
 					{
 						MaxPendingConnections = Settings.MaxPendingConnectionsQueueLength,
 
@@ -994,7 +984,7 @@ namespace Rebex.Net.Servers.Core
 				}
 
 				this.modules.Add(module);
-				this.bindingCollection.gdslj(ipEndPoint, module);
+				this.bindingCollection.Add(ipEndPoint, module);
 				// Binding while the server runs starts listening at once, but only for a newly
 				// created socket; an existing socket is already listening.
 				if (!exists && this.isOpen)
@@ -1080,7 +1070,7 @@ namespace Rebex.Net.Servers.Core
 		public void Unbind()
 		{
 			// Unlike the other overloads, this one tolerates having no bindings and does nothing.
-			BindingCollection bindings = this.bindingCollection.fxmza();
+			BindingCollection bindings = this.bindingCollection.GetAllBindings();
 			if (bindings.Count > 0)
 			{
 				Unbind(bindings);
@@ -1089,7 +1079,7 @@ namespace Rebex.Net.Servers.Core
 
 		private void Unbind(BindingCollection bindingsToRemove)
 		{
-			List<gdrle> hostsToRemove = new List<gdrle>();
+			List<ServerSocket> hostsToRemove = new List<ServerSocket>();
 			List<ServerModuleHost> moduleHostsToRemove = new List<ServerModuleHost>();
 
 			// Bindings are removed under the lock, but sockets and module hosts are disposed after
@@ -1110,7 +1100,7 @@ namespace Rebex.Net.Servers.Core
 						throw new InvalidOperationException("Unsupported endpoint.");
 
 					// get the host
-					gdrle host;
+					ServerSocket host;
 					if (!this.tcpHosts.TryGetValue(ipEndPoint, out host))
 						throw new InvalidOperationException("Binding not found.");
 
@@ -1124,11 +1114,11 @@ namespace Rebex.Net.Servers.Core
 						throw new InvalidOperationException("Module not found.");
 
 					// remove binding
-					if (!this.bindingCollection.jntny(binding))
+					if (!this.bindingCollection.Remove(binding))
 						throw new InvalidOperationException("Unable to remove binding.");
 
 					// if host does not hold any modules, mark the host for removal
-					if (!moduleHost.meosl)
+					if (!moduleHost.HasModules)
 					{
 						tcpHosts.Remove(ipEndPoint);
 						hostsToRemove.Add(host);
@@ -1138,7 +1128,7 @@ namespace Rebex.Net.Servers.Core
 			}
 
 			// remove empty hosts
-			foreach (gdrle host in hostsToRemove)
+			foreach (ServerSocket host in hostsToRemove)
 			{
 				DisposeListen(host);
 			}
@@ -1147,15 +1137,13 @@ namespace Rebex.Net.Servers.Core
 			foreach (ServerModuleHost host in moduleHostsToRemove)
 			{
 				host.Dispose();
-				khbnv(host);
+				RemoveModuleHost(host);
 			}
 		}
 
 		#endregion
 
 		#region Module hosts
-
-		internal IEnumerable<ServerModuleHost> kwujk() => GetModuleHosts();
 
 		internal IEnumerable<ServerModuleHost> GetModuleHosts()
 		{
@@ -1213,7 +1201,7 @@ namespace Rebex.Net.Servers.Core
 
 			foreach (var host in GetModuleHosts())
 			{
-				foreach (ServerSession session in host.fwuvo())
+				foreach (ServerSession session in host.GetSessions())
 				{
 					// Only send sessions that were started
 					if (session.State != SessionState.Initializing)

@@ -9,10 +9,10 @@ namespace Rebex.Net.Servers.Core
 	/// <summary>
 	/// This class represents the module host.
 	/// </summary>
-	public abstract class ServerModuleHost : kmhas, IDisposable
+	public abstract class ServerModuleHost : ISocketHandler, IDisposable
 	{
 		/// <summary>
-		/// Modules are kept in a plain list; meosl is true once at least one module has been added
+		/// Modules are kept in a plain list; HasModules is true once at least one module has been added
 		/// and not yet removed.
 		/// </summary>
 		private readonly Server server;
@@ -27,7 +27,7 @@ namespace Rebex.Net.Servers.Core
 			modules = new List<ServerModule>();
 		}
 
-		internal bool meosl
+		internal bool HasModules
 		{
 			get
 			{
@@ -35,7 +35,7 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		internal abstract IEnumerable<ServerSession> fwuvo();
+		internal abstract IEnumerable<ServerSession> GetSessions();
 
 		protected internal virtual void Add(ServerModule module)
 		{
@@ -47,12 +47,12 @@ namespace Rebex.Net.Servers.Core
 			return modules.Remove(module);
 		}
 
-		void kmhas.jksuj(Socket connectedSocket)
+		void ISocketHandler.HandleSocket(Socket connectedSocket)
 		{
 			OnAccepted(connectedSocket);
 		}
 
-		internal event Action eyqgn
+		internal event Action Disposing
 		{
 			add
 			{
@@ -110,54 +110,54 @@ namespace Rebex.Net.Servers.Core
 			OnAccepted(socket);
 		}
 
-		void kmhas.afvtn(LogLevel level, string message, Exception exception)
+		void ISocketHandler.Log(LogLevel level, string message, Exception exception)
 		{
 			// With an exception, the message and the exception go into one formatted entry;
 			// without one, the message is logged as given. The object id is always 0.
 			if (exception != null)
 			{
-				server.faree(level, GetType(), 0, "{0} Exception: {1}", new object[]
+				server.LogFormat(level, GetType(), 0, "{0} Exception: {1}", new object[]
 				{
 					message,
 					exception
 				});
 				return;
 			}
-			server.gmrdz(level, GetType(), 0, message);
+			server.Log(level, GetType(), 0, message);
 		}
 
 		/// <summary>
 		/// These defaults refuse subsystems, forwarding and tunnels unless a derived host overrides
 		/// them.
 		/// </summary>
-		internal virtual aclvu eeibk(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
+		internal virtual IExtensionServer OnSubsystemStarting(ServerUser user, ServerSession session, string subsystemName, out string errorMessage)
 		{
 			errorMessage = "Subsystems not supported.";
 			return null;
 		}
 
-		internal virtual bool eymta(ServerUser user, ServerSession session, string host, int port)
+		internal virtual bool OnForwardingRequest(ServerUser user, ServerSession session, string host, int port)
 		{
 			return false;
 		}
 
-		internal virtual bool qouuq(ServerUser user, ServerSession session, Socket socket, out int port)
+		internal virtual bool OnDirectTcpIp(ServerUser user, ServerSession session, Socket socket, out int port)
 		{
 			port = 0;
 			return false;
 		}
 
-		internal virtual uiqxu webyb(ServerSession session, Socket socket, int port)
+		internal virtual TcpIpChannelServer OnTcpIpForwarding(ServerSession session, Socket socket, int port)
 		{
 			return null;
 		}
 
-		internal virtual bool pfvtl(ServerUser user, ServerSession session, string host, int port, Action<aclvu> callback)
+		internal virtual bool OnLocalForwarding(ServerUser user, ServerSession session, string host, int port, Action<IExtensionServer> callback)
 		{
 			return false;
 		}
 
-		internal virtual void tlgsx()
+		internal virtual void OnServerStopped()
 		{
 			// The delegate is read once into a local, so a concurrent unsubscribe cannot null it
 			// between the check and the call.
@@ -169,11 +169,11 @@ namespace Rebex.Net.Servers.Core
 		}
 
 		/// <summary>
-		/// Dispose only raises the eyqgn handlers through tlgsx; each call raises them again.
+		/// Dispose only raises the Disposing handlers through OnServerStopped; each call raises them again.
 		/// </summary>
 		public void Dispose()
 		{
-			tlgsx();
+			OnServerStopped();
 		}
 	}
 }

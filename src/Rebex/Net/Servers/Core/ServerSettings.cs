@@ -7,7 +7,7 @@ namespace Rebex.Net.Servers.Core
 	/// For the duration, keep-alive and byte limits, 0 and -1 are accepted as special values
 	/// alongside each minimum.
 	/// </summary>
-	public class ServerSettings : snqpe
+	public class ServerSettings : INamedOptions
 	{
 		private const string NonZeroInitialWindowSizeOption = "NonZeroInitialWindowSize";
 
@@ -51,7 +51,7 @@ namespace Rebex.Net.Servers.Core
 		{
 			// Defaults: 131072 bytes (128 KiB) packet length, 1073741824 bytes (1 GiB) per
 			// session, 86400 s (24 h) session length, 300 s keep-alive and authentication time.
-			this.pfpct = 131072;
+			this.MaxPacketLength = 131072;
 			this.AllowedAuthenticationMethods = AuthenticationMethods.Password;
 			this.MaxAuthenticationAttempts = 8;
 			this.Banner = null;
@@ -65,16 +65,16 @@ namespace Rebex.Net.Servers.Core
 			this.maxAuthenticationDuration = 300;
 		}
 
-		object snqpe.nrozt(string name)
+		object INamedOptions.GetOption(string name)
 		{
-			return this.dfmpu(name);
+			return this.GetSetting(name);
 		}
 
 		/// <summary>
 		/// Only the two named options are known; any other name, including null, throws
 		/// InvalidOperationException.
 		/// </summary>
-		internal virtual object dfmpu(string name)
+		internal virtual object GetSetting(string name)
 		{
 			string text = name;
 			if (text != null)
@@ -83,23 +83,23 @@ namespace Rebex.Net.Servers.Core
 				{
 					if (text == MaxPacketLengthOption)
 					{
-						return this.pfpct;
+						return this.MaxPacketLength;
 					}
 				}
 				else
 				{
-					return this.trxxx;
+					return this.NonZeroInitialWindowSize;
 				}
 			}
 			throw new InvalidOperationException("Unsupported option.");
 		}
 
-		void snqpe.jpgar(string name, object value)
+		void INamedOptions.SetOption(string name, object value)
 		{
-			this.bduqr(name, value);
+			this.SetSetting(name, value);
 		}
 
-		internal virtual void bduqr(string name, object value)
+		internal virtual void SetSetting(string name, object value)
 		{
 			string text = name;
 			if (text != null)
@@ -116,7 +116,7 @@ namespace Rebex.Net.Servers.Core
 							// Valid range is 35000 to 16777215 (0xFFFFFF) inclusive.
 							if (num >= 35000 && num <= 16777215)
 							{
-								this.pfpct = num;
+								this.MaxPacketLength = num;
 								return;
 							}
 							throw xyiop.adngu("value", value, "Argument is out of range of valid values.");
@@ -127,7 +127,7 @@ namespace Rebex.Net.Servers.Core
 				{
 					if (value is bool)
 					{
-						this.trxxx = (bool)value;
+						this.NonZeroInitialWindowSize = (bool)value;
 						return;
 					}
 				}
@@ -135,7 +135,7 @@ namespace Rebex.Net.Servers.Core
 			throw new InvalidOperationException("Unsupported option.");
 		}
 
-		internal bool trxxx
+		internal bool NonZeroInitialWindowSize
 		{
 			get
 			{
@@ -147,7 +147,7 @@ namespace Rebex.Net.Servers.Core
 			}
 		}
 
-		internal int pfpct
+		internal int MaxPacketLength
 		{
 			get
 			{

@@ -12,10 +12,10 @@ namespace Rebex.Net.Servers.Core
 		/// With no file system, null is returned without a message. A missing "/" gives an explicit
 		/// message.
 		/// </summary>
-		internal override aclvu stctb(dmyhc context, out string errorMessage)
+		internal override IExtensionServer CreateServer(ISubsystemContext context, out string errorMessage)
 		{
 			errorMessage = null;
-			tcqfe fileSystem = context.yuria();
+			tcqfe fileSystem = context.GetFileSystem();
 			if (fileSystem == null)
 			{
 				return null;

@@ -43,10 +43,10 @@ namespace Rebex.Net.Servers.Core
 		{
 		}
 
-		internal override aclvu stctb(dmyhc context, out string errorMessage)
+		internal override IExtensionServer CreateServer(ISubsystemContext context, out string errorMessage)
 		{
 			errorMessage = null;
-			ShellType shellType = SshSubsystemModule.vqdqr(context);
+			ShellType shellType = SshSubsystemModule.GetShellType(context);
 			return new brkgr(context, shellType, this.shellName);
 		}
 	}

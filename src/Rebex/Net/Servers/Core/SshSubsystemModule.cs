@@ -53,20 +53,20 @@ namespace Rebex.Net.Servers.Core
 			return 22;
 		}
 
-		internal static ShellType vqdqr(dmyhc context)
+		internal static ShellType GetShellType(ISubsystemContext context)
 		{
 			// A user that is not a FileServerUser gets ShellType.Empty.
-			FileServerUser fileServerUser = context.fmuuf as FileServerUser;
+			FileServerUser fileServerUser = context.User as FileServerUser;
 			if (fileServerUser == null)
 			{
 				return ShellType.Empty;
 			}
-			return fileServerUser.efpue;
+			return fileServerUser.EffectiveShellType;
 		}
 
 		protected internal override ServerModuleHost CreateHost(Server server)
 		{
-			return new yjync(server);
+			return new SshServerHost(server);
 		}
 
 		[EditorBrowsable(EditorBrowsableState.Never)]
@@ -84,9 +84,9 @@ namespace Rebex.Net.Servers.Core
 				server = new FileServer();
 			}
 			// This context has no host, and its session has no connection behind it.
-			pqdue context = new pqdue(server, this, null, new ServerSession(null), user);
+			SshSubsystemParameters context = new SshSubsystemParameters(server, this, null, new ServerSession(null), user);
 			string errorMessage;
-			aclvu subsystem = this.stctb(context, out errorMessage);
+			IExtensionServer subsystem = this.CreateServer(context, out errorMessage);
 			if (subsystem == null)
 			{
 				// The module's message is appended after a space only when one was given.
@@ -100,6 +100,6 @@ namespace Rebex.Net.Servers.Core
 			return stream;
 		}
 
-		internal abstract aclvu stctb(dmyhc context, out string errorMessage);
+		internal abstract IExtensionServer CreateServer(ISubsystemContext context, out string errorMessage);
 	}
 }

@@ -12,7 +12,7 @@ namespace Rebex.Net.Servers.Core
 		/// Never creates a subsystem, so GetSubsystem on this module always throws
 		/// InvalidOperationException.
 		/// </summary>
-		internal override aclvu stctb(dmyhc context, out string errorMessage)
+		internal override IExtensionServer CreateServer(ISubsystemContext context, out string errorMessage)
 		{
 			errorMessage = null;
 			return null;

@@ -6,7 +6,7 @@ namespace Rebex.Net.Servers.Core
 {
 	/// <summary>
 	/// Typed view over a shared dictionary keyed by user name. Stored users of another ServerUser
-	/// type are converted by yzvwr when read.
+	/// type are converted by ConvertToUser when read.
 	/// </summary>
 	public abstract class UserCollection<T> : ICollection<T>, IEnumerable<T>, IEnumerable where T : ServerUser
 	{
@@ -51,13 +51,13 @@ namespace Rebex.Net.Servers.Core
 				T t = serverUser as T;
 				if (t == null)
 				{
-					t = this.yzvwr(serverUser);
+					t = this.ConvertToUser(serverUser);
 				}
 				return t;
 			}
 		}
 
-		internal abstract T yzvwr(ServerUser user);
+		internal abstract T ConvertToUser(ServerUser user);
 
 		public bool Contains(string userName)
 		{
@@ -76,9 +76,9 @@ namespace Rebex.Net.Servers.Core
 			{
 				return false;
 			}
-			// Matching is by reference: the stored entry must be ndrej() of this user, not just
+			// Matching is by reference: the stored entry must be ToOriginalUser() of this user, not just
 			// any user with the same name.
-			return user.ndrej() == storedUser;
+			return user.ToOriginalUser() == storedUser;
 		}
 
 		void ICollection<T>.CopyTo(T[] array, int arrayIndex)
@@ -127,7 +127,7 @@ namespace Rebex.Net.Servers.Core
 				return false;
 			}
 			// A name match alone is not enough; only the same stored user is removed.
-			if (user.ndrej() != serverUser)
+			if (user.ToOriginalUser() != serverUser)
 			{
 				return false;
 			}
@@ -160,7 +160,7 @@ namespace Rebex.Net.Servers.Core
 					T t = this.inner.Current as T;
 					if (t == null)
 					{
-						t = this.owner.yzvwr(this.inner.Current);
+						t = this.owner.ConvertToUser(this.inner.Current);
 					}
 					return t;
 				}

@@ -7,25 +7,25 @@ namespace ojexk
 	/// <summary>
 	/// The socket an SSH transport sends and receives through.
 	/// </summary>
-	internal class bjwzm
+	internal class SocketChannel
 	{
 		private readonly Socket socket;
 
-		public bjwzm(Socket socket)
+		public SocketChannel(Socket socket)
 		{
 			this.socket = socket;
-			xouyj = socket.LocalEndPoint;
-			rhnnu = socket.RemoteEndPoint;
+			LocalEndPoint = socket.LocalEndPoint;
+			RemoteEndPoint = socket.RemoteEndPoint;
 		}
 
-		public EndPoint xouyj { get; private set; }
+		public EndPoint LocalEndPoint { get; private set; }
 
-		public EndPoint rhnnu { get; private set; }
+		public EndPoint RemoteEndPoint { get; private set; }
 
 		/// <summary>
 		/// Sends all the bytes, blocking until they are sent.
 		/// </summary>
-		public void mtmff(byte[] buffer, int offset, int count)
+		public void Send(byte[] buffer, int offset, int count)
 		{
 			while (count > 0)
 			{
@@ -39,7 +39,7 @@ namespace ojexk
 		/// Receives into the buffer and calls back with the error, or with the byte count (0 when
 		/// the peer closed the connection).
 		/// </summary>
-		public void okxvz(byte[] buffer, int offset, int count, Action<SocketException, int> callback)
+		public void Receive(byte[] buffer, int offset, int count, Action<SocketException, int> callback)
 		{
 			try
 			{
@@ -74,12 +74,12 @@ namespace ojexk
 			}
 		}
 
-		public void psxjz(SocketShutdown how)
+		public void Shutdown(SocketShutdown how)
 		{
 			socket.Shutdown(how);
 		}
 
-		public void mrgjz()
+		public void Close()
 		{
 			socket.Close();
 		}

@@ -13,7 +13,7 @@ using System.Net.Sockets;
 
 namespace ojexk
 {
-    internal abstract class cxydz : fzkck, IDisposable {
+    internal abstract class ServerTransport : ServerSessionCore, IDisposable {
         public event EventHandler mhrfl {
             add { for (EventHandler previous, current = this.initializedHandler; ; current = previous) { EventHandler combined = (EventHandler)Delegate.Combine(current, value); previous = Interlocked.CompareExchange(ref this.initializedHandler, combined, current); if (object.ReferenceEquals(previous, current)) { break; } } }
             remove { for (EventHandler previous, current = this.initializedHandler; ; current = previous) { EventHandler reduced = (EventHandler)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.initializedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
@@ -24,15 +24,15 @@ namespace ojexk
             remove { for (EventHandler previous, current = this.authenticatedHandler; ; current = previous) { EventHandler reduced = (EventHandler)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.authenticatedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
         }
 
-        public event EventHandler<eejoa<Exception>> jmytg {
-            add { for (EventHandler<eejoa<Exception>> previous, current = this.closedHandler; ; current = previous) { EventHandler<eejoa<Exception>> combined = (EventHandler<eejoa<Exception>>)Delegate.Combine(current, value); previous = Interlocked.CompareExchange(ref this.closedHandler, combined, current); if (object.ReferenceEquals(previous, current)) { break; } } }
-            remove { for (EventHandler<eejoa<Exception>> previous, current = this.closedHandler; ; current = previous) { EventHandler<eejoa<Exception>> reduced = (EventHandler<eejoa<Exception>>)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.closedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
+        public event EventHandler<ValueEventArgs<Exception>> Terminated {
+            add { for (EventHandler<ValueEventArgs<Exception>> previous, current = this.closedHandler; ; current = previous) { EventHandler<ValueEventArgs<Exception>> combined = (EventHandler<ValueEventArgs<Exception>>)Delegate.Combine(current, value); previous = Interlocked.CompareExchange(ref this.closedHandler, combined, current); if (object.ReferenceEquals(previous, current)) { break; } } }
+            remove { for (EventHandler<ValueEventArgs<Exception>> previous, current = this.closedHandler; ; current = previous) { EventHandler<ValueEventArgs<Exception>> reduced = (EventHandler<ValueEventArgs<Exception>>)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.closedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
         }
         private const int TimerPeriod = 20000; // 20 s
         private const int InitializationTimeout = 30; // 30 s
         private const int KeyExchangeTimeout = 120; // 120 s
         private readonly object syncRoot;
-        private readonly bjwzm socketChannel;
+        private readonly SocketChannel socketChannel;
         private readonly Type logSourceType;
         private readonly int logObjectId;
         private readonly ConnectionSide side;
@@ -51,7 +51,7 @@ namespace ojexk
         private byte[] encryptedBuffer;
         private qgkrr outboundCipher;
         private qlpbs state;
-        private jcpsq status;
+        private TransportState status;
         private string remoteVersion;
         private string localVersionOverride;
         private int maxPacketLength;
@@ -84,11 +84,11 @@ namespace ojexk
         private bool rekeyImmediately;
         private EventHandler initializedHandler;
         private EventHandler authenticatedHandler;
-        private EventHandler<eejoa<Exception>> closedHandler;
+        private EventHandler<ValueEventArgs<Exception>> closedHandler;
         private object tag;
         private bool customFlag;
 
-        internal bjwzm tcngs
+        internal SocketChannel tcngs
         {
             get
             {
@@ -96,12 +96,12 @@ namespace ojexk
             }
         }
 
-        public object zrnsw {
+        public object Session {
             get { return this.tag; }
             set { this.tag = value; }
         }
 
-        public string yypuy {
+        public string ClientVersion {
             get { return this.remoteVersion; }
         }
 
@@ -109,14 +109,14 @@ namespace ojexk
             get { return this.sessionIdentifier; }
         }
 
-        EndPoint fzkck.axvfv { get { return this.localEndPoint; } }
-        EndPoint fzkck.onrro { get { return this.remoteEndPoint; } }
-        lnied[] fzkck.sfbiv() { return ((this.service == null) ? new lnied[0] : this.service.jummn()); }
-        object fzkck.yirdv { get { xntic serviceState = this.service as xntic; return (serviceState == null) ? null : serviceState.eqhyr(); } }
-        jcpsq fzkck.uptoq { get { return this.status; } }
-        DateTime fzkck.lzaen { get { return this.createdUtc; } }
+        EndPoint ServerSessionCore.LocalEndPoint { get { return this.localEndPoint; } }
+        EndPoint ServerSessionCore.RemoteEndPoint { get { return this.remoteEndPoint; } }
+        lnied[] ServerSessionCore.GetChannels() { return ((this.service == null) ? new lnied[0] : this.service.jummn()); }
+        object ServerSessionCore.User { get { xntic serviceState = this.service as xntic; return (serviceState == null) ? null : serviceState.eqhyr(); } }
+        TransportState ServerSessionCore.State { get { return this.status; } }
+        DateTime ServerSessionCore.StartTime { get { return this.createdUtc; } }
 
-        public ILogWriter xwlsj {
+        public ILogWriter LogWriter {
             get { return this.logWriter; }
             set { this.logWriter = value; }
         }
@@ -230,7 +230,7 @@ namespace ojexk
             return new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet " + ((int)packetType).ToString() + ".");
         }
 
-        public int mpfvv
+        public int Id
         {
             get { return this.sessionId; }
         }
@@ -254,19 +254,19 @@ namespace ojexk
             this.vgbgt(level, yvwoe.pwrfh(format, args));
         }
 
-        internal cxydz(System.Net.Sockets.Socket socket, Type logSourceType, int logObjectId, int sessionId, ConnectionSide side)
+        internal ServerTransport(System.Net.Sockets.Socket socket, Type logSourceType, int logObjectId, int sessionId, ConnectionSide side)
         {
             if (socket == null) { throw new ArgumentNullException("socket"); }
             if (side != ConnectionSide.Server && side != ConnectionSide.Client) { throw new ArgumentOutOfRangeException("kind"); }
             this.syncRoot = new object();
             this.createdUtc = DateTime.Now.ToUniversalTime();
             this.lastActivityTime = this.lastDataTime = this.keyExchangeTime = Environment.TickCount;
-            this.socketChannel = new bjwzm(socket);
+            this.socketChannel = new SocketChannel(socket);
             this.logSourceType = logSourceType;
             this.logObjectId = logObjectId;
             this.side = side;
-            this.localEndPoint = this.socketChannel.xouyj;
-            this.remoteEndPoint = this.socketChannel.rhnnu;
+            this.localEndPoint = this.socketChannel.LocalEndPoint;
+            this.remoteEndPoint = this.socketChannel.RemoteEndPoint;
             this.sessionId = sessionId;
             this.receiveBuffer = new SshBuffer();
             this.inboundCipher = new gtmne();
@@ -274,8 +274,8 @@ namespace ojexk
             this.encryptedBuffer = new byte[0];
             this.outboundCipher = new gtmne();
             this.keepAlivePacket = new IgnoreMessage(null);
-            this.timer = new Timer(this.OnTimer, null, -1, cxydz.TimerPeriod);
-            this.status = jcpsq.zhcnt;
+            this.timer = new Timer(this.OnTimer, null, -1, ServerTransport.TimerPeriod);
+            this.status = TransportState.Initializing;
             this.maxPacketLength = 128 * 1024; // 131 072 B
         }
 
@@ -354,10 +354,10 @@ namespace ojexk
                             packetData = this.sendBuffer.ToArray();
                         }
                         int encryptedLength = this.outboundCipher.vgggy(this.sendBuffer.GetBuffer(), packetLength, this.encryptedBuffer);
-                        this.socketChannel.mtmff(this.encryptedBuffer, 0, encryptedLength);
+                        this.socketChannel.Send(this.encryptedBuffer, 0, encryptedLength);
                         this.bytesSinceKeyExchange += packetLength;
                         this.lastActivityTime = now;
-                        if (packetType == MessageType.Disconnect) { this.socketChannel.psxjz(SocketShutdown.Send); }
+                        if (packetType == MessageType.Disconnect) { this.socketChannel.Shutdown(SocketShutdown.Send); }
 
                         if (onSent != null) { onSent(); }
                         break;
@@ -366,7 +366,7 @@ namespace ojexk
 
                 if (writer != null && writer.Level <= LogLevel.Verbose)
                 {
-                    this.gmejx(LogLevel.Verbose, "Sent packet {0} ({1} bytes).", cxydz.GetPacketName(packetType), packetLength);
+                    this.gmejx(LogLevel.Verbose, "Sent packet {0} ({1} bytes).", ServerTransport.GetPacketName(packetType), packetLength);
 
                     if (packetData != null)
                     {
@@ -408,7 +408,7 @@ namespace ojexk
             }
             finally
             {
-                if (ignored) { this.gmejx(LogLevel.Debug, "Ignoring outgoing packet {0}.", cxydz.GetPacketName(packetType)); }
+                if (ignored) { this.gmejx(LogLevel.Debug, "Ignoring outgoing packet {0}.", ServerTransport.GetPacketName(packetType)); }
             }
         }
 
@@ -424,7 +424,7 @@ namespace ojexk
             this.gmejx(LogLevel.Debug, "Local SSH version: {0}", localVersion);
             this.localVersionBytes = System.Text.Encoding.UTF8.GetBytes(localVersion);
             byte[] versionLine = System.Text.Encoding.UTF8.GetBytes(localVersion + "\r\n");
-            this.socketChannel.mtmff(versionLine, 0, versionLine.Length);
+            this.socketChannel.Send(versionLine, 0, versionLine.Length);
             if (this.rekeyImmediately) { this.qjwje(); } // rekeying immediately?
         }
 
@@ -454,7 +454,7 @@ namespace ojexk
             this.receiveBuffer.EnsureCapacity(readPosition + needed);
             byte[] buffer = this.receiveBuffer.GetBuffer();
 
-            this.socketChannel.okxvz(buffer, writePosition, buffer.Length - writePosition, (error, count) =>
+            this.socketChannel.Receive(buffer, writePosition, buffer.Length - writePosition, (error, count) =>
             {
                 this.OnDataReceived(readPosition, writePosition, needed, count, error);
             });
@@ -610,7 +610,7 @@ namespace ojexk
             this.ReceiveAtLeast(this.inboundCipher.svqua);
         }
 
-        public void nxcuv()
+        public void Start()
         {
             lock (this.syncRoot)
             {
@@ -622,15 +622,15 @@ namespace ojexk
 
                 this.SendLocalVersion();
 
-                this.timer.Change(cxydz.TimerPeriod, cxydz.TimerPeriod);
+                this.timer.Change(ServerTransport.TimerPeriod, ServerTransport.TimerPeriod);
 
                 this.ReceiveAtLeast(1);
             }
             catch (Exception ex)
             {
-                this.status = jcpsq.ztnkc;
+                this.status = TransportState.Closed;
                 this.state = qlpbs.jkghq;
-                this.socketChannel.mrgjz();
+                this.socketChannel.Close();
                 this.timer.Dispose();
 
                 if (ex is SocketException) { throw; }
@@ -704,8 +704,8 @@ namespace ojexk
             switch (packetType)
             {
             case MessageType.Disconnect:
-                this.status = jcpsq.jwvaz;
-                this.state = cxydz.qlpbs.xneqt;
+                this.status = TransportState.Disconnecting;
+                this.state = ServerTransport.qlpbs.xneqt;
                 break;
 
             case MessageType.ChannelData: case MessageType.ChannelExtendedData:
@@ -717,7 +717,7 @@ namespace ojexk
 
             if (writer != null && writer.Level <= Rebex.LogLevel.Verbose)
             {
-                this.gmejx(LogLevel.Verbose, "Received packet {0} ({1} bytes).", cxydz.GetPacketName(packetType), length);
+                this.gmejx(LogLevel.Verbose, "Received packet {0} ({1} bytes).", ServerTransport.GetPacketName(packetType), length);
 
                 if (writer.Level < LogLevel.Verbose)
                 {
@@ -775,7 +775,7 @@ namespace ojexk
             }
             catch (Exception ex)
             {
-                string message = yvwoe.oqwzm("Error while processing packet {0}.", cxydz.GetPacketName(packetType));
+                string message = yvwoe.oqwzm("Error while processing packet {0}.", ServerTransport.GetPacketName(packetType));
                 SshException sshError = ex as SshException;
                 if (sshError == null) { throw new SshException(false, DisconnectReason.ProtocolError, message, ex); }
                 if (sshError.IsPublic) { throw new SshException(sshError); }
@@ -793,7 +793,7 @@ namespace ojexk
             {
             case MessageType.Disconnect: // section 11.1.
 
-                this.status = jcpsq.jwvaz;
+                this.status = TransportState.Disconnecting;
                 this.state = qlpbs.xneqt;
 
                 new DisconnectMessage(reader);
@@ -805,21 +805,21 @@ namespace ojexk
             case MessageType.Ignore:
                 if (this.expectingGuessedKexPacket)
                 {
-                    throw cxydz.UnexpectedPacket(packetType);
+                    throw ServerTransport.UnexpectedPacket(packetType);
                 }
                 break;
 
             case MessageType.Unimplemented:
                 if (this.expectingGuessedKexPacket)
                 {
-                    throw cxydz.UnexpectedPacket(packetType);
+                    throw ServerTransport.UnexpectedPacket(packetType);
                 }
                 new UnimplementedMessage(reader);
                 throw new SshException(false, DisconnectReason.ByApplication, "Not implemented by the remote end.");
             case MessageType.Debug:
                 if (this.expectingGuessedKexPacket)
                 {
-                    throw cxydz.UnexpectedPacket(packetType);
+                    throw ServerTransport.UnexpectedPacket(packetType);
                 }
                 new DebugMessage(reader);
                 break;
@@ -827,7 +827,7 @@ namespace ojexk
             case MessageType.ServiceRequest:
                 if (this.expectingGuessedKexPacket)
                 {
-                    throw cxydz.UnexpectedPacket(packetType);
+                    throw ServerTransport.UnexpectedPacket(packetType);
                 }
 
                 if (this.side != ConnectionSide.Server) { throw new SshException(true, DisconnectReason.ProtocolError, "Only the client can initiate an authentication."); }
@@ -848,7 +848,7 @@ namespace ojexk
             case MessageType.ServiceAccept:
                 if (this.expectingGuessedKexPacket)
                 {
-                    throw cxydz.UnexpectedPacket(packetType);
+                    throw ServerTransport.UnexpectedPacket(packetType);
                 }
                 if (this.authentication == null) { throw new SshException(true, DisconnectReason.ProtocolError, "No authentication in progress."); }
                 this.authentication.bxbgk(packetType, reader);
@@ -876,7 +876,7 @@ namespace ojexk
                 break;
 
             case MessageType.ExtInfo:
-                if (this.status != jcpsq.rvool || this.authentication != null)
+                if (this.status != TransportState.Authenticating || this.authentication != null)
                 {
                     this.RejectPacket(packetType, sequenceNumber);
                     break;
@@ -896,7 +896,7 @@ namespace ojexk
         {
             if (this.expectingGuessedKexPacket || (int)packetType == 0)
             {
-                throw cxydz.UnexpectedPacket(packetType);
+                throw ServerTransport.UnexpectedPacket(packetType);
             }
             this.spbrg(new UnimplementedMessage(sequenceNumber));
         }
@@ -908,7 +908,7 @@ namespace ojexk
                 if (this.keyExchange != null) { return; }
 
                 this.vgbgt(LogLevel.Debug, "Performing algorithm negotiation and key exchange.");
-                this.status = jcpsq.ysblz;
+                this.status = TransportState.Negotiating;
 
                 mcdul exchange = this.smgaj(this.remoteVersion, this.strictKeyExchange);
                 this.localKexInit = exchange.mpfyd();
@@ -948,10 +948,10 @@ namespace ojexk
 
             if (this.service != null)
             {
-                this.status = jcpsq.hqaus; // auth done
+                this.status = TransportState.Authenticated; // auth done
                 return;
             }
-            this.status = jcpsq.rvool;
+            this.status = TransportState.Authenticating;
 
             try
             {
@@ -986,7 +986,7 @@ namespace ojexk
                 this.gmejx(LogLevel.Debug, "Authentication for '{0}' succeeded.", this.service.wejhy);
             }
 
-            this.status = jcpsq.hqaus;
+            this.status = TransportState.Authenticated;
             this.service.rbite(this);
 
             try
@@ -1006,7 +1006,7 @@ namespace ojexk
 
                 if (this.state == qlpbs.xruda /*Initializing*/)
                 {
-                    if (inactiveSeconds >= cxydz.InitializationTimeout)
+                    if (inactiveSeconds >= ServerTransport.InitializationTimeout)
                     {
                         this.gmejx(LogLevel.Info, "Session initialization timed out after {0} seconds of inactivity.", inactiveSeconds);
                         this.Disconnect("Session initialization timed out.", DisconnectReason.ByApplication);
@@ -1017,7 +1017,7 @@ namespace ojexk
                 // is key exchange in progress?
                 if (this.keyExchange != null)
                 {
-                    if (inactiveSeconds >= cxydz.KeyExchangeTimeout)
+                    if (inactiveSeconds >= ServerTransport.KeyExchangeTimeout)
                     {
                         this.gmejx(LogLevel.Info, "Key exchange timed out after {0} seconds of inactivity.", inactiveSeconds);
                         this.Disconnect("Key exchange timed out.", DisconnectReason.KeyExchangeFailed);
@@ -1079,7 +1079,7 @@ namespace ojexk
             catch { }
         }
 
-        public void jmddh()
+        public void Close()
         {
             lock (this.syncRoot)
             {
@@ -1102,7 +1102,7 @@ namespace ojexk
                     {
                     case qlpbs.pucet: // disconnecting before algo negotiation
                         byte[] messageBytes = System.Text.Encoding.ASCII.GetBytes(message);
-                        this.socketChannel.mtmff(messageBytes, 0, messageBytes.Length);
+                        this.socketChannel.Send(messageBytes, 0, messageBytes.Length);
                         break;
 
                     case qlpbs.vhhbm: case qlpbs.gfxfl: case qlpbs.xneqt:
@@ -1156,9 +1156,9 @@ namespace ojexk
                 lock (this.syncRoot)
                 {
                     if (this.closed) { return; }
-                    this.status = jcpsq.ztnkc;
+                    this.status = TransportState.Closed;
                     this.state = qlpbs.jkghq;
-                    this.socketChannel.mrgjz();
+                    this.socketChannel.Close();
                     this.timer.Dispose();
                     this.closed = true;
                 }
@@ -1166,7 +1166,7 @@ namespace ojexk
             }
             catch (Exception ex) { this.vgbgt(LogLevel.Error, ex.Message); }
 
-            try { var handler = this.closedHandler; if (handler != null) handler(this, new eejoa<Exception>(error)); }
+            try { var handler = this.closedHandler; if (handler != null) handler(this, new ValueEventArgs<Exception>(error)); }
             catch (Exception ex) { this.gmejx(LogLevel.Error, "Error while raising 'Closed' event: {0}", ex); }
         }
 

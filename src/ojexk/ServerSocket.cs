@@ -10,14 +10,14 @@ namespace ojexk
 	/// A TCP listener: it binds, listens and hands each accepted socket to its handler on a pool
 	/// thread.
 	/// </summary>
-	internal class gdrle : IDisposable
+	internal class ServerSocket : IDisposable
 	{
 		private readonly object sync = new object();
 		private readonly IPEndPoint endPoint;
-		private readonly kmhas handler;
+		private readonly ISocketHandler handler;
 		private Socket listener;
 
-		public gdrle(IPEndPoint endPoint, object options, kmhas handler)
+		public ServerSocket(IPEndPoint endPoint, object options, ISocketHandler handler)
 		{
 			this.endPoint = endPoint;
 			this.handler = handler;
@@ -32,7 +32,7 @@ namespace ojexk
 
 		public int? SendBufferSize { get; set; }
 
-		public kmhas ModuleHost
+		public ISocketHandler ModuleHost
 		{
 			get { return handler; }
 		}
@@ -83,11 +83,6 @@ namespace ojexk
 			}
 		}
 
-		public void vupbu()
-		{
-			StartListen();
-		}
-
 		private void OnAccepted(IAsyncResult result)
 		{
 			Socket socket = (Socket)result.AsyncState;
@@ -103,7 +98,7 @@ namespace ojexk
 					if (listener != socket)
 						return;
 				}
-				handler.afvtn(LogLevel.Error, "Error while accepting a connection.", ex);
+				handler.Log(LogLevel.Error, "Error while accepting a connection.", ex);
 				socket.BeginAccept(OnAccepted, socket);
 				return;
 			}
@@ -114,11 +109,11 @@ namespace ojexk
 				accepted.SendBufferSize = SendBufferSize.Value;
 			try
 			{
-				handler.jksuj(accepted);
+				handler.HandleSocket(accepted);
 			}
 			catch (Exception ex)
 			{
-				handler.afvtn(LogLevel.Error, "Error while handling an accepted connection.", ex);
+				handler.Log(LogLevel.Error, "Error while handling an accepted connection.", ex);
 				accepted.Close();
 			}
 		}

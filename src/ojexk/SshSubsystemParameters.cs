@@ -11,7 +11,7 @@ namespace ojexk
 	/// Context for one subsystem instance. It binds the server, module, host, session and user, and
 	/// supplies settings, encoding and logging.
 	/// </summary>
-	internal class pqdue : dmyhc
+	internal class SshSubsystemParameters : ISubsystemContext
 	{
 		private readonly string userName;
 
@@ -33,7 +33,7 @@ namespace ojexk
 
 		private static int lastId;
 
-		public int ejmle
+		public int ChannelId
 		{
 			get
 			{
@@ -41,42 +41,42 @@ namespace ojexk
 			}
 		}
 
-		public pqdue(Server server, ServerModule module, ServerModuleHost host, ServerSession session, ServerUser user)
+		public SshSubsystemParameters(Server server, ServerModule module, ServerModuleHost host, ServerSession session, ServerUser user)
 		{
 			// Ids come from a shared static counter that is incremented atomically, so instances
 			// get distinct ids across threads, starting at 1.
-			this.id = kjmup();
+			this.id = GenerateSubsystemId();
 			// A server that is not a FileServer leaves this null. Encoding then falls back to
 			// UTF-8 and no log writer is set.
 			this.server = (server as FileServer);
 			this.module = module;
 			this.host = host;
 			this.session = session;
-			this.user = FileServerUser.wlvnv(user);
+			this.user = FileServerUser.FromUser(user);
 			// The user must not be null, because its Name is read here.
 			this.userName = user.Name;
 			if (this.server != null)
 			{
-				this.encoding = this.server.kqdwn(module);
+				this.encoding = this.server.GetEncoding(module);
 				this.logWriter = this.server.LogWriter;
 				return;
 			}
 			this.encoding = Encoding.UTF8;
 		}
 
-		public static int kjmup()
+		public static int GenerateSubsystemId()
 		{
 			return Interlocked.Increment(ref lastId);
 		}
 
-		T dmyhc.ybzpl<T>(ishtt key, T defaultValue)
+		T ISubsystemContext.GetSetting<T>(ShellSetting key, T defaultValue)
 		{
 			T result = defaultValue;
 			// Only string settings are looked up. Any other T, a missing server or a null setting
 			// yields defaultValue.
 			if (this.server != null && typeof(T) == typeof(string))
 			{
-				string text = this.server.plsob(key);
+				string text = this.server.GetShellSetting(key);
 				if (text != null)
 				{
 					result = (T)((object)text);
@@ -85,21 +85,21 @@ namespace ojexk
 			return result;
 		}
 
-		tcqfe dmyhc.yuria()
+		tcqfe ISubsystemContext.GetFileSystem()
 		{
 			if (this.server == null)
 			{
 				return null;
 			}
-			return this.user.ktcia(this.server, this.session, this);
+			return this.user.GetFileSystem(this.server, this.session, this);
 		}
 
-		string dmyhc.otmbg()
+		string ISubsystemContext.GetInitialPath()
 		{
-			return this.user.fswnk();
+			return this.user.GetInitialPath();
 		}
 
-		string dmyhc.hftaw
+		string ISubsystemContext.UserName
 		{
 			get
 			{
@@ -107,15 +107,15 @@ namespace ojexk
 			}
 		}
 
-		object dmyhc.fmuuf
+		object ISubsystemContext.User
 		{
 			get
 			{
-				return this.user.ndrej();
+				return this.user.ToOriginalUser();
 			}
 		}
 
-		int dmyhc.yimwc
+		int ISubsystemContext.SftpMaxVersion
 		{
 			get
 			{
@@ -125,7 +125,7 @@ namespace ojexk
 			}
 		}
 
-		int dmyhc.fegml
+		int ISubsystemContext.SftpMaxSendQueueLength
 		{
 			get
 			{
@@ -133,15 +133,15 @@ namespace ojexk
 			}
 		}
 
-		int dmyhc.eqczl
+		int ISubsystemContext.SftpChannelBufferSize
 		{
 			get
 			{
-				return this.server.Settings.nubbg;
+				return this.server.Settings.SftpChannelBufferSize;
 			}
 		}
 
-		bool dmyhc.efxhk
+		bool ISubsystemContext.AcceptWindowsPaths
 		{
 			get
 			{
@@ -149,31 +149,31 @@ namespace ojexk
 			}
 		}
 
-		int dmyhc.mlfoi
+		int ISubsystemContext.SftpReadPermissions
 		{
 			get
 			{
-				return this.server.Settings.wbjch;
+				return this.server.Settings.SftpReadPermissions;
 			}
 		}
 
-		int dmyhc.wfqry
+		int ISubsystemContext.SftpWritePermissions
 		{
 			get
 			{
-				return this.server.Settings.eokpi;
+				return this.server.Settings.SftpWritePermissions;
 			}
 		}
 
-		int dmyhc.gfdae
+		int ISubsystemContext.SftpDirectoryPermissions
 		{
 			get
 			{
-				return this.server.Settings.zfcxp;
+				return this.server.Settings.SftpDirectoryPermissions;
 			}
 		}
 
-		bool dmyhc.nvsig(mmslx shell, ylqkb console, string command, ufeha arguments, out int exitCode, out knrdc commandHandler)
+		bool ISubsystemContext.TryRunShellCommand(mmslx shell, ylqkb console, string command, ufeha arguments, out int exitCode, out knrdc commandHandler)
 		{
 			exitCode = 0;
 			commandHandler = null;
@@ -181,34 +181,34 @@ namespace ojexk
 			{
 				return false;
 			}
-			ShellCommandEventArgs shellCommandEventArgs = new ShellCommandEventArgs(this.user.ndrej(), command, arguments, this.session, console, shell.xdufn);
-			// When xoylw returns false, the command counts as not handled and exitCode stays 0.
-			if (!this.server.xoylw(this.session, shellCommandEventArgs))
+			ShellCommandEventArgs shellCommandEventArgs = new ShellCommandEventArgs(this.user.ToOriginalUser(), command, arguments, this.session, console, shell.xdufn);
+			// When OnShellCommand returns false, the command counts as not handled and exitCode stays 0.
+			if (!this.server.OnShellCommand(this.session, shellCommandEventArgs))
 			{
 				return false;
 			}
 			exitCode = shellCommandEventArgs.ExitCode;
 			// An Action supplied by the handler takes priority: it is wrapped in vwxdo and
-			// reported as handled. Otherwise rnvcc decides.
+			// reported as handled. Otherwise HasOutput decides.
 			if (shellCommandEventArgs.Action != null)
 			{
 				commandHandler = new vwxdo(shell, command, shellCommandEventArgs.Arguments, shellCommandEventArgs.Action);
 				return true;
 			}
-			return shellCommandEventArgs.rnvcc;
+			return shellCommandEventArgs.HasOutput;
 		}
 
-		Encoding dmyhc.oryxd()
+		Encoding ISubsystemContext.GetEncoding()
 		{
 			return this.encoding;
 		}
 
-		void dmyhc.eemqy(sevjh channel, Exception error)
+		void ISubsystemContext.ReportError(sevjh channel, Exception error)
 		{
-			this.server.grihp(this.session, this.module.GetType(), error);
+			this.server.OnErrorEvent(this.session, this.module.GetType(), error);
 		}
 
-		void dmyhc.tyrop(LogLevel level, string format, params object[] args)
+		void ISubsystemContext.Log(LogLevel level, string format, params object[] args)
 		{
 			// Entries below the writer's level are skipped before formatting, so pwrfh runs only
 			// for entries that are written.

@@ -5,7 +5,7 @@ using Rebex;
 
 namespace ojexk
 {
-	internal class uiqxu : aclvu
+	internal class TcpIpChannelServer : IExtensionServer
 	{
 		/// <summary>
 		/// Caps how many receives that complete synchronously may chain on one stack before the
@@ -23,9 +23,9 @@ namespace ojexk
 		private byte[] buffer;
 		private volatile bool closed;
 
-		public event EventHandler<eejoa<Exception>> kypqo;
+		public event EventHandler<ValueEventArgs<Exception>> kypqo;
 
-		public uiqxu(string name, Socket socket, int objectId, ILogWriter logWriter)
+		public TcpIpChannelServer(string name, Socket socket, int objectId, ILogWriter logWriter)
 		{
 			this.name = name;
 			this.objectId = objectId;
@@ -41,17 +41,17 @@ namespace ojexk
 				logWriter.Write(level, typeof(Rebex.Net.Servers.Core.TunnelingModule), objectId, "Tunnel", yvwoe.pwrfh(format, args));
 		}
 
-		int aclvu.saxdz
+		int IExtensionServer.saxdz
 		{
 			get { return 65536; }
 		}
 
-		string aclvu.nuevv
+		string IExtensionServer.nuevv
 		{
 			get { return name; }
 		}
 
-		void aclvu.fnchs()
+		void IExtensionServer.fnchs()
 		{
 			try
 			{
@@ -68,7 +68,7 @@ namespace ojexk
 		/// May be called only once. It allocates the 64 KiB receive buffer, so nokse must not run
 		/// before it.
 		/// </summary>
-		void aclvu.bpebn(sevjh channel, string text)
+		void IExtensionServer.bpebn(sevjh channel, string text)
 		{
 			if (this.channel != null)
 				throw new InvalidOperationException("Already initialized.");
@@ -79,7 +79,7 @@ namespace ojexk
 			Log(LogLevel.Debug, "Tunnel initialized.");
 		}
 
-		void aclvu.odctr(byte[] data, int offset, int count)
+		void IExtensionServer.odctr(byte[] data, int offset, int count)
 		{
 			// closed is volatile, so a close from another thread is seen here without locking.
 			if (closed) // already closed
@@ -114,9 +114,9 @@ namespace ojexk
 				tbmwt(e);
 			}
 		}
-		void aclvu.iumod(string text, int first, int second) { }
+		void IExtensionServer.iumod(string text, int first, int second) { }
 
-		void aclvu.hpkym()
+		void IExtensionServer.hpkym()
 		{
 			tbmwt(null);
 		}
@@ -157,12 +157,12 @@ namespace ojexk
 
 			var handler = kypqo;
 			if (handler != null)
-				handler(this, new eejoa<Exception>(error));
+				handler(this, new ValueEventArgs<Exception>(error));
 
 			Log(LogLevel.Debug, "Shutting down tunnel.");
 		}
 
-		void aclvu.nokse()
+		void IExtensionServer.nokse()
 		{
 			if (channel == null)
 				throw new InvalidOperationException("Not initialized.");

@@ -7,9 +7,9 @@ namespace ojexk
 	/// <summary>
 	/// SSH worker.
 	/// </summary>
-	internal class cbriu : cxydz
+	internal class SshTransport : ServerTransport
 	{
-		private readonly kpqja provider;
+		private readonly ISshServerCallbacks provider;
 
 		private int number;
 		public int bfkjl
@@ -25,7 +25,7 @@ namespace ojexk
 			set { text = value; }
 		}
 
-		internal cbriu(Socket socket, Type logSourceType, int objectId, int option, kpqja provider)
+		internal SshTransport(Socket socket, Type logSourceType, int objectId, int option, ISshServerCallbacks provider)
 			: base(socket, logSourceType, objectId, option, ConnectionSide.Server)
 		{
 			if (socket == null) throw new ArgumentNullException("socket");
@@ -36,12 +36,12 @@ namespace ojexk
 
 		internal override bool nlmmh
 		{
-			get { return provider.uesnj; }
+			get { return provider.UseStrictKeyExchange; }
 		}
 
 		internal override mcdul smgaj(string name, bool flag)
 		{
-			return new mcdul(provider.mahdd(), this, ConnectionSide.Server, name, flag);
+			return new mcdul(provider.GetAlgorithmRestrictions(), this, ConnectionSide.Server, name, flag);
 		}
 
 		/// <summary>
@@ -51,8 +51,8 @@ namespace ojexk
 		/// </summary>
 		internal override cxoye xmvog(string keyExchangeAlgorithm, string hostKeyAlgorithm)
 		{
-			bvsai keys = provider.mahdd();
-			sdcih serverKey = keys.dbncp(hostKeyAlgorithm);
+			IServerAlgorithms keys = provider.GetAlgorithmRestrictions();
+			IPrivateKey serverKey = keys.GetHostIdentity(hostKeyAlgorithm);
 			if (serverKey == null)
 				throw new SshException(false, DisconnectReason.ByApplication, "Server key not found.");
 

@@ -5,7 +5,7 @@ namespace ojexk
 	/// <summary>
 	/// What a channel drives: the SFTP session, the shell, or a tunnelled socket.
 	/// </summary>
-	internal interface aclvu
+	internal interface IExtensionServer
 	{
 		/// <summary>
 		/// Name for listings, such as "sftp", "shell" or "direct-tcpip".
@@ -86,7 +86,7 @@ namespace ojexk
 	{
 		string ijfbp { get; }
 
-		aclvu trdnv { get; }
+		IExtensionServer trdnv { get; }
 
 		DateTime zhbcx { get; }
 

@@ -14,7 +14,7 @@ namespace ojexk
 	/// Holds the login state for one session and one claimed user name. The allowed method list is
 	/// built once in the constructor and only shrinks after a partial success.
 	/// </summary>
-	internal class addiw : wxhvw
+	internal class UserAuthenticationServer : IUserAuthenticationServer
 	{
 		private readonly Server server;
 		private readonly ServerModuleHost moduleHost;
@@ -39,7 +39,7 @@ namespace ojexk
 		private const string MethodPublicKey = "publickey";
 		private const string MethodGssapiWithMic = "gssapi-with-mic";
 
-		public addiw(Server server, ServerModuleHost moduleHost, ServerSession session, EndPoint endPoint,
+		public UserAuthenticationServer(Server server, ServerModuleHost moduleHost, ServerSession session, EndPoint endPoint,
 			string serviceName, string userName)
 		{
 			this.server = server;
@@ -57,8 +57,8 @@ namespace ojexk
 			var settings = this.server.Settings as FileServerSettings;
 			if (settings != null)
 			{
-				acceptAnyPublicKey = settings.ganti;
-				hostName = settings.pdpma;
+				acceptAnyPublicKey = settings.AllowAuthenticationWithAnyKey;
+				hostName = settings.ShellHostName;
 			}
 		}
 
@@ -85,14 +85,14 @@ namespace ojexk
 			ServerUser foundUser;
 			SshAuthenticationMethod sshMethods;
 			string message;
-			var accepted = server.dfgew(session, userName, out foundUser, out sshMethods, out message);
+			var accepted = server.OnPreAuthenticationEvent(session, userName, out foundUser, out sshMethods, out message);
 
 			var enabled = sshMethods;
 			// When the host is that module type, its own method set narrows the flags further.
-			// With any other host, only the flags from dfgew apply.
-			var module = moduleHost as yjync;
+			// With any other host, only the flags from OnPreAuthenticationEvent apply.
+			var module = moduleHost as SshServerHost;
 			if (module != null)
-				enabled &= module.pudbe.AuthenticationMethods;
+				enabled &= module.SshParameters.AuthenticationMethods;
 
 			if ((accepted & AuthenticationMethods.External) == AuthenticationMethods.External)
 			{
@@ -137,18 +137,18 @@ namespace ojexk
 
 		#region authentication steps
 
-		bool wxhvw.abhcq()
+		bool IUserAuthenticationServer.abhcq()
 		{
 			return isConnectionService;
 		}
 
-		IList<string> wxhvw.bebgd()
+		IList<string> IUserAuthenticationServer.bebgd()
 		{
 			// Hands out a copy so callers cannot change the list that partial success trims.
 			return new List<string>(methodNames);
 		}
 
-		zzfdc wxhvw.jlbwf()
+		zzfdc IUserAuthenticationServer.jlbwf()
 		{
 			if (!isConnectionService)
 				return null;
@@ -164,7 +164,7 @@ namespace ojexk
 			return null;
 		}
 
-		eevnx wxhvw.eencp()
+		eevnx IUserAuthenticationServer.eencp()
 		{
 			if (!isConnectionService)
 				return null;
@@ -173,7 +173,7 @@ namespace ojexk
 			return null;
 		}
 
-		bool wxhvw.dyzua(string password, string newPassword)
+		bool IUserAuthenticationServer.dyzua(string password, string newPassword)
 		{
 			if (!isConnectionService)
 				return false;
@@ -181,16 +181,16 @@ namespace ojexk
 			ResetPendingKey();
 
 			string message;
-			var isSuccessful = server.vhvdu(session, userName, password, newPassword, out message);
+			var isSuccessful = server.OnChangePasswordEvent(session, userName, password, newPassword, out message);
 			return isSuccessful;
 		}
 
 		private void Log(LogLevel level, string format, params object[] args)
 		{
-			server.faree(level, server.GetType(), session.Id, format, args);
+			server.LogFormat(level, server.GetType(), session.Id, format, args);
 		}
 
-		dsfgv wxhvw.mnjcf(string password)
+		dsfgv IUserAuthenticationServer.mnjcf(string password)
 		{
 			if (!isConnectionService)
 				return null;
@@ -201,7 +201,7 @@ namespace ojexk
 			// passed and can report a new partial success.
 			var partialSuccess = partiallyAuthenticated;
 			string message;
-			var user = server.ntoyt(session, userName, password, null, IntPtr.Zero, ref partialSuccess, out message);
+			var user = server.OnAuthenticationEvent(session, userName, password, null, IntPtr.Zero, ref partialSuccess, out message);
 
 			if (user != null)
 			{
@@ -239,7 +239,7 @@ namespace ojexk
 			return null;
 		}
 
-		bool wxhvw.szpdm(SshPublicKey key)
+		bool IUserAuthenticationServer.szpdm(SshPublicKey key)
 		{
 			if (!isConnectionService)
 				return false;
@@ -253,7 +253,7 @@ namespace ojexk
 			ResetPendingKey();
 
 			// With this setting every key passes the query step, and nothing is cached. The
-			// signature step then still calls ntoyt with the key.
+			// signature step then still calls OnAuthenticationEvent with the key.
 			if (acceptAnyPublicKey)
 			{
 				return true;
@@ -261,7 +261,7 @@ namespace ojexk
 
 			var partialSuccess = partiallyAuthenticated;
 			string message;
-			var user = server.ntoyt(session, userName, null, key, IntPtr.Zero, ref partialSuccess, out message);
+			var user = server.OnAuthenticationEvent(session, userName, null, key, IntPtr.Zero, ref partialSuccess, out message);
 
 			//auth. might succeed
 			if (user != null || partialSuccess)
@@ -271,7 +271,7 @@ namespace ojexk
 				else
 					Log(LogLevel.Info, "Authentication for '{0}' will succeed when signature has been verified.", userName);
 
-				// The verdict is cached so that sqfvu can skip a second ntoyt call when the signed
+				// The verdict is cached so that sqfvu can skip a second OnAuthenticationEvent call when the signed
 				// request carries the same key.
 				pendingKey = publicKeyData;
 				pendingUser = user;
@@ -288,7 +288,7 @@ namespace ojexk
 			}
 		}
 
-		SspiAuthentication wxhvw.abhzb(IEnumerable<ObjectIdentifier> mechanisms, out ObjectIdentifier selected)
+		SspiAuthentication IUserAuthenticationServer.abhzb(IEnumerable<ObjectIdentifier> mechanisms, out ObjectIdentifier selected)
 		{
 			selected = null;
 			if (mechanisms == null)
@@ -322,7 +322,7 @@ namespace ojexk
 			return null;
 		}
 
-		dsfgv wxhvw.xvocl(IntPtr context)
+		dsfgv IUserAuthenticationServer.xvocl(IntPtr context)
 		{
 			if (!isConnectionService)
 				return null;
@@ -336,7 +336,7 @@ namespace ojexk
 			string message;
 			// Only the security context is passed, with no password or key, so the server
 			// identifies the user from the context.
-			var user = server.ntoyt(session, userName, null, null, context, ref partialSuccess, out message);
+			var user = server.OnAuthenticationEvent(session, userName, null, null, context, ref partialSuccess, out message);
 
 			if (user != null)
 			{
@@ -370,7 +370,7 @@ namespace ojexk
 			return null;
 		}
 
-		dsfgv wxhvw.sqfvu(SshPublicKey key, byte[] data, byte[] signature, string algorithm)
+		dsfgv IUserAuthenticationServer.sqfvu(SshPublicKey key, byte[] data, byte[] signature, string algorithm)
 		{
 			if (!isConnectionService)
 				return null;
@@ -398,7 +398,7 @@ namespace ojexk
 			{
 				isPartialSuccess = partiallyAuthenticated;
 				string message;
-				user = server.ntoyt(session, userName, null, key, IntPtr.Zero, ref isPartialSuccess, out message);
+				user = server.OnAuthenticationEvent(session, userName, null, key, IntPtr.Zero, ref isPartialSuccess, out message);
 			}
 
 			// The signature is checked only after the user is approved. A bad signature fails even
@@ -482,29 +482,29 @@ namespace ojexk
 		    /// <summary>
 		    /// The data argument is not passed to the host.
 		    /// </summary>
-		    aclvu zzfdc.hhgeb(string name, string data, out string message)
+		    IExtensionServer zzfdc.hhgeb(string name, string data, out string message)
 		    {
-		        return host.eeibk(user, session, name, out message);
+		        return host.OnSubsystemStarting(user, session, name, out message);
 		    }
 
 		    bool zzfdc.zmyvm(string address, int port)
 			{
-				return host.eymta(user, session, address, port);
+				return host.OnForwardingRequest(user, session, address, port);
 			}
 
 		    bool zzfdc.ufepg(System.Net.Sockets.Socket socket, out int port)
 		    {
-		        return host.qouuq(user, session, socket, out port);
+		        return host.OnDirectTcpIp(user, session, socket, out port);
 		    }
 
-			uiqxu zzfdc.lpojt(System.Net.Sockets.Socket socket, int port)
+			TcpIpChannelServer zzfdc.lpojt(System.Net.Sockets.Socket socket, int port)
 		    {
-		        return host.webyb(session, socket, port);
+		        return host.OnTcpIpForwarding(session, socket, port);
 		    }
 
-			bool zzfdc.bvsow(string address, int port, Action<aclvu> callback)
+			bool zzfdc.bvsow(string address, int port, Action<IExtensionServer> callback)
 		    {
-		        return host.pfvtl(user, session, address, port, callback);
+		        return host.OnLocalForwarding(user, session, address, port, callback);
 		    }
 
 		    object zzfdc.rvyrx()
