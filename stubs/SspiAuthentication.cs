@@ -57,7 +57,7 @@ namespace Rebex.Security.Authentication
 			throw new PlatformNotSupportedException("SSPI is only available on Windows.");
 		}
 
-		public IntPtr bdity()
+		public IntPtr GetContextHandle()
 		{
 			throw new PlatformNotSupportedException("SSPI is only available on Windows.");
 		}

@@ -113,7 +113,7 @@ internal interface wocop : System.IDisposable {
     ugpby<byte> khpud(kxkzy p0, nggnw p1, Rebex.Security.Cryptography.HashingAlgorithmId p2);
 }
 /// <summary>
-/// Each value is the two-byte protocol version number, major byte high and minor byte low: 769 is
+/// Each value is the two-byte protocol version maxAuthenticationAttempts, major byte high and minor byte low: 769 is
 /// 0x0301 and 772 is 0x0304. The underlying type is ushort to match that field, and 0 lies outside
 /// the range.
 /// </summary>
@@ -128,9 +128,9 @@ internal interface IUserAuthenticationServer {
     bool abhcq();
     bool szpdm(Rebex.Net.SshPublicKey p0);
     zzfdc jlbwf();
-    dsfgv sqfvu(Rebex.Net.SshPublicKey p0, byte[] p1, byte[] p2, string p3);
-    dsfgv mnjcf(string p0);
-    dsfgv xvocl(nint p0);
+    AuthenticationResult sqfvu(Rebex.Net.SshPublicKey p0, byte[] p1, byte[] p2, string p3);
+    AuthenticationResult mnjcf(string p0);
+    AuthenticationResult xvocl(nint p0);
     eevnx eencp();
     bool dyzua(string p0, string p1);
     System.Collections.Generic.IList<string> bebgd();

@@ -20,8 +20,8 @@ namespace ojexk
 		/// </summary>
 		string[] GetExtensions();
 
-		byamo GetCipherServer(string cipher, bool encrypt);
-		lvxwv GetMac(string mac);
+		CipherServer GetCipherServer(string cipher, bool encrypt);
+		MacAlgorithm GetMac(string mac);
 		HashingAlgorithm GetHashingAlgorithm(string keyExchange);
 		int? GetCompressionLevel(string compression);
 		IPrivateKey GetHostIdentity(string hostKeyAlgorithm);

@@ -14,12 +14,12 @@ using System.Net.Sockets;
 namespace ojexk
 {
     internal abstract class ServerTransport : ServerSessionCore, IDisposable {
-        public event EventHandler mhrfl {
+        public event EventHandler Initialized {
             add { for (EventHandler previous, current = this.initializedHandler; ; current = previous) { EventHandler combined = (EventHandler)Delegate.Combine(current, value); previous = Interlocked.CompareExchange(ref this.initializedHandler, combined, current); if (object.ReferenceEquals(previous, current)) { break; } } }
             remove { for (EventHandler previous, current = this.initializedHandler; ; current = previous) { EventHandler reduced = (EventHandler)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.initializedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
         }
 
-        public event EventHandler wkdcm {
+        public event EventHandler Authenticated {
             add { for (EventHandler previous, current = this.authenticatedHandler; ; current = previous) { EventHandler combined = (EventHandler)Delegate.Combine(current, value); previous = Interlocked.CompareExchange(ref this.authenticatedHandler, combined, current); if (object.ReferenceEquals(previous, current)) { break; } } }
             remove { for (EventHandler previous, current = this.authenticatedHandler; ; current = previous) { EventHandler reduced = (EventHandler)Delegate.Remove(current, value); previous = Interlocked.CompareExchange(ref this.authenticatedHandler, reduced, current); if (object.ReferenceEquals(previous, current)) { break; } } }
         }
@@ -45,12 +45,12 @@ namespace ojexk
         private Thread processingThread;
         private int pendingPacketLength;
         private readonly SshBuffer receiveBuffer;
-        private qgkrr inboundCipher;
+        private PacketProtector inboundProtector;
         private readonly IgnoreMessage keepAlivePacket;
         private readonly SshBuffer sendBuffer;
         private byte[] encryptedBuffer;
-        private qgkrr outboundCipher;
-        private qlpbs state;
+        private PacketProtector outboundProtector;
+        private ConnectionState state;
         private TransportState status;
         private string remoteVersion;
         private string localVersionOverride;
@@ -60,9 +60,9 @@ namespace ojexk
         private byte[] remoteVersionBytes;
         private byte[] localVersionBytes;
         private byte[] sessionIdentifier;
-        private neshg localKexInit;
-        private neshg remoteKexInit;
-        private mcdul keyExchange;
+        private KexInitMessage localKexInit;
+        private KexInitMessage remoteKexInit;
+        private KeyExchange keyExchange;
         private mnqzf authentication;
         private wmuya service;
         private bool closed;
@@ -86,9 +86,9 @@ namespace ojexk
         private EventHandler authenticatedHandler;
         private EventHandler<ValueEventArgs<Exception>> closedHandler;
         private object tag;
-        private bool customFlag;
+        private bool nonZeroInitialWindowSize;
 
-        internal SocketChannel tcngs
+        internal SocketChannel SocketChannel
         {
             get
             {
@@ -105,7 +105,7 @@ namespace ojexk
             get { return this.remoteVersion; }
         }
 
-        public byte[] anhow {
+        public byte[] SessionIdentifier {
             get { return this.sessionIdentifier; }
         }
 
@@ -121,66 +121,66 @@ namespace ojexk
             set { this.logWriter = value; }
         }
 
-        public int trzzn {
+        public int IdleTimeout {
             get { return this.idleTimeout; }
             set { this.idleTimeout = value; }
         }
 
-        public bool ntlsn {
+        public bool IdleCountsDataOnly {
             get { return this.idleCountsDataOnly; }
             set { this.idleCountsDataOnly = value; }
         }
 
-        public int evjvh
+        public int KeepAliveInterval
         {
             get { return this.keepAliveInterval; }
             set { this.keepAliveInterval = value; }
         }
 
-        public int sywft {
+        public int AuthenticationTimeout {
             get { return this.authenticationTimeout; }
             set { this.authenticationTimeout = value; }
         }
 
-        public int fmnuk {
+        public int RekeyInterval {
             get { return this.rekeyInterval; }
             set { this.rekeyInterval = value; }
         }
 
-        public long mwjze
+        public long RekeyByteLimit
         {
             get { return this.rekeyByteLimit; }
             set { this.rekeyByteLimit = value; }
         }
 
-        public bool tfqzv
+        public bool RekeyImmediately
         {
             get { return this.rekeyImmediately; }
             set { this.rekeyImmediately = value; }
         }
 
-        public string xcbkp
+        public string LocalVersionOverride
         {
             get { return this.localVersionOverride; }
             set { this.localVersionOverride = value; }
         }
 
-        public int gvgts
+        public int MaxPacketLength
         {
             get { return this.maxPacketLength; }
             set { this.maxPacketLength = value; }
         }
 
-        public bool qmzgj
+        public bool NonZeroInitialWindowSize
         {
-            get { return this.customFlag; }
-            set { this.customFlag = value; }
+            get { return this.nonZeroInitialWindowSize; }
+            set { this.nonZeroInitialWindowSize = value; }
         }
 
-        internal abstract bool nlmmh { get; }
-        internal abstract mcdul smgaj(string remoteVersion, bool strictKeyExchange);
-        internal abstract cxoye xmvog(string first, string second);
-        internal abstract mnqzf qygoe();
+        internal abstract bool UseStrictKeyExchange { get; }
+        internal abstract KeyExchange CreateKeyExchange(string remoteVersion, bool strictKeyExchange);
+        internal abstract KeyExchangeMethod CreateKeyExchangeMethod(string first, string second);
+        internal abstract mnqzf CreateAuthentication();
 
         private static string GetPacketName(MessageType packetType)
         {
@@ -235,23 +235,23 @@ namespace ojexk
             get { return this.sessionId; }
         }
 
-        public SshCipher ckqkj
+        public SshCipher Cipher
         {
-            get { return this.cipher ?? SshCipher.doipx; }
+            get { return this.cipher ?? SshCipher.Empty; }
         }
 
-        public void vgbgt(LogLevel level, string message)
+        public void Log(LogLevel level, string message)
         {
             if (this.logWriter == null) { return; }
             if (level < this.logWriter.Level) { return; }
             this.logWriter.Write(level, logSourceType, this.logObjectId, "SSH", yvwoe.brvyf("Session {0}: {1}", this.sessionId, message));
         }
 
-        public void gmejx(LogLevel level, string format, params object[] args)
+        public void Log(LogLevel level, string format, params object[] args)
         {
             if (this.logWriter == null) { return; }
             if (level < this.logWriter.Level) { return; }
-            this.vgbgt(level, yvwoe.pwrfh(format, args));
+            this.Log(level, yvwoe.pwrfh(format, args));
         }
 
         internal ServerTransport(System.Net.Sockets.Socket socket, Type logSourceType, int logObjectId, int sessionId, ConnectionSide side)
@@ -269,37 +269,37 @@ namespace ojexk
             this.remoteEndPoint = this.socketChannel.RemoteEndPoint;
             this.sessionId = sessionId;
             this.receiveBuffer = new SshBuffer();
-            this.inboundCipher = new gtmne();
+            this.inboundProtector = new NoneProtector();
             this.sendBuffer = new SshBuffer();
             this.encryptedBuffer = new byte[0];
-            this.outboundCipher = new gtmne();
+            this.outboundProtector = new NoneProtector();
             this.keepAlivePacket = new IgnoreMessage(null);
             this.timer = new Timer(this.OnTimer, null, -1, ServerTransport.TimerPeriod);
             this.status = TransportState.Initializing;
             this.maxPacketLength = 128 * 1024; // 131 072 B
         }
 
-        internal void dswpp(qgkrr cipher)
+        internal void SetOutboundProtector(PacketProtector cipher)
         {
-            this.outboundCipher = cipher;
+            this.outboundProtector = cipher;
         }
 
-        internal qgkrr aojpr
+        internal PacketProtector OutboundProtector
         {
-            get { return this.outboundCipher; }
+            get { return this.outboundProtector; }
         }
 
-        internal void fopkd(qgkrr cipher)
+        internal void SetInboundProtector(PacketProtector cipher)
         {
-            this.inboundCipher = cipher;
+            this.inboundProtector = cipher;
         }
 
-        internal qgkrr oqntf
+        internal PacketProtector InboundProtector
         {
-            get { return this.inboundCipher; }
+            get { return this.inboundProtector; }
         }
 
-        internal void spbrg(SshMessage packet, Action onSent = null)
+        internal void Send(SshMessage packet, Action onSent = null)
         {
             bool ignored = false;
             MessageType packetType = default(MessageType);
@@ -314,7 +314,7 @@ namespace ojexk
                 for (int j = 0; ; j++) {
                     if (j > 0)
                     {
-                        if (j == 1) { this.vgbgt(LogLevel.Debug, "Pausing data transmission due to renegotiation."); }
+                        if (j == 1) { this.Log(LogLevel.Debug, "Pausing data transmission due to renegotiation."); }
                         else if (j > 300) { throw new SshException(false, DisconnectReason.ByApplication, "Renegotiation took too long."); }
                         Thread.Sleep(100); // wait for 0.1 s
                     }
@@ -322,17 +322,17 @@ namespace ojexk
                     {
                         switch (this.state)
                         {
-                        case qlpbs.vhhbm:
+                        case ConnectionState.Secured:
                             if (this.pauseDuringRenegotiation && this.keyExchange != null && packetType >= MessageType.UserAuthRequest) { continue; }
                             break;
-                        case qlpbs.xruda:
-                        case qlpbs.gfxfl:
+                        case ConnectionState.Initializing:
+                        case ConnectionState.Negotiating:
                             if (packetType >= MessageType.UserAuthRequest) { throw new SshException(false, DisconnectReason.ByApplication, "Cannot send high-level protocol packet over unsecure channel."); }
                             break;
-                        case qlpbs.xneqt:
+                        case ConnectionState.Disconnecting:
                             if (packetType != MessageType.Disconnect) { ignored = true; return; }
                             break;
-                        case qlpbs.jkghq:
+                        case ConnectionState.Closed:
                             ignored = true;
                             return;
                         default:
@@ -353,7 +353,7 @@ namespace ojexk
                         {
                             packetData = this.sendBuffer.ToArray();
                         }
-                        int encryptedLength = this.outboundCipher.vgggy(this.sendBuffer.GetBuffer(), packetLength, this.encryptedBuffer);
+                        int encryptedLength = this.outboundProtector.Protect(this.sendBuffer.GetBuffer(), packetLength, this.encryptedBuffer);
                         this.socketChannel.Send(this.encryptedBuffer, 0, encryptedLength);
                         this.bytesSinceKeyExchange += packetLength;
                         this.lastActivityTime = now;
@@ -366,7 +366,7 @@ namespace ojexk
 
                 if (writer != null && writer.Level <= LogLevel.Verbose)
                 {
-                    this.gmejx(LogLevel.Verbose, "Sent packet {0} ({1} bytes).", ServerTransport.GetPacketName(packetType), packetLength);
+                    this.Log(LogLevel.Verbose, "Sent packet {0} ({1} bytes).", ServerTransport.GetPacketName(packetType), packetLength);
 
                     if (packetData != null)
                     {
@@ -376,7 +376,7 @@ namespace ojexk
             }
             catch (SshException ex)
             {
-                if (this.processingThread != Thread.CurrentThread) { this.gmejx(LogLevel.Error, "Error while sending packet: {0}", ex); }
+                if (this.processingThread != Thread.CurrentThread) { this.Log(LogLevel.Error, "Error while sending packet: {0}", ex); }
                 throw new SshException(ex);
             }
             catch (SocketException ex)
@@ -385,11 +385,11 @@ namespace ojexk
 
                     if (sqqrv.hwjfa(ex) == 10053)
                     {
-                        this.vgbgt(LogLevel.Info, ex.Message);
+                        this.Log(LogLevel.Info, ex.Message);
                     }
                     else
                     {
-                        this.gmejx(LogLevel.Error, "Error while sending packet data: {0}", ex);
+                        this.Log(LogLevel.Error, "Error while sending packet data: {0}", ex);
                     }
 
                     if (packet.ReportSendFailure) { throw new SshException(false, DisconnectReason.ConnectionLost, "Error while sending packet data."); }
@@ -402,13 +402,13 @@ namespace ojexk
                 {
                     if (!packet.ReportSendFailure && ex is System.ObjectDisposedException) { return; }
 
-                    this.gmejx(LogLevel.Error, "Error while sending packet: {0}", ex);
+                    this.Log(LogLevel.Error, "Error while sending packet: {0}", ex);
                 }
                 throw new SshException(false, DisconnectReason.ByApplication, "Error while sending packet.", ex);
             }
             finally
             {
-                if (ignored) { this.gmejx(LogLevel.Debug, "Ignoring outgoing packet {0}.", ServerTransport.GetPacketName(packetType)); }
+                if (ignored) { this.Log(LogLevel.Debug, "Ignoring outgoing packet {0}.", ServerTransport.GetPacketName(packetType)); }
             }
         }
 
@@ -418,14 +418,14 @@ namespace ojexk
             if (this.localVersionOverride != null) { localVersion = this.localVersionOverride; }
             else
             {
-                localVersion = SshParameters.plutd();
+                localVersion = SshParameters.GetVersionString();
             }
 
-            this.gmejx(LogLevel.Debug, "Local SSH version: {0}", localVersion);
+            this.Log(LogLevel.Debug, "Local SSH version: {0}", localVersion);
             this.localVersionBytes = System.Text.Encoding.UTF8.GetBytes(localVersion);
             byte[] versionLine = System.Text.Encoding.UTF8.GetBytes(localVersion + "\r\n");
             this.socketChannel.Send(versionLine, 0, versionLine.Length);
-            if (this.rekeyImmediately) { this.qjwje(); } // rekeying immediately?
+            if (this.rekeyImmediately) { this.BeginKeyExchange(); } // rekeying immediately?
         }
 
         private void ReceiveAtLeast(int needed)
@@ -477,19 +477,19 @@ namespace ojexk
                     case 10004: errorMessage = "Connection terminated."; break;
                     default: throw error;
                     }
-                    this.vgbgt(LogLevel.Info, errorMessage);
+                    this.Log(LogLevel.Info, errorMessage);
                     this.CloseOnError(null);
                     return;
                 }
 
                 if (count == 0)
                 {
-                    this.vgbgt(LogLevel.Info, "Connection closed by the remote host.");
+                    this.Log(LogLevel.Info, "Connection closed by the remote host.");
                     this.CloseOnError(null);
                     return;
                 }
 
-                if (this.state == qlpbs.vhhbm) { this.bytesSinceKeyExchange += count; }
+                if (this.state == ConnectionState.Secured) { this.bytesSinceKeyExchange += count; }
 
                 writePosition += count;
 
@@ -520,9 +520,9 @@ namespace ojexk
             try
             {
                 SshException sshError;
-                if ((sshError = (error as SshException)) == null) { this.gmejx(LogLevel.Error, "Error while processing packet: {0}", error); }
-                else if (sshError.IsSafe) { this.vgbgt(LogLevel.Info, error.Message); }
-                else { this.gmejx(LogLevel.Error, "{0} Error: {1}", error.Message, error); }
+                if ((sshError = (error as SshException)) == null) { this.Log(LogLevel.Error, "Error while processing packet: {0}", error); }
+                else if (sshError.IsSafe) { this.Log(LogLevel.Info, error.Message); }
+                else { this.Log(LogLevel.Error, "{0} Error: {1}", error.Message, error); }
             }
             catch { }
             this.CloseOnError(error);
@@ -567,9 +567,9 @@ namespace ojexk
 
             this.remoteVersionBytes = lineBytes;
             string welcome = line;
-            this.gmejx(LogLevel.Debug, "Remote SSH version: {0}", welcome);
+            this.Log(LogLevel.Debug, "Remote SSH version: {0}", welcome);
 
-            this.state = qlpbs.gfxfl;
+            this.state = ConnectionState.Negotiating;
 
             // SSH-1.99, SSH-2.0, SSH-2.1
 
@@ -593,7 +593,7 @@ namespace ojexk
 
             if (this.remoteVersion.StartsWith("Renci.SshNet.SshClient.0.0.1", StringComparison.Ordinal))
             {
-                this.vgbgt(LogLevel.Debug, "Client is unable to receive data during renegotiation.");
+                this.Log(LogLevel.Debug, "Client is unable to receive data during renegotiation.");
                 this.pauseDuringRenegotiation = true;
             }
             else
@@ -605,20 +605,20 @@ namespace ojexk
                 this.renegotiationDisabled = true;
             }
 
-            this.qjwje();
+            this.BeginKeyExchange();
 
-            this.ReceiveAtLeast(this.inboundCipher.svqua);
+            this.ReceiveAtLeast(this.inboundProtector.HeaderSize);
         }
 
         public void Start()
         {
             lock (this.syncRoot)
             {
-                if (this.state != qlpbs.pucet) { throw new InvalidOperationException("Session has already been started."); }
+                if (this.state != ConnectionState.NotStarted) { throw new InvalidOperationException("Session has already been started."); }
             }
             try
             {
-                this.state = qlpbs.xruda;
+                this.state = ConnectionState.Initializing;
 
                 this.SendLocalVersion();
 
@@ -629,7 +629,7 @@ namespace ojexk
             catch (Exception ex)
             {
                 this.status = TransportState.Closed;
-                this.state = qlpbs.jkghq;
+                this.state = ConnectionState.Closed;
                 this.socketChannel.Close();
                 this.timer.Dispose();
 
@@ -642,12 +642,12 @@ namespace ojexk
         {
             switch (this.state)
             {
-            case qlpbs.xruda:
+            case ConnectionState.Initializing:
                 this.ProcessVersionLine();
                 return;
 
-            case qlpbs.jkghq:
-                this.vgbgt(LogLevel.Info, "Session closed.");
+            case ConnectionState.Closed:
+                this.Log(LogLevel.Info, "Session closed.");
                 return;
             }
 
@@ -657,14 +657,14 @@ namespace ojexk
             if (this.pendingPacketLength == 0)
             {
                 // "decrypt" first cipher block to read packet data
-                int headerLength = this.inboundCipher.qgmhu(buffer, offset, this.inboundCipher.svqua);
-                this.pendingPacketLength = this.inboundCipher.loone(buffer, offset, headerLength);
+                int headerLength = this.inboundProtector.DecryptHeader(buffer, offset, this.inboundProtector.HeaderSize);
+                this.pendingPacketLength = this.inboundProtector.GetPacketLength(buffer, offset, headerLength);
 
-                if (this.pendingPacketLength > gvgts)
+                if (this.pendingPacketLength > MaxPacketLength)
                 {
                     throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Packet is too long ({0} bytes).", this.pendingPacketLength));
                 }
-                if (this.pendingPacketLength < this.inboundCipher.svqua)
+                if (this.pendingPacketLength < this.inboundProtector.HeaderSize)
                 {
                     throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Packet is too short ({0} bytes).", this.pendingPacketLength));
                 }
@@ -676,8 +676,8 @@ namespace ojexk
                 return;
             }
 
-            int payloadLength = this.inboundCipher.qyzuo(new System.ArraySegment<byte>(buffer, offset, this.pendingPacketLength), out byte[] payload);
-            int sequenceNumber = this.inboundCipher.cxbbn;
+            int payloadLength = this.inboundProtector.Unprotect(new System.ArraySegment<byte>(buffer, offset, this.pendingPacketLength), out byte[] payload);
+            int sequenceNumber = this.inboundProtector.LastSequence;
 
             this.receiveBuffer.Skip(this.pendingPacketLength);
 
@@ -685,12 +685,12 @@ namespace ojexk
             this.pendingPacketLength = 0;
             if (!keepRunning)
             {
-                this.vgbgt(LogLevel.Info, "Connection close requested.");
+                this.Log(LogLevel.Info, "Connection close requested.");
                 this.CloseOnError(null);
                 return;
             }
 
-            this.ReceiveAtLeast(this.inboundCipher.svqua);
+            this.ReceiveAtLeast(this.inboundProtector.HeaderSize);
         }
 
         private bool ProcessPacket(byte[] payload, int length, int sequenceNumber)
@@ -705,7 +705,7 @@ namespace ojexk
             {
             case MessageType.Disconnect:
                 this.status = TransportState.Disconnecting;
-                this.state = ServerTransport.qlpbs.xneqt;
+                this.state = ServerTransport.ConnectionState.Disconnecting;
                 break;
 
             case MessageType.ChannelData: case MessageType.ChannelExtendedData:
@@ -717,7 +717,7 @@ namespace ojexk
 
             if (writer != null && writer.Level <= Rebex.LogLevel.Verbose)
             {
-                this.gmejx(LogLevel.Verbose, "Received packet {0} ({1} bytes).", ServerTransport.GetPacketName(packetType), length);
+                this.Log(LogLevel.Verbose, "Received packet {0} ({1} bytes).", ServerTransport.GetPacketName(packetType), length);
 
                 if (writer.Level < LogLevel.Verbose)
                 {
@@ -744,7 +744,7 @@ namespace ojexk
                 case 3: // key exhange (section 8.)
                 case 4:
                     if (this.keyExchange == null) { throw new SshException(true, DisconnectReason.ProtocolError, "No negotiation in progress."); }
-                    this.keyExchange.pwozc(packetType, reader);
+                    this.keyExchange.HandleMessage(packetType, reader);
                     return true;
 
                 case 5: // user authentication (section 6.)
@@ -763,7 +763,7 @@ namespace ojexk
                     {
                         if (!Enum.IsDefined(typeof(MessageType), packetType))
                         {
-                            this.spbrg(new UnimplementedMessage(sequenceNumber));
+                            this.Send(new UnimplementedMessage(sequenceNumber));
                             return true;
                         }
                         throw new SshException(true, DisconnectReason.ProtocolError, "Received packet " + ((int)packetType).ToString() + " but no service started yet.");
@@ -794,7 +794,7 @@ namespace ojexk
             case MessageType.Disconnect: // section 11.1.
 
                 this.status = TransportState.Disconnecting;
-                this.state = qlpbs.xneqt;
+                this.state = ConnectionState.Disconnecting;
 
                 new DisconnectMessage(reader);
 
@@ -831,18 +831,18 @@ namespace ojexk
                 }
 
                 if (this.side != ConnectionSide.Server) { throw new SshException(true, DisconnectReason.ProtocolError, "Only the client can initiate an authentication."); }
-                if (this.state != qlpbs.vhhbm) { throw new SshException(true, DisconnectReason.ByApplication, "Authentication is only allowed over a secure channel."); }
+                if (this.state != ConnectionState.Secured) { throw new SshException(true, DisconnectReason.ByApplication, "Authentication is only allowed over a secure channel."); }
                 if (this.authentication != null) { throw new SshException(true, DisconnectReason.ProtocolError, "Authentication is already in progress."); }
 
                 var serviceRequest = new ServiceRequestMessage(reader);
 
                 if (serviceRequest.ServiceName != "ssh-userauth") { throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Requested service not supported."); }
-                this.vgbgt(LogLevel.Debug, "Performing authentication.");
-                this.authentication = this.qygoe();
+                this.Log(LogLevel.Debug, "Performing authentication.");
+                this.authentication = this.CreateAuthentication();
                 this.authentication.mdpyo();
 
                 var serviceAccept = new ServiceAcceptMessage(serviceRequest.ServiceName);
-                this.spbrg(serviceAccept, null);
+                this.Send(serviceAccept, null);
                 break;
 
             case MessageType.ServiceAccept:
@@ -855,14 +855,14 @@ namespace ojexk
                 break;
             case MessageType.KexInit: // section 9.1.
                 if (this.remoteKexInit != null) { throw new SshException(true, DisconnectReason.ProtocolError, "Key exchange is already in progress."); }
-                this.remoteKexInit = new neshg(reader);
+                this.remoteKexInit = new KexInitMessage(reader);
                 if (!this.firstKexInitReceived)
                 {
                     this.firstKexInitReceived = true;
-                    if (this.remoteKexInit.gsbmj()/*firstKexPacketFollows*/)
+                    if (this.remoteKexInit.FirstKexPacketFollows)
                     {
                         if (this.receivedNonKexPacket) { throw new SshException(true, DisconnectReason.ProtocolError, "SSH_MSG_KEX_INIT was not the first packet."); }
-                        this.strictKeyExchange = nlmmh;
+                        this.strictKeyExchange = UseStrictKeyExchange;
                         this.expectingGuessedKexPacket = true;
                     }
                 }
@@ -871,7 +871,7 @@ namespace ojexk
 
             case MessageType.NewKeys:
                 if (this.keyExchange == null) { throw new SshException(true, DisconnectReason.ProtocolError, "No negotiation in progress."); }
-                this.keyExchange.pwozc(packetType, reader);
+                this.keyExchange.HandleMessage(packetType, reader);
                 this.FinishKeyExchange();
                 break;
 
@@ -882,7 +882,7 @@ namespace ojexk
                     break;
                 }
                 new ExtInfoMessage(reader);
-                vgbgt(LogLevel.Debug, "Received extension info.");
+                Log(LogLevel.Debug, "Received extension info.");
                 break;
 
             default:
@@ -898,22 +898,22 @@ namespace ojexk
             {
                 throw ServerTransport.UnexpectedPacket(packetType);
             }
-            this.spbrg(new UnimplementedMessage(sequenceNumber));
+            this.Send(new UnimplementedMessage(sequenceNumber));
         }
 
-        public void qjwje()
+        public void BeginKeyExchange()
         {
             lock (this.syncRoot)
             {
                 if (this.keyExchange != null) { return; }
 
-                this.vgbgt(LogLevel.Debug, "Performing algorithm negotiation and key exchange.");
+                this.Log(LogLevel.Debug, "Performing algorithm negotiation and key exchange.");
                 this.status = TransportState.Negotiating;
 
-                mcdul exchange = this.smgaj(this.remoteVersion, this.strictKeyExchange);
-                this.localKexInit = exchange.mpfyd();
+                KeyExchange exchange = this.CreateKeyExchange(this.remoteVersion, this.strictKeyExchange);
+                this.localKexInit = exchange.CreateKexInit();
 
-                this.spbrg(this.localKexInit, null);
+                this.Send(this.localKexInit, null);
 
                 this.bytesSinceKeyExchange = 0L;
                 this.keyExchange = exchange;
@@ -922,8 +922,8 @@ namespace ojexk
 
         private SshCipher StartKeyExchange()
         {
-            this.qjwje();
-            return this.keyExchange.ikkom(this.localVersionBytes, this.remoteVersionBytes, this.localKexInit, this.remoteKexInit);
+            this.BeginKeyExchange();
+            return this.keyExchange.Negotiate(this.localVersionBytes, this.remoteVersionBytes, this.localKexInit, this.remoteKexInit);
         }
 
         private void FinishKeyExchange()
@@ -932,19 +932,19 @@ namespace ojexk
             {
                 if (this.sessionIdentifier == null)
                 {
-                    this.sessionIdentifier = this.keyExchange.vbgso;
+                    this.sessionIdentifier = this.keyExchange.ExchangeHash;
                 }
                 // Strict key exchange, once negotiated, holds for every later re-key.
-                this.strictKeyExchange = this.keyExchange.prnen;
+                this.strictKeyExchange = this.keyExchange.StrictKeyExchange;
                 this.keyExchange = null;
                 this.remoteKexInit = null;
                 this.localKexInit = null;
-                this.state = qlpbs.vhhbm;
+                this.state = ConnectionState.Secured;
                 this.keyExchangeTime = Environment.TickCount;
                 this.bytesSinceKeyExchange = 0L;
                 this.expectingGuessedKexPacket = false;
             }
-            this.vgbgt(LogLevel.Debug, "Key exchange finished.");
+            this.Log(LogLevel.Debug, "Key exchange finished.");
 
             if (this.service != null)
             {
@@ -958,11 +958,11 @@ namespace ojexk
                 var handler = this.initializedHandler;
                 if (handler != null) { handler(this, EventArgs.Empty); }
             }
-            catch (Exception ex) { this.gmejx(LogLevel.Error, "Error while raising 'Initialized' event: {0}", ex); }
+            catch (Exception ex) { this.Log(LogLevel.Error, "Error while raising 'Initialized' event: {0}", ex); }
 
             if (this.side == ConnectionSide.Client && this.authentication == null)
             {
-                this.authentication = this.qygoe();
+                this.authentication = this.CreateAuthentication();
                 this.authentication.mdpyo();
             }
         }
@@ -979,11 +979,11 @@ namespace ojexk
 
             if (this.side == ConnectionSide.Server)
             {
-                this.gmejx(LogLevel.Debug, "Authenticated as '{0}' for '{1}'.", userName, this.service.wejhy);
+                this.Log(LogLevel.Debug, "Authenticated as '{0}' for '{1}'.", userName, this.service.wejhy);
             }
             else
             {
-                this.gmejx(LogLevel.Debug, "Authentication for '{0}' succeeded.", this.service.wejhy);
+                this.Log(LogLevel.Debug, "Authentication for '{0}' succeeded.", this.service.wejhy);
             }
 
             this.status = TransportState.Authenticated;
@@ -994,7 +994,7 @@ namespace ojexk
                 var handler = this.authenticatedHandler;
                 if (handler != null) { handler(this, EventArgs.Empty); }
             }
-            catch (Exception ex) { this.gmejx(LogLevel.Error, "Error while raising 'Authenticated' event: {0}", ex); }
+            catch (Exception ex) { this.Log(LogLevel.Error, "Error while raising 'Authenticated' event: {0}", ex); }
         }
 
         private void OnTimer(object state)
@@ -1004,11 +1004,11 @@ namespace ojexk
                 int now = Environment.TickCount;
                 int inactiveSeconds = (now - this.lastActivityTime) / 1000;
 
-                if (this.state == qlpbs.xruda /*Initializing*/)
+                if (this.state == ConnectionState.Initializing /*Initializing*/)
                 {
                     if (inactiveSeconds >= ServerTransport.InitializationTimeout)
                     {
-                        this.gmejx(LogLevel.Info, "Session initialization timed out after {0} seconds of inactivity.", inactiveSeconds);
+                        this.Log(LogLevel.Info, "Session initialization timed out after {0} seconds of inactivity.", inactiveSeconds);
                         this.Disconnect("Session initialization timed out.", DisconnectReason.ByApplication);
                     }
                     return;
@@ -1019,7 +1019,7 @@ namespace ojexk
                 {
                     if (inactiveSeconds >= ServerTransport.KeyExchangeTimeout)
                     {
-                        this.gmejx(LogLevel.Info, "Key exchange timed out after {0} seconds of inactivity.", inactiveSeconds);
+                        this.Log(LogLevel.Info, "Key exchange timed out after {0} seconds of inactivity.", inactiveSeconds);
                         this.Disconnect("Key exchange timed out.", DisconnectReason.KeyExchangeFailed);
                     }
                     return;
@@ -1032,7 +1032,7 @@ namespace ojexk
 
                     if (this.authenticationTimeout >= 10 && authenticationSeconds >= this.authenticationTimeout)
                     {
-                        this.gmejx(LogLevel.Info, "Closing session because of incomplete authentication after {0} seconds.", authenticationSeconds);
+                        this.Log(LogLevel.Info, "Closing session because of incomplete authentication after {0} seconds.", authenticationSeconds);
                         this.Disconnect("Closing session because of incomplete authentication.", DisconnectReason.ByApplication);
                     }
                     return;
@@ -1053,7 +1053,7 @@ namespace ojexk
 
                     if (idleSeconds >= idleTimeout)
                     {
-                        this.gmejx(LogLevel.Info, "Closing session because of inactivity after {0} seconds.", inactiveSeconds);
+                        this.Log(LogLevel.Info, "Closing session because of inactivity after {0} seconds.", inactiveSeconds);
                         this.Disconnect("Closing session because of inactivity.", DisconnectReason.ByApplication);
                         return;
                     }
@@ -1064,16 +1064,16 @@ namespace ojexk
                     int keySeconds = (now - this.keyExchangeTime) / 1000;
                     if ((this.rekeyInterval >= 10 && keySeconds >= this.rekeyInterval) || (this.rekeyByteLimit > 0 && bytesSinceKeyExchange >= rekeyByteLimit))
                     {
-                        this.vgbgt(LogLevel.Debug, "Initiating renegotiation.");
-                        this.qjwje();
+                        this.Log(LogLevel.Debug, "Initiating renegotiation.");
+                        this.BeginKeyExchange();
                         return;
                     }
                 }
 
                 if (this.keepAliveInterval >= 10 && inactiveSeconds >= this.keepAliveInterval)
                 {
-                    this.vgbgt(LogLevel.Debug, "Sending keep-alive packet.");
-                    this.spbrg(new IgnoreMessage(CryptoHelper.GetRandomBytes(4)));
+                    this.Log(LogLevel.Debug, "Sending keep-alive packet.");
+                    this.Send(new IgnoreMessage(CryptoHelper.GetRandomBytes(4)));
                 }
             }
             catch { }
@@ -1094,26 +1094,26 @@ namespace ojexk
 
         private void Disconnect(string message, DisconnectReason reason)
         {
-            if (this.state != qlpbs.jkghq)
+            if (this.state != ConnectionState.Closed)
             {
                 try
                 {
                     switch (this.state)
                     {
-                    case qlpbs.pucet: // disconnecting before algo negotiation
+                    case ConnectionState.NotStarted: // disconnecting before algo negotiation
                         byte[] messageBytes = System.Text.Encoding.ASCII.GetBytes(message);
                         this.socketChannel.Send(messageBytes, 0, messageBytes.Length);
                         break;
 
-                    case qlpbs.vhhbm: case qlpbs.gfxfl: case qlpbs.xneqt:
+                    case ConnectionState.Secured: case ConnectionState.Negotiating: case ConnectionState.Disconnecting:
                         var disconnectPacket = new DisconnectMessage(reason, message);
-                        this.spbrg(disconnectPacket);
+                        this.Send(disconnectPacket);
                         break;
                     }
                 }
                 catch (System.ObjectDisposedException)
                 {
-                    this.vgbgt(LogLevel.Debug, "Disconnect message not sent, session already closed.");
+                    this.Log(LogLevel.Debug, "Disconnect message not sent, session already closed.");
                 }
                 catch (System.Net.Sockets.SocketException ex)
                 {
@@ -1122,7 +1122,7 @@ namespace ojexk
                     {
                         throw new SocketException(errorCode);
                     }
-                    this.vgbgt(LogLevel.Debug, "Disconnect message not sent, session already closed.");
+                    this.Log(LogLevel.Debug, "Disconnect message not sent, session already closed.");
                 }
             }
             this.Dispose();
@@ -1157,27 +1157,27 @@ namespace ojexk
                 {
                     if (this.closed) { return; }
                     this.status = TransportState.Closed;
-                    this.state = qlpbs.jkghq;
+                    this.state = ConnectionState.Closed;
                     this.socketChannel.Close();
                     this.timer.Dispose();
                     this.closed = true;
                 }
                 if (this.service != null) { this.service.zthfv(); }
             }
-            catch (Exception ex) { this.vgbgt(LogLevel.Error, ex.Message); }
+            catch (Exception ex) { this.Log(LogLevel.Error, ex.Message); }
 
             try { var handler = this.closedHandler; if (handler != null) handler(this, new ValueEventArgs<Exception>(error)); }
-            catch (Exception ex) { this.gmejx(LogLevel.Error, "Error while raising 'Closed' event: {0}", ex); }
+            catch (Exception ex) { this.Log(LogLevel.Error, "Error while raising 'Closed' event: {0}", ex); }
         }
 
-        internal enum qlpbs
+        internal enum ConnectionState
         {
-            pucet = 0,
-            xruda = 1,
-            gfxfl = 2,
-            vhhbm = 3,
-            xneqt = 4,
-            jkghq = 5,
+            NotStarted = 0,
+            Initializing = 1,
+            Negotiating = 2,
+            Secured = 3,
+            Disconnecting = 4,
+            Closed = 5,
         }
     }
 }

@@ -568,7 +568,7 @@ namespace ojexk
 				string text2;
 				if (fileSystemError.InnerException != null)
 				{
-					// Dots are trimmed so the joined text ends in a single period, e.g. "Access
+					// Dots are trimmed so the joined banner ends in a single period, e.g. "Access
 					// denied: Path not found.".
 					text = fileSystemError.Message.TrimEnd('.');
 					text2 = ": " + fileSystemError.InnerException.Message.TrimEnd('\r', '\n', '.') + ".";
@@ -674,7 +674,7 @@ namespace ojexk
 			// client's order of preference.
 			HashingAlgorithmId hashingAlgorithmId = (from name in text.Split(',')
 				select oqnec.hkdoc(name) into id
-				where HashingAlgorithm.fcjqc(id, true)
+				where HashingAlgorithm.IsSupported(id, true)
 				select id).FirstOrDefault();
 			if (hashingAlgorithmId == default(HashingAlgorithmId))
 			{

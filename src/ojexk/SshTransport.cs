@@ -11,18 +11,18 @@ namespace ojexk
 	{
 		private readonly ISshServerCallbacks provider;
 
-		private int number;
-		public int bfkjl
+		private int maxAuthenticationAttempts;
+		public int MaxAuthenticationAttempts
 		{
-			get { return number; }
-			set { number = value; }
+			get { return maxAuthenticationAttempts; }
+			set { maxAuthenticationAttempts = value; }
 		}
 
-		private string text;
-		public string rghdu
+		private string banner;
+		public string Banner
 		{
-			get { return text; }
-			set { text = value; }
+			get { return banner; }
+			set { banner = value; }
 		}
 
 		internal SshTransport(Socket socket, Type logSourceType, int objectId, int option, ISshServerCallbacks provider)
@@ -34,14 +34,14 @@ namespace ojexk
 			this.provider = provider;
 		}
 
-		internal override bool nlmmh
+		internal override bool UseStrictKeyExchange
 		{
 			get { return provider.UseStrictKeyExchange; }
 		}
 
-		internal override mcdul smgaj(string name, bool flag)
+		internal override KeyExchange CreateKeyExchange(string name, bool flag)
 		{
-			return new mcdul(provider.GetAlgorithmRestrictions(), this, ConnectionSide.Server, name, flag);
+			return new KeyExchange(provider.GetAlgorithmRestrictions(), this, ConnectionSide.Server, name, flag);
 		}
 
 		/// <summary>
@@ -49,7 +49,7 @@ namespace ojexk
 		/// is looked up first, so a missing key fails the exchange before any algorithm is
 		/// examined.
 		/// </summary>
-		internal override cxoye xmvog(string keyExchangeAlgorithm, string hostKeyAlgorithm)
+		internal override KeyExchangeMethod CreateKeyExchangeMethod(string keyExchangeAlgorithm, string hostKeyAlgorithm)
 		{
 			IServerAlgorithms keys = provider.GetAlgorithmRestrictions();
 			IPrivateKey serverKey = keys.GetHostIdentity(hostKeyAlgorithm);
@@ -61,54 +61,54 @@ namespace ojexk
 			switch (keyExchangeAlgorithm)
 			{
 				case "ecdh-sha2-nistp256":
-					return new rvdrk(this, keys, serverKey, "1.2.840.10045.3.1.7", 256);
+					return new EcdhKeyExchange(this, keys, serverKey, "1.2.840.10045.3.1.7", 256);
 				case "ecdh-sha2-nistp384":
-					return new rvdrk(this, keys, serverKey, "1.3.132.0.34", 384);
+					return new EcdhKeyExchange(this, keys, serverKey, "1.3.132.0.34", 384);
 				case "ecdh-sha2-nistp521":
-					return new rvdrk(this, keys, serverKey, "1.3.132.0.35", 521);
+					return new EcdhKeyExchange(this, keys, serverKey, "1.3.132.0.35", 521);
 				case "ecdh-sha2-1.3.132.0.10":
-					return new rvdrk(this, keys, serverKey, "1.3.132.0.10", 256);
+					return new EcdhKeyExchange(this, keys, serverKey, "1.3.132.0.10", 256);
 				case "curve25519-sha256":
 				case "curve25519-sha256@libssh.org":
 					// Both curve25519 names map to the same implementation and parameters.
-					return new rvdrk(this, keys, serverKey, "1.3.101.110", 256);
+					return new EcdhKeyExchange(this, keys, serverKey, "1.3.101.110", 256);
 				case "diffie-hellman-group-exchange-sha256":
-				// Group-exchange variants take no fixed group number, unlike the named groups
+				// Group-exchange variants take no fixed group maxAuthenticationAttempts, unlike the named groups
 				// below.
 				case "diffie-hellman-group-exchange-sha1":
-					return new gfeel(this, keys, serverKey);
+					return new DiffieHellmanKeyExchange(this, keys, serverKey);
 				case "diffie-hellman-group1-sha1":
-					return new gfeel(this, keys, serverKey, 2);
+					return new DiffieHellmanKeyExchange(this, keys, serverKey, 2);
 				case "diffie-hellman-group14-sha256":
 				case "diffie-hellman-group14-sha1":
-					return new gfeel(this, keys, serverKey, 14);
+					return new DiffieHellmanKeyExchange(this, keys, serverKey, 14);
 				case "diffie-hellman-group15-sha512":
-					return new gfeel(this, keys, serverKey, 15);
+					return new DiffieHellmanKeyExchange(this, keys, serverKey, 15);
 				case "diffie-hellman-group16-sha512":
-					return new gfeel(this, keys, serverKey, 16);
+					return new DiffieHellmanKeyExchange(this, keys, serverKey, 16);
 				case "diffie-hellman-group17-sha512":
-					return new gfeel(this, keys, serverKey, 17);
+					return new DiffieHellmanKeyExchange(this, keys, serverKey, 17);
 				case "diffie-hellman-group18-sha512":
-					return new gfeel(this, keys, serverKey, 18);
+					return new DiffieHellmanKeyExchange(this, keys, serverKey, 18);
 				default:
 					return null;
 			}
 		}
 
 		/// <summary>
-		/// The stored rghdu text is passed to the authentication object before it is returned.
+		/// The stored Banner banner is passed to the authentication object before it is returned.
 		/// </summary>
-		internal override mnqzf qygoe()
+		internal override mnqzf CreateAuthentication()
 		{
 			lkany authentication = new lkany(this, provider, null);
-			authentication.zxieh(text);
+			authentication.zxieh(banner);
 			return authentication;
 		}
 
 		/// <summary>
 		/// Only "ssh-connection" is accepted; any other service name raises a public SshException.
 		/// </summary>
-		internal wmuya pnqkc(string serviceName, zzfdc session)
+		internal wmuya CreateService(string serviceName, zzfdc session)
 		{
 			if (serviceName != "ssh-connection")
 				throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Service not supported by the server.");

@@ -190,7 +190,7 @@ namespace ojexk
 			server.LogFormat(level, server.GetType(), session.Id, format, args);
 		}
 
-		dsfgv IUserAuthenticationServer.mnjcf(string password)
+		AuthenticationResult IUserAuthenticationServer.mnjcf(string password)
 		{
 			if (!isConnectionService)
 				return null;
@@ -208,7 +208,7 @@ namespace ojexk
 				// auth. succeeded
 				Log(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
 
-				return new dsfgv(new kdaiu(moduleHost, session, user));
+				return new AuthenticationResult(new kdaiu(moduleHost, session, user));
 			}
 			else if (partialSuccess)
 			{
@@ -229,7 +229,7 @@ namespace ojexk
 					
 					partiallyAuthenticated = true;
 					
-					return new dsfgv(methodNames);
+					return new AuthenticationResult(methodNames);
 				}
 			}
 
@@ -322,7 +322,7 @@ namespace ojexk
 			return null;
 		}
 
-		dsfgv IUserAuthenticationServer.xvocl(IntPtr context)
+		AuthenticationResult IUserAuthenticationServer.xvocl(IntPtr context)
 		{
 			if (!isConnectionService)
 				return null;
@@ -343,7 +343,7 @@ namespace ojexk
 				// auth. succeeded
 				Log(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
 
-				return new dsfgv(new kdaiu(moduleHost, session, user));
+				return new AuthenticationResult(new kdaiu(moduleHost, session, user));
 			}
 
 			if (partialSuccess)
@@ -360,7 +360,7 @@ namespace ojexk
 					
 					partiallyAuthenticated = true;
 
-					return new dsfgv(methodNames);
+					return new AuthenticationResult(methodNames);
 				}
 			}
 
@@ -370,7 +370,7 @@ namespace ojexk
 			return null;
 		}
 
-		dsfgv IUserAuthenticationServer.sqfvu(SshPublicKey key, byte[] data, byte[] signature, string algorithm)
+		AuthenticationResult IUserAuthenticationServer.sqfvu(SshPublicKey key, byte[] data, byte[] signature, string algorithm)
 		{
 			if (!isConnectionService)
 				return null;
@@ -405,7 +405,7 @@ namespace ojexk
 			// when a user was found.
 			if (user != null || isPartialSuccess)
 			{
-				var isVerified = key.izdkr(data, signature, algorithm);
+				var isVerified = key.Verify(data, signature, algorithm);
 
 				if (!isVerified)
 				{
@@ -420,7 +420,7 @@ namespace ojexk
 					// auth. succeeded
 					Log(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
 
-					return new dsfgv(new kdaiu(moduleHost, session, user));
+					return new AuthenticationResult(new kdaiu(moduleHost, session, user));
 				}
 
 				if (isPartialSuccess)
@@ -437,7 +437,7 @@ namespace ojexk
 
 						partiallyAuthenticated = true;
 
-						return new dsfgv(methodNames);
+						return new AuthenticationResult(methodNames);
 					}
 				}
 			}

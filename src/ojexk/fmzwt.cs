@@ -210,7 +210,7 @@ namespace ojexk
                 lock (message)
                 {
                     message.SetData(dataType, buffer, offset, chunk);
-                    session.spbrg(message, null);
+                    session.Send(message, null);
                 }
                 sent += chunk;
                 System.Threading.Interlocked.Add(ref bytesSent, chunk);
@@ -228,7 +228,7 @@ namespace ojexk
             lock (message)
             {
                 message.SetType(messageType);
-                session.spbrg(message, null);
+                session.Send(message, null);
             }
         }
         private void SendRequest(ChannelPayload request)
@@ -236,7 +236,7 @@ namespace ojexk
             lock (message)
             {
                 message.SetRequest(request);
-                session.spbrg(message, null);
+                session.Send(message, null);
             }
         }
         private void OnDataReceived(byte[] buffer, int offset, int count)
@@ -307,7 +307,7 @@ namespace ojexk
             }
             if (!started)
             {
-                session.gmejx(LogLevel.Error, "Error while initializing subsystem ({0}{1}{2}): {3}", new object[] { subsystemName, command == null ? "" : ", ", command, error });
+                session.Log(LogLevel.Error, "Error while initializing subsystem ({0}{1}{2}): {3}", new object[] { subsystemName, command == null ? "" : ", ", command, error });
                 if (wantReply)
                 {
                     SendMessage(MessageType.ChannelFailure);
@@ -427,7 +427,7 @@ namespace ojexk
                 case MessageType.ChannelRequest:
                     {
                         ChannelRequestMessage request = new ChannelRequestMessage(reader);
-                        session.gmejx(LogLevel.Debug, "Received SSH_MSG_CHANNEL_REQUEST: {0}('{1}').", new object[] { request.RequestType, request.Argument });
+                        session.Log(LogLevel.Debug, "Received SSH_MSG_CHANNEL_REQUEST: {0}('{1}').", new object[] { request.RequestType, request.Argument });
                         switch (request.RequestType)
                         {
                             case "shell":
@@ -486,9 +486,9 @@ namespace ojexk
                 case MessageType.ChannelFailure:
                     throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
                 // Message types this channel does not handle are answered with an "unimplemented"
-                // reply that carries the sequence number.
+                // reply that carries the sequence maxAuthenticationAttempts.
                 default:
-                    session.spbrg(new UnimplementedMessage(sequenceNumber), null);
+                    session.Send(new UnimplementedMessage(sequenceNumber), null);
                     return;
             }
             int length = reader.ReadInt32();

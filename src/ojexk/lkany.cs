@@ -32,8 +32,8 @@ namespace ojexk
         private bool bannerSent;
         private string banner;
         /// <summary>
-        /// Stores the pre-login banner. Carriage returns are removed and the text is trimmed, then
-        /// a single trailing newline is added. Null, empty or all-whitespace text clears the
+        /// Stores the pre-login banner. Carriage returns are removed and the banner is trimmed, then
+        /// a single trailing newline is added. Null, empty or all-whitespace banner clears the
         /// banner, so nothing is sent.
         /// </summary>
         public void zxieh(string text)
@@ -59,7 +59,7 @@ namespace ojexk
             {
                 throw new SshException(true, DisconnectReason.ByApplication, "Not authenticated yet.");
             }
-            return session.pnqkc(serviceName, authenticatedUser);
+            return session.CreateService(serviceName, authenticatedUser);
         }
         public override string aljmw
         {
@@ -77,7 +77,7 @@ namespace ojexk
             this.session = session;
             this.authenticatorFactory = authenticatorFactory;
             this.settings = settings;
-            attemptsLeft = session.bfkjl;
+            attemptsLeft = session.MaxAuthenticationAttempts;
             if (attemptsLeft <= 0)
             {
                 attemptsLeft = 32767;
@@ -121,7 +121,7 @@ namespace ojexk
         }
         private bool ProcessRequest(UserAuthRequestMessage request)
         {
-            EndPoint remoteEndPoint = session.tcngs.RemoteEndPoint;
+            EndPoint remoteEndPoint = session.SocketChannel.RemoteEndPoint;
             // A change of user or service name starts over with a fresh authenticator and method
             // list. Any pending prompt or GSS-API context is discarded so it cannot complete for
             // the new name.
@@ -144,7 +144,7 @@ namespace ojexk
                     gssapi.Dispose();
                     gssapi = null;
                 }
-                session.gmejx(LogLevel.Debug, "Starting authentication as '{0}' for '{1}'.", new object[] { userName, serviceName });
+                session.Log(LogLevel.Debug, "Starting authentication as '{0}' for '{1}'.", new object[] { userName, serviceName });
                 remainingMethods = authenticator.bebgd();
             }
             // Checked on every request, not only when the authenticator is created, so an
@@ -161,7 +161,7 @@ namespace ojexk
                 if (banner != null)
                 {
                     bannerMessage = new UserAuthBannerMessage(banner);
-                    session.spbrg(bannerMessage, null);
+                    session.Send(bannerMessage, null);
                 }
                 bannerSent = true;
             }
@@ -188,13 +188,13 @@ namespace ojexk
                                 ReportFailedAttempt();
                                 return true;
                             }
-                            session.gmejx(LogLevel.Debug, "Password changed for '{0}'.", new object[] { userName });
+                            session.Log(LogLevel.Debug, "Password changed for '{0}'.", new object[] { userName });
                             password = newPassword;
                         }
-                        dsfgv result = authenticator.mnjcf(password);
+                        AuthenticationResult result = authenticator.mnjcf(password);
                         if (result == null)
                         {
-                            session.gmejx(LogLevel.Debug, "Invalid password for '{0}'.", new object[] { userName });
+                            session.Log(LogLevel.Debug, "Invalid password for '{0}'.", new object[] { userName });
                             ReportFailedAttempt();
                             return true;
                         }
@@ -202,14 +202,14 @@ namespace ojexk
                         // can't be satisfied again by the same method. The failure reply then
                         // lists only the methods still required.
                         remainingMethods.Remove(tbjkc);
-                        if (result.lpzka)
+                        if (result.IsPartial)
                         {
-                            session.gmejx(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
-                            session.spbrg(new UserAuthFailureMessage(true, result.klosv), null);
+                            session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
+                            session.Send(new UserAuthFailureMessage(true, result.RemainingMethods), null);
                             return true;
                         }
-                        authenticatedUser = result.aowdk;
-                        session.spbrg(new UserAuthSuccessMessage(), null);
+                        authenticatedUser = result.Provider;
+                        session.Send(new UserAuthSuccessMessage(), null);
                         return false;
                     }
                 case hllar:
@@ -247,7 +247,7 @@ namespace ojexk
                             ReportFailedAttempt();
                             return true;
                         }
-                        session.spbrg(new GssApiResponseMessage(mechanism), null);
+                        session.Send(new GssApiResponseMessage(mechanism), null);
                         return true;
                     }
                 case fmpqw:
@@ -255,7 +255,7 @@ namespace ojexk
                         // Key types the local crypto provider can't handle get a plain failure
                         // reply, with no attempt used. The elliptic-curve and EdDSA cases are
                         // checked at run time by curve identifier.
-                        SshHostKeyAlgorithm algorithm = SshPublicKey.tflug(request.KeyAlgorithm);
+                        SshHostKeyAlgorithm algorithm = SshPublicKey.GetKeyAlgorithm(request.KeyAlgorithm);
                         bool supported;
                         switch (algorithm)
                         {
@@ -295,7 +295,7 @@ namespace ojexk
                         // mismatch in either case is a protocol error and fatal.
                         if (algorithm == SshHostKeyAlgorithm.Certificate)
                         {
-                            key = SshPublicKey.aecic(keyBlob, request.KeyAlgorithm);
+                            key = SshPublicKey.FromCertificateBlob(keyBlob, request.KeyAlgorithm);
                             if ((key != null ? key.GetCertificate() : null) == null)
                             {
                                 throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected key algorithm.");
@@ -319,14 +319,14 @@ namespace ojexk
                                 SendFailure();
                                 return true;
                             }
-                            session.spbrg(new UserAuthPkOkMessage(request.KeyAlgorithm, keyBlob), null);
+                            session.Send(new UserAuthPkOkMessage(request.KeyAlgorithm, keyBlob), null);
                             return true;
                         }
-                        // Rebuilds the data the client signed: session identifier, message number
+                        // Rebuilds the data the client signed: session identifier, message maxAuthenticationAttempts
                         // 50, user, service, method, the true flag, algorithm name and key blob.
                         // Any change in order or content makes valid signatures fail.
                         SshBuffer writer = new SshBuffer();
-                        writer.WriteByteString(session.anhow);
+                        writer.WriteByteString(session.SessionIdentifier);
                         writer.WriteByte(50);
                         writer.WriteString(userName);
                         writer.WriteString(serviceName);
@@ -335,22 +335,22 @@ namespace ojexk
                         writer.WriteString(request.KeyAlgorithm);
                         writer.WriteByteString(keyBlob);
                         byte[] signedData = writer.ToArray();
-                        dsfgv result = authenticator.sqfvu(key, signedData, signature, request.KeyAlgorithm);
+                        AuthenticationResult result = authenticator.sqfvu(key, signedData, signature, request.KeyAlgorithm);
                         if (result == null)
                         {
-                            session.gmejx(LogLevel.Debug, "Unable to authenticate '{0}' using a private key.", new object[] { userName });
+                            session.Log(LogLevel.Debug, "Unable to authenticate '{0}' using a private key.", new object[] { userName });
                             ReportFailedAttempt();
                             return true;
                         }
                         remainingMethods.Remove(fmpqw);
-                        if (result.lpzka)
+                        if (result.IsPartial)
                         {
-                            session.gmejx(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
-                            session.spbrg(new UserAuthFailureMessage(true, result.klosv), null);
+                            session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
+                            session.Send(new UserAuthFailureMessage(true, result.RemainingMethods), null);
                             return true;
                         }
-                        authenticatedUser = result.aowdk;
-                        session.spbrg(new UserAuthSuccessMessage(), null);
+                        authenticatedUser = result.Provider;
+                        session.Send(new UserAuthSuccessMessage(), null);
                         return false;
                     }
                 // This method succeeds only if the authenticator returns a user without any
@@ -362,7 +362,7 @@ namespace ojexk
                         SendFailure();
                         return true;
                     }
-                    session.spbrg(new UserAuthSuccessMessage(), null);
+                    session.Send(new UserAuthSuccessMessage(), null);
                     return false;
                 case null:
                     ReportFailedAttempt();
@@ -374,7 +374,7 @@ namespace ojexk
         }
         private void SendFailure()
         {
-            session.spbrg(new UserAuthFailureMessage(false, remainingMethods), null);
+            session.Send(new UserAuthFailureMessage(false, remainingMethods), null);
         }
         /// <summary>
         /// Every counted failure goes through here. When the counter reaches zero the session is
@@ -403,7 +403,7 @@ namespace ojexk
             byte[] output = gssapi.GetNextMessage(input, out gssapiComplete);
             if (output.Length != 0L)
             {
-                session.spbrg(new GssApiTokenMessage(output), null);
+                session.Send(new GssApiTokenMessage(output), null);
             }
             return true;
         }
@@ -417,7 +417,7 @@ namespace ojexk
                 throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet.");
             }
             SshBuffer writer = new SshBuffer();
-            writer.WriteByteString(session.anhow);
+            writer.WriteByteString(session.SessionIdentifier);
             writer.WriteByte(50);
             writer.WriteString(userName);
             writer.WriteString("ssh-connection");
@@ -431,22 +431,22 @@ namespace ojexk
                     SendFailure();
                     return true;
                 }
-                dsfgv result = authenticator.xvocl(gssapi.bdity());
+                AuthenticationResult result = authenticator.xvocl(gssapi.GetContextHandle());
                 if (result == null)
                 {
-                    session.gmejx(LogLevel.Debug, "Unable to authenticate '{0}' using GSS-API.", new object[] { userName });
+                    session.Log(LogLevel.Debug, "Unable to authenticate '{0}' using GSS-API.", new object[] { userName });
                     ReportFailedAttempt();
                     return true;
                 }
                 remainingMethods.Remove(evgnu);
-                if (result.lpzka)
+                if (result.IsPartial)
                 {
-                    session.gmejx(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
-                    session.spbrg(new UserAuthFailureMessage(true, result.klosv), null);
+                    session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
+                    session.Send(new UserAuthFailureMessage(true, result.RemainingMethods), null);
                     return true;
                 }
-                authenticatedUser = result.aowdk;
-                session.spbrg(new UserAuthSuccessMessage(), null);
+                authenticatedUser = result.Provider;
+                session.Send(new UserAuthSuccessMessage(), null);
                 return false;
             }
             finally
@@ -463,13 +463,13 @@ namespace ojexk
         {
             if (!keyboardInteractive.yheiv(response.Responses))
             {
-                session.gmejx(LogLevel.Debug, "Response from '{0}' not accepted.", new object[] { userName });
+                session.Log(LogLevel.Debug, "Response from '{0}' not accepted.", new object[] { userName });
                 keyboardInteractive = null;
                 ReportFailedAttempt();
             }
             else
             {
-                dsfgv result = keyboardInteractive.vlevv();
+                AuthenticationResult result = keyboardInteractive.vlevv();
                 if (result == null)
                 {
                     SendInfoRequest();
@@ -477,17 +477,17 @@ namespace ojexk
                 else
                 {
                     remainingMethods.Remove(hllar);
-                    if (result.lpzka)
+                    if (result.IsPartial)
                     {
                         // The finished exchange is closed, so later tokens are not routed to it.
                         keyboardInteractive = null;
-                        session.gmejx(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
-                        session.spbrg(new UserAuthFailureMessage(true, result.klosv), null);
+                        session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
+                        session.Send(new UserAuthFailureMessage(true, result.RemainingMethods), null);
                     }
                     else
                     {
-                        authenticatedUser = result.aowdk;
-                        session.spbrg(new UserAuthSuccessMessage(), null);
+                        authenticatedUser = result.Provider;
+                        session.Send(new UserAuthSuccessMessage(), null);
                         return false;
                     }
                 }
@@ -501,7 +501,7 @@ namespace ojexk
             string[] prompts;
             bool[] echo;
             keyboardInteractive.tdxtz(out name, out instruction, out prompts, out echo);
-            session.spbrg(new UserAuthInfoRequestMessage(name, instruction, prompts, echo), null);
+            session.Send(new UserAuthInfoRequestMessage(name, instruction, prompts, echo), null);
         }
         /// <summary>
         /// Asks for the password first. If the user then has a code verifier, it asks for one code.
@@ -513,7 +513,7 @@ namespace ojexk
             private readonly string serviceName;
             private readonly string userName;
             private bool prompted;
-            private dsfgv result;
+            private AuthenticationResult result;
             private Func<string, bool?> codeVerifier;
             private IDictionary<string, object> codeOptions;
             public PasswordPrompt(IUserAuthenticationServer authenticator, string serviceName, string userName)
@@ -565,7 +565,7 @@ namespace ojexk
                 }
                 return value;
             }
-            dsfgv eevnx.vlevv()
+            AuthenticationResult eevnx.vlevv()
             {
                 if (codeVerifier != null)
                 {
@@ -616,7 +616,7 @@ namespace ojexk
                 result = authenticator.mnjcf(password);
                 if (result != null)
                 {
-                    zzfdc user = result.aowdk;
+                    zzfdc user = result.Provider;
                     if (user != null)
                     {
                         FileServerUser fileServerUser = user.rvyrx() as FileServerUser;

@@ -373,7 +373,7 @@ namespace ojexk
 	{
 		object rvyrx();
 		/// <summary>
-		/// Failure is reported through the out error string. The port is passed as text here, while
+		/// Failure is reported through the out error string. The port is passed as banner here, while
 		/// the other members take an int.
 		/// </summary>
 		IExtensionServer hhgeb(string host, string port, out string error);

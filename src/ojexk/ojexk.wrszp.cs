@@ -3,7 +3,7 @@ using Rebex.Net.Servers;
 namespace ojexk
 {
 	/// <summary>
-	/// Event data holding two supplied values and a reply text. Acceptance is a single flag that
+	/// Event data holding two supplied values and a reply banner. Acceptance is a single flag that
 	/// nprba sets and oakzl clears.
 	/// </summary>
 	internal class wrszp : AuthenticationBaseEventArgs

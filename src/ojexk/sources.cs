@@ -233,7 +233,7 @@ namespace ojexk
         void foyvv(byte[] p0);
         /// <summary>
         /// Arguments are source array, offset, count, destination array and destination offset. The
-        /// int result is the number of bytes produced.
+        /// int result is the maxAuthenticationAttempts of bytes produced.
         /// </summary>
         int ufund(byte[] p0, int p1, int p2, byte[] p3, int p4);
     }
@@ -293,7 +293,7 @@ namespace ojexk
     {
         void tdxtz(out string p0, out string p1, out string[] p2, out bool[] p3);
 
-        dsfgv vlevv();
+        AuthenticationResult vlevv();
         bool yheiv(string[] p0);
         void mxbyy();
     }
@@ -718,108 +718,108 @@ namespace ojexk
     /// Algorithm names as they go over the wire in secure shell negotiation. Peers compare them
     /// byte for byte, so the spelling and case must not change.
     /// </summary>
-    internal static class hrhdt
+    internal static class AlgorithmNames
     {
-        public const string ekgiz = "diffie-hellman-group1-sha1";
+        public const string DiffieHellmanGroup1Sha1 = "diffie-hellman-group1-sha1";
 
-        public const string ejdna = "diffie-hellman-group14-sha1";
+        public const string DiffieHellmanGroup14Sha1 = "diffie-hellman-group14-sha1";
 
-        public const string bnzpr = "diffie-hellman-group14-sha256";
+        public const string DiffieHellmanGroup14Sha256 = "diffie-hellman-group14-sha256";
 
-        public const string kwrxr = "diffie-hellman-group15-sha512";
+        public const string DiffieHellmanGroup15Sha512 = "diffie-hellman-group15-sha512";
 
-        public const string vswha = "diffie-hellman-group16-sha512";
+        public const string DiffieHellmanGroup16Sha512 = "diffie-hellman-group16-sha512";
 
-        public const string hwmpb = "diffie-hellman-group17-sha512";
+        public const string DiffieHellmanGroup17Sha512 = "diffie-hellman-group17-sha512";
 
-        public const string rocwe = "diffie-hellman-group18-sha512";
+        public const string DiffieHellmanGroup18Sha512 = "diffie-hellman-group18-sha512";
 
-        public const string ppbfj = "diffie-hellman-group-exchange-sha1";
+        public const string DiffieHellmanGroupExchangeSha1 = "diffie-hellman-group-exchange-sha1";
 
-        public const string spoxi = "diffie-hellman-group-exchange-sha256";
+        public const string DiffieHellmanGroupExchangeSha256 = "diffie-hellman-group-exchange-sha256";
 
-        public const string bkbht = "ecdh-sha2-nistp256";
+        public const string EcdhNistP256 = "ecdh-sha2-nistp256";
 
-        public const string pebot = "ecdh-sha2-nistp384";
+        public const string EcdhNistP384 = "ecdh-sha2-nistp384";
 
-        public const string qmvyd = "ecdh-sha2-nistp521";
+        public const string EcdhNistP521 = "ecdh-sha2-nistp521";
 
         /// <summary>
-        /// Names a curve by its dotted identifier instead of a nistp label. fkfsi below uses the
+        /// Names a curve by its dotted identifier instead of a nistp label. EcdsaSecp256k1 below uses the
         /// same suffix for signing.
         /// </summary>
-        public const string ympjj = "ecdh-sha2-1.3.132.0.10";
+        public const string EcdhSecp256k1 = "ecdh-sha2-1.3.132.0.10";
 
-        public const string mxwoi = "curve25519-sha256@libssh.org";
+        public const string Curve25519LibSsh = "curve25519-sha256@libssh.org";
 
-        public const string qdnoh = "curve25519-sha256";
+        public const string Curve25519 = "curve25519-sha256";
 
-        public const string mudnz = "ssh-rsa";
+        public const string SshRsa = "ssh-rsa";
 
-        public const string tmxly = "ssh-dss";
+        public const string SshDss = "ssh-dss";
 
-        public const string wgzmt = "rsa-sha2-256";
+        public const string RsaSha256 = "rsa-sha2-256";
 
-        public const string aanvn = "rsa-sha2-512";
+        public const string RsaSha512 = "rsa-sha2-512";
 
-        public const string iifip = "ssh-rsa-sha256@ssh.com";
+        public const string SshRsaSha256 = "ssh-rsa-sha256@ssh.com";
 
-        public const string plmvp = "ssh-rsa-sha384@ssh.com";
+        public const string SshRsaSha384 = "ssh-rsa-sha384@ssh.com";
 
-        public const string dycgq = "ssh-rsa-sha512@ssh.com";
+        public const string SshRsaSha512 = "ssh-rsa-sha512@ssh.com";
 
-        public const string rtooh = "ssh-ed25519";
+        public const string SshEd25519 = "ssh-ed25519";
 
-        public const string hjljh = "ecdsa-sha2-nistp256";
+        public const string EcdsaNistP256 = "ecdsa-sha2-nistp256";
 
-        public const string kafuo = "ecdsa-sha2-nistp384";
+        public const string EcdsaNistP384 = "ecdsa-sha2-nistp384";
 
-        public const string vnxjm = "ecdsa-sha2-nistp521";
+        public const string EcdsaNistP521 = "ecdsa-sha2-nistp521";
 
-        public const string fkfsi = "ecdsa-sha2-1.3.132.0.10";
+        public const string EcdsaSecp256k1 = "ecdsa-sha2-1.3.132.0.10";
 
-        public const string nngfi = "x509v3-ecdsa-sha2-nistp256";
+        public const string X509EcdsaNistP256 = "x509v3-ecdsa-sha2-nistp256";
 
-        public const string kggfa = "x509v3-ecdsa-sha2-nistp384";
+        public const string X509EcdsaNistP384 = "x509v3-ecdsa-sha2-nistp384";
 
-        public const string qkpsg = "x509v3-ecdsa-sha2-nistp521";
+        public const string X509EcdsaNistP521 = "x509v3-ecdsa-sha2-nistp521";
 
-        public const string nqlyx = "x509v3-rsa2048-sha256";
+        public const string X509Rsa2048Sha256 = "x509v3-rsa2048-sha256";
 
-        public const string nsdnn = "x509v3-sign-rsa-sha256@ssh.com";
+        public const string X509SignRsaSha256 = "x509v3-sign-rsa-sha256@ssh.com";
 
-        public const string kzeyf = "x509v3-sign-rsa";
+        public const string X509SignRsa = "x509v3-sign-rsa";
 
-        public const string mglad = "x509v3-sign-dss";
+        public const string X509SignDss = "x509v3-sign-dss";
 
-        public const string jhxdz = "aes256-gcm@openssh.com";
+        public const string Aes256Gcm = "aes256-gcm@openssh.com";
 
-        public const string qqwhm = "aes128-gcm@openssh.com";
+        public const string Aes128Gcm = "aes128-gcm@openssh.com";
 
-        public const string qaasl = "chacha20-poly1305@openssh.com";
+        public const string ChaCha20Poly1305 = "chacha20-poly1305@openssh.com";
 
-        public const string ovnoo = "zlib";
+        public const string Zlib = "zlib";
 
         /// <summary>
         /// The literal name "none", used in negotiation where no transform is applied.
         /// </summary>
-        public const string whiee = "none";
+        public const string None = "none";
 
         /// <summary>
         /// These are not real algorithms. They are markers placed in the key-exchange list: "-c" is
         /// sent by the client side and "-s" by the server side.
         /// </summary>
-        public const string quxts = "ext-info-c";
+        public const string ExtInfoClient = "ext-info-c";
 
-        public const string ebahb = "ext-info-s";
+        public const string ExtInfoServer = "ext-info-s";
 
         /// <summary>
         /// Pseudo-algorithm markers for strict key exchange. The "-c" and "-s" suffixes tell client
         /// from server, so the two must not be swapped.
         /// </summary>
-        public const string yxmvb = "kex-strict-c-v00@openssh.com";
+        public const string KexStrictClient = "kex-strict-c-v00@openssh.com";
 
-        public const string dinzw = "kex-strict-s-v00@openssh.com";
+        public const string KexStrictServer = "kex-strict-s-v00@openssh.com";
     }
 
     internal interface htnoo : yjyde, System.IDisposable
@@ -835,7 +835,7 @@ namespace ojexk
 
     /// <summary>
     /// Dotted object identifier strings used for algorithm and attribute matching. Matching is by
-    /// exact text, so leading zeros or extra spaces would not match.
+    /// exact banner, so leading zeros or extra spaces would not match.
     /// </summary>
     internal static class iefeh
     {
@@ -908,8 +908,8 @@ namespace ojexk
         public const string ismmz = "1.3.36.3.3.2.8.1.1.11";
         public const string oxhuz = "1.3.36.3.3.2.8.1.1.13";
         /// <summary>
-        /// The same dotted value that follows "ecdh-sha2-" and "ecdsa-sha2-" in ympjj and fkfsi in
-        /// hrhdt.
+        /// The same dotted value that follows "ecdh-sha2-" and "ecdsa-sha2-" in EcdhSecp256k1 and EcdsaSecp256k1 in
+        /// AlgorithmNames.
         /// </summary>
         public const string pkxrm = "1.3.132.0.10";
         public const string egbtc = "1.2.840.10045.3.1.7";

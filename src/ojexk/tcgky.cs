@@ -111,7 +111,7 @@ namespace ojexk
 				this.channels.Remove(channelId);
 				// The entry may still be the null placeholder when a failed setup calls this, so
 				// the id is logged from the argument.
-				this.session.gmejx(LogLevel.Debug, "Shutting down channel {0}.", new object[] { channelId });
+				this.session.Log(LogLevel.Debug, "Shutting down channel {0}.", new object[] { channelId });
 			}
 			finally
 			{
@@ -151,7 +151,7 @@ namespace ojexk
 		/// </summary>
 		protected internal override void zthfv()
 		{
-			this.session.vgbgt(LogLevel.Debug, "Shutting down session.");
+			this.session.Log(LogLevel.Debug, "Shutting down session.");
 			Monitor.Enter(this.syncRoot);
 			try
 			{
@@ -159,7 +159,7 @@ namespace ojexk
 				{
 					if (current != null)
 					{
-						this.session.gmejx(LogLevel.Debug, "Shutting down channel {0}.", new object[] { current.yydnm });
+						this.session.Log(LogLevel.Debug, "Shutting down channel {0}.", new object[] { current.yydnm });
 						current.sqhbt();
 					}
 				}
@@ -256,7 +256,7 @@ namespace ojexk
 				}
 				catch (Exception ex)
 				{
-					this.connection.gmejx(LogLevel.Error, "Error while closing reverse tunnel listener: {0}", new object[] { ex });
+					this.connection.Log(LogLevel.Error, "Error while closing reverse tunnel listener: {0}", new object[] { ex });
 				}
 			}
 			for (int i = 0; i < forwards.Length; i++)
@@ -271,7 +271,7 @@ namespace ojexk
 					}
 					catch (Exception ex2)
 					{
-						this.connection.gmejx(LogLevel.Error, "Error while closing reverse tunnel socket: {0}", new object[] { ex2 });
+						this.connection.Log(LogLevel.Error, "Error while closing reverse tunnel socket: {0}", new object[] { ex2 });
 					}
 				}
 			}
@@ -296,10 +296,10 @@ namespace ojexk
 							int port = data.ReadInt32();
 							if (this.StartReverseTunnel(host, port, request.WantReply))
 							{
-								this.connection.gmejx(LogLevel.Info, "Started reverse tunnel listener at {0}:{1}", new object[] { host, port });
+								this.connection.Log(LogLevel.Info, "Started reverse tunnel listener at {0}:{1}", new object[] { host, port });
 								return;
 							}
-							this.connection.gmejx(LogLevel.Debug, "Rejected attempt to start reverse tunnel listener at {0}:{1}", new object[] { host, port });
+							this.connection.Log(LogLevel.Debug, "Rejected attempt to start reverse tunnel listener at {0}:{1}", new object[] { host, port });
 						}
 						else if (request.RequestName == "cancel-tcpip-forward")
 						{
@@ -308,7 +308,7 @@ namespace ojexk
 							int port2 = data.ReadInt32();
 							if (this.StopReverseTunnel(host2, port2, request.WantReply))
 							{
-								this.connection.gmejx(LogLevel.Info, "Stopped reverse tunnel listener at {0}:{1}", new object[] { host2, port2 });
+								this.connection.Log(LogLevel.Info, "Stopped reverse tunnel listener at {0}:{1}", new object[] { host2, port2 });
 								return;
 							}
 						}
@@ -316,7 +316,7 @@ namespace ojexk
 						// returned above, so only failures reach this point.
 						if (request.WantReply)
 						{
-							this.connection.spbrg(new RequestFailureMessage(), null);
+							this.connection.Send(new RequestFailureMessage(), null);
 							return;
 						}
 						return;
@@ -377,7 +377,7 @@ namespace ojexk
 						{
 							throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected SSH_MSG_CHANNEL_OPEN_FAILURE packet received.");
 						}
-						this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} rejected by the client: {2}", new object[] { pending2.Item2.RemoteEndPoint, pending2.Item2.LocalEndPoint, failure.GetDescription() });
+						this.connection.Log(LogLevel.Debug, "Incoming tunnel request from {0} to {1} rejected by the client: {2}", new object[] { pending2.Item2.RemoteEndPoint, pending2.Item2.LocalEndPoint, failure.GetDescription() });
 						pending2.Item2.Close();
 						this.enmtf(channelId2);
 						return;
@@ -430,8 +430,8 @@ namespace ojexk
 					}
 				default:
 					// Any other message type gets an unimplemented-style reply carrying the
-					// sequence number of the message.
-					this.connection.spbrg(new UnimplementedMessage(sequence), null);
+					// sequence maxAuthenticationAttempts of the message.
+					this.connection.Send(new UnimplementedMessage(sequence), null);
 					break;
 			}
 		}
@@ -503,7 +503,7 @@ namespace ojexk
 				// The reply carries the port that was bound, which a request for port 0 needs to
 				// learn (RFC 4254 §7.1).
 				RequestSuccessMessage reply = new RequestSuccessMessage(((IPEndPoint)listener.HostEndPoint).Port);
-				this.connection.spbrg(reply, null);
+				this.connection.Send(reply, null);
 			}
 			return true;
 		}
@@ -530,7 +530,7 @@ namespace ojexk
 			if (replyRequested)
 			{
 				RequestSuccessMessage reply = new RequestSuccessMessage();
-				this.connection.spbrg(reply, null);
+				this.connection.Send(reply, null);
 			}
 			return true;
 		}
@@ -544,11 +544,11 @@ namespace ojexk
 			int tag;
 			if (!this.xnqvx(socket, out tag))
 			{
-				this.connection.gmejx(LogLevel.Debug, "Rejected incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
+				this.connection.Log(LogLevel.Debug, "Rejected incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
 				socket.Close();
 				return;
 			}
-			this.connection.gmejx(LogLevel.Debug, "Accepted incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
+			this.connection.Log(LogLevel.Debug, "Accepted incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
 			int channelId = this.toyoo();
 			bool success = false;
 			try
@@ -556,7 +556,7 @@ namespace ojexk
 				IPEndPoint iPEndPoint = (socket.RemoteEndPoint as IPEndPoint) ?? new IPEndPoint(IPAddress.None, 0);
 				// The initial window is 1 or 0 depending on the connection flag, never a real
 				// buffer size.
-				uint windowSize = this.connection.qmzgj ? 1u : 0u;
+				uint windowSize = this.connection.NonZeroInitialWindowSize ? 1u : 0u;
 				ChannelOpenMessage open = new ChannelOpenMessage("forwarded-tcpip", channelId, windowSize, host, port, iPEndPoint);
 				// The pending entry is added before the open goes out, so even a very fast
 				// confirmation finds it.
@@ -570,7 +570,7 @@ namespace ojexk
 				{
 					Monitor.Exit(dictionary);
 				}
-				this.connection.spbrg(open, null);
+				this.connection.Send(open, null);
 				success = true;
 			}
 			finally
@@ -604,7 +604,7 @@ namespace ojexk
 				channel.htlbk(null);
 				return;
 			}
-			this.connection.gmejx(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.RecipientChannel });
+			this.connection.Log(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.RecipientChannel });
 			stream.bpebn(channel, null);
 			channel.oqmlg(stream);
 		}
@@ -640,17 +640,17 @@ namespace ojexk
 		/// </summary>
 		private fmzwt CreateChannel(ChannelOpenMessage open)
 		{
-			this.connection.gmejx(LogLevel.Debug, "Creating channel {0}.", new object[] { open.SenderChannel });
+			this.connection.Log(LogLevel.Debug, "Creating channel {0}.", new object[] { open.SenderChannel });
 			int channelId = this.toyoo();
 			bool success = false;
 			fmzwt result;
 			try
 			{
-				uint windowSize = this.connection.qmzgj ? 1u : 0u;
+				uint windowSize = this.connection.NonZeroInitialWindowSize ? 1u : 0u;
 				ChannelOpenConfirmationMessage confirmation = new ChannelOpenConfirmationMessage(open.SenderChannel, channelId, windowSize);
 				fmzwt channel = new fmzwt(this.connection, this, open, confirmation, false);
 				this.ochnt(channelId, channel);
-				this.connection.spbrg(confirmation, null);
+				this.connection.Send(confirmation, null);
 				success = true;
 				result = channel;
 			}
@@ -666,7 +666,7 @@ namespace ojexk
 		private void RejectChannel(ChannelOpenMessage open, SSH_OPEN_RESULT reason, string description)
 		{
 			ChannelOpenFailureMessage failure = new ChannelOpenFailureMessage(open.SenderChannel, reason, description);
-			this.connection.spbrg(failure, null);
+			this.connection.Send(failure, null);
 		}
 		/// <summary>
 		/// Listener callback that routes accepted sockets to the owning service, together with the
@@ -692,34 +692,34 @@ namespace ojexk
 	}
 	/// <summary>
 	/// Authentication settings: either a provider, or a non-empty list of further methods that
-	/// turns on lpzka. The two constructors exclude each other.
+	/// turns on IsPartial. The two constructors exclude each other.
 	/// </summary>
-	internal class dsfgv
+	internal class AuthenticationResult
 	{
-		public zzfdc aowdk
+		public zzfdc Provider
 		{
 			private set;
 			get;
 		}
-		public bool lpzka
+		public bool IsPartial
 		{
 			private set;
 			get;
 		}
-		public IEnumerable<string> klosv
+		public IEnumerable<string> RemainingMethods
 		{
 			private set;
 			get;
 		}
-		public dsfgv(zzfdc provider)
+		public AuthenticationResult(zzfdc provider)
 		{
 			if (provider == null)
 			{
 				throw new ArgumentNullException("provider");
 			}
-			this.aowdk = provider;
+			this.Provider = provider;
 		}
-		public dsfgv(IList<string> additionalAuthenticationMethods)
+		public AuthenticationResult(IList<string> additionalAuthenticationMethods)
 		{
 			if (additionalAuthenticationMethods == null)
 			{
@@ -729,64 +729,64 @@ namespace ojexk
 			{
 				throw new ArgumentException("No additional authentication method specified.");
 			}
-			this.klosv = additionalAuthenticationMethods;
-			this.lpzka = true;
+			this.RemainingMethods = additionalAuthenticationMethods;
+			this.IsPartial = true;
 		}
 	}
 
 	/// <summary>
-	/// Base for key-exchange methods. bidqw must be called before any packet is handled, since the
+	/// Base for key-exchange methods. Start must be called before any packet is handled, since the
 	/// exchange hash reads the stored version strings and KEXINIT payloads.
 	/// </summary>
-	internal abstract class cxoye
+	internal abstract class KeyExchangeMethod
 	{
-		protected HashingAlgorithm wgalj;
-		protected byte[] vzmxg;
-		protected byte[] tndfi;
-		protected byte[] cehjc;
-		protected byte[] dtzrk;
-		public abstract byte[] ibhzk
+		protected HashingAlgorithm hashAlgorithm;
+		protected byte[] clientVersion;
+		protected byte[] serverVersion;
+		protected byte[] clientKexInit;
+		protected byte[] serverKexInit;
+		public abstract byte[] SharedSecret
 		{
 			get;
 		}
-		public abstract byte[] eiexv
+		public abstract byte[] ExchangeHash
 		{
 			get;
 		}
 		/// <summary>
 		/// Returns true while more packets are expected, and false once the reply has been sent.
 		/// </summary>
-		public abstract bool qogvq(MessageType messageType, SshBuffer packet);
-		public virtual void bidqw(HashingAlgorithm hashAlgorithm, byte[] clientVersion, byte[] serverVersion, byte[] clientKexInit, byte[] serverKexInit)
+		public abstract bool HandleMessage(MessageType messageType, SshBuffer packet);
+		public virtual void Start(HashingAlgorithm hashAlgorithm, byte[] clientVersion, byte[] serverVersion, byte[] clientKexInit, byte[] serverKexInit)
 		{
-			this.wgalj = hashAlgorithm;
-			this.vzmxg = clientVersion;
-			this.tndfi = serverVersion;
-			this.cehjc = clientKexInit;
-			this.dtzrk = serverKexInit;
+			this.hashAlgorithm = hashAlgorithm;
+			this.clientVersion = clientVersion;
+			this.serverVersion = serverVersion;
+			this.clientKexInit = clientKexInit;
+			this.serverKexInit = serverKexInit;
 		}
 	}
 	/// <summary>
 	/// Group exchange with the hash signed through SSPI rather than a host key. The host key is
 	/// empty, and token round trips continue until SSPI reports completion.
 	/// </summary>
-	internal class pzwtn : gfeel
+	internal class GssKeyExchange : DiffieHellmanKeyExchange
 	{
 		private byte[] clientPublic;
 		private byte[] serverPublic;
 		private byte[] hostKey;
 		private SspiAuthentication sspi;
-		public pzwtn(SshTransport connection, ISspiProvider sspiProvider, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int keySize)
+		public GssKeyExchange(SshTransport connection, ISspiProvider sspiProvider, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int keySize)
 			: base(connection, groupProvider, hostKeyProvider, keySize)
 		{
 			this.sspi = sspiProvider.GetSspi();
 		}
-		public pzwtn(SshTransport connection, ISspiProvider sspiProvider, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider)
+		public GssKeyExchange(SshTransport connection, ISspiProvider sspiProvider, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider)
 			: base(connection, groupProvider, hostKeyProvider)
 		{
 			this.sspi = sspiProvider.GetSspi();
 		}
-		public override bool qogvq(MessageType messageType, SshBuffer packet)
+		public override bool HandleMessage(MessageType messageType, SshBuffer packet)
 		{
 			bool result;
 			try
@@ -805,7 +805,7 @@ namespace ojexk
 							// string.
 							this.hostKey = new byte[0];
 							KexGssInitMessage init = new KexGssInitMessage(packet);
-							this.kxned(init, out this.clientPublic, out this.serverPublic);
+							this.Agree(init, out this.clientPublic, out this.serverPublic);
 							token = this.sspi.GetNextMessage(init.Token, out complete);
 							break;
 						}
@@ -824,7 +824,7 @@ namespace ojexk
 					// This message type is the group request and is handed to the base class. It
 					// is valid only as the first step of group exchange.
 					case MessageType.KexGssGroupReq:
-						result = base.qogvq(messageType, packet);
+						result = base.HandleMessage(messageType, packet);
 						return result;
 					default:
 						throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
@@ -832,15 +832,15 @@ namespace ojexk
 				SshMessage reply;
 				if (complete)
 				{
-					this.naglo(this.hostKey, this.clientPublic, this.serverPublic);
-					byte[] signature = this.sspi.MakeSignature(this.eiexv);
+					this.ComputeExchangeHash(this.hostKey, this.clientPublic, this.serverPublic);
+					byte[] signature = this.sspi.MakeSignature(this.ExchangeHash);
 					reply = new KexGssCompleteMessage(this.serverPublic, signature, token);
 				}
 				else
 				{
 					reply = new KexGssContinueMessage(token);
 				}
-				this.pfhcd.spbrg(reply, null);
+				this.connection.Send(reply, null);
 				// Returns true while SSPI still needs more tokens, so the caller keeps passing
 				// packets to this method.
 				result = !complete;
@@ -848,10 +848,10 @@ namespace ojexk
 			catch (SspiException ex)
 			{
 				string text = "Error during SSPI key exchange. ";
-				this.pfhcd.gmejx(LogLevel.Error, "{0} Exception: {1}", new object[] { text, ex });
-				// Sends a disconnect with the reason text before throwing, so that the client sees
+				this.connection.Log(LogLevel.Error, "{0} Exception: {1}", new object[] { text, ex });
+				// Sends a disconnect with the reason banner before throwing, so that the client sees
 				// why the session ended.
-				this.pfhcd.spbrg(new KexGssErrorMessage(0, 0, text), null);
+				this.connection.Send(new KexGssErrorMessage(0, 0, text), null);
 				throw new SshException(true, DisconnectReason.ByApplication, text);
 			}
 			return result;
@@ -862,45 +862,45 @@ namespace ojexk
 	/// the exchange. Without one, the client first requests a group size, and the init packet comes
 	/// second.
 	/// </summary>
-	internal class gfeel : cxoye
+	internal class DiffieHellmanKeyExchange : KeyExchangeMethod
 	{
 		private readonly bool isGroupExchange;
 		private readonly IServerAlgorithms groupProvider;
-		protected readonly SshTransport pfhcd;
-		protected readonly IPrivateKey sxuxn;
+		protected readonly SshTransport connection;
+		protected readonly IPrivateKey hostKeyProvider;
 		private int step;
 		private DiffieHellmanParameters parameters;
 		private byte[] sharedSecret;
 		private byte[] exchangeHash;
 		private GroupRequest groupRequest;
-		public override byte[] ibhzk
+		public override byte[] SharedSecret
 		{
 			get
 			{
 				return this.sharedSecret;
 			}
 		}
-		public override byte[] eiexv
+		public override byte[] ExchangeHash
 		{
 			get
 			{
 				return this.exchangeHash;
 			}
 		}
-		public gfeel(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int keySize)
+		public DiffieHellmanKeyExchange(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int keySize)
 			: this(connection, groupProvider, hostKeyProvider)
 		{
 			this.isGroupExchange = false;
-			this.parameters = AsymmetricKeyAlgorithm.yexcc(keySize);
+			this.parameters = AsymmetricKeyAlgorithm.GetGroup(keySize);
 		}
-		public gfeel(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider)
+		public DiffieHellmanKeyExchange(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider)
 		{
 			this.isGroupExchange = true;
-			this.pfhcd = connection;
+			this.connection = connection;
 			this.groupProvider = groupProvider;
-			this.sxuxn = hostKeyProvider;
+			this.hostKeyProvider = hostKeyProvider;
 		}
-		public override bool qogvq(MessageType messageType, SshBuffer packet)
+		public override bool HandleMessage(MessageType messageType, SshBuffer packet)
 		{
 			if (this.step == 0 && this.isGroupExchange)
 			{
@@ -947,7 +947,7 @@ namespace ojexk
 					throw new SshException(true, DisconnectReason.ProtocolError, "Requested key size is not supported.");
 				}
 				KexGroupMessage group = new KexGroupMessage(this.parameters.P, this.parameters.G, replyType);
-				this.pfhcd.spbrg(group, null);
+				this.connection.Send(group, null);
 				this.step++;
 				return true;
 			}
@@ -972,10 +972,10 @@ namespace ojexk
 				}
 				byte[] clientPublic;
 				byte[] serverPublic;
-				this.kxned(init, out clientPublic, out serverPublic);
-				byte[] hostKey = this.sxuxn.Pack();
-				this.naglo(hostKey, clientPublic, serverPublic);
-				byte[] signature = this.sxuxn.Sign(this.eiexv);
+				this.Agree(init, out clientPublic, out serverPublic);
+				byte[] hostKey = this.hostKeyProvider.Pack();
+				this.ComputeExchangeHash(hostKey, clientPublic, serverPublic);
+				byte[] signature = this.hostKeyProvider.Sign(this.ExchangeHash);
 				KexReplyMessage reply;
 				if (this.isGroupExchange)
 				{
@@ -985,18 +985,18 @@ namespace ojexk
 				{
 					reply = new KexDhReplyMessage(hostKey, serverPublic, signature);
 				}
-				this.pfhcd.spbrg(reply, null);
+				this.connection.Send(reply, null);
 				return false;
 			}
 		}
-		protected void kxned(KexClientValueMessage init, out byte[] clientPublic, out byte[] serverPublic)
+		protected void Agree(KexClientValueMessage init, out byte[] clientPublic, out byte[] serverPublic)
 		{
 			using (AsymmetricKeyAlgorithm asymmetricKeyAlgorithm = new AsymmetricKeyAlgorithm())
 			{
 				asymmetricKeyAlgorithm.ImportKey(this.parameters);
 				clientPublic = init.ClientPublic;
-				this.sharedSecret = asymmetricKeyAlgorithm.htxjt(clientPublic);
-				serverPublic = asymmetricKeyAlgorithm.elgfg();
+				this.sharedSecret = asymmetricKeyAlgorithm.DeriveSharedSecret(clientPublic);
+				serverPublic = asymmetricKeyAlgorithm.GetPublicValue();
 			}
 		}
 		/// <summary>
@@ -1005,13 +1005,13 @@ namespace ojexk
 		/// single-value form), then p and g, then both public values and the shared secret as
 		/// mpints. The order has to match the client, or the signature check fails.
 		/// </summary>
-		protected void naglo(byte[] hostKey, byte[] clientPublic, byte[] serverPublic)
+		protected void ComputeExchangeHash(byte[] hostKey, byte[] clientPublic, byte[] serverPublic)
 		{
 			SshBuffer data = new SshBuffer();
-			data.WriteByteString(this.vzmxg);
-			data.WriteByteString(this.tndfi);
-			data.WriteByteString(this.cehjc);
-			data.WriteByteString(this.dtzrk);
+			data.WriteByteString(this.clientVersion);
+			data.WriteByteString(this.serverVersion);
+			data.WriteByteString(this.clientKexInit);
+			data.WriteByteString(this.serverKexInit);
 			data.WriteByteString(hostKey);
 			if (this.isGroupExchange)
 			{
@@ -1030,83 +1030,83 @@ namespace ojexk
 			data.WriteMpint(clientPublic);
 			data.WriteMpint(serverPublic);
 			data.WriteMpint(this.sharedSecret);
-			this.exchangeHash = this.wgalj.ComputeHash(data.ToArray());
+			this.exchangeHash = this.hashAlgorithm.ComputeHash(data.ToArray());
 		}
 	}
 	/// <summary>
 	/// Elliptic-curve Diffie-Hellman exchange: a single init packet produces the reply, so the
 	/// result is always false. The message type is not checked.
 	/// </summary>
-	internal class rvdrk : cxoye
+	internal class EcdhKeyExchange : KeyExchangeMethod
 	{
 		private readonly IServerAlgorithms groupProvider;
-		protected readonly SshTransport wshom;
-		protected readonly IPrivateKey kdgqs;
+		protected readonly SshTransport connection;
+		protected readonly IPrivateKey hostKeyProvider;
 		private readonly string curve;
 		private readonly int keySize;
 		private byte[] sharedSecret;
 		private byte[] exchangeHash;
-		public override byte[] ibhzk
+		public override byte[] SharedSecret
 		{
 			get
 			{
 				return this.sharedSecret;
 			}
 		}
-		public override byte[] eiexv
+		public override byte[] ExchangeHash
 		{
 			get
 			{
 				return this.exchangeHash;
 			}
 		}
-		public rvdrk(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, string curve, int keySize)
+		public EcdhKeyExchange(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, string curve, int keySize)
 		{
-			this.wshom = connection;
+			this.connection = connection;
 			this.groupProvider = groupProvider;
-			this.kdgqs = hostKeyProvider;
+			this.hostKeyProvider = hostKeyProvider;
 			this.curve = curve;
 			this.keySize = keySize;
 		}
-		public override bool qogvq(MessageType messageType, SshBuffer packet)
+		public override bool HandleMessage(MessageType messageType, SshBuffer packet)
 		{
 			KexEcdhInitMessage init = new KexEcdhInitMessage(packet);
 			byte[] clientPublic;
 			byte[] serverPublic;
-			this.osmau(init, out clientPublic, out serverPublic);
-			byte[] hostKey = this.kdgqs.Pack();
-			this.uyaci(hostKey, clientPublic, serverPublic);
-			byte[] signature = this.kdgqs.Sign(this.eiexv);
+			this.Agree(init, out clientPublic, out serverPublic);
+			byte[] hostKey = this.hostKeyProvider.Pack();
+			this.ComputeExchangeHash(hostKey, clientPublic, serverPublic);
+			byte[] signature = this.hostKeyProvider.Sign(this.ExchangeHash);
 			KexEcdhReplyMessage reply = new KexEcdhReplyMessage(hostKey, serverPublic, signature);
-			this.wshom.spbrg(reply, null);
+			this.connection.Send(reply, null);
 			return false;
 		}
-		protected void osmau(KexEcdhInitMessage init, out byte[] clientPublic, out byte[] serverPublic)
+		protected void Agree(KexEcdhInitMessage init, out byte[] clientPublic, out byte[] serverPublic)
 		{
 			using (AsymmetricKeyAlgorithm asymmetricKeyAlgorithm = new AsymmetricKeyAlgorithm())
 			{
 				asymmetricKeyAlgorithm.GenerateKey(AsymmetricKeyAlgorithmId.ECDH, this.curve);
 				clientPublic = init.GetClientPublic();
-				serverPublic = asymmetricKeyAlgorithm.elgfg();
-				this.sharedSecret = asymmetricKeyAlgorithm.htxjt(clientPublic);
+				serverPublic = asymmetricKeyAlgorithm.GetPublicValue();
+				this.sharedSecret = asymmetricKeyAlgorithm.DeriveSharedSecret(clientPublic);
 			}
 		}
 		/// <summary>
 		/// Unlike the DH hash, the public points go in as strings rather than mpints; only the
 		/// shared secret is an mpint.
 		/// </summary>
-		protected void uyaci(byte[] hostKey, byte[] clientPublic, byte[] serverPublic)
+		protected void ComputeExchangeHash(byte[] hostKey, byte[] clientPublic, byte[] serverPublic)
 		{
 			SshBuffer data = new SshBuffer();
-			data.WriteByteString(this.vzmxg);
-			data.WriteByteString(this.tndfi);
-			data.WriteByteString(this.cehjc);
-			data.WriteByteString(this.dtzrk);
+			data.WriteByteString(this.clientVersion);
+			data.WriteByteString(this.serverVersion);
+			data.WriteByteString(this.clientKexInit);
+			data.WriteByteString(this.serverKexInit);
 			data.WriteByteString(hostKey);
 			data.WriteByteString(clientPublic);
 			data.WriteByteString(serverPublic);
 			data.WriteMpint(this.sharedSecret);
-			this.exchangeHash = this.wgalj.ComputeHash(data.ToArray());
+			this.exchangeHash = this.hashAlgorithm.ComputeHash(data.ToArray());
 		}
 	}
 

@@ -24,8 +24,8 @@ namespace Security.Tests
 			byte[] signature = privateKey.Sign(data, algorithm, false);
 			SshPublicKey publicKey = new SshPublicKey(privateKey.Pack(algorithm));
 			Assert.Equal(privateKey.KeyAlgorithm, publicKey.KeyAlgorithm);
-			Assert.True(publicKey.izdkr(data, signature, algorithm));
-			Assert.False(publicKey.izdkr(Encoding.ASCII.GetBytes("other data"), signature, algorithm));
+			Assert.True(publicKey.Verify(data, signature, algorithm));
+			Assert.False(publicKey.Verify(Encoding.ASCII.GetBytes("other data"), signature, algorithm));
 		}
 
 		[Theory]
@@ -41,14 +41,14 @@ namespace Security.Tests
 			{
 				server.GenerateKey(AsymmetricKeyAlgorithmId.ECDH, curve);
 				client.GenerateKey(AsymmetricKeyAlgorithmId.ECDH, curve);
-				Assert.Equal(server.htxjt(client.elgfg()), client.htxjt(server.elgfg()));
+				Assert.Equal(server.DeriveSharedSecret(client.GetPublicValue()), client.DeriveSharedSecret(server.GetPublicValue()));
 			}
 		}
 
 		[Fact]
 		public void BothEndsOfADiffieHellmanAgreementReachTheSameSecretInASafePrimeGroup()
 		{
-			DiffieHellmanParameters group = AsymmetricKeyAlgorithm.yexcc(14);
+			DiffieHellmanParameters group = AsymmetricKeyAlgorithm.GetGroup(14);
 			BigInteger p = new BigInteger(group.P, true, true);
 			Assert.Equal(2048, (int)p.GetBitLength());
 			Assert.Equal(BigInteger.One, BigInteger.ModPow(3, p - 1, p));
@@ -59,8 +59,8 @@ namespace Security.Tests
 			{
 				server.ImportKey(group);
 				client.ImportKey(group);
-				Assert.Equal(server.htxjt(client.elgfg()), client.htxjt(server.elgfg()));
-				Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => server.htxjt(new byte[] { 1 }));
+				Assert.Equal(server.DeriveSharedSecret(client.GetPublicValue()), client.DeriveSharedSecret(server.GetPublicValue()));
+				Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => server.DeriveSharedSecret(new byte[] { 1 }));
 			}
 		}
 	}

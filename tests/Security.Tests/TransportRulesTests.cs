@@ -10,37 +10,37 @@ namespace Security.Tests
 {
 	public class TransportRulesTests
 	{
-		private static neshg Init(string[] keyExchange, string[] ciphers)
+		private static KexInitMessage Init(string[] keyExchange, string[] ciphers)
 		{
-			return new neshg(keyExchange, ciphers, new[] { "hmac-sha2-256" }, new[] { "ssh-ed25519" }, new[] { "none" });
+			return new KexInitMessage(keyExchange, ciphers, new[] { "hmac-sha2-256" }, new[] { "ssh-ed25519" }, new[] { "none" });
 		}
 
 		[Fact]
 		public void KexInitChoiceFollowsTheClientAndSkipsMarkers()
 		{
-			neshg server = Init(new[] { "ext-info-c", "diffie-hellman-group14-sha256", "curve25519-sha256", "kex-strict-s-v00@openssh.com" }, new[] { "aes128-ctr", "aes256-ctr" });
-			neshg client = Init(new[] { "ext-info-c", "kex-strict-c-v00@openssh.com", "curve25519-sha256", "diffie-hellman-group14-sha256" }, new[] { "aes256-ctr", "aes128-ctr" });
-			Assert.Equal("curve25519-sha256", server.gsnte(client));
-			Assert.Equal("aes256-ctr", server.rjrhe(client));
-			Assert.True(server.dqyjf(client));
-			Assert.True(server.ezwfq(client));
-			neshg other = Init(new[] { "ecdh-sha2-nistp256" }, new[] { "aes128-cbc" });
-			Assert.Null(server.gsnte(other));
-			Assert.Null(server.rjrhe(other));
-			Assert.False(server.dqyjf(other));
-			Assert.False(server.ezwfq(other));
+			KexInitMessage server = Init(new[] { "ext-info-c", "diffie-hellman-group14-sha256", "curve25519-sha256", "kex-strict-s-v00@openssh.com" }, new[] { "aes128-ctr", "aes256-ctr" });
+			KexInitMessage client = Init(new[] { "ext-info-c", "kex-strict-c-v00@openssh.com", "curve25519-sha256", "diffie-hellman-group14-sha256" }, new[] { "aes256-ctr", "aes128-ctr" });
+			Assert.Equal("curve25519-sha256", server.ChooseKeyExchange(client));
+			Assert.Equal("aes256-ctr", server.ChooseCipherClientToServer(client));
+			Assert.True(server.WantsExtInfo(client));
+			Assert.True(server.BothOfferStrictKeyExchange(client));
+			KexInitMessage other = Init(new[] { "ecdh-sha2-nistp256" }, new[] { "aes128-cbc" });
+			Assert.Null(server.ChooseKeyExchange(other));
+			Assert.Null(server.ChooseCipherClientToServer(other));
+			Assert.False(server.WantsExtInfo(other));
+			Assert.False(server.BothOfferStrictKeyExchange(other));
 		}
 
 		[Fact]
 		public void ParsedKexInitKeepsItsBytesForTheExchangeHash()
 		{
-			neshg sent = Init(new[] { "curve25519-sha256" }, new[] { "aes128-ctr" });
+			KexInitMessage sent = Init(new[] { "curve25519-sha256" }, new[] { "aes128-ctr" });
 			SshBuffer first = new SshBuffer();
 			first.WriteMessage(sent);
 			SshBuffer reader = new SshBuffer(first.ToArray());
 			reader.ReadByte();
 			SshBuffer second = new SshBuffer();
-			second.WriteMessage(new neshg(reader));
+			second.WriteMessage(new KexInitMessage(reader));
 			Assert.Equal(first.ToArray(), second.ToArray());
 		}
 
@@ -77,12 +77,12 @@ namespace Security.Tests
 			byte[] k = ujfiz.kcwrr(new byte[] { 0x81, 2, 3 });
 			byte[] h = SHA256.HashData(new byte[] { 1 });
 			byte[] session = SHA256.HashData(new byte[] { 2 });
-			uzwyl derivation = new uzwyl(new tifwq(HashingAlgorithmId.SHA256, k), h, session);
+			KeyDerivation derivation = new KeyDerivation(new KeyExchangeSecret(HashingAlgorithmId.SHA256, k), h, session);
 			foreach (char letter in "ABCDEF")
 			{
 				byte[] first = SHA256.HashData(Concat(k, h, new[] { (byte)letter }, session));
 				byte[] second = SHA256.HashData(Concat(k, h, first));
-				Assert.Equal(Concat(first, second).AsSpan(0, 40).ToArray(), derivation.vyxmn(letter, 40));
+				Assert.Equal(Concat(first, second).AsSpan(0, 40).ToArray(), derivation.DeriveKey(letter, 40));
 			}
 			Assert.Equal("0000000400810203", Convert.ToHexString(k));
 		}
@@ -107,42 +107,42 @@ namespace Security.Tests
 		[InlineData("chacha20-poly1305@openssh.com", null, true)]
 		public void APacketSealedOneWayOpensTheOtherAndNotAfterTampering(string cipher, string mac, bool compress)
 		{
-			qgkrr sender = Protector(cipher, mac, true, compress);
-			qgkrr receiver = Protector(cipher, mac, false, compress);
+			PacketProtector sender = Protector(cipher, mac, true, compress);
+			PacketProtector receiver = Protector(cipher, mac, false, compress);
 			for (int round = 0; round < 2; round++)
 			{
 				byte[] payload = RandomNumberGenerator.GetBytes(100 + round);
 				byte[] wire = new byte[400];
-				int length = sender.vgggy(payload, payload.Length, wire);
+				int length = sender.Protect(payload, payload.Length, wire);
 				Assert.Equal(payload, Open(receiver, wire, length));
-				Assert.Equal(round, receiver.cxbbn);
+				Assert.Equal(round, receiver.LastSequence);
 			}
 			if (cipher == null)
 				return;
 			byte[] last = RandomNumberGenerator.GetBytes(50);
 			byte[] tampered = new byte[400];
-			int size = sender.vgggy(last, last.Length, tampered);
+			int size = sender.Protect(last, last.Length, tampered);
 			tampered[size - 20] ^= 1;
 			Assert.ThrowsAny<Exception>(() => Open(receiver, tampered, size));
 		}
 
-		private static qgkrr Protector(string cipher, string mac, bool outgoing, bool compress)
+		private static PacketProtector Protector(string cipher, string mac, bool outgoing, bool compress)
 		{
 			if (cipher == null)
-				return new gtmne();
-			byamo algorithm = new byamo(cipher, outgoing, new SshParameters());
-			algorithm.ixywv(new byte[algorithm.xewzp]);
-			algorithm.bixok(new byte[algorithm.rohjx]);
-			lvxwv authentication = mac == null ? null : new lvxwv(mac) { psjti = new byte[32] };
-			return outgoing ? algorithm.fqzdy(new gtmne(), authentication, compress ? 6 : default(int?)) : algorithm.nqxjj(new gtmne(), authentication, compress);
+				return new NoneProtector();
+			CipherServer algorithm = new CipherServer(cipher, outgoing, new SshParameters());
+			algorithm.SetIV(new byte[algorithm.IvLength]);
+			algorithm.SetKey(new byte[algorithm.KeyLength]);
+			MacAlgorithm authentication = mac == null ? null : new MacAlgorithm(mac) { Key = new byte[32] };
+			return outgoing ? algorithm.CreateEncryptor(new NoneProtector(), authentication, compress ? 6 : default(int?)) : algorithm.CreateDecryptor(new NoneProtector(), authentication, compress);
 		}
 
-		private static byte[] Open(qgkrr receiver, byte[] wire, int length)
+		private static byte[] Open(PacketProtector receiver, byte[] wire, int length)
 		{
-			int header = receiver.qgmhu(wire, 0, receiver.svqua);
-			Assert.Equal(length, receiver.loone(wire, 0, header));
+			int header = receiver.DecryptHeader(wire, 0, receiver.HeaderSize);
+			Assert.Equal(length, receiver.GetPacketLength(wire, 0, header));
 			byte[] payload;
-			int count = receiver.qyzuo(new ArraySegment<byte>(wire, 0, length), out payload);
+			int count = receiver.Unprotect(new ArraySegment<byte>(wire, 0, length), out payload);
 			return payload.AsSpan(0, count).ToArray();
 		}
 	}

@@ -80,11 +80,11 @@ namespace Security.Tests
 				NetworkStream stream = tcp.GetStream();
 				byte[] version = Encoding.ASCII.GetBytes("SSH-2.0-Test\r\n");
 				stream.Write(version);
-				ojexk.neshg init = new ojexk.neshg(new[] { "curve25519-sha256" }, new[] { "aes128-cbc" }, new[] { "hmac-sha2-256" }, new[] { "ecdsa-sha2-nistp256" }, new[] { "none" });
+				ojexk.KexInitMessage init = new ojexk.KexInitMessage(new[] { "curve25519-sha256" }, new[] { "aes128-cbc" }, new[] { "hmac-sha2-256" }, new[] { "ecdsa-sha2-nistp256" }, new[] { "none" });
 				ojexk.SshBuffer payload = new ojexk.SshBuffer();
 				init.WriteTo(payload);
 				byte[] packet = new byte[payload.Length + 64];
-				int length = new ojexk.gtmne().vgggy(payload.GetBuffer(), payload.Length, packet);
+				int length = new ojexk.NoneProtector().Protect(payload.GetBuffer(), payload.Length, packet);
 				stream.Write(packet, 0, length);
 				string received = Encoding.ASCII.GetString(ReadAll(stream));
 				Assert.Contains("No common cipher algorithms.", received);

@@ -10,7 +10,7 @@ namespace Rebex.Net
 	{
 		private readonly string summary;
 
-		internal SshCipher(lvxwv serverToClientMac, lvxwv clientToServerMac, byamo serverToClientCipher, byamo clientToServerCipher,
+		internal SshCipher(MacAlgorithm serverToClientMac, MacAlgorithm clientToServerMac, CipherServer serverToClientCipher, CipherServer clientToServerCipher,
 			SshKeyExchangeAlgorithm keyExchange, string keyExchangeName, SshHostKeyAlgorithm hostKey, string hostKeyName,
 			bool serverToClientCompression, bool clientToServerCompression, bool strictKeyExchange)
 		{
@@ -29,18 +29,18 @@ namespace Rebex.Net
 		/// <summary>
 		/// Before the first key exchange.
 		/// </summary>
-		internal static readonly SshCipher doipx = new SshCipher();
+		private static readonly SshCipher empty = new SshCipher();
 
 		public static SshCipher Empty
 		{
-			get { return doipx; }
+			get { return empty; }
 		}
 
 		/// <summary>
 		/// The kind of a key exchange method, its exchange hash, the key sizes it allows and its
 		/// group or curve.
 		/// </summary>
-		internal static SshKeyExchangeAlgorithm xpxsw(string name, out HashingAlgorithmId hash, out int minimumKeySize, out int maximumKeySize, out string group)
+		internal static SshKeyExchangeAlgorithm GetKeyExchangeAlgorithm(string name, out HashingAlgorithmId hash, out int minimumKeySize, out int maximumKeySize, out string group)
 		{
 			hash = name.EndsWith("sha1") ? HashingAlgorithmId.SHA1 : name.EndsWith("sha512") || name == "ecdh-sha2-nistp521" ? HashingAlgorithmId.SHA512 : name == "ecdh-sha2-nistp384" ? HashingAlgorithmId.SHA384 : HashingAlgorithmId.SHA256;
 			minimumKeySize = 0;
@@ -82,9 +82,9 @@ namespace Rebex.Net
 			return SshKeyExchangeAlgorithm.None;
 		}
 
-		internal static SshHostKeyAlgorithm caifg(string name)
+		internal static SshHostKeyAlgorithm GetHostKeyAlgorithm(string name)
 		{
-			return SshPublicKey.tflug(name);
+			return SshPublicKey.GetKeyAlgorithm(name);
 		}
 
 		public override string ToString()

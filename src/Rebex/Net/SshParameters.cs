@@ -44,7 +44,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// The version line this side sends (RFC 4253 §4.2).
 		/// </summary>
-		internal static string plutd()
+		internal static string GetVersionString()
 		{
 			return "SSH-2.0-Security_1.0";
 		}

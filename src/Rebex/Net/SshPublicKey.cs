@@ -51,7 +51,7 @@ namespace Rebex.Net
 					if (type != "ecdsa-sha2-" + curve)
 						throw new FormatException("Key curve does not match its algorithm.");
 					ecdsa.Curve = ECCurve.CreateFromValue(SshKeyFormat.GetCurveOid(curve));
-					algorithm = tflug(type);
+					algorithm = GetKeyAlgorithm(type);
 					byte[] point = reader.ReadByteString();
 					ecdsa.Q = AsymmetricKeyAlgorithm.DecodePoint(point, (point.Length - 1) / 2);
 					break;
@@ -91,7 +91,7 @@ namespace Rebex.Net
 		/// The key kind that a public key algorithm name stands for. X.509 key names are not
 		/// served here and give None.
 		/// </summary>
-		internal static SshHostKeyAlgorithm tflug(string algorithmName)
+		internal static SshHostKeyAlgorithm GetKeyAlgorithm(string algorithmName)
 		{
 			switch (algorithmName)
 			{
@@ -122,7 +122,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Reads an X.509 key blob. X.509 keys are not served here, so there is none to read.
 		/// </summary>
-		internal static SshPublicKey aecic(byte[] blob, string algorithmName)
+		internal static SshPublicKey FromCertificateBlob(byte[] blob, string algorithmName)
 		{
 			return null;
 		}
@@ -131,12 +131,12 @@ namespace Rebex.Net
 		/// Checks an SSH signature blob (algorithm name, then signature) over the data. The blob
 		/// must name the algorithm the client announced.
 		/// </summary>
-		internal bool izdkr(byte[] data, byte[] signatureBlob, string algorithmName)
+		internal bool Verify(byte[] data, byte[] signatureBlob, string algorithmName)
 		{
 			try
 			{
 				SshBuffer reader = new SshBuffer(signatureBlob);
-				if (reader.ReadUtf8String() != algorithmName || tflug(algorithmName) != algorithm)
+				if (reader.ReadUtf8String() != algorithmName || GetKeyAlgorithm(algorithmName) != algorithm)
 					return false;
 				byte[] signature = reader.ReadByteString();
 				switch (algorithm)

@@ -107,7 +107,7 @@ namespace Rebex.Net.Servers
 				var sshSession = m_session as ojexk.ServerTransport;
 				// Non-SSH sessions report SshCipher.Empty instead of null.
 				if (sshSession == null) return SshCipher.Empty;
-				return sshSession.ckqkj;
+				return sshSession.Cipher;
 			}
 		}
 

@@ -236,7 +236,7 @@ namespace ojexk
 				return _serverHost.SshParameters.GetKeyExchangeAlgorithms(clientVersion);
 			}
 
-			byamo IServerAlgorithms.GetCipherServer(string cipherAlgorithm, bool encryption)
+			CipherServer IServerAlgorithms.GetCipherServer(string cipherAlgorithm, bool encryption)
 			{
 				// A null algorithm means no cipher was negotiated for this direction, so no
 				// cipher is created.
@@ -246,7 +246,7 @@ namespace ojexk
 				}
 
 				var parameters = _serverHost.SshParameters;
-				return new byamo(cipherAlgorithm, encryption, parameters);
+				return new CipherServer(cipherAlgorithm, encryption, parameters);
 			}
 
 			string[] IServerAlgorithms.GetCipherAlgorithms()
@@ -260,9 +260,9 @@ namespace ojexk
 				return new string[] { "server-sig-algs", string.Join(",", _serverHost.SshParameters.GetPublicKeyAlgorithms(false, null)) };
 			}
 
-			lvxwv IServerAlgorithms.GetMac(string macAlgorithm)
+			MacAlgorithm IServerAlgorithms.GetMac(string macAlgorithm)
 			{
-				return macAlgorithm == null ? null : new lvxwv(macAlgorithm);
+				return macAlgorithm == null ? null : new MacAlgorithm(macAlgorithm);
 			}
 
 			HashingAlgorithm IServerAlgorithms.GetHashingAlgorithm(string keyExchangeAlgorithm)
@@ -660,16 +660,16 @@ namespace ojexk
 			// new connections.
 			return new SshTransport(socket, _serverType, _loggingBaseId, sessionId, _serverAlgorithmsInterface)
 			{
-				rghdu = _server.Settings.Banner,
-				bfkjl = _server.Settings.MaxAuthenticationAttempts,
-				mwjze = _server.Settings.MaxSessionTransferredBytes,
-				fmnuk = _server.Settings.MaxSessionDuration,
-				trzzn = _server.Settings.MaxIdleDuration,
-				sywft = _server.Settings.MaxAuthenticationDuration,
-				ntlsn = _server.Settings.IgnoreKeepAlive,
-				evjvh = _server.Settings.KeepAlivePeriod,
-				gvgts = _server.Settings.MaxPacketLength,
-				qmzgj = _server.Settings.NonZeroInitialWindowSize,
+				Banner = _server.Settings.Banner,
+				MaxAuthenticationAttempts = _server.Settings.MaxAuthenticationAttempts,
+				RekeyByteLimit = _server.Settings.MaxSessionTransferredBytes,
+				RekeyInterval = _server.Settings.MaxSessionDuration,
+				IdleTimeout = _server.Settings.MaxIdleDuration,
+				AuthenticationTimeout = _server.Settings.MaxAuthenticationDuration,
+				IdleCountsDataOnly = _server.Settings.IgnoreKeepAlive,
+				KeepAliveInterval = _server.Settings.KeepAlivePeriod,
+				MaxPacketLength = _server.Settings.MaxPacketLength,
+				NonZeroInitialWindowSize = _server.Settings.NonZeroInitialWindowSize,
 			};
 		}
 

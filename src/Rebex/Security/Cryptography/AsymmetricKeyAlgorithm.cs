@@ -36,7 +36,7 @@ namespace Rebex.Security.Cryptography
 				List<byte[]> list = new List<byte[]>();
 				foreach (int group in new int[] { 14, 15, 16 })
 				{
-					DiffieHellmanParameters parameters = AsymmetricKeyAlgorithm.yexcc(group);
+					DiffieHellmanParameters parameters = AsymmetricKeyAlgorithm.GetGroup(group);
 					list.Add(parameters.P);
 					list.Add(parameters.G);
 				}
@@ -101,7 +101,7 @@ namespace Rebex.Security.Cryptography
 		/// This side's public value: f for Diffie-Hellman, the point 04|X|Y for ECDH, or the 32
 		/// bytes of X25519.
 		/// </summary>
-		public byte[] elgfg()
+		public byte[] GetPublicValue()
 		{
 			if (x25519 != null)
 				return x25519.GeneratePublicKey().GetEncoded();
@@ -111,9 +111,9 @@ namespace Rebex.Security.Cryptography
 		}
 
 		/// <summary>
-		/// The raw shared secret with the peer's public value, as an unsigned big-endian number.
+		/// The raw shared secret with the peer's public value, as an unsigned big-endian maxAuthenticationAttempts.
 		/// </summary>
-		public byte[] htxjt(byte[] peerPublic)
+		public byte[] DeriveSharedSecret(byte[] peerPublic)
 		{
 			if (x25519 != null)
 			{
@@ -179,10 +179,10 @@ namespace Rebex.Security.Cryptography
 		private static readonly Dictionary<int, DiffieHellmanParameters> groups = new Dictionary<int, DiffieHellmanParameters>();
 
 		/// <summary>
-		/// The MODP group of that number from RFC 2409 (2) or RFC 3526 (14 to 18), g = 2. Each
+		/// The MODP group of that maxAuthenticationAttempts from RFC 2409 (2) or RFC 3526 (14 to 18), g = 2. Each
 		/// prime is 2^n - 2^(n-64) - 1 + 2^64 * (floor(2^(n-130) * pi) + k).
 		/// </summary>
-		public static DiffieHellmanParameters yexcc(int group)
+		public static DiffieHellmanParameters GetGroup(int group)
 		{
 			int bits;
 			int k;

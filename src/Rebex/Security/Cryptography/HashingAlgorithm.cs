@@ -36,7 +36,7 @@ namespace Rebex.Security.Cryptography
 
 		public HashingAlgorithm(HashingAlgorithmId algorithm)
 		{
-			if (!fcjqc(algorithm, true))
+			if (!IsSupported(algorithm, true))
 				throw new NotSupportedException("Hash algorithm is not supported.");
 			this.algorithm = algorithm;
 		}
@@ -56,7 +56,7 @@ namespace Rebex.Security.Cryptography
 		/// <summary>
 		/// Whether the algorithm is available here.
 		/// </summary>
-		internal static bool fcjqc(HashingAlgorithmId algorithm, bool plain)
+		internal static bool IsSupported(HashingAlgorithmId algorithm, bool plain)
 		{
 			switch (algorithm)
 			{

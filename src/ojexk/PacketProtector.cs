@@ -10,11 +10,11 @@ using Rebex.Net.Protocols.Ssh;
 namespace ojexk
 {
 	/// <summary>
-	/// Protects the packets of one direction (RFC 4253 §6): sequence number, padding, compression,
-	/// encryption and MAC. The same object either builds outgoing packets (vgggy) or reads incoming
-	/// ones (qgmhu, loone, qyzuo).
+	/// Protects the packets of one direction (RFC 4253 §6): sequence maxAuthenticationAttempts, padding, compression,
+	/// encryption and MAC. The same object either builds outgoing packets (Protect) or reads incoming
+	/// ones (DecryptHeader, GetPacketLength, Unprotect).
 	/// </summary>
-	internal abstract class qgkrr
+	internal abstract class PacketProtector
 	{
 		private readonly int blockSize;
 		private readonly bool lengthOutsideBlocks;
@@ -29,7 +29,7 @@ namespace ojexk
 		/// lengthOutsideBlocks: the packet length is not part of the encrypted blocks, so padding
 		/// aligns only what follows it.
 		/// </summary>
-		protected qgkrr(qgkrr previous, int blockSize, bool lengthOutsideBlocks)
+		protected PacketProtector(PacketProtector previous, int blockSize, bool lengthOutsideBlocks)
 		{
 			if (previous != null)
 				sequence = previous.sequence;
@@ -40,10 +40,10 @@ namespace ojexk
 		/// <summary>
 		/// Bytes needed before the packet length can be read.
 		/// </summary>
-		public abstract int svqua { get; }
+		public abstract int HeaderSize { get; }
 
 		/// <summary>
-		/// Sequence number of the next packet.
+		/// Sequence maxAuthenticationAttempts of the next packet.
 		/// </summary>
 		protected uint NextSequence
 		{
@@ -51,9 +51,9 @@ namespace ojexk
 		}
 
 		/// <summary>
-		/// Sequence number of the packet just read.
+		/// Sequence maxAuthenticationAttempts of the packet just read.
 		/// </summary>
-		public int cxbbn
+		public int LastSequence
 		{
 			get { return lastSequence; }
 		}
@@ -61,16 +61,16 @@ namespace ojexk
 		/// <summary>
 		/// Restarts the sequence numbers at 0, as strict key exchange asks at every NEWKEYS.
 		/// </summary>
-		public void mqhwx()
+		public void ResetSequence()
 		{
 			sequence = 0;
 		}
 
-		public void enzul()
+		public void OnActivating()
 		{
 		}
 
-		public void twbew()
+		public void OnActivated()
 		{
 		}
 
@@ -90,7 +90,7 @@ namespace ojexk
 		/// <summary>
 		/// Builds the wire form of a payload into output and returns its length.
 		/// </summary>
-		public int vgggy(byte[] payload, int length, byte[] output)
+		public int Protect(byte[] payload, int length, byte[] output)
 		{
 			if (compressor != null)
 			{
@@ -122,12 +122,12 @@ namespace ojexk
 		/// <summary>
 		/// Reads what hides the packet length from the first count bytes.
 		/// </summary>
-		public abstract int qgmhu(byte[] buffer, int offset, int count);
+		public abstract int DecryptHeader(byte[] buffer, int offset, int count);
 
 		/// <summary>
 		/// The whole wire length of the packet, MAC included.
 		/// </summary>
-		public abstract int loone(byte[] buffer, int offset, int header);
+		public abstract int GetPacketLength(byte[] buffer, int offset, int header);
 
 		/// <summary>
 		/// Checks and decrypts a whole packet in place and returns its packet length.
@@ -137,7 +137,7 @@ namespace ojexk
 		/// <summary>
 		/// Checks, decrypts and decompresses one packet and gives its payload.
 		/// </summary>
-		public int qyzuo(ArraySegment<byte> packet, out byte[] payload)
+		public int Unprotect(ArraySegment<byte> packet, out byte[] payload)
 		{
 			int packetLength = Open(packet.Array, packet.Offset, packet.Count, sequence);
 			lastSequence = (int)sequence;
@@ -205,26 +205,26 @@ namespace ojexk
 	/// <summary>
 	/// No encryption and no MAC, as before the first NEWKEYS.
 	/// </summary>
-	internal class gtmne : qgkrr
+	internal class NoneProtector : PacketProtector
 	{
-		public gtmne()
+		public NoneProtector()
 			: base(null, 8, false)
 		{
 		}
 
-		public override int svqua { get { return 4; } }
+		public override int HeaderSize { get { return 4; } }
 
 		protected override int Seal(byte[] packet, int length, uint sequenceNumber)
 		{
 			return length;
 		}
 
-		public override int qgmhu(byte[] buffer, int offset, int count)
+		public override int DecryptHeader(byte[] buffer, int offset, int count)
 		{
 			return 4;
 		}
 
-		public override int loone(byte[] buffer, int offset, int header)
+		public override int GetPacketLength(byte[] buffer, int offset, int header)
 		{
 			return 4 + ReadLength(buffer, offset);
 		}
@@ -239,15 +239,15 @@ namespace ojexk
 	/// AES in counter mode (RFC 4344) with an HMAC, either over the plain packet or, for the
 	/// -etm@openssh.com MACs, over the encrypted one.
 	/// </summary>
-	internal class CtrProtector : qgkrr
+	internal class CtrProtector : PacketProtector
 	{
 		private readonly ICryptoTransform aes;
 		private readonly byte[] counter;
 		private readonly byte[] keyStream = new byte[16];
 		private int keyStreamUsed = 16;
-		private readonly lvxwv mac;
+		private readonly MacAlgorithm mac;
 
-		public CtrProtector(qgkrr previous, byte[] key, byte[] iv, lvxwv mac)
+		public CtrProtector(PacketProtector previous, byte[] key, byte[] iv, MacAlgorithm mac)
 			: base(previous, 16, mac.IsEncryptThenMac)
 		{
 			using (Aes cipher = Aes.Create())
@@ -261,7 +261,7 @@ namespace ojexk
 			this.mac = mac;
 		}
 
-		public override int svqua { get { return mac.IsEncryptThenMac ? 4 : 16; } }
+		public override int HeaderSize { get { return mac.IsEncryptThenMac ? 4 : 16; } }
 
 		private void Transform(byte[] buffer, int offset, int count)
 		{
@@ -294,7 +294,7 @@ namespace ojexk
 			return length + mac.Length;
 		}
 
-		public override int qgmhu(byte[] buffer, int offset, int count)
+		public override int DecryptHeader(byte[] buffer, int offset, int count)
 		{
 			if (mac.IsEncryptThenMac)
 				return 4;
@@ -302,7 +302,7 @@ namespace ojexk
 			return 16;
 		}
 
-		public override int loone(byte[] buffer, int offset, int header)
+		public override int GetPacketLength(byte[] buffer, int offset, int header)
 		{
 			return 4 + ReadLength(buffer, offset) + mac.Length;
 		}
@@ -333,19 +333,19 @@ namespace ojexk
 	/// AES-GCM as aes128-gcm@openssh.com and aes256-gcm@openssh.com (RFC 5647 §7): the packet
 	/// length is authenticated but not encrypted, and the nonce counter moves on per packet.
 	/// </summary>
-	internal class GcmProtector : qgkrr
+	internal class GcmProtector : PacketProtector
 	{
 		private readonly AesGcm aes;
 		private readonly byte[] nonce;
 
-		public GcmProtector(qgkrr previous, byte[] key, byte[] iv)
+		public GcmProtector(PacketProtector previous, byte[] key, byte[] iv)
 			: base(previous, 16, true)
 		{
 			aes = new AesGcm(key, 16);
 			nonce = (byte[])iv.Clone();
 		}
 
-		public override int svqua { get { return 4; } }
+		public override int HeaderSize { get { return 4; } }
 
 		private void NextNonce()
 		{
@@ -362,12 +362,12 @@ namespace ojexk
 			return length + 16;
 		}
 
-		public override int qgmhu(byte[] buffer, int offset, int count)
+		public override int DecryptHeader(byte[] buffer, int offset, int count)
 		{
 			return 4;
 		}
 
-		public override int loone(byte[] buffer, int offset, int header)
+		public override int GetPacketLength(byte[] buffer, int offset, int header)
 		{
 			return 4 + ReadLength(buffer, offset) + 16;
 		}
@@ -392,22 +392,22 @@ namespace ojexk
 	/// <summary>
 	/// chacha20-poly1305@openssh.com: K_2 (the first 32 key bytes) encrypts the payload and makes
 	/// the Poly1305 key, K_1 (the last 32) encrypts the packet length; the nonce is the sequence
-	/// number.
+	/// maxAuthenticationAttempts.
 	/// </summary>
-	internal class ChaChaProtector : qgkrr
+	internal class ChaChaProtector : PacketProtector
 	{
 		private readonly byte[] payloadKey;
 		private readonly byte[] lengthKey;
 		private int pendingLength;
 
-		public ChaChaProtector(qgkrr previous, byte[] key)
+		public ChaChaProtector(PacketProtector previous, byte[] key)
 			: base(previous, 8, true)
 		{
 			payloadKey = key.AsSpan(0, 32).ToArray();
 			lengthKey = key.AsSpan(32, 32).ToArray();
 		}
 
-		public override int svqua { get { return 4; } }
+		public override int HeaderSize { get { return 4; } }
 
 		private static ChaChaEngine Start(byte[] key, uint sequenceNumber)
 		{
@@ -450,7 +450,7 @@ namespace ojexk
 			return length + 16;
 		}
 
-		public override int qgmhu(byte[] buffer, int offset, int count)
+		public override int DecryptHeader(byte[] buffer, int offset, int count)
 		{
 			byte[] length = new byte[4];
 			Start(lengthKey, NextSequence).ProcessBytes(buffer, offset, 4, length, 0);
@@ -458,7 +458,7 @@ namespace ojexk
 			return 4;
 		}
 
-		public override int loone(byte[] buffer, int offset, int header)
+		public override int GetPacketLength(byte[] buffer, int offset, int header)
 		{
 			return 4 + pendingLength + 16;
 		}

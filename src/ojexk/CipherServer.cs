@@ -11,7 +11,7 @@ namespace ojexk
 	/// chacha20-poly1305@openssh.com. It takes its IV and key from the key exchange and then
 	/// makes the packet protector.
 	/// </summary>
-	internal class byamo
+	internal class CipherServer
 	{
 		private readonly string name;
 		private readonly int keyLength;
@@ -20,7 +20,7 @@ namespace ojexk
 		private byte[] iv;
 		private byte[] key;
 
-		public byamo(string name, bool encrypt, SshParameters parameters)
+		public CipherServer(string name, bool encrypt, SshParameters parameters)
 		{
 			this.name = name;
 			switch (name)
@@ -38,32 +38,32 @@ namespace ojexk
 		/// <summary>
 		/// The cipher authenticates the packets itself, so no MAC is negotiated for it.
 		/// </summary>
-		public bool axkjo
+		public bool IsAead
 		{
 			get { return aead; }
 		}
 
-		public int xewzp
+		public int IvLength
 		{
 			get { return ivLength; }
 		}
 
-		public int rohjx
+		public int KeyLength
 		{
 			get { return keyLength; }
 		}
 
-		public void ixywv(byte[] iv)
+		public void SetIV(byte[] iv)
 		{
 			this.iv = iv;
 		}
 
-		public void bixok(byte[] key)
+		public void SetKey(byte[] key)
 		{
 			this.key = key;
 		}
 
-		private qgkrr Create(qgkrr previous, lvxwv mac)
+		private PacketProtector Create(PacketProtector previous, MacAlgorithm mac)
 		{
 			if (name.StartsWith("chacha20", StringComparison.Ordinal))
 				return new ChaChaProtector(previous, key);
@@ -76,9 +76,9 @@ namespace ojexk
 		/// The protector for outgoing packets, compressed at the given zlib level unless it is
 		/// null.
 		/// </summary>
-		public qgkrr fqzdy(qgkrr previous, lvxwv mac, int? compressionLevel)
+		public PacketProtector CreateEncryptor(PacketProtector previous, MacAlgorithm mac, int? compressionLevel)
 		{
-			qgkrr protector = Create(previous, mac);
+			PacketProtector protector = Create(previous, mac);
 			if (compressionLevel != null)
 				protector.SetCompression(compressionLevel.Value);
 			return protector;
@@ -87,9 +87,9 @@ namespace ojexk
 		/// <summary>
 		/// The protector for incoming packets.
 		/// </summary>
-		public qgkrr nqxjj(qgkrr previous, lvxwv mac, bool decompress)
+		public PacketProtector CreateDecryptor(PacketProtector previous, MacAlgorithm mac, bool decompress)
 		{
-			qgkrr protector = Create(previous, mac);
+			PacketProtector protector = Create(previous, mac);
 			if (decompress)
 				protector.SetDecompression();
 			return protector;
@@ -105,14 +105,14 @@ namespace ojexk
 	/// The HMAC negotiated for one direction (RFC 4253 §6.4, RFC 6668), or its -etm@openssh.com
 	/// form, which authenticates the encrypted packet.
 	/// </summary>
-	internal class lvxwv
+	internal class MacAlgorithm
 	{
 		private readonly string name;
 		private readonly HashAlgorithmName hash;
 		private readonly int length;
 		private IncrementalHash hmac;
 
-		public lvxwv(string name)
+		public MacAlgorithm(string name)
 		{
 			this.name = name;
 			IsEncryptThenMac = name.EndsWith("-etm@openssh.com", StringComparison.Ordinal);
@@ -132,12 +132,12 @@ namespace ojexk
 			get { return length; }
 		}
 
-		public int kapml
+		public int KeyLength
 		{
 			get { return length; }
 		}
 
-		public byte[] psjti { get; set; }
+		public byte[] Key { get; set; }
 
 		/// <summary>
 		/// MAC(key, sequence_number || data) into output.
@@ -145,7 +145,7 @@ namespace ojexk
 		internal void Compute(uint sequenceNumber, byte[] data, int offset, int count, byte[] output, int outputOffset)
 		{
 			if (hmac == null)
-				hmac = IncrementalHash.CreateHMAC(hash, psjti);
+				hmac = IncrementalHash.CreateHMAC(hash, Key);
 			byte[] sequence = new byte[4];
 			ujfiz.ramli(sequence, 0, (int)sequenceNumber);
 			hmac.AppendData(sequence);
@@ -163,9 +163,9 @@ namespace ojexk
 	/// The exchange hash function together with the shared secret K, already encoded as an
 	/// mpint.
 	/// </summary>
-	internal class tifwq
+	internal class KeyExchangeSecret
 	{
-		public tifwq(HashingAlgorithmId algorithm, byte[] encodedSecret)
+		public KeyExchangeSecret(HashingAlgorithmId algorithm, byte[] encodedSecret)
 		{
 			Algorithm = algorithm;
 			Secret = encodedSecret;
@@ -180,20 +180,20 @@ namespace ojexk
 	/// Key derivation (RFC 4253 §7.2): HASH(K || H || letter || session_id), extended by
 	/// HASH(K || H || K1 || ... ) until long enough.
 	/// </summary>
-	internal class uzwyl
+	internal class KeyDerivation
 	{
-		private readonly tifwq secret;
+		private readonly KeyExchangeSecret secret;
 		private readonly byte[] exchangeHash;
 		private readonly byte[] sessionId;
 
-		public uzwyl(tifwq secret, byte[] exchangeHash, byte[] sessionId)
+		public KeyDerivation(KeyExchangeSecret secret, byte[] exchangeHash, byte[] sessionId)
 		{
 			this.secret = secret;
 			this.exchangeHash = exchangeHash;
 			this.sessionId = sessionId;
 		}
 
-		public byte[] vyxmn(char letter, int length)
+		public byte[] DeriveKey(char letter, int length)
 		{
 			HashAlgorithmName name = HashingAlgorithm.GetName(secret.Algorithm);
 			MemoryStream key = new MemoryStream();

@@ -5,7 +5,7 @@ namespace ojexk {
     using Rebex.Net.Protocols.Ssh;
     using System;
 
-    internal class mcdul {
+    internal class KeyExchange {
         private readonly IServerAlgorithms settings;
 
         private readonly ServerTransport session;
@@ -24,13 +24,13 @@ namespace ojexk {
 
         private SshCipher cipher;
 
-        private byamo clientToServerEncryption;
+        private CipherServer clientToServerEncryption;
 
-        private byamo serverToClientEncryption;
+        private CipherServer serverToClientEncryption;
 
-        private lvxwv clientToServerMac;
+        private MacAlgorithm clientToServerMac;
 
-        private lvxwv serverToClientMac;
+        private MacAlgorithm serverToClientMac;
 
         private string clientToServerCompression;
 
@@ -40,7 +40,7 @@ namespace ojexk {
 
         private bool strictKeyExchange;
 
-        private cxoye keyExchange;
+        private KeyExchangeMethod keyExchange;
 
         private HashingAlgorithm hashAlgorithm;
 
@@ -52,19 +52,19 @@ namespace ojexk {
 
         private byte[] exchangeHash;
 
-        public byte[] vbgso {
+        public byte[] ExchangeHash {
             get {
                 return exchangeHash;
             }
         }
 
-        public bool prnen {
+        public bool StrictKeyExchange {
             get {
                 return strictKeyExchange;
             }
         }
 
-        public mcdul(IServerAlgorithms settings, ServerTransport session, ConnectionSide side, string profile, bool strictKeyExchange) {
+        public KeyExchange(IServerAlgorithms settings, ServerTransport session, ConnectionSide side, string profile, bool strictKeyExchange) {
             this.settings = settings;
             this.session = session;
             this.side = side;
@@ -72,13 +72,13 @@ namespace ojexk {
             this.strictKeyExchange = strictKeyExchange;
         }
 
-        public neshg mpfyd() {
+        public KexInitMessage CreateKexInit() {
             string[] keyExchangeAlgorithms = this.settings.GetKeyExchangeAlgorithms(this.profile);
             string[] encryptionAlgorithms = this.settings.GetCipherAlgorithms();
             string[] macAlgorithms = this.settings.GetMacAlgorithms();
             string[] hostKeyAlgorithms = this.settings.GetHostIdentitiesAlgorithms(this.profile);
             string[] compressionAlgorithms = this.settings.GetCompressionAlgorithms();
-            return new neshg(keyExchangeAlgorithms, encryptionAlgorithms, macAlgorithms, hostKeyAlgorithms, compressionAlgorithms);
+            return new KexInitMessage(keyExchangeAlgorithms, encryptionAlgorithms, macAlgorithms, hostKeyAlgorithms, compressionAlgorithms);
         }
 
         /// <summary>
@@ -86,9 +86,9 @@ namespace ojexk {
         /// version strings enter the exchange hash in the same client/server order on either end,
         /// whichever end runs this.
         /// </summary>
-        public SshCipher ikkom(byte[] localVersion, byte[] remoteVersion, neshg localInit, neshg remoteInit) {
-            neshg clientInit;
-            neshg serverInit;
+        public SshCipher Negotiate(byte[] localVersion, byte[] remoteVersion, KexInitMessage localInit, KexInitMessage remoteInit) {
+            KexInitMessage clientInit;
+            KexInitMessage serverInit;
             if (this.side == ConnectionSide.Server) {
                 this.clientVersion = remoteVersion;
                 this.serverVersion = localVersion;
@@ -113,69 +113,69 @@ namespace ojexk {
             writer.Reset();
             // Extension info and strict key exchange are negotiated only on the first exchange,
             // before a session id exists. On a re-key the values chosen first are kept.
-            if (this.session.anhow == null) {
-                this.sendExtensionInfo = serverInit.dqyjf(clientInit);
-                this.strictKeyExchange = serverInit.ezwfq(clientInit);
+            if (this.session.SessionIdentifier == null) {
+                this.sendExtensionInfo = serverInit.WantsExtInfo(clientInit);
+                this.strictKeyExchange = serverInit.BothOfferStrictKeyExchange(clientInit);
             }
-            string keyExchangeAlgorithm = serverInit.gsnte(clientInit);
-            string hostKeyAlgorithm = serverInit.wymbr(clientInit);
+            string keyExchangeAlgorithm = serverInit.ChooseKeyExchange(clientInit);
+            string hostKeyAlgorithm = serverInit.ChooseHostKey(clientInit);
             if (hostKeyAlgorithm != null && keyExchangeAlgorithm != null) {
-                this.keyExchange = this.session.xmvog(keyExchangeAlgorithm, hostKeyAlgorithm);
+                this.keyExchange = this.session.CreateKeyExchangeMethod(keyExchangeAlgorithm, hostKeyAlgorithm);
             }
-            string clientToServerCipherName = serverInit.rjrhe(clientInit);
-            string serverToClientCipherName = serverInit.vcyds(clientInit);
-            string clientToServerMacName = serverInit.xfueu(clientInit);
-            string serverToClientMacName = serverInit.qumgz(clientInit);
+            string clientToServerCipherName = serverInit.ChooseCipherClientToServer(clientInit);
+            string serverToClientCipherName = serverInit.ChooseCipherServerToClient(clientInit);
+            string clientToServerMacName = serverInit.ChooseMacClientToServer(clientInit);
+            string serverToClientMacName = serverInit.ChooseMacServerToClient(clientInit);
             // The boolean differs per direction so that each cipher is built for encrypting or
             // decrypting to match this side's role.
             this.clientToServerEncryption = this.settings.GetCipherServer(clientToServerCipherName, !(this.side == ConnectionSide.Server));
             this.serverToClientEncryption = this.settings.GetCipherServer(serverToClientCipherName, this.side == ConnectionSide.Server);
-            // Ciphers that report axkjo need no separate MAC, so none is looked up for that
+            // Ciphers that report IsAead need no separate MAC, so none is looked up for that
             // direction. The MAC checks below skip such ciphers for the same reason.
-            this.clientToServerMac = this.clientToServerEncryption != null && this.clientToServerEncryption.axkjo ? null : this.settings.GetMac(clientToServerMacName);
-            this.serverToClientMac = this.serverToClientEncryption != null && this.serverToClientEncryption.axkjo ? null : this.settings.GetMac(serverToClientMacName);
-            this.clientToServerCompression = serverInit.kwqri(clientInit);
-            this.serverToClientCompression = serverInit.bjmsu(clientInit);
+            this.clientToServerMac = this.clientToServerEncryption != null && this.clientToServerEncryption.IsAead ? null : this.settings.GetMac(clientToServerMacName);
+            this.serverToClientMac = this.serverToClientEncryption != null && this.serverToClientEncryption.IsAead ? null : this.settings.GetMac(serverToClientMacName);
+            this.clientToServerCompression = serverInit.ChooseCompressionClientToServer(clientInit);
+            this.serverToClientCompression = serverInit.ChooseCompressionServerToClient(clientInit);
             // The MAC and compression names are resolved before these checks run, so the first
             // failing category decides the error. Each failure logs the client's list for that
             // category before the connection is refused.
             if (hostKeyAlgorithm == null) {
-                this.session.gmejx(LogLevel.Debug, "Client supports server host key algorithms: {0}", new object[] { string.Join(",", clientInit.plrew) });
+                this.session.Log(LogLevel.Debug, "Client supports server host key algorithms: {0}", new object[] { string.Join(",", clientInit.HostKeyAlgorithms) });
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common host key algorithms.");
             }
             if (keyExchangeAlgorithm == null || this.keyExchange == null) {
-                this.session.gmejx(LogLevel.Debug, "Client supports key exchange algorithms: {0}", new object[] { string.Join(",", clientInit.ghwve) });
+                this.session.Log(LogLevel.Debug, "Client supports key exchange algorithms: {0}", new object[] { string.Join(",", clientInit.KeyExchangeAlgorithms) });
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common key exchange algorithms.");
             }
             if (this.clientToServerEncryption == null) {
-                this.session.gmejx(LogLevel.Debug, "Client supports client-to-server encryption algorithms: {0}", new object[] { string.Join(",", clientInit.nnupd) });
+                this.session.Log(LogLevel.Debug, "Client supports client-to-server encryption algorithms: {0}", new object[] { string.Join(",", clientInit.CiphersClientToServer) });
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common cipher algorithms.");
             }
             if (this.serverToClientEncryption == null) {
-                this.session.gmejx(LogLevel.Debug, "Client supports server-to-client encryption algorithms: {0}", new object[] { string.Join(",", clientInit.ymbwy) });
+                this.session.Log(LogLevel.Debug, "Client supports server-to-client encryption algorithms: {0}", new object[] { string.Join(",", clientInit.CiphersServerToClient) });
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common cipher algorithms.");
             }
-            if (this.clientToServerMac == null && !this.clientToServerEncryption.axkjo) {
-                this.session.gmejx(LogLevel.Debug, "Client supports client-to-server MAC algorithms: {0}", new object[] { string.Join(",", clientInit.yhdhd) });
+            if (this.clientToServerMac == null && !this.clientToServerEncryption.IsAead) {
+                this.session.Log(LogLevel.Debug, "Client supports client-to-server MAC algorithms: {0}", new object[] { string.Join(",", clientInit.MacsClientToServer) });
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common MAC algorithms.");
             }
-            if (this.serverToClientMac == null && !this.serverToClientEncryption.axkjo) {
-                this.session.gmejx(LogLevel.Debug, "Client supports server-to-client MAC algorithms: {0}", new object[] { string.Join(",", clientInit.iuwoq) });
+            if (this.serverToClientMac == null && !this.serverToClientEncryption.IsAead) {
+                this.session.Log(LogLevel.Debug, "Client supports server-to-client MAC algorithms: {0}", new object[] { string.Join(",", clientInit.MacsServerToClient) });
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common MAC algorithms.");
             }
             if (this.clientToServerCompression == null) {
-                this.session.gmejx(LogLevel.Debug, "Client supports client-to-server compression algorithms: {0}", new object[] { string.Join(",", clientInit.sbhhs) });
+                this.session.Log(LogLevel.Debug, "Client supports client-to-server compression algorithms: {0}", new object[] { string.Join(",", clientInit.CompressionClientToServer) });
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common compression algorithms.");
             }
             if (this.serverToClientCompression == null) {
-                this.session.gmejx(LogLevel.Debug, "Client supports server-to-client compression algorithms: {0}", new object[] { string.Join(",", clientInit.lqicx) });
+                this.session.Log(LogLevel.Debug, "Client supports server-to-client compression algorithms: {0}", new object[] { string.Join(",", clientInit.CompressionServerToClient) });
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common compression algorithms.");
             }
             // A guessed first packet counts as wrong when the two sides' first choices differ in
-            // either the fiwrn list or the fboom list. It is then discarded only if the remote
+            // either the FirstKeyExchange list or the FirstHostKey list. It is then discarded only if the remote
             // side actually sent one.
-            bool guessWrong = serverInit.fiwrn != clientInit.fiwrn || serverInit.fboom != clientInit.fboom;
-            this.ignoreGuessedPacket = remoteInit.qexam & guessWrong;
+            bool guessWrong = serverInit.FirstKeyExchange != clientInit.FirstKeyExchange || serverInit.FirstHostKey != clientInit.FirstHostKey;
+            this.ignoreGuessedPacket = remoteInit.FirstKexPacketFollows & guessWrong;
             this.hashAlgorithm = this.settings.GetHashingAlgorithm(keyExchangeAlgorithm);
             // A key exchange name that passed negotiation but has no hash mapping is still
             // rejected here.
@@ -186,15 +186,15 @@ namespace ojexk {
             int firstSize;
             int secondSize;
             string groupName;
-            SshKeyExchangeAlgorithm keyExchangeKind = SshCipher.xpxsw(keyExchangeAlgorithm, out hashId, out firstSize, out secondSize, out groupName);
-            SshHostKeyAlgorithm hostKeyKind = SshCipher.caifg(hostKeyAlgorithm);
+            SshKeyExchangeAlgorithm keyExchangeKind = SshCipher.GetKeyExchangeAlgorithm(keyExchangeAlgorithm, out hashId, out firstSize, out secondSize, out groupName);
+            SshHostKeyAlgorithm hostKeyKind = SshCipher.GetHostKeyAlgorithm(hostKeyAlgorithm);
             // Compression is flagged per direction as active for any negotiated name other than
             // "none".
             this.cipher = new SshCipher(this.serverToClientMac, this.clientToServerMac, this.serverToClientEncryption, this.clientToServerEncryption, keyExchangeKind, keyExchangeAlgorithm, hostKeyKind, hostKeyAlgorithm, this.serverToClientCompression != "none", this.clientToServerCompression != "none", this.strictKeyExchange);
-            this.session.gmejx(LogLevel.Debug, "Performing key exchange using {0} with {1}.", new object[] { keyExchangeAlgorithm, hostKeyAlgorithm });
+            this.session.Log(LogLevel.Debug, "Performing key exchange using {0} with {1}.", new object[] { keyExchangeAlgorithm, hostKeyAlgorithm });
             // The key exchange starts only after every algorithm has been chosen, since it hashes
             // the version strings and KEXINIT payloads recorded above.
-            this.keyExchange.bidqw(this.hashAlgorithm, this.clientVersion, this.serverVersion, this.clientKexInit, this.serverKexInit);
+            this.keyExchange.Start(this.hashAlgorithm, this.clientVersion, this.serverVersion, this.clientKexInit, this.serverKexInit);
             return this.cipher;
         }
 
@@ -206,29 +206,29 @@ namespace ojexk {
         private void CompleteKeyExchange() {
             KeyActivation activation = new KeyActivation();
             activation.owner = this;
-            byte[] sharedSecret = ujfiz.kcwrr(this.keyExchange.ibhzk);
-            this.exchangeHash = this.keyExchange.eiexv;
+            byte[] sharedSecret = ujfiz.kcwrr(this.keyExchange.SharedSecret);
+            this.exchangeHash = this.keyExchange.ExchangeHash;
             // The session id is the first exchange hash and does not change on re-keys, so later
             // key derivations reuse it.
-            byte[] sessionId = this.session.anhow;
+            byte[] sessionId = this.session.SessionIdentifier;
             if (sessionId == null) {
                 sessionId = this.exchangeHash;
             }
-            uzwyl derivation = new uzwyl(new tifwq(this.hashAlgorithm.Algorithm, sharedSecret), this.exchangeHash, sessionId);
+            KeyDerivation derivation = new KeyDerivation(new KeyExchangeSecret(this.hashAlgorithm.Algorithm, sharedSecret), this.exchangeHash, sessionId);
             // Letters 'A' to 'F' label the derived IVs, the encryption keys and the MAC keys for
             // each direction. A value that is swapped between directions or letters gives keys
             // that do not match the peer's.
-            this.clientToServerEncryption.ixywv(derivation.vyxmn('A', this.clientToServerEncryption.xewzp));
-            this.serverToClientEncryption.ixywv(derivation.vyxmn('B', this.serverToClientEncryption.xewzp));
-            this.clientToServerEncryption.bixok(derivation.vyxmn('C', this.clientToServerEncryption.rohjx));
-            this.serverToClientEncryption.bixok(derivation.vyxmn('D', this.serverToClientEncryption.rohjx));
+            this.clientToServerEncryption.SetIV(derivation.DeriveKey('A', this.clientToServerEncryption.IvLength));
+            this.serverToClientEncryption.SetIV(derivation.DeriveKey('B', this.serverToClientEncryption.IvLength));
+            this.clientToServerEncryption.SetKey(derivation.DeriveKey('C', this.clientToServerEncryption.KeyLength));
+            this.serverToClientEncryption.SetKey(derivation.DeriveKey('D', this.serverToClientEncryption.KeyLength));
             // MAC keys are derived only when a MAC object exists, which is exactly when the cipher
-            // lacks axkjo.
-            if (!this.clientToServerEncryption.axkjo) {
-                this.clientToServerMac.psjti = derivation.vyxmn('E', this.clientToServerMac.kapml);
+            // lacks IsAead.
+            if (!this.clientToServerEncryption.IsAead) {
+                this.clientToServerMac.Key = derivation.DeriveKey('E', this.clientToServerMac.KeyLength);
             }
-            if (!this.serverToClientEncryption.axkjo) {
-                this.serverToClientMac.psjti = derivation.vyxmn('F', this.serverToClientMac.kapml);
+            if (!this.serverToClientEncryption.IsAead) {
+                this.serverToClientMac.Key = derivation.DeriveKey('F', this.serverToClientMac.KeyLength);
             }
             // Maps the client/server directions onto outgoing and incoming for this side. On the
             // Server side, outgoing traffic is server-to-client.
@@ -249,15 +249,15 @@ namespace ojexk {
                 activation.incomingMac = this.serverToClientMac;
             }
             NewKeysMessage newKeys = new NewKeysMessage();
-            this.session.spbrg(newKeys, new Action(activation.ActivateOutgoing));
-            this.session.gmejx(LogLevel.Debug, "Cipher info: {0}", new object[] { this.cipher });
+            this.session.Send(newKeys, new Action(activation.ActivateOutgoing));
+            this.session.Log(LogLevel.Debug, "Cipher info: {0}", new object[] { this.cipher });
             // Incoming keys are held back until the peer's NEWKEYS arrives, because packets before
             // it still use the old keys.
             this.activateIncoming = new Action(activation.ActivateIncoming);
             this.newKeysSent = true;
         }
 
-        internal void pwozc(MessageType messageType, SshBuffer packet) {
+        internal void HandleMessage(MessageType messageType, SshBuffer packet) {
             try {
                 if (messageType == MessageType.NewKeys) {
                     // A NEWKEYS received before this side has sent its own falls through to the
@@ -275,7 +275,7 @@ namespace ojexk {
                     if (this.ignoreGuessedPacket) {
                         this.ignoreGuessedPacket = false;
                     }
-                    else if (!this.keyExchange.qogvq(messageType, packet)) {
+                    else if (!this.keyExchange.HandleMessage(messageType, packet)) {
                         this.CompleteKeyExchange();
                     }
                     return;
@@ -293,12 +293,12 @@ namespace ojexk {
         }
 
         private sealed class KeyActivation {
-            public byamo outgoingCipher;
-            public mcdul owner;
-            public lvxwv outgoingMac;
+            public CipherServer outgoingCipher;
+            public KeyExchange owner;
+            public MacAlgorithm outgoingMac;
             public string outgoingCompression;
-            public byamo incomingCipher;
-            public lvxwv incomingMac;
+            public CipherServer incomingCipher;
+            public MacAlgorithm incomingMac;
             public string incomingCompression;
             public KeyActivation() {
             }
@@ -307,34 +307,34 @@ namespace ojexk {
             /// installed, so it goes out under the new keys.
             /// </summary>
             internal void ActivateOutgoing() {
-                byamo cipher = this.outgoingCipher;
-                qgkrr channel = this.owner.session.aojpr;
-                lvxwv mac = this.outgoingMac;
-                qgkrr outgoing = cipher.fqzdy(channel, mac, (this.outgoingCompression == "none") ? default(int?) : this.owner.settings.GetCompressionLevel(this.outgoingCompression));
-                // Under strict key exchange the packet state is reset through mqhwx at each
+                CipherServer cipher = this.outgoingCipher;
+                PacketProtector channel = this.owner.session.OutboundProtector;
+                MacAlgorithm mac = this.outgoingMac;
+                PacketProtector outgoing = cipher.CreateEncryptor(channel, mac, (this.outgoingCompression == "none") ? default(int?) : this.owner.settings.GetCompressionLevel(this.outgoingCompression));
+                // Under strict key exchange the packet state is reset through ResetSequence at each
                 // activation.
                 if (this.owner.strictKeyExchange) {
-                    outgoing.mqhwx();
+                    outgoing.ResetSequence();
                 }
-                outgoing.enzul();
-                this.owner.session.dswpp(outgoing);
+                outgoing.OnActivating();
+                this.owner.session.SetOutboundProtector(outgoing);
                 if (this.owner.sendExtensionInfo && this.owner.side == ConnectionSide.Server) {
                     string[] extensions = this.owner.settings.GetExtensions();
                     ExtInfoMessage extensionInfo = new ExtInfoMessage();
                     extensionInfo.SetExtensions(extensions);
-                    this.owner.session.spbrg(extensionInfo, null);
+                    this.owner.session.Send(extensionInfo, null);
                 }
-                outgoing.twbew();
+                outgoing.OnActivated();
             }
             internal void ActivateIncoming() {
                 // Incoming decompression is only switched on or off here, while outgoing
                 // compression also takes a setting from GetCompressionLevel.
-                qgkrr incoming = this.incomingCipher.nqxjj(this.owner.session.oqntf, this.incomingMac, this.incomingCompression != "none");
+                PacketProtector incoming = this.incomingCipher.CreateDecryptor(this.owner.session.InboundProtector, this.incomingMac, this.incomingCompression != "none");
                 if (this.owner.strictKeyExchange) {
-                    incoming.mqhwx();
+                    incoming.ResetSequence();
                 }
-                incoming.enzul();
-                this.owner.session.fopkd(incoming);
+                incoming.OnActivating();
+                this.owner.session.SetInboundProtector(incoming);
             }
         }
     }
