@@ -127,7 +127,7 @@ internal enum wrvem : ushort {
 internal interface IUserAuthenticationServer {
     bool abhcq();
     bool szpdm(Rebex.Net.SshPublicKey p0);
-    zzfdc jlbwf();
+    IChannelProvider jlbwf();
     AuthenticationResult sqfvu(Rebex.Net.SshPublicKey p0, byte[] p1, byte[] p2, string p3);
     AuthenticationResult mnjcf(string p0);
     AuthenticationResult xvocl(nint p0);

@@ -10,88 +10,88 @@ namespace ojexk
 		/// <summary>
 		/// Name for listings, such as "sftp", "shell" or "direct-tcpip".
 		/// </summary>
-		string nuevv { get; }
+		string Name { get; }
 
 		/// <summary>
 		/// Free space for incoming data, which the channel offers as its window.
 		/// </summary>
-		int saxdz { get; }
+		int AvailableWindow { get; }
 
-		void iumod(string terminalType, int columns, int rows);
+		void SetTerminal(string terminalType, int columns, int rows);
 
 		/// <summary>
 		/// Attaches the channel; the argument is the exec command, or null.
 		/// </summary>
-		void bpebn(sevjh channel, string argument);
+		void Attach(IChannel channel, string argument);
 
-		void nokse();
+		void Start();
 
-		void odctr(byte[] buffer, int offset, int count);
+		void OnData(byte[] buffer, int offset, int count);
 
 		/// <summary>
 		/// The client sent EOF.
 		/// </summary>
-		void fnchs();
+		void OnEof();
 
 		/// <summary>
 		/// The channel is closed.
 		/// </summary>
-		void hpkym();
+		void OnClose();
 	}
 
 	/// <summary>
 	/// The channel as its handler sees it.
 	/// </summary>
-	internal interface sevjh
+	internal interface IChannel
 	{
 		/// <summary>
 		/// The client closed the channel.
 		/// </summary>
-		bool tenxw { get; }
+		bool IsClosed { get; }
 
-		int kgmqh { get; }
+		int Id { get; }
 
 		/// <summary>
 		/// The client's software version.
 		/// </summary>
-		string ppmde { get; }
+		string ClientVersion { get; }
 
 		/// <summary>
 		/// Sends data and returns how much the window took.
 		/// </summary>
-		int ptgix(byte[] buffer, int offset, int count);
+		int Send(byte[] buffer, int offset, int count);
 
 		/// <summary>
 		/// Sends data of a type: -1 for normal data, 1 for stderr.
 		/// </summary>
-		int jeqfy(int dataType, byte[] buffer, int offset, int count);
+		int SendData(int dataType, byte[] buffer, int offset, int count);
 
 		/// <summary>
 		/// Offers the client more window when the handler has room.
 		/// </summary>
-		void cpxfx();
+		void AdjustWindow();
 
 		/// <summary>
 		/// Sends the exit status, when there is one, and closes the channel.
 		/// </summary>
-		void htlbk(int? exitStatus);
+		void Close(int? exitStatus);
 
-		void frwau();
+		void SendEof();
 	}
 
 	/// <summary>
 	/// A channel as session listings show it.
 	/// </summary>
-	internal interface lnied
+	internal interface IChannelInfo
 	{
-		string ijfbp { get; }
+		string Name { get; }
 
-		IExtensionServer trdnv { get; }
+		IExtensionServer Handler { get; }
 
-		DateTime zhbcx { get; }
+		DateTime StartTime { get; }
 
-		long lbigk { get; }
+		long BytesReceived { get; }
 
-		long ngfcw { get; }
+		long BytesSent { get; }
 	}
 }

@@ -12,7 +12,7 @@ namespace ojexk {
  /// Runs a shell command on a background thread. With a terminal it offers line editing and
  /// history; without one, it reads raw lines.
  /// </summary>
- internal abstract class wahsp : knrdc, ylqkb {
+ internal abstract class wahsp : knrdc, IShellOutput {
 
   private readonly List<String> history = new List<String>();
 
@@ -30,7 +30,7 @@ namespace ojexk {
 
   private readonly ISubsystemContext server;
 
-  private readonly sevjh session;
+  private readonly IChannel session;
 
   private pswqc terminal;
 
@@ -227,7 +227,7 @@ namespace ojexk {
    vbica.Write(bytes, 0, bytes.Length);
   }
 
-  public void tpgtf(String format, params Object[] args) {
+  public void Write(String format, params Object[] args) {
    if (args == null || args.Length == 0) {
     WriteText(format, false);
     return;
@@ -235,7 +235,7 @@ namespace ojexk {
    WriteText(yvwoe.qngxn(format, args), false);
   }
 
-  public void bbugd(String format, params Object[] args) {
+  public void WriteLine(String format, params Object[] args) {
    if (args == null || args.Length == 0) {
     WriteText(format, true);
     return;
@@ -243,15 +243,15 @@ namespace ojexk {
    WriteText(yvwoe.qngxn(format, args), true);
   }
 
-  public void xxlml(object value) {
+  public void Write(object value) {
    WriteText(value.ToString(), false);
   }
 
-  public void jqbvx(object value) {
+  public void WriteLine(object value) {
    WriteText(value.ToString(), true);
   }
 
-  public void hrufe() {
+  public void WriteLine() {
    WriteText("", true);
   }
 
@@ -276,7 +276,7 @@ namespace ojexk {
   private void ReplaceLine(String text) {
    MoveCursorHome();
    String padded = text.PadRight(line.Length);
-   tpgtf(padded);
+   Write(padded);
    line.Length = 0;
    line.Append(text);
    cursor = padded.Length;
@@ -424,7 +424,7 @@ namespace ojexk {
             line.Remove(cursor, 1);
             String text = line.ToString();
             terminal.odmjp();
-            tpgtf(text.Substring(cursor) + " ");
+            Write(text.Substring(cursor) + " ");
             terminal.qxgjc();
            }
            break;
@@ -475,7 +475,7 @@ namespace ojexk {
          String text = line.ToString();
          terminal.djvcw(1);
          terminal.odmjp();
-         tpgtf(text.Substring(cursor) + " ");
+         Write(text.Substring(cursor) + " ");
          terminal.qxgjc();
         }
        }
@@ -483,7 +483,7 @@ namespace ojexk {
       case '\r':
       case '\n':
        skipLineFeed = ch == '\r';
-       hrufe();
+       WriteLine();
        // Trailing spaces are trimmed, and blank lines are never added to history.
        result = line.ToString().TrimEnd();
        line.Length = 0;
@@ -498,20 +498,20 @@ namespace ojexk {
          line.Append(ch);
          cursor++;
          if (!masked) {
-          xxlml(ch);
+          Write(ch);
          }
          else {
-          xxlml('*');
+          Write('*');
          }
         }
         else if (overwrite) {
          line[cursor] = ch;
          cursor++;
          if (!masked) {
-          xxlml(ch);
+          Write(ch);
          }
          else {
-          xxlml('*');
+          Write('*');
          }
         }
         else {
@@ -519,19 +519,19 @@ namespace ojexk {
          cursor++;
          String text = line.ToString();
          if (!masked) {
-          xxlml(ch);
+          Write(ch);
          }
          else {
-          xxlml('*');
+          Write('*');
          }
          terminal.odmjp();
          if (!masked) {
-          tpgtf(text.Substring(cursor));
+          Write(text.Substring(cursor));
          }
          else {
           // In masked mode the shifted tail is redrawn as asterisks, so the actual banner is never
           // echoed.
-          tpgtf("".PadLeft(text.Length - cursor, '*'));
+          Write("".PadLeft(text.Length - cursor, '*'));
          }
          terminal.qxgjc();
         }

@@ -96,7 +96,7 @@ namespace ojexk
 					{
 						if (this.welcomeMessage != null)
 						{
-							this.bbugd(this.welcomeMessage, new object[0]);
+							this.WriteLine(this.welcomeMessage, new object[0]);
 						}
 						System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
 						do
@@ -124,11 +124,11 @@ namespace ojexk
 									break;
 								}
 								stringBuilder.Remove(stringBuilder.Length - 1, 1);
-								this.tpgtf("> ", new object[0]);
+								this.Write("> ", new object[0]);
 							}
 						}
 						while (stringBuilder.Length == 0 || this.ExecuteCommandLine(stringBuilder.ToString(), out num));
-						this.bbugd("Disconnecting...", new object[0]);
+						this.WriteLine("Disconnecting...", new object[0]);
 					}
 				}
 			}
@@ -153,7 +153,7 @@ namespace ojexk
 					// and 25-39.
 					text = text.Substring(0, 14) + "..." + text.Substring(text.Length - 15);
 				}
-				this.tpgtf(this.promptFormat, new object[]
+				this.Write(this.promptFormat, new object[]
 				{
 					this.server.UserName,
 					this.hostName,
@@ -273,25 +273,25 @@ namespace ojexk
 						break;
 
 					case "help":
-						this.bbugd("Supported commands:", new object[0]);
-						this.bbugd(" whoami  uname   hostname", new object[0]);
-						this.bbugd(" echo    mv      rm", new object[0]);
-						this.bbugd(" pwd     mkdir   rmdir", new object[0]);
-						this.bbugd(" dir     cp      ls", new object[0]);
-						this.bbugd(" groups  cd      set", new object[0]);
-						this.bbugd(" exit    help", new object[0]);
+						this.WriteLine("Supported commands:", new object[0]);
+						this.WriteLine(" whoami  uname   hostname", new object[0]);
+						this.WriteLine(" echo    mv      rm", new object[0]);
+						this.WriteLine(" pwd     mkdir   rmdir", new object[0]);
+						this.WriteLine(" dir     cp      ls", new object[0]);
+						this.WriteLine(" groups  cd      set", new object[0]);
+						this.WriteLine(" exit    help", new object[0]);
 						break;
 
 					case "pwd":
-						this.bbugd(this.session.gfpmm, new object[0]);
+						this.WriteLine(this.session.gfpmm, new object[0]);
 						break;
 
 					case "whoami":
-						this.bbugd(this.session.sjqnr.UserName, new object[0]);
+						this.WriteLine(this.session.sjqnr.UserName, new object[0]);
 						break;
 
 					case "groups":
-						this.bbugd("users", new object[0]);
+						this.WriteLine("users", new object[0]);
 						break;
 
 					case "exit":
@@ -313,15 +313,15 @@ namespace ojexk
 						break;
 
 					case "uname":
-						this.bbugd(this.shellName, new object[0]);
+						this.WriteLine(this.shellName, new object[0]);
 						break;
 
 					case "hostname":
-						this.bbugd(this.hostName, new object[0]);
+						this.WriteLine(this.hostName, new object[0]);
 						break;
 
 					default:
-						this.bbugd("-sh: Command '{0}' not supported.", new object[]
+						this.WriteLine("-sh: Command '{0}' not supported.", new object[]
 						{
 							requestedName
 						});
@@ -349,7 +349,7 @@ namespace ojexk
 			}
 			foreach (string str in this.session.qhfge.Keys)
 			{
-				this.bbugd("{0}={1}", new object[]
+				this.WriteLine("{0}={1}", new object[]
 				{
 					str,
 					this.session.qhfge[str]
@@ -365,12 +365,12 @@ namespace ojexk
 				string text = arguments.qqzdg[index];
 				if (index > 0)
 				{
-					this.tpgtf(" ", new object[0]);
+					this.Write(" ", new object[0]);
 				}
-				this.tpgtf(text, new object[0]);
+				this.Write(text, new object[0]);
 				index++;
 			}
-			this.bbugd("", new object[0]);
+			this.WriteLine("", new object[0]);
 		}
 
 		private int ChangeDirectory(ufeha arguments)
@@ -391,7 +391,7 @@ namespace ojexk
 				gmree item = this.fileSystem.eqawq(text);
 				if (item == null || item.mgebt != Rebex.IO.ItemType.Directory)
 				{
-					this.bbugd("cd: No such directory.", new object[0]);
+					this.WriteLine("cd: No such directory.", new object[0]);
 					result = 1;
 				}
 				else
@@ -404,7 +404,7 @@ namespace ojexk
 			}
 			catch (System.Exception ex)
 			{
-				this.bbugd(ex.Message, new object[0]);
+				this.WriteLine(ex.Message, new object[0]);
 				// Any failure is reported as its message with status 127.
 				result = 127;
 			}

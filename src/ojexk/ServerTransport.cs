@@ -64,7 +64,7 @@ namespace ojexk
         private KexInitMessage remoteKexInit;
         private KeyExchange keyExchange;
         private mnqzf authentication;
-        private wmuya service;
+        private SshService service;
         private bool closed;
         private int keyExchangeTime;
         private int lastActivityTime;
@@ -111,8 +111,8 @@ namespace ojexk
 
         EndPoint ServerSessionCore.LocalEndPoint { get { return this.localEndPoint; } }
         EndPoint ServerSessionCore.RemoteEndPoint { get { return this.remoteEndPoint; } }
-        lnied[] ServerSessionCore.GetChannels() { return ((this.service == null) ? new lnied[0] : this.service.jummn()); }
-        object ServerSessionCore.User { get { xntic serviceState = this.service as xntic; return (serviceState == null) ? null : serviceState.eqhyr(); } }
+        IChannelInfo[] ServerSessionCore.GetChannels() { return ((this.service == null) ? new IChannelInfo[0] : this.service.GetChannels()); }
+        object ServerSessionCore.User { get { ServerConnectionService serviceState = this.service as ServerConnectionService; return (serviceState == null) ? null : serviceState.GetUser(); } }
         TransportState ServerSessionCore.State { get { return this.status; } }
         DateTime ServerSessionCore.StartTime { get { return this.createdUtc; } }
 
@@ -769,7 +769,7 @@ namespace ojexk
                         throw new SshException(true, DisconnectReason.ProtocolError, "Received packet " + ((int)packetType).ToString() + " but no service started yet.");
                     }
 
-                    this.service.muekn(packetType, reader, sequenceNumber);
+                    this.service.HandleMessage(packetType, reader, sequenceNumber);
                     return true;
                 }
             }
@@ -979,15 +979,15 @@ namespace ojexk
 
             if (this.side == ConnectionSide.Server)
             {
-                this.Log(LogLevel.Debug, "Authenticated as '{0}' for '{1}'.", userName, this.service.wejhy);
+                this.Log(LogLevel.Debug, "Authenticated as '{0}' for '{1}'.", userName, this.service.Name);
             }
             else
             {
-                this.Log(LogLevel.Debug, "Authentication for '{0}' succeeded.", this.service.wejhy);
+                this.Log(LogLevel.Debug, "Authentication for '{0}' succeeded.", this.service.Name);
             }
 
             this.status = TransportState.Authenticated;
-            this.service.rbite(this);
+            this.service.Start(this);
 
             try
             {
@@ -1162,7 +1162,7 @@ namespace ojexk
                     this.timer.Dispose();
                     this.closed = true;
                 }
-                if (this.service != null) { this.service.zthfv(); }
+                if (this.service != null) { this.service.Close(); }
             }
             catch (Exception ex) { this.Log(LogLevel.Error, ex.Message); }
 

@@ -13,7 +13,7 @@ namespace ojexk
 	/// Serves one client's SFTP subsystem: negotiates the version on the first packet, then
 	/// dispatches requests and keeps a table of open file and directory handles.
 	/// </summary>
-	internal class qkqzb : tqhzb
+	internal class qkqzb : PacketSubsystem
 	{
 		private class SftpProtocolException : Exception
 		{
@@ -122,7 +122,7 @@ namespace ojexk
 
 		private readonly ISubsystemContext server;
 
-		private sevjh session;
+		private IChannel session;
 
 		private bool isWinScp;
 
@@ -165,13 +165,13 @@ namespace ojexk
 			return size;
 		}
 
-		protected override void ipjnl(sevjh p0)
+		protected override void OnStart(IChannel p0)
 		{
 			session = p0;
-			isWinScp = p0.ppmde.StartsWith("WinSCP");
+			isWinScp = p0.ClientVersion.StartsWith("WinSCP");
 		}
 
-		protected override void rymtd(Exception p0)
+		protected override void OnError(Exception p0)
 		{
 			server.ReportError(session, p0);
 		}
@@ -180,7 +180,7 @@ namespace ojexk
 		/// Runs when the session ends. The table is marked closed and emptied under the lock first,
 		/// so a concurrent AddHandle closes its new handle instead of adding it after this sweep.
 		/// </summary>
-		protected override void klnke()
+		protected override void OnClosed()
 		{
 			try
 			{
@@ -223,7 +223,7 @@ namespace ojexk
 			}
 			catch (Exception ex)
 			{
-				rymtd(ex);
+				OnError(ex);
 				server.Log(LogLevel.Error, "Error while closing file system handle: {0}", ex);
 			}
 		}
@@ -471,7 +471,7 @@ namespace ojexk
 			return access;
 		}
 
-		protected override bool mlsfx(SshBuffer p0)
+		protected override bool ProcessPacket(SshBuffer p0)
 		{
 			nchdd packetType = (nchdd)p0.ReadByte();
 			// Until INIT arrives, protocolVersion is 0. Any other packet returns false before a
@@ -589,7 +589,7 @@ namespace ojexk
 			}
 			catch (Exception ex)
 			{
-				rymtd(ex);
+				OnError(ex);
 				try
 				{
 					SendStatus(requestId, czzag.ptmee, "Internal server error.");
@@ -1228,7 +1228,7 @@ namespace ojexk
 			byte[] array = packet.GetBuffer();
 			// The pooled packet is returned only once the send finishes. Send errors are reported
 			// on another thread instead of in this callback.
-			yaxjl(new ArraySegment<byte>(array, 0, packet.Length), delegate(Exception error)
+			SendPacket(new ArraySegment<byte>(array, 0, packet.Length), delegate(Exception error)
 			{
 				try
 				{
@@ -1237,7 +1237,7 @@ namespace ojexk
 					{
 						ibdmm.oxere(delegate
 						{
-							rymtd(error);
+							OnError(error);
 						});
 					}
 				}

@@ -173,7 +173,7 @@ namespace ojexk
 			}
 		}
 
-		bool ISubsystemContext.TryRunShellCommand(mmslx shell, ylqkb console, string command, ufeha arguments, out int exitCode, out knrdc commandHandler)
+		bool ISubsystemContext.TryRunShellCommand(mmslx shell, IShellOutput console, string command, ufeha arguments, out int exitCode, out knrdc commandHandler)
 		{
 			exitCode = 0;
 			commandHandler = null;
@@ -203,7 +203,7 @@ namespace ojexk
 			return this.encoding;
 		}
 
-		void ISubsystemContext.ReportError(sevjh channel, Exception error)
+		void ISubsystemContext.ReportError(IChannel channel, Exception error)
 		{
 			this.server.OnErrorEvent(this.session, this.module.GetType(), error);
 		}

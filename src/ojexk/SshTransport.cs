@@ -108,12 +108,12 @@ namespace ojexk
 		/// <summary>
 		/// Only "ssh-connection" is accepted; any other service name raises a public SshException.
 		/// </summary>
-		internal wmuya CreateService(string serviceName, zzfdc session)
+		internal SshService CreateService(string serviceName, IChannelProvider session)
 		{
 			if (serviceName != "ssh-connection")
 				throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Service not supported by the server.");
 
-			return new xntic(session);
+			return new ServerConnectionService(session);
 		}
 	}
 }

@@ -19,11 +19,11 @@ namespace ojexk
 		private readonly ILogWriter logWriter;
 		private readonly object syncRoot;
 		private readonly Socket socket;
-		private sevjh channel;
+		private IChannel channel;
 		private byte[] buffer;
 		private volatile bool closed;
 
-		public event EventHandler<ValueEventArgs<Exception>> kypqo;
+		public event EventHandler<ValueEventArgs<Exception>> Closed;
 
 		public TcpIpChannelServer(string name, Socket socket, int objectId, ILogWriter logWriter)
 		{
@@ -41,17 +41,17 @@ namespace ojexk
 				logWriter.Write(level, typeof(Rebex.Net.Servers.Core.TunnelingModule), objectId, "Tunnel", yvwoe.pwrfh(format, args));
 		}
 
-		int IExtensionServer.saxdz
+		int IExtensionServer.AvailableWindow
 		{
 			get { return 65536; }
 		}
 
-		string IExtensionServer.nuevv
+		string IExtensionServer.Name
 		{
 			get { return name; }
 		}
 
-		void IExtensionServer.fnchs()
+		void IExtensionServer.OnEof()
 		{
 			try
 			{
@@ -60,15 +60,15 @@ namespace ojexk
 			}
 			catch (Exception e)
 			{
-				tbmwt(e);
+				Close(e);
 			}
 		}
 
 		/// <summary>
-		/// May be called only once. It allocates the 64 KiB receive buffer, so nokse must not run
+		/// May be called only once. It allocates the 64 KiB receive buffer, so Start must not run
 		/// before it.
 		/// </summary>
-		void IExtensionServer.bpebn(sevjh channel, string text)
+		void IExtensionServer.Attach(IChannel channel, string text)
 		{
 			if (this.channel != null)
 				throw new InvalidOperationException("Already initialized.");
@@ -79,7 +79,7 @@ namespace ojexk
 			Log(LogLevel.Debug, "Tunnel initialized.");
 		}
 
-		void IExtensionServer.odctr(byte[] data, int offset, int count)
+		void IExtensionServer.OnData(byte[] data, int offset, int count)
 		{
 			// closed is volatile, so a close from another thread is seen here without locking.
 			if (closed) // already closed
@@ -87,7 +87,7 @@ namespace ojexk
 
 			if (!socket.Connected)
 			{
-				tbmwt(null);
+				Close(null);
 				return;
 			}
 
@@ -111,21 +111,21 @@ namespace ojexk
 			}
 			catch (Exception e)
 			{
-				tbmwt(e);
+				Close(e);
 			}
 		}
-		void IExtensionServer.iumod(string text, int first, int second) { }
+		void IExtensionServer.SetTerminal(string text, int first, int second) { }
 
-		void IExtensionServer.hpkym()
+		void IExtensionServer.OnClose()
 		{
-			tbmwt(null);
+			Close(null);
 		}
 
 		/// <summary>
-		/// Idempotent: the lock guarantees the socket, the channel and the kypqo event are each
+		/// Idempotent: the lock guarantees the socket, the channel and the Closed event are each
 		/// closed or raised at most once.
 		/// </summary>
-		public void tbmwt(Exception error)
+		public void Close(Exception error)
 		{
 			lock (syncRoot)
 			{
@@ -144,7 +144,7 @@ namespace ojexk
 
 			try
 			{
-				channel.htlbk(null);
+				channel.Close(null);
 			}
 			catch (Exception e)
 			{
@@ -155,14 +155,14 @@ namespace ojexk
 			if (error is ObjectDisposedException)
 				error = null;
 
-			var handler = kypqo;
+			var handler = Closed;
 			if (handler != null)
 				handler(this, new ValueEventArgs<Exception>(error));
 
 			Log(LogLevel.Debug, "Shutting down tunnel.");
 		}
 
-		void IExtensionServer.nokse()
+		void IExtensionServer.Start()
 		{
 			if (channel == null)
 				throw new InvalidOperationException("Not initialized.");
@@ -178,7 +178,7 @@ namespace ojexk
 
 			if (!socket.Connected)
 			{
-				tbmwt(null);
+				Close(null);
 				return;
 			}
 
@@ -188,7 +188,7 @@ namespace ojexk
 			}
 			catch (Exception e)
 			{
-				tbmwt(e);
+				Close(e);
 			}
 		}
 
@@ -209,14 +209,14 @@ namespace ojexk
 			}
 			catch (Exception e)
 			{
-				tbmwt(e);
+				Close(e);
 				return;
 			}
 
 			// Zero bytes read means the peer closed the connection.
 			if (bytesRead == 0)
 			{
-				tbmwt(null);
+				Close(null);
 				return;
 			}
 
@@ -233,7 +233,7 @@ namespace ojexk
 					if (closed)
 						return;
 
-					var sent = this.channel.ptgix(buffer, offset, bytesRead);
+					var sent = this.channel.Send(buffer, offset, bytesRead);
 					offset += sent;
 					bytesRead -= sent;
 
@@ -245,7 +245,7 @@ namespace ojexk
 						{
 							// The subtraction stays correct when TickCount wraps around.
 							if (Environment.TickCount - retryTickCount > 3 * 60 * 1000)
-								throw new daeic("Timed out while sending data.");
+								throw new ChannelException("Timed out while sending data.");
 						}
 						else
 						{
@@ -262,7 +262,7 @@ namespace ojexk
 			}
 			catch (Exception e)
 			{
-				tbmwt(e);
+				Close(e);
 				return;
 			}
 

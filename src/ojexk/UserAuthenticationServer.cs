@@ -148,7 +148,7 @@ namespace ojexk
 			return new List<string>(methodNames);
 		}
 
-		zzfdc IUserAuthenticationServer.jlbwf()
+		IChannelProvider IUserAuthenticationServer.jlbwf()
 		{
 			if (!isConnectionService)
 				return null;
@@ -466,7 +466,7 @@ namespace ojexk
 		/// Represents an authenticated session. Each call is forwarded to the module host, together
 		/// with the user who was accepted.
 		/// </summary>
-		internal class kdaiu : zzfdc
+		internal class kdaiu : IChannelProvider
 		{
 			private readonly ServerModuleHost host;
 			private readonly ServerSession session;
@@ -482,32 +482,32 @@ namespace ojexk
 		    /// <summary>
 		    /// The data argument is not passed to the host.
 		    /// </summary>
-		    IExtensionServer zzfdc.hhgeb(string name, string data, out string message)
+		    IExtensionServer IChannelProvider.StartSubsystem(string name, string data, out string message)
 		    {
 		        return host.OnSubsystemStarting(user, session, name, out message);
 		    }
 
-		    bool zzfdc.zmyvm(string address, int port)
+		    bool IChannelProvider.AuthorizeForwarding(string address, int port)
 			{
 				return host.OnForwardingRequest(user, session, address, port);
 			}
 
-		    bool zzfdc.ufepg(System.Net.Sockets.Socket socket, out int port)
+		    bool IChannelProvider.AuthorizeIncomingTunnel(System.Net.Sockets.Socket socket, out int port)
 		    {
 		        return host.OnDirectTcpIp(user, session, socket, out port);
 		    }
 
-			TcpIpChannelServer zzfdc.lpojt(System.Net.Sockets.Socket socket, int port)
+			TcpIpChannelServer IChannelProvider.CreateForwardedChannel(System.Net.Sockets.Socket socket, int port)
 		    {
 		        return host.OnTcpIpForwarding(session, socket, port);
 		    }
 
-			bool zzfdc.bvsow(string address, int port, Action<IExtensionServer> callback)
+			bool IChannelProvider.OpenDirectTunnel(string address, int port, Action<IExtensionServer> callback)
 		    {
 		        return host.OnLocalForwarding(user, session, address, port, callback);
 		    }
 
-		    object zzfdc.rvyrx()
+		    object IChannelProvider.GetUser()
 		    {
 				return user;
 			}

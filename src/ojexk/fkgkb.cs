@@ -589,7 +589,7 @@ namespace ojexk
 							// its current directory.
 							string name = (path.EndsWith("/.") ? "." : item.jifgb);
 							depth++;
-							bbugd("D0700 0 {0}", name);
+							WriteLine("D0700 0 {0}", name);
 							ReadAck();
 						}
 
@@ -624,7 +624,7 @@ namespace ojexk
 						// "D"/"E" pair.
 						if (!contentsOnly)
 						{
-							bbugd("E");
+							WriteLine("E");
 							ReadAck();
 							depth--;
 						}
@@ -658,7 +658,7 @@ namespace ojexk
 							accessedTime = accessedTime.AddHours(-1.0);
 					}
 
-					bbugd("T{0} 0 {1} 0", dxwjf.sslle(modifiedTime), dxwjf.sslle(accessedTime));
+					WriteLine("T{0} 0 {1} 0", dxwjf.sslle(modifiedTime), dxwjf.sslle(accessedTime));
 					ReadAck();
 				}
 
@@ -668,7 +668,7 @@ namespace ojexk
 				try
 				{
 					remaining = item.rcxeg;
-					bbugd("C0700 {0} {1}", remaining, item.jifgb);
+					WriteLine("C0700 {0} {1}", remaining, item.jifgb);
 					ReadAck();
 					while (remaining > 0)
 					{
@@ -739,9 +739,9 @@ namespace ojexk
 					message = message.TrimEnd('.');
 
 				if (path != null)
-					bbugd("scp: {0}: {1}", path, message);
+					WriteLine("scp: {0}: {1}", path, message);
 				else
-					bbugd("scp: {0}", message);
+					WriteLine("scp: {0}", message);
 			}
 		}
 

@@ -24,7 +24,7 @@ namespace ojexk
         private string userName;
         private string serviceName;
         private IList<string> remainingMethods;
-        private zzfdc authenticatedUser;
+        private IChannelProvider authenticatedUser;
         private eevnx keyboardInteractive;
         private SspiAuthentication gssapi;
         private bool gssapiComplete;
@@ -53,7 +53,7 @@ namespace ojexk
         /// Only valid after a method has set authenticatedUser. Calling it earlier ends the session
         /// with a fatal error.
         /// </summary>
-        public override wmuya auhtx()
+        public override SshService auhtx()
         {
             if (authenticatedUser == null)
             {
@@ -616,10 +616,10 @@ namespace ojexk
                 result = authenticator.mnjcf(password);
                 if (result != null)
                 {
-                    zzfdc user = result.Provider;
+                    IChannelProvider user = result.Provider;
                     if (user != null)
                     {
-                        FileServerUser fileServerUser = user.rvyrx() as FileServerUser;
+                        FileServerUser fileServerUser = user.GetUser() as FileServerUser;
                         if (fileServerUser != null)
                         {
                             IDictionary<string, object> options;

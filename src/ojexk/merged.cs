@@ -41,22 +41,22 @@ namespace ojexk
 namespace ojexk
 {
 	[Flags]
-	internal enum yhubp
+	internal enum ChannelState
 	{
-		xsces = 1,
-		kcigs = 2,
-		egxft = 0x10,
+		Started = 1,
+		TornDown = 2,
+		EofSent = 0x10,
 		/// <summary>
-		/// This value includes the 0x10 bit, so a test for egxft with a bitwise AND also matches
-		/// hxapo. Check for hxapo by comparing the full masked value.
+		/// This value includes the 0x10 bit, so a test for EofSent with a bitwise AND also matches
+		/// CloseSent. Check for CloseSent by comparing the full masked value.
 		/// </summary>
-		hxapo = 0x30,
-		rvgpk = 0x100,
+		CloseSent = 0x30,
+		EofReceived = 0x100,
 		/// <summary>
-		/// This value includes the 0x100 bit, so a test for rvgpk also matches sghzw. The same
+		/// This value includes the 0x100 bit, so a test for EofReceived also matches CloseReceived. The same
 		/// full-mask comparison applies here.
 		/// </summary>
-		sghzw = 0x300
+		CloseReceived = 0x300
 	}
 }
 namespace ojexk
@@ -104,13 +104,13 @@ namespace ojexk
 }
 namespace ojexk
 {
-	internal interface ylqkb
+	internal interface IShellOutput
 	{
-		void tpgtf(string format, params object[] args);
-		void bbugd(string format, params object[] args);
-		void xxlml(object value);
-		void jqbvx(object value);
-		void hrufe();
+		void Write(string format, params object[] args);
+		void WriteLine(string format, params object[] args);
+		void Write(object value);
+		void WriteLine(object value);
+		void WriteLine();
 	}
 }
 namespace ojexk
@@ -369,22 +369,22 @@ namespace ojexk
 }
 namespace ojexk
 {
-	internal interface zzfdc
+	internal interface IChannelProvider
 	{
-		object rvyrx();
+		object GetUser();
 		/// <summary>
-		/// Failure is reported through the out error string. The port is passed as banner here, while
-		/// the other members take an int.
+		/// Failure is reported through the out error string. The command is the exec command, or
+		/// null.
 		/// </summary>
-		IExtensionServer hhgeb(string host, string port, out string error);
-		bool zmyvm(string host, int port);
+		IExtensionServer StartSubsystem(string subsystemName, string command, out string error);
+		bool AuthorizeForwarding(string host, int port);
 		/// <summary>
 		/// This is a try-style member. The bool reports success, and value is meaningful only when
 		/// it returns true.
 		/// </summary>
-		bool ufepg(Socket socket, out int value);
-		TcpIpChannelServer lpojt(Socket socket, int port);
-		bool bvsow(string host, int port, Action<IExtensionServer> callback);
+		bool AuthorizeIncomingTunnel(Socket socket, out int value);
+		TcpIpChannelServer CreateForwardedChannel(Socket socket, int port);
+		bool OpenDirectTunnel(string host, int port, Action<IExtensionServer> callback);
 	}
 }
 namespace ojexk

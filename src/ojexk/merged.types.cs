@@ -30,7 +30,7 @@ namespace ojexk
 	internal class ltujm { }
 	internal interface lvdaa
 	{
-		bool ykcdk(gexbj path);
+		bool ykcdk(NodePath path);
 	}
 	internal interface muqgf { }
 	internal class mwlxa { }

@@ -16,7 +16,7 @@ namespace ojexk
 		/// </summary>
 		string xdufn { get; }
 
-		sevjh ftozj { get; }
+		IChannel ftozj { get; }
 
 		Stream ksbeu();
 		Stream oaxjl();

@@ -360,12 +360,12 @@ get {
 return shellName;
 }
 }
-string IExtensionServer.nuevv {
+string IExtensionServer.Name {
 get {
 return "shell";
 }
 }
-int IExtensionServer.saxdz {
+int IExtensionServer.AvailableWindow {
 get {
 return inputPipe.jlxtc;
 }
@@ -374,13 +374,13 @@ imvej outputPipe;
 imvej errorPipe;
 int senderCount;
 int? exitCode;
-sevjh channel;
-sevjh mmslx.ftozj {
+IChannel channel;
+IChannel mmslx.ftozj {
 get {
 return channel;
 }
 }
-void IExtensionServer.iumod(string terminalType,int columns,int rows) {
+void IExtensionServer.SetTerminal(string terminalType,int columns,int rows) {
 this.terminalType = terminalType;
 this.columns = columns;
 this.rows = rows;
@@ -396,9 +396,9 @@ environment["COLUMNS"] = columns.ToString();
 environment["ROWS"] = rows.ToString();
 }
 }
-void IExtensionServer.bpebn(sevjh channel,string command) {
+void IExtensionServer.Attach(IChannel channel,string command) {
 this.channel = channel;
-environment["SSH_CLIENT"] = this.channel.ppmde;
+environment["SSH_CLIENT"] = this.channel.ClientVersion;
 inputPipe = new imvej(131072);
 inputPipe.wdtpr += new EventHandler(OnInputDataRead);
 inputWriter = inputPipe.cxhrj;
@@ -419,7 +419,7 @@ terminal = new pswqc(this);
 UpdateTerminal();
 }
 }
-void IExtensionServer.nokse() {
+void IExtensionServer.Start() {
 command.tyfux += new EventHandler(OnCommandExited);
 command.zkwjp();
 }
@@ -455,7 +455,7 @@ return errorPipe.cxhrj;
 }
 }
 void OnInputDataRead(object sender,EventArgs e) {
-channel.cpxfx();
+channel.AdjustWindow();
 }
 void SendData(int? streamId,Stream source) {
 byte[] buffer=new byte[16384];
@@ -480,9 +480,9 @@ for(;;) {
 int num;
 if(streamId!=null) {
 int id = (int)streamId;
-num = channel.jeqfy(id,buffer,offset,l);
+num = channel.SendData(id,buffer,offset,l);
 } else {
-num = channel.ptgix(buffer,offset,l);
+num = channel.Send(buffer,offset,l);
 }
 // The channel may accept only part of the buffer; the rest is resent from the new offset until all
 // is sent.
@@ -506,7 +506,7 @@ break;
 if(num==0) {
 // When nothing is accepted for more than 5 seconds on a half-closed channel, waiting is abandoned
 // early.
-if(elapsed>5000&&channel.tenxw) {
+if(elapsed>5000&&channel.IsClosed) {
 session.Log(LogLevel.Info,"Timed out while sending data through half-closed channel.");
 closed = true;
 break;
@@ -532,9 +532,9 @@ last = (senderCount==0);
 code = exitCode;
 }
 if(last) {
-channel.frwau();
+channel.SendEof();
 if(code!=null) {
-channel.htlbk(code);
+channel.Close(code);
 }
 }
 }
@@ -542,7 +542,7 @@ channel.htlbk(code);
 session.ReportError(channel,ex);
 }
 }
-void IExtensionServer.odctr(byte[] data,int offset,int count) {
+void IExtensionServer.OnData(byte[] data,int offset,int count) {
 axzia.skzrc(data,offset,count);
 // Input writes and closing share a lock on inputWriter, so no data is written after the close flag
 // is set.
@@ -552,13 +552,13 @@ inputWriter.Write(data,offset,count);
 }
 }
 }
-void IExtensionServer.fnchs() {
+void IExtensionServer.OnEof() {
 lock(inputWriter) {
 inputClosed = true;
 }
 inputWriter.Close();
 }
-void IExtensionServer.hpkym() {
+void IExtensionServer.OnClose() {
 // Setting aborted under the same lock makes SendData stop retrying partial sends on its next pass.
 lock(inputWriter) {
 inputClosed = true;
@@ -604,7 +604,7 @@ exitCode = command.yrmkm;
 noSenders = (senderCount==0);
 }
 if(noSenders) {
-channel.htlbk(command.yrmkm);
+channel.Close(command.yrmkm);
 }
 }
 string mmslx.gfpmm {
@@ -711,7 +711,7 @@ public const string tbjkc = "password";
 public const string fmpqw = "publickey";
 public const string evgnu = "gssapi-with-mic";
 public abstract bool bxbgk(MessageType context,SshBuffer reader);
-public abstract wmuya auhtx();
+public abstract SshService auhtx();
 public virtual void mdpyo() {
 }
 public virtual string aljmw {

@@ -48,7 +48,7 @@ namespace ojexk
 			// alongside an error still reports 127.
 			if (errorMessage != null)
 			{
-				bbugd("{0}: {1}", commandName, errorMessage);
+				WriteLine("{0}: {1}", commandName, errorMessage);
 				if (exitCode == 0)
 					exitCode = 127;
 			}

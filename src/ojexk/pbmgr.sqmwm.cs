@@ -188,7 +188,7 @@ namespace ojexk
 						ch = new TcpIpChannelServer("direct-tcpip", sock, port, server.LogWriter);
 						// Logs when the tunnel stops, including the cause if it ended with an
 						// error.
-						ch.kypqo += delegate(object sender, ValueEventArgs<Exception> e)
+						ch.Closed += delegate(object sender, ValueEventArgs<Exception> e)
 						{
 							if (e.Value != null)
 							{

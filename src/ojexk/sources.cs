@@ -202,10 +202,10 @@ namespace ojexk
         /// Returns its results through the two out parameters. Read p4 and p5 only as the method
         /// leaves them.
         /// </summary>
-        bool TryRunShellCommand(mmslx p0, ylqkb p1, string p2, ufeha p3, out int p4, out knrdc p5);
+        bool TryRunShellCommand(mmslx p0, IShellOutput p1, string p2, ufeha p3, out int p4, out knrdc p5);
 
         System.Text.Encoding GetEncoding();
-        void ReportError(sevjh p0, System.Exception p1);
+        void ReportError(IChannel p0, System.Exception p1);
 
         void Log(Rebex.LogLevel p0, string p1, params object[] p2);
     }
@@ -434,7 +434,7 @@ namespace ojexk
         string ClientVersion { get; }
         System.Net.EndPoint RemoteEndPoint { get; }
         Rebex.ILogWriter LogWriter { get; set; }
-        lnied[] GetChannels();
+        IChannelInfo[] GetChannels();
         void Start();
         void Close();
 
@@ -563,7 +563,7 @@ namespace ojexk
 
     /// <summary>
     /// File-system contract. Most operations come in pairs, one taking a tcqft node and one taking
-    /// a gexbj, so a change to one of a pair usually needs the matching change in the other.
+    /// a NodePath, so a change to one of a pair usually needs the matching change in the other.
     /// </summary>
     internal interface hcisc : zjcgd, fytrp, System.IDisposable, lvdaa
     {
@@ -575,54 +575,54 @@ namespace ojexk
 
         tcqft cijaa(tcqft p0, tcqft p1);
 
-        tcqft gcawg(gexbj p0, tcqft p1);
+        tcqft gcawg(NodePath p0, tcqft p1);
 
         tcqft bdbmf(tcqft p0, string p1);
-        tcqft gxqpe(gexbj p0, string p1);
+        tcqft gxqpe(NodePath p0, string p1);
 
         tcqft bqilx(tcqft p0, tcqft p1);
-        tcqft ytsme(tcqft p0, gexbj p1);
-        tcqft vviah(gexbj p0, tcqft p1);
+        tcqft ytsme(tcqft p0, NodePath p1);
+        tcqft vviah(NodePath p0, tcqft p1);
         tcqft qzzyw(tcqft p0, tcqft p1);
-        tcqft ormxl(gexbj p0, gexbj p1);
+        tcqft ormxl(NodePath p0, NodePath p1);
 
-        tcqft musrp(gexbj p0, tcqft p1);
-        tcqft onhbl(tcqft p0, gexbj p1);
+        tcqft musrp(NodePath p0, tcqft p1);
+        tcqft onhbl(tcqft p0, NodePath p1);
         tcqft lhkdn(tcqft p0);
-        tcqft cchmu(gexbj p0);
+        tcqft cchmu(NodePath p0);
 
-        Rebex.IO.FileSystem.NodeContent eplxt(gexbj p0, Rebex.IO.FileSystem.NodeContentParameters p1);
+        Rebex.IO.FileSystem.NodeContent eplxt(NodePath p0, Rebex.IO.FileSystem.NodeContentParameters p1);
 
         Rebex.IO.FileSystem.NodeContent barzn(tcqft p0, Rebex.IO.FileSystem.NodeContentParameters p1);
 
-        tcqft xzmtw(gexbj p0, Rebex.IO.FileSystem.NodeContent p1);
+        tcqft xzmtw(NodePath p0, Rebex.IO.FileSystem.NodeContent p1);
         tcqft vsmrv(tcqft p0, Rebex.IO.FileSystem.NodeContent p1);
 
         tcqft sxvri(tcqft p0, Rebex.IO.FileSystem.NodeAttributes p1);
 
-        tcqft golwc(gexbj p0, Rebex.IO.FileSystem.NodeAttributes p1);
+        tcqft golwc(NodePath p0, Rebex.IO.FileSystem.NodeAttributes p1);
 
         long upmll(tcqft p0);
-        long hncnz(gexbj p0);
+        long hncnz(NodePath p0);
 
         Rebex.IO.FileSystem.NodeAttributes nbakg(tcqft p0);
-        Rebex.IO.FileSystem.NodeAttributes giszq(gexbj p0);
+        Rebex.IO.FileSystem.NodeAttributes giszq(NodePath p0);
 
         Rebex.IO.FileSystem.NodeTimeInfo byape(tcqft p0);
-        Rebex.IO.FileSystem.NodeTimeInfo bqtwg(gexbj p0);
+        Rebex.IO.FileSystem.NodeTimeInfo bqtwg(NodePath p0);
 
         tcqft fknqt(tcqft p0, Rebex.IO.FileSystem.NodeTimeInfo p1);
 
-        tcqft dqbug(gexbj p0, Rebex.IO.FileSystem.NodeTimeInfo p1);
+        tcqft dqbug(NodePath p0, Rebex.IO.FileSystem.NodeTimeInfo p1);
 
         /// <summary>
         /// The node type defaults to All when left out. TNode must be a reference type that
         /// implements tcqft.
         /// </summary>
         System.Collections.Generic.IEnumerable<TNode> vlcdx<TNode>(tcqft p0, Rebex.IO.FileSystem.NodeType p1 = Rebex.IO.FileSystem.NodeType.All) where TNode : class, tcqft;
-        System.Collections.Generic.IEnumerable<TNode> pwxqx<TNode>(gexbj p0, Rebex.IO.FileSystem.NodeType p1 = Rebex.IO.FileSystem.NodeType.All) where TNode : class, tcqft;
+        System.Collections.Generic.IEnumerable<TNode> pwxqx<TNode>(NodePath p0, Rebex.IO.FileSystem.NodeType p1 = Rebex.IO.FileSystem.NodeType.All) where TNode : class, tcqft;
 
-        gexbj avnwa(tcqft p0);
+        NodePath avnwa(tcqft p0);
     }
 
     internal enum hfnuw : byte

@@ -18,27 +18,27 @@ namespace ojexk
 	/// forwards tunnel and command requests to the provider. All table access goes through
 	/// syncRoot.
 	/// </summary>
-	internal abstract class nocmc : wmuya
+	internal abstract class ConnectionService : SshService
 	{
 		private readonly object syncRoot;
 		private ServerTransport session;
-		private readonly Dictionary<int, fmzwt> channels;
-		private readonly zzfdc provider;
+		private readonly Dictionary<int, Channel> channels;
+		private readonly IChannelProvider provider;
 		private int nextChannelId;
-		public override string wejhy
+		public override string Name
 		{
 			get
 			{
 				return "ssh-connection";
 			}
 		}
-		public override lnied[] jummn()
+		public override IChannelInfo[] GetChannels()
 		{
-			List<lnied> list = new List<lnied>();
+			List<IChannelInfo> list = new List<IChannelInfo>();
 			Monitor.Enter(this.syncRoot);
 			try
 			{
-				foreach (lnied current in this.channels.Values)
+				foreach (IChannelInfo current in this.channels.Values)
 				{
 					list.Add(current);
 				}
@@ -49,10 +49,10 @@ namespace ojexk
 			}
 			return list.ToArray();
 		}
-		public nocmc(zzfdc provider)
+		public ConnectionService(IChannelProvider provider)
 		{
 			this.syncRoot = new object();
-			this.channels = new Dictionary<int, fmzwt>();
+			this.channels = new Dictionary<int, Channel>();
 			this.provider = provider;
 		}
 		/// <summary>
@@ -60,7 +60,7 @@ namespace ojexk
 		/// never get the same id even before the channel object exists. Ids that are still in use
 		/// are skipped, so after the counter wraps past int.MaxValue, live ids are not reused.
 		/// </summary>
-		internal int toyoo()
+		internal int ReserveChannelId()
 		{
 			Monitor.Enter(this.syncRoot);
 			try
@@ -72,7 +72,7 @@ namespace ojexk
 					this.nextChannelId++;
 				}
 				while (this.channels.ContainsKey(channelId));
-				// The null entry keeps the id taken until ochnt stores the real channel; enmtf
+				// The null entry keeps the id taken until RegisterChannel stores the real channel; RemoveChannel
 				// must remove it if setup fails.
 				this.channels.Add(channelId, null);
 				return channelId;
@@ -82,7 +82,7 @@ namespace ojexk
 				Monitor.Exit(this.syncRoot);
 			}
 		}
-		internal void ochnt(int channelId, fmzwt channel)
+		internal void RegisterChannel(int channelId, Channel channel)
 		{
 			Monitor.Enter(this.syncRoot);
 			try
@@ -98,12 +98,12 @@ namespace ojexk
 		/// Removes a channel from the table and throws if the id is unknown, so a second close of
 		/// the same id is a protocol error.
 		/// </summary>
-		internal void enmtf(int channelId)
+		internal void RemoveChannel(int channelId)
 		{
 			Monitor.Enter(this.syncRoot);
 			try
 			{
-				fmzwt channel;
+				Channel channel;
 				if (!this.channels.TryGetValue(channelId, out channel))
 				{
 					throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
@@ -122,13 +122,13 @@ namespace ojexk
 		/// Looks up a channel by local id and throws if it is absent. The result may be null while
 		/// the id is only reserved.
 		/// </summary>
-		internal fmzwt nuksl(int channelId)
+		internal Channel GetChannel(int channelId)
 		{
 			Monitor.Enter(this.syncRoot);
-			fmzwt result;
+			Channel result;
 			try
 			{
-				fmzwt channel;
+				Channel channel;
 				if (!this.channels.TryGetValue(channelId, out channel))
 				{
 					throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
@@ -141,7 +141,7 @@ namespace ojexk
 			}
 			return result;
 		}
-		protected internal override void rbite(ServerTransport session)
+		protected internal override void Start(ServerTransport session)
 		{
 			this.session = session;
 		}
@@ -149,18 +149,18 @@ namespace ojexk
 		/// Closes every fully created channel and empties the table. Reserved ids with null
 		/// placeholders are only dropped.
 		/// </summary>
-		protected internal override void zthfv()
+		protected internal override void Close()
 		{
 			this.session.Log(LogLevel.Debug, "Shutting down session.");
 			Monitor.Enter(this.syncRoot);
 			try
 			{
-				foreach (fmzwt current in this.channels.Values)
+				foreach (Channel current in this.channels.Values)
 				{
 					if (current != null)
 					{
-						this.session.Log(LogLevel.Debug, "Shutting down channel {0}.", new object[] { current.yydnm });
-						current.sqhbt();
+						this.session.Log(LogLevel.Debug, "Shutting down channel {0}.", new object[] { current.RemoteId });
+						current.TearDown();
 					}
 				}
 				this.channels.Clear();
@@ -170,29 +170,29 @@ namespace ojexk
 				Monitor.Exit(this.syncRoot);
 			}
 		}
-		internal IExtensionServer tvlhx(string path, string command, out string resolved)
+		internal IExtensionServer StartSubsystem(string path, string command, out string resolved)
 		{
-			return this.provider.hhgeb(path, command, out resolved);
+			return this.provider.StartSubsystem(path, command, out resolved);
 		}
-		protected bool geguu(string host, int port, Action<IExtensionServer> callback)
+		protected bool OpenDirectTunnel(string host, int port, Action<IExtensionServer> callback)
 		{
-			return this.provider.bvsow(host, port, callback);
+			return this.provider.OpenDirectTunnel(host, port, callback);
 		}
-		protected bool grnor(string host, int port)
+		protected bool AuthorizeForwarding(string host, int port)
 		{
-			return this.provider.zmyvm(host, port);
+			return this.provider.AuthorizeForwarding(host, port);
 		}
-		protected bool xnqvx(Socket socket, out int tag)
+		protected bool AuthorizeIncomingTunnel(Socket socket, out int tag)
 		{
-			return this.provider.ufepg(socket, out tag);
+			return this.provider.AuthorizeIncomingTunnel(socket, out tag);
 		}
-		protected TcpIpChannelServer mzahw(Socket socket, int tag)
+		protected TcpIpChannelServer CreateForwardedChannel(Socket socket, int tag)
 		{
-			return this.provider.lpojt(socket, tag);
+			return this.provider.CreateForwardedChannel(socket, tag);
 		}
-		internal object eqhyr()
+		internal object GetUser()
 		{
-			return this.provider.rvyrx();
+			return this.provider.GetUser();
 		}
 	}
 	/// <summary>
@@ -200,20 +200,20 @@ namespace ojexk
 	/// reverse tcpip-forward listeners whose accepted sockets wait in pendingForwards until the
 	/// client confirms or refuses the forwarded channel.
 	/// </summary>
-	internal class xntic : nocmc
+	internal class ServerConnectionService : ConnectionService
 	{
 		private ServerTransport connection;
 		private readonly Dictionary<Tuple<string, int>, ServerSocket> reverseListeners;
 		private readonly Dictionary<int, Tuple<ChannelOpenMessage, Socket, int>> pendingForwards;
-		public xntic(zzfdc provider)
+		public ServerConnectionService(IChannelProvider provider)
 			: base(provider)
 		{
 			this.reverseListeners = new Dictionary<Tuple<string, int>, ServerSocket>();
 			this.pendingForwards = new Dictionary<int, Tuple<ChannelOpenMessage, Socket, int>>();
 		}
-		protected internal override void rbite(ServerTransport session)
+		protected internal override void Start(ServerTransport session)
 		{
-			base.rbite(session);
+			base.Start(session);
 			this.connection = session;
 		}
 		/// <summary>
@@ -221,7 +221,7 @@ namespace ojexk
 		/// listener callback that takes the same lock therefore cannot deadlock with shutdown, and
 		/// an error on one listener does not stop the others from closing.
 		/// </summary>
-		protected internal override void zthfv()
+		protected internal override void Close()
 		{
 			IDictionary<Tuple<string, int>, ServerSocket> dictionary = this.reverseListeners;
 			Tuple<ChannelOpenMessage, Socket, int>[] forwards;
@@ -277,9 +277,9 @@ namespace ojexk
 			}
 			// The base shutdown runs last, so channels are closed only after no new forwarded
 			// connections can arrive.
-			base.zthfv();
+			base.Close();
 		}
-		protected internal override void muekn(MessageType messageType, SshBuffer packet, int sequence)
+		protected internal override void HandleMessage(MessageType messageType, SshBuffer packet, int sequence)
 		{
 			switch (messageType)
 			{
@@ -379,7 +379,7 @@ namespace ojexk
 						}
 						this.connection.Log(LogLevel.Debug, "Incoming tunnel request from {0} to {1} rejected by the client: {2}", new object[] { pending2.Item2.RemoteEndPoint, pending2.Item2.LocalEndPoint, failure.GetDescription() });
 						pending2.Item2.Close();
-						this.enmtf(channelId2);
+						this.RemoveChannel(channelId2);
 						return;
 					}
 				case MessageType.ChannelOpen:
@@ -400,7 +400,7 @@ namespace ojexk
 						return;
 					}
 				// Channel messages all start with the recipient channel id, which is the local id
-				// in our table. An unknown id throws from nuksl. The message handled by ChannelClose also
+				// in our table. An unknown id throws from GetChannel. The message handled by ChannelClose also
 				// removes the channel after it has been delivered.
 				case MessageType.ChannelWindowAdjust:
 				case MessageType.ChannelData:
@@ -420,10 +420,10 @@ namespace ojexk
 						{
 							throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", innerException);
 						}
-						this.nuksl(remoteChannelId).yzneb(messageType, packet, sequence);
+						this.GetChannel(remoteChannelId).HandleMessage(messageType, packet, sequence);
 						if (messageType == MessageType.ChannelClose)
 						{
-							this.enmtf(remoteChannelId);
+							this.RemoveChannel(remoteChannelId);
 							return;
 						}
 						return;
@@ -441,11 +441,11 @@ namespace ojexk
 		/// </summary>
 		private bool StartReverseTunnel(string host, int port, bool replyRequested)
 		{
-			if (!this.grnor(host, port))
+			if (!this.AuthorizeForwarding(host, port))
 			{
 				return false;
 			}
-			Tuple<string, int> key = xntic.MakeKey(host, port);
+			Tuple<string, int> key = ServerConnectionService.MakeKey(host, port);
 			IDictionary<Tuple<string, int>, ServerSocket> dictionary = this.reverseListeners;
 			Monitor.Enter(dictionary);
 			try
@@ -464,7 +464,7 @@ namespace ojexk
 			}
 			// The handler keeps the host exactly as requested, not the mapped address, so
 			// forwarded-tcpip opens report what the client asked for.
-			xntic.ReverseTunnelHandler innerEventHandler = new xntic.ReverseTunnelHandler(this, host);
+			ServerConnectionService.ReverseTunnelHandler innerEventHandler = new ServerConnectionService.ReverseTunnelHandler(this, host);
 			if (host == "")
 			{
 				host = "0.0.0.0";
@@ -509,7 +509,7 @@ namespace ojexk
 		}
 		private bool StopReverseTunnel(string host, int port, bool replyRequested)
 		{
-			Tuple<string, int> key = xntic.MakeKey(host, port);
+			Tuple<string, int> key = ServerConnectionService.MakeKey(host, port);
 			ServerSocket listener;
 			IDictionary<Tuple<string, int>, ServerSocket> listeners = this.reverseListeners;
 			Monitor.Enter(listeners);
@@ -542,14 +542,14 @@ namespace ojexk
 		private void OnIncomingConnection(Socket socket, string host, int port)
 		{
 			int tag;
-			if (!this.xnqvx(socket, out tag))
+			if (!this.AuthorizeIncomingTunnel(socket, out tag))
 			{
 				this.connection.Log(LogLevel.Debug, "Rejected incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
 				socket.Close();
 				return;
 			}
 			this.connection.Log(LogLevel.Debug, "Accepted incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
-			int channelId = this.toyoo();
+			int channelId = this.ReserveChannelId();
 			bool success = false;
 			try
 			{
@@ -583,7 +583,7 @@ namespace ojexk
 					{
 						this.pendingForwards.Remove(channelId);
 					}
-					this.enmtf(channelId);
+					this.RemoveChannel(channelId);
 				}
 			}
 		}
@@ -593,20 +593,20 @@ namespace ojexk
 		/// </summary>
 		private void OpenForwardedChannel(ChannelOpenMessage open, ChannelOpenConfirmationMessage confirmation, Socket socket, int tag)
 		{
-			IExtensionServer stream = this.mzahw(socket, tag);
-			fmzwt channel = new fmzwt(this.connection, this, open, confirmation, true);
-			// open.SenderChannel is the id chosen by toyoo in OnIncomingConnection, so this replaces that
+			IExtensionServer stream = this.CreateForwardedChannel(socket, tag);
+			Channel channel = new Channel(this.connection, this, open, confirmation, true);
+			// open.SenderChannel is the id chosen by ReserveChannelId in OnIncomingConnection, so this replaces that
 			// reservation's placeholder.
-			this.ochnt(open.SenderChannel, channel);
+			this.RegisterChannel(open.SenderChannel, channel);
 			if (stream == null)
 			{
 				socket.Close();
-				channel.htlbk(null);
+				channel.Close(null);
 				return;
 			}
 			this.connection.Log(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.RecipientChannel });
-			stream.bpebn(channel, null);
-			channel.oqmlg(stream);
+			stream.Attach(channel, null);
+			channel.AttachStarted(stream);
 		}
 		private static Tuple<string, int> MakeKey(string host, int port)
 		{
@@ -625,11 +625,11 @@ namespace ojexk
 					this.RejectChannel(open, SSH_OPEN_RESULT.SSH_OPEN_CONNECT_FAILED, "Unable to start tunnel.");
 					return;
 				}
-				fmzwt channel = this.CreateChannel(open);
-				stream.bpebn(channel, null);
-				channel.oqmlg(stream);
+				Channel channel = this.CreateChannel(open);
+				stream.Attach(channel, null);
+				channel.AttachStarted(stream);
 			};
-			if (!this.geguu(open.Host, open.Port, callback))
+			if (!this.OpenDirectTunnel(open.Host, open.Port, callback))
 			{
 				this.RejectChannel(open, SSH_OPEN_RESULT.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED, "Unable to start tunnel.");
 			}
@@ -638,18 +638,18 @@ namespace ojexk
 		/// Registers the channel before sending the confirmation, so that channel data arriving
 		/// right after the confirmation finds it in the table.
 		/// </summary>
-		private fmzwt CreateChannel(ChannelOpenMessage open)
+		private Channel CreateChannel(ChannelOpenMessage open)
 		{
 			this.connection.Log(LogLevel.Debug, "Creating channel {0}.", new object[] { open.SenderChannel });
-			int channelId = this.toyoo();
+			int channelId = this.ReserveChannelId();
 			bool success = false;
-			fmzwt result;
+			Channel result;
 			try
 			{
 				uint windowSize = this.connection.NonZeroInitialWindowSize ? 1u : 0u;
 				ChannelOpenConfirmationMessage confirmation = new ChannelOpenConfirmationMessage(open.SenderChannel, channelId, windowSize);
-				fmzwt channel = new fmzwt(this.connection, this, open, confirmation, false);
-				this.ochnt(channelId, channel);
+				Channel channel = new Channel(this.connection, this, open, confirmation, false);
+				this.RegisterChannel(channelId, channel);
 				this.connection.Send(confirmation, null);
 				success = true;
 				result = channel;
@@ -658,7 +658,7 @@ namespace ojexk
 			{
 				if (!success)
 				{
-					this.enmtf(channelId);
+					this.RemoveChannel(channelId);
 				}
 			}
 			return result;
@@ -674,9 +674,9 @@ namespace ojexk
 		/// </summary>
 		private class ReverseTunnelHandler : ISocketHandler
 		{
-			private readonly xntic owner;
+			private readonly ServerConnectionService owner;
 			private readonly string host;
-			public ReverseTunnelHandler(xntic owner, string host)
+			public ReverseTunnelHandler(ServerConnectionService owner, string host)
 			{
 				this.owner = owner;
 				this.host = host;
@@ -696,7 +696,7 @@ namespace ojexk
 	/// </summary>
 	internal class AuthenticationResult
 	{
-		public zzfdc Provider
+		public IChannelProvider Provider
 		{
 			private set;
 			get;
@@ -711,7 +711,7 @@ namespace ojexk
 			private set;
 			get;
 		}
-		public AuthenticationResult(zzfdc provider)
+		public AuthenticationResult(IChannelProvider provider)
 		{
 			if (provider == null)
 			{

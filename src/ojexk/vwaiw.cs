@@ -4,10 +4,10 @@ using System.IO;
 namespace ojexk
 {
 	/// <summary>
-	/// Stream view of a subsystem. Data the subsystem sends through sevjh becomes readable through
+	/// Stream view of a subsystem. Data the subsystem sends through IChannel becomes readable through
 	/// Read, and Write passes bytes to the subsystem.
 	/// </summary>
-	internal class vwaiw : Stream, sevjh
+	internal class vwaiw : Stream, IChannel
 	{
 		private readonly IExtensionServer subsystem;
 
@@ -15,9 +15,9 @@ namespace ojexk
 
 		private bool closed;
 
-		private goiya pendingRead;
+		private PendingRead pendingRead;
 
-		int sevjh.kgmqh
+		int IChannel.Id
 		{
 			get
 			{
@@ -25,7 +25,7 @@ namespace ojexk
 			}
 		}
 
-		bool sevjh.tenxw
+		bool IChannel.IsClosed
 		{
 			get
 			{
@@ -36,12 +36,12 @@ namespace ojexk
 		public vwaiw(IExtensionServer subsystem, string clientSoftwareIdentifier)
 		{
 			this.subsystem = subsystem;
-			// A null identifier is stored as a string, so ppmde never returns null.
+			// A null identifier is stored as a string, so ClientVersion never returns null.
 			this.clientSoftwareIdentifier = (clientSoftwareIdentifier ?? "");
-			this.pendingRead = new goiya();
+			this.pendingRead = new PendingRead();
 		}
 
-		int sevjh.ptgix(byte[] data, int offset, int count)
+		int IChannel.Send(byte[] data, int offset, int count)
 		{
 			if (this.closed)
 			{
@@ -49,10 +49,10 @@ namespace ojexk
 			}
 			// Data goes only into a pending read. The return value is how many bytes were taken,
 			// and it is 0 when no read is waiting.
-			return this.pendingRead.frlfz(data, offset, count);
+			return this.pendingRead.Deliver(data, offset, count);
 		}
 
-		int sevjh.jeqfy(int dataType, byte[] data, int offset, int count)
+		int IChannel.SendData(int dataType, byte[] data, int offset, int count)
 		{
 			// Only data type -1 is accepted; any other type throws even while open.
 			if (dataType != -1)
@@ -63,28 +63,28 @@ namespace ojexk
 			{
 				throw new InvalidOperationException("Unable to send data over a closed channel.");
 			}
-			return this.pendingRead.frlfz(data, offset, count);
+			return this.pendingRead.Deliver(data, offset, count);
 		}
 
-		void sevjh.cpxfx()
+		void IChannel.AdjustWindow()
 		{
 		}
 
-		void sevjh.htlbk(int? status)
+		void IChannel.Close(int? status)
 		{
 			this.MarkClosed();
 		}
 
-		void sevjh.frwau()
+		void IChannel.SendEof()
 		{
 			this.MarkClosed();
 		}
 
 		public override void Close()
 		{
-			// Close notifies the subsystem first. The channel-side paths htlbk and frwau only mark
+			// Close notifies the subsystem first. The channel-side paths Close and SendEof only mark
 			// the stream closed and do not call back into the subsystem.
-			this.subsystem.hpkym();
+			this.subsystem.OnClose();
 			this.MarkClosed();
 		}
 
@@ -92,19 +92,19 @@ namespace ojexk
 		{
 			this.closed = true;
 			// A pending read ends with no data, as at the end of the stream.
-			this.pendingRead.frlfz(Array.Empty<byte>(), 0, 0);
+			this.pendingRead.Deliver(Array.Empty<byte>(), 0, 0);
 			base.Close();
 		}
 
 		public override IAsyncResult BeginRead(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
 		{
-			// One goiya is reused for every read, so only one read can be outstanding; a second
+			// One PendingRead is reused for every read, so only one read can be outstanding; a second
 			// BeginRead throws.
-			this.pendingRead.xxlov(buffer, offset, count, callback, state);
+			this.pendingRead.Begin(buffer, offset, count, callback, state);
 			// A read begun after the close ends at once with no data.
 			if (this.closed)
 			{
-				this.pendingRead.frlfz(Array.Empty<byte>(), 0, 0);
+				this.pendingRead.Deliver(Array.Empty<byte>(), 0, 0);
 			}
 			return this.pendingRead;
 		}
@@ -116,7 +116,7 @@ namespace ojexk
 			{
 				throw new InvalidOperationException("Invalid asynchronous request.");
 			}
-			return this.pendingRead.wifyy();
+			return this.pendingRead.End();
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)
@@ -129,10 +129,10 @@ namespace ojexk
 		public override void Write(byte[] buffer, int offset, int count)
 		{
 			// Writes go straight to the subsystem without buffering, so Flush has nothing to do.
-			this.subsystem.odctr(buffer, offset, count);
+			this.subsystem.OnData(buffer, offset, count);
 		}
 
-		string sevjh.ppmde
+		string IChannel.ClientVersion
 		{
 			get
 			{

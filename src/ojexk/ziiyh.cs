@@ -125,7 +125,7 @@ namespace ojexk
 
 			if (errorMessage != null)
 			{
-				bbugd("{0}: {1}", command, errorMessage);
+				WriteLine("{0}: {1}", command, errorMessage);
 				// A message set without an explicit code still makes the command fail, so every
 				// error ends with a nonzero exit.
 				if (exitCode == 0)
@@ -344,7 +344,7 @@ namespace ojexk
 					fileSystem.ddldj(source, destination);
 
 				if (verbose)
-					bbugd(yvwoe.uekph("`{1}' -> `{2}'", operation, source, destination));
+					WriteLine(yvwoe.uekph("`{1}' -> `{2}'", operation, source, destination));
 			}
 		}
 
@@ -471,7 +471,7 @@ namespace ojexk
 				case Rebex.IO.ItemType.File:
 					fileSystem.ubynl(path);
 					if (verbose)
-						bbugd("removed `" + path + "'");
+						WriteLine("removed `" + path + "'");
 
 					break;
 
@@ -489,7 +489,7 @@ namespace ojexk
 
 					fileSystem.rpsqu(path);
 					if (verbose)
-						bbugd("removed `" + path + "'");
+						WriteLine("removed `" + path + "'");
 
 					break;
 
@@ -545,7 +545,7 @@ namespace ojexk
 						sb.Length = 0;
 						xhxsd.jnsed(sb, info, now, isWinScp, listingSettings, listingMode);
 						sb.Append('\n');
-						tpgtf(sb.ToString());
+						Write(sb.ToString());
 						continue;
 					}
 
@@ -572,7 +572,7 @@ namespace ojexk
 						sb.Length = 0;
 						xhxsd.jnsed(sb, entry, now, isWinScp, listingSettings, listingMode);
 						sb.Append('\n');
-						tpgtf(sb.ToString());
+						Write(sb.ToString());
 					}
 
 				}

@@ -233,15 +233,15 @@ namespace Rebex.Net.Servers {
 			} else {
 				// With a provider, a missing root path means the provider's root "/".
 				virtualRootPath = virtualRootPath ?? "/";
-				if (provider is ojexk.slwna) {
-					var ppi = ((ojexk.slwna)provider).hrizg<ojexk.hcisc>();
-					var fsapi = ((ojexk.slwna)provider).hrizg<ojexk.xudda>();
+				if (provider is ojexk.IApiProvider) {
+					var ppi = ((ojexk.IApiProvider)provider).GetApi<ojexk.hcisc>();
+					var fsapi = ((ojexk.IApiProvider)provider).GetApi<ojexk.xudda>();
 					if (ppi != null && fsapi != null) {
 						// The existence check can be turned off with the SkipVirtualRootPathCheck
 						// option, which must be set before this call because the constructors call
 						// this method too.
 						if (!skipVirtualRootPathCheck) {
-							if (!ppi.ykcdk(new ojexk.gexbj(ppi.stune + ":" + virtualRootPath))) {
+							if (!ppi.ykcdk(new ojexk.NodePath(ppi.stune + ":" + virtualRootPath))) {
 								throw new ArgumentException("Existing path required.", "virtualRootPath");
 							}
 						}

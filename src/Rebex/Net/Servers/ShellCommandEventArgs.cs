@@ -17,7 +17,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		private Func<string[], SshConsole, int> action;
 		private ServerSession session;
-		private ojexk.ylqkb sshOutput;
+		private ojexk.IShellOutput sshOutput;
 		private string subsystemName;
 		/// <summary>
 		/// Stays zero unless the handler sets it.
@@ -94,7 +94,7 @@ namespace Rebex.Net.Servers
 			HasOutput = true;
 			try
 			{
-				sshOutput.xxlml(value);
+				sshOutput.Write(value);
 			}
 			catch (ObjectDisposedException)
 			{
@@ -111,7 +111,7 @@ namespace Rebex.Net.Servers
 			HasOutput = true;
 			try
 			{
-				sshOutput.jqbvx(value);
+				sshOutput.WriteLine(value);
 			}
 			catch (ObjectDisposedException)
 			{
@@ -128,7 +128,7 @@ namespace Rebex.Net.Servers
 			HasOutput = true;
 			try
 			{
-				sshOutput.tpgtf(format, args);
+				sshOutput.Write(format, args);
 			}
 			catch (ObjectDisposedException)
 			{
@@ -145,7 +145,7 @@ namespace Rebex.Net.Servers
 			HasOutput = true;
 			try
 			{
-				sshOutput.bbugd(format, args);
+				sshOutput.WriteLine(format, args);
 			}
 			catch (ObjectDisposedException)
 			{
@@ -161,7 +161,7 @@ namespace Rebex.Net.Servers
 			HasOutput = true;
 			try
 			{
-				sshOutput.hrufe();
+				sshOutput.WriteLine();
 			}
 			catch (ObjectDisposedException)
 			{
@@ -170,7 +170,7 @@ namespace Rebex.Net.Servers
 		}
 
 		internal ShellCommandEventArgs(ServerUser user, string command, ojexk.ufeha commandArguments, ServerSession session,
-									   ojexk.ylqkb sshOutput, string subsystemName)
+									   ojexk.IShellOutput sshOutput, string subsystemName)
 		{
 			this.user = user;
 			this.command = command;

@@ -78,7 +78,7 @@ namespace Rebex.Net.Servers {
 		/// <param name="args">An <see cref="T:System.Object"/>[] array containing zero or more objects to format and write.</param>
 		public void Write(string format, params object[] args) {
 			try {
-				this.channel.tpgtf(format, args);
+				this.channel.Write(format, args);
 			} catch (ObjectDisposedException) {
 				throw CreateShutDownException();
 			}
@@ -91,7 +91,7 @@ namespace Rebex.Net.Servers {
 		/// <param name="args">An <see cref="T:System.Object"/>[] array containing zero or more objects to format and write.</param>
 		public void WriteLine(string format, params object[] args) {
 			try {
-				this.channel.bbugd(format, args);
+				this.channel.WriteLine(format, args);
 			} catch (ObjectDisposedException) {
 				throw CreateShutDownException();
 			}
@@ -103,7 +103,7 @@ namespace Rebex.Net.Servers {
 		/// <param name="value">The value to write.</param>
 		public void Write(object value) {
 			try {
-				this.channel.xxlml(value);
+				this.channel.Write(value);
 			} catch (ObjectDisposedException) {
 				throw CreateShutDownException();
 			}
@@ -115,7 +115,7 @@ namespace Rebex.Net.Servers {
 		/// <param name="value">The value to write.</param>
 		public void WriteLine(object value) {
 			try {
-				this.channel.jqbvx(value);
+				this.channel.WriteLine(value);
 			} catch (ObjectDisposedException) {
 				throw CreateShutDownException();
 			}
@@ -126,7 +126,7 @@ namespace Rebex.Net.Servers {
 		/// </summary>
 		public void WriteLine() {
 			try {
-				this.channel.hrufe();
+				this.channel.WriteLine();
 			} catch (ObjectDisposedException) {
 				throw CreateShutDownException();
 			}

@@ -55,7 +55,7 @@ namespace Rebex.Net.Servers.Core
 		// Events.
 		private EventHandler<PreAuthenticationEventArgs> PreAuthenticationEvent;
 		private EventHandler<AuthenticationEventArgs> AuthenticationEvent;
-		private EventHandler<wrszp> ChangePasswordEvent;
+		private EventHandler<ChangePasswordEventArgs> ChangePasswordEvent;
 		private EventHandler<ConnectingEventArgs> ConnectingEvent;
 		private EventHandler<DisconnectedEventArgs> DisconnectedEvent;
 		private EventHandler<ErrorEventArgs> ErrorEvent;
@@ -275,27 +275,27 @@ namespace Rebex.Net.Servers.Core
 		/// <summary>
 		/// 	Occurs when the username needs to change their password.
 		/// </summary>
-		internal event EventHandler<wrszp> ChangePassword
+		internal event EventHandler<ChangePasswordEventArgs> ChangePassword
 		{
 			add
 			{
-				EventHandler<wrszp> oldHandler;
-				EventHandler<wrszp> newHandler = this.ChangePasswordEvent;
+				EventHandler<ChangePasswordEventArgs> oldHandler;
+				EventHandler<ChangePasswordEventArgs> newHandler = this.ChangePasswordEvent;
 				do
 				{
 					oldHandler = newHandler;
-					EventHandler<wrszp> combinedHandler = (EventHandler<wrszp>) Delegate.Combine(oldHandler, value);
+					EventHandler<ChangePasswordEventArgs> combinedHandler = (EventHandler<ChangePasswordEventArgs>) Delegate.Combine(oldHandler, value);
 					newHandler = Interlocked.CompareExchange(ref this.ChangePasswordEvent, combinedHandler, oldHandler);
 				} while (newHandler != oldHandler);
 			}
 			remove
 			{
-				EventHandler<wrszp> oldHandler;
-				EventHandler<wrszp> newHandler = this.ChangePasswordEvent;
+				EventHandler<ChangePasswordEventArgs> oldHandler;
+				EventHandler<ChangePasswordEventArgs> newHandler = this.ChangePasswordEvent;
 				do
 				{
 					oldHandler = newHandler;
-					EventHandler<wrszp> removedHandler = (EventHandler<wrszp>) Delegate.Remove(oldHandler, value);
+					EventHandler<ChangePasswordEventArgs> removedHandler = (EventHandler<ChangePasswordEventArgs>) Delegate.Remove(oldHandler, value);
 					newHandler = Interlocked.CompareExchange(ref this.ChangePasswordEvent, removedHandler, oldHandler);
 				} while (newHandler != oldHandler);
 			}
@@ -305,10 +305,10 @@ namespace Rebex.Net.Servers.Core
 		{
 			message = null;
 
-			EventHandler<wrszp> e = this.ChangePasswordEvent;
+			EventHandler<ChangePasswordEventArgs> e = this.ChangePasswordEvent;
 			if (e != null)
 			{
-				wrszp args = new wrszp(username, session, this.usersReadOnly, oldPassword, newPassword);
+				ChangePasswordEventArgs args = new ChangePasswordEventArgs(username, session, this.usersReadOnly, oldPassword, newPassword);
 				using (session.AttachCurrent())
 				{
 					try
@@ -321,9 +321,9 @@ namespace Rebex.Net.Servers.Core
 						return false;
 					}
 				}
-				message = args.dqfio;
+				message = args.Message;
 				session.Context = args.Context;
-				return args.wbxxe;
+				return args.Success;
 			}
 
 			// With no ChangePassword handler, password changes are always refused with this

@@ -92,11 +92,11 @@ namespace Rebex.Net.Servers.Core
 				// The module's message is appended after a space only when one was given.
 				throw new InvalidOperationException("Unable to create subsystem." + ((errorMessage == null) ? "" : (" " + errorMessage)));
 			}
-			// The stream exists before bpebn, which receives it together with the argument; nokse
+			// The stream exists before Attach, which receives it together with the argument; Start
 			// runs only after that.
 			vwaiw stream = new vwaiw(subsystem, clientSoftwareIdentifier);
-			subsystem.bpebn(stream, argument);
-			subsystem.nokse();
+			subsystem.Attach(stream, argument);
+			subsystem.Start();
 			return stream;
 		}
 

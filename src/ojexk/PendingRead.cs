@@ -4,10 +4,10 @@ using System.Threading;
 namespace ojexk
 {
 	/// <summary>
-	/// Reusable async result for one read at a time. ended starts true so the first xxlov is
+	/// Reusable async result for one read at a time. ended starts true so the first Begin is
 	/// allowed.
 	/// </summary>
-	internal class goiya : IAsyncResult
+	internal class PendingRead : IAsyncResult
 	{
 		private readonly object syncRoot;
 
@@ -62,14 +62,14 @@ namespace ojexk
 			}
 		}
 
-		public goiya()
+		public PendingRead()
 		{
 			this.ended = true;
 			this.syncRoot = new object();
 			this.completedEvent = new ManualResetEvent(false);
 		}
 
-		public void xxlov(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
+		public void Begin(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
 		{
 			lock (this.syncRoot)
 			{
@@ -91,7 +91,7 @@ namespace ojexk
 			}
 		}
 
-		public int frlfz(byte[] data, int offset, int count)
+		public int Deliver(byte[] data, int offset, int count)
 		{
 			lock (this.syncRoot)
 			{
@@ -120,9 +120,9 @@ namespace ojexk
 			return num;
 		}
 
-		public int wifyy()
+		public int End()
 		{
-			// A second end without a new begin throws. WaitOne blocks until frlfz sets the event.
+			// A second end without a new begin throws. WaitOne blocks until Deliver sets the event.
 			if (this.ended)
 			{
 				throw new InvalidOperationException("EndReceive already called.");

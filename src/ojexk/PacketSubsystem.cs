@@ -6,9 +6,9 @@ namespace ojexk
 {
 	/// <summary>
 	/// Channel base that splits incoming data into packets with a 4-byte length prefix, hands them
-	/// to mlsfx on a worker thread, and queues outgoing data with back-pressure.
+	/// to ProcessPacket on a worker thread, and queues outgoing data with back-pressure.
 	/// </summary>
-	internal abstract class tqhzb : IExtensionServer
+	internal abstract class PacketSubsystem : IExtensionServer
 	{
 		private readonly int maximumPacketSize;
 
@@ -44,7 +44,7 @@ namespace ojexk
 
 		private readonly string name;
 
-		private sevjh channel;
+		private IChannel channel;
 
 		private bool sending;
 
@@ -54,21 +54,21 @@ namespace ojexk
 
 		private readonly ISubsystemContext server;
 
-		protected abstract bool mlsfx(SshBuffer packet);
+		protected abstract bool ProcessPacket(SshBuffer packet);
 
-		protected virtual void ipjnl(sevjh channel)
+		protected virtual void OnStart(IChannel channel)
 		{
 		}
 
-		protected virtual void klnke()
+		protected virtual void OnClosed()
 		{
 		}
 
-		protected virtual void rymtd(Exception error)
+		protected virtual void OnError(Exception error)
 		{
 		}
 
-		public tqhzb(string name, int maximumPacketSize, ISubsystemContext server)
+		public PacketSubsystem(string name, int maximumPacketSize, ISubsystemContext server)
 		{
 			this.name = name;
 			this.maximumPacketSize = maximumPacketSize;
@@ -105,7 +105,7 @@ namespace ojexk
 			}
 		}
 
-		string IExtensionServer.nuevv
+		string IExtensionServer.Name
 		{
 			get
 			{
@@ -113,7 +113,7 @@ namespace ojexk
 			}
 		}
 
-		int IExtensionServer.saxdz
+		int IExtensionServer.AvailableWindow
 		{
 			get
 			{
@@ -127,18 +127,18 @@ namespace ojexk
 			}
 		}
 
-		void IExtensionServer.iumod(string terminalType, int columns, int rows)
+		void IExtensionServer.SetTerminal(string terminalType, int columns, int rows)
 		{
 		}
 
-		void IExtensionServer.bpebn(sevjh channel, string channelName)
+		void IExtensionServer.Attach(IChannel channel, string channelName)
 		{
 			this.channel = channel;
 		}
 
-		void IExtensionServer.nokse()
+		void IExtensionServer.Start()
 		{
-			this.ipjnl(this.channel);
+			this.OnStart(this.channel);
 			this.started = true;
 		}
 
@@ -184,7 +184,7 @@ namespace ojexk
 					// Packets sit back to back in the buffer. Position marks the start of the current
 					// packet and Length its end.
 					this.packetBuffer.Length = this.packetBuffer.Position + length;
-					bool keepOpen = this.mlsfx(this.packetBuffer);
+					bool keepOpen = this.ProcessPacket(this.packetBuffer);
 					int consumed;
 					this.packetBuffer.Position = consumed = this.packetBuffer.Length;
 					if (!keepOpen)
@@ -219,14 +219,14 @@ namespace ojexk
 						{
 							// Called under the send lock so it does not interleave with writes to
 							// the channel.
-							this.channel.cpxfx();
+							this.channel.AdjustWindow();
 						}
 					}
 				}
 			}
 			catch (Exception error)
 			{
-				this.rymtd(error);
+				this.OnError(error);
 				lock (this.receiveLock)
 				{
 					this.processing = false;
@@ -236,7 +236,7 @@ namespace ojexk
 			}
 		}
 
-		void IExtensionServer.odctr(byte[] buffer, int offset, int count)
+		void IExtensionServer.OnData(byte[] buffer, int offset, int count)
 		{
 			axzia.skzrc(buffer, offset, count);
 			try
@@ -266,7 +266,7 @@ namespace ojexk
 								// down.
 								if (this.closed)
 								{
-									throw new daeic("Channel closed.");
+									throw new ChannelException("Channel closed.");
 								}
 								this.pendingPackets.Enqueue(this.packetLength);
 								if (!this.processingScheduled)
@@ -290,7 +290,7 @@ namespace ojexk
 						// bytes; 00 00 01 00 means 256.
 						if (this.headerBuffer[0] != 0)
 						{
-							throw new daeic("Invalid packet.");
+							throw new ChannelException("Invalid packet.");
 						}
 						this.packetLength = (int)this.headerBuffer[1] * 65536 + (int)this.headerBuffer[2] * 256 + (int)this.headerBuffer[3];
 						this.remainingPacketBytes = this.packetLength;
@@ -298,11 +298,11 @@ namespace ojexk
 						// whole connection is shut down by the catch below.
 						if (this.packetLength < 1)
 						{
-							throw new daeic("Undersized packet.");
+							throw new ChannelException("Undersized packet.");
 						}
 						if (this.packetLength > this.maximumPacketSize)
 						{
-							throw new daeic("Oversized packet.");
+							throw new ChannelException("Oversized packet.");
 						}
 						this.headerLength = 0;
 					}
@@ -310,7 +310,7 @@ namespace ojexk
 			}
 			catch (Exception error)
 			{
-				this.rymtd(error);
+				this.OnError(error);
 				this.Shutdown();
 			}
 		}
@@ -326,11 +326,11 @@ namespace ojexk
 					this.closed = true;
 					try
 					{
-						this.channel.htlbk(null);
+						this.channel.Close(null);
 					}
 					catch (Exception error)
 					{
-						this.rymtd(error);
+						this.OnError(error);
 					}
 				}
 			}
@@ -349,22 +349,22 @@ namespace ojexk
 					ex
 				});
 			}
-			this.klnke();
+			this.OnClosed();
 		}
 
-		void IExtensionServer.fnchs()
+		void IExtensionServer.OnEof()
 		{
 			this.Shutdown();
 		}
 
-		void IExtensionServer.hpkym()
+		void IExtensionServer.OnClose()
 		{
 			this.Shutdown();
 		}
 
-		protected void yaxjl(ArraySegment<byte> data, Action<Exception> callback)
+		protected void SendPacket(ArraySegment<byte> data, Action<Exception> callback)
 		{
-			SendOperation operation = new tqhzb.SendOperation(data, callback, this);
+			SendOperation operation = new PacketSubsystem.SendOperation(data, callback, this);
 			lock (this.sendLock)
 			{
 				if (this.closed)
@@ -386,7 +386,7 @@ namespace ojexk
 					return;
 				}
 				// A first write attempt is made inline; any remainder goes on a worker thread.
-				operation.Sent = this.channel.ptgix(operation.Buffer, operation.Offset, operation.Remaining);
+				operation.Sent = this.channel.Send(operation.Buffer, operation.Offset, operation.Remaining);
 				operation.Offset += operation.Sent;
 				operation.Remaining -= operation.Sent;
 				if (operation.Remaining == 0)
@@ -409,7 +409,7 @@ namespace ojexk
 
 		private sealed class SendOperation
 		{
-			public tqhzb Owner { get; set; }
+			public PacketSubsystem Owner { get; set; }
 
 			public bool Completed { get; set; }
 
@@ -425,7 +425,7 @@ namespace ojexk
 
 			public ArraySegment<byte> Segment { get; set; }
 
-			public SendOperation(ArraySegment<byte> segment, Action<Exception> callback, tqhzb owner)
+			public SendOperation(ArraySegment<byte> segment, Action<Exception> callback, PacketSubsystem owner)
 			{
 				this.Owner = owner;
 				this.Callback = callback;
@@ -451,7 +451,7 @@ namespace ojexk
 							}
 							else
 							{
-								Sent = Owner.channel.ptgix(Buffer, Offset, Remaining);
+								Sent = Owner.channel.Send(Buffer, Offset, Remaining);
 								Offset += Sent;
 								Remaining -= Sent;
 								if (Remaining == 0)
@@ -504,7 +504,7 @@ namespace ojexk
 							// spent pushing it.
 							if (Environment.TickCount - tickCount > 180000)
 							{
-								Callback(new daeic("Timed out while sending data."));
+								Callback(new ChannelException("Timed out while sending data."));
 								break;
 							}
 							Thread.Sleep(1);

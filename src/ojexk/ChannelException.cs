@@ -6,9 +6,9 @@ namespace ojexk
 	/// Raised for protocol and channel failures such as bad packet headers, a closed channel or a
 	/// send timeout.
 	/// </summary>
-	internal class daeic : Exception
+	internal class ChannelException : Exception
 	{
-		public daeic(string message) : base(message)
+		public ChannelException(string message) : base(message)
 		{
 		}
 	}

@@ -3,17 +3,17 @@ namespace ojexk
 	/// <summary>
 	/// Something that can be asked for the APIs it offers; null when it offers none of that type.
 	/// </summary>
-	internal interface slwna
+	internal interface IApiProvider
 	{
-		T hrizg<T>();
+		T GetApi<T>();
 	}
 
 	/// <summary>
 	/// A path of a node file system, as "provider:path".
 	/// </summary>
-	internal class gexbj
+	internal class NodePath
 	{
-		public gexbj(string path)
+		public NodePath(string path)
 		{
 			Path = path;
 		}

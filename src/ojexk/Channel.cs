@@ -9,53 +9,53 @@ namespace ojexk
     /// flags, and the subsystem attached to it. A single message object is reused for all outgoing
     /// packets.
     /// </summary>
-    internal class fmzwt : lnied, sevjh
+    internal class Channel : IChannelInfo, IChannel
     {
         private readonly int localChannelId;
         private readonly int remoteChannelId;
         private readonly ChannelMessage message;
         private readonly ServerTransport session;
-        private readonly nocmc subsystemFactory;
+        private readonly ConnectionService subsystemFactory;
         private readonly DateTime createdAt;
         private readonly uint maxPacketSize;
         private long localWindow;
         private long remoteWindow;
         private long bytesReceived;
         private long bytesSent;
-        private yhubp state;
+        private ChannelState state;
         private IExtensionServer subsystem;
         private string terminalType;
         private int terminalWidth;
         private int terminalHeight;
-        public int mduwg
+        public int LocalId
         {
             get
             {
                 return localChannelId;
             }
         }
-        public int yydnm
+        public int RemoteId
         {
             get
             {
                 return remoteChannelId;
             }
         }
-        bool sevjh.tenxw
+        bool IChannel.IsClosed
         {
             get
             {
-                return (state & yhubp.sghzw) == yhubp.sghzw;
+                return (state & ChannelState.CloseReceived) == ChannelState.CloseReceived;
             }
         }
-        int sevjh.kgmqh
+        int IChannel.Id
         {
             get
             {
                 return localChannelId;
             }
         }
-        string lnied.ijfbp
+        string IChannelInfo.Name
         {
             get
             {
@@ -63,38 +63,38 @@ namespace ojexk
                 {
                     return "none";
                 }
-                return subsystem.nuevv;
+                return subsystem.Name;
             }
         }
-        IExtensionServer lnied.trdnv
+        IExtensionServer IChannelInfo.Handler
         {
             get
             {
                 return subsystem;
             }
         }
-        DateTime lnied.zhbcx
+        DateTime IChannelInfo.StartTime
         {
             get
             {
                 return createdAt;
             }
         }
-        long lnied.lbigk
+        long IChannelInfo.BytesReceived
         {
             get
             {
                 return bytesReceived;
             }
         }
-        long lnied.ngfcw
+        long IChannelInfo.BytesSent
         {
             get
             {
                 return bytesSent;
             }
         }
-        string sevjh.ppmde
+        string IChannel.ClientVersion
         {
             get
             {
@@ -107,7 +107,7 @@ namespace ojexk
         /// 256, and 65536 gives 32768. Which of the two messages supplies each ID and window
         /// depends on which side opened the channel.
         /// </summary>
-        internal fmzwt(ServerTransport session, nocmc subsystemFactory, ChannelOpenMessage openRequest, ChannelOpenConfirmationMessage confirmation, bool openedLocally)
+        internal Channel(ServerTransport session, ConnectionService subsystemFactory, ChannelOpenMessage openRequest, ChannelOpenConfirmationMessage confirmation, bool openedLocally)
         {
             createdAt = DateTime.Now.ToUniversalTime();
             if (openedLocally)
@@ -134,19 +134,19 @@ namespace ojexk
         /// Sends an optional exit status and then a close, at most once. Nothing is sent after the
         /// channel is marked as torn down.
         /// </summary>
-        public void htlbk(int? exitStatus)
+        public void Close(int? exitStatus)
         {
             lock (syncRoot)
             {
-                if ((state & yhubp.hxapo) == yhubp.hxapo)
+                if ((state & ChannelState.CloseSent) == ChannelState.CloseSent)
                 {
                     return;
                 }
-                if ((state & yhubp.kcigs) == yhubp.kcigs)
+                if ((state & ChannelState.TornDown) == ChannelState.TornDown)
                 {
                     return;
                 }
-                state |= yhubp.hxapo;
+                state |= ChannelState.CloseSent;
                 if (exitStatus.HasValue)
                 {
                     SendRequest(new ChannelRequestMessage("exit-status", exitStatus.Value));
@@ -157,19 +157,19 @@ namespace ojexk
         /// <summary>
         /// Sends EOF at most once, and never after teardown.
         /// </summary>
-        public void frwau()
+        public void SendEof()
         {
             lock (syncRoot)
             {
-                if ((state & yhubp.egxft) == yhubp.egxft)
+                if ((state & ChannelState.EofSent) == ChannelState.EofSent)
                 {
                     return;
                 }
-                if ((state & yhubp.kcigs) == yhubp.kcigs)
+                if ((state & ChannelState.TornDown) == ChannelState.TornDown)
                 {
                     return;
                 }
-                state |= yhubp.egxft;
+                state |= ChannelState.EofSent;
                 SendMessage(MessageType.ChannelEof);
             }
         }
@@ -179,7 +179,7 @@ namespace ojexk
         /// sent and nothing is sent. Sending before the subsystem has started, or after our EOF,
         /// throws.
         /// </summary>
-        public int jeqfy(int dataType, byte[] buffer, int offset, int count)
+        public int SendData(int dataType, byte[] buffer, int offset, int count)
         {
             axzia.skzrc(buffer, offset, count);
             int sent = 0;
@@ -188,11 +188,11 @@ namespace ojexk
                 int chunk;
                 lock (syncRoot)
                 {
-                    if ((state & yhubp.kcigs) == yhubp.kcigs)
+                    if ((state & ChannelState.TornDown) == ChannelState.TornDown)
                     {
                         return sent + count;
                     }
-                    if ((state & (yhubp.xsces | yhubp.egxft)) != yhubp.xsces)
+                    if ((state & (ChannelState.Started | ChannelState.EofSent)) != ChannelState.Started)
                     {
                         throw new SshException(false, DisconnectReason.ByApplication, "Data cannot be sent in the current channel state.");
                     }
@@ -219,9 +219,9 @@ namespace ojexk
             }
             return sent;
         }
-        public int ptgix(byte[] buffer, int offset, int count)
+        public int Send(byte[] buffer, int offset, int count)
         {
-            return jeqfy(-1, buffer, offset, count);
+            return SendData(-1, buffer, offset, count);
         }
         private void SendMessage(MessageType messageType)
         {
@@ -241,20 +241,20 @@ namespace ojexk
         }
         private void OnDataReceived(byte[] buffer, int offset, int count)
         {
-            subsystem.odctr(buffer, offset, count);
-            cpxfx();
+            subsystem.OnData(buffer, offset, count);
+            AdjustWindow();
         }
         /// <summary>
         /// Grows the local window up to the subsystem's free buffer space, but only once the window
         /// has fallen below half of that space. For example, with 64000 available and a window of
         /// 20000, it sends an increment of 44000.
         /// </summary>
-        public void cpxfx()
+        public void AdjustWindow()
         {
             lock (syncRoot)
             {
                 uint increment = 0;
-                int available = subsystem.saxdz;
+                int available = subsystem.AvailableWindow;
                 if (available >= localWindow && localWindow < available / 2)
                 {
                     increment = (uint)(available - localWindow);
@@ -288,11 +288,11 @@ namespace ojexk
             string error;
             try
             {
-                subsystem = subsystemFactory.tvlhx(subsystemName, command, out error);
+                subsystem = subsystemFactory.StartSubsystem(subsystemName, command, out error);
                 if (subsystem != null)
                 {
-                    subsystem.iumod(terminalType, terminalWidth, terminalHeight);
-                    subsystem.bpebn(this, command);
+                    subsystem.SetTerminal(terminalType, terminalWidth, terminalHeight);
+                    subsystem.Attach(this, command);
                     started = true;
                 }
                 else
@@ -318,9 +318,9 @@ namespace ojexk
             // first window adjustment and the success reply are sent under the same lock.
             lock (syncRoot)
             {
-                state |= yhubp.xsces;
-                subsystem.nokse();
-                cpxfx();
+                state |= ChannelState.Started;
+                subsystem.Start();
+                AdjustWindow();
                 if (wantReply)
                 {
                     SendMessage(MessageType.ChannelSuccess);
@@ -332,7 +332,7 @@ namespace ojexk
         /// Attaches a subsystem created outside this channel. The same rules apply as for a started
         /// one.
         /// </summary>
-        internal bool oqmlg(IExtensionServer subsystem)
+        internal bool AttachStarted(IExtensionServer subsystem)
         {
             if (subsystem == null)
             {
@@ -352,18 +352,18 @@ namespace ojexk
             this.subsystem = subsystem;
             lock (syncRoot)
             {
-                state |= yhubp.xsces;
-                this.subsystem.nokse();
-                cpxfx();
+                state |= ChannelState.Started;
+                this.subsystem.Start();
+                AdjustWindow();
             }
             return true;
         }
         /// <summary>
         /// Handles one packet addressed to this channel. Any packet after teardown is fatal.
         /// </summary>
-        internal void yzneb(MessageType messageType, SshBuffer reader, int sequenceNumber)
+        internal void HandleMessage(MessageType messageType, SshBuffer reader, int sequenceNumber)
         {
-            if ((state & yhubp.kcigs) == yhubp.kcigs)
+            if ((state & ChannelState.TornDown) == ChannelState.TornDown)
             {
                 throw new SshException(true, DisconnectReason.ByApplication, "Received packet in an unsuitable channel state.");
             }
@@ -395,34 +395,34 @@ namespace ojexk
                 case MessageType.ChannelEof:
                     lock (syncRoot)
                     {
-                        if ((state & yhubp.rvgpk) == yhubp.rvgpk)
+                        if ((state & ChannelState.EofReceived) == ChannelState.EofReceived)
                         {
                             throw new SshException(true, DisconnectReason.ProtocolError, "Received EOF in an unsuitable channel state.");
                         }
-                        state |= yhubp.rvgpk;
+                        state |= ChannelState.EofReceived;
                         if (subsystem == null)
                         {
-                            htlbk(null);
+                            Close(null);
                             return;
                         }
                     }
-                    subsystem.fnchs();
+                    subsystem.OnEof();
                     return;
                 // A second close is fatal. Close is only forwarded to the subsystem if one exists.
                 case MessageType.ChannelClose:
                     lock (syncRoot)
                     {
-                        if ((state & yhubp.sghzw) == yhubp.sghzw)
+                        if ((state & ChannelState.CloseReceived) == ChannelState.CloseReceived)
                         {
                             throw new SshException(true, DisconnectReason.ProtocolError, "Received EOF in an unsuitable channel state.");
                         }
-                        state |= yhubp.sghzw;
+                        state |= ChannelState.CloseReceived;
                         if (subsystem == null)
                         {
                             return;
                         }
                     }
-                    subsystem.hpkym();
+                    subsystem.OnClose();
                     return;
                 case MessageType.ChannelRequest:
                     {
@@ -466,7 +466,7 @@ namespace ojexk
                                 {
                                     if (subsystem != null)
                                     {
-                                        subsystem.iumod(terminalType, terminalWidth, terminalHeight);
+                                        subsystem.SetTerminal(terminalType, terminalWidth, terminalHeight);
                                     }
                                     if (request.WantReply)
                                     {
@@ -500,7 +500,7 @@ namespace ojexk
             {
                 // Data is allowed only after the subsystem has started and before the peer's EOF,
                 // and never beyond the local window.
-                if ((state & (yhubp.xsces | yhubp.rvgpk)) != yhubp.xsces)
+                if ((state & (ChannelState.Started | ChannelState.EofReceived)) != ChannelState.Started)
                 {
                     throw new SshException(true, DisconnectReason.ProtocolError, "Received data in an unsuitable channel state.");
                 }
@@ -534,17 +534,17 @@ namespace ojexk
         /// Marks the channel as torn down, so later sends do nothing. A subsystem, if present, is
         /// told the channel closed.
         /// </summary>
-        internal void sqhbt()
+        internal void TearDown()
         {
             lock (syncRoot)
             {
-                state |= yhubp.kcigs;
+                state |= ChannelState.TornDown;
                 if (subsystem == null)
                 {
                     return;
                 }
             }
-            subsystem.hpkym();
+            subsystem.OnClose();
         }
         private class ChannelMessage : SshMessage
         {
