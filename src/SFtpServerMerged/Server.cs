@@ -125,16 +125,16 @@ internal enum wrvem : ushort {
     husze = 772,
 }
 internal interface IUserAuthenticationServer {
-    bool abhcq();
-    bool szpdm(Rebex.Net.SshPublicKey p0);
-    IChannelProvider jlbwf();
-    AuthenticationResult sqfvu(Rebex.Net.SshPublicKey p0, byte[] p1, byte[] p2, string p3);
-    AuthenticationResult mnjcf(string p0);
-    AuthenticationResult xvocl(nint p0);
-    eevnx eencp();
-    bool dyzua(string p0, string p1);
-    System.Collections.Generic.IList<string> bebgd();
-    Rebex.Security.Authentication.SspiAuthentication abhzb(System.Collections.Generic.IEnumerable<Rebex.Security.Cryptography.ObjectIdentifier> p0, out Rebex.Security.Cryptography.ObjectIdentifier p1);
+    bool IsServiceSupported();
+    bool QueryPublicKey(Rebex.Net.SshPublicKey p0);
+    IChannelProvider GetChannelProvider();
+    AuthenticationResult AuthenticatePublicKey(Rebex.Net.SshPublicKey p0, byte[] p1, byte[] p2, string p3);
+    AuthenticationResult AuthenticatePassword(string p0);
+    AuthenticationResult AuthenticateGssapi(nint p0);
+    IKeyboardInteractive CreateKeyboardInteractive();
+    bool ChangePassword(string p0, string p1);
+    System.Collections.Generic.IList<string> GetMethods();
+    Rebex.Security.Authentication.SspiAuthentication CreateGssapiContext(System.Collections.Generic.IEnumerable<Rebex.Security.Cryptography.ObjectIdentifier> p0, out Rebex.Security.Cryptography.ObjectIdentifier p1);
 }
 internal interface xcwli {
     /// <summary>
@@ -164,8 +164,8 @@ internal enum xmiff : byte {
     mgcym = 1,
     iuwyi = 2,
 }
-internal interface xudda {
-    tcqfe hkwbn {
+internal interface IFileSystemSource {
+    tcqfe FileSystem {
         get;
     }
 

@@ -63,7 +63,7 @@ namespace ojexk
         private KexInitMessage localKexInit;
         private KexInitMessage remoteKexInit;
         private KeyExchange keyExchange;
-        private mnqzf authentication;
+        private UserAuthentication authentication;
         private SshService service;
         private bool closed;
         private int keyExchangeTime;
@@ -180,7 +180,7 @@ namespace ojexk
         internal abstract bool UseStrictKeyExchange { get; }
         internal abstract KeyExchange CreateKeyExchange(string remoteVersion, bool strictKeyExchange);
         internal abstract KeyExchangeMethod CreateKeyExchangeMethod(string first, string second);
-        internal abstract mnqzf CreateAuthentication();
+        internal abstract UserAuthentication CreateAuthentication();
 
         private static string GetPacketName(MessageType packetType)
         {
@@ -752,7 +752,7 @@ namespace ojexk
                 case 7:
                     if (this.authentication == null) { throw new SshException(true, DisconnectReason.ProtocolError, "No authentication in progress."); }
                     if (this.keyExchange != null) { throw new SshException(true, DisconnectReason.ProtocolError, "Authentication protocol packet received while negotiation was in progress."); }
-                    if (!this.authentication.bxbgk(packetType, reader)) { this.FinishAuthentication(); }
+                    if (!this.authentication.HandleMessage(packetType, reader)) { this.FinishAuthentication(); }
                     return true; // continue
 
                 default:
@@ -839,7 +839,7 @@ namespace ojexk
                 if (serviceRequest.ServiceName != "ssh-userauth") { throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Requested service not supported."); }
                 this.Log(LogLevel.Debug, "Performing authentication.");
                 this.authentication = this.CreateAuthentication();
-                this.authentication.mdpyo();
+                this.authentication.Reset();
 
                 var serviceAccept = new ServiceAcceptMessage(serviceRequest.ServiceName);
                 this.Send(serviceAccept, null);
@@ -851,7 +851,7 @@ namespace ojexk
                     throw ServerTransport.UnexpectedPacket(packetType);
                 }
                 if (this.authentication == null) { throw new SshException(true, DisconnectReason.ProtocolError, "No authentication in progress."); }
-                this.authentication.bxbgk(packetType, reader);
+                this.authentication.HandleMessage(packetType, reader);
                 break;
             case MessageType.KexInit: // section 9.1.
                 if (this.remoteKexInit != null) { throw new SshException(true, DisconnectReason.ProtocolError, "Key exchange is already in progress."); }
@@ -963,7 +963,7 @@ namespace ojexk
             if (this.side == ConnectionSide.Client && this.authentication == null)
             {
                 this.authentication = this.CreateAuthentication();
-                this.authentication.mdpyo();
+                this.authentication.Reset();
             }
         }
 
@@ -972,8 +972,8 @@ namespace ojexk
             string userName;
             lock (this.syncRoot)
             {
-                userName = this.authentication.aljmw;
-                this.service = this.authentication.auhtx();
+                userName = this.authentication.UserName;
+                this.service = this.authentication.GetResult();
                 this.authentication = null;
             }
 

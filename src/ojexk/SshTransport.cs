@@ -98,10 +98,10 @@ namespace ojexk
 		/// <summary>
 		/// The stored Banner banner is passed to the authentication object before it is returned.
 		/// </summary>
-		internal override mnqzf CreateAuthentication()
+		internal override UserAuthentication CreateAuthentication()
 		{
-			lkany authentication = new lkany(this, provider, null);
-			authentication.zxieh(banner);
+			ServerUserAuthentication authentication = new ServerUserAuthentication(this, provider, null);
+			authentication.SetBanner(banner);
 			return authentication;
 		}
 

@@ -121,7 +121,7 @@ namespace ojexk
 			{
 				var os = Environment.OSVersion;
 				// GSSAPI is offered only on Windows NT with major version 5 or higher. The kept
-				// Kerberos/NTLM bits are later read by abhzb to choose a mechanism.
+				// Kerberos/NTLM bits are later read by CreateGssapiContext to choose a mechanism.
 				if (os.Platform == PlatformID.Win32NT && os.Version.Major >= 5)
 				{
 					gssapi = accepted & (AuthenticationMethods.Kerberos | AuthenticationMethods.Ntlm);
@@ -137,18 +137,18 @@ namespace ojexk
 
 		#region authentication steps
 
-		bool IUserAuthenticationServer.abhcq()
+		bool IUserAuthenticationServer.IsServiceSupported()
 		{
 			return isConnectionService;
 		}
 
-		IList<string> IUserAuthenticationServer.bebgd()
+		IList<string> IUserAuthenticationServer.GetMethods()
 		{
 			// Hands out a copy so callers cannot change the list that partial success trims.
 			return new List<string>(methodNames);
 		}
 
-		IChannelProvider IUserAuthenticationServer.jlbwf()
+		IChannelProvider IUserAuthenticationServer.GetChannelProvider()
 		{
 			if (!isConnectionService)
 				return null;
@@ -159,12 +159,12 @@ namespace ojexk
 
 			// auth. succeeded
 			if (externalUser != null)
-				return new kdaiu(moduleHost, session, externalUser);
+				return new AuthenticatedSession(moduleHost, session, externalUser);
 
 			return null;
 		}
 
-		eevnx IUserAuthenticationServer.eencp()
+		IKeyboardInteractive IUserAuthenticationServer.CreateKeyboardInteractive()
 		{
 			if (!isConnectionService)
 				return null;
@@ -173,7 +173,7 @@ namespace ojexk
 			return null;
 		}
 
-		bool IUserAuthenticationServer.dyzua(string password, string newPassword)
+		bool IUserAuthenticationServer.ChangePassword(string password, string newPassword)
 		{
 			if (!isConnectionService)
 				return false;
@@ -190,7 +190,7 @@ namespace ojexk
 			server.LogFormat(level, server.GetType(), session.Id, format, args);
 		}
 
-		AuthenticationResult IUserAuthenticationServer.mnjcf(string password)
+		AuthenticationResult IUserAuthenticationServer.AuthenticatePassword(string password)
 		{
 			if (!isConnectionService)
 				return null;
@@ -208,7 +208,7 @@ namespace ojexk
 				// auth. succeeded
 				Log(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
 
-				return new AuthenticationResult(new kdaiu(moduleHost, session, user));
+				return new AuthenticationResult(new AuthenticatedSession(moduleHost, session, user));
 			}
 			else if (partialSuccess)
 			{
@@ -239,7 +239,7 @@ namespace ojexk
 			return null;
 		}
 
-		bool IUserAuthenticationServer.szpdm(SshPublicKey key)
+		bool IUserAuthenticationServer.QueryPublicKey(SshPublicKey key)
 		{
 			if (!isConnectionService)
 				return false;
@@ -271,7 +271,7 @@ namespace ojexk
 				else
 					Log(LogLevel.Info, "Authentication for '{0}' will succeed when signature has been verified.", userName);
 
-				// The verdict is cached so that sqfvu can skip a second OnAuthenticationEvent call when the signed
+				// The verdict is cached so that AuthenticatePublicKey can skip a second OnAuthenticationEvent call when the signed
 				// request carries the same key.
 				pendingKey = publicKeyData;
 				pendingUser = user;
@@ -288,7 +288,7 @@ namespace ojexk
 			}
 		}
 
-		SspiAuthentication IUserAuthenticationServer.abhzb(IEnumerable<ObjectIdentifier> mechanisms, out ObjectIdentifier selected)
+		SspiAuthentication IUserAuthenticationServer.CreateGssapiContext(IEnumerable<ObjectIdentifier> mechanisms, out ObjectIdentifier selected)
 		{
 			selected = null;
 			if (mechanisms == null)
@@ -322,7 +322,7 @@ namespace ojexk
 			return null;
 		}
 
-		AuthenticationResult IUserAuthenticationServer.xvocl(IntPtr context)
+		AuthenticationResult IUserAuthenticationServer.AuthenticateGssapi(IntPtr context)
 		{
 			if (!isConnectionService)
 				return null;
@@ -343,7 +343,7 @@ namespace ojexk
 				// auth. succeeded
 				Log(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
 
-				return new AuthenticationResult(new kdaiu(moduleHost, session, user));
+				return new AuthenticationResult(new AuthenticatedSession(moduleHost, session, user));
 			}
 
 			if (partialSuccess)
@@ -370,7 +370,7 @@ namespace ojexk
 			return null;
 		}
 
-		AuthenticationResult IUserAuthenticationServer.sqfvu(SshPublicKey key, byte[] data, byte[] signature, string algorithm)
+		AuthenticationResult IUserAuthenticationServer.AuthenticatePublicKey(SshPublicKey key, byte[] data, byte[] signature, string algorithm)
 		{
 			if (!isConnectionService)
 				return null;
@@ -420,7 +420,7 @@ namespace ojexk
 					// auth. succeeded
 					Log(LogLevel.Info, "Authentication for '{0}' succeeded.", userName);
 
-					return new AuthenticationResult(new kdaiu(moduleHost, session, user));
+					return new AuthenticationResult(new AuthenticatedSession(moduleHost, session, user));
 				}
 
 				if (isPartialSuccess)
@@ -466,13 +466,13 @@ namespace ojexk
 		/// Represents an authenticated session. Each call is forwarded to the module host, together
 		/// with the user who was accepted.
 		/// </summary>
-		internal class kdaiu : IChannelProvider
+		internal class AuthenticatedSession : IChannelProvider
 		{
 			private readonly ServerModuleHost host;
 			private readonly ServerSession session;
 			private readonly ServerUser user;
 
-		    public kdaiu(ServerModuleHost host, ServerSession session, ServerUser user)
+		    public AuthenticatedSession(ServerModuleHost host, ServerSession session, ServerUser user)
 			{
 				this.host = host;
 				this.session = session;

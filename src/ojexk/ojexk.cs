@@ -704,17 +704,17 @@ environment["OSTYPE"] = this.session.GetSetting<string>(ShellSetting.SystemType,
 environment["OSVERSION"] = this.session.GetSetting<string>(ShellSetting.SystemVersion,"1.0");
 }
 }
-internal abstract class mnqzf {
-public const string naiwv = "none";
-public const string hllar = "keyboard-interactive";
-public const string tbjkc = "password";
-public const string fmpqw = "publickey";
-public const string evgnu = "gssapi-with-mic";
-public abstract bool bxbgk(MessageType context,SshBuffer reader);
-public abstract SshService auhtx();
-public virtual void mdpyo() {
+internal abstract class UserAuthentication {
+public const string None = "none";
+public const string KeyboardInteractive = "keyboard-interactive";
+public const string Password = "password";
+public const string PublicKey = "publickey";
+public const string GssapiWithMic = "gssapi-with-mic";
+public abstract bool HandleMessage(MessageType context,SshBuffer reader);
+public abstract SshService GetResult();
+public virtual void Reset() {
 }
-public virtual string aljmw {
+public virtual string UserName {
 get {
 return null;
 }

@@ -289,13 +289,13 @@ namespace ojexk
         void tvcsc();
     }
 
-    internal interface eevnx
+    internal interface IKeyboardInteractive
     {
-        void tdxtz(out string p0, out string p1, out string[] p2, out bool[] p3);
+        void GetPrompts(out string p0, out string p1, out string[] p2, out bool[] p3);
 
-        AuthenticationResult vlevv();
-        bool yheiv(string[] p0);
-        void mxbyy();
+        AuthenticationResult GetResult();
+        bool ProcessResponses(string[] p0);
+        void Reset();
     }
 
     internal interface eiiuq

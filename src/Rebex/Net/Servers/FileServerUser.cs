@@ -235,7 +235,7 @@ namespace Rebex.Net.Servers {
 				virtualRootPath = virtualRootPath ?? "/";
 				if (provider is ojexk.IApiProvider) {
 					var ppi = ((ojexk.IApiProvider)provider).GetApi<ojexk.hcisc>();
-					var fsapi = ((ojexk.IApiProvider)provider).GetApi<ojexk.xudda>();
+					var fsapi = ((ojexk.IApiProvider)provider).GetApi<ojexk.IFileSystemSource>();
 					if (ppi != null && fsapi != null) {
 						// The existence check can be turned off with the SkipVirtualRootPathCheck
 						// option, which must be set before this call because the constructors call
@@ -245,7 +245,7 @@ namespace Rebex.Net.Servers {
 								throw new ArgumentException("Existing path required.", "virtualRootPath");
 							}
 						}
-						fsa = fsapi.hkwbn;
+						fsa = fsapi.FileSystem;
 					}
 				}
 				// A provider lacking either of the two APIs is rejected here, so a non-null

@@ -15,7 +15,7 @@ namespace ojexk
     /// service, the methods still allowed, and how many failed attempts remain before the session
     /// is dropped.
     /// </summary>
-    internal class lkany : mnqzf
+    internal class ServerUserAuthentication : UserAuthentication
     {
         private readonly SshTransport session;
         private readonly ISshServerCallbacks authenticatorFactory;
@@ -25,7 +25,7 @@ namespace ojexk
         private string serviceName;
         private IList<string> remainingMethods;
         private IChannelProvider authenticatedUser;
-        private eevnx keyboardInteractive;
+        private IKeyboardInteractive keyboardInteractive;
         private SspiAuthentication gssapi;
         private bool gssapiComplete;
         private int attemptsLeft;
@@ -36,7 +36,7 @@ namespace ojexk
         /// a single trailing newline is added. Null, empty or all-whitespace banner clears the
         /// banner, so nothing is sent.
         /// </summary>
-        public void zxieh(string text)
+        public void SetBanner(string text)
         {
             if (text != null)
             {
@@ -53,7 +53,7 @@ namespace ojexk
         /// Only valid after a method has set authenticatedUser. Calling it earlier ends the session
         /// with a fatal error.
         /// </summary>
-        public override SshService auhtx()
+        public override SshService GetResult()
         {
             if (authenticatedUser == null)
             {
@@ -61,7 +61,7 @@ namespace ojexk
             }
             return session.CreateService(serviceName, authenticatedUser);
         }
-        public override string aljmw
+        public override string UserName
         {
             get
             {
@@ -72,7 +72,7 @@ namespace ojexk
         /// A non-positive attempt limit from the session means effectively unlimited, so the
         /// counter starts at 32767 instead.
         /// </summary>
-        public lkany(SshTransport session, ISshServerCallbacks authenticatorFactory, ISspiProvider settings)
+        public ServerUserAuthentication(SshTransport session, ISshServerCallbacks authenticatorFactory, ISspiProvider settings)
         {
             this.session = session;
             this.authenticatorFactory = authenticatorFactory;
@@ -90,7 +90,7 @@ namespace ojexk
         /// unexpected and fatal. The return value is true while authentication continues and false
         /// once it has succeeded.
         /// </summary>
-        public override bool bxbgk(MessageType messageType, SshBuffer reader)
+        public override bool HandleMessage(MessageType messageType, SshBuffer reader)
         {
             switch (messageType)
             {
@@ -136,7 +136,7 @@ namespace ojexk
                 serviceName = request.ServiceName;
                 if (keyboardInteractive != null)
                 {
-                    keyboardInteractive.mxbyy();
+                    keyboardInteractive.Reset();
                     keyboardInteractive = null;
                 }
                 if (gssapi != null)
@@ -145,11 +145,11 @@ namespace ojexk
                     gssapi = null;
                 }
                 session.Log(LogLevel.Debug, "Starting authentication as '{0}' for '{1}'.", new object[] { userName, serviceName });
-                remainingMethods = authenticator.bebgd();
+                remainingMethods = authenticator.GetMethods();
             }
             // Checked on every request, not only when the authenticator is created, so an
             // unsupported service always ends the session.
-            if (!authenticator.abhcq())
+            if (!authenticator.IsServiceSupported())
             {
                 throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Unsupported service.");
             }
@@ -175,7 +175,7 @@ namespace ojexk
             }
             switch (method)
             {
-                case tbjkc:
+                case Password:
                     {
                         string password = request.Password;
                         // For a password change, the old password must be accepted by the change
@@ -183,7 +183,7 @@ namespace ojexk
                         if (request.NewPassword != null)
                         {
                             string newPassword = request.NewPassword;
-                            if (!authenticator.dyzua(password, newPassword))
+                            if (!authenticator.ChangePassword(password, newPassword))
                             {
                                 ReportFailedAttempt();
                                 return true;
@@ -191,7 +191,7 @@ namespace ojexk
                             session.Log(LogLevel.Debug, "Password changed for '{0}'.", new object[] { userName });
                             password = newPassword;
                         }
-                        AuthenticationResult result = authenticator.mnjcf(password);
+                        AuthenticationResult result = authenticator.AuthenticatePassword(password);
                         if (result == null)
                         {
                             session.Log(LogLevel.Debug, "Invalid password for '{0}'.", new object[] { userName });
@@ -201,7 +201,7 @@ namespace ojexk
                         // A method that succeeds is removed from the list, so a partial success
                         // can't be satisfied again by the same method. The failure reply then
                         // lists only the methods still required.
-                        remainingMethods.Remove(tbjkc);
+                        remainingMethods.Remove(Password);
                         if (result.IsPartial)
                         {
                             session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
@@ -212,7 +212,7 @@ namespace ojexk
                         session.Send(new UserAuthSuccessMessage(), null);
                         return false;
                     }
-                case hllar:
+                case KeyboardInteractive:
                     // A second keyboard-interactive request while one is already open counts as a
                     // failed attempt. The open exchange is left as it is.
                     if (keyboardInteractive != null)
@@ -220,7 +220,7 @@ namespace ojexk
                         ReportFailedAttempt();
                         return true;
                     }
-                    keyboardInteractive = authenticator.eencp();
+                    keyboardInteractive = authenticator.CreateKeyboardInteractive();
                     if (keyboardInteractive == null)
                     {
                         // When the authenticator has no prompt of its own, a password prompt is
@@ -229,7 +229,7 @@ namespace ojexk
                     }
                     SendInfoRequest();
                     return true;
-                case evgnu:
+                case GssapiWithMic:
                     {
                         // Only one GSS-API exchange may be open at a time. A repeated request
                         // counts as a failed attempt.
@@ -239,7 +239,7 @@ namespace ojexk
                             return true;
                         }
                         ObjectIdentifier mechanism;
-                        gssapi = authenticator.abhzb(request.Mechanisms, out mechanism);
+                        gssapi = authenticator.CreateGssapiContext(request.Mechanisms, out mechanism);
                         // A new exchange starts incomplete, whatever an earlier one reached.
                         gssapiComplete = false;
                         if (gssapi == null)
@@ -250,7 +250,7 @@ namespace ojexk
                         session.Send(new GssApiResponseMessage(mechanism), null);
                         return true;
                     }
-                case fmpqw:
+                case PublicKey:
                     {
                         // Key types the local crypto provider can't handle get a plain failure
                         // reply, with no attempt used. The elliptic-curve and EdDSA cases are
@@ -314,7 +314,7 @@ namespace ojexk
                         // accepted. An accepted key gets the "key OK" reply and uses no attempt.
                         if (signature == null)
                         {
-                            if (!authenticator.szpdm(key))
+                            if (!authenticator.QueryPublicKey(key))
                             {
                                 SendFailure();
                                 return true;
@@ -335,14 +335,14 @@ namespace ojexk
                         writer.WriteString(request.KeyAlgorithm);
                         writer.WriteByteString(keyBlob);
                         byte[] signedData = writer.ToArray();
-                        AuthenticationResult result = authenticator.sqfvu(key, signedData, signature, request.KeyAlgorithm);
+                        AuthenticationResult result = authenticator.AuthenticatePublicKey(key, signedData, signature, request.KeyAlgorithm);
                         if (result == null)
                         {
                             session.Log(LogLevel.Debug, "Unable to authenticate '{0}' using a private key.", new object[] { userName });
                             ReportFailedAttempt();
                             return true;
                         }
-                        remainingMethods.Remove(fmpqw);
+                        remainingMethods.Remove(PublicKey);
                         if (result.IsPartial)
                         {
                             session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
@@ -355,8 +355,8 @@ namespace ojexk
                     }
                 // This method succeeds only if the authenticator returns a user without any
                 // credentials. A refusal uses no attempt.
-                case naiwv:
-                    authenticatedUser = authenticator.jlbwf();
+                case None:
+                    authenticatedUser = authenticator.GetChannelProvider();
                     if (authenticatedUser == null)
                     {
                         SendFailure();
@@ -421,7 +421,7 @@ namespace ojexk
             writer.WriteByte(50);
             writer.WriteString(userName);
             writer.WriteString("ssh-connection");
-            writer.WriteString(evgnu);
+            writer.WriteString(GssapiWithMic);
             bool valid = gssapi.VerifySignature(mic.Mic, writer.ToArray());
             try
             {
@@ -431,14 +431,14 @@ namespace ojexk
                     SendFailure();
                     return true;
                 }
-                AuthenticationResult result = authenticator.xvocl(gssapi.GetContextHandle());
+                AuthenticationResult result = authenticator.AuthenticateGssapi(gssapi.GetContextHandle());
                 if (result == null)
                 {
                     session.Log(LogLevel.Debug, "Unable to authenticate '{0}' using GSS-API.", new object[] { userName });
                     ReportFailedAttempt();
                     return true;
                 }
-                remainingMethods.Remove(evgnu);
+                remainingMethods.Remove(GssapiWithMic);
                 if (result.IsPartial)
                 {
                     session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
@@ -461,7 +461,7 @@ namespace ojexk
         /// </summary>
         private bool ProcessInfoResponse(UserAuthInfoResponseMessage response)
         {
-            if (!keyboardInteractive.yheiv(response.Responses))
+            if (!keyboardInteractive.ProcessResponses(response.Responses))
             {
                 session.Log(LogLevel.Debug, "Response from '{0}' not accepted.", new object[] { userName });
                 keyboardInteractive = null;
@@ -469,14 +469,14 @@ namespace ojexk
             }
             else
             {
-                AuthenticationResult result = keyboardInteractive.vlevv();
+                AuthenticationResult result = keyboardInteractive.GetResult();
                 if (result == null)
                 {
                     SendInfoRequest();
                 }
                 else
                 {
-                    remainingMethods.Remove(hllar);
+                    remainingMethods.Remove(KeyboardInteractive);
                     if (result.IsPartial)
                     {
                         // The finished exchange is closed, so later tokens are not routed to it.
@@ -500,14 +500,14 @@ namespace ojexk
             string instruction;
             string[] prompts;
             bool[] echo;
-            keyboardInteractive.tdxtz(out name, out instruction, out prompts, out echo);
+            keyboardInteractive.GetPrompts(out name, out instruction, out prompts, out echo);
             session.Send(new UserAuthInfoRequestMessage(name, instruction, prompts, echo), null);
         }
         /// <summary>
         /// Asks for the password first. If the user then has a code verifier, it asks for one code.
         /// The success result is released only after the code has been accepted.
         /// </summary>
-        private class PasswordPrompt : eevnx
+        private class PasswordPrompt : IKeyboardInteractive
         {
             private readonly IUserAuthenticationServer authenticator;
             private readonly string serviceName;
@@ -525,7 +525,7 @@ namespace ojexk
             /// <summary>
             /// Once the password has been asked for and no code is pending, all outputs are null.
             /// </summary>
-            void eevnx.tdxtz(out string name, out string instruction, out string[] prompts, out bool[] echo)
+            void IKeyboardInteractive.GetPrompts(out string name, out string instruction, out string[] prompts, out bool[] echo)
             {
                 if (codeVerifier != null)
                 {
@@ -565,7 +565,7 @@ namespace ojexk
                 }
                 return value;
             }
-            AuthenticationResult eevnx.vlevv()
+            AuthenticationResult IKeyboardInteractive.GetResult()
             {
                 if (codeVerifier != null)
                 {
@@ -579,7 +579,7 @@ namespace ojexk
             /// fails. Null keeps the verifier, and the caller asks for the code again. Any response
             /// count other than one is rejected.
             /// </summary>
-            bool eevnx.yheiv(string[] responses)
+            bool IKeyboardInteractive.ProcessResponses(string[] responses)
             {
                 if (codeVerifier != null)
                 {
@@ -613,7 +613,7 @@ namespace ojexk
                     return false;
                 }
                 string password = responses[0];
-                result = authenticator.mnjcf(password);
+                result = authenticator.AuthenticatePassword(password);
                 if (result != null)
                 {
                     IChannelProvider user = result.Provider;
@@ -638,7 +638,7 @@ namespace ojexk
             /// Called when the user or service changes. Clears the result and code state, so a
             /// half-finished login can't complete.
             /// </summary>
-            void eevnx.mxbyy()
+            void IKeyboardInteractive.Reset()
             {
                 result = null;
                 codeVerifier = null;
