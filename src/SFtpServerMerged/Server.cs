@@ -113,7 +113,7 @@ internal interface wocop : System.IDisposable {
     ugpby<byte> khpud(kxkzy p0, nggnw p1, Rebex.Security.Cryptography.HashingAlgorithmId p2);
 }
 /// <summary>
-/// Each value is the two-byte protocol version maxAuthenticationAttempts, major byte high and minor byte low: 769 is
+/// Each value is the two-byte protocol version number, major byte high and minor byte low: 769 is
 /// 0x0301 and 772 is 0x0304. The underlying type is ushort to match that field, and 0 lies outside
 /// the range.
 /// </summary>

@@ -486,7 +486,7 @@ namespace ojexk
                 case MessageType.ChannelFailure:
                     throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
                 // Message types this channel does not handle are answered with an "unimplemented"
-                // reply that carries the sequence maxAuthenticationAttempts.
+                // reply that carries the sequence number.
                 default:
                     session.Send(new UnimplementedMessage(sequenceNumber), null);
                     return;

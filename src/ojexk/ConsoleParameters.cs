@@ -47,7 +47,7 @@ namespace ojexk
 			}
 		}
 		/// <summary>
-		/// Returns "" for an option given without a value, the banner after '=' when a value is
+		/// Returns "" for an option given without a value, the text after '=' when a value is
 		/// given, and null when the option is absent. A longer option only matches when '=' follows
 		/// the name, so "sizes" does not match "size".
 		/// </summary>
@@ -178,7 +178,7 @@ namespace ojexk
 					{
 						if (state == ufeha.ParserState.None)
 						{
-							// Two dashes start a long option. Its banner, such as "size=10", is
+							// Two dashes start a long option. Its text, such as "size=10", is
 							// later read back by eablk.
 							if (i < input.Length - 1 && input[i + 1] == c)
 							{
@@ -217,7 +217,7 @@ namespace ojexk
 						this.AddOption(current.ToString());
 					}
 					current.Length = 0;
-					// The '>' or '|' is kept as the first character of the redirection banner.
+					// The '>' or '|' is kept as the first character of the redirection text.
 					if (c == '>' || c == '|')
 					{
 						state = ufeha.ParserState.Redirect;

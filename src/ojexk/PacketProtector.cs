@@ -10,7 +10,7 @@ using Rebex.Net.Protocols.Ssh;
 namespace ojexk
 {
 	/// <summary>
-	/// Protects the packets of one direction (RFC 4253 §6): sequence maxAuthenticationAttempts, padding, compression,
+	/// Protects the packets of one direction (RFC 4253 §6): sequence number, padding, compression,
 	/// encryption and MAC. The same object either builds outgoing packets (Protect) or reads incoming
 	/// ones (DecryptHeader, GetPacketLength, Unprotect).
 	/// </summary>
@@ -43,7 +43,7 @@ namespace ojexk
 		public abstract int HeaderSize { get; }
 
 		/// <summary>
-		/// Sequence maxAuthenticationAttempts of the next packet.
+		/// Sequence number of the next packet.
 		/// </summary>
 		protected uint NextSequence
 		{
@@ -51,7 +51,7 @@ namespace ojexk
 		}
 
 		/// <summary>
-		/// Sequence maxAuthenticationAttempts of the packet just read.
+		/// Sequence number of the packet just read.
 		/// </summary>
 		public int LastSequence
 		{
@@ -392,7 +392,7 @@ namespace ojexk
 	/// <summary>
 	/// chacha20-poly1305@openssh.com: K_2 (the first 32 key bytes) encrypts the payload and makes
 	/// the Poly1305 key, K_1 (the last 32) encrypts the packet length; the nonce is the sequence
-	/// maxAuthenticationAttempts.
+	/// number.
 	/// </summary>
 	internal class ChaChaProtector : PacketProtector
 	{

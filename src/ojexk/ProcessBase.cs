@@ -270,7 +270,7 @@ namespace ojexk {
   }
 
   /// <summary>
-  /// The new banner is padded to the old length so that leftover characters are overwritten on
+  /// The new text is padded to the old length so that leftover characters are overwritten on
   /// screen.
   /// </summary>
   private void ReplaceLine(String text) {
@@ -529,7 +529,7 @@ namespace ojexk {
           Write(text.Substring(cursor));
          }
          else {
-          // In masked mode the shifted tail is redrawn as asterisks, so the actual banner is never
+          // In masked mode the shifted tail is redrawn as asterisks, so the actual text is never
           // echoed.
           Write("".PadLeft(text.Length - cursor, '*'));
          }

@@ -35,7 +35,7 @@ namespace ojexk
 			this.server = session.sjqnr;
 			this.fileSystem = session.atimx;
 			this.pathHelper = this.fileSystem.zhlxi();
-			// Host name, shell name, prompt format and welcome banner come from server settings, and
+			// Host name, shell name, prompt format and welcome text come from server settings, and
 			// each falls back to the built-in default shown.
 			this.hostName = this.server.GetSetting<string>(ShellSetting.HostName, "localhost");
 			this.shellName = this.server.GetSetting<string>(ShellSetting.SystemType, "Rebex Virtual Shell");
@@ -212,7 +212,7 @@ namespace ojexk
 				bool quoted = false;
 				stringBuilder.Length = 0;
 				// Skips a space after the name; a ';' is left for the argument loop, which ends the
-				// command there. If end is banner.Length, the argument loop does not run.
+				// command there. If end is text.Length, the argument loop does not run.
 				position = end < text.Length && text[end] == ' ' ? end + 1 : end;
 				while (position < text.Length)
 				{
@@ -221,7 +221,7 @@ namespace ojexk
 					bool endOfCommand = false;
 					switch (c)
 					{
-					// Quotes are kept in the argument banner and only switch whether ';' separates
+					// Quotes are kept in the argument text and only switch whether ';' separates
 					// commands.
 					case '\"':
 						quoted = !quoted;
@@ -240,7 +240,7 @@ namespace ojexk
 					}
 				}
 				int exitCode = 0;
-				// Two argument views over the same banner differ only by their flag; built-in
+				// Two argument views over the same text differ only by their flag; built-in
 				// commands get the first one and server handlers get the second.
 				var arguments1 = new ufeha(stringBuilder, this.session.qhfge, true);
 				var arguments2 = new ufeha(stringBuilder, this.session.qhfge, false);

@@ -32,8 +32,8 @@ namespace ojexk
         private bool bannerSent;
         private string banner;
         /// <summary>
-        /// Stores the pre-login banner. Carriage returns are removed and the banner is trimmed, then
-        /// a single trailing newline is added. Null, empty or all-whitespace banner clears the
+        /// Stores the pre-login banner. Carriage returns are removed and the text is trimmed, then
+        /// a single trailing newline is added. Null, empty or all-whitespace text clears the
         /// banner, so nothing is sent.
         /// </summary>
         public void SetBanner(string text)
@@ -322,7 +322,7 @@ namespace ojexk
                             session.Send(new UserAuthPkOkMessage(request.KeyAlgorithm, keyBlob), null);
                             return true;
                         }
-                        // Rebuilds the data the client signed: session identifier, message maxAuthenticationAttempts
+                        // Rebuilds the data the client signed: session identifier, message number
                         // 50, user, service, method, the true flag, algorithm name and key blob.
                         // Any change in order or content makes valid signatures fail.
                         SshBuffer writer = new SshBuffer();

@@ -568,7 +568,7 @@ namespace ojexk
 				string text2;
 				if (fileSystemError.InnerException != null)
 				{
-					// Dots are trimmed so the joined banner ends in a single period, e.g. "Access
+					// Dots are trimmed so the joined text ends in a single period, e.g. "Access
 					// denied: Path not found.".
 					text = fileSystemError.Message.TrimEnd('.');
 					text2 = ": " + fileSystemError.InnerException.Message.TrimEnd('\r', '\n', '.') + ".";

@@ -247,7 +247,7 @@ namespace ojexk
 		}
 
 		/// <summary>
-		/// Writes an unsigned big-endian maxAuthenticationAttempts as an mpint: leading zeros are dropped, and a zero
+		/// Writes an unsigned big-endian number as an mpint: leading zeros are dropped, and a zero
 		/// byte is put in front when the top bit is set.
 		/// </summary>
 		public void WriteMpint(byte[] magnitude)

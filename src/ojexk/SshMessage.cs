@@ -68,7 +68,7 @@ namespace ojexk
 	}
 
 	/// <summary>
-	/// One outgoing SSH message: the message maxAuthenticationAttempts, then the body that WriteBody writes.
+	/// One outgoing SSH message: the message number, then the body that WriteBody writes.
 	/// </summary>
 	internal abstract class SshMessage
 	{

@@ -73,7 +73,7 @@ namespace ojexk
 					// Both curve25519 names map to the same implementation and parameters.
 					return new EcdhKeyExchange(this, keys, serverKey, "1.3.101.110", 256);
 				case "diffie-hellman-group-exchange-sha256":
-				// Group-exchange variants take no fixed group maxAuthenticationAttempts, unlike the named groups
+				// Group-exchange variants take no fixed group number, unlike the named groups
 				// below.
 				case "diffie-hellman-group-exchange-sha1":
 					return new DiffieHellmanKeyExchange(this, keys, serverKey);
@@ -96,7 +96,7 @@ namespace ojexk
 		}
 
 		/// <summary>
-		/// The stored Banner banner is passed to the authentication object before it is returned.
+		/// The stored Banner text is passed to the authentication object before it is returned.
 		/// </summary>
 		internal override UserAuthentication CreateAuthentication()
 		{

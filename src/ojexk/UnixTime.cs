@@ -17,7 +17,7 @@ namespace ojexk {
    UInt32 seconds;
    if (!UInt32.TryParse(text, out seconds)) {
     // On failure the out value is the Unix epoch, which is how the caller gets a defined date.
-    // Negative or non-numeric banner fails, because only UInt32 is accepted.
+    // Negative or non-numeric text fails, because only UInt32 is accepted.
     time = new DateTime(EpochSeconds * TicksPerSecond, DateTimeKind.Utc);
     return false;
    }

@@ -512,7 +512,7 @@ namespace ojexk
 							return null;
 						}
 						// Hidden items that get skipped still add to itemCount, so the logged
-						// count can exceed the maxAuthenticationAttempts of items returned.
+						// count can exceed the number of items returned.
 						itemCount++;
 					}
 					while (!showHidden && ((info.gbpgu & mesmu.zgoxe) != 0));

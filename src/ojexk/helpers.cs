@@ -59,7 +59,7 @@ namespace ojexk
 	internal static class ujfiz
 	{
 		/// <summary>
-		/// Encodes an unsigned big-endian maxAuthenticationAttempts as an SSH mpint, length included, as the key
+		/// Encodes an unsigned big-endian number as an SSH mpint, length included, as the key
 		/// derivation hashes it (RFC 4253 §7.2).
 		/// </summary>
 		public static byte[] kcwrr(byte[] value)
@@ -89,7 +89,7 @@ namespace ojexk
 	internal static class sqqrv
 	{
 		/// <summary>
-		/// The error maxAuthenticationAttempts in the WinSock numbering that SocketError uses on every platform.
+		/// The error number in the WinSock numbering that SocketError uses on every platform.
 		/// </summary>
 		public static int hwjfa(SocketException error)
 		{

@@ -55,7 +55,7 @@ namespace ojexk
 	}
 
 	/// <summary>
-	/// SSH_MSG_UNIMPLEMENTED (RFC 4253 §11.4): the sequence maxAuthenticationAttempts of the rejected packet.
+	/// SSH_MSG_UNIMPLEMENTED (RFC 4253 §11.4): the sequence number of the rejected packet.
 	/// </summary>
 	internal class UnimplementedMessage : SshMessage
 	{

@@ -53,7 +53,7 @@ namespace ojexk
 					exitCode = 127;
 			}
 
-			// The exit code is sent last, after any error banner has been written.
+			// The exit code is sent last, after any error text has been written.
 			eniuj(exitCode);
 		}
 

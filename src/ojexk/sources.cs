@@ -233,7 +233,7 @@ namespace ojexk
         void foyvv(byte[] p0);
         /// <summary>
         /// Arguments are source array, offset, count, destination array and destination offset. The
-        /// int result is the maxAuthenticationAttempts of bytes produced.
+        /// int result is the number of bytes produced.
         /// </summary>
         int ufund(byte[] p0, int p1, int p2, byte[] p3, int p4);
     }
@@ -835,7 +835,7 @@ namespace ojexk
 
     /// <summary>
     /// Dotted object identifier strings used for algorithm and attribute matching. Matching is by
-    /// exact banner, so leading zeros or extra spaces would not match.
+    /// exact text, so leading zeros or extra spaces would not match.
     /// </summary>
     internal static class iefeh
     {

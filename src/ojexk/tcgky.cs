@@ -430,7 +430,7 @@ namespace ojexk
 					}
 				default:
 					// Any other message type gets an unimplemented-style reply carrying the
-					// sequence maxAuthenticationAttempts of the message.
+					// sequence number of the message.
 					this.connection.Send(new UnimplementedMessage(sequence), null);
 					break;
 			}
@@ -849,7 +849,7 @@ namespace ojexk
 			{
 				string text = "Error during SSPI key exchange. ";
 				this.connection.Log(LogLevel.Error, "{0} Exception: {1}", new object[] { text, ex });
-				// Sends a disconnect with the reason banner before throwing, so that the client sees
+				// Sends a disconnect with the reason text before throwing, so that the client sees
 				// why the session ended.
 				this.connection.Send(new KexGssErrorMessage(0, 0, text), null);
 				throw new SshException(true, DisconnectReason.ByApplication, text);

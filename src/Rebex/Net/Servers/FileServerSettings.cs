@@ -264,7 +264,7 @@ namespace Rebex.Net.Servers
 			get { return m_sftpMaxSendQueueLength; }
 			set
 			{
-				// -1 is the lowest accepted value. Every negative maxAuthenticationAttempts below it is rejected.
+				// -1 is the lowest accepted value. Every negative number below it is rejected.
 				if (value < -1)
 				{
 					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
@@ -350,7 +350,7 @@ namespace Rebex.Net.Servers
 		#region Character Encoding
 
 		/// <summary>
-		/// Gets or sets the encoding to convert banner in Shell Channel to and from bytes. This concerns shell data only (not SFTP).
+		/// Gets or sets the encoding to convert text in Shell Channel to and from bytes. This concerns shell data only (not SFTP).
 		/// </summary>
 		public Encoding ShellEncoding
 		{
@@ -373,7 +373,7 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Gets or sets the encoding to convert banner in SFTP channel to and from bytes. This concerns SFTP names and status messages (not shell).
+		/// Gets or sets the encoding to convert text in SFTP channel to and from bytes. This concerns SFTP names and status messages (not shell).
 		/// </summary>
 		public Encoding SftpEncoding
 		{

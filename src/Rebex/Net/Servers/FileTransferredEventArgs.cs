@@ -47,7 +47,7 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Gets the maxAuthenticationAttempts of bytes transferred.
+		/// Gets the number of bytes transferred.
 		/// </summary>
 		public long BytesTransferred
 		{

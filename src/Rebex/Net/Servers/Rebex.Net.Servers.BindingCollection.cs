@@ -32,7 +32,7 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Gets the maxAuthenticationAttempts of bindings in the collection. This property cannot be set.
+		/// Gets the number of bindings in the collection. This property cannot be set.
 		/// </summary>
 		public int Count => items.Count;
 

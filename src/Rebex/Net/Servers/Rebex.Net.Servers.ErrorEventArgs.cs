@@ -13,7 +13,7 @@ namespace Rebex.Net.Servers
 		public ServerSession Session { get; private set; }
 
 		/// <summary>
-		/// Gets the session maxAuthenticationAttempts associated with the event.
+		/// Gets the session number associated with the event.
 		/// </summary>
 		public int SessionId { get; private set; }
 

@@ -32,7 +32,7 @@ namespace Rebex.Net.Servers
 		/// Initializes a new instance of the <see cref="ServerUser"/> class.
 		/// </summary>
 		/// <param name="userName">The user name.</param>
-		/// <param name="password">The plain banner password.</param>
+		/// <param name="password">The plain text password.</param>
 		public ServerUser(string userName, string password)
 		{
 			if (userName == null) throw new ArgumentNullException("userName");
@@ -70,7 +70,7 @@ namespace Rebex.Net.Servers
 				// twice gives different hashes.
 				m_salt = CryptoHelper.GetRandomBytes(64);
 
-				// Password are not kept in plain banner
+				// Password are not kept in plain text
 				h.KeyMode = HashingAlgorithmKeyMode.HMAC;
 				h.SetKey(m_salt);
 				m_passwordHash = h.ComputeHash(plain);
@@ -80,7 +80,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Checks the password.
 		/// </summary>
-		/// <param name="password">The plain banner password to check.</param>
+		/// <param name="password">The plain text password to check.</param>
 		/// <returns><c>true</c> if the passwords match; otherwise <c>false</c>.</returns>
 		public bool CheckPassword(string password)
 		{
@@ -99,7 +99,7 @@ namespace Rebex.Net.Servers
 			using (var h = new HashingAlgorithm(HashingAlgorithmId.SHA256))
 			{
 
-				// Password are not kept in plain banner
+				// Password are not kept in plain text
 				h.KeyMode = HashingAlgorithmKeyMode.HMAC;
 				h.SetKey(salt);
 				var test = h.ComputeHash(plain);

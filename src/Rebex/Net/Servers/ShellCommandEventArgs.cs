@@ -120,7 +120,7 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Writes the banner representation of the objects that refer to specified arguments in a stream to the client, using the specified
+		/// Writes the text representation of the objects that refer to specified arguments in a stream to the client, using the specified
 		/// format information.
 		/// </summary>
 		public void Write(string format, params object[] args)
@@ -137,7 +137,7 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Writes the banner representation of the objects that refer to specified arguments in a stream to the client, using the specified
+		/// Writes the text representation of the objects that refer to specified arguments in a stream to the client, using the specified
 		/// format information, followed by the current newline terminator.
 		/// </summary>
 		public void WriteLine(string format, params object[] args)

@@ -72,7 +72,7 @@ namespace Rebex.Net.Servers {
 		}
 
 		/// <summary>
-		/// Writes the banner representation of the specified array of objects to the console output stream using the specified format information.
+		/// Writes the text representation of the specified array of objects to the console output stream using the specified format information.
 		/// </summary>
 		/// <param name="format">A composite format string.</param>
 		/// <param name="args">An <see cref="T:System.Object"/>[] array containing zero or more objects to format and write.</param>
@@ -85,7 +85,7 @@ namespace Rebex.Net.Servers {
 		}
 
 		/// <summary>
-		/// Writes the banner representation of the specified array of objects, followed by the current line terminator, to the standard output stream using the specified format information.
+		/// Writes the text representation of the specified array of objects, followed by the current line terminator, to the standard output stream using the specified format information.
 		/// </summary>
 		/// <param name="format">A composite format string.</param>
 		/// <param name="args">An <see cref="T:System.Object"/>[] array containing zero or more objects to format and write.</param>
@@ -98,7 +98,7 @@ namespace Rebex.Net.Servers {
 		}
 
 		/// <summary>
-		/// Writes the banner representation of the specified object to the console output stream.
+		/// Writes the text representation of the specified object to the console output stream.
 		/// </summary>
 		/// <param name="value">The value to write.</param>
 		public void Write(object value) {
@@ -110,7 +110,7 @@ namespace Rebex.Net.Servers {
 		}
 
 		/// <summary>
-		/// Writes the banner representation of the specified object, followed by the current line terminator, to the standard output stream.
+		/// Writes the text representation of the specified object, followed by the current line terminator, to the standard output stream.
 		/// </summary>
 		/// <param name="value">The value to write.</param>
 		public void WriteLine(object value) {

@@ -209,7 +209,7 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Gets the maxAuthenticationAttempts of elements actually contained in collection.
+		/// Gets the number of elements actually contained in collection.
 		/// </summary>
 		public int Count => _keys.Count;
 

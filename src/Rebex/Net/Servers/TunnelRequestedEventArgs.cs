@@ -68,7 +68,7 @@ namespace Rebex.Net.Servers
 		/// Gets the requested destination port.
 		/// </summary>
 		/// <value>
-		/// An integer containing the destination port maxAuthenticationAttempts.
+		/// An integer containing the destination port number.
 		/// </value>
 		public int Port
 		{
@@ -90,10 +90,10 @@ namespace Rebex.Net.Servers
 		}
 
 		/// <summary>
-		/// Gets the port maxAuthenticationAttempts of the destination.
+		/// Gets the port number of the destination.
 		/// </summary>
 		/// <value>
-		/// An integer containing the port maxAuthenticationAttempts of the destination.
+		/// An integer containing the port number of the destination.
 		/// </value>
 		[Browsable(false), EditorBrowsable(EditorBrowsableState.Never)]
 		public int RemotePort

@@ -111,7 +111,7 @@ namespace Rebex.Security.Cryptography
 		}
 
 		/// <summary>
-		/// The raw shared secret with the peer's public value, as an unsigned big-endian maxAuthenticationAttempts.
+		/// The raw shared secret with the peer's public value, as an unsigned big-endian number.
 		/// </summary>
 		public byte[] DeriveSharedSecret(byte[] peerPublic)
 		{
@@ -179,7 +179,7 @@ namespace Rebex.Security.Cryptography
 		private static readonly Dictionary<int, DiffieHellmanParameters> groups = new Dictionary<int, DiffieHellmanParameters>();
 
 		/// <summary>
-		/// The MODP group of that maxAuthenticationAttempts from RFC 2409 (2) or RFC 3526 (14 to 18), g = 2. Each
+		/// The MODP group of that number from RFC 2409 (2) or RFC 3526 (14 to 18), g = 2. Each
 		/// prime is 2^n - 2^(n-64) - 1 + 2^64 * (floor(2^(n-130) * pi) + k).
 		/// </summary>
 		public static DiffieHellmanParameters GetGroup(int group)
