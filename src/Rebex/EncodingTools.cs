@@ -46,10 +46,5 @@ namespace Rebex
 				return false;
 			}
 		}
-
-		public static string hjdva(Encoding encoding, byte[] data, int offset, int count)
-		{
-			return encoding.GetString(data, offset, count);
-		}
 	}
 }

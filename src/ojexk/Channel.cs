@@ -181,7 +181,7 @@ namespace ojexk
         /// </summary>
         public int SendData(int dataType, byte[] buffer, int offset, int count)
         {
-            axzia.skzrc(buffer, offset, count);
+            axzia.CheckArguments(buffer, offset, count);
             int sent = 0;
             while (count > 0)
             {
@@ -594,7 +594,7 @@ namespace ojexk
             }
             public void SetData(int dataType, byte[] buffer, int offset, int count)
             {
-                axzia.skzrc(buffer, offset, count);
+                axzia.CheckArguments(buffer, offset, count);
                 request = null;
                 this.dataType = dataType;
                 data = buffer;

@@ -147,7 +147,7 @@ namespace ojexk
 			if (hmac == null)
 				hmac = IncrementalHash.CreateHMAC(hash, Key);
 			byte[] sequence = new byte[4];
-			ujfiz.ramli(sequence, 0, (int)sequenceNumber);
+			SshEncoding.WriteInt32(sequence, 0, (int)sequenceNumber);
 			hmac.AppendData(sequence);
 			hmac.AppendData(data, offset, count);
 			hmac.GetHashAndReset(output.AsSpan(outputOffset, length));

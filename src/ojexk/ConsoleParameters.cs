@@ -285,7 +285,7 @@ namespace ojexk
 									int end = position + 1;
 									while (end < word.Length)
 									{
-										char lower = yvwoe.banjl(word[end]);
+										char lower = char.ToLowerInvariant(word[end]);
 										if ((lower < 'a' || lower > 'z') && (lower < '0' || lower > '9') && lower != '?' && lower != '_')
 										{
 											break;

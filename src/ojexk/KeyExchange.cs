@@ -206,7 +206,7 @@ namespace ojexk {
         private void CompleteKeyExchange() {
             KeyActivation activation = new KeyActivation();
             activation.owner = this;
-            byte[] sharedSecret = ujfiz.kcwrr(this.keyExchange.SharedSecret);
+            byte[] sharedSecret = SshEncoding.EncodeMpint(this.keyExchange.SharedSecret);
             this.exchangeHash = this.keyExchange.ExchangeHash;
             // The session id is the first exchange hash and does not change on re-keys, so later
             // key derivations reuse it.

@@ -105,7 +105,7 @@ namespace ojexk
 			if (padding < 4)
 				padding += blockSize;
 			int packetLength = 1 + length + padding;
-			ujfiz.ramli(output, 0, packetLength);
+			SshEncoding.WriteInt32(output, 0, packetLength);
 			output[4] = (byte)padding;
 			Buffer.BlockCopy(payload, 0, output, 5, length);
 			RandomNumberGenerator.Fill(output.AsSpan(5 + length, padding));
@@ -412,7 +412,7 @@ namespace ojexk
 		private static ChaChaEngine Start(byte[] key, uint sequenceNumber)
 		{
 			byte[] nonce = new byte[8];
-			ujfiz.ramli(nonce, 4, (int)sequenceNumber);
+			SshEncoding.WriteInt32(nonce, 4, (int)sequenceNumber);
 			ChaChaEngine engine = new ChaChaEngine(20);
 			engine.Init(true, new ParametersWithIV(new KeyParameter(key), nonce));
 			return engine;
@@ -470,7 +470,7 @@ namespace ojexk
 			ChaChaEngine engine = StartPayload(sequenceNumber, out polyKey);
 			if (!CryptographicOperations.FixedTimeEquals(Tag(polyKey, buffer, offset, length), buffer.AsSpan(offset + length, 16)))
 				throw MacError();
-			ujfiz.ramli(buffer, offset, pendingLength);
+			SshEncoding.WriteInt32(buffer, offset, pendingLength);
 			engine.ProcessBytes(buffer, offset + 4, length - 4, buffer, offset + 4);
 			return pendingLength;
 		}

@@ -238,7 +238,7 @@ namespace ojexk
 
 		void IExtensionServer.OnData(byte[] buffer, int offset, int count)
 		{
-			axzia.skzrc(buffer, offset, count);
+			axzia.CheckArguments(buffer, offset, count);
 			try
 			{
 				while (count > 0)
@@ -273,7 +273,7 @@ namespace ojexk
 								{
 									this.processingScheduled = true;
 									WaitCallback callback = this.ProcessPackets;
-									ibdmm.oxere(callback);
+									ThreadPool.QueueUserWorkItem(callback);
 								}
 							}
 							continue;
@@ -404,7 +404,7 @@ namespace ojexk
 				return;
 			}
 			WaitCallback sendCallback = operation.SendRemaining;
-			ibdmm.oxere(sendCallback);
+			ThreadPool.QueueUserWorkItem(sendCallback);
 		}
 
 		private sealed class SendOperation
@@ -469,7 +469,7 @@ namespace ojexk
 											{
 												Owner.sendQueueFull = false;
 												WaitCallback callback = Owner.ProcessPackets;
-												ibdmm.oxere(callback);
+												ThreadPool.QueueUserWorkItem(callback);
 											}
 										}
 									}

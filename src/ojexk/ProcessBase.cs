@@ -232,7 +232,7 @@ namespace ojexk {
     WriteText(format, false);
     return;
    }
-   WriteText(yvwoe.qngxn(format, args), false);
+   WriteText(Invariant.Format(format, args), false);
   }
 
   public void WriteLine(String format, params Object[] args) {
@@ -240,7 +240,7 @@ namespace ojexk {
     WriteText(format, true);
     return;
    }
-   WriteText(yvwoe.qngxn(format, args), true);
+   WriteText(Invariant.Format(format, args), true);
   }
 
   public void Write(object value) {

@@ -44,7 +44,7 @@ namespace ojexk
 			this.promptFormat = this.server.GetSetting<string>(ShellSetting.Prompt, "{USERNAME}@{HOSTNAME}:{CURRENTPATH}$ ").Replace("{USERNAME}", "{0}").Replace("{HOSTNAME}", "{1}").Replace("{CURRENTPATH}", "{2}");
 			string str = session.buvgi("help") ? "\nFor a list of supported commands, type 'help'." : "";
 			ShellSetting id = session.zyqdt ? ShellSetting.WelcomeMessage : ShellSetting.ForcedWelcomeMessage;
-			this.welcomeMessage = this.server.GetSetting<string>(id, yvwoe.brvyf("Welcome to {0}!{1}", this.shellName, str));
+			this.welcomeMessage = this.server.GetSetting<string>(id, Invariant.Format("Welcome to {0}!{1}", this.shellName, str));
 			// An empty configured welcome message turns off the greeting, because it is stored as
 			// null and null is skipped.
 			if (this.welcomeMessage == string.Empty)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using Rebex.IO;
 using ojexk;
@@ -127,7 +128,7 @@ namespace ojexk {
      builder.Append((mode & mask) != 0 ? 'x' : '-');
      mask >>= 1;
     }
-    bdofu.ntkqx(builder, " {0} {1} {2} ", linkCount, server.UserName, "users");
+    builder.AppendFormat(CultureInfo.InvariantCulture, " {0} {1} {2} ", linkCount, server.UserName, "users");
     builder.Append(Convert.ToString(item.rcxeg).PadLeft(10));
     builder.Append(" ");
     DateTime modified = item.ottkf;
@@ -140,17 +141,17 @@ namespace ojexk {
      Int64 offset = (local.Ticks - modified.Ticks) / 600000000;
      Boolean positive = offset >= 0;
      offset = Math.Abs(offset);
-     bdofu.utqhn(builder, "{0:yyyy-MM-dd HH:mm:ss.fffffff00} ", local);
-     bdofu.ntkqx(builder, "{0}{1:D2}{2:D2} ", positive ? '+' : '-', offset / 60, offset % 60);
+     builder.AppendFormat(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss.fffffff00} ", local);
+     builder.AppendFormat(CultureInfo.InvariantCulture, "{0}{1:D2}{2:D2} ", positive ? '+' : '-', offset / 60, offset % 60);
     }
     else {
      // Follows the ls convention: recent entries in the same year show the time, and everything
      // else shows the year.
      if (now.Year == local.Year && !((now - local).Duration().TotalDays >= 180)) {
-      bdofu.utqhn(builder, "{0:MMM dd HH:mm} ", local);
+      builder.AppendFormat(CultureInfo.InvariantCulture, "{0:MMM dd HH:mm} ", local);
      }
      else {
-      bdofu.utqhn(builder, "{0:MMM dd  yyyy} ", local);
+      builder.AppendFormat(CultureInfo.InvariantCulture, "{0:MMM dd  yyyy} ", local);
      }
     }
    }

@@ -244,14 +244,14 @@ namespace ojexk
         {
             if (this.logWriter == null) { return; }
             if (level < this.logWriter.Level) { return; }
-            this.logWriter.Write(level, logSourceType, this.logObjectId, "SSH", yvwoe.brvyf("Session {0}: {1}", this.sessionId, message));
+            this.logWriter.Write(level, logSourceType, this.logObjectId, "SSH", Invariant.Format("Session {0}: {1}", this.sessionId, message));
         }
 
         public void Log(LogLevel level, string format, params object[] args)
         {
             if (this.logWriter == null) { return; }
             if (level < this.logWriter.Level) { return; }
-            this.Log(level, yvwoe.pwrfh(format, args));
+            this.Log(level, Invariant.Format(format, args));
         }
 
         internal ServerTransport(System.Net.Sockets.Socket socket, Type logSourceType, int logObjectId, int sessionId, ConnectionSide side)
@@ -383,7 +383,7 @@ namespace ojexk
             {
                 if (this.processingThread != Thread.CurrentThread) {
 
-                    if (sqqrv.hwjfa(ex) == 10053)
+                    if (ex.SocketErrorCode == SocketError.ConnectionAborted)
                     {
                         this.Log(LogLevel.Info, ex.Message);
                     }
@@ -433,7 +433,7 @@ namespace ojexk
             int writePosition = this.receiveBuffer.Length;
             int readPosition = this.receiveBuffer.Position;
 
-            if (writePosition - readPosition >= needed) { ibdmm.oxere(this.ProcessQueued); return; }
+            if (writePosition - readPosition >= needed) { ThreadPool.QueueUserWorkItem(this.ProcessQueued); return; }
 
             if (readPosition > 0)
             {
@@ -466,14 +466,14 @@ namespace ojexk
             {
                 if (error != null)
                 {
-                    int errorCode = sqqrv.hwjfa(error);
+                    int errorCode = (int)error.SocketErrorCode;
                     string errorMessage;
                     switch (errorCode)
                     {
-                    case 10060: errorMessage = "Connection timed out."; break;
-                    case 10058: errorMessage = "Connection already closed."; break;
-                    case 10053: case 995: errorMessage = "Connection aborted."; break;
-                    case 10054: errorMessage = "Connection reset by peer."; break;
+                    case (int)SocketError.TimedOut: errorMessage = "Connection timed out."; break;
+                    case (int)SocketError.Shutdown: errorMessage = "Connection already closed."; break;
+                    case (int)SocketError.ConnectionAborted: case (int)SocketError.OperationAborted: errorMessage = "Connection aborted."; break;
+                    case (int)SocketError.ConnectionReset: errorMessage = "Connection reset by peer."; break;
                     case 10004: errorMessage = "Connection terminated."; break;
                     default: throw error;
                     }
@@ -549,7 +549,7 @@ namespace ojexk
                 if (this.receiveBuffer[lineLength - 1] == 0x0D /*\r*/) { lineLength--; }
 
                 lineBytes = this.receiveBuffer.ReadBytes(lineLength);
-                line = EncodingTools.hjdva(System.Text.Encoding.UTF8, lineBytes, 0, lineLength);
+                line = System.Text.Encoding.UTF8.GetString(lineBytes, 0, lineLength);
 
                 if (line.StartsWith("SSH-"))
                 {
@@ -662,11 +662,11 @@ namespace ojexk
 
                 if (this.pendingPacketLength > MaxPacketLength)
                 {
-                    throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Packet is too long ({0} bytes).", this.pendingPacketLength));
+                    throw new SshException(true, DisconnectReason.ProtocolError, Invariant.Format("Packet is too long ({0} bytes).", this.pendingPacketLength));
                 }
                 if (this.pendingPacketLength < this.inboundProtector.HeaderSize)
                 {
-                    throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Packet is too short ({0} bytes).", this.pendingPacketLength));
+                    throw new SshException(true, DisconnectReason.ProtocolError, Invariant.Format("Packet is too short ({0} bytes).", this.pendingPacketLength));
                 }
             }
 
@@ -775,7 +775,7 @@ namespace ojexk
             }
             catch (Exception ex)
             {
-                string message = yvwoe.oqwzm("Error while processing packet {0}.", ServerTransport.GetPacketName(packetType));
+                string message = Invariant.Format("Error while processing packet {0}.", ServerTransport.GetPacketName(packetType));
                 SshException sshError = ex as SshException;
                 if (sshError == null) { throw new SshException(false, DisconnectReason.ProtocolError, message, ex); }
                 if (sshError.IsPublic) { throw new SshException(sshError); }
@@ -1117,8 +1117,8 @@ namespace ojexk
                 }
                 catch (System.Net.Sockets.SocketException ex)
                 {
-                    int errorCode = sqqrv.hwjfa(ex);
-                    if (errorCode != 10053)
+                    int errorCode = (int)ex.SocketErrorCode;
+                    if (errorCode != (int)SocketError.ConnectionAborted)
                     {
                         throw new SocketException(errorCode);
                     }

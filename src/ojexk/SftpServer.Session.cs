@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Rebex;
 using Rebex.IO;
 using Rebex.Net;
@@ -704,7 +705,7 @@ namespace ojexk
 			if (protocolVersion <= 3)
 			{
 				list.Add("newline@sftp.ws");
-				list.Add(axzia.hkvtw);
+				list.Add(axzia.NewLine);
 				list.Add("charset@sftp.ws");
 				list.Add(encoding.WebName);
 			}
@@ -713,7 +714,7 @@ namespace ojexk
 				// Version 4 and later always use UTF-8 and drop the charset extension.
 				encoding = Encoding.UTF8;
 				list.Add("newline");
-				list.Add(axzia.hkvtw);
+				list.Add(axzia.NewLine);
 			}
 			if (pathHelper.xgtsy)
 			{
@@ -895,10 +896,10 @@ namespace ojexk
 			}
 			// The header is written in place: length excludes its own 4 bytes, type 103 is DATA,
 			// then the request id and the data length.
-			ujfiz.ramli(array, 0, total + 9);
+			SshEncoding.WriteInt32(array, 0, total + 9);
 			array[4] = 103;
-			ujfiz.ramli(array, 5, requestId);
-			ujfiz.ramli(array, 9, total);
+			SshEncoding.WriteInt32(array, 5, requestId);
+			SshEncoding.WriteInt32(array, 9, total);
 			response.Length = 13 + total;
 			SendPacket(response);
 		}
@@ -1173,11 +1174,11 @@ namespace ojexk
 		{
 			SshBuffer packet = smallPacketPool.akiph();
 			byte[] array = packet.GetBuffer();
-			ujfiz.ramli(array, 0, 13);
+			SshEncoding.WriteInt32(array, 0, 13);
 			array[4] = 102;
-			ujfiz.ramli(array, 5, requestId);
-			ujfiz.ramli(array, 9, 4);
-			ujfiz.ramli(array, 13, handleId);
+			SshEncoding.WriteInt32(array, 5, requestId);
+			SshEncoding.WriteInt32(array, 9, 4);
+			SshEncoding.WriteInt32(array, 13, handleId);
 			packet.Length = 17;
 			SendPacket(packet);
 		}
@@ -1186,14 +1187,14 @@ namespace ojexk
 		{
 			SshBuffer packet = smallPacketPool.akiph();
 			byte[] array = packet.GetBuffer();
-			ujfiz.ramli(array, 0, 19);
+			SshEncoding.WriteInt32(array, 0, 19);
 			array[4] = 101;
-			ujfiz.ramli(array, 5, requestId);
-			ujfiz.ramli(array, 9, 0);
-			ujfiz.ramli(array, 13, 2);
+			SshEncoding.WriteInt32(array, 5, requestId);
+			SshEncoding.WriteInt32(array, 9, 0);
+			SshEncoding.WriteInt32(array, 13, 2);
 			array[17] = 79;
 			array[18] = 75;
-			ujfiz.ramli(array, 19, 0);
+			SshEncoding.WriteInt32(array, 19, 0);
 			packet.Length = 23;
 			SendPacket(packet);
 		}
@@ -1235,7 +1236,7 @@ namespace ojexk
 					packet.Dispose();
 					if (error != null)
 					{
-						ibdmm.oxere(delegate
+						ThreadPool.QueueUserWorkItem(delegate
 						{
 							OnError(error);
 						});

@@ -210,11 +210,11 @@ namespace ojexk
 
 		void ISubsystemContext.Log(LogLevel level, string format, params object[] args)
 		{
-			// Entries below the writer's level are skipped before formatting, so pwrfh runs only
+			// Entries below the writer's level are skipped before formatting, so Format runs only
 			// for entries that are written.
 			if (this.logWriter != null && this.logWriter.Level <= level)
 			{
-				this.logWriter.Write(level, this.module.GetType(), this.session.Id, this.module.Name, yvwoe.pwrfh(format, args));
+				this.logWriter.Write(level, this.module.GetType(), this.session.Id, this.module.Name, Invariant.Format(format, args));
 			}
 		}
 	}

@@ -38,7 +38,7 @@ namespace ojexk
 		private void Log(LogLevel level, string format, params object[] args)
 		{
 			if (logWriter != null && level >= logWriter.Level)
-				logWriter.Write(level, typeof(Rebex.Net.Servers.Core.TunnelingModule), objectId, "Tunnel", yvwoe.pwrfh(format, args));
+				logWriter.Write(level, typeof(Rebex.Net.Servers.Core.TunnelingModule), objectId, "Tunnel", Invariant.Format(format, args));
 		}
 
 		int IExtensionServer.AvailableWindow
@@ -276,7 +276,7 @@ namespace ojexk
 				Log(LogLevel.Debug, "Max limit of nested receive operations has been reached. The next receive operation will be posted to the ThreadPool.");
 				nestedReceives = 0;
 				receiveCallback = receiveCallback ?? new WaitCallback(OnThreadPoolReceive);
-				ibdmm.oxere(receiveCallback);
+				ThreadPool.QueueUserWorkItem(receiveCallback);
 			}
 		}
 		private void OnThreadPoolReceive(object state)

@@ -247,7 +247,7 @@ namespace ojexk
 			var publicKeyData = key.GetPublicKey();
 			// A repeated query for the same key as the pending one succeeds without asking the
 			// server again and keeps the cached verdict.
-			if (pendingKey != null && ujfiz.cpqyd(pendingKey, publicKeyData))
+			if (pendingKey != null && pendingKey.AsSpan().SequenceEqual(publicKeyData))
 				return true;
 
 			ResetPendingKey();
@@ -384,7 +384,7 @@ namespace ojexk
 			if (pendingKey != null)
 			{
 				var publicKeyData = key.GetPublicKey();
-				if (ujfiz.cpqyd(pendingKey, publicKeyData))
+				if (pendingKey.AsSpan().SequenceEqual(publicKeyData))
 				{
 					isPreAuthenticated = true;
 					user = pendingUser;

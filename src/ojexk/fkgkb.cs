@@ -723,7 +723,7 @@ namespace ojexk
 			if (code != 0)
 			{
 				string message = kwmnu();
-				throw new SinkErrorException(yvwoe.brvyf("Error {0} reported by the SCP sink ({1}).", code, message));
+				throw new SinkErrorException(Invariant.Format("Error {0} reported by the SCP sink ({1}).", code, message));
 			}
 		}
 

@@ -543,7 +543,7 @@ session.ReportError(channel,ex);
 }
 }
 void IExtensionServer.OnData(byte[] data,int offset,int count) {
-axzia.skzrc(data,offset,count);
+axzia.CheckArguments(data,offset,count);
 // Input writes and closing share a lock on inputWriter, so no data is written after the close flag
 // is set.
 lock(inputWriter) {

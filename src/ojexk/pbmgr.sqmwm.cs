@@ -105,7 +105,7 @@ namespace ojexk
 			{
 				// A null result means hostName is not a literal address and has to be resolved
 				// first.
-				IPEndPoint ep = sqqrv.tdlhl(hostName, port);
+				IPEndPoint ep = DnsHelper.ParseEndPoint(hostName, port);
 
 				// errors raised by the callback are logged only
 				Action<IExtensionServer> safeHandler = delegate(IExtensionServer channel)
@@ -128,8 +128,8 @@ namespace ojexk
 						IPEndPoint remote;
 						try
 						{
-							IPHostEntry addresses = sqqrv.tbfcl(ar);
-							remote = sqqrv.qqesv(addresses, port);
+							IPHostEntry addresses = Dns.EndGetHostEntry(ar);
+							remote = DnsHelper.SelectEndPoint(addresses, port);
 						}
 						catch (Exception ex)
 						{
@@ -148,7 +148,7 @@ namespace ojexk
 
 					// Returns before resolution finishes, so true here means only that the attempt
 					// began; any later failure reaches the callback as null.
-					sqqrv.vaqix(hostName, del);
+					Dns.BeginGetHostEntry(hostName, del, null);
 				}
 				else
 				{

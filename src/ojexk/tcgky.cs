@@ -106,7 +106,7 @@ namespace ojexk
 				Channel channel;
 				if (!this.channels.TryGetValue(channelId, out channel))
 				{
-					throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
+					throw new SshException(true, DisconnectReason.ProtocolError, Invariant.Format("Channel {0} does not exist.", channelId));
 				}
 				this.channels.Remove(channelId);
 				// The entry may still be the null placeholder when a failed setup calls this, so
@@ -131,7 +131,7 @@ namespace ojexk
 				Channel channel;
 				if (!this.channels.TryGetValue(channelId, out channel))
 				{
-					throw new SshException(true, DisconnectReason.ProtocolError, yvwoe.oqwzm("Channel {0} does not exist.", channelId));
+					throw new SshException(true, DisconnectReason.ProtocolError, Invariant.Format("Channel {0} does not exist.", channelId));
 				}
 				result = channel;
 			}

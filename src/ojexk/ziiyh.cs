@@ -261,7 +261,7 @@ namespace ojexk
 			// Several sources can only go into an existing directory.
 			if (arguments.qqzdg.Count > 1 && (targetInfo == null || targetInfo.mgebt != Rebex.IO.ItemType.Directory))
 			{
-				errorMessage = yvwoe.brvyf("cannot {0}: Target `{1}' is not a directory", operation, target);
+				errorMessage = Invariant.Format("cannot {0}: Target `{1}' is not a directory", operation, target);
 				exitCode = 1;
 				return;
 			}
@@ -270,7 +270,7 @@ namespace ojexk
 			// refused.
 			if (targetInfo != null && targetInfo.mgebt != Rebex.IO.ItemType.Directory && targetInfo.mgebt != 0)
 			{
-				errorMessage = yvwoe.uekph("cannot {0}: Target `{1}' is {2}", operation, target, targetInfo.mgebt.ToString().ToLower(CultureInfo.InvariantCulture));
+				errorMessage = Invariant.Format("cannot {0}: Target `{1}' is {2}", operation, target, targetInfo.mgebt.ToString().ToLower(CultureInfo.InvariantCulture));
 				exitCode = 1;
 				return;
 			}
@@ -281,7 +281,7 @@ namespace ojexk
 				gmree sourceInfo = fileSystem.eqawq(source);
 				if (sourceInfo == null)
 				{
-					errorMessage = yvwoe.brvyf("cannot {0} `{1}': No such file or directory", operation, source);
+					errorMessage = Invariant.Format("cannot {0} `{1}': No such file or directory", operation, source);
 					exitCode = 1;
 					return;
 				}
@@ -298,7 +298,7 @@ namespace ojexk
 						// one is set elsewhere the command exits with 127.
 						if (source == destination)
 						{
-							errorMessage = yvwoe.uekph("`{1}' and `{2}' are the same file", operation, item, originalTarget);
+							errorMessage = Invariant.Format("`{1}' and `{2}' are the same file", operation, item, originalTarget);
 							return;
 						}
 
@@ -309,7 +309,7 @@ namespace ojexk
 						{
 							if (targetInfo.mgebt != Rebex.IO.ItemType.Directory)
 							{
-								errorMessage = yvwoe.brvyf("cannot {0} `{1}': Target is a file", operation, source);
+								errorMessage = Invariant.Format("cannot {0} `{1}': Target is a file", operation, source);
 								exitCode = 1;
 								return;
 							}
@@ -321,14 +321,14 @@ namespace ojexk
 						// the target directory itself.
 						if (source == destination || source == target)
 						{
-							errorMessage = yvwoe.uekph("cannot {0} a directory `{1}' into itself `{2}'", operation, item, originalTarget);
+							errorMessage = Invariant.Format("cannot {0} a directory `{1}' into itself `{2}'", operation, item, originalTarget);
 							return;
 						}
 
 						break;
 
 					default:
-						errorMessage = yvwoe.uekph("cannot {0} `{1}': Is {2}", operation, source, sourceInfo.mgebt.ToString().ToLower(CultureInfo.InvariantCulture));
+						errorMessage = Invariant.Format("cannot {0} `{1}': Is {2}", operation, source, sourceInfo.mgebt.ToString().ToLower(CultureInfo.InvariantCulture));
 						exitCode = 1;
 						return;
 				}
@@ -344,7 +344,7 @@ namespace ojexk
 					fileSystem.ddldj(source, destination);
 
 				if (verbose)
-					WriteLine(yvwoe.uekph("`{1}' -> `{2}'", operation, source, destination));
+					WriteLine(Invariant.Format("`{1}' -> `{2}'", operation, source, destination));
 			}
 		}
 
@@ -360,7 +360,7 @@ namespace ojexk
 
 			if (interactive || !force)
 			{
-				errorMessage = yvwoe.uekph("cannot {0} `{1}': Target `{2}' already exists", operation, source, target);
+				errorMessage = Invariant.Format("cannot {0} `{1}': Target `{2}' already exists", operation, source, target);
 				return false;
 			}
 

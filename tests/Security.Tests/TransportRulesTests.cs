@@ -74,7 +74,7 @@ namespace Security.Tests
 		[Fact]
 		public void KeyDerivationGivesEachLetterItsOwnKey()
 		{
-			byte[] k = ujfiz.kcwrr(new byte[] { 0x81, 2, 3 });
+			byte[] k = SshEncoding.EncodeMpint(new byte[] { 0x81, 2, 3 });
 			byte[] h = SHA256.HashData(new byte[] { 1 });
 			byte[] session = SHA256.HashData(new byte[] { 2 });
 			KeyDerivation derivation = new KeyDerivation(new KeyExchangeSecret(HashingAlgorithmId.SHA256, k), h, session);

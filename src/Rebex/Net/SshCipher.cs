@@ -14,7 +14,7 @@ namespace Rebex.Net
 			SshKeyExchangeAlgorithm keyExchange, string keyExchangeName, SshHostKeyAlgorithm hostKey, string hostKeyName,
 			bool serverToClientCompression, bool clientToServerCompression, bool strictKeyExchange)
 		{
-			summary = yvwoe.pwrfh("{0}, {1}, {2}/{3}, {4}/{5}{6}{7}", keyExchangeName, hostKeyName,
+			summary = Invariant.Format("{0}, {1}, {2}/{3}, {4}/{5}{6}{7}", keyExchangeName, hostKeyName,
 				clientToServerCipher, serverToClientCipher,
 				(object)clientToServerMac ?? "aead", (object)serverToClientMac ?? "aead",
 				clientToServerCompression || serverToClientCompression ? ", zlib" : "",

@@ -21,7 +21,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the IP address of the client that is connecting.
 		/// </summary>
-		public IPAddress ClientAddress => ojexk.ppupn.jhqvp(clientEndPoint);
+		public IPAddress ClientAddress => ojexk.EndPointHelper.GetAddress(clientEndPoint);
 
 		/// <summary>
 		/// Gets the complete network address of the client that is connecting.
@@ -31,7 +31,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the IP address of the server to which the client is connecting.
 		/// </summary>
-		public IPAddress ServerAddress => ojexk.ppupn.jhqvp(serverEndPoint);
+		public IPAddress ServerAddress => ojexk.EndPointHelper.GetAddress(serverEndPoint);
 
 		/// <summary>
 		/// Gets the complete network address of the server to which the client is connecting.

@@ -57,7 +57,7 @@ namespace Rebex.Net.Servers
 				default:
 					// Unknown enum values, including casts from integers, fail here instead of
 					// creating an empty module.
-					throw ojexk.xyiop.adngu("module", module, "Invalid module.");
+					throw new ArgumentOutOfRangeException("module", module, "Invalid module.");
 			}
 		}
 
@@ -435,11 +435,11 @@ namespace Rebex.Net.Servers
 				case ojexk.ShellSetting.HostName:
 					// Null settings fall back to computed values; other properties return the
 					// setting as is, possibly null.
-					return fileServerSettings.ShellHostName ?? ojexk.sqqrv.slfqt();
+					return fileServerSettings.ShellHostName ?? System.Net.Dns.GetHostName();
 				case ojexk.ShellSetting.SystemType:
 					return fileServerSettings.ShellSystemType;
 				case ojexk.ShellSetting.SystemVersion:
-					return fileServerSettings.ShellSystemVersion ?? ojexk.axzia.xlwrz(GetType()).ToString();
+					return fileServerSettings.ShellSystemVersion ?? GetType().Assembly.GetName().Version.ToString();
 				case ojexk.ShellSetting.WelcomeMessage:
 					return fileServerSettings.ShellWelcomeMessage;
 				case ojexk.ShellSetting.ForcedWelcomeMessage:
@@ -457,7 +457,7 @@ namespace Rebex.Net.Servers
 		{
 			// The native file system is used only when both platform flags are false and the
 			// setting asks for it; otherwise the other implementation is chosen.
-			return !ojexk.axzia.ogjqh && !ojexk.axzia.uipal && fileServerSettings.UseNativeFilesystem ?
+			return !ojexk.axzia.IsNotWindows && !ojexk.axzia.IsBrowser && fileServerSettings.UseNativeFilesystem ?
 					(ojexk.tcqfe)new ojexk.wheqd(fileServerSettings.FileShareMode, fileServerSettings.FileShareMode_Private) :
 					new ojexk.hrybr(fileServerSettings.FileShareMode, fileServerSettings.FileShareMode_Private);
 		}

@@ -250,7 +250,7 @@ namespace Rebex.Net.Servers
 				// stored value changes.
 				if (value < 3 || value > 5)
 				{
-					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
+					throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpMaxVersion = value;
 			}
@@ -267,7 +267,7 @@ namespace Rebex.Net.Servers
 				// -1 is the lowest accepted value. Every negative number below it is rejected.
 				if (value < -1)
 				{
-					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
+					throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpMaxSendQueueLength = value;
 			}
@@ -281,7 +281,7 @@ namespace Rebex.Net.Servers
 				// Accepted range is 128 KiB (131072) through 64 MiB (67108864), inclusive.
 				if (value < 131072 || value > 67108864)
 				{
-					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
+					throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpChannelBufferSize = value;
 			}
@@ -313,7 +313,7 @@ namespace Rebex.Net.Servers
 				// 511 is octal 0777, the largest value that fits in nine permission bits.
 				if (value < 0 || value > 511)
 				{
-					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
+					throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpReadPermissions = value;
 			}
@@ -326,7 +326,7 @@ namespace Rebex.Net.Servers
 			{
 				if (value < 0 || value > 511)
 				{
-					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
+					throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpWritePermissions = value;
 			}
@@ -339,7 +339,7 @@ namespace Rebex.Net.Servers
 			{
 				if (value < 0 || value > 511)
 				{
-					throw ojexk.xyiop.adngu("value", value, "Argument is out of range of valid values.");
+					throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 				}
 				m_sftpDirectoryPermissions = value;
 			}

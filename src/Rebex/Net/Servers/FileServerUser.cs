@@ -166,7 +166,7 @@ namespace Rebex.Net.Servers {
 					this.shellType = shellType;
 					break;
 				default:
-					throw ojexk.xyiop.adngu("shellType", shellType, "Unsupported shell type.");
+					throw new ArgumentOutOfRangeException("shellType", shellType, "Unsupported shell type.");
 			}
 		}
 
@@ -207,7 +207,7 @@ namespace Rebex.Net.Servers {
 			// Normalizing runs after the rooted and UNC checks, so those checks see the path as
 			// given, and the existence check sees the resolved form.
 			virtualRootPath = System.IO.Path.GetFullPath(virtualRootPath);
-			if (!ojexk.tscdu.xvekf(virtualRootPath)) {
+			if (!System.IO.Directory.Exists(virtualRootPath)) {
 				throw new ArgumentException("Existing path required.", "virtualRootPath");
 			}
 			return virtualRootPath;
@@ -380,7 +380,7 @@ namespace Rebex.Net.Servers {
 					settings = this.mfaSettings;
 					// The asynchronous callback is adapted to the synchronous signature by jxavq
 					// on each call.
-					return s => ojexk.zhcby.jxavq<bool?>(cbf2(s));
+					return s => cbf2(s).GetAwaiter().GetResult();
 				}
 			}
 			settings = null;

@@ -73,7 +73,7 @@ namespace Rebex.Net.Servers
 			// Valid ports run from 1 to 65535. Filter treats -1 as "any port", so negative values
 			// must not get through here.
 			if (port <= 0 || port > 65535)
-				throw ojexk.xyiop.adngu("port", port, "Invalid port.");
+				throw new ArgumentOutOfRangeException("port", port, "Invalid port.");
 
 			return Filter(null, port, null);
 		}

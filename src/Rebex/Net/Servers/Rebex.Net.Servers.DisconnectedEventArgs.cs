@@ -26,7 +26,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the IP address of the connected SFTP client.
 		/// </summary>
-		public IPAddress ClientAddress => ppupn.jhqvp(clientEndPoint);
+		public IPAddress ClientAddress => EndPointHelper.GetAddress(clientEndPoint);
 
 		/// <summary>
 		/// Gets the endpoint of the SFTP client.
@@ -36,7 +36,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the IP address of the server.
 		/// </summary>
-		public IPAddress ServerAddress => ppupn.jhqvp(serverEndPoint);
+		public IPAddress ServerAddress => EndPointHelper.GetAddress(serverEndPoint);
 
 		/// <summary>
 		/// Gets the endpoint the server is running on.

@@ -35,7 +35,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the IP address of the server.
 		/// </summary>
-		public IPAddress ServerAddress => ppupn.jhqvp(serverEndPoint);
+		public IPAddress ServerAddress => EndPointHelper.GetAddress(serverEndPoint);
 
 		/// <summary>
 		/// Gets the endpoint of the SFTP client.
@@ -45,7 +45,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the IP address of the connected SFTP client.
 		/// </summary>
-		public IPAddress ClientAddress => ppupn.jhqvp(clientEndPoint);
+		public IPAddress ClientAddress => EndPointHelper.GetAddress(clientEndPoint);
 
 		/// <summary>
 		/// Gets the SSH software identifier of the client.

@@ -144,7 +144,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public IPAddress ClientAddress
 		{
-			get { return ojexk.ppupn.jhqvp(m_session.RemoteEndPoint); }
+			get { return ojexk.EndPointHelper.GetAddress(m_session.RemoteEndPoint); }
 		}
 
 		/// <summary>
@@ -160,7 +160,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public IPAddress ServerAddress
 		{
-			get { return ojexk.ppupn.jhqvp(m_session.LocalEndPoint); }
+			get { return ojexk.EndPointHelper.GetAddress(m_session.LocalEndPoint); }
 		}
 
 		/// <summary>

@@ -609,7 +609,7 @@ namespace ojexk
 				var socketException = negotiationException as SocketException;
 				// Only socket errors carry a code. Any other exception gets 0 and is reported as
 				// unexpected.
-				var errorCode = socketException == null ? 0 : sqqrv.hwjfa(socketException);
+				var errorCode = socketException == null ? 0 : (int)socketException.SocketErrorCode;
 				if (errorCode == (int)SocketError.ConnectionAborted || errorCode == (int)SocketError.ConnectionReset)
 				{
 					_server.Log(LogLevel.Info, _serverType, sessionId, "Connection from {0} aborted by client before negotiation.", remoteEndpoint);

@@ -533,7 +533,7 @@ namespace Rebex.Net.Servers.Core
 		{
 			if (this.logger != null && this.logger.Level <= level)
 			{
-				Log(level, ojexk.yvwoe.oqwzm(format, arg0));
+				Log(level, ojexk.Invariant.Format(format, arg0));
 			}
 		}
 
@@ -541,7 +541,7 @@ namespace Rebex.Net.Servers.Core
 		{
 			if (this.logger != null && this.logger.Level <= level)
 			{
-				Log(level, ojexk.yvwoe.pwrfh(format, args));
+				Log(level, ojexk.Invariant.Format(format, args));
 			}
 		}
 
@@ -549,7 +549,7 @@ namespace Rebex.Net.Servers.Core
 		{
 			if (this.logger != null && this.logger.Level <= level)
 			{
-				logger.Write(level, sourceType, serverId, "Server", ojexk.yvwoe.brvyf("Session {0}: {1}", sessionId, message));
+				logger.Write(level, sourceType, serverId, "Server", ojexk.Invariant.Format("Session {0}: {1}", sessionId, message));
 			}
 		}
 
@@ -557,7 +557,7 @@ namespace Rebex.Net.Servers.Core
 		{
 			if (this.logger != null && this.logger.Level <= level)
 			{
-				Log(level, sourceType, sessionId, ojexk.yvwoe.pwrfh(message, args));
+				Log(level, sourceType, sessionId, ojexk.Invariant.Format(message, args));
 			}
 		}
 
@@ -567,7 +567,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				// Unlike the other overloads, this one passes the session ID where the server ID
 				// goes and the caller's area in place of the fixed "Server" label.
-				logger.Write(level, sourceType, sessionId, area, ojexk.yvwoe.pwrfh(format, args));
+				logger.Write(level, sourceType, sessionId, area, ojexk.Invariant.Format(format, args));
 			}
 		}
 
@@ -1055,7 +1055,7 @@ namespace Rebex.Net.Servers.Core
 			// Valid TCP ports are 1 to 65535; 0 is rejected here even though it is a legal bind
 			// port meaning any port.
 			if (port <= 0 || port > 65535)
-				throw ojexk.xyiop.adngu("port", port, "Invalid port.");
+				throw new ArgumentOutOfRangeException("port", port, "Invalid port.");
 
 			BindingCollection bindings = this.bindingCollection.GetBindings(port);
 			if (bindings.Count == 0)

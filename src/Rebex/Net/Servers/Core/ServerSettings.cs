@@ -119,7 +119,7 @@ namespace Rebex.Net.Servers.Core
 								this.MaxPacketLength = num;
 								return;
 							}
-							throw xyiop.adngu("value", value, "Argument is out of range of valid values.");
+							throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 						}
 					}
 				}
@@ -197,7 +197,7 @@ namespace Rebex.Net.Servers.Core
 					this.maxAuthenticationDuration = value;
 					return;
 				}
-				throw xyiop.adngu("value", value, "Invalid value.");
+				throw new ArgumentOutOfRangeException("value", value, "Invalid value.");
 			}
 		}
 
@@ -239,7 +239,7 @@ namespace Rebex.Net.Servers.Core
 					this.maxSessionTransferredBytes = value;
 					return;
 				}
-				throw xyiop.adngu("value", value, "Invalid value.");
+				throw new ArgumentOutOfRangeException("value", value, "Invalid value.");
 			}
 		}
 
@@ -257,7 +257,7 @@ namespace Rebex.Net.Servers.Core
 					this.maxSessionDuration = value;
 					return;
 				}
-				throw xyiop.adngu("value", value, "Invalid value.");
+				throw new ArgumentOutOfRangeException("value", value, "Invalid value.");
 			}
 		}
 
@@ -275,7 +275,7 @@ namespace Rebex.Net.Servers.Core
 					this.keepAlivePeriod = value;
 					return;
 				}
-				throw xyiop.adngu("value", value, "Invalid value.");
+				throw new ArgumentOutOfRangeException("value", value, "Invalid value.");
 			}
 		}
 
@@ -293,7 +293,7 @@ namespace Rebex.Net.Servers.Core
 					this.maxIdleDuration = value;
 					return;
 				}
-				throw xyiop.adngu("value", value, "Invalid value.");
+				throw new ArgumentOutOfRangeException("value", value, "Invalid value.");
 			}
 		}
 
@@ -320,7 +320,7 @@ namespace Rebex.Net.Servers.Core
 				// The bounds 1 and 65535 are both valid.
 				if (value < 1 || value > 65535)
 				{
-					throw xyiop.adngu("value", value, "Argument is out of range of valid values.");
+					throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 				}
 				this.maxPendingConnectionsQueueLength = value;
 			}

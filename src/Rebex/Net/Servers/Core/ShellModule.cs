@@ -23,7 +23,7 @@ namespace Rebex.Net.Servers.Core
 		}
 
 		/// <summary>
-		/// Null throws ArgumentNullException. A name for which yvwoe.oedka is true throws
+		/// Null throws ArgumentNullException. A name that is empty or only white space throws
 		/// ArgumentException.
 		/// </summary>
 		private static string ValidateName(string name)
@@ -32,7 +32,7 @@ namespace Rebex.Net.Servers.Core
 			{
 				throw new ArgumentNullException("name");
 			}
-			if (yvwoe.oedka(name))
+			if (string.IsNullOrWhiteSpace(name))
 			{
 				throw new ArgumentException("Invalid argument.");
 			}
