@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using ojexk;
 
 namespace ArchitectureChecker
@@ -7,81 +8,81 @@ namespace ArchitectureChecker
 	/// This wraps another file service so each call runs inside the supplied impersonation
 	/// delegate. The delegate returns object, so results are cast back.
 	/// </summary>
-	internal class UserFileSystemRunAs : tcqfe
+	internal class UserFileSystemRunAs : IFileSystem
 	{
-		private readonly tcqfe m_innerFileSystem;
+		private readonly IFileSystem m_innerFileSystem;
 		private Func<Func<object>, object> m_impersonateFunc;
 
-		public UserFileSystemRunAs(tcqfe innerFileSystem, Func<Func<object>, object> impersonateFunc)
+		public UserFileSystemRunAs(IFileSystem innerFileSystem, Func<Func<object>, object> impersonateFunc)
 		{
 			m_innerFileSystem = innerFileSystem;
 			m_impersonateFunc = impersonateFunc;
 		}
 
-		jvkxd tcqfe.uwjub(string path, string relativePath)
+		IDirectoryLister IFileSystem.OpenDirectory(string path, string relativePath)
 		{
 			// The root directory is fetched under impersonation and then wrapped, so its own later
 			// calls are impersonated too.
 			return new UserDirectoryRunAs(
-				(jvkxd)m_impersonateFunc(() => m_innerFileSystem.uwjub(path, relativePath)),
+				(IDirectoryLister)m_impersonateFunc(() => m_innerFileSystem.OpenDirectory(path, relativePath)),
 				m_impersonateFunc);
 		}
 
-		fflvo tcqfe.obvik(string path, nupfh access, szjgn services)
+		IFileHandle IFileSystem.OpenFile(string path, FileMode access, FileAccess services)
 		{
-			return ((fflvo)m_impersonateFunc(() => m_innerFileSystem.obvik(path, access, services)));
+			return ((IFileHandle)m_impersonateFunc(() => m_innerFileSystem.OpenFile(path, access, services)));
 		}
 
-		void tcqfe.sxvir(string path)
+		void IFileSystem.CreateDirectory(string path)
 		{
 			// Methods that return void hand back null so they fit the Func<object> shape the
 			// delegate requires.
-			m_impersonateFunc(() => { m_innerFileSystem.sxvir(path); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.CreateDirectory(path); return null; });
 		}
 
-		void tcqfe.rpsqu(string path)
+		void IFileSystem.DeleteDirectory(string path)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.rpsqu(path); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.DeleteDirectory(path); return null; });
 		}
 
-		void tcqfe.ubynl(string path)
+		void IFileSystem.DeleteFile(string path)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.ubynl(path); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.DeleteFile(path); return null; });
 		}
 
-		gmree tcqfe.eqawq(string path)
+		ItemInfo IFileSystem.GetItemInfo(string path)
 		{
-			return ((gmree)m_impersonateFunc(() => m_innerFileSystem.eqawq(path)));
+			return ((ItemInfo)m_impersonateFunc(() => m_innerFileSystem.GetItemInfo(path)));
 		}
 
-		void tcqfe.lgoak(string path, gmree info)
+		void IFileSystem.SetItemInfo(string path, ItemInfo info)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.lgoak(path, info); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.SetItemInfo(path, info); return null; });
 		}
 
-		void tcqfe.nound(string sourcePath, string destinationPath)
+		void IFileSystem.Move(string sourcePath, string destinationPath)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.nound(sourcePath, destinationPath); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.Move(sourcePath, destinationPath); return null; });
 		}
 
-		void tcqfe.ddldj(string sourcePath, string destinationPath)
+		void IFileSystem.CopyFile(string sourcePath, string destinationPath)
 		{
-			m_impersonateFunc(() => { m_innerFileSystem.ddldj(sourcePath, destinationPath); return null; });
+			m_impersonateFunc(() => { m_innerFileSystem.CopyFile(sourcePath, destinationPath); return null; });
 		}
 
-		tdyrg tcqfe.zhlxi()
+		PathRules IFileSystem.GetPathRules()
 		{
 			// Default settings are read directly, without impersonation.
-			return m_innerFileSystem.zhlxi();
+			return m_innerFileSystem.GetPathRules();
 		}
 	}
 
-	internal class UserDirectoryRunAs : jvkxd, emyjj
+	internal class UserDirectoryRunAs : IDirectoryLister, IHandle
 	{
 		private readonly Func<Func<object>, object> m_impersonateFunc;
-		private readonly jvkxd m_innerDirectory;
+		private readonly IDirectoryLister m_innerDirectory;
 
-		public UserDirectoryRunAs(jvkxd innerDirectory, Func<Func<object>, object> impersonateFunc)
+		public UserDirectoryRunAs(IDirectoryLister innerDirectory, Func<Func<object>, object> impersonateFunc)
 		{
 			if (innerDirectory == null)
 				throw new ArgumentNullException("innerDirectory");
@@ -92,27 +93,27 @@ namespace ArchitectureChecker
 			m_impersonateFunc = impersonateFunc;
 		}
 
-		public void mxgbx(bool waitForScheduledOperations)
+		public void Close(bool waitForScheduledOperations)
 		{
 			// Close is forwarded without impersonation, unlike GetInfo.
-			m_innerDirectory.mxgbx(waitForScheduledOperations);
+			m_innerDirectory.Close(waitForScheduledOperations);
 		}
 
 		/// <summary>
 		/// This method is empty, so the supplied info is not applied.
 		/// </summary>
-		public void csmqj(gmree info)
+		public void SetInfo(ItemInfo info)
 		{
 		}
 
-		public gmree mnoqv()
+		public ItemInfo ReadNext()
 		{
-			return ((gmree)m_impersonateFunc(GetInfo_Private));
+			return ((ItemInfo)m_impersonateFunc(GetInfo_Private));
 		}
 
 		private object GetInfo_Private()
 		{
-			return m_innerDirectory.mnoqv();
+			return m_innerDirectory.ReadNext();
 		}
 	}
 }

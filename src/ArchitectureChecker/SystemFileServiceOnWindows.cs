@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.IO;
 using ojexk;
 using Rebex.IO;
 
@@ -12,73 +13,73 @@ namespace ArchitectureChecker
 	/// Every operation throws "not available" except the root item info and the default settings,
 	/// so this service can only present an empty root "/".
 	/// </summary>
-	internal class SystemFileServiceOnWindows : tcqfe
+	internal class SystemFileServiceOnWindows : IFileSystem
 	{
 		private static Exception CreateNotAvailableException()
 		{
-			return new ahrwb(dhdts.frvoo);
+			return new FileSystemException(FileSystemError.NotAvailable);
 		}
 
 		private static Exception CreateNotSupportedException()
 		{
-			return new ahrwb(dhdts.frvoo);
+			return new FileSystemException(FileSystemError.NotAvailable);
 		}
 
-		jvkxd tcqfe.uwjub(string path, string relativePath)
+		IDirectoryLister IFileSystem.OpenDirectory(string path, string relativePath)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		fflvo tcqfe.obvik(string path, nupfh access, szjgn services)
+		IFileHandle IFileSystem.OpenFile(string path, FileMode access, FileAccess services)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void tcqfe.sxvir(string path)
+		void IFileSystem.CreateDirectory(string path)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void tcqfe.rpsqu(string path)
+		void IFileSystem.DeleteDirectory(string path)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void tcqfe.ubynl(string path)
+		void IFileSystem.DeleteFile(string path)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		gmree tcqfe.eqawq(string path)
+		ItemInfo IFileSystem.GetItemInfo(string path)
 		{
 			// Only the exact string "/" counts as the root. Any other path, including an empty
 			// one, throws.
 			if (path == "/")
 			{
-				return new gmree(ItemType.Directory, null, ".", null, null, null, null);
+				return new ItemInfo(ItemType.Directory, null, ".", null, null, null, null);
 			}
 
 			throw CreateNotAvailableException();
 		}
 
-		void tcqfe.lgoak(string path, gmree info)
+		void IFileSystem.SetItemInfo(string path, ItemInfo info)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void tcqfe.nound(string sourcePath, string destinationPath)
+		void IFileSystem.Move(string sourcePath, string destinationPath)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		void tcqfe.ddldj(string sourcePath, string destinationPath)
+		void IFileSystem.CopyFile(string sourcePath, string destinationPath)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		tdyrg tcqfe.zhlxi()
+		PathRules IFileSystem.GetPathRules()
 		{
-			return new tdyrg('/', '/', '/', true, false, new char[0], false);
+			return new PathRules('/', '/', '/', true, false, new char[0], false);
 		}
 	}
 }

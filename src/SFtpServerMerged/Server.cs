@@ -44,11 +44,6 @@ internal enum vdcaw : int {
     rjlds = 0,
     zhdky = 1,
 }
-internal enum vfisf : int {
-    emcgm = 0,
-    gffyd = 1,
-    ajglj = 2,
-}
 internal enum vfqzg : int {
     ycwzu = 0,
     dhesb = 1,
@@ -165,7 +160,7 @@ internal enum xmiff : byte {
     iuwyi = 2,
 }
 internal interface IFileSystemSource {
-    tcqfe FileSystem {
+    IFileSystem FileSystem {
         get;
     }
 

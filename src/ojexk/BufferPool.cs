@@ -8,7 +8,7 @@ namespace ojexk {
  /// Thread-safe pool of fixed-size buffers. Disposing a rented buffer hands it back here, and at
  /// most maxPooled idle buffers are kept.
  /// </summary>
- internal class rrgvq {
+ internal class BufferPool {
  
   private readonly Int32 bufferSize;
  
@@ -16,7 +16,7 @@ namespace ojexk {
  
   private readonly Stack<SshBuffer> pool;
  
-  public rrgvq(Int32 bufferSize, Int32 maxPooled) {
+  public BufferPool(Int32 bufferSize, Int32 maxPooled) {
    this.bufferSize = bufferSize;
    this.maxPooled = maxPooled;
    pool = new Stack<SshBuffer>();
@@ -25,7 +25,7 @@ namespace ojexk {
   /// <summary>
   /// An empty pool never blocks. It allocates a new buffer that still belongs to this pool.
   /// </summary>
-  public SshBuffer akiph() {
+  public SshBuffer Rent() {
    lock (pool) {
     if (pool.Count > 0) {
      return pool.Pop();
@@ -50,7 +50,7 @@ namespace ojexk {
  
   private class PooledBuffer : SshBuffer {
   
-   private readonly rrgvq owner;
+   private readonly BufferPool owner;
   
    /// <summary>
    /// Dispose returns the buffer to the pool rather than freeing it. Each buffer must be disposed
@@ -60,7 +60,7 @@ namespace ojexk {
     owner.Return(this);
    }
   
-   public PooledBuffer(Int32 size, rrgvq owner) : base(new Byte[size]) {
+   public PooledBuffer(Int32 size, BufferPool owner) : base(new Byte[size]) {
     this.owner = owner;
    }
   }

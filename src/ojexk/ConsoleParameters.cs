@@ -4,35 +4,35 @@ using System.Text;
 
 namespace ojexk
 {
-	class ufeha
+	class ConsoleParameters
 	{
 		private string input;
 		private List<string> arguments;
 		private List<string> options;
 		private List<string> parameters;
 		private string redirection;
-		public string kgetd
+		public string Input
 		{
 			get
 			{
 				return this.input;
 			}
 		}
-		public List<string> qqzdg
+		public List<string> Arguments
 		{
 			get
 			{
 				return this.arguments;
 			}
 		}
-		public List<string> bpjpu
+		public List<string> Options
 		{
 			get
 			{
 				return this.options;
 			}
 		}
-		public List<string> mmtng
+		public List<string> Parameters
 		{
 			get
 			{
@@ -51,7 +51,7 @@ namespace ojexk
 		/// given, and null when the option is absent. A longer option only matches when '=' follows
 		/// the name, so "sizes" does not match "size".
 		/// </summary>
-		public string eablk(string name)
+		public string GetOption(string name)
 		{
 			if (name == null)
 			{
@@ -87,10 +87,10 @@ namespace ojexk
 		/// A null string is passed on as a null builder, so the other constructor raises
 		/// ArgumentNullException.
 		/// </summary>
-		public ufeha(string input, Dictionary<string, string> environment, bool parseOptions) : this(input != null ? new StringBuilder(input) : null, environment, parseOptions)
+		public ConsoleParameters(string input, Dictionary<string, string> environment, bool parseOptions) : this(input != null ? new StringBuilder(input) : null, environment, parseOptions)
 		{
 		}
-		public ufeha(StringBuilder input, Dictionary<string, string> environment, bool parseOptions)
+		public ConsoleParameters(StringBuilder input, Dictionary<string, string> environment, bool parseOptions)
 		{
 			if (input == null)
 			{
@@ -104,7 +104,7 @@ namespace ojexk
 			this.arguments = new List<string>();
 			this.options = new List<string>();
 			this.parameters = new List<string>();
-			ufeha.ParserState state = ufeha.ParserState.None;
+			ConsoleParameters.ParserState state = ConsoleParameters.ParserState.None;
 			int quote = 0;
 			bool escaped = false;
 			StringBuilder current = new StringBuilder();
@@ -125,9 +125,9 @@ namespace ojexk
 				{
 					escaped = false;
 					kind = 'a';
-					if (c == '$' && environment != null && (state == ufeha.ParserState.Argument || state == ufeha.ParserState.None))
+					if (c == '$' && environment != null && (state == ConsoleParameters.ParserState.Argument || state == ConsoleParameters.ParserState.None))
 					{
-						state = ufeha.ParserState.Argument;
+						state = ConsoleParameters.ParserState.Argument;
 						// An escaped dollar is stored as "$\a". In the substitution pass the bell
 						// character is not a name character, so the dollar is kept as a literal
 						// and the marker is stripped.
@@ -143,17 +143,17 @@ namespace ojexk
 				case '"':
 				case '\'':
 					{
-						if (state == ufeha.ParserState.None)
+						if (state == ConsoleParameters.ParserState.None)
 						{
-							state = ufeha.ParserState.Argument;
+							state = ConsoleParameters.ParserState.Argument;
 						}
 						int quoteKind = (c == '"') ? 2 : 1;
 						if (quote == 0)
 						{
 							quote = quoteKind;
-							if (state == ufeha.ParserState.ShortOption)
+							if (state == ConsoleParameters.ParserState.ShortOption)
 							{
-								state = ufeha.ParserState.QuotedShortOption;
+								state = ConsoleParameters.ParserState.QuotedShortOption;
 							}
 							continue;
 						}
@@ -176,17 +176,17 @@ namespace ojexk
 				case '-':
 					if (parseOptions)
 					{
-						if (state == ufeha.ParserState.None)
+						if (state == ConsoleParameters.ParserState.None)
 						{
 							// Two dashes start a long option. Its text, such as "size=10", is
-							// later read back by eablk.
+							// later read back by GetOption.
 							if (i < input.Length - 1 && input[i + 1] == c)
 							{
-								state = ufeha.ParserState.LongOption;
+								state = ConsoleParameters.ParserState.LongOption;
 								i++;
 								continue;
 							}
-							state = ufeha.ParserState.ShortOption;
+							state = ConsoleParameters.ParserState.ShortOption;
 							continue;
 						}
 						current.Append(c);
@@ -203,16 +203,16 @@ namespace ojexk
 					}
 					// Once a redirection has started, the rest of the line, spaces included,
 					// belongs to it.
-					if (state == ufeha.ParserState.Redirect)
+					if (state == ConsoleParameters.ParserState.Redirect)
 					{
 						current.Append(c);
 						continue;
 					}
-					if (state == ufeha.ParserState.Argument)
+					if (state == ConsoleParameters.ParserState.Argument)
 					{
 						this.AddArgument(current.ToString());
 					}
-					else if (state == ufeha.ParserState.LongOption)
+					else if (state == ConsoleParameters.ParserState.LongOption)
 					{
 						this.AddOption(current.ToString());
 					}
@@ -220,20 +220,20 @@ namespace ojexk
 					// The '>' or '|' is kept as the first character of the redirection text.
 					if (c == '>' || c == '|')
 					{
-						state = ufeha.ParserState.Redirect;
+						state = ConsoleParameters.ParserState.Redirect;
 						current.Append(c);
 						continue;
 					}
-					state = ufeha.ParserState.None;
+					state = ConsoleParameters.ParserState.None;
 					continue;
 				}
-				if (state == ufeha.ParserState.None)
+				if (state == ConsoleParameters.ParserState.None)
 				{
-					state = ufeha.ParserState.Argument;
+					state = ConsoleParameters.ParserState.Argument;
 				}
 				// After a single '-', every character is a separate option, so "-ab" adds "a" and
 				// "b".
-				if (state == ufeha.ParserState.ShortOption)
+				if (state == ConsoleParameters.ParserState.ShortOption)
 				{
 					this.AddOption(c.ToString());
 				}
@@ -246,15 +246,15 @@ namespace ojexk
 			// remains to flush for them.
 			if (current.Length > 0)
 			{
-				if (state == ufeha.ParserState.Argument)
+				if (state == ConsoleParameters.ParserState.Argument)
 				{
 					this.AddArgument(current.ToString());
 				}
-				else if (state == ufeha.ParserState.LongOption)
+				else if (state == ConsoleParameters.ParserState.LongOption)
 				{
 					this.AddOption(current.ToString());
 				}
-				else if (state == ufeha.ParserState.Redirect)
+				else if (state == ConsoleParameters.ParserState.Redirect)
 				{
 					this.redirection = current.ToString();
 				}

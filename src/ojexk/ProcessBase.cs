@@ -12,7 +12,7 @@ namespace ojexk {
  /// Runs a shell command on a background thread. With a terminal it offers line editing and
  /// history; without one, it reads raw lines.
  /// </summary>
- internal abstract class wahsp : knrdc, IShellOutput {
+ internal abstract class ProcessBase : ICommand, IShellOutput {
 
   private readonly List<String> history = new List<String>();
 
@@ -26,13 +26,13 @@ namespace ojexk {
 
   private readonly Decoder decoder;
 
-  private readonly mmslx context;
+  private readonly IShell context;
 
   private readonly ISubsystemContext server;
 
   private readonly IChannel session;
 
-  private pswqc terminal;
+  private Terminal terminal;
 
   private Thread thread;
 
@@ -44,17 +44,17 @@ namespace ojexk {
 
   private Int32 exitCode;
 
-  int knrdc.yrmkm {
+  int ICommand.ExitCode {
    get {
     return exitCode;
    }
   }
 
-  protected void eniuj(Int32 code) {
+  protected void SetExitCode(Int32 code) {
    exitCode = code;
   }
 
-  protected pswqc mmhco {
+  protected Terminal Terminal {
    get {
     return terminal;
    }
@@ -62,10 +62,10 @@ namespace ojexk {
 
   private Stream input;
 
-  protected Stream srici {
+  protected Stream Input {
    get {
     if (input == null) {
-     input = context.ksbeu();
+     input = context.GetInputStream();
     }
     return input;
    }
@@ -73,14 +73,14 @@ namespace ojexk {
 
   private Stream output;
 
-  protected Stream vbica {
+  protected Stream Output {
    get {
     if (output == null) {
      if (terminal == null) {
-      output = context.oaxjl();
+      output = context.GetOutputStream();
      }
      else {
-      output = terminal.zszva;
+      output = terminal.OutputStream;
      }
     }
     return output;
@@ -89,21 +89,21 @@ namespace ojexk {
 
   private Stream error;
 
-  protected Stream ldnuj {
+  protected Stream Error {
    get {
     if (error == null) {
      if (terminal == null) {
-      error = context.mxjff();
+      error = context.GetErrorStream();
      }
      else {
-      error = terminal.zszva;
+      error = terminal.OutputStream;
      }
     }
     return error;
    }
   }
 
-  protected mmslx Context {
+  protected IShell Context {
    get {
     return context;
    }
@@ -113,22 +113,22 @@ namespace ojexk {
 
   private EventHandler exited;
 
-  internal void oufps(Exception ex) {
+  internal void ReportError(Exception ex) {
    server.ReportError(session, ex);
   }
 
-  bool knrdc.ywspu {
+  bool ICommand.IsRunning {
    get {
     return running;
    }
   }
 
   /// <summary>
-  /// The terminal must be captured before OnStarting and Run, because the vbica and ldnuj streams
+  /// The terminal must be captured before OnStarting and Run, because the Output and Error streams
   /// depend on it.
   /// </summary>
-  void knrdc.zkwjp() {
-   terminal = context.gsvsl;
+  void ICommand.Start() {
+   terminal = context.Terminal;
    running = true;
    OnStarting();
    thread = new Thread(Run);
@@ -137,24 +137,24 @@ namespace ojexk {
    thread.Start();
   }
 
-  void knrdc.zcphm() {
+  void ICommand.Close() {
    closing = true;
   }
 
-  void knrdc.schof() {
+  void ICommand.Shutdown() {
    shutDown = true;
    OnShutdown();
   }
 
-  bool knrdc.dzcbu(Int32 timeout) {
+  bool ICommand.WaitForExit(Int32 timeout) {
    return finished.WaitOne(timeout, false);
   }
 
-  protected wahsp(mmslx context) {
+  protected ProcessBase(IShell context) {
    this.context = context;
-   session = context.ftozj;
-   server = context.sjqnr;
-   encoding = context.sjqnr.GetEncoding();
+   session = context.Channel;
+   server = context.Server;
+   encoding = context.Server.GetEncoding();
    decoder = encoding.GetDecoder();
    finished = new ManualResetEvent(false);
   }
@@ -171,7 +171,7 @@ namespace ojexk {
 
   private void Run() {
    try {
-    ccubs();
+    Execute();
    }
    catch (ObjectDisposedException ex) {
     // A closed channel during close or shutdown is expected, so it is only logged at debug level.
@@ -179,12 +179,12 @@ namespace ojexk {
      server.Log(LogLevel.Debug, "Command failed due to closed channel.");
     }
     else {
-     oufps(ex);
+     ReportError(ex);
     }
     exitCode = 127;
    }
    catch (Exception ex) {
-    oufps(ex);
+    ReportError(ex);
     exitCode = 127;
    }
    // The exited handlers run before running is cleared and finished is set. Waiters therefore see
@@ -197,7 +197,7 @@ namespace ojexk {
    finished.Set();
   }
 
-  protected virtual void ccubs() {
+  protected virtual void Execute() {
   }
 
   protected virtual void OnStarting() {
@@ -206,25 +206,25 @@ namespace ojexk {
   protected virtual void OnShutdown() {
   }
 
-  protected void ttiid() {
+  protected void CheckShutDown() {
    if (shutDown) {
     throw new ProcessShutDownException("ProcessBase", "Process was shut down.");
    }
   }
 
-  public void jkgnx() {
-   ttiid();
-   terminal.evfjy();
+  public void Clear() {
+   CheckShutDown();
+   terminal.Clear();
    cursor = 0;
   }
 
   private void WriteText(String text, Boolean newLine) {
-   ttiid();
+   CheckShutDown();
    if (newLine) {
     text += "\n";
    }
    Byte[] bytes = encoding.GetBytes(text);
-   vbica.Write(bytes, 0, bytes.Length);
+   Output.Write(bytes, 0, bytes.Length);
   }
 
   public void Write(String format, params Object[] args) {
@@ -257,14 +257,14 @@ namespace ojexk {
 
   private void MoveCursorHome() {
    if (cursor != 0) {
-    terminal.djvcw(cursor);
+    terminal.MoveCursorBack(cursor);
     cursor = 0;
    }
   }
 
   private void MoveCursorEnd() {
    if (cursor != line.Length) {
-    terminal.aobpg(line.Length - cursor);
+    terminal.MoveCursor(line.Length - cursor);
     cursor = line.Length;
    }
   }
@@ -309,11 +309,11 @@ namespace ojexk {
   /// Bytes are read one at a time until the decoder produces a char, which is how multibyte
   /// sequences are handled. Returns null at end of stream.
   /// </summary>
-  public Char? xuojs() {
-   ttiid();
+  public Char? ReadChar() {
+   CheckShutDown();
    Byte[] bytes = new Byte[1];
    Char[] chars = new Char[1];
-   Stream stream = srici;
+   Stream stream = Input;
    Int32 value;
    do {
     value = stream.ReadByte();
@@ -325,14 +325,14 @@ namespace ojexk {
    return chars[0];
   }
 
-  public String kwmnu() {
-   return itqja(false);
+  public String ReadLine() {
+   return ReadLine(false);
   }
 
-  public String itqja(Boolean masked) {
+  public String ReadLine(Boolean masked) {
    String result;
    while (true) {
-    Char? next = xuojs();
+    Char? next = ReadChar();
     if (!next.HasValue) {
      // At end of stream, any partial line is returned once. Only a null result signals that
      // input has ended.
@@ -393,13 +393,13 @@ namespace ojexk {
        case 'C':
         if (cursor < line.Length) {
          cursor++;
-         terminal.aobpg(1);
+         terminal.MoveCursor(1);
         }
         break;
        case 'D':
         if (cursor > 0) {
          cursor--;
-         terminal.djvcw(1);
+         terminal.MoveCursorBack(1);
         }
         break;
        case 'F':
@@ -423,9 +423,9 @@ namespace ojexk {
             // last cell, then the cursor is restored.
             line.Remove(cursor, 1);
             String text = line.ToString();
-            terminal.odmjp();
+            terminal.SaveCursor();
             Write(text.Substring(cursor) + " ");
-            terminal.qxgjc();
+            terminal.RestoreCursor();
            }
            break;
           case "4":
@@ -466,17 +466,17 @@ namespace ojexk {
        if (cursor > 0) {
         if (cursor == line.Length) {
          cursor--;
-         terminal.dgjtv();
+         terminal.EraseBack();
          line.Remove(cursor, 1);
         }
         else {
          cursor--;
          line.Remove(cursor, 1);
          String text = line.ToString();
-         terminal.djvcw(1);
-         terminal.odmjp();
+         terminal.MoveCursorBack(1);
+         terminal.SaveCursor();
          Write(text.Substring(cursor) + " ");
-         terminal.qxgjc();
+         terminal.RestoreCursor();
         }
        }
        break;
@@ -524,7 +524,7 @@ namespace ojexk {
          else {
           Write('*');
          }
-         terminal.odmjp();
+         terminal.SaveCursor();
          if (!masked) {
           Write(text.Substring(cursor));
          }
@@ -533,7 +533,7 @@ namespace ojexk {
           // echoed.
           Write("".PadLeft(text.Length - cursor, '*'));
          }
-         terminal.qxgjc();
+         terminal.RestoreCursor();
         }
        }
        break;
@@ -546,7 +546,7 @@ namespace ojexk {
   /// Handlers are added and removed without a lock through a compare-exchange loop, which is safe
   /// against concurrent subscribers.
   /// </summary>
-  public event EventHandler tyfux {
+  public event EventHandler Exited {
    add {
     EventHandler expected;
     EventHandler current = exited;

@@ -1,17 +1,18 @@
 using System;
+using System.IO;
 using System.Globalization;
 using System.Text;
 using Rebex.IO;
 using ojexk;
 
 namespace ojexk {
- internal static class xhxsd {
+ internal static class ServerPathHelper {
 
   /// <summary>
   /// Turns "C:\x", "/C:/x" and forms like "/foo/C:\x" into "/c/x" when mapDrivePaths is set. Any
   /// path left unmapped goes through the fileSystem check instead.
   /// </summary>
-  public static String dgysr(String path, tdyrg fileSystem, Boolean mapDrivePaths) {
+  public static String NormalizePath(String path, PathRules fileSystem, Boolean mapDrivePaths) {
    if (mapDrivePaths) {
     String mapped = TryMapDrivePath(path, fileSystem);
     // This covers a drive path that has a leading '/' prefix before it. The search starts at the
@@ -26,8 +27,8 @@ namespace ojexk {
      return mapped;
     }
    }
-   if (fileSystem.bweip(path)) {
-    throw new ahrwb(dhdts.mqwcp);
+   if (fileSystem.HasInvalidCharacters(path)) {
+    throw new FileSystemException(FileSystemError.InvalidPath);
    }
    return path;
   }
@@ -36,7 +37,7 @@ namespace ojexk {
   /// Returns null when the path does not start with a drive. It throws when the drive letter is
   /// invalid or the colon is not followed by a separator.
   /// </summary>
-  private static String TryMapDrivePath(String path, tdyrg fileSystem) {
+  private static String TryMapDrivePath(String path, PathRules fileSystem) {
    if (path.Length < 2) {
     return null;
    }
@@ -59,18 +60,18 @@ namespace ojexk {
     drive = (Char) (drive + 97 - 65);
    }
    else if (drive < 'a' || drive > 'z') {
-    throw new ahrwb(dhdts.mqwcp);
+    throw new FileSystemException(FileSystemError.InvalidPath);
    }
    // Skips past the drive letter and the colon.
    index += 2;
    String result = "/" + drive;
    if (path.Length > index) {
     if (!IsSlash(path[index])) {
-     throw new ahrwb(dhdts.mqwcp);
+     throw new FileSystemException(FileSystemError.InvalidPath);
     }
     index++;
     path = path.Substring(index).Replace("\\", "/");
-    path = fileSystem.fogyx("/", path);
+    path = fileSystem.Combine("/", path);
     result += path;
    }
    else {
@@ -88,19 +89,19 @@ namespace ojexk {
   /// Builds one ls-style line. A detailLevel of 0 gives the name only, 1 adds classic dates, and 2
   /// or more adds full timestamps with a zone.
   /// </summary>
-  public static String zvsic(gmree item, DateTime now, Boolean ignoreDaylightSaving, ISubsystemContext server, Int32 detailLevel) {
+  public static String FormatListing(ItemInfo item, DateTime now, Boolean ignoreDaylightSaving, ISubsystemContext server, Int32 detailLevel) {
    StringBuilder builder = new StringBuilder();
-   jnsed(builder, item, now, ignoreDaylightSaving, server, detailLevel);
+   AppendListing(builder, item, now, ignoreDaylightSaving, server, detailLevel);
    return builder.ToString();
   }
 
-  public static void jnsed(StringBuilder builder, gmree item, DateTime now, Boolean ignoreDaylightSaving, ISubsystemContext server, Int32 detailLevel) {
+  public static void AppendListing(StringBuilder builder, ItemInfo item, DateTime now, Boolean ignoreDaylightSaving, ISubsystemContext server, Int32 detailLevel) {
    if (detailLevel > 0) {
-    // Items carrying the mesmu.bifia attribute start with no base permissions. Only the
+    // Items carrying the FileAttributes.ReadOnly attribute start with no base permissions. Only the
     // type-specific bits are added for them.
-    Int32 mode = (item.gbpgu & mesmu.bifia) == 0 ? server.SftpWritePermissions : 0;
+    Int32 mode = (item.Attributes & FileAttributes.ReadOnly) == 0 ? server.SftpWritePermissions : 0;
     Int32 linkCount = 1;
-    switch (item.mgebt) {
+    switch (item.Type) {
      case ItemType.Directory:
       builder.Append("d");
       mode |= server.SftpDirectoryPermissions;
@@ -129,9 +130,9 @@ namespace ojexk {
      mask >>= 1;
     }
     builder.AppendFormat(CultureInfo.InvariantCulture, " {0} {1} {2} ", linkCount, server.UserName, "users");
-    builder.Append(Convert.ToString(item.rcxeg).PadLeft(10));
+    builder.Append(Convert.ToString(item.Length).PadLeft(10));
     builder.Append(" ");
-    DateTime modified = item.ottkf;
+    DateTime modified = item.Modified;
     DateTime local = modified.ToLocalTime();
     if (ignoreDaylightSaving && local.IsDaylightSavingTime()) {
      local = local.AddHours(-1.0);
@@ -155,8 +156,8 @@ namespace ojexk {
      }
     }
    }
-   for (Int32 z = 0; z < item.jifgb.Length; z++) {
-    Char c = item.jifgb[z];
+   for (Int32 z = 0; z < item.Name.Length; z++) {
+    Char c = item.Name[z];
     // Control characters are shown as '?'. A no-break space (160) becomes a plain space and a soft
     // hyphen (173) is dropped, so the listing stays single-line and printable.
     if (c < ' ' || (c >= (Char) 127 && c < (Char) 160)) {

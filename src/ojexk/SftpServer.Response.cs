@@ -1,22 +1,22 @@
 namespace ojexk
 {
-	internal abstract class lckwr
+	internal abstract class SftpResponse
 	{
-		private readonly nchdd packetType;
+		private readonly SftpPacketType packetType;
 
-		public nchdd ndalk => packetType;
+		public SftpPacketType PacketType => packetType;
 
-		public lckwr(nchdd packetType)
+		public SftpResponse(SftpPacketType packetType)
 		{
 			this.packetType = packetType;
 		}
 
-		public abstract void ckbjs(SshBuffer p0);
+		public abstract void Write(SshBuffer p0);
 	}
 	/// <summary>
 	/// SSH_FXP_VERSION reply. Extensions are name and value pairs, so an odd count is rejected.
 	/// </summary>
-	internal class pxjgo : lckwr
+	internal class SftpVersionResponse : SftpResponse
 	{
 		private readonly int version;
 
@@ -24,9 +24,9 @@ namespace ojexk
 
 		private readonly byte[] supported;
 
-		public int lbenh => version;
+		public int Version => version;
 
-		public override void ckbjs(SshBuffer p0)
+		public override void Write(SshBuffer p0)
 		{
 			p0.WriteInt32(version);
 			string[] array = extensions;
@@ -49,8 +49,8 @@ namespace ojexk
 			}
 		}
 
-		public pxjgo(int version, string[] extensions, byte[] supported)
-			: base(nchdd.ypolg)
+		public SftpVersionResponse(int version, string[] extensions, byte[] supported)
+			: base(SftpPacketType.Version)
 		{
 			this.version = version;
 			if (extensions.Length % 2 != 0)
@@ -61,8 +61,8 @@ namespace ojexk
 			this.supported = supported;
 		}
 
-		public pxjgo(SshBuffer packet)
-			: base(nchdd.ypolg)
+		public SftpVersionResponse(SshBuffer packet)
+			: base(SftpPacketType.Version)
 		{
 			version = packet.ReadInt32();
 		}

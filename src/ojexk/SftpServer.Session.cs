@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -14,7 +15,7 @@ namespace ojexk
 	/// Serves one client's SFTP subsystem: negotiates the version on the first packet, then
 	/// dispatches requests and keeps a table of open file and directory handles.
 	/// </summary>
-	internal class qkqzb : PacketSubsystem
+	internal class SftpServer : PacketSubsystem
 	{
 		private class SftpProtocolException : Exception
 		{
@@ -36,7 +37,7 @@ namespace ojexk
 
 			public readonly string Path;
 
-			public readonly emyjj Handle;
+			public readonly IHandle Handle;
 
 			public readonly bool IsAppend;
 
@@ -44,7 +45,7 @@ namespace ojexk
 
 			public long Position;
 
-			public HandleInfo(int id, bool isFile, string path, emyjj handle, bool isAppend, bool isTextMode)
+			public HandleInfo(int id, bool isFile, string path, IHandle handle, bool isAppend, bool isTextMode)
 			{
 				Id = id;
 				IsFile = isFile;
@@ -101,9 +102,9 @@ namespace ojexk
 
 		private const int SupportedAttributeMask = 47;
 
-		private readonly rrgvq largePacketPool;
+		private readonly BufferPool largePacketPool;
 
-		private readonly rrgvq smallPacketPool;
+		private readonly BufferPool smallPacketPool;
 
 		private readonly string homeDirectory;
 
@@ -117,9 +118,9 @@ namespace ojexk
 
 		private readonly uint directoryPermissions;
 
-		private readonly tcqfe fileSystem;
+		private readonly IFileSystem fileSystem;
 
-		private readonly tdyrg pathHelper;
+		private readonly PathRules pathHelper;
 
 		private readonly ISubsystemContext server;
 
@@ -135,13 +136,13 @@ namespace ojexk
 
 		private bool handlesClosed;
 
-		public qkqzb(ISubsystemContext server, tcqfe fileSystem)
+		public SftpServer(ISubsystemContext server, IFileSystem fileSystem)
 			: base("sftp", GetReceiveBufferSize(server), server)
 		{
 			// 65549 bytes is 65536 of data plus the 13-byte data-response header built in
 			// ProcessRead.
-			largePacketPool = new rrgvq(65549, 16);
-			smallPacketPool = new rrgvq(256, 16);
+			largePacketPool = new BufferPool(65549, 16);
+			smallPacketPool = new BufferPool(256, 16);
 			handles = new List<HandleInfo>();
 			this.server = server;
 			encoding = server.GetEncoding();
@@ -152,7 +153,7 @@ namespace ojexk
 			writePermissions = (uint)server.SftpWritePermissions;
 			directoryPermissions = (uint)server.SftpDirectoryPermissions;
 			this.fileSystem = fileSystem;
-			pathHelper = this.fileSystem.zhlxi();
+			pathHelper = this.fileSystem.GetPathRules();
 		}
 
 		private static int GetReceiveBufferSize(ISubsystemContext server)
@@ -199,7 +200,7 @@ namespace ojexk
 					{
 						continue;
 					}
-					emyjj handle = info.Handle;
+					IHandle handle = info.Handle;
 					if (handle != null)
 					{
 						CloseHandleQuietly(handle);
@@ -216,11 +217,11 @@ namespace ojexk
 		/// Close failures are reported and logged but never thrown, so one bad handle cannot stop
 		/// the rest from being closed.
 		/// </summary>
-		private void CloseHandleQuietly(emyjj handle)
+		private void CloseHandleQuietly(IHandle handle)
 		{
 			try
 			{
-				handle.mxgbx(false);
+				handle.Close(false);
 			}
 			catch (Exception ex)
 			{
@@ -241,7 +242,7 @@ namespace ojexk
 			}
 			try
 			{
-				return pathHelper.fogyx(homeDirectory, path);
+				return pathHelper.Combine(homeDirectory, path);
 			}
 			catch (ArgumentException)
 			{
@@ -253,7 +254,7 @@ namespace ojexk
 		/// Reuses the lowest free slot so handle ids stay small. Id 0 is taken if slot 0 is empty,
 		/// otherwise the table grows by one.
 		/// </summary>
-		private HandleInfo AddHandle(bool isFile, string path, emyjj handle, bool isAppend, bool isTextMode)
+		private HandleInfo AddHandle(bool isFile, string path, IHandle handle, bool isAppend, bool isTextMode)
 		{
 			lock (handles)
 			{
@@ -288,7 +289,7 @@ namespace ojexk
 		/// Handles are sent as 4-byte strings holding the slot index, so any other length is
 		/// invalid. A status is always sent before null is returned, so callers just return.
 		/// </summary>
-		private HandleInfo GetHandle(SshBuffer packet, int requestId, out emyjj handle)
+		private HandleInfo GetHandle(SshBuffer packet, int requestId, out IHandle handle)
 		{
 			if (packet.ReadInt32() == 4)
 			{
@@ -306,180 +307,180 @@ namespace ojexk
 					}
 				}
 			}
-			SendStatus(requestId, czzag.ptmee, "Invalid handle.");
+			SendStatus(requestId, SftpStatusCode.Failure, "Invalid handle.");
 			handle = null;
 			return null;
 		}
 
-		private jvkxd GetDirectoryHandle(SshBuffer packet, int requestId)
+		private IDirectoryLister GetDirectoryHandle(SshBuffer packet, int requestId)
 		{
-			emyjj handle;
+			IHandle handle;
 			HandleInfo info = GetHandle(packet, requestId, out handle);
 			if (info == null)
 			{
 				return null;
 			}
-			jvkxd directory = handle as jvkxd;
+			IDirectoryLister directory = handle as IDirectoryLister;
 			if (directory == null)
 			{
-				SendStatus(requestId, czzag.ptmee, "Not a directory handle.");
+				SendStatus(requestId, SftpStatusCode.Failure, "Not a directory handle.");
 			}
 			return directory;
 		}
 
-		private fflvo GetFileHandle(SshBuffer packet, int requestId, out HandleInfo info)
+		private IFileHandle GetFileHandle(SshBuffer packet, int requestId, out HandleInfo info)
 		{
-			emyjj handle;
+			IHandle handle;
 			info = GetHandle(packet, requestId, out handle);
 			if (info == null)
 			{
 				return null;
 			}
-			fflvo file = handle as fflvo;
+			IFileHandle file = handle as IFileHandle;
 			if (file == null)
 			{
-				SendStatus(requestId, czzag.ptmee, "Not a file handle.");
+				SendStatus(requestId, SftpStatusCode.Failure, "Not a file handle.");
 			}
 			return file;
 		}
 
-		private gyuxc ToAttributes(gmree item)
+		private SftpAttributes ToAttributes(ItemInfo item)
 		{
 			// Size and permissions are always reported. Protocol 4 and later adds separate
 			// timestamp flags, while earlier versions use the combined time flag.
-			snorr flags = (snorr)5u;
-			flags |= ((protocolVersion >= 4) ? ((snorr)56u) : snorr.jiiyj);
+			SftpAttributeFlags flags = (SftpAttributeFlags)5u;
+			flags |= ((protocolVersion >= 4) ? ((SftpAttributeFlags)56u) : SftpAttributeFlags.AccessTime);
 			// Write permission bits are granted only when the item lacks the read-only attribute.
-			uint permissions = (((item.gbpgu & mesmu.bifia) == 0) ? writePermissions : 0u);
-			frpzq type;
-			switch (item.mgebt)
+			uint permissions = (((item.Attributes & FileAttributes.ReadOnly) == 0) ? writePermissions : 0u);
+			SftpFileType type;
+			switch (item.Type)
 			{
 			case ItemType.Directory:
 				permissions |= 16384u;
 				permissions |= directoryPermissions;
-				type = frpzq.kjzht;
+				type = SftpFileType.Directory;
 				break;
 			case ItemType.File:
 				permissions |= 32768u;
 				permissions |= filePermissions;
-				type = frpzq.cwqnt;
+				type = SftpFileType.Regular;
 				break;
 			case ItemType.Device:
 				// Device and unknown types replace the accumulated bits with their own type bits,
 				// which drops the write bits set above.
 				permissions = 24576u;
 				permissions |= filePermissions;
-				type = frpzq.aalpf;
+				type = SftpFileType.Special;
 				break;
 			default:
 				permissions = 0u;
 				permissions |= filePermissions;
-				type = frpzq.kqzuv;
+				type = SftpFileType.Unknown;
 				break;
 			}
-			DateTime lastAccessTime = item.efdks;
-			DateTime lastWriteTime = item.ottkf;
-			DateTime creationTime = item.ygzwc;
-			return new gyuxc(protocolVersion, flags, item.rcxeg, 0, 0, null, null, permissions, type, creationTime, lastAccessTime, lastWriteTime);
+			DateTime lastAccessTime = item.Accessed;
+			DateTime lastWriteTime = item.Modified;
+			DateTime creationTime = item.Created;
+			return new SftpAttributes(protocolVersion, flags, item.Length, 0, 0, null, null, permissions, type, creationTime, lastAccessTime, lastWriteTime);
 		}
 
-		private onirh ToNameEntry(gmree item, DateTime now)
+		private SftpNameEntry ToNameEntry(ItemInfo item, DateTime now)
 		{
 			// The ls-style long name exists only before protocol 4.
-			string longName = ((protocolVersion >= 4) ? null : xhxsd.zvsic(item, now, isWinScp, server, 1));
-			return new onirh(item.jifgb, longName, ToAttributes(item));
+			string longName = ((protocolVersion >= 4) ? null : ServerPathHelper.FormatListing(item, now, isWinScp, server, 1));
+			return new SftpNameEntry(item.Name, longName, ToAttributes(item));
 		}
 
-		private static gmree FromAttributes(gyuxc attributes)
+		private static ItemInfo FromAttributes(SftpAttributes attributes)
 		{
-			snorr flags = attributes.zmnnj;
+			SftpAttributeFlags flags = attributes.Flags;
 			DateTime? creationTime = null;
 			DateTime? lastAccessTime = null;
 			DateTime? lastWriteTime = null;
 			long? fileSize = null;
 			// Before version 4 the one time flag carries two values, which fill last-access and
 			// last-write time.
-			if (attributes.ogjjn < 4)
+			if (attributes.Version < 4)
 			{
-				if ((flags & snorr.jiiyj) != 0)
+				if ((flags & SftpAttributeFlags.AccessTime) != 0)
 				{
-					lastAccessTime = new DateTime?(attributes.qcevy);
-					lastWriteTime = new DateTime?(attributes.nchxh);
+					lastAccessTime = new DateTime?(attributes.Accessed);
+					lastWriteTime = new DateTime?(attributes.Modified);
 				}
 			}
 			else
 			{
-				if ((flags & snorr.jiiyj) != 0)
+				if ((flags & SftpAttributeFlags.AccessTime) != 0)
 				{
-					lastAccessTime = new DateTime?(attributes.qcevy);
+					lastAccessTime = new DateTime?(attributes.Accessed);
 				}
-				if ((flags & snorr.berhb) != 0)
+				if ((flags & SftpAttributeFlags.CreateTime) != 0)
 				{
-					creationTime = new DateTime?(attributes.yhnxu);
+					creationTime = new DateTime?(attributes.Created);
 				}
-				if ((flags & snorr.mhiud) != 0)
+				if ((flags & SftpAttributeFlags.ModifyTime) != 0)
 				{
-					lastWriteTime = new DateTime?(attributes.nchxh);
+					lastWriteTime = new DateTime?(attributes.Modified);
 				}
 			}
-			if ((flags & snorr.laizn) != 0)
+			if ((flags & SftpAttributeFlags.Size) != 0)
 			{
-				fileSize = new long?(attributes.vntwm);
+				fileSize = new long?(attributes.Size);
 			}
-			return new gmree(null, null, null, fileSize, creationTime, lastWriteTime, lastAccessTime);
+			return new ItemInfo(null, null, null, fileSize, creationTime, lastWriteTime, lastAccessTime);
 		}
 
 		/// <summary>
 		/// When the create flag is absent, truncate or exclusive is invalid and yields mode 0.
 		/// ProcessOpen rejects that mode.
 		/// </summary>
-		private static nupfh GetOpenMode(fhsgl flags)
+		private static FileMode GetOpenMode(SftpOpenFlags flags)
 		{
-			if ((flags & fhsgl.gitft) != 0)
+			if ((flags & SftpOpenFlags.Create) != 0)
 			{
-				if ((flags & fhsgl.ynstw) != 0)
+				if ((flags & SftpOpenFlags.Exclusive) != 0)
 				{
-					return nupfh.gandp;
+					return FileMode.CreateNew;
 				}
-				if ((flags & fhsgl.odghq) != 0)
+				if ((flags & SftpOpenFlags.Truncate) != 0)
 				{
-					return nupfh.htkgw;
+					return FileMode.Create;
 				}
-				return nupfh.yuoup;
+				return FileMode.OpenOrCreate;
 			}
-			if ((flags & fhsgl.ynstw) != 0)
+			if ((flags & SftpOpenFlags.Exclusive) != 0)
 			{
-				return (nupfh)0;
+				return (FileMode)0;
 			}
-			if ((flags & fhsgl.odghq) != 0)
+			if ((flags & SftpOpenFlags.Truncate) != 0)
 			{
-				return (nupfh)0;
+				return (FileMode)0;
 			}
-			return nupfh.qqekb;
+			return FileMode.Open;
 		}
 
-		private static szjgn GetAccessMode(fhsgl flags)
+		private static FileAccess GetAccessMode(SftpOpenFlags flags)
 		{
-			szjgn access = (szjgn)0;
-			if ((flags & fhsgl.heyaw) != 0)
+			FileAccess access = (FileAccess)0;
+			if ((flags & SftpOpenFlags.Read) != 0)
 			{
-				access |= szjgn.defxb;
+				access |= FileAccess.Read;
 			}
-			if ((flags & fhsgl.smjlq) != 0)
+			if ((flags & SftpOpenFlags.Write) != 0)
 			{
-				access |= szjgn.nqqkf;
+				access |= FileAccess.Write;
 			}
 			return access;
 		}
 
 		protected override bool ProcessPacket(SshBuffer p0)
 		{
-			nchdd packetType = (nchdd)p0.ReadByte();
+			SftpPacketType packetType = (SftpPacketType)p0.ReadByte();
 			// Until INIT arrives, protocolVersion is 0. Any other packet returns false before a
 			// request id is read.
 			if (protocolVersion == 0)
 			{
-				if (packetType != nchdd.wszyc)
+				if (packetType != SftpPacketType.Init)
 				{
 					return false;
 				}
@@ -491,79 +492,79 @@ namespace ojexk
 			{
 				switch (packetType)
 				{
-				case nchdd.tnctb:
+				case SftpPacketType.Write:
 					ProcessWrite(p0, requestId);
 					break;
-				case nchdd.tqcfl:
-				case nchdd.czpit:
-				case nchdd.owftj:
+				case SftpPacketType.Stat:
+				case SftpPacketType.Fstat:
+				case SftpPacketType.Lstat:
 					ProcessStat(p0, requestId, packetType);
 					break;
-				case nchdd.lltvo:
+				case SftpPacketType.Fsetstat:
 					ProcessSetHandleAttributes(p0, requestId);
 					break;
-				case nchdd.rkxfj:
+				case SftpPacketType.Open:
 					ProcessOpen(p0, requestId);
 					break;
-				case nchdd.wuyth:
+				case SftpPacketType.Close:
 					ProcessClose(p0, requestId);
 					break;
-				case nchdd.wixej:
+				case SftpPacketType.Read:
 					ProcessRead(p0, requestId);
 					break;
-				case nchdd.oujnm:
+				case SftpPacketType.Opendir:
 					ProcessOpenDirectory(p0, requestId);
 					break;
-				case nchdd.uccta:
+				case SftpPacketType.Readdir:
 					ProcessReadDirectory(p0, requestId);
 					break;
-				case nchdd.srdzh:
+				case SftpPacketType.Rename:
 					if (protocolVersion >= 2)
 					{
 						ProcessPathRequest(p0, requestId, packetType);
 					}
 					else
 					{
-						SendStatus(requestId, czzag.hielu, "Request not supported.");
+						SendStatus(requestId, SftpStatusCode.OpUnsupported, "Request not supported.");
 					}
 					break;
-				case nchdd.fbjue:
-				case nchdd.shjgk:
-				case nchdd.rvclj:
-				case nchdd.acdha:
-				case nchdd.fjksc:
+				case SftpPacketType.Setstat:
+				case SftpPacketType.Remove:
+				case SftpPacketType.Mkdir:
+				case SftpPacketType.Rmdir:
+				case SftpPacketType.Realpath:
 					ProcessPathRequest(p0, requestId, packetType);
 					break;
-				case nchdd.psigh:
-				case nchdd.eysno:
+				case SftpPacketType.Readlink:
+				case SftpPacketType.Symlink:
 					if (protocolVersion >= 3)
 					{
 						ProcessPathRequest(p0, requestId, packetType);
 					}
 					else
 					{
-						SendStatus(requestId, czzag.hielu, "Request not supported.");
+						SendStatus(requestId, SftpStatusCode.OpUnsupported, "Request not supported.");
 					}
 					break;
-				case nchdd.vvnbw:
+				case SftpPacketType.Extended:
 					ProcessExtended(p0, requestId, packetType);
 					break;
 				default:
-					SendStatus(requestId, czzag.hielu, "Request not supported.");
+					SendStatus(requestId, SftpStatusCode.OpUnsupported, "Request not supported.");
 					break;
 				}
 			}
-			catch (rxfle parserError)
+			catch (MalformedDataException parserError)
 			{
 				server.Log(LogLevel.Debug, "SFTP packet parser error: {0}", parserError.Message);
-				SendStatus(requestId, czzag.bjfxf, "Error while parsing request.");
+				SendStatus(requestId, SftpStatusCode.BadMessage, "Error while parsing request.");
 			}
 			catch (SftpProtocolException protocolError)
 			{
 				server.Log(LogLevel.Debug, "SFTP protocol error: {0}", protocolError.Message);
-				SendStatus(requestId, czzag.ptmee, protocolError.Message);
+				SendStatus(requestId, SftpStatusCode.Failure, protocolError.Message);
 			}
-			catch (ahrwb fileSystemError)
+			catch (FileSystemException fileSystemError)
 			{
 				string text = fileSystemError.Message;
 				string text2;
@@ -578,9 +579,9 @@ namespace ojexk
 				{
 					text2 = string.Empty;
 				}
-				if (fileSystemError.dljdc != 0 && fileSystemError.fglyj == dhdts.vogsa)
+				if (fileSystemError.SystemErrorCode != 0 && fileSystemError.Kind == FileSystemError.SystemError)
 				{
-					server.Log(LogLevel.Verbose, "Filesystem access error: {0} (0x{1:X8}){2}", text, fileSystemError.dljdc, text2);
+					server.Log(LogLevel.Verbose, "Filesystem access error: {0} (0x{1:X8}){2}", text, fileSystemError.SystemErrorCode, text2);
 				}
 				else
 				{
@@ -593,7 +594,7 @@ namespace ojexk
 				OnError(ex);
 				try
 				{
-					SendStatus(requestId, czzag.ptmee, "Internal server error.");
+					SendStatus(requestId, SftpStatusCode.Failure, "Internal server error.");
 				}
 				catch
 				{
@@ -604,12 +605,12 @@ namespace ojexk
 			return true;
 		}
 
-		private void ProcessExtended(SshBuffer packet, int requestId, nchdd packetType)
+		private void ProcessExtended(SshBuffer packet, int requestId, SftpPacketType packetType)
 		{
 			string text = packet.ReadUtf8String();
 			if (text == "fsync@openssh.com")
 			{
-				cccve(packet, requestId);
+				ProcessFsync(packet, requestId);
 			}
 			else if (text == "check-file-name")
 			{
@@ -621,22 +622,22 @@ namespace ojexk
 			}
 			else
 			{
-				SendStatus(requestId, czzag.hielu, "Extended request not supported.");
+				SendStatus(requestId, SftpStatusCode.OpUnsupported, "Extended request not supported.");
 			}
 		}
 
 		private void ProcessCheckFileHandle(SshBuffer packet, int requestId)
 		{
-			emyjj handle;
+			IHandle handle;
 			HandleInfo info = GetHandle(packet, requestId, out handle);
 			if (info == null)
 			{
 				return;
 			}
-			fflvo file = handle as fflvo;
+			IFileHandle file = handle as IFileHandle;
 			if (file == null)
 			{
-				SendStatus(requestId, czzag.ptmee, "Handle does not belong to a file");
+				SendStatus(requestId, SftpStatusCode.Failure, "Handle does not belong to a file");
 			}
 			else
 			{
@@ -648,18 +649,18 @@ namespace ojexk
 		{
 			string path = ReadPath(packet);
 			path = GetFullPath(path);
-			fflvo file = fileSystem.obvik(path, nupfh.qqekb, szjgn.defxb);
+			IFileHandle file = fileSystem.OpenFile(path, FileMode.Open, FileAccess.Read);
 			try
 			{
 				ProcessCheckFile(packet, requestId, file);
 			}
 			finally
 			{
-				file.mxgbx(true);
+				file.Close(true);
 			}
 		}
 
-		private void ProcessCheckFile(SshBuffer packet, int requestId, fflvo file)
+		private void ProcessCheckFile(SshBuffer packet, int requestId, IFileHandle file)
 		{
 			string text = packet.ReadUtf8String();
 			ulong offset = packet.ReadUInt64();
@@ -668,18 +669,18 @@ namespace ojexk
 			// A block size of 0 is allowed; any other value must be at least 256.
 			if (blockSize > 0 && blockSize < 256)
 			{
-				SendStatus(requestId, czzag.ptmee, "Block size must be at least 256 bytes");
+				SendStatus(requestId, SftpStatusCode.Failure, "Block size must be at least 256 bytes");
 				return;
 			}
 			// The first client-listed algorithm that is supported is used. The list is in the
 			// client's order of preference.
 			HashingAlgorithmId hashingAlgorithmId = (from name in text.Split(',')
-				select oqnec.hkdoc(name) into id
+				select ChecksumNames.Parse(name) into id
 				where HashingAlgorithm.IsSupported(id, true)
 				select id).FirstOrDefault();
 			if (hashingAlgorithmId == default(HashingAlgorithmId))
 			{
-				SendStatus(requestId, czzag.ptmee, "No common hashing algorithms");
+				SendStatus(requestId, SftpStatusCode.Failure, "No common hashing algorithms");
 				return;
 			}
 			// The offset is cast to long below, so larger values would turn negative.
@@ -689,9 +690,9 @@ namespace ojexk
 			}
 			ChecksumAlgorithm checksumAlgorithm = (ChecksumAlgorithm)hashingAlgorithmId;
 			long? startOffset = (long)offset;
-			byte[] hash = Checksum.jipff(file, checksumAlgorithm, startOffset, length, blockSize);
-			string algorithmName = oqnec.jgkrp(hashingAlgorithmId);
-			wszch response = new wszch(algorithmName, hash);
+			byte[] hash = Checksum.Compute(file, checksumAlgorithm, startOffset, length, blockSize);
+			string algorithmName = ChecksumNames.GetName(hashingAlgorithmId);
+			SftpExtendedReply response = new SftpExtendedReply(algorithmName, hash);
 			SendResponse(requestId, response);
 		}
 
@@ -716,7 +717,7 @@ namespace ojexk
 				list.Add("newline");
 				list.Add(axzia.NewLine);
 			}
-			if (pathHelper.xgtsy)
+			if (pathHelper.SupportsFsync)
 			{
 				list.Add("fsync@openssh.com");
 				list.Add("1");
@@ -735,7 +736,7 @@ namespace ojexk
 				supportedPacket.WriteString("check-file");
 				supported = supportedPacket.ToArray();
 			}
-			pxjgo versionResponse = new pxjgo(protocolVersion, list.ToArray(), supported);
+			SftpVersionResponse versionResponse = new SftpVersionResponse(protocolVersion, list.ToArray(), supported);
 			packet.Encoding = encoding;
 			SendResponse(null, versionResponse);
 		}
@@ -744,7 +745,7 @@ namespace ojexk
 		{
 			string path = ReadPath(packet);
 			path = GetFullPath(path);
-			jvkxd directory = fileSystem.uwjub(path, "*");
+			IDirectoryLister directory = fileSystem.OpenDirectory(path, "*");
 			HandleInfo info = AddHandle(false, path, directory, false, false);
 			SendHandle(requestId, info.Id);
 		}
@@ -752,80 +753,80 @@ namespace ojexk
 		private void ProcessOpen(SshBuffer packet, int requestId)
 		{
 			string path = ReadPath(packet);
-			szjgn access;
-			nupfh mode;
+			FileAccess access;
+			FileMode mode;
 			bool append;
 			bool textMode;
 			if (protocolVersion <= 4)
 			{
-				fhsgl flags = (fhsgl)packet.ReadUInt32();
+				SftpOpenFlags flags = (SftpOpenFlags)packet.ReadUInt32();
 				// Only flag bits below 0x80 are accepted for versions up to 4.
-				if ((flags & (fhsgl)0xFFFFFF80u) != 0)
+				if ((flags & (SftpOpenFlags)0xFFFFFF80u) != 0)
 				{
-					SendStatus(requestId, czzag.ptmee, "Unsupported file open mode.");
+					SendStatus(requestId, SftpStatusCode.Failure, "Unsupported file open mode.");
 					return;
 				}
 				mode = GetOpenMode(flags);
-				if (mode == (nupfh)0)
+				if (mode == (FileMode)0)
 				{
-					SendStatus(requestId, czzag.ptmee, "Invalid file open mode.");
+					SendStatus(requestId, SftpStatusCode.Failure, "Invalid file open mode.");
 					return;
 				}
 				access = GetAccessMode(flags);
-				if (access == (szjgn)0)
+				if (access == (FileAccess)0)
 				{
-					SendStatus(requestId, czzag.ptmee, "Invalid file access mode.");
+					SendStatus(requestId, SftpStatusCode.Failure, "Invalid file access mode.");
 					return;
 				}
-				append = (flags & fhsgl.gigsp) != 0;
-				textMode = (flags & fhsgl.agxtn) != 0;
+				append = (flags & SftpOpenFlags.Append) != 0;
+				textMode = (flags & SftpOpenFlags.Text) != 0;
 			}
 			else
 			{
-				access = (szjgn)packet.ReadInt32();
+				access = (FileAccess)packet.ReadInt32();
 				int flags = packet.ReadInt32();
 				append = (flags & 8) != 0;
 				textMode = (flags & 0x20) != 0;
 				// These clear bits 4, 128 and 256, i.e. the append-data and attribute access
 				// rights. Only read and write may remain.
-				access &= (szjgn)(-5);
-				access &= (szjgn)(-385);
-				if ((access & (szjgn)(-4)) != 0)
+				access &= (FileAccess)(-5);
+				access &= (FileAccess)(-385);
+				if ((access & (FileAccess)(-4)) != 0)
 				{
-					SendStatus(requestId, czzag.ptmee, "Unsupported file access mode.");
+					SendStatus(requestId, SftpStatusCode.Failure, "Unsupported file access mode.");
 					return;
 				}
 				// The disposition is 0 to 7 on the wire and is mapped to 1 to 8. Values above 5
 				// are rejected.
-				mode = (nupfh)(1 + (flags & 7));
+				mode = (FileMode)(1 + (flags & 7));
 				if ((int)mode < 1 || (int)mode > 5)
 				{
-					SendStatus(requestId, czzag.ptmee, "Invalid file open mode.");
+					SendStatus(requestId, SftpStatusCode.Failure, "Invalid file open mode.");
 					return;
 				}
 				if ((flags & 0x10) != 0 && (flags & 8) == 0)
 				{
-					SendStatus(requestId, czzag.ptmee, "Atomic append not supported.");
+					SendStatus(requestId, SftpStatusCode.Failure, "Atomic append not supported.");
 					return;
 				}
 				if ((flags & 0x1C0) != 0)
 				{
-					SendStatus(requestId, czzag.ptmee, "File locks not supported.");
+					SendStatus(requestId, SftpStatusCode.Failure, "File locks not supported.");
 					return;
 				}
 			}
 			// The attributes are parsed only to move past them in the packet and are otherwise
 			// ignored.
-			new gyuxc(packet, protocolVersion);
+			new SftpAttributes(packet, protocolVersion);
 			string fullPath = GetFullPath(path);
-			fflvo file = fileSystem.obvik(fullPath, mode, access);
+			IFileHandle file = fileSystem.OpenFile(fullPath, mode, access);
 			HandleInfo info = AddHandle(true, fullPath, file, append, textMode);
 			SendHandle(requestId, info.Id);
 		}
 
 		private void ProcessClose(SshBuffer packet, int requestId)
 		{
-			emyjj handle;
+			IHandle handle;
 			HandleInfo info = GetHandle(packet, requestId, out handle);
 			if (info == null)
 			{
@@ -833,7 +834,7 @@ namespace ojexk
 			}
 			try
 			{
-				handle.mxgbx(true);
+				handle.Close(true);
 			}
 			finally
 			{
@@ -853,32 +854,32 @@ namespace ojexk
 		private void ProcessRead(SshBuffer packet, int requestId)
 		{
 			HandleInfo info;
-			fflvo file = GetFileHandle(packet, requestId, out info);
+			IFileHandle file = GetFileHandle(packet, requestId, out info);
 			if (file == null)
 			{
 				return;
 			}
 			if (info.IsAppend)
 			{
-				SendStatus(requestId, czzag.ptmee, "Cannot read in append mode.");
+				SendStatus(requestId, SftpStatusCode.Failure, "Cannot read in append mode.");
 				return;
 			}
 			long offset = packet.ReadInt64();
 			// Text-mode handles ignore the offset and read sequentially.
 			if (!info.IsTextMode && offset != info.Position)
 			{
-				info.Position = file.jiddb(vfisf.emcgm, offset);
+				info.Position = file.Seek(SeekOrigin.Begin, offset);
 			}
 			// At most 64 KiB is read per request, matching the large pool buffer.
 			int remaining = Math.Min(packet.ReadInt32(), 65536);
-			SshBuffer response = largePacketPool.akiph();
+			SshBuffer response = largePacketPool.Rent();
 			response.EnsureCapacity(13 + remaining);
 			byte[] array = response.GetBuffer();
 			int total = 0;
 			bool endOfFile = false;
 			while (remaining > 0)
 			{
-				int read = file.fwxyt(array, 13 + total, remaining);
+				int read = file.Read(array, 13 + total, remaining);
 				if (read == 0)
 				{
 					endOfFile = true;
@@ -891,7 +892,7 @@ namespace ojexk
 			if (endOfFile && total == 0)
 			{
 				response.Dispose();
-				SendStatus(requestId, czzag.eownu, "End of file.");
+				SendStatus(requestId, SftpStatusCode.Eof, "End of file.");
 				return;
 			}
 			// The header is written in place: length excludes its own 4 bytes, type 103 is DATA,
@@ -907,7 +908,7 @@ namespace ojexk
 		private void ProcessWrite(SshBuffer packet, int requestId)
 		{
 			HandleInfo info;
-			fflvo file = GetFileHandle(packet, requestId, out info);
+			IFileHandle file = GetFileHandle(packet, requestId, out info);
 			if (file == null)
 			{
 				return;
@@ -916,11 +917,11 @@ namespace ojexk
 			if (info.IsAppend)
 			{
 				// Append handles always write at the end, whatever offset is sent.
-				info.Position = file.jiddb(vfisf.ajglj, 0L);
+				info.Position = file.Seek(SeekOrigin.End, 0L);
 			}
 			else if (!info.IsTextMode && offset != info.Position)
 			{
-				info.Position = file.jiddb(vfisf.emcgm, offset);
+				info.Position = file.Seek(SeekOrigin.Begin, offset);
 			}
 			int length = packet.ReadInt32();
 			byte[] buffer = packet.GetBuffer();
@@ -930,35 +931,35 @@ namespace ojexk
 			// The declared data length must match exactly the bytes left in the packet.
 			if (length < 0 || length != available)
 			{
-				SendStatus(requestId, czzag.bjfxf, "Badly formed packet received.");
+				SendStatus(requestId, SftpStatusCode.BadMessage, "Badly formed packet received.");
 				return;
 			}
-			file.yvpbe(buffer, start, length);
+			file.Write(buffer, start, length);
 			info.Position += length;
 			SendOk(requestId);
 		}
 
 		private void ProcessReadDirectory(SshBuffer packet, int requestId)
 		{
-			jvkxd directory = GetDirectoryHandle(packet, requestId);
+			IDirectoryLister directory = GetDirectoryHandle(packet, requestId);
 			if (directory == null)
 			{
 				return;
 			}
 			DateTime now = DateTime.Now;
-			List<onirh> list = new List<onirh>();
-			xiioa response = new xiioa(list);
+			List<SftpNameEntry> list = new List<SftpNameEntry>();
+			SftpNameResponse response = new SftpNameResponse(list);
 			int size = 0;
 			do
 			{
-				gmree item = directory.mnoqv();
+				ItemInfo item = directory.ReadNext();
 				if (item == null)
 				{
 					break;
 				}
-				onirh entry = ToNameEntry(item, now);
+				SftpNameEntry entry = ToNameEntry(item, now);
 				list.Add(entry);
-				size += entry.pclii;
+				size += entry.EstimatedSize;
 			}
 			while (list.Count <= 64 && size < 16384);
 			if (list.Count > 0)
@@ -967,43 +968,43 @@ namespace ojexk
 			}
 			else
 			{
-				SendStatus(requestId, czzag.eownu, "End of directory.");
+				SendStatus(requestId, SftpStatusCode.Eof, "End of directory.");
 			}
 		}
 
-		private void ProcessPathRequest(SshBuffer packet, int requestId, nchdd packetType)
+		private void ProcessPathRequest(SshBuffer packet, int requestId, SftpPacketType packetType)
 		{
 			string path = ReadPath(packet);
 			path = GetFullPath(path);
 			switch (packetType)
 			{
-			case nchdd.psigh:
-				SendStatus(requestId, czzag.ptmee, "Not a symlink.");
+			case SftpPacketType.Readlink:
+				SendStatus(requestId, SftpStatusCode.Failure, "Not a symlink.");
 				return;
-			case nchdd.eysno:
-				SendStatus(requestId, czzag.ptmee, "Symlinks not supported.");
+			case SftpPacketType.Symlink:
+				SendStatus(requestId, SftpStatusCode.Failure, "Symlinks not supported.");
 				return;
-			case nchdd.shjgk:
-				fileSystem.ubynl(path);
+			case SftpPacketType.Remove:
+				fileSystem.DeleteFile(path);
 				break;
-			case nchdd.rvclj:
+			case SftpPacketType.Mkdir:
 			{
-				gmree attributes = FromAttributes(new gyuxc(packet, protocolVersion));
-				if ((attributes.fcnuo & actbm.zkfte) != 0)
+				ItemInfo attributes = FromAttributes(new SftpAttributes(packet, protocolVersion));
+				if ((attributes.Fields & ItemInfoFields.Length) != 0)
 				{
-					SendStatus(requestId, czzag.ptmee, "Cannot set specified flags.");
+					SendStatus(requestId, SftpStatusCode.Failure, "Cannot set specified flags.");
 					return;
 				}
-				fileSystem.sxvir(path);
+				fileSystem.CreateDirectory(path);
 				break;
 			}
-			case nchdd.acdha:
-				fileSystem.rpsqu(path);
+			case SftpPacketType.Rmdir:
+				fileSystem.DeleteDirectory(path);
 				break;
-			case nchdd.fjksc:
-				SendResponse(requestId, new xiioa(new onirh(protocolVersion, path)));
+			case SftpPacketType.Realpath:
+				SendResponse(requestId, new SftpNameResponse(new SftpNameEntry(protocolVersion, path)));
 				return;
-			case nchdd.srdzh:
+			case SftpPacketType.Rename:
 			{
 				string newPath = ReadPath(packet);
 				newPath = GetFullPath(newPath);
@@ -1016,40 +1017,40 @@ namespace ojexk
 					{
 						if ((flags & 0xFFFFFFFAu) != 0)
 						{
-							SendStatus(requestId, czzag.hielu, "Unsupported rename flag.");
+							SendStatus(requestId, SftpStatusCode.OpUnsupported, "Unsupported rename flag.");
 							return;
 						}
-						if ((flags & 1u) == 0 && fileSystem.eqawq(newPath) != null)
+						if ((flags & 1u) == 0 && fileSystem.GetItemInfo(newPath) != null)
 						{
-							SendStatus(requestId, czzag.vxvdc, "Already exists.");
+							SendStatus(requestId, SftpStatusCode.FileAlreadyExists, "Already exists.");
 							return;
 						}
 					}
 				}
-				fileSystem.nound(path, newPath);
+				fileSystem.Move(path, newPath);
 				break;
 			}
-			case nchdd.fbjue:
+			case SftpPacketType.Setstat:
 			{
-				gmree attributes = FromAttributes(new gyuxc(packet, protocolVersion));
-				fileSystem.lgoak(path, attributes);
+				ItemInfo attributes = FromAttributes(new SftpAttributes(packet, protocolVersion));
+				fileSystem.SetItemInfo(path, attributes);
 				break;
 			}
 			default:
-				SendStatus(requestId, czzag.ptmee, "Bad packet type.");
+				SendStatus(requestId, SftpStatusCode.Failure, "Bad packet type.");
 				return;
 			}
 			SendOk(requestId);
 		}
 
-		private void ProcessStat(SshBuffer packet, int requestId, nchdd packetType)
+		private void ProcessStat(SshBuffer packet, int requestId, SftpPacketType packetType)
 		{
 			string path;
 			switch (packetType)
 			{
-			case nchdd.czpit:
+			case SftpPacketType.Fstat:
 			{
-				emyjj handle;
+				IHandle handle;
 				HandleInfo info = GetHandle(packet, requestId, out handle);
 				if (info == null)
 				{
@@ -1058,13 +1059,13 @@ namespace ojexk
 				path = info.Path;
 				break;
 			}
-			case nchdd.tqcfl:
-			case nchdd.owftj:
+			case SftpPacketType.Stat:
+			case SftpPacketType.Lstat:
 				path = ReadPath(packet);
 				path = GetFullPath(path);
 				break;
 			default:
-				SendStatus(requestId, czzag.ptmee, "Bad packet type.");
+				SendStatus(requestId, SftpStatusCode.Failure, "Bad packet type.");
 				return;
 			}
 			if (protocolVersion >= 4)
@@ -1072,46 +1073,46 @@ namespace ojexk
 				// Version 4 and later send a flags word that is read here only to consume it.
 				packet.ReadUInt32();
 			}
-			gmree item = fileSystem.eqawq(path);
+			ItemInfo item = fileSystem.GetItemInfo(path);
 			if (item == null)
 			{
-				SendStatus(requestId, czzag.rtvav, "File not found.");
+				SendStatus(requestId, SftpStatusCode.NoSuchFile, "File not found.");
 				return;
 			}
-			gyuxc attributes = ToAttributes(item);
-			umbzc response = new umbzc(attributes);
+			SftpAttributes attributes = ToAttributes(item);
+			SftpAttrsResponse response = new SftpAttrsResponse(attributes);
 			SendResponse(requestId, response);
 		}
 
 		private void ProcessSetHandleAttributes(SshBuffer packet, int requestId)
 		{
-			emyjj handle;
+			IHandle handle;
 			HandleInfo info = GetHandle(packet, requestId, out handle);
 			if (info == null)
 			{
 				return;
 			}
-			gyuxc attributes = new gyuxc(packet, protocolVersion);
-			gmree item = FromAttributes(attributes);
-			handle.csmqj(item);
+			SftpAttributes attributes = new SftpAttributes(packet, protocolVersion);
+			ItemInfo item = FromAttributes(attributes);
+			handle.SetInfo(item);
 			SendOk(requestId);
 		}
 
-		public void cccve(SshBuffer p0, int p1)
+		public void ProcessFsync(SshBuffer p0, int p1)
 		{
 			HandleInfo info;
-			fflvo file = GetFileHandle(p0, p1, out info);
+			IFileHandle file = GetFileHandle(p0, p1, out info);
 			if (file == null)
 			{
 				return;
 			}
 			try
 			{
-				file.wqnel();
+				file.Flush();
 			}
 			catch (NotSupportedException)
 			{
-				SendStatus(p1, czzag.hielu, "Extended request not supported on this file system.");
+				SendStatus(p1, SftpStatusCode.OpUnsupported, "Extended request not supported on this file system.");
 				return;
 			}
 			SendOk(p1);
@@ -1121,58 +1122,58 @@ namespace ojexk
 		{
 			string text = packet.ReadString();
 			server.Log(LogLevel.Verbose, "Resolving path: {0}", text);
-			text = xhxsd.dgysr(text, pathHelper, pathOption);
+			text = ServerPathHelper.NormalizePath(text, pathHelper, pathOption);
 			return text;
 		}
 
-		private void SendFileSystemError(int requestId, ahrwb error)
+		private void SendFileSystemError(int requestId, FileSystemException error)
 		{
-			czzag status;
-			switch (error.fglyj)
+			SftpStatusCode status;
+			switch (error.Kind)
 			{
-			case dhdts.mqwcp:
-			case dhdts.htjfw:
+			case FileSystemError.InvalidPath:
+			case FileSystemError.DirectoryNotFound:
 				// For these errors, version 4 and later have a more specific code; older clients
 				// get the generic one.
-				status = ((protocolVersion >= 4) ? czzag.cbihy : czzag.rtvav);
+				status = ((protocolVersion >= 4) ? SftpStatusCode.NoSuchPath : SftpStatusCode.NoSuchFile);
 				break;
-			case dhdts.apyzn:
-				status = czzag.rtvav;
+			case FileSystemError.FileNotFound:
+				status = SftpStatusCode.NoSuchFile;
 				break;
-			case dhdts.xhzzc:
-			case dhdts.frvoo:
-				status = czzag.qjdxs;
+			case FileSystemError.AccessDenied:
+			case FileSystemError.NotAvailable:
+				status = SftpStatusCode.PermissionDenied;
 				break;
-			case dhdts.hxjvk:
-				status = czzag.frbss;
+			case FileSystemError.InvalidHandle:
+				status = SftpStatusCode.InvalidHandle;
 				break;
-			case dhdts.ntzkq:
-				status = czzag.vxvdc;
+			case FileSystemError.AlreadyExists:
+				status = SftpStatusCode.FileAlreadyExists;
 				break;
-			case dhdts.uobiw:
-				status = ((protocolVersion >= 5) ? czzag.pfzsy : czzag.ptmee);
+			case FileSystemError.NotEnoughSpace:
+				status = ((protocolVersion >= 5) ? SftpStatusCode.NoSpaceOnFilesystem : SftpStatusCode.Failure);
 				break;
 			default:
-				status = czzag.ptmee;
+				status = SftpStatusCode.Failure;
 				break;
 			}
 			SendStatus(requestId, status, error.Message);
 		}
 
-		private void SendStatus(int requestId, czzag status, string message)
+		private void SendStatus(int requestId, SftpStatusCode status, string message)
 		{
 			// Codes from 9 up don't exist before version 4, so they are downgraded to the generic
 			// failure.
-			if (protocolVersion < 4 && status >= (czzag)9)
+			if (protocolVersion < 4 && status >= (SftpStatusCode)9)
 			{
-				status = czzag.ptmee;
+				status = SftpStatusCode.Failure;
 			}
-			SendResponse(requestId, new pjwpm(status, message));
+			SendResponse(requestId, new SftpStatusResponse(status, message));
 		}
 
 		private void SendHandle(int requestId, int handleId)
 		{
-			SshBuffer packet = smallPacketPool.akiph();
+			SshBuffer packet = smallPacketPool.Rent();
 			byte[] array = packet.GetBuffer();
 			SshEncoding.WriteInt32(array, 0, 13);
 			array[4] = 102;
@@ -1185,7 +1186,7 @@ namespace ojexk
 
 		private void SendOk(int requestId)
 		{
-			SshBuffer packet = smallPacketPool.akiph();
+			SshBuffer packet = smallPacketPool.Rent();
 			byte[] array = packet.GetBuffer();
 			SshEncoding.WriteInt32(array, 0, 19);
 			array[4] = 101;
@@ -1199,21 +1200,21 @@ namespace ojexk
 			SendPacket(packet);
 		}
 
-		private void SendResponse(int? requestId, lckwr response)
+		private void SendResponse(int? requestId, SftpResponse response)
 		{
-			SshBuffer packet = largePacketPool.akiph();
+			SshBuffer packet = largePacketPool.Rent();
 			packet.Encoding = encoding;
 			byte[] array = packet.GetBuffer();
 			packet.Length = 0;
 			// A length placeholder goes first. Only the low three bytes are patched, so replies
 			// must stay under 16 MiB.
 			packet.WriteInt32(0);
-			packet.WriteByte((byte)response.ndalk);
+			packet.WriteByte((byte)response.PacketType);
 			if (requestId.HasValue)
 			{
 				packet.WriteInt32(requestId.Value);
 			}
-			response.ckbjs(packet);
+			response.Write(packet);
 			int length = packet.Length;
 			length -= 4;
 			array[1] = (byte)((uint)(length >> 16) & 0xFFu);

@@ -118,7 +118,7 @@ namespace ojexk
 		private void Need(int count)
 		{
 			if (count < 0 || length - position < count)
-				throw new rxfle("Unexpected end of data.");
+				throw new MalformedDataException("Unexpected end of data.");
 		}
 
 		public byte ReadByte()

@@ -85,7 +85,7 @@ namespace ojexk
 			return result;
 		}
 
-		tcqfe ISubsystemContext.GetFileSystem()
+		IFileSystem ISubsystemContext.GetFileSystem()
 		{
 			if (this.server == null)
 			{
@@ -173,7 +173,7 @@ namespace ojexk
 			}
 		}
 
-		bool ISubsystemContext.TryRunShellCommand(mmslx shell, IShellOutput console, string command, ufeha arguments, out int exitCode, out knrdc commandHandler)
+		bool ISubsystemContext.TryRunShellCommand(IShell shell, IShellOutput console, string command, ConsoleParameters arguments, out int exitCode, out ICommand commandHandler)
 		{
 			exitCode = 0;
 			commandHandler = null;
@@ -181,18 +181,18 @@ namespace ojexk
 			{
 				return false;
 			}
-			ShellCommandEventArgs shellCommandEventArgs = new ShellCommandEventArgs(this.user.ToOriginalUser(), command, arguments, this.session, console, shell.xdufn);
+			ShellCommandEventArgs shellCommandEventArgs = new ShellCommandEventArgs(this.user.ToOriginalUser(), command, arguments, this.session, console, shell.Name);
 			// When OnShellCommand returns false, the command counts as not handled and exitCode stays 0.
 			if (!this.server.OnShellCommand(this.session, shellCommandEventArgs))
 			{
 				return false;
 			}
 			exitCode = shellCommandEventArgs.ExitCode;
-			// An Action supplied by the handler takes priority: it is wrapped in vwxdo and
+			// An Action supplied by the handler takes priority: it is wrapped in ShellCommandProcess and
 			// reported as handled. Otherwise HasOutput decides.
 			if (shellCommandEventArgs.Action != null)
 			{
-				commandHandler = new vwxdo(shell, command, shellCommandEventArgs.Arguments, shellCommandEventArgs.Action);
+				commandHandler = new ShellCommandProcess(shell, command, shellCommandEventArgs.Arguments, shellCommandEventArgs.Action);
 				return true;
 			}
 			return shellCommandEventArgs.HasOutput;

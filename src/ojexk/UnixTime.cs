@@ -3,7 +3,7 @@ using ojexk;
 
 namespace ojexk {
 
- internal static class dxwjf {
+ internal static class UnixTime {
 
   /// <summary>
   /// Seconds from 0001-01-01 to 1970-01-01, so Ticks / TicksPerSecond - EpochSeconds gives Unix
@@ -13,7 +13,7 @@ namespace ojexk {
 
   private const long TicksPerSecond = 10000000;
 
-  public static Boolean vqylk(String text, out DateTime time) {
+  public static Boolean TryParse(String text, out DateTime time) {
    UInt32 seconds;
    if (!UInt32.TryParse(text, out seconds)) {
     // On failure the out value is the Unix epoch, which is how the caller gets a defined date.
@@ -21,22 +21,22 @@ namespace ojexk {
     time = new DateTime(EpochSeconds * TicksPerSecond, DateTimeKind.Utc);
     return false;
    }
-   time = bbgef(seconds, 0);
+   time = FromSeconds(seconds, 0);
    return true;
   }
 
   /// <summary>
   /// Dates before 1970 are clamped to 0 so that callers never receive a negative count.
   /// </summary>
-  public static Int64 sslle(DateTime time) {
-   Int64 seconds = witsx(time);
+  public static Int64 ToNonNegativeSeconds(DateTime time) {
+   Int64 seconds = ToSeconds(time);
    if (seconds < 0) {
     return 0;
    }
    return seconds;
   }
 
-  public static Int64 witsx(DateTime time) {
+  public static Int64 ToSeconds(DateTime time) {
    return time.Ticks / TicksPerSecond - EpochSeconds;
   }
 
@@ -44,14 +44,14 @@ namespace ojexk {
   /// Nanoseconds are cut down to whole 100 ns ticks, so 1999 ns becomes 19 ticks. The DateTime
   /// constructor throws on results outside its range.
   /// </summary>
-  public static DateTime bbgef(Int64 seconds, Int32 nanoseconds) {
+  public static DateTime FromSeconds(Int64 seconds, Int32 nanoseconds) {
    return new DateTime((seconds + EpochSeconds) * TicksPerSecond + nanoseconds/100, DateTimeKind.Utc);
   }
 
   /// <summary>
   /// Example: Ticks ending in 1234567 give 123456700 ns.
   /// </summary>
-  public static Int32 tyrzg(DateTime time) {
+  public static Int32 GetNanoseconds(DateTime time) {
    return (Int32) (time.Ticks % TicksPerSecond) * 100;
   }
  }

@@ -175,7 +175,7 @@ namespace ojexk
 		IEnumerable<zacro> yhuek();
 		IEnumerable<vgqpq> guvuy();
 		tcqft vcqyg(tcqft item);
-		hcisc tjyqw();
+		INodePathApi tjyqw();
 	}
 }
 namespace ojexk

@@ -28,9 +28,9 @@ namespace ojexk
 	internal class lfvgf { }
 	internal class lhspv { }
 	internal class ltujm { }
-	internal interface lvdaa
+	internal interface INodeExistence
 	{
-		bool ykcdk(NodePath path);
+		bool Exists(NodePath path);
 	}
 	internal interface muqgf { }
 	internal class mwlxa { }

@@ -6,32 +6,32 @@ using Rebex;
 using Rebex.IO;
 using Rebex.Security.Authentication;
 namespace ojexk {
-internal class wszch : lckwr {
+internal class SftpExtendedReply : SftpResponse {
 readonly string name;
 readonly byte[] data;
-public wszch(string name,byte[] data):base(nchdd.kgvkc) {
+public SftpExtendedReply(string name,byte[] data):base(SftpPacketType.ExtendedReply) {
 this.name = name;
 this.data = data;
 }
-public override void ckbjs(SshBuffer writer) {
+public override void Write(SshBuffer writer) {
 writer.WriteString(name);
 writer.WriteBytes(data);
 }
 }
-internal class pjwpm : lckwr {
-readonly czzag code;
+internal class SftpStatusResponse : SftpResponse {
+readonly SftpStatusCode code;
 readonly string message;
-public override void ckbjs(SshBuffer writer) {
+public override void Write(SshBuffer writer) {
 writer.WriteInt32((int)code);
 writer.WriteString(message);
 // A trailing 0 follows the message.
 writer.WriteInt32(0);
 }
-public pjwpm(czzag code,string message):base(nchdd.xwddb) {
+public SftpStatusResponse(SftpStatusCode code,string message):base(SftpPacketType.Status) {
 this.code = code;
 this.message = message;
 }
-public czzag Code {
+public SftpStatusCode Code {
 get {
 return code;
 }
@@ -42,47 +42,47 @@ return message;
 }
 }
 }
-internal class xiioa : lckwr {
-readonly List<onirh> entries;
-public override void ckbjs(SshBuffer writer) {
+internal class SftpNameResponse : SftpResponse {
+readonly List<SftpNameEntry> entries;
+public override void Write(SshBuffer writer) {
 writer.WriteInt32(entries.Count);
 for(int i=0;i<entries.Count;i++) {
 entries[i].Write(writer);
 }
 }
-public xiioa(List<onirh> entries):base(nchdd.bkqwd) {
+public SftpNameResponse(List<SftpNameEntry> entries):base(SftpPacketType.Name) {
 this.entries = entries;
 }
-public xiioa(onirh entry):base(nchdd.bkqwd) {
-entries = new List<onirh>(1);
+public SftpNameResponse(SftpNameEntry entry):base(SftpPacketType.Name) {
+entries = new List<SftpNameEntry>(1);
 entries.Add(entry);
 }
-public xiioa(SshBuffer reader,int version):base(nchdd.bkqwd) {
+public SftpNameResponse(SshBuffer reader,int version):base(SftpPacketType.Name) {
 int count=reader.ReadInt32();
-entries = new List<onirh>(count);
+entries = new List<SftpNameEntry>(count);
 for(int i=0;i<count;i++) {
-onirh entry=new onirh(reader,version);
+SftpNameEntry entry=new SftpNameEntry(reader,version);
 entries.Add(entry);
 }
 }
 }
-internal class umbzc : lckwr {
-readonly gyuxc attributes;
-public override void ckbjs(SshBuffer writer) {
+internal class SftpAttrsResponse : SftpResponse {
+readonly SftpAttributes attributes;
+public override void Write(SshBuffer writer) {
 attributes.Write(writer);
 }
-public umbzc(gyuxc attributes):base(nchdd.hvabd) {
+public SftpAttrsResponse(SftpAttributes attributes):base(SftpPacketType.Attrs) {
 this.attributes = attributes;
 }
-public umbzc(SshBuffer reader,int version):base(nchdd.hvabd) {
-attributes = new gyuxc(reader,version);
+public SftpAttrsResponse(SshBuffer reader,int version):base(SftpPacketType.Attrs) {
+attributes = new SftpAttributes(reader,version);
 }
 }
-internal class onirh {
+internal class SftpNameEntry {
 readonly int version;
 readonly string fileName;
 readonly string longName;
-readonly gyuxc attributes;
+readonly SftpAttributes attributes;
 public void Write(SshBuffer writer) {
 writer.WriteString(fileName);
 // The long name exists only before version 4, and the file type byte only from version 4 on, so
@@ -101,7 +101,7 @@ writer.WriteByte(5);
 }
 }
 }
-public int pclii {
+public int EstimatedSize {
 get {
 // Throws when attributes is null, which is the case for entries built from a version and a name
 // only.
@@ -112,13 +112,13 @@ l+=longName.Length;
 return l;
 }
 }
-public onirh(string fileName,string longName,gyuxc attributes) {
-version=attributes.ogjjn;
+public SftpNameEntry(string fileName,string longName,SftpAttributes attributes) {
+version=attributes.Version;
 this.fileName=fileName;
 this.longName=longName;
 this.attributes=attributes;
 }
-public onirh(int version,string name) {
+public SftpNameEntry(int version,string name) {
 this.version=version;
 fileName=name;
 longName=name;
@@ -126,19 +126,19 @@ longName=name;
 /// <summary>
 /// Reads the long name only below version 4, as Write emits it.
 /// </summary>
-public onirh(SshBuffer reader,int version) {
+public SftpNameEntry(SshBuffer reader,int version) {
 this.version=version;
 fileName=reader.ReadString();
 if(version<4) {
 longName=reader.ReadString();
 }
-attributes=new gyuxc(reader,version);
+attributes=new SftpAttributes(reader,version);
 }
 }
-internal class gyuxc {
+internal class SftpAttributes {
 int version;
-readonly snorr flags;
-readonly frpzq fileType;
+readonly SftpAttributeFlags flags;
+readonly SftpFileType fileType;
 readonly long size;
 readonly int userId;
 readonly int groupId;
@@ -156,10 +156,10 @@ writer.WriteUInt32((uint)flags);
 if(version>=4) {
 writer.WriteByte((byte)fileType);
 }
-if((flags&snorr.laizn)!=0) {
+if((flags&SftpAttributeFlags.Size)!=0) {
 writer.WriteInt64(size);
 }
-if((flags&(version<4?snorr.nhukg:snorr.OwnerGroup))!=0) {
+if((flags&(version<4?SftpAttributeFlags.UidGid:SftpAttributeFlags.OwnerGroup))!=0) {
 if(version<4) {
 writer.WriteInt32(userId);
 writer.WriteInt32(groupId);
@@ -168,38 +168,38 @@ writer.WriteString(owner);
 writer.WriteString(group);
 }
 }
-if((flags&snorr.pwniw)!=0) {
+if((flags&SftpAttributeFlags.Permissions)!=0) {
 writer.WriteUInt32(permissions);
 }
 if(version<4) {
-if((flags&snorr.jiiyj)!=0) {
+if((flags&SftpAttributeFlags.AccessTime)!=0) {
 // Version 3 carries times as unsigned 32-bit seconds, so values are clamped to 0..4294967295; a
 // negative time becomes 0 and a later one saturates instead of wrapping.
 writer.WriteUInt32((uint)Math.Min(4294967295L,Math.Max(0L,accessSeconds)));
 writer.WriteUInt32((uint)Math.Min(4294967295L,Math.Max(0L,modifySeconds)));
 }
 } else {
-if((flags&snorr.jiiyj)!=0) {
+if((flags&SftpAttributeFlags.AccessTime)!=0) {
 writer.WriteInt64(accessSeconds);
-if((flags&snorr.bttzk)!=0) {
+if((flags&SftpAttributeFlags.SubsecondTimes)!=0) {
 writer.WriteInt32(accessNanoseconds);
 }
 }
-if((flags&snorr.berhb)!=0) {
+if((flags&SftpAttributeFlags.CreateTime)!=0) {
 writer.WriteInt64(createSeconds);
-if((flags&snorr.bttzk)!=0) {
+if((flags&SftpAttributeFlags.SubsecondTimes)!=0) {
 writer.WriteInt32(createNanoseconds);
 }
 }
-if((flags&snorr.mhiud)!=0) {
+if((flags&SftpAttributeFlags.ModifyTime)!=0) {
 writer.WriteInt64(modifySeconds);
-if((flags&snorr.bttzk)!=0) {
+if((flags&SftpAttributeFlags.SubsecondTimes)!=0) {
 writer.WriteInt32(modifyNanoseconds);
 }
 }
 }
 }
-public int ogjjn {
+public int Version {
 get {
 return version;
 }
@@ -210,10 +210,10 @@ get {
 return 48;
 }
 }
-public gyuxc(int version,snorr flags,long size,int userId,int groupId,string owner,string group,uint permissions,frpzq fileType,DateTime created,DateTime accessed,DateTime modified) {
+public SftpAttributes(int version,SftpAttributeFlags flags,long size,int userId,int groupId,string owner,string group,uint permissions,SftpFileType fileType,DateTime created,DateTime accessed,DateTime modified) {
 this.version = version;
 // Flags are masked when stored, so Write never emits bits outside that mask.
-this.flags = flags&(snorr)2147483583;
+this.flags = flags&(SftpAttributeFlags)2147483583;
 this.fileType = fileType;
 this.size = size;
 this.owner = owner;
@@ -221,23 +221,23 @@ this.group = group;
 this.userId = userId;
 this.groupId = groupId;
 this.permissions = permissions;
-createSeconds = dxwjf.witsx(created);
-createNanoseconds = dxwjf.tyrzg(created);
-accessSeconds = dxwjf.witsx(accessed);
-accessNanoseconds = dxwjf.tyrzg(accessed);
-modifySeconds = dxwjf.witsx(modified);
-modifyNanoseconds = dxwjf.tyrzg(modified);
+createSeconds = UnixTime.ToSeconds(created);
+createNanoseconds = UnixTime.GetNanoseconds(created);
+accessSeconds = UnixTime.ToSeconds(accessed);
+accessNanoseconds = UnixTime.GetNanoseconds(accessed);
+modifySeconds = UnixTime.ToSeconds(modified);
+modifyNanoseconds = UnixTime.GetNanoseconds(modified);
 }
-public gyuxc(SshBuffer reader,int version) {
+public SftpAttributes(SshBuffer reader,int version) {
 this.version = version;
-flags = (snorr)reader.ReadUInt32();
+flags = (SftpAttributeFlags)reader.ReadUInt32();
 if(this.version>=4) {
-fileType = (frpzq)reader.ReadByte();
+fileType = (SftpFileType)reader.ReadByte();
 }
-if((flags&snorr.laizn)!=0) {
+if((flags&SftpAttributeFlags.Size)!=0) {
 size = reader.ReadInt64();
 }
-if((flags&(this.version<4?snorr.nhukg:snorr.OwnerGroup))!=0) {
+if((flags&(this.version<4?SftpAttributeFlags.UidGid:SftpAttributeFlags.OwnerGroup))!=0) {
 if(this.version<4) {
 userId = reader.ReadInt32();
 groupId = reader.ReadInt32();
@@ -246,55 +246,55 @@ owner = reader.ReadUtf8String();
 group = reader.ReadUtf8String();
 }
 }
-if((flags&snorr.pwniw)!=0) {
+if((flags&SftpAttributeFlags.Permissions)!=0) {
 permissions = reader.ReadUInt32();
 }
 if(this.version<4) {
-if((flags&snorr.jiiyj)!=0) {
+if((flags&SftpAttributeFlags.AccessTime)!=0) {
 accessSeconds = reader.ReadUInt32();
 modifySeconds = reader.ReadUInt32();
 }
 } else {
-if((flags&snorr.jiiyj)!=0) {
+if((flags&SftpAttributeFlags.AccessTime)!=0) {
 accessSeconds = reader.ReadInt64();
-if((flags&snorr.bttzk)!=0) {
+if((flags&SftpAttributeFlags.SubsecondTimes)!=0) {
 // Nanosecond fields are clamped to 999999999 before the cast, so an out-of-range value cannot turn
 // negative as int.
 accessNanoseconds = (int)Math.Min(reader.ReadUInt32(),999999999u);
 }
 }
-if((flags&snorr.berhb)!=0) {
+if((flags&SftpAttributeFlags.CreateTime)!=0) {
 createSeconds = reader.ReadInt64();
-if((flags&snorr.bttzk)!=0) {
+if((flags&SftpAttributeFlags.SubsecondTimes)!=0) {
 createNanoseconds = (int)Math.Min(reader.ReadUInt32(),999999999u);
 }
 }
-if((flags&snorr.mhiud)!=0) {
+if((flags&SftpAttributeFlags.ModifyTime)!=0) {
 modifySeconds = reader.ReadInt64();
-if((flags&snorr.bttzk)!=0) {
+if((flags&SftpAttributeFlags.SubsecondTimes)!=0) {
 modifyNanoseconds = (int)Math.Min(reader.ReadUInt32(),999999999u);
 }
 }
 // These fields are read only to advance the reader past them; their values are discarded.
-if((flags&snorr.xcopn)!=0) {
+if((flags&SftpAttributeFlags.Acl)!=0) {
 reader.ReadByteString();
 }
-if((flags&snorr.jvllj)!=0) {
+if((flags&SftpAttributeFlags.Bits)!=0) {
 reader.ReadUInt32();
 }
 }
 }
-public snorr zmnnj {
+public SftpAttributeFlags Flags {
 get {
 return flags;
 }
 }
-public frpzq FileType {
+public SftpFileType FileType {
 get {
 return fileType;
 }
 }
-public long vntwm {
+public long Size {
 get {
 return size;
 }
@@ -314,29 +314,29 @@ get {
 return permissions;
 }
 }
-public DateTime yhnxu {
+public DateTime Created {
 get {
-return dxwjf.bbgef(createSeconds,createNanoseconds);
+return UnixTime.FromSeconds(createSeconds,createNanoseconds);
 }
 }
-public DateTime qcevy {
+public DateTime Accessed {
 get {
-return dxwjf.bbgef(accessSeconds,accessNanoseconds);
+return UnixTime.FromSeconds(accessSeconds,accessNanoseconds);
 }
 }
-public DateTime nchxh {
+public DateTime Modified {
 get {
-return dxwjf.bbgef(modifySeconds,modifyNanoseconds);
+return UnixTime.FromSeconds(modifySeconds,modifyNanoseconds);
 }
 }
 }
-internal class brkgr : IExtensionServer, mmslx {
+internal class VirtualShellChannel : IExtensionServer, IShell {
 const int WaitTimeout = 1000;
 readonly object syncRoot;
 const int CloseTimeout = 1000;
 readonly string shellName;
 readonly ISubsystemContext session;
-imvej inputPipe;
+Pipe inputPipe;
 Stream inputWriter;
 Stream inputReader;
 Rebex.Net.Servers.ShellType shellType;
@@ -345,17 +345,17 @@ get {
 return session;
 }
 }
-ISubsystemContext mmslx.sjqnr {
+ISubsystemContext IShell.Server {
 get {
 return session;
 }
 }
-internal imvej MyPipe {
+internal Pipe MyPipe {
 get {
 return outputPipe;
 }
 }
-string mmslx.xdufn {
+string IShell.Name {
 get {
 return shellName;
 }
@@ -367,15 +367,15 @@ return "shell";
 }
 int IExtensionServer.AvailableWindow {
 get {
-return inputPipe.jlxtc;
+return inputPipe.FreeSpace;
 }
 }
-imvej outputPipe;
-imvej errorPipe;
+Pipe outputPipe;
+Pipe errorPipe;
 int senderCount;
 int? exitCode;
 IChannel channel;
-IChannel mmslx.ftozj {
+IChannel IShell.Channel {
 get {
 return channel;
 }
@@ -390,7 +390,7 @@ void UpdateTerminal() {
 // Before a terminal exists, the size is stored but not applied; it is applied when the terminal is
 // created.
 if(terminal!=null) {
-terminal.vhgem(terminalType,columns,rows);
+terminal.SetSize(terminalType,columns,rows);
 environment["TERM"] = terminalType;
 environment["COLUMNS"] = columns.ToString();
 environment["ROWS"] = rows.ToString();
@@ -399,10 +399,10 @@ environment["ROWS"] = rows.ToString();
 void IExtensionServer.Attach(IChannel channel,string command) {
 this.channel = channel;
 environment["SSH_CLIENT"] = this.channel.ClientVersion;
-inputPipe = new imvej(131072);
-inputPipe.wdtpr += new EventHandler(OnInputDataRead);
-inputWriter = inputPipe.cxhrj;
-inputReader = inputPipe.epjza;
+inputPipe = new Pipe(131072);
+inputPipe.SpaceAvailable += new EventHandler(OnInputDataRead);
+inputWriter = inputPipe.Writer;
+inputReader = inputPipe.Reader;
 // The command object is created only once; a second start request reuses it.
 if(this.command==null) {
 if(command==null) {
@@ -410,48 +410,48 @@ session.Log(LogLevel.Debug,"Starting 'shell' subsystem.");
 } else {
 session.Log(LogLevel.Debug,"Starting 'exec' subsystem for: {0}.",command);
 }
-this.command = new wmdht(this,command);
+this.command = new ShellProcess(this,command);
 }
 // A terminal exists only if a terminal size was requested earlier; otherwise TERM, COLUMNS and
 // ROWS are never set.
 if(terminalType!=null) {
-terminal = new pswqc(this);
+terminal = new Terminal(this);
 UpdateTerminal();
 }
 }
 void IExtensionServer.Start() {
-command.tyfux += new EventHandler(OnCommandExited);
-command.zkwjp();
+command.Exited += new EventHandler(OnCommandExited);
+command.Start();
 }
-Stream mmslx.ksbeu() {
+Stream IShell.GetInputStream() {
 return inputReader;
 }
-Stream mmslx.oaxjl() {
+Stream IShell.GetOutputStream() {
 lock(syncRoot) {
 // Output and error pipes are created lazily, each with its own background sender thread.
 // senderCount counts these threads so the channel is closed only after both have drained.
 if(outputPipe==null) {
 senderCount++;
-outputPipe = new imvej(16384);
+outputPipe = new Pipe(16384);
 outputThread = new Thread(new ThreadStart(SendOutput));
 outputThread.IsBackground = true;
 outputThread.Name = Thread.CurrentThread.Name+".OutputSender";
 outputThread.Start();
 }
-return outputPipe.cxhrj;
+return outputPipe.Writer;
 }
 }
-Stream mmslx.mxjff() {
+Stream IShell.GetErrorStream() {
 lock(syncRoot) {
 if(errorPipe==null) {
 senderCount++;
-errorPipe = new imvej(16384);
+errorPipe = new Pipe(16384);
 errorThread = new Thread(new ThreadStart(SendError));
 errorThread.IsBackground = true;
 errorThread.Name = Thread.CurrentThread.Name+".ErrorSender";
 errorThread.Start();
 }
-return errorPipe.cxhrj;
+return errorPipe.Writer;
 }
 }
 void OnInputDataRead(object sender,EventArgs e) {
@@ -565,49 +565,49 @@ inputClosed = true;
 aborted = true;
 }
 inputWriter.Close();
-knrdc running=runningCommand;
+ICommand running=runningCommand;
 if(running!=null) {
-running.zcphm();
+running.Close();
 }
-command.zcphm();
+command.Close();
 // The command gets CloseTimeout ms to stop. All pipes are released whether or not it stopped, and
 // only a command that did not stop in time gets the second, harder stop call.
-bool flag=command.dzcbu(CloseTimeout);
-inputPipe.oxege();
+bool flag=command.WaitForExit(CloseTimeout);
+inputPipe.Release();
 lock(syncRoot) {
 if(outputPipe!=null) {
-outputPipe.oxege();
+outputPipe.Release();
 }
 if(errorPipe!=null) {
-errorPipe.oxege();
+errorPipe.Release();
 }
 }
 if(!flag) {
 if(running!=null) {
-running.schof();
+running.Shutdown();
 }
-command.schof();
+command.Shutdown();
 }
 }
 void OnCommandExited(object sender,EventArgs e) {
 bool noSenders;
 lock(syncRoot) {
 if(outputPipe!=null) {
-outputPipe.cxhrj.Close();
+outputPipe.Writer.Close();
 }
 if(errorPipe!=null) {
-errorPipe.cxhrj.Close();
+errorPipe.Writer.Close();
 }
 // The exit code is stored before the sender count is checked. A sender that finishes later then
 // finds it and sends it; if no sender was ever created, the code is sent here.
-exitCode = command.yrmkm;
+exitCode = command.ExitCode;
 noSenders = (senderCount==0);
 }
 if(noSenders) {
-channel.Close(command.yrmkm);
+channel.Close(command.ExitCode);
 }
 }
-string mmslx.gfpmm {
+string IShell.CurrentDirectory {
 get {
 return currentDirectory;
 }
@@ -616,12 +616,12 @@ currentDirectory = value;
 environment["PWD"] = value;
 }
 }
-tcqfe mmslx.atimx {
+IFileSystem IShell.FileSystem {
 get {
 return fileSystem;
 }
 }
-Dictionary<string,string> mmslx.qhfge {
+Dictionary<string,string> IShell.Environment {
 get {
 return environment;
 }
@@ -629,21 +629,21 @@ return environment;
 string terminalType;
 int columns;
 int rows;
-pswqc terminal;
-pswqc mmslx.gsvsl {
+Terminal terminal;
+Terminal IShell.Terminal {
 get {
 return terminal;
 }
 }
-bool mmslx.zyqdt {
+bool IShell.HasTerminal {
 get {
 return terminalType!=null;
 }
 }
-readonly tcqfe fileSystem;
-knrdc command;
-knrdc runningCommand;
-bool mmslx.buvgi(string commandName) {
+readonly IFileSystem fileSystem;
+ICommand command;
+ICommand runningCommand;
+bool IShell.IsCommandAllowed(string commandName) {
 // Under the Scp shell type every command name is accepted; otherwise only "exit" is.
 if(shellType==Rebex.Net.Servers.ShellType.Scp) {
 return true;
@@ -653,14 +653,14 @@ return true;
 }
 return false;
 }
-int mmslx.lfmot(knrdc childCommand) {
+int IShell.RunCommand(ICommand childCommand) {
 try {
 runningCommand = childCommand;
-childCommand.zkwjp();
+childCommand.Start();
 // A timeout of -1 waits with no limit, so the shell blocks until the child command ends.
 // runningCommand is cleared even if the child throws.
-childCommand.dzcbu(-1);
-return childCommand.yrmkm;
+childCommand.WaitForExit(-1);
+return childCommand.ExitCode;
 } finally {
 runningCommand = null;
 }
@@ -670,14 +670,14 @@ Thread outputThread;
 bool aborted;
 bool inputClosed;
 void SendOutput() {
-SendData(null,outputPipe.epjza);
+SendData(null,outputPipe.Reader);
 }
 void SendError() {
-SendData(1,errorPipe.epjza);
+SendData(1,errorPipe.Reader);
 }
 string currentDirectory;
 readonly Dictionary<string,string> environment;
-public brkgr(ISubsystemContext session,Rebex.Net.Servers.ShellType shellType,string shellName) {
+public VirtualShellChannel(ISubsystemContext session,Rebex.Net.Servers.ShellType shellType,string shellName) {
 syncRoot = new object();
 environment = new Dictionary<string,string>();
 this.session = session;
@@ -690,10 +690,10 @@ fileSystem = new ArchitectureChecker.SystemFileServiceOnWindows();
 }
 currentDirectory = session.GetInitialPath();
 environment["HOME"] = currentDirectory;
-gmree home=fileSystem.eqawq(currentDirectory);
+ItemInfo home=fileSystem.GetItemInfo(currentDirectory);
 // HOME keeps the session value even when it is missing or not a directory; only the working
 // directory falls back to "/".
-if(home==null||home.mgebt!=ItemType.Directory) {
+if(home==null||home.Type!=ItemType.Directory) {
 currentDirectory = "/";
 }
 environment["USER"] = this.session.UserName;

@@ -96,28 +96,28 @@ namespace ojexk
         wzwmp = 1,
     }
 
-    internal enum czzag : uint
+    internal enum SftpStatusCode : uint
     {
-        ibkwb = 0,
-        eownu = 1,
-        rtvav = 2,
-        qjdxs = 3,
-        ptmee = 4,
-        bjfxf = 5,
-        bdpqe = 6,
-        hlffl = 7,
-        hielu = 8,
-        frbss = 9,
+        Ok = 0,
+        Eof = 1,
+        NoSuchFile = 2,
+        PermissionDenied = 3,
+        Failure = 4,
+        BadMessage = 5,
+        NoConnection = 6,
+        ConnectionLost = 7,
+        OpUnsupported = 8,
+        InvalidHandle = 9,
         /// <summary>
-        /// Shares the value 9 with frbss, so parsing either name gives the same value, and
+        /// Shares the value 9 with InvalidHandle, so parsing either name gives the same value, and
         /// formatting 9 back to a name may return either one. Compare values, not names.
         /// </summary>
         wrgei = 9,
-        cbihy = 10,
-        vxvdc = 11,
-        lgoei = 12,
-        hqerx = 13,
-        pfzsy = 14,
+        NoSuchPath = 10,
+        FileAlreadyExists = 11,
+        WriteProtect = 12,
+        NoMedia = 13,
+        NoSpaceOnFilesystem = 14,
     }
 
     internal interface denqe
@@ -134,28 +134,28 @@ namespace ojexk
         int KeySize { get; }
     }
 
-    internal enum dhdts : int
+    internal enum FileSystemError : int
     {
         zkquy = 0,
-        apyzn = 1,
-        htjfw = 2,
-        xhzzc = 3,
-        hxjvk = 4,
+        FileNotFound = 1,
+        DirectoryNotFound = 2,
+        AccessDenied = 3,
+        InvalidHandle = 4,
         qcral = 5,
         dspyp = 6,
         cwqfg = 7,
         taesc = 8,
-        uobiw = 9,
-        ntzkq = 10,
+        NotEnoughSpace = 9,
+        AlreadyExists = 10,
         axako = 11,
-        mqwcp = 12,
+        InvalidPath = 12,
         unwfi = 13,
-        frvoo = 14,
+        NotAvailable = 14,
         askau = 15,
         /// <summary>
-        /// A system error; its code is in ahrwb.dljdc.
+        /// A system error; its code is in FileSystemException.SystemErrorCode.
         /// </summary>
-        vogsa = 16,
+        SystemError = 16,
     }
 
     /// <summary>
@@ -191,7 +191,7 @@ namespace ojexk
         int SftpDirectoryPermissions { get; }
         bool AcceptWindowsPaths { get; }
 
-        tcqfe GetFileSystem();
+        IFileSystem GetFileSystem();
 
         string GetInitialPath();
 
@@ -202,7 +202,7 @@ namespace ojexk
         /// Returns its results through the two out parameters. Read p4 and p5 only as the method
         /// leaves them.
         /// </summary>
-        bool TryRunShellCommand(mmslx p0, IShellOutput p1, string p2, ufeha p3, out int p4, out knrdc p5);
+        bool TryRunShellCommand(IShell p0, IShellOutput p1, string p2, ConsoleParameters p3, out int p4, out ICommand p5);
 
         System.Text.Encoding GetEncoding();
         void ReportError(IChannel p0, System.Exception p1);
@@ -317,10 +317,10 @@ namespace ojexk
         bool socbw(tzevj p0, tzevj p1, eyxre p2);
     }
 
-    internal interface emyjj
+    internal interface IHandle
     {
-        void mxgbx(bool p0);
-        void csmqj(gmree p0);
+        void Close(bool p0);
+        void SetInfo(ItemInfo p0);
     }
 
     internal interface exune : qxuej
@@ -335,35 +335,35 @@ namespace ojexk
         oueqf = 2,
     }
 
-    internal interface fflvo : emyjj
+    internal interface IFileHandle : IHandle
     {
-        int fwxyt(byte[] p0, int p1, int p2);
-        void yvpbe(byte[] p0, int p1, int p2);
-        long jiddb(vfisf p0, long p1);
+        int Read(byte[] p0, int p1, int p2);
+        void Write(byte[] p0, int p1, int p2);
+        long Seek(System.IO.SeekOrigin p0, long p1);
 
-        void wqnel();
+        void Flush();
     }
 
     /// <summary>
-    /// A bit-flag set. Values combine with |, and each member above oszuf must stay a distinct
+    /// A bit-flag set. Values combine with |, and each member above All must stay a distinct
     /// power of two.
     /// </summary>
     [System.Flags]
-    internal enum fhsgl : uint
+    internal enum SftpOpenFlags : uint
     {
-        heyaw = 1,
-        smjlq = 2,
-        gigsp = 4,
-        gitft = 8,
-        odghq = 16,
-        ynstw = 32,
-        agxtn = 64,
+        Read = 1,
+        Write = 2,
+        Append = 4,
+        Create = 8,
+        Truncate = 16,
+        Exclusive = 32,
+        Text = 64,
 
         /// <summary>
         /// The union of all seven single-bit flags above: 1+2+4+8+16+32+64 = 127. If a flag is
         /// added, add it here too, or this mask will silently leave it out.
         /// </summary>
-        oszuf = heyaw | smjlq | gigsp | gitft | odghq | ynstw | agxtn,
+        All = Read | Write | Append | Create | Truncate | Exclusive | Text,
     }
 
     internal interface fjtsh : shwyk
@@ -391,13 +391,13 @@ namespace ojexk
     /// <summary>
     /// Starts at 1. A zero byte is not one of the named members.
     /// </summary>
-    internal enum frpzq : byte
+    internal enum SftpFileType : byte
     {
-        cwqnt = 1,
-        kjzht = 2,
-        boeva = 3,
-        aalpf = 4,
-        kqzuv = 5,
+        Regular = 1,
+        Directory = 2,
+        Symlink = 3,
+        Special = 4,
+        Unknown = 5,
     }
 
     /// <summary>
@@ -565,9 +565,9 @@ namespace ojexk
     /// File-system contract. Most operations come in pairs, one taking a tcqft node and one taking
     /// a NodePath, so a change to one of a pair usually needs the matching change in the other.
     /// </summary>
-    internal interface hcisc : zjcgd, fytrp, System.IDisposable, lvdaa
+    internal interface INodePathApi : zjcgd, fytrp, System.IDisposable, INodeExistence
     {
-        string stune { get; }
+        string ProviderName { get; }
 
         hynms repnk { get; }
 
@@ -1126,9 +1126,9 @@ namespace ojexk
         int hqjub { get; }
     }
 
-    internal interface jvkxd : emyjj
+    internal interface IDirectoryLister : IHandle
     {
-        gmree mnoqv();
+        ItemInfo ReadNext();
     }
 
     internal delegate T1 jwfpc<T0, T1>(T0 ta1);

@@ -65,7 +65,7 @@ namespace Security.Tests
 			Assert.Equal("000000047A6C6962", Hex(w => w.WriteNameList(new[] { "zlib" })));
 			Assert.Equal("000000097A6C69622C6E6F6E65", Hex(w => w.WriteNameList(new[] { "zlib", "none" })));
 			Assert.Equal(new[] { "zlib", "none" }, new SshBuffer(Convert.FromHexString("000000097A6C69622C6E6F6E65")).ReadNameList());
-			Assert.Throws<rxfle>(() => new SshBuffer(Convert.FromHexString("00000009")).ReadUtf8String());
+			Assert.Throws<MalformedDataException>(() => new SshBuffer(Convert.FromHexString("00000009")).ReadUtf8String());
 		}
 
 		/// <summary>

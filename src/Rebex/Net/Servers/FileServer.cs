@@ -146,7 +146,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal virtual void OnFileDownloaded(ServerSession session, FileServerUser user, ojexk.rgnty remotePath, long length, bool failed)
+		internal virtual void OnFileDownloaded(ServerSession session, FileServerUser user, ojexk.ResolvedPath remotePath, long length, bool failed)
 		{
 			// Failed transfers raise no event unless the settings enable it; successful ones
 			// always do when a handler exists.
@@ -206,7 +206,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal virtual void OnFileUploaded(ServerSession session, FileServerUser user, ojexk.rgnty remotePath, long length, bool failed)
+		internal virtual void OnFileUploaded(ServerSession session, FileServerUser user, ojexk.ResolvedPath remotePath, long length, bool failed)
 		{
 			if (!fileServerSettings.EnableEventsForFailedTransfers && failed)
 				return;
@@ -269,7 +269,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal virtual bool OnPathAccessAuthorization(ServerSession session, FileServerUser user, ojexk.rgnty path, FileSystemOperation operation, FileServerAction action)
+		internal virtual bool OnPathAccessAuthorization(ServerSession session, FileServerUser user, ojexk.ResolvedPath path, FileSystemOperation operation, FileServerAction action)
 		{
 			EventHandler<PathAccessAuthorizationEventArgs> onPathAuthorization = pathAccessAuthorizationEvent;
 			if (onPathAuthorization != null)
@@ -453,13 +453,13 @@ namespace Rebex.Net.Servers
 			return null;
 		}
 
-		internal ojexk.tcqfe CreateFileSystem()
+		internal ojexk.IFileSystem CreateFileSystem()
 		{
 			// The native file system is used only when both platform flags are false and the
 			// setting asks for it; otherwise the other implementation is chosen.
 			return !ojexk.axzia.IsNotWindows && !ojexk.axzia.IsBrowser && fileServerSettings.UseNativeFilesystem ?
-					(ojexk.tcqfe)new ojexk.wheqd(fileServerSettings.FileShareMode, fileServerSettings.FileShareMode_Private) :
-					new ojexk.hrybr(fileServerSettings.FileShareMode, fileServerSettings.FileShareMode_Private);
+					(ojexk.IFileSystem)new ojexk.NativeFileSystem(fileServerSettings.FileShareMode, fileServerSettings.FileShareMode_Private) :
+					new ojexk.DiskFileSystem(fileServerSettings.FileShareMode, fileServerSettings.FileShareMode_Private);
 		}
 
 		internal Encoding GetEncoding(ServerModule module)

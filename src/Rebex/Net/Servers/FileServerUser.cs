@@ -9,7 +9,7 @@ namespace Rebex.Net.Servers {
 	/// </summary>
 	public class FileServerUser : ServerUser, ojexk.INamedOptions {
 
-		private ojexk.tcqfe fileSystemApi;
+		private ojexk.IFileSystem fileSystemApi;
 		private string rootPath;
 		private string initialPath;
 		private ShellType shellType;
@@ -224,7 +224,7 @@ namespace Rebex.Net.Servers {
 		public void SetFileSystem(FileSystemProvider provider, string virtualRootPath = null) {
 			// Stays null when no provider is given; GetFileSystem then falls back to the file server's own
 			// file system API.
-			ojexk.tcqfe fsa = null;
+			ojexk.IFileSystem fsa = null;
 			if (provider == null) {
 				if (virtualRootPath == null) {
 					throw new ArgumentException("Either the provider or the virtual root path must be non-null.", "provider");
@@ -234,14 +234,14 @@ namespace Rebex.Net.Servers {
 				// With a provider, a missing root path means the provider's root "/".
 				virtualRootPath = virtualRootPath ?? "/";
 				if (provider is ojexk.IApiProvider) {
-					var ppi = ((ojexk.IApiProvider)provider).GetApi<ojexk.hcisc>();
+					var ppi = ((ojexk.IApiProvider)provider).GetApi<ojexk.INodePathApi>();
 					var fsapi = ((ojexk.IApiProvider)provider).GetApi<ojexk.IFileSystemSource>();
 					if (ppi != null && fsapi != null) {
 						// The existence check can be turned off with the SkipVirtualRootPathCheck
 						// option, which must be set before this call because the constructors call
 						// this method too.
 						if (!skipVirtualRootPathCheck) {
-							if (!ppi.ykcdk(new ojexk.NodePath(ppi.stune + ":" + virtualRootPath))) {
+							if (!ppi.Exists(new ojexk.NodePath(ppi.ProviderName + ":" + virtualRootPath))) {
 								throw new ArgumentException("Existing path required.", "virtualRootPath");
 							}
 						}
@@ -262,8 +262,8 @@ namespace Rebex.Net.Servers {
 			}
 		}
 
-		internal ojexk.tcqfe GetFileSystem(FileServer fileServer, ServerSession session, ojexk.ISubsystemContext user) {
-			ojexk.tcqfe fsa;
+		internal ojexk.IFileSystem GetFileSystem(FileServer fileServer, ServerSession session, ojexk.ISubsystemContext user) {
+			ojexk.IFileSystem fsa;
 			string vrp;
 			// A consistent pair is copied under the lock; the work after it uses only the local
 			// copies.
@@ -288,7 +288,7 @@ namespace Rebex.Net.Servers {
 			if (runImpersonated != null) {
 				fsa = new ArchitectureChecker.UserFileSystemRunAs(fsa, runImpersonated);
 			}
-			return new ojexk.mlkrd(fileServer, session, fsa, vrp, this, user);
+			return new ojexk.SessionFileSystem(fileServer, session, fsa, vrp, this, user);
 		}
 
 		/// <summary>

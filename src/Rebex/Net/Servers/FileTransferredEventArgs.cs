@@ -10,7 +10,7 @@ namespace Rebex.Net.Servers
 	{
 		private readonly ServerSession session;
 		private readonly FileServerUser user;
-		private readonly rgnty resolvedPath;
+		private readonly ResolvedPath resolvedPath;
 		private readonly long bytesTransferred;
 		private readonly bool hasFailed;
 
@@ -27,7 +27,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public string Path
 		{
-			get { return this.resolvedPath.rjjpn; }
+			get { return this.resolvedPath.Path; }
 		}
 
 		/// <summary>
@@ -35,7 +35,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public string FullPath
 		{
-			get { return this.resolvedPath.yhawj; }
+			get { return this.resolvedPath.FullPath; }
 		}
 
 		/// <summary>
@@ -62,7 +62,7 @@ namespace Rebex.Net.Servers
 			get { return this.hasFailed; }
 		}
 
-		internal FileTransferredEventArgs(ServerSession session, FileServerUser user, rgnty resolvedPath, long bytesTransferred, bool hasFailed)
+		internal FileTransferredEventArgs(ServerSession session, FileServerUser user, ResolvedPath resolvedPath, long bytesTransferred, bool hasFailed)
 		{
 			this.session = session;
 			this.user = user;

@@ -10,7 +10,7 @@ namespace Rebex.Net.Servers
 	{
 		private readonly ServerSession session;
 		private readonly FileServerUser user;
-		private readonly rgnty resolvedPath;
+		private readonly ResolvedPath resolvedPath;
 		private readonly FileSystemOperation requestedOperations;
 		private readonly FileServerAction action;
 		private bool allowed;
@@ -28,7 +28,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public string Path
 		{
-			get { return this.resolvedPath.rjjpn; }
+			get { return this.resolvedPath.Path; }
 		}
 
 		/// <summary>
@@ -36,7 +36,7 @@ namespace Rebex.Net.Servers
 		/// </summary>
 		public string FullPath
 		{
-			get { return this.resolvedPath.yhawj; }
+			get { return this.resolvedPath.FullPath; }
 		}
 
 		/// <summary>
@@ -68,7 +68,7 @@ namespace Rebex.Net.Servers
 			get { return this.requestedOperations; }
 		}
 
-		internal PathAccessAuthorizationEventArgs(ServerSession session, FileServerUser user, rgnty resolvedPath, FileSystemOperation requestedOperations, FileServerAction action)
+		internal PathAccessAuthorizationEventArgs(ServerSession session, FileServerUser user, ResolvedPath resolvedPath, FileSystemOperation requestedOperations, FileServerAction action)
 		{
 			this.session = session;
 			this.user = user;

@@ -225,7 +225,7 @@ namespace Rebex.Net.Servers
 
 			foreach (var otherChannel in other)
 			{
-				var session = otherChannel.Handler as ojexk.brkgr;
+				var session = otherChannel.Handler as ojexk.VirtualShellChannel;
 
 				if (session == null) continue;
 

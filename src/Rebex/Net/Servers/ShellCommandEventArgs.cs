@@ -11,7 +11,7 @@ namespace Rebex.Net.Servers
 		private ServerUser user;
 		private string command;
 		private string[] commandArguments;
-		private ojexk.ufeha input;
+		private ojexk.ConsoleParameters input;
 		/// <summary>
 		/// Runs after the handler returns; the handler only stores it here and does not run it.
 		/// </summary>
@@ -57,7 +57,7 @@ namespace Rebex.Net.Servers
 		/// <summary>
 		/// Gets the arguments entered by the user with the command in a raw format.
 		/// </summary>
-		public string RawArguments => input.kgetd;
+		public string RawArguments => input.Input;
 
 		/// <summary>
 		/// Gets or sets the delegate to be executed after the event handler returns.
@@ -169,7 +169,7 @@ namespace Rebex.Net.Servers
 			}
 		}
 
-		internal ShellCommandEventArgs(ServerUser user, string command, ojexk.ufeha commandArguments, ServerSession session,
+		internal ShellCommandEventArgs(ServerUser user, string command, ojexk.ConsoleParameters commandArguments, ServerSession session,
 									   ojexk.IShellOutput sshOutput, string subsystemName)
 		{
 			this.user = user;
@@ -177,7 +177,7 @@ namespace Rebex.Net.Servers
 			input = commandArguments;
 			// A null argument source becomes an empty array, so Arguments is never null;
 			// RawArguments still reads from the source and needs it non-null.
-			this.commandArguments = commandArguments == null ? new string[0] : commandArguments.mmtng.ToArray();
+			this.commandArguments = commandArguments == null ? new string[0] : commandArguments.Parameters.ToArray();
 			this.session = session;
 			this.sshOutput = sshOutput;
 			SubsystemName = subsystemName;

@@ -8,7 +8,7 @@ namespace Rebex.Net.Servers {
 	/// </summary>
 	public class SshConsole {
 
-		private readonly vwxdo channel;
+		private readonly ShellCommandProcess channel;
 		private readonly ISubsystemContext user;
 		/// <summary>
 		/// Fixed at construction; it does not follow later changes to the terminal.
@@ -20,7 +20,7 @@ namespace Rebex.Net.Servers {
 		/// </summary>
 		private readonly string currentPath;
 
-		internal SshConsole(vwxdo channel, ISubsystemContext user, bool hasPseudoTerm, string currentPath) {
+		internal SshConsole(ShellCommandProcess channel, ISubsystemContext user, bool hasPseudoTerm, string currentPath) {
 			this.channel = channel;
 			this.user = user;
 			this.hasPseudoTerminal = hasPseudoTerm;
@@ -63,7 +63,7 @@ namespace Rebex.Net.Servers {
 		/// </summary>
 		public void Clear() {
 			try {
-				this.channel.jkgnx();
+				this.channel.Clear();
 			} catch (ObjectDisposedException) {
 				// A shut-down channel surfaces to shell code as IOException, not
 				// ObjectDisposedException; every read and write method below does the same.
@@ -140,7 +140,7 @@ namespace Rebex.Net.Servers {
 		public char? ReadChar() {
 			try {
 				// Null is a possible result, shown by the nullable return type.
-				return this.channel.xuojs();
+				return this.channel.ReadChar();
 			} catch (ObjectDisposedException) {
 				throw CreateShutDownException();
 			}
@@ -154,7 +154,7 @@ namespace Rebex.Net.Servers {
 		public string ReadLine() {
 			try {
 				// Same as ReadLine(false): typed characters are echoed as they are, not masked.
-				return this.channel.itqja(false);
+				return this.channel.ReadLine(false);
 			} catch (ObjectDisposedException) {
 				throw CreateShutDownException();
 			}
@@ -168,7 +168,7 @@ namespace Rebex.Net.Servers {
 		/// if no more lines are available.</returns>
 		public string ReadLine(bool passwordMode) {
 			try {
-				return this.channel.itqja(passwordMode);
+				return this.channel.ReadLine(passwordMode);
 			} catch (ObjectDisposedException) {
 				throw CreateShutDownException();
 			}
@@ -190,7 +190,7 @@ namespace Rebex.Net.Servers {
 		public Stream GetInputStream() {
 			// The stream accessors have no disposal translation, so errors from a shut-down
 			// channel reach the caller as the stream raises them.
-			return this.channel.bhjzc;
+			return this.channel.InputStream;
 		}
 
 		/// <summary>
@@ -198,7 +198,7 @@ namespace Rebex.Net.Servers {
 		/// </summary>
 		/// <returns>Output stream.</returns>
 		public Stream GetOutputStream() {
-			return this.channel.hbgbd;
+			return this.channel.OutputStream;
 		}
 
 		/// <summary>
@@ -206,7 +206,7 @@ namespace Rebex.Net.Servers {
 		/// </summary>
 		/// <returns>Error output stream.</returns>
 		public Stream GetErrorStream() {
-			return this.channel.gryik;
+			return this.channel.ErrorStream;
 		}
 
 	}

@@ -15,17 +15,17 @@ namespace Rebex.Net.Servers.Core
 		internal override IExtensionServer CreateServer(ISubsystemContext context, out string errorMessage)
 		{
 			errorMessage = null;
-			tcqfe fileSystem = context.GetFileSystem();
+			IFileSystem fileSystem = context.GetFileSystem();
 			if (fileSystem == null)
 			{
 				return null;
 			}
-			if (fileSystem.eqawq("/") == null)
+			if (fileSystem.GetItemInfo("/") == null)
 			{
 				errorMessage = "Virtual root directory does not exist.";
 				return null;
 			}
-			return new qkqzb(context, fileSystem);
+			return new SftpServer(context, fileSystem);
 		}
 	}
 }

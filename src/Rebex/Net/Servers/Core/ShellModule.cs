@@ -47,7 +47,7 @@ namespace Rebex.Net.Servers.Core
 		{
 			errorMessage = null;
 			ShellType shellType = SshSubsystemModule.GetShellType(context);
-			return new brkgr(context, shellType, this.shellName);
+			return new VirtualShellChannel(context, shellType, this.shellName);
 		}
 	}
 }

@@ -94,7 +94,7 @@ namespace Rebex.Net.Servers.Core
 			}
 			// The stream exists before Attach, which receives it together with the argument; Start
 			// runs only after that.
-			vwaiw stream = new vwaiw(subsystem, clientSoftwareIdentifier);
+			SubsystemStream stream = new SubsystemStream(subsystem, clientSoftwareIdentifier);
 			subsystem.Attach(stream, argument);
 			subsystem.Start();
 			return stream;

@@ -6,10 +6,10 @@ namespace ojexk
 {
 	/// <summary>
 	/// A bounded in-memory pipe. Reads block until data comes and return 0 once the write end is
-	/// closed and drained; writes block while the pipe is full. After oxege both ends throw
+	/// closed and drained; writes block while the pipe is full. After Release both ends throw
 	/// ObjectDisposedException.
 	/// </summary>
-	internal class imvej
+	internal class Pipe
 	{
 		private readonly object sync = new object();
 		private readonly byte[] buffer;
@@ -18,27 +18,27 @@ namespace ojexk
 		private bool writerClosed;
 		private bool released;
 
-		public imvej(int capacity)
+		public Pipe(int capacity)
 		{
 			buffer = new byte[capacity];
-			cxhrj = new End(this, true);
-			epjza = new End(this, false);
+			Writer = new End(this, true);
+			Reader = new End(this, false);
 		}
 
 		/// <summary>
 		/// The write end.
 		/// </summary>
-		public Stream cxhrj { get; private set; }
+		public Stream Writer { get; private set; }
 
 		/// <summary>
 		/// The read end.
 		/// </summary>
-		public Stream epjza { get; private set; }
+		public Stream Reader { get; private set; }
 
 		/// <summary>
 		/// Free space.
 		/// </summary>
-		public int jlxtc
+		public int FreeSpace
 		{
 			get
 			{
@@ -50,12 +50,12 @@ namespace ojexk
 		/// <summary>
 		/// Raised after a read has made room.
 		/// </summary>
-		public event EventHandler wdtpr;
+		public event EventHandler SpaceAvailable;
 
 		/// <summary>
 		/// Releases the pipe and wakes every blocked reader and writer.
 		/// </summary>
-		public void oxege()
+		public void Release()
 		{
 			lock (sync)
 			{
@@ -88,7 +88,7 @@ namespace ojexk
 				count -= n;
 				Monitor.PulseAll(sync);
 			}
-			EventHandler handler = wdtpr;
+			EventHandler handler = SpaceAvailable;
 			if (handler != null)
 				handler(this, EventArgs.Empty);
 			return n;
@@ -128,10 +128,10 @@ namespace ojexk
 
 		private class End : Stream
 		{
-			private readonly imvej pipe;
+			private readonly Pipe pipe;
 			private readonly bool writer;
 
-			public End(imvej pipe, bool writer)
+			public End(Pipe pipe, bool writer)
 			{
 				this.pipe = pipe;
 				this.writer = writer;

@@ -7,7 +7,7 @@ namespace ojexk
 	/// Stream view of a subsystem. Data the subsystem sends through IChannel becomes readable through
 	/// Read, and Write passes bytes to the subsystem.
 	/// </summary>
-	internal class vwaiw : Stream, IChannel
+	internal class SubsystemStream : Stream, IChannel
 	{
 		private readonly IExtensionServer subsystem;
 
@@ -33,7 +33,7 @@ namespace ojexk
 			}
 		}
 
-		public vwaiw(IExtensionServer subsystem, string clientSoftwareIdentifier)
+		public SubsystemStream(IExtensionServer subsystem, string clientSoftwareIdentifier)
 		{
 			this.subsystem = subsystem;
 			// A null identifier is stored as a string, so ClientVersion never returns null.

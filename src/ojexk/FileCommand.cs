@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Globalization;
 using System.Linq;
 using System.Collections.Generic;
@@ -13,16 +14,16 @@ namespace ojexk
 	/// Runs one shell-like command for a session and reports its result through an exit code; any
 	/// exception becomes exit code 127.
 	/// </summary>
-	internal class ziiyh : wahsp
+	internal class FileCommand : ProcessBase
 	{
-		private readonly mmslx session;
+		private readonly IShell session;
 		private readonly string command;
-		private readonly ufeha arguments;
+		private readonly ConsoleParameters arguments;
 		private readonly ISubsystemContext listingSettings;
 
 		private readonly string currentDirectory;
-		private readonly tcqfe fileSystem;
-		private readonly tdyrg pathHelper;
+		private readonly IFileSystem fileSystem;
+		private readonly PathRules pathHelper;
 
 		private string errorMessage;
 		private int exitCode;
@@ -57,29 +58,29 @@ namespace ojexk
 
 
 
-		public ziiyh(mmslx context, string name, ufeha args)
+		public FileCommand(IShell context, string name, ConsoleParameters args)
 			: base(context)
 		{
 			session = context;
 			command = name;
 			arguments = args;
-			listingSettings = context.sjqnr;
+			listingSettings = context.Server;
 
-			currentDirectory = context.gfpmm;
-			fileSystem = context.atimx;
-			pathHelper = fileSystem.zhlxi();
+			currentDirectory = context.CurrentDirectory;
+			fileSystem = context.FileSystem;
+			pathHelper = fileSystem.GetPathRules();
 
 			// When both separator characters are the same, the array holds it once.
-			if (pathHelper.qlkrz == pathHelper.rsmrs)
-				separators = new char[] { pathHelper.qlkrz };
+			if (pathHelper.Separator == pathHelper.AlternativeSeparator)
+				separators = new char[] { pathHelper.Separator };
 			else
-				separators = new char[] { pathHelper.qlkrz, pathHelper.rsmrs };
+				separators = new char[] { pathHelper.Separator, pathHelper.AlternativeSeparator };
 		}
 
 		/// <summary>
 		/// Dispatches the command name; unknown names do nothing and end with exit code 0.
 		/// </summary>
-		protected override void ccubs()
+		protected override void Execute()
 		{
 			try
 			{
@@ -132,7 +133,7 @@ namespace ojexk
 					exitCode = 127;
 			}
 
-			eniuj(exitCode);
+			SetExitCode(exitCode);
 		}
 
 		private void ChangePassword()
@@ -144,10 +145,10 @@ namespace ojexk
 		{
 			// Option names are matched without their dashes, so both "-p" and "--parents" set
 			// this.
-			bool createParents = arguments.bpjpu.Contains("p") || arguments.bpjpu.Contains("parents");
-			foreach (string path in arguments.qqzdg)
+			bool createParents = arguments.Options.Contains("p") || arguments.Options.Contains("parents");
+			foreach (string path in arguments.Arguments)
 			{
-				string fullPath = pathHelper.fogyx(currentDirectory, path);
+				string fullPath = pathHelper.Combine(currentDirectory, path);
 				// Trailing separators are trimmed so "a/b/" names the same directory as "a/b"; a
 				// path made only of separators is skipped.
 				fullPath = fullPath.TrimEnd(separators);
@@ -156,7 +157,7 @@ namespace ojexk
 
 				if (!createParents)
 				{
-					fileSystem.sxvir(fullPath);
+					fileSystem.CreateDirectory(fullPath);
 					continue;
 				}
 
@@ -174,7 +175,7 @@ namespace ojexk
 					}
 
 					string parent = fullPath.Substring(0, index);
-					if (fileSystem.eqawq(parent) == null)
+					if (fileSystem.GetItemInfo(parent) == null)
 						CreateDirectoryIfMissing(parent);
 
 				} while (true);
@@ -182,26 +183,26 @@ namespace ojexk
 		}
 
 		/// <summary>
-		/// Only the failure code ntzkq is swallowed, so an item that was already present does not
+		/// Only the failure code AlreadyExists is swallowed, so an item that was already present does not
 		/// abort "mkdir -p"; other errors still propagate.
 		/// </summary>
 		private void CreateDirectoryIfMissing(string path)
 		{
 			try
 			{
-				fileSystem.sxvir(path);
+				fileSystem.CreateDirectory(path);
 			}
-			catch (ahrwb ex) when (ex.fglyj == dhdts.ntzkq)
+			catch (FileSystemException ex) when (ex.Kind == FileSystemError.AlreadyExists)
 			{
 			}
 		}
 
 		private void RemoveDirectories()
 		{
-			foreach (string path in arguments.qqzdg)
+			foreach (string path in arguments.Arguments)
 			{
-				string fullPath = pathHelper.fogyx(currentDirectory, path);
-				fileSystem.rpsqu(fullPath);
+				string fullPath = pathHelper.Combine(currentDirectory, path);
+				fileSystem.DeleteDirectory(fullPath);
 			}
 		}
 
@@ -221,7 +222,7 @@ namespace ojexk
 		/// </summary>
 		private void CopyOrMove(bool move)
 		{
-			if (arguments.qqzdg.Count < 2)
+			if (arguments.Arguments.Count < 2)
 			{
 				errorMessage = "missing operand";
 				exitCode = 1;
@@ -229,8 +230,8 @@ namespace ojexk
 			}
 
 			string operation = (move ? "move" : "copy");
-			string target = arguments.eablk("target-directory");
-			if (arguments.eablk("t") != null)
+			string target = arguments.GetOption("target-directory");
+			if (arguments.GetOption("t") != null)
 			{
 				if (target != null)
 				{
@@ -241,25 +242,25 @@ namespace ojexk
 
 				// The "-t" option takes its value as the first operand, which is then removed from
 				// the source list.
-				target = arguments.qqzdg[0];
-				arguments.qqzdg.RemoveAt(0);
+				target = arguments.Arguments[0];
+				arguments.Arguments.RemoveAt(0);
 			}
 
 			if (target == null)
 			{
-				int index = arguments.qqzdg.Count - 1;
-				target = arguments.qqzdg[index];
-				arguments.qqzdg.RemoveAt(index);
+				int index = arguments.Arguments.Count - 1;
+				target = arguments.Arguments[index];
+				arguments.Arguments.RemoveAt(index);
 			}
 
-			bool verbose = arguments.eablk("v") != null || arguments.eablk("verbose") != null;
-			bool force = arguments.eablk("f") != null || arguments.eablk("force") != null;
-			bool interactive = arguments.eablk("i") != null || arguments.eablk("interactive") != null;
+			bool verbose = arguments.GetOption("v") != null || arguments.GetOption("verbose") != null;
+			bool force = arguments.GetOption("f") != null || arguments.GetOption("force") != null;
+			bool interactive = arguments.GetOption("i") != null || arguments.GetOption("interactive") != null;
 			string originalTarget = target;
-			target = pathHelper.fogyx(currentDirectory, target);
-			gmree targetInfo = fileSystem.eqawq(target);
+			target = pathHelper.Combine(currentDirectory, target);
+			ItemInfo targetInfo = fileSystem.GetItemInfo(target);
 			// Several sources can only go into an existing directory.
-			if (arguments.qqzdg.Count > 1 && (targetInfo == null || targetInfo.mgebt != Rebex.IO.ItemType.Directory))
+			if (arguments.Arguments.Count > 1 && (targetInfo == null || targetInfo.Type != Rebex.IO.ItemType.Directory))
 			{
 				errorMessage = Invariant.Format("cannot {0}: Target `{1}' is not a directory", operation, target);
 				exitCode = 1;
@@ -268,17 +269,17 @@ namespace ojexk
 
 			// An existing target that is neither a directory nor item type 0 (a special item) is
 			// refused.
-			if (targetInfo != null && targetInfo.mgebt != Rebex.IO.ItemType.Directory && targetInfo.mgebt != 0)
+			if (targetInfo != null && targetInfo.Type != Rebex.IO.ItemType.Directory && targetInfo.Type != 0)
 			{
-				errorMessage = Invariant.Format("cannot {0}: Target `{1}' is {2}", operation, target, targetInfo.mgebt.ToString().ToLower(CultureInfo.InvariantCulture));
+				errorMessage = Invariant.Format("cannot {0}: Target `{1}' is {2}", operation, target, targetInfo.Type.ToString().ToLower(CultureInfo.InvariantCulture));
 				exitCode = 1;
 				return;
 			}
 
-			foreach (string item in arguments.qqzdg)
+			foreach (string item in arguments.Arguments)
 			{
-				string source = pathHelper.fogyx(currentDirectory, item);
-				gmree sourceInfo = fileSystem.eqawq(source);
+				string source = pathHelper.Combine(currentDirectory, item);
+				ItemInfo sourceInfo = fileSystem.GetItemInfo(source);
 				if (sourceInfo == null)
 				{
 					errorMessage = Invariant.Format("cannot {0} `{1}': No such file or directory", operation, source);
@@ -287,12 +288,12 @@ namespace ojexk
 				}
 
 				string destination = target;
-				switch (sourceInfo.mgebt)
+				switch (sourceInfo.Type)
 				{
 					case Rebex.IO.ItemType.File:
 						// A file copied into a directory keeps its own name there.
-						if (targetInfo != null && targetInfo.mgebt == Rebex.IO.ItemType.Directory)
-							destination = pathHelper.fogyx(target, sourceInfo.jifgb);
+						if (targetInfo != null && targetInfo.Type == Rebex.IO.ItemType.Directory)
+							destination = pathHelper.Combine(target, sourceInfo.Name);
 
 						// This error and the "into itself" one below set no exit code, so unless
 						// one is set elsewhere the command exits with 127.
@@ -307,14 +308,14 @@ namespace ojexk
 					case Rebex.IO.ItemType.Directory:
 						if (targetInfo != null)
 						{
-							if (targetInfo.mgebt != Rebex.IO.ItemType.Directory)
+							if (targetInfo.Type != Rebex.IO.ItemType.Directory)
 							{
 								errorMessage = Invariant.Format("cannot {0} `{1}': Target is a file", operation, source);
 								exitCode = 1;
 								return;
 							}
 
-							destination = pathHelper.fogyx(target, sourceInfo.jifgb);
+							destination = pathHelper.Combine(target, sourceInfo.Name);
 						}
 
 						// Comparing with target as well catches "mv dir dir", where the source is
@@ -328,7 +329,7 @@ namespace ojexk
 						break;
 
 					default:
-						errorMessage = Invariant.Format("cannot {0} `{1}': Is {2}", operation, source, sourceInfo.mgebt.ToString().ToLower(CultureInfo.InvariantCulture));
+						errorMessage = Invariant.Format("cannot {0} `{1}': Is {2}", operation, source, sourceInfo.Type.ToString().ToLower(CultureInfo.InvariantCulture));
 						exitCode = 1;
 						return;
 				}
@@ -339,9 +340,9 @@ namespace ojexk
 					break;
 
 				if (move)
-					fileSystem.nound(source, destination);
+					fileSystem.Move(source, destination);
 				else
-					fileSystem.ddldj(source, destination);
+					fileSystem.CopyFile(source, destination);
 
 				if (verbose)
 					WriteLine(Invariant.Format("`{1}' -> `{2}'", operation, source, destination));
@@ -354,7 +355,7 @@ namespace ojexk
 		/// </summary>
 		private bool PrepareTarget(string operation, string source, string target, bool verbose, bool force, bool interactive)
 		{
-			gmree existing = fileSystem.eqawq(target);
+			ItemInfo existing = fileSystem.GetItemInfo(target);
 			if (existing == null)
 				return true;
 
@@ -369,19 +370,19 @@ namespace ojexk
 
 		private void Remove()
 		{
-			bool verbose = arguments.eablk("v") != null || arguments.eablk("verbose") != null;
-			bool force = arguments.eablk("f") != null || arguments.eablk("force") != null;
-			bool recursive = arguments.eablk("r") != null || arguments.eablk("R") != null || arguments.eablk("recursive") != null;
-			if (arguments.qqzdg.Count == 0)
+			bool verbose = arguments.GetOption("v") != null || arguments.GetOption("verbose") != null;
+			bool force = arguments.GetOption("f") != null || arguments.GetOption("force") != null;
+			bool recursive = arguments.GetOption("r") != null || arguments.GetOption("R") != null || arguments.GetOption("recursive") != null;
+			if (arguments.Arguments.Count == 0)
 			{
 				errorMessage = "missing operand";
 				exitCode = 1;
 				return;
 			}
 
-			foreach (string item in arguments.qqzdg)
+			foreach (string item in arguments.Arguments)
 			{
-				string path = pathHelper.fogyx(currentDirectory, item);
+				string path = pathHelper.Combine(currentDirectory, item);
 				if (!RemoveItem(path, null, verbose, force, recursive))
 				{
 					exitCode = 1;
@@ -395,26 +396,26 @@ namespace ojexk
 		/// directories are skipped, and the first one then goes through the normal checks so that
 		/// it reports "Is a directory".
 		/// </summary>
-		private bool RemoveItem(string path, gmree info, bool verbose, bool force, bool recursive)
+		private bool RemoveItem(string path, ItemInfo info, bool verbose, bool force, bool recursive)
 		{
 			path = SplitPattern(path, out string pattern);
 			if (pattern != null)
 			{
-				gmree skippedDirectory = null;
-				jvkxd list = fileSystem.uwjub(path, pattern);
+				ItemInfo skippedDirectory = null;
+				IDirectoryLister list = fileSystem.OpenDirectory(path, pattern);
 				try
 				{
 					while (true)
 					{
-						gmree entry = list.mnoqv();
+						ItemInfo entry = list.ReadNext();
 						if (entry == null)
 							break;
 
-						string name = entry.jifgb;
+						string name = entry.Name;
 						if (name == "." || name == "..")
 							continue;
 
-						if (!recursive && entry.mgebt == Rebex.IO.ItemType.Directory)
+						if (!recursive && entry.Type == Rebex.IO.ItemType.Directory)
 						{
 							if (skippedDirectory == null)
 								skippedDirectory = entry;
@@ -422,26 +423,26 @@ namespace ojexk
 							continue;
 						}
 
-						string entryPath = pathHelper.fogyx(path, name);
+						string entryPath = pathHelper.Combine(path, name);
 						if (!RemoveItem(entryPath, entry, verbose, force, recursive))
 							return false;
 					}
 				}
 				finally
 				{
-					list.mxgbx(true);
+					list.Close(true);
 				}
 
 				if (recursive || skippedDirectory == null)
 					return true;
 
 				// Listed entries are named relative to the listed directory.
-				path = pathHelper.fogyx(path, skippedDirectory.jifgb);
+				path = pathHelper.Combine(path, skippedDirectory.Name);
 				info = skippedDirectory;
 			}
 
 			if (info == null)
-				info = fileSystem.eqawq(path);
+				info = fileSystem.GetItemInfo(path);
 
 			if (info == null)
 			{
@@ -454,22 +455,22 @@ namespace ojexk
 			}
 
 			// Reparse points and read-only items are refused even when force is given.
-			if ((info.gbpgu & mesmu.wqvoy) != 0)
+			if ((info.Attributes & FileAttributes.ReparsePoint) != 0)
 			{
 				errorMessage = "cannot remove `" + path + "': Is a reparse point";
 				return false;
 			}
 
-			if ((info.gbpgu & mesmu.bifia) != 0)
+			if ((info.Attributes & FileAttributes.ReadOnly) != 0)
 			{
 				errorMessage = "cannot remove `" + path + "': Is read-only";
 				return false;
 			}
 
-			switch (info.mgebt)
+			switch (info.Type)
 			{
 				case Rebex.IO.ItemType.File:
-					fileSystem.ubynl(path);
+					fileSystem.DeleteFile(path);
 					if (verbose)
 						WriteLine("removed `" + path + "'");
 
@@ -483,18 +484,18 @@ namespace ojexk
 					}
 
 					// The contents are removed first through a "*" pattern, because the directory
-					// must be empty before rpsqu can remove it.
-					if (!RemoveItem(pathHelper.fogyx(path, "") + pathHelper.qlkrz + "*", null, verbose, force, recursive))
+					// must be empty before DeleteDirectory can remove it.
+					if (!RemoveItem(pathHelper.Combine(path, "") + pathHelper.Separator + "*", null, verbose, force, recursive))
 						return false;
 
-					fileSystem.rpsqu(path);
+					fileSystem.DeleteDirectory(path);
 					if (verbose)
 						WriteLine("removed `" + path + "'");
 
 					break;
 
 				default:
-					errorMessage = "cannot remove `" + path + "': Is " + info.mgebt.ToString().ToLower(CultureInfo.InvariantCulture);
+					errorMessage = "cannot remove `" + path + "': Is " + info.Type.ToString().ToLower(CultureInfo.InvariantCulture);
 					return false;
 			}
 
@@ -504,7 +505,7 @@ namespace ojexk
 		private void List()
 		{
 			// A client whose SSH_CLIENT value starts with "WinSCP" gets a listing tailored for it.
-			session.qhfge.TryGetValue("SSH_CLIENT", out string client);
+			session.Environment.TryGetValue("SSH_CLIENT", out string client);
 			bool isWinScp;
 			if (client != null && client.StartsWith("WinSCP"))
 				isWinScp = true;
@@ -513,37 +514,37 @@ namespace ojexk
 
 			// Mode 0 is short, 1 is "-l" and 2 is "--full-time"; "--full-time" takes precedence.
 			int listingMode = 0;
-			if (arguments.eablk("full-time") != null)
+			if (arguments.GetOption("full-time") != null)
 				listingMode = 2;
-			else if (arguments.eablk("l") != null)
+			else if (arguments.GetOption("l") != null)
 				listingMode = 1;
 
 			IEnumerable<string> paths;
-			if (arguments.qqzdg.Count == 0)
+			if (arguments.Arguments.Count == 0)
 				paths = new string[1] { currentDirectory };
 			else
-				paths = arguments.qqzdg;
+				paths = arguments.Arguments;
 
 			DateTime now = DateTime.Now;
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 			foreach (string item in paths)
 			{
-				string path = pathHelper.fogyx(currentDirectory, item);
+				string path = pathHelper.Combine(currentDirectory, item);
 				path = SplitPattern(path, out string pattern);
-				gmree info;
+				ItemInfo info;
 				if (pattern == null)
 				{
-					info = fileSystem.eqawq(path);
+					info = fileSystem.GetItemInfo(path);
 					// Paths that do not exist are silently left out of the listing.
 					if (info == null)
 						continue;
 
 					// A single non-directory is printed as one line; a directory is listed through
 					// an implicit "*" pattern.
-					if (info.mgebt != Rebex.IO.ItemType.Directory)
+					if (info.Type != Rebex.IO.ItemType.Directory)
 					{
 						sb.Length = 0;
-						xhxsd.jnsed(sb, info, now, isWinScp, listingSettings, listingMode);
+						ServerPathHelper.AppendListing(sb, info, now, isWinScp, listingSettings, listingMode);
 						sb.Append('\n');
 						Write(sb.ToString());
 						continue;
@@ -552,25 +553,25 @@ namespace ojexk
 					pattern = "*";
 				}
 
-				jvkxd list = fileSystem.uwjub(path, pattern);
+				IDirectoryLister list = fileSystem.OpenDirectory(path, pattern);
 				try
 				{
 					while (true)
 					{
-						gmree entry = list.mnoqv();
+						ItemInfo entry = list.ReadNext();
 						if (entry == null)
 							break;
 
 						// "." and ".." are hidden only in the short listing.
 						if (listingMode == 0)
 						{
-							string name = entry.jifgb;
+							string name = entry.Name;
 							if (name == "." || name == "..")
 								continue;
 						}
 
 						sb.Length = 0;
-						xhxsd.jnsed(sb, entry, now, isWinScp, listingSettings, listingMode);
+						ServerPathHelper.AppendListing(sb, entry, now, isWinScp, listingSettings, listingMode);
 						sb.Append('\n');
 						Write(sb.ToString());
 					}
@@ -578,7 +579,7 @@ namespace ojexk
 				}
 				finally
 				{
-					list.mxgbx(true);
+					list.Close(true);
 				}
 
 			}

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 
 using Rebex;
@@ -11,10 +12,10 @@ namespace ojexk
 	/// Server side of the SCP protocol: "-t" receives files (sink) and "-f" sends them (source).
 	/// Status byte 0 means OK, 1 a warning the peer may continue after, 2 a fatal error.
 	/// </summary>
-	internal class fkgkb : wahsp
+	internal class ScpServer : ProcessBase
 	{
-		private readonly tcqfe fileSystem;
-		private readonly tdyrg pathHelper;
+		private readonly IFileSystem fileSystem;
+		private readonly PathRules pathHelper;
 
 		private readonly char[] separators;
 		private readonly char[] wildcards;
@@ -29,7 +30,7 @@ namespace ojexk
 		private readonly byte[] buffer;
 		private int depth;
 
-		private readonly ufeha arguments;
+		private readonly ConsoleParameters arguments;
 		private bool preserveTimes;
 		private bool targetIsDirectory;
 		private bool recursive;
@@ -41,7 +42,7 @@ namespace ojexk
 
 
 		/// <summary>
-		/// Accepts one plain path segment: not empty, not "..", not rejected by bweip, and free of
+		/// Accepts one plain path segment: not empty, not "..", not rejected by HasInvalidCharacters, and free of
 		/// separators. "." is allowed only when allowCurrent is set.
 		/// </summary>
 		private bool IsValidName(string name, bool allowCurrent)
@@ -55,7 +56,7 @@ namespace ojexk
 			if (name == "..")
 				return false;
 
-			if (pathHelper.bweip(name))
+			if (pathHelper.HasInvalidCharacters(name))
 				return false;
 
 			if (name.IndexOfAny(separators) >= 0)
@@ -64,24 +65,24 @@ namespace ojexk
 			return true;
 		}
 
-		public fkgkb(mmslx context, ufeha args)
+		public ScpServer(IShell context, ConsoleParameters args)
 			: base(context)
 		{
-			fileSystem = context.atimx;
-			pathHelper = fileSystem.zhlxi();
-			currentPath = context.gfpmm;
+			fileSystem = context.FileSystem;
+			pathHelper = fileSystem.GetPathRules();
+			currentPath = context.CurrentDirectory;
 
 			buffer = new byte[8192];
 			arguments = args;
 
-			context.qhfge.TryGetValue("SSH_CLIENT", out string client);
+			context.Environment.TryGetValue("SSH_CLIENT", out string client);
 			if (client != null && client.StartsWith("WinSCP"))
 				isWinScp = true;
 
 			separators = new char[]
 			{
-				pathHelper.qlkrz,
-				pathHelper.rsmrs,
+				pathHelper.Separator,
+				pathHelper.AlternativeSeparator,
 			};
 
 			wildcards = new char[]
@@ -91,19 +92,19 @@ namespace ojexk
 			};
 		}
 
-		protected override void ccubs()
+		protected override void Execute()
 		{
 			try
 			{
-				bool isSink = arguments.eablk("t") != null;
-				bool isSource = arguments.eablk("f") != null;
-				preserveTimes = arguments.eablk("p") != null;
-				targetIsDirectory = arguments.eablk("d") != null;
-				recursive = arguments.eablk("r") != null;
+				bool isSink = arguments.GetOption("t") != null;
+				bool isSource = arguments.GetOption("f") != null;
+				preserveTimes = arguments.GetOption("p") != null;
+				targetIsDirectory = arguments.GetOption("d") != null;
+				recursive = arguments.GetOption("r") != null;
 				// Exactly one of "-t" or "-f" must be given; neither means client mode.
 				if (isSink == isSource)
 				{
-					eniuj(1);
+					SetExitCode(1);
 					if (!isSink)
 						SendStatus(2, null, "Client mode is not currently supported.");
 					else
@@ -112,34 +113,34 @@ namespace ojexk
 					return;
 				}
 
-				if (arguments.qqzdg.Count > 1)
+				if (arguments.Arguments.Count > 1)
 				{
-					eniuj(1);
+					SetExitCode(1);
 					SendStatus(2, null, "More than one target or source specified.");
 					return;
 				}
 
-				if (arguments.qqzdg.Count == 0)
+				if (arguments.Arguments.Count == 0)
 				{
-					eniuj(1);
+					SetExitCode(1);
 					SendStatus(2, null, "No target or source specified.");
 					return;
 				}
 
-				string path = arguments.qqzdg[0];
-				if (pathHelper.bweip(path))
+				string path = arguments.Arguments[0];
+				if (pathHelper.HasInvalidCharacters(path))
 				{
-					eniuj(1);
+					SetExitCode(1);
 					SendStatus(2, null, "Invalid path.");
 					return;
 				}
 
 				requestedPath = path;
-				currentPath = pathHelper.fogyx(currentPath, path);
+				currentPath = pathHelper.Combine(currentPath, path);
 
 				if (isSink)
 				{
-					gmree info = fileSystem.eqawq(currentPath);
+					ItemInfo info = fileSystem.GetItemInfo(currentPath);
 					if (!recursive)
 					{
 						if (info == null)
@@ -148,43 +149,43 @@ namespace ojexk
 							// a directory and cannot be created as a file.
 							if (requestedPath.EndsWith("/", StringComparison.Ordinal) || requestedPath.EndsWith("/.", StringComparison.Ordinal) || requestedPath.EndsWith("/..", StringComparison.Ordinal))
 							{
-								eniuj(1);
+								SetExitCode(1);
 								SendStatus(2, requestedPath, "Is a directory.");
 								return;
 							}
 
 							// The target is a new file name: keep its name and receive into its
 							// parent, which must be an existing directory.
-							targetName = pathHelper.iaozq(currentPath);
-							currentPath = pathHelper.fogyx(currentPath, "..");
-							info = fileSystem.eqawq(currentPath);
+							targetName = pathHelper.GetFileName(currentPath);
+							currentPath = pathHelper.Combine(currentPath, "..");
+							info = fileSystem.GetItemInfo(currentPath);
 							if (info == null)
 							{
-								eniuj(1);
+								SetExitCode(1);
 								SendStatus(2, requestedPath, "No such file or directory.");
 								return;
 							}
 
-							if (info.mgebt != Rebex.IO.ItemType.Directory)
+							if (info.Type != Rebex.IO.ItemType.Directory)
 							{
-								eniuj(1);
+								SetExitCode(1);
 								SendStatus(2, requestedPath, "Not a directory.");
 								return;
 							}
 						}
-						else if (info.mgebt != Rebex.IO.ItemType.Directory)
+						else if (info.Type != Rebex.IO.ItemType.Directory)
 						{
 							if (targetIsDirectory)
 							{
-								eniuj(1);
+								SetExitCode(1);
 								SendStatus(2, requestedPath, "Not a directory.");
 								return;
 							}
 
 							// An existing non-directory target is overwritten; received files land
 							// in its parent under the target's name.
-							targetName = pathHelper.iaozq(currentPath);
-							currentPath = pathHelper.fogyx(currentPath, "..");
+							targetName = pathHelper.GetFileName(currentPath);
+							currentPath = pathHelper.Combine(currentPath, "..");
 						}
 					}
 					else
@@ -193,7 +194,7 @@ namespace ojexk
 						{
 							if (targetIsDirectory)
 							{
-								eniuj(1);
+								SetExitCode(1);
 								SendStatus(2, requestedPath, "No such file or directory.");
 								return;
 							}
@@ -202,19 +203,19 @@ namespace ojexk
 							{
 								// A missing recursive target is created, and the top-level
 								// directory received later is merged into it.
-								fileSystem.sxvir(currentPath);
+								fileSystem.CreateDirectory(currentPath);
 								createdTarget = true;
 							}
-							catch (ahrwb ex)
+							catch (FileSystemException ex)
 							{
-								eniuj(1);
+								SetExitCode(1);
 								SendStatus(2, requestedPath, ex.Message);
 								return;
 							}
 						}
-						else if (info.mgebt != Rebex.IO.ItemType.Directory)
+						else if (info.Type != Rebex.IO.ItemType.Directory)
 						{
-							eniuj(1);
+							SetExitCode(1);
 							SendStatus(2, requestedPath, "Target is a file.");
 							return;
 						}
@@ -249,8 +250,8 @@ namespace ojexk
 			}
 			catch (Exception ex2)
 			{
-				oufps(ex2);
-				eniuj(1);
+				ReportError(ex2);
+				SetExitCode(1);
 				SendStatus(2, null, "Internal server error.");
 			}
 		}
@@ -266,7 +267,7 @@ namespace ojexk
 			string line;
 			do
 			{
-				line = kwmnu();
+				line = ReadLine();
 			}
 			while (line != null && ProcessCommand(line));
 		}
@@ -328,7 +329,7 @@ namespace ojexk
 							return false;
 						}
 
-						if (!dxwjf.vqylk(parts[0], out modifiedTime) || !dxwjf.vqylk(parts[2], out accessedTime))
+						if (!UnixTime.TryParse(parts[0], out modifiedTime) || !UnixTime.TryParse(parts[2], out accessedTime))
 						{
 							SendStatus(2, null, "Invalid time.");
 							return false;
@@ -382,13 +383,13 @@ namespace ojexk
 									name = targetName + "/" + name;
 							}
 
-							path = pathHelper.fogyx(currentPath, name);
-							gmree existing = fileSystem.eqawq(path);
+							path = pathHelper.Combine(currentPath, name);
+							ItemInfo existing = fileSystem.GetItemInfo(path);
 							if (existing == null)
 							{
-								fileSystem.sxvir(path);
+								fileSystem.CreateDirectory(path);
 							}
-							else if (existing.mgebt != Rebex.IO.ItemType.Directory)
+							else if (existing.Type != Rebex.IO.ItemType.Directory)
 							{
 								SendStatus(1, path, "A file with an identical name already exists.");
 								return true;
@@ -423,11 +424,11 @@ namespace ojexk
 							if (depth == 0 && !recursive && targetName != null)
 								name = targetName;
 
-							path = pathHelper.fogyx(currentPath, name);
-							gmree existing = fileSystem.eqawq(path);
+							path = pathHelper.Combine(currentPath, name);
+							ItemInfo existing = fileSystem.GetItemInfo(path);
 							// A nonzero item type is anything that is not a plain file, so the
 							// file cannot be created over it.
-							if (existing != null && existing.mgebt != 0)
+							if (existing != null && existing.Type != 0)
 							{
 								SendStatus(1, path, "Cannot create a file because a directory with an identical name already exists.");
 								return true;
@@ -443,7 +444,7 @@ namespace ojexk
 							return false;
 
 						if (depth > 0)
-							currentPath = pathHelper.fogyx(currentPath, "..");
+							currentPath = pathHelper.Combine(currentPath, "..");
 
 						depth--;
 						return true;
@@ -452,7 +453,7 @@ namespace ojexk
 				SendStatus(1, null, "Unsupported SCP command.");
 				return true;
 			}
-			catch (ahrwb ex)
+			catch (FileSystemException ex)
 			{
 				SendStatus(1, path, ex.Message);
 				return true;
@@ -461,7 +462,7 @@ namespace ojexk
 
 		private bool ReceiveFile(string path, long length)
 		{
-			fflvo stream = fileSystem.obvik(path, nupfh.htkgw, szjgn.nqqkf);
+			IFileHandle stream = fileSystem.OpenFile(path, FileMode.Create, FileAccess.Write);
 			try
 			{
 				SendStatus(0, null, null);
@@ -470,29 +471,29 @@ namespace ojexk
 					// Reads at most one buffer at a time. If the stream ends early, Read returns 0
 					// and the transfer is refused.
 					int count = (int)Math.Min(length, buffer.Length);
-					count = srici.Read(buffer, 0, count);
+					count = Input.Read(buffer, 0, count);
 					if (count == 0)
 					{
 						SendStatus(2, null, "Unexpected end of data.");
 						return false;
 					}
-					stream.yvpbe(buffer, 0, count);
+					stream.Write(buffer, 0, count);
 					length -= count;
 				}
 
-				stream.mxgbx(true);
+				stream.Close(true);
 				stream = null;
 
 				if (hasTimes)
 				{
 					// Times from a preceding "T" line apply only to this file and are cleared
 					// afterwards.
-					fileSystem.lgoak(path, new gmree(null, null, null, null, null, modifiedTime, accessedTime));
+					fileSystem.SetItemInfo(path, new ItemInfo(null, null, null, null, null, modifiedTime, accessedTime));
 					hasTimes = false;
 				}
 
 				// The sender ends each file's data with a single zero byte.
-				if (srici.ReadByte() != 0)
+				if (Input.ReadByte() != 0)
 				{
 					SendStatus(2, null, "Zero byte expected.");
 					return false;
@@ -501,14 +502,14 @@ namespace ojexk
 				SendStatus(0, null, null);
 				return true;
 			}
-			catch (ahrwb ex)
+			catch (FileSystemException ex)
 			{
 				SendStatus(2, path, ex.Message);
 				return false;
 			}
 			finally
 			{
-				stream?.mxgbx(false);
+				stream?.Close(false);
 			}
 		}
 
@@ -518,12 +519,12 @@ namespace ojexk
 			{
 				ReadAck();
 
-				gmree info;
+				ItemInfo info;
 				try
 				{
-					info = fileSystem.eqawq(currentPath);
+					info = fileSystem.GetItemInfo(currentPath);
 				}
-				catch (ahrwb ex)
+				catch (FileSystemException ex)
 				{
 					SendStatus(2, currentPath, ex.Message);
 					return;
@@ -538,13 +539,13 @@ namespace ojexk
 				// With a pattern, a match that turns out to be a file is sent as a plain file.
 				if (targetIsDirectory)
 				{
-					if (info.mgebt != Rebex.IO.ItemType.Directory)
+					if (info.Type != Rebex.IO.ItemType.Directory)
 					{
 						targetIsDirectory = false;
 						recursive = false;
 					}
 				}
-				else if (info.mgebt != 0 && !recursive)
+				else if (info.Type != 0 && !recursive)
 				{
 					SendStatus(2, currentPath, "Not a regular file.");
 					return;
@@ -554,27 +555,27 @@ namespace ojexk
 			}
 			catch (SinkErrorException ex2)
 			{
-				oufps(ex2);
+				ReportError(ex2);
 			}
 		}
 
-		private bool SendItem(gmree item, string path, string itemPattern, bool contentsOnly)
+		private bool SendItem(ItemInfo item, string path, string itemPattern, bool contentsOnly)
 		{
 			try
 			{
-				if (item.jifgb.Length == 0)
+				if (item.Name.Length == 0)
 					return true;
 
-				if (item.jifgb[0] == '.')
+				if (item.Name[0] == '.')
 				{
-					if (item.jifgb.Length == 1)
+					if (item.Name.Length == 1)
 						return true;
 
-					if (item.jifgb == "..")
+					if (item.Name == "..")
 						return true;
 				}
 
-				switch (item.mgebt)
+				switch (item.Type)
 				{
 					case Rebex.IO.ItemType.File:
 						return SendFile(item, path);
@@ -587,7 +588,7 @@ namespace ojexk
 						{
 							// A path ending in "/." is announced as "." so the peer merges it into
 							// its current directory.
-							string name = (path.EndsWith("/.") ? "." : item.jifgb);
+							string name = (path.EndsWith("/.") ? "." : item.Name);
 							depth++;
 							WriteLine("D0700 0 {0}", name);
 							ReadAck();
@@ -599,24 +600,24 @@ namespace ojexk
 						// A pattern's matches are listed even without recursion.
 						if (recursive || contentsOnly)
 						{
-							jvkxd list = fileSystem.uwjub(path, itemPattern);
+							IDirectoryLister list = fileSystem.OpenDirectory(path, itemPattern);
 							try
 							{
 								while (true)
 								{
-									item = list.mnoqv();
+									item = list.ReadNext();
 									if (item == null)
 										break;
 
-									// Items with flag pfvyt or reparse points are not descended
+									// Items with flag Device or reparse points are not descended
 									// into, nor folders matched without recursion.
-									if ((item.gbpgu & (mesmu.pfvyt | mesmu.wqvoy)) == 0 && (recursive || item.mgebt == Rebex.IO.ItemType.File) && !SendItem(item, pathHelper.fogyx(path, item.jifgb), null, contentsOnly: false))
+									if ((item.Attributes & (FileAttributes.Device | FileAttributes.ReparsePoint)) == 0 && (recursive || item.Type == Rebex.IO.ItemType.File) && !SendItem(item, pathHelper.Combine(path, item.Name), null, contentsOnly: false))
 										return false;
 								}
 							}
 							finally
 							{
-								list.mxgbx(true);
+								list.Close(true);
 							}
 						}
 
@@ -632,21 +633,21 @@ namespace ojexk
 						return true;
 				}
 			}
-			catch (ahrwb ex)
+			catch (FileSystemException ex)
 			{
 				SendStatus(2, path, ex.Message);
 				return false;
 			}
 		}
 
-		private bool SendFile(gmree item, string path)
+		private bool SendFile(ItemInfo item, string path)
 		{
 			try
 			{
 				if (preserveTimes)
 				{
-					modifiedTime = item.ottkf;
-					accessedTime = item.efdks;
+					modifiedTime = item.Modified;
+					accessedTime = item.Accessed;
 					if (isWinScp)
 					{
 						DateTime localTime = modifiedTime.ToLocalTime();
@@ -658,31 +659,31 @@ namespace ojexk
 							accessedTime = accessedTime.AddHours(-1.0);
 					}
 
-					WriteLine("T{0} 0 {1} 0", dxwjf.sslle(modifiedTime), dxwjf.sslle(accessedTime));
+					WriteLine("T{0} 0 {1} 0", UnixTime.ToNonNegativeSeconds(modifiedTime), UnixTime.ToNonNegativeSeconds(accessedTime));
 					ReadAck();
 				}
 
-				fflvo stream = fileSystem.obvik(path, nupfh.qqekb, szjgn.defxb);
+				IFileHandle stream = fileSystem.OpenFile(path, FileMode.Open, FileAccess.Read);
 				long remaining;
 				bool completed = false;
 				try
 				{
-					remaining = item.rcxeg;
-					WriteLine("C0700 {0} {1}", remaining, item.jifgb);
+					remaining = item.Length;
+					WriteLine("C0700 {0} {1}", remaining, item.Name);
 					ReadAck();
 					while (remaining > 0)
 					{
-						// ttiid is called before each block is written.
-						ttiid();
+						// CheckShutDown is called before each block is written.
+						CheckShutDown();
 						int count = (int)Math.Min(remaining, buffer.Length);
 						// If the file ends up shorter than its listed size, the rest is padded
 						// with zero bytes below, so the byte count announced in the "C" line still
 						// holds.
-						count = stream.fwxyt(buffer, 0, count);
+						count = stream.Read(buffer, 0, count);
 						if (count == 0)
 							break;
 
-						vbica.Write(buffer, 0, count);
+						Output.Write(buffer, 0, count);
 						remaining -= count;
 					}
 
@@ -690,23 +691,23 @@ namespace ojexk
 				}
 				finally
 				{
-					stream.mxgbx(completed);
+					stream.Close(completed);
 				}
 
 				Array.Clear(buffer, 0, buffer.Length);
 				while (remaining > 0)
 				{
-					ttiid();
+					CheckShutDown();
 					int padding = (int)Math.Min(remaining, buffer.Length);
-					vbica.Write(buffer, 0, padding);
+					Output.Write(buffer, 0, padding);
 					remaining -= padding;
 				}
 
-				vbica.WriteByte(0);
+				Output.WriteByte(0);
 				ReadAck();
 				return true;
 			}
-			catch (ahrwb ex)
+			catch (FileSystemException ex)
 			{
 				SendStatus(2, path, ex.Message);
 				return false;
@@ -719,17 +720,17 @@ namespace ojexk
 		/// </summary>
 		private void ReadAck()
 		{
-			int code = srici.ReadByte();
+			int code = Input.ReadByte();
 			if (code != 0)
 			{
-				string message = kwmnu();
+				string message = ReadLine();
 				throw new SinkErrorException(Invariant.Format("Error {0} reported by the SCP sink ({1}).", code, message));
 			}
 		}
 
 		private void SendStatus(byte code, string path, string message)
 		{
-			vbica.WriteByte(code);
+			Output.WriteByte(code);
 			if (code != 0)
 			{
 				// Only nonzero codes print a message line; a code of 0 is sent as the bare byte.

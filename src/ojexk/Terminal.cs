@@ -7,9 +7,9 @@ namespace ojexk
 	/// Terminal writer: tracks cursor column and row against the negotiated size and rewrites
 	/// output bytes to keep wrapping and cursor movement consistent.
 	/// </summary>
-	internal class pswqc
+	internal class Terminal
 	{
-		private readonly mmslx session;
+		private readonly IShell session;
 
 		private System.IO.Stream output;
 
@@ -29,7 +29,7 @@ namespace ojexk
 
 		private int savedRow;
 
-		public System.IO.Stream zszva
+		public System.IO.Stream OutputStream
 		{
 			get
 			{
@@ -37,7 +37,7 @@ namespace ojexk
 			}
 		}
 
-		public string mbcen
+		public string TerminalType
 		{
 			get
 			{
@@ -45,14 +45,14 @@ namespace ojexk
 			}
 		}
 
-		public pswqc(mmslx session)
+		public Terminal(IShell session)
 		{
 			this.column = 1;
 			// Column is 1-based. Row 0 means the row is not tracked, and row counts change only
 			// once row is positive.
 			this.row = 0;
 			this.session = session;
-			this.terminalStream = new pswqc.TerminalWriteStream(this);
+			this.terminalStream = new Terminal.TerminalWriteStream(this);
 		}
 
 		private void WriteRaw(byte[] buffer, int offset, int count)
@@ -62,7 +62,7 @@ namespace ojexk
 			{
 				// The output stream is fetched from the session on the first write and then
 				// reused.
-				this.output = stream = this.session.oaxjl();
+				this.output = stream = this.session.GetOutputStream();
 			}
 			stream.Write(buffer, offset, count);
 		}
@@ -96,14 +96,14 @@ namespace ojexk
 			this.WriteRaw(bytes, 0, bytes.Length);
 		}
 
-		public void vhgem(string terminalType, int columns, int rows)
+		public void SetSize(string terminalType, int columns, int rows)
 		{
 			this.terminalType = terminalType;
 			this.columns = columns;
 			this.rows = rows;
 		}
 
-		public void ctezi(byte[] buffer, int offset, int count)
+		public void Write(byte[] buffer, int offset, int count)
 		{
 			if (count == 0)
 			{
@@ -192,7 +192,7 @@ namespace ojexk
 			this.WriteRaw(result.GetBuffer(), 0, (int)result.Length);
 		}
 
-		public void evfjy()
+		public void Clear()
 		{
 			this.WriteAscii("\u001B[2J\u001B[H");
 			// The cursor is now home, at column 1 as after CR/FF.
@@ -200,7 +200,7 @@ namespace ojexk
 			this.row = 0;
 		}
 
-		public void odmjp()
+		public void SaveCursor()
 		{
 			// Saved position is tracked locally as well, because the terminal does not report it
 			// back.
@@ -209,35 +209,35 @@ namespace ojexk
 			this.savedRow = this.row;
 		}
 
-		public void qxgjc()
+		public void RestoreCursor()
 		{
 			this.column = this.savedColumn;
 			this.row = this.savedRow;
 			this.WriteAscii("\u001B[u");
 		}
 
-		public void ogfek()
+		public void RequestCursorPosition()
 		{
 			this.WriteAscii("\u001B[6n");
 		}
 
-		public void dgjtv()
+		public void EraseBack()
 		{
 			MemoryStream result = new MemoryStream();
 			this.AppendBackspaceErase(result);
 			this.WriteBuffer(result);
 		}
 
-		public void aobpg(int delta)
+		public void MoveCursor(int delta)
 		{
 			MemoryStream result = new MemoryStream();
 			this.AppendCursorMove(result, delta);
 			this.WriteBuffer(result);
 		}
 
-		public void djvcw(int delta)
+		public void MoveCursorBack(int delta)
 		{
-			this.aobpg(-delta);
+			this.MoveCursor(-delta);
 		}
 
 		private void AppendAscii(MemoryStream result, string text)
@@ -371,13 +371,13 @@ namespace ojexk
 		/// Write-only stream that sends all writes through the terminal translation. Closing it
 		/// closes the session output.
 		/// </summary>
-		private class TerminalWriteStream : dkjgt
+		private class TerminalWriteStream : ClosingStream
 		{
 			private bool disposed;
 
-			private readonly pswqc owner;
+			private readonly Terminal owner;
 
-			public TerminalWriteStream(pswqc owner)
+			public TerminalWriteStream(Terminal owner)
 			{
 				this.owner = owner;
 			}
@@ -451,10 +451,10 @@ namespace ojexk
 				{
 					throw new ObjectDisposedException("Stream");
 				}
-				this.owner.ctezi(buffer, offset, count);
+				this.owner.Write(buffer, offset, count);
 			}
 
-			protected override void dksey()
+			protected override void OnClosing()
 			{
 				this.disposed = true;
 				this.owner.CloseOutput();

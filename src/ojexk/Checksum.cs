@@ -9,9 +9,9 @@ namespace ojexk
 	/// <summary>
 	/// Hash names of the SFTP check-file extension.
 	/// </summary>
-	internal static class oqnec
+	internal static class ChecksumNames
 	{
-		public static HashingAlgorithmId hkdoc(string name)
+		public static HashingAlgorithmId Parse(string name)
 		{
 			switch (name)
 			{
@@ -25,7 +25,7 @@ namespace ojexk
 			}
 		}
 
-		public static string jgkrp(HashingAlgorithmId algorithm)
+		public static string GetName(HashingAlgorithmId algorithm)
 		{
 			return algorithm.ToString().ToLowerInvariant();
 		}
@@ -41,11 +41,11 @@ namespace ojexk
 		/// hash per block of blockSize bytes, or one for the whole range when blockSize is 0.
 		/// The hashes are returned one after the other.
 		/// </summary>
-		public static byte[] jipff(fflvo file, ChecksumAlgorithm algorithm, long? offset, ulong length, uint blockSize)
+		public static byte[] Compute(IFileHandle file, ChecksumAlgorithm algorithm, long? offset, ulong length, uint blockSize)
 		{
 			HashAlgorithmName name = HashingAlgorithm.GetName((HashingAlgorithmId)algorithm);
 			if (offset != null)
-				file.jiddb(vfisf.emcgm, offset.Value);
+				file.Seek(SeekOrigin.Begin, offset.Value);
 			MemoryStream result = new MemoryStream();
 			byte[] buffer = new byte[65536];
 			ulong remaining = length == 0 ? ulong.MaxValue : length;
@@ -58,7 +58,7 @@ namespace ojexk
 				{
 					while (block > 0)
 					{
-						int read = file.fwxyt(buffer, 0, (int)Math.Min((ulong)buffer.Length, block));
+						int read = file.Read(buffer, 0, (int)Math.Min((ulong)buffer.Length, block));
 						if (read == 0)
 						{
 							end = true;

@@ -7,87 +7,87 @@ namespace ojexk
 	/// <summary>
 	/// The shell session as a command sees it.
 	/// </summary>
-	internal interface mmslx
+	internal interface IShell
 	{
-		ISubsystemContext sjqnr { get; }
+		ISubsystemContext Server { get; }
 
 		/// <summary>
 		/// The shell's name.
 		/// </summary>
-		string xdufn { get; }
+		string Name { get; }
 
-		IChannel ftozj { get; }
+		IChannel Channel { get; }
 
-		Stream ksbeu();
-		Stream oaxjl();
-		Stream mxjff();
+		Stream GetInputStream();
+		Stream GetOutputStream();
+		Stream GetErrorStream();
 
 		/// <summary>
 		/// The current directory; setting it also sets PWD.
 		/// </summary>
-		string gfpmm { get; set; }
+		string CurrentDirectory { get; set; }
 
-		tcqfe atimx { get; }
+		IFileSystem FileSystem { get; }
 
-		Dictionary<string, string> qhfge { get; }
+		Dictionary<string, string> Environment { get; }
 
-		pswqc gsvsl { get; }
+		Terminal Terminal { get; }
 
 		/// <summary>
 		/// A terminal was requested.
 		/// </summary>
-		bool zyqdt { get; }
+		bool HasTerminal { get; }
 
 		/// <summary>
 		/// Whether the shell type lets the command run.
 		/// </summary>
-		bool buvgi(string commandName);
+		bool IsCommandAllowed(string commandName);
 
 		/// <summary>
 		/// Runs a child command, waits for it and returns its exit code.
 		/// </summary>
-		int lfmot(knrdc command);
+		int RunCommand(ICommand command);
 	}
 
 	/// <summary>
 	/// A command that runs on a thread of its own.
 	/// </summary>
-	internal interface knrdc
+	internal interface ICommand
 	{
-		int yrmkm { get; }
+		int ExitCode { get; }
 
-		bool ywspu { get; }
+		bool IsRunning { get; }
 
-		void zkwjp();
+		void Start();
 
 		/// <summary>
 		/// Asks the command to close.
 		/// </summary>
-		void zcphm();
+		void Close();
 
 		/// <summary>
 		/// Shuts the command down.
 		/// </summary>
-		void schof();
+		void Shutdown();
 
-		bool dzcbu(int timeout);
+		bool WaitForExit(int timeout);
 
-		event EventHandler tyfux;
+		event EventHandler Exited;
 	}
 
 	/// <summary>
-	/// A stream whose dksey runs when it is closed.
+	/// A stream whose OnClosing runs when it is closed.
 	/// </summary>
-	internal abstract class dkjgt : Stream
+	internal abstract class ClosingStream : Stream
 	{
-		protected virtual void dksey()
+		protected virtual void OnClosing()
 		{
 		}
 
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
-				dksey();
+				OnClosing();
 			base.Dispose(disposing);
 		}
 	}

@@ -6,17 +6,17 @@ namespace ojexk
 	/// Simulated shell for one session: runs a single command line when one is given, otherwise
 	/// loops reading lines from the user until end of input or an exit command.
 	/// </summary>
-	internal class wmdht : wahsp
+	internal class ShellProcess : ProcessBase
 	{
-		private readonly mmslx session;
+		private readonly IShell session;
 
 		private readonly string command;
 
 		private readonly ISubsystemContext server;
 
-		private readonly tcqfe fileSystem;
+		private readonly IFileSystem fileSystem;
 
-		private readonly tdyrg pathHelper;
+		private readonly PathRules pathHelper;
 
 		private readonly string hostName;
 
@@ -28,13 +28,13 @@ namespace ojexk
 
 		private bool isWinScp;
 
-		public wmdht(mmslx session, string command) : base(session)
+		public ShellProcess(IShell session, string command) : base(session)
 		{
 			this.session = session;
 			this.command = command;
-			this.server = session.sjqnr;
-			this.fileSystem = session.atimx;
-			this.pathHelper = this.fileSystem.zhlxi();
+			this.server = session.Server;
+			this.fileSystem = session.FileSystem;
+			this.pathHelper = this.fileSystem.GetPathRules();
 			// Host name, shell name, prompt format and welcome text come from server settings, and
 			// each falls back to the built-in default shown.
 			this.hostName = this.server.GetSetting<string>(ShellSetting.HostName, "localhost");
@@ -42,8 +42,8 @@ namespace ojexk
 			// Named placeholders are rewritten to positional format slots, so the prompt is
 			// formatted with user name, host name and path in that order.
 			this.promptFormat = this.server.GetSetting<string>(ShellSetting.Prompt, "{USERNAME}@{HOSTNAME}:{CURRENTPATH}$ ").Replace("{USERNAME}", "{0}").Replace("{HOSTNAME}", "{1}").Replace("{CURRENTPATH}", "{2}");
-			string str = session.buvgi("help") ? "\nFor a list of supported commands, type 'help'." : "";
-			ShellSetting id = session.zyqdt ? ShellSetting.WelcomeMessage : ShellSetting.ForcedWelcomeMessage;
+			string str = session.IsCommandAllowed("help") ? "\nFor a list of supported commands, type 'help'." : "";
+			ShellSetting id = session.HasTerminal ? ShellSetting.WelcomeMessage : ShellSetting.ForcedWelcomeMessage;
 			this.welcomeMessage = this.server.GetSetting<string>(id, Invariant.Format("Welcome to {0}!{1}", this.shellName, str));
 			// An empty configured welcome message turns off the greeting, because it is stored as
 			// null and null is skipped.
@@ -52,7 +52,7 @@ namespace ojexk
 				this.welcomeMessage = null;
 			}
 			string client;
-			session.qhfge.TryGetValue("SSH_CLIENT", out client);
+			session.Environment.TryGetValue("SSH_CLIENT", out client);
 			// This client wraps each command in begin and end markers, which are stripped in the log
 			// only: the client reads their output, the end marker's with the exit status.
 			if (client != null && client.StartsWith("WinSCP"))
@@ -61,35 +61,35 @@ namespace ojexk
 			}
 		}
 
-		protected override void ccubs()
+		protected override void Execute()
 		{
 			try
 			{
 				// Seeds the last exit status and the shell name so that "echo $?" and "set" have
 				// values before the first command.
-				this.session.qhfge["?"] = "0";
-				this.session.qhfge["0"] = "-sh";
+				this.session.Environment["?"] = "0";
+				this.session.Environment["0"] = "-sh";
 				if (this.command != null)
 				{
 					int exitCode;
 					this.ExecuteCommandLine(this.command, out exitCode);
-					this.eniuj(exitCode);
+					this.SetExitCode(exitCode);
 				}
 				else
 				{
 					int num;
-					knrdc exitCommand;
+					ICommand exitCommand;
 					// The server can take over the whole shell session; a returned command runs in
 					// its place, otherwise the returned code ends the session.
 					if (this.server.TryRunShellCommand(this.session, this, "sh", null, out num, out exitCommand))
 					{
 						if (exitCommand != null)
 						{
-							this.eniuj(this.session.lfmot(exitCommand));
+							this.SetExitCode(this.session.RunCommand(exitCommand));
 						}
 						else
 						{
-							this.eniuj(num);
+							this.SetExitCode(num);
 						}
 					}
 					else
@@ -105,7 +105,7 @@ namespace ojexk
 							stringBuilder.Length = 0;
 							for (; ; )
 							{
-								string text = this.kwmnu();
+								string text = this.ReadLine();
 								if (text == null)
 								{
 									// Null means the input has ended, so the loop ends with no
@@ -132,7 +132,7 @@ namespace ojexk
 					}
 				}
 			}
-			catch (ahrwb ex)
+			catch (FileSystemException ex)
 			{
 				this.server.Log(Rebex.LogLevel.Debug, "Filesystem access error: {0}", new object[]
 				{
@@ -143,9 +143,9 @@ namespace ojexk
 
 		private void WritePrompt()
 		{
-			if (base.mmhco != null)
+			if (base.Terminal != null)
 			{
-				string text = this.session.gfpmm;
+				string text = this.session.CurrentDirectory;
 				if (text.Length > 32)
 				{
 					// Long paths are shortened to 14 leading and 15 trailing characters around
@@ -242,15 +242,15 @@ namespace ojexk
 				int exitCode = 0;
 				// Two argument views over the same text differ only by their flag; built-in
 				// commands get the first one and server handlers get the second.
-				var arguments1 = new ufeha(stringBuilder, this.session.qhfge, true);
-				var arguments2 = new ufeha(stringBuilder, this.session.qhfge, false);
-				knrdc exitCommand = null;
+				var arguments1 = new ConsoleParameters(stringBuilder, this.session.Environment, true);
+				var arguments2 = new ConsoleParameters(stringBuilder, this.session.Environment, false);
+				ICommand exitCommand = null;
 				if (!this.server.TryRunShellCommand(this.session, this, commandName, arguments2, out exitCode, out exitCommand))
 				{
 					string requestedName = commandName;
 					// Commands the session does not allow become null, so they fall to the "not
 					// supported" branch, while the message still shows the requested name.
-					if (!this.session.buvgi(commandName))
+					if (!this.session.IsCommandAllowed(commandName))
 					{
 						commandName = null;
 					}
@@ -261,7 +261,7 @@ namespace ojexk
 
 					case "rcp":
 					case "scp":
-						exitCommand = new fkgkb(this.session, arguments1);
+						exitCommand = new ScpServer(this.session, arguments1);
 						break;
 
 					case "set":
@@ -283,11 +283,11 @@ namespace ojexk
 						break;
 
 					case "pwd":
-						this.WriteLine(this.session.gfpmm, new object[0]);
+						this.WriteLine(this.session.CurrentDirectory, new object[0]);
 						break;
 
 					case "whoami":
-						this.WriteLine(this.session.sjqnr.UserName, new object[0]);
+						this.WriteLine(this.session.Server.UserName, new object[0]);
 						break;
 
 					case "groups":
@@ -309,7 +309,7 @@ namespace ojexk
 					case "cp":
 					case "mkdir":
 					case "rmdir":
-						exitCommand = new ziiyh(this.session, commandName, arguments1);
+						exitCommand = new FileCommand(this.session, commandName, arguments1);
 						break;
 
 					case "uname":
@@ -332,37 +332,37 @@ namespace ojexk
 				}
 				if (exitCommand != null)
 				{
-					exitCode = this.session.lfmot(exitCommand);
+					exitCode = this.session.RunCommand(exitCommand);
 				}
 				result = exitCode;
-				this.session.qhfge["?"] = exitCode.ToString();
+				this.session.Environment["?"] = exitCode.ToString();
 			}
 			return true;
 		}
 
-		private void ListVariables(ufeha arguments)
+		private void ListVariables(ConsoleParameters arguments)
 		{
 			// "set" with any arguments prints nothing; only a bare "set" lists the variables.
-			if (arguments.qqzdg.Count != 0)
+			if (arguments.Arguments.Count != 0)
 			{
 				return;
 			}
-			foreach (string str in this.session.qhfge.Keys)
+			foreach (string str in this.session.Environment.Keys)
 			{
 				this.WriteLine("{0}={1}", new object[]
 				{
 					str,
-					this.session.qhfge[str]
+					this.session.Environment[str]
 				});
 			}
 		}
 
-		private void Echo(ufeha arguments)
+		private void Echo(ConsoleParameters arguments)
 		{
 			int index = 0;
-			while (index < arguments.qqzdg.Count)
+			while (index < arguments.Arguments.Count)
 			{
-				string text = arguments.qqzdg[index];
+				string text = arguments.Arguments[index];
 				if (index > 0)
 				{
 					this.Write(" ", new object[0]);
@@ -373,23 +373,23 @@ namespace ojexk
 			this.WriteLine("", new object[0]);
 		}
 
-		private int ChangeDirectory(ufeha arguments)
+		private int ChangeDirectory(ConsoleParameters arguments)
 		{
 			int result;
 			try
 			{
 				string text;
-				if (arguments.qqzdg.Count == 0)
+				if (arguments.Arguments.Count == 0)
 				{
 					// With no argument, cd goes to the server-provided home directory.
 					text = this.server.GetInitialPath();
 				}
 				else
 				{
-					text = this.pathHelper.fogyx(this.session.gfpmm, arguments.qqzdg[0]);
+					text = this.pathHelper.Combine(this.session.CurrentDirectory, arguments.Arguments[0]);
 				}
-				gmree item = this.fileSystem.eqawq(text);
-				if (item == null || item.mgebt != Rebex.IO.ItemType.Directory)
+				ItemInfo item = this.fileSystem.GetItemInfo(text);
+				if (item == null || item.Type != Rebex.IO.ItemType.Directory)
 				{
 					this.WriteLine("cd: No such directory.", new object[0]);
 					result = 1;
@@ -398,7 +398,7 @@ namespace ojexk
 				{
 					// Rebuilds the path from the parent plus the item's own name, so the stored
 					// path uses the name as the file system reports it.
-					this.session.gfpmm = this.pathHelper.fogyx(text, "../" + item.jifgb);
+					this.session.CurrentDirectory = this.pathHelper.Combine(text, "../" + item.Name);
 					result = 0;
 				}
 			}

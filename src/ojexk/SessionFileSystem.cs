@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using Rebex;
@@ -10,12 +11,12 @@ namespace ojexk
 	/// <summary>
 	/// Wraps a file system provider, authorizing each operation with the file server and logging its outcome.
 	/// </summary>
-	internal class mlkrd : tcqfe
+	internal class SessionFileSystem : IFileSystem
 	{
 		#region FileSystemProvider
 		private readonly FileServer fileServer;
 		private readonly ServerSession session;
-		private readonly zwtux provider;
+		private readonly RootedFileSystem provider;
 		private readonly FileServerUser user;
 		private readonly ISubsystemContext logger;
 		private readonly bool showHiddenItems;
@@ -30,7 +31,7 @@ namespace ojexk
 		/// <param name="rootDirectory">The path to the root directory.</param>
 		/// <param name="user">The user of the session.</param>
 		/// <param name="logger">The logger of the session.</param>
-		public mlkrd(FileServer fileServer, ServerSession session, tcqfe fsp, string rootDirectory, FileServerUser user, ISubsystemContext logger)
+		public SessionFileSystem(FileServer fileServer, ServerSession session, IFileSystem fsp, string rootDirectory, FileServerUser user, ISubsystemContext logger)
 		{
 			this.fileServer = fileServer;
 			this.session = session;
@@ -45,7 +46,7 @@ namespace ojexk
 			// does.
 			using (this.session.AttachCurrent())
 			{
-				this.provider = new zwtux(rootDirectory, fsp);
+				this.provider = new RootedFileSystem(rootDirectory, fsp);
 			}
 		}
 
@@ -57,11 +58,11 @@ namespace ojexk
 
 		private void Authorize(string path, FileSystemOperation operation, FileServerAction action)
 		{
-			rgnty resolvedPath;
+			ResolvedPath resolvedPath;
 			bool allowed;
 			try
 			{
-				resolvedPath = provider.xcoow(path);
+				resolvedPath = provider.Resolve(path);
 				allowed = fileServer.OnPathAccessAuthorization(session, user, resolvedPath, operation, action);
 			}
 			catch (Exception ex)
@@ -74,7 +75,7 @@ namespace ojexk
 			{
 				// Denial surfaces as an exception, so a caller sees a refused operation as a
 				// failure and the operation never runs.
-				throw new ahrwb(dhdts.xhzzc);
+				throw new FileSystemException(FileSystemError.AccessDenied);
 			}
 		}
 
@@ -84,7 +85,7 @@ namespace ojexk
 			// transfer that has already finished.
 			try
 			{
-				rgnty resolvedPath = provider.xcoow(path);
+				ResolvedPath resolvedPath = provider.Resolve(path);
 				fileServer.OnFileDownloaded(session, user, resolvedPath, bytesRead, failed);
 			}
 			catch (Exception ex)
@@ -97,7 +98,7 @@ namespace ojexk
 		{
 			try
 			{
-				rgnty resolvedPath = provider.xcoow(path);
+				ResolvedPath resolvedPath = provider.Resolve(path);
 				fileServer.OnFileUploaded(session, user, resolvedPath, bytesWritten, failed);
 			}
 			catch (Exception ex)
@@ -106,7 +107,7 @@ namespace ojexk
 			}
 		}
 
-		jvkxd tcqfe.uwjub(string path, string pattern)
+		IDirectoryLister IFileSystem.OpenDirectory(string path, string pattern)
 		{
 			using (session.AttachCurrent())
 			{
@@ -115,7 +116,7 @@ namespace ojexk
 				{
 					Authorize(path, FileSystemOperation.List, FileServerAction.OpenDirectory);
 
-					jvkxd lister = provider.uwjub(path, pattern);
+					IDirectoryLister lister = provider.OpenDirectory(path, pattern);
 					success = true;
 					return new DirectoryLister(this, lister, path);
 				}
@@ -126,16 +127,16 @@ namespace ojexk
 			}
 		}
 
-		fflvo tcqfe.obvik(string path, nupfh mode, szjgn access)
+		IFileHandle IFileSystem.OpenFile(string path, FileMode mode, FileAccess access)
 		{
 			using (session.AttachCurrent())
 			{
 				FileSystemOperation operation = 0;
 				switch (access)
 				{
-					case szjgn.defxb: operation = FileSystemOperation.Read; break;
-					case szjgn.nqqkf: operation = FileSystemOperation.Write; break;
-					case szjgn.dcnqc: operation = FileSystemOperation.Read | FileSystemOperation.Write; break;
+					case FileAccess.Read: operation = FileSystemOperation.Read; break;
+					case FileAccess.Write: operation = FileSystemOperation.Write; break;
+					case FileAccess.ReadWrite: operation = FileSystemOperation.Read | FileSystemOperation.Write; break;
 				}
 
 				// null means it is not yet known whether this open creates the file.
@@ -143,11 +144,11 @@ namespace ojexk
 				created = default(bool?);
 				switch (mode)
 				{
-					case nupfh.gandp: operation |= FileSystemOperation.Create; created = true; break;
-					case nupfh.htkgw: operation |= FileSystemOperation.Write | FileSystemOperation.Create; created = true; break;
-					case nupfh.qqekb: created = false; break;
-					case nupfh.yuoup: operation |= FileSystemOperation.Create; break;
-					case nupfh.navta: operation |= FileSystemOperation.Write; created = true; break;
+					case FileMode.CreateNew: operation |= FileSystemOperation.Create; created = true; break;
+					case FileMode.Create: operation |= FileSystemOperation.Write | FileSystemOperation.Create; created = true; break;
+					case FileMode.Open: created = false; break;
+					case FileMode.OpenOrCreate: operation |= FileSystemOperation.Create; break;
+					case FileMode.Truncate: operation |= FileSystemOperation.Write; created = true; break;
 				}
 
 				bool success = false;
@@ -158,11 +159,11 @@ namespace ojexk
 					// determine whether file exists
 					if (fileServer.HasFileUploadedHandler && !created.HasValue)
 					{
-						gmree existing = provider.eqawq(path);
+						ItemInfo existing = provider.GetItemInfo(path);
 						created = (existing == null);
 					}
 
-					fflvo file = provider.obvik(path, mode, access);
+					IFileHandle file = provider.OpenFile(path, mode, access);
 					success = true;
 
 					return new FileWrapper(this, file, path, created ?? false);
@@ -176,7 +177,7 @@ namespace ojexk
 			}
 		}
 
-		void tcqfe.sxvir(string path)
+		void IFileSystem.CreateDirectory(string path)
 		{
 			using (session.AttachCurrent())
 			{
@@ -185,7 +186,7 @@ namespace ojexk
 				{
 					Authorize(path, FileSystemOperation.Create, FileServerAction.CreateDirectory);
 
-					provider.sxvir(path);
+					provider.CreateDirectory(path);
 					success = true;
 				}
 				finally
@@ -195,7 +196,7 @@ namespace ojexk
 			}
 		}
 
-		void tcqfe.rpsqu(string path)
+		void IFileSystem.DeleteDirectory(string path)
 		{
 			using (session.AttachCurrent())
 			{
@@ -204,7 +205,7 @@ namespace ojexk
 				{
 					Authorize(path, FileSystemOperation.Delete, FileServerAction.DeleteDirectory);
 
-					provider.rpsqu(path);
+					provider.DeleteDirectory(path);
 					success = true;
 				}
 				finally
@@ -214,7 +215,7 @@ namespace ojexk
 			}
 		}
 
-		void tcqfe.ubynl(string path)
+		void IFileSystem.DeleteFile(string path)
 		{
 			using (session.AttachCurrent())
 			{
@@ -223,7 +224,7 @@ namespace ojexk
 				{
 					Authorize(path, FileSystemOperation.Delete, FileServerAction.DeleteFile);
 
-					provider.ubynl(path);
+					provider.DeleteFile(path);
 					success = true;
 				}
 				finally
@@ -233,17 +234,17 @@ namespace ojexk
 			}
 		}
 
-		gmree tcqfe.eqawq(string path)
+		ItemInfo IFileSystem.GetItemInfo(string path)
 		{
 			using (session.AttachCurrent())
 			{
-				gmree info = null;
+				ItemInfo info = null;
 				bool success = false;
 				try
 				{
 					Authorize(path, itemInfoOperation, FileServerAction.GetItemInfo);
 
-					info = provider.eqawq(path);
+					info = provider.GetItemInfo(path);
 					success = true;
 				}
 				finally
@@ -257,7 +258,7 @@ namespace ojexk
 			}
 		}
 
-		void tcqfe.lgoak(string path, gmree info)
+		void IFileSystem.SetItemInfo(string path, ItemInfo info)
 		{
 			using (session.AttachCurrent())
 			{
@@ -266,7 +267,7 @@ namespace ojexk
 				bool success = false;
 				try
 				{
-					provider.lgoak(path, info);
+					provider.SetItemInfo(path, info);
 					success = true;
 				}
 				finally
@@ -276,7 +277,7 @@ namespace ojexk
 			}
 		}
 
-		void tcqfe.ddldj(string sourcePath, string targetPath)
+		void IFileSystem.CopyFile(string sourcePath, string targetPath)
 		{
 			using (session.AttachCurrent())
 			{
@@ -288,7 +289,7 @@ namespace ojexk
 					Authorize(targetPath, FileSystemOperation.Write | FileSystemOperation.Create, FileServerAction.OpenFile);
 					Authorize(sourcePath, FileSystemOperation.Read, FileServerAction.OpenFile);
 
-					provider.ddldj(sourcePath, targetPath);
+					provider.CopyFile(sourcePath, targetPath);
 
 					success = true;
 				}
@@ -299,7 +300,7 @@ namespace ojexk
 			}
 		}
 
-		void tcqfe.nound(string sourcePath, string targetPath)
+		void IFileSystem.Move(string sourcePath, string targetPath)
 		{
 			using (session.AttachCurrent())
 			{
@@ -310,8 +311,8 @@ namespace ojexk
 					if (fileServer.HasPathAccessAuthorizationHandler)
 					{
 						// determine whether source is a directory
-						gmree info = provider.eqawq(sourcePath);
-						if (info != null && info.mgebt == Rebex.IO.ItemType.Directory)
+						ItemInfo info = provider.GetItemInfo(sourcePath);
+						if (info != null && info.Type == Rebex.IO.ItemType.Directory)
 						{
 							// rename directory -> requires creating the target and deleting the source directory
 							Authorize(targetPath, FileSystemOperation.Create, FileServerAction.CreateDirectory);
@@ -325,7 +326,7 @@ namespace ojexk
 						}
 					}
 
-					provider.nound(sourcePath, targetPath);
+					provider.Move(sourcePath, targetPath);
 					success = true;
 				}
 				finally
@@ -337,9 +338,9 @@ namespace ojexk
 		/// <summary>
 		/// Passes straight through, with no authorization, session scope or logging.
 		/// </summary>
-		tdyrg tcqfe.zhlxi()
+		PathRules IFileSystem.GetPathRules()
 		{
-			return provider.zhlxi();
+			return provider.GetPathRules();
 		}
 		#endregion
 
@@ -355,16 +356,16 @@ namespace ojexk
 		#endregion
 
 		#region FileWrapper
-		private class FileWrapper : fflvo, emyjj
+		private class FileWrapper : IFileHandle, IHandle
 		{
-			private mlkrd owner;
-			private readonly fflvo inner;
+			private SessionFileSystem owner;
+			private readonly IFileHandle inner;
 			private readonly string path;
 			private long bytesWritten;
 			private long? bytesRead;
 			private readonly bool created;
 
-			public fflvo fggot
+			public IFileHandle fggot
 			{
 				get { return inner; }
 			}
@@ -375,7 +376,7 @@ namespace ojexk
 			}
 
 
-			public FileWrapper(mlkrd owner, fflvo inner, string path, bool created)
+			public FileWrapper(SessionFileSystem owner, IFileHandle inner, string path, bool created)
 			{
 				this.owner = owner;
 				this.inner = inner;
@@ -383,11 +384,11 @@ namespace ojexk
 				this.created = created;
 			}
 
-			public int fwxyt(byte[] buffer, int offset, int count)
+			public int Read(byte[] buffer, int offset, int count)
 			{
 				using (owner.EnterSession())
 				{
-					count = inner.fwxyt(buffer, offset, count);
+					count = inner.Read(buffer, offset, count);
 					// bytesRead stays null until the first read, which separates a file that was
 					// never read from a read of zero bytes.
 					bytesRead = bytesRead.GetValueOrDefault() + count;
@@ -395,31 +396,31 @@ namespace ojexk
 				}
 			}
 
-			public void yvpbe(byte[] buffer, int offset, int count)
+			public void Write(byte[] buffer, int offset, int count)
 			{
 				using (owner.EnterSession())
 				{
-					inner.yvpbe(buffer, offset, count);
+					inner.Write(buffer, offset, count);
 					bytesWritten += count;
 				}
 			}
 
-			public long jiddb(vfisf origin, long offset)
+			public long Seek(SeekOrigin origin, long offset)
 			{
 				using (owner.EnterSession())
 				{
-					return inner.jiddb(origin, offset);
+					return inner.Seek(origin, offset);
 				}
 			}
 
-			public void csmqj(gmree info)
+			public void SetInfo(ItemInfo info)
 			{
 				using (owner.EnterSession())
 				{
 					bool success = false;
 					try
 					{
-						inner.csmqj(info);
+						inner.SetInfo(info);
 						success = true;
 					}
 					finally
@@ -429,7 +430,7 @@ namespace ojexk
 				}
 			}
 
-			public void mxgbx(bool success)
+			public void Close(bool success)
 			{
 				bool closed = false;
 
@@ -437,7 +438,7 @@ namespace ojexk
 				{
 					using (owner.EnterSession())
 					{
-						inner.mxgbx(success);
+						inner.Close(success);
 					}
 					closed = true;
 				}
@@ -453,18 +454,18 @@ namespace ojexk
 					owner.NotifyFileUploaded(path, bytesWritten, !success);
 			}
 
-			public void wqnel()
+			public void Flush()
 			{
-				inner.wqnel();
+				inner.Flush();
 			}
 		}
 		#endregion
 
 		#region DirectoryLister
-		private class DirectoryLister : jvkxd, emyjj
+		private class DirectoryLister : IDirectoryLister, IHandle
 		{
-			private readonly mlkrd owner;
-			private readonly jvkxd inner;
+			private readonly SessionFileSystem owner;
+			private readonly IDirectoryLister inner;
 			private readonly string path;
 			private int itemCount;
 
@@ -474,21 +475,21 @@ namespace ojexk
 			}
 
 
-			public DirectoryLister(mlkrd fileSystemProvider, jvkxd realDirectoryLister, string path)
+			public DirectoryLister(SessionFileSystem fileSystemProvider, IDirectoryLister realDirectoryLister, string path)
 			{
 				owner = fileSystemProvider;
 				inner = realDirectoryLister;
 				this.path = path;
 			}
 
-			public void csmqj(gmree info)
+			public void SetInfo(ItemInfo info)
 			{
 				using (owner.EnterSession())
 				{
 					bool success = false;
 					try
 					{
-						inner.csmqj(info);
+						inner.SetInfo(info);
 						success = true;
 					}
 					finally
@@ -498,15 +499,15 @@ namespace ojexk
 				}
 			}
 
-			public gmree mnoqv()
+			public ItemInfo ReadNext()
 			{
 				bool showHidden = owner.showHiddenItems;
 				using (owner.EnterSession())
 				{
-					gmree info;
+					ItemInfo info;
 					do
 					{
-						info = inner.mnoqv();
+						info = inner.ReadNext();
 						if (info == null)
 						{
 							return null;
@@ -515,19 +516,19 @@ namespace ojexk
 						// count can exceed the number of items returned.
 						itemCount++;
 					}
-					while (!showHidden && ((info.gbpgu & mesmu.zgoxe) != 0));
+					while (!showHidden && ((info.Attributes & FileAttributes.Hidden) != 0));
 					return info;
 				}
 			}
 
-			public void mxgbx(bool success)
+			public void Close(bool success)
 			{
 				bool closed = false;
 				try
 				{
 					using (owner.EnterSession())
 					{
-						inner.mxgbx(success);
+						inner.Close(success);
 					}
 					closed = true;
 				}

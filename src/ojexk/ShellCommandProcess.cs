@@ -6,32 +6,32 @@ namespace ojexk
 	/// <summary>
 	/// Runs a console command handler on a channel and reports its exit code.
 	/// </summary>
-	internal class vwxdo : wahsp
+	internal class ShellCommandProcess : ProcessBase
 	{
-		private readonly mmslx channel;
+		private readonly IShell channel;
 		private readonly string commandName;
 		private readonly string[] arguments;
 		private readonly ISubsystemContext connection;
 		private readonly string terminal;
-		private readonly tcqfe options;
+		private readonly IFileSystem options;
 		private string errorMessage;
 		private int exitCode;
 		private Rebex.Net.Servers.SshConsole console;
 		private Func<string[], Rebex.Net.Servers.SshConsole, int> handler;
 
-		public vwxdo(mmslx channel, string commandName, string[] arguments, Func<string[], Rebex.Net.Servers.SshConsole, int> handler) : base(channel)
+		public ShellCommandProcess(IShell channel, string commandName, string[] arguments, Func<string[], Rebex.Net.Servers.SshConsole, int> handler) : base(channel)
 		{
 			this.channel = channel;
 			this.commandName = commandName;
 			this.arguments = arguments;
-			connection = channel.sjqnr;
+			connection = channel.Server;
 			this.handler = handler;
-			terminal = channel.gfpmm;
-			options = channel.atimx;
-			console = new Rebex.Net.Servers.SshConsole(this, connection, channel.zyqdt, terminal);
+			terminal = channel.CurrentDirectory;
+			options = channel.FileSystem;
+			console = new Rebex.Net.Servers.SshConsole(this, connection, channel.HasTerminal, terminal);
 		}
 
-		protected override void ccubs()
+		protected override void Execute()
 		{
 			try
 			{
@@ -54,22 +54,22 @@ namespace ojexk
 			}
 
 			// The exit code is sent last, after any error text has been written.
-			eniuj(exitCode);
+			SetExitCode(exitCode);
 		}
 
 		/// <summary>
 		/// Gets a value for reading application's standard input.
 		/// </summary>
-		public Stream bhjzc => srici;
+		public Stream InputStream => Input;
 
 		/// <summary>
 		/// Gets a value for reading application's standard output.
 		/// </summary>
-		public Stream hbgbd => vbica;
+		public Stream OutputStream => Output;
 
 		/// <summary>
 		/// Gets a value for reading application's standard error output.
 		/// </summary>
-		public Stream gryik => ldnuj;
+		public Stream ErrorStream => Error;
 	}
 }
