@@ -121,15 +121,15 @@ internal enum wrvem : ushort {
 }
 internal interface IUserAuthenticationServer {
     bool IsServiceSupported();
-    bool QueryPublicKey(Rebex.Net.SshPublicKey p0);
+    bool QueryPublicKey(Rebex.Net.SshPublicKey key);
     IChannelProvider GetChannelProvider();
-    AuthenticationResult AuthenticatePublicKey(Rebex.Net.SshPublicKey p0, byte[] p1, byte[] p2, string p3);
-    AuthenticationResult AuthenticatePassword(string p0);
-    AuthenticationResult AuthenticateGssapi(nint p0);
+    AuthenticationResult AuthenticatePublicKey(Rebex.Net.SshPublicKey key, byte[] signedData, byte[] signature, string algorithm);
+    AuthenticationResult AuthenticatePassword(string password);
+    AuthenticationResult AuthenticateGssapi(nint securityContext);
     IKeyboardInteractive CreateKeyboardInteractive();
-    bool ChangePassword(string p0, string p1);
+    bool ChangePassword(string oldPassword, string newPassword);
     System.Collections.Generic.IList<string> GetMethods();
-    Rebex.Security.Authentication.SspiAuthentication CreateGssapiContext(System.Collections.Generic.IEnumerable<Rebex.Security.Cryptography.ObjectIdentifier> p0, out Rebex.Security.Cryptography.ObjectIdentifier p1);
+    Rebex.Security.Authentication.SspiAuthentication CreateGssapiContext(System.Collections.Generic.IEnumerable<Rebex.Security.Cryptography.ObjectIdentifier> mechanisms, out Rebex.Security.Cryptography.ObjectIdentifier mechanism);
 }
 internal interface xcwli {
     /// <summary>

@@ -11,7 +11,7 @@ namespace ojexk
 			this.packetType = packetType;
 		}
 
-		public abstract void Write(SshBuffer p0);
+		public abstract void Write(SshBuffer writer);
 	}
 	/// <summary>
 	/// SSH_FXP_VERSION reply. Extensions are name and value pairs, so an odd count is rejected.
@@ -26,26 +26,26 @@ namespace ojexk
 
 		public int Version => version;
 
-		public override void Write(SshBuffer p0)
+		public override void Write(SshBuffer writer)
 		{
-			p0.WriteInt32(version);
+			writer.WriteInt32(version);
 			string[] array = extensions;
 			foreach (string text in array)
 			{
 				if (text == null)
 				{
-					p0.WriteString(string.Empty);
+					writer.WriteString(string.Empty);
 				}
 				else
 				{
-					p0.WriteString(text);
+					writer.WriteString(text);
 				}
 			}
 			// The 'supported' block is written only for version 5.
 			if (version == 5 && supported != null)
 			{
-				p0.WriteString("supported");
-				p0.WriteByteString(supported);
+				writer.WriteString("supported");
+				writer.WriteByteString(supported);
 			}
 		}
 

@@ -167,15 +167,15 @@ namespace ojexk
 			return size;
 		}
 
-		protected override void OnStart(IChannel p0)
+		protected override void OnStart(IChannel channel)
 		{
-			session = p0;
-			isWinScp = p0.ClientVersion.StartsWith("WinSCP");
+			session = channel;
+			isWinScp = channel.ClientVersion.StartsWith("WinSCP");
 		}
 
-		protected override void OnError(Exception p0)
+		protected override void OnError(Exception error)
 		{
-			server.ReportError(session, p0);
+			server.ReportError(session, error);
 		}
 
 		/// <summary>
@@ -473,9 +473,9 @@ namespace ojexk
 			return access;
 		}
 
-		protected override bool ProcessPacket(SshBuffer p0)
+		protected override bool ProcessPacket(SshBuffer packet)
 		{
-			SftpPacketType packetType = (SftpPacketType)p0.ReadByte();
+			SftpPacketType packetType = (SftpPacketType)packet.ReadByte();
 			// Until INIT arrives, protocolVersion is 0. Any other packet returns false before a
 			// request id is read.
 			if (protocolVersion == 0)
@@ -484,44 +484,44 @@ namespace ojexk
 				{
 					return false;
 				}
-				ProcessInit(p0);
+				ProcessInit(packet);
 				return true;
 			}
-			int requestId = p0.ReadInt32();
+			int requestId = packet.ReadInt32();
 			try
 			{
 				switch (packetType)
 				{
 				case SftpPacketType.Write:
-					ProcessWrite(p0, requestId);
+					ProcessWrite(packet, requestId);
 					break;
 				case SftpPacketType.Stat:
 				case SftpPacketType.Fstat:
 				case SftpPacketType.Lstat:
-					ProcessStat(p0, requestId, packetType);
+					ProcessStat(packet, requestId, packetType);
 					break;
 				case SftpPacketType.Fsetstat:
-					ProcessSetHandleAttributes(p0, requestId);
+					ProcessSetHandleAttributes(packet, requestId);
 					break;
 				case SftpPacketType.Open:
-					ProcessOpen(p0, requestId);
+					ProcessOpen(packet, requestId);
 					break;
 				case SftpPacketType.Close:
-					ProcessClose(p0, requestId);
+					ProcessClose(packet, requestId);
 					break;
 				case SftpPacketType.Read:
-					ProcessRead(p0, requestId);
+					ProcessRead(packet, requestId);
 					break;
 				case SftpPacketType.Opendir:
-					ProcessOpenDirectory(p0, requestId);
+					ProcessOpenDirectory(packet, requestId);
 					break;
 				case SftpPacketType.Readdir:
-					ProcessReadDirectory(p0, requestId);
+					ProcessReadDirectory(packet, requestId);
 					break;
 				case SftpPacketType.Rename:
 					if (protocolVersion >= 2)
 					{
-						ProcessPathRequest(p0, requestId, packetType);
+						ProcessPathRequest(packet, requestId, packetType);
 					}
 					else
 					{
@@ -533,13 +533,13 @@ namespace ojexk
 				case SftpPacketType.Mkdir:
 				case SftpPacketType.Rmdir:
 				case SftpPacketType.Realpath:
-					ProcessPathRequest(p0, requestId, packetType);
+					ProcessPathRequest(packet, requestId, packetType);
 					break;
 				case SftpPacketType.Readlink:
 				case SftpPacketType.Symlink:
 					if (protocolVersion >= 3)
 					{
-						ProcessPathRequest(p0, requestId, packetType);
+						ProcessPathRequest(packet, requestId, packetType);
 					}
 					else
 					{
@@ -547,7 +547,7 @@ namespace ojexk
 					}
 					break;
 				case SftpPacketType.Extended:
-					ProcessExtended(p0, requestId, packetType);
+					ProcessExtended(packet, requestId, packetType);
 					break;
 				default:
 					SendStatus(requestId, SftpStatusCode.OpUnsupported, "Request not supported.");
@@ -1098,10 +1098,10 @@ namespace ojexk
 			SendOk(requestId);
 		}
 
-		public void ProcessFsync(SshBuffer p0, int p1)
+		public void ProcessFsync(SshBuffer packet, int requestId)
 		{
 			HandleInfo info;
-			IFileHandle file = GetFileHandle(p0, p1, out info);
+			IFileHandle file = GetFileHandle(packet, requestId, out info);
 			if (file == null)
 			{
 				return;
@@ -1112,10 +1112,10 @@ namespace ojexk
 			}
 			catch (NotSupportedException)
 			{
-				SendStatus(p1, SftpStatusCode.OpUnsupported, "Extended request not supported on this file system.");
+				SendStatus(requestId, SftpStatusCode.OpUnsupported, "Extended request not supported on this file system.");
 				return;
 			}
-			SendOk(p1);
+			SendOk(requestId);
 		}
 
 		private string ReadPath(SshBuffer packet)

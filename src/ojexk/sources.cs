@@ -181,7 +181,7 @@ namespace ojexk
     /// </summary>
     internal interface ISubsystemContext
     {
-        T GetSetting<T>(ShellSetting p0, T p1);
+        T GetSetting<T>(ShellSetting key, T defaultValue);
 
         int SftpMaxVersion { get; }
         int SftpMaxSendQueueLength { get; }
@@ -199,15 +199,15 @@ namespace ojexk
         string UserName { get; }
 
         /// <summary>
-        /// Returns its results through the two out parameters. Read p4 and p5 only as the method
+        /// Returns its results through the two out parameters. Read exitCode and commandHandler only as the method
         /// leaves them.
         /// </summary>
-        bool TryRunShellCommand(IShell p0, IShellOutput p1, string p2, ConsoleParameters p3, out int p4, out ICommand p5);
+        bool TryRunShellCommand(IShell shell, IShellOutput console, string command, ConsoleParameters arguments, out int exitCode, out ICommand commandHandler);
 
         System.Text.Encoding GetEncoding();
-        void ReportError(IChannel p0, System.Exception p1);
+        void ReportError(IChannel channel, System.Exception error);
 
-        void Log(Rebex.LogLevel p0, string p1, params object[] p2);
+        void Log(Rebex.LogLevel level, string format, params object[] args);
     }
 
     internal interface doyzu
@@ -291,10 +291,10 @@ namespace ojexk
 
     internal interface IKeyboardInteractive
     {
-        void GetPrompts(out string p0, out string p1, out string[] p2, out bool[] p3);
+        void GetPrompts(out string name, out string instruction, out string[] prompts, out bool[] echo);
 
         AuthenticationResult GetResult();
-        bool ProcessResponses(string[] p0);
+        bool ProcessResponses(string[] responses);
         void Reset();
     }
 
@@ -319,8 +319,8 @@ namespace ojexk
 
     internal interface IHandle
     {
-        void Close(bool p0);
-        void SetInfo(ItemInfo p0);
+        void Close(bool success);
+        void SetInfo(ItemInfo info);
     }
 
     internal interface exune : qxuej
@@ -337,9 +337,9 @@ namespace ojexk
 
     internal interface IFileHandle : IHandle
     {
-        int Read(byte[] p0, int p1, int p2);
-        void Write(byte[] p0, int p1, int p2);
-        long Seek(System.IO.SeekOrigin p0, long p1);
+        int Read(byte[] buffer, int offset, int count);
+        void Write(byte[] buffer, int offset, int count);
+        long Seek(System.IO.SeekOrigin origin, long offset);
 
         void Flush();
     }
@@ -1247,7 +1247,7 @@ namespace ojexk
 
     internal interface ISocketHandler
     {
-        void HandleSocket(System.Net.Sockets.Socket p0);
-        void Log(Rebex.LogLevel p0, string p1, System.Exception p2);
+        void HandleSocket(System.Net.Sockets.Socket socket);
+        void Log(Rebex.LogLevel level, string message, System.Exception exception);
     }
 }
