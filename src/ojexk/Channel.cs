@@ -307,7 +307,7 @@ namespace ojexk
             }
             if (!started)
             {
-                session.Log(LogLevel.Error, "Error while initializing subsystem ({0}{1}{2}): {3}", new object[] { subsystemName, command == null ? "" : ", ", command, error });
+                session.Log(LogLevel.Error, "Error while initializing subsystem ({0}{1}{2}): {3}", subsystemName, command == null ? "" : ", ", command, error);
                 if (wantReply)
                 {
                     SendMessage(MessageType.ChannelFailure);
@@ -427,7 +427,7 @@ namespace ojexk
                 case MessageType.ChannelRequest:
                     {
                         ChannelRequestMessage request = new ChannelRequestMessage(reader);
-                        session.Log(LogLevel.Debug, "Received SSH_MSG_CHANNEL_REQUEST: {0}('{1}').", new object[] { request.RequestType, request.Argument });
+                        session.Log(LogLevel.Debug, "Received SSH_MSG_CHANNEL_REQUEST: {0}('{1}').", request.RequestType, request.Argument);
                         switch (request.RequestType)
                         {
                             case "shell":

@@ -111,7 +111,7 @@ namespace ojexk
 				this.channels.Remove(channelId);
 				// The entry may still be the null placeholder when a failed setup calls this, so
 				// the id is logged from the argument.
-				this.session.Log(LogLevel.Debug, "Shutting down channel {0}.", new object[] { channelId });
+				this.session.Log(LogLevel.Debug, "Shutting down channel {0}.", channelId);
 			}
 			finally
 			{
@@ -159,7 +159,7 @@ namespace ojexk
 				{
 					if (current != null)
 					{
-						this.session.Log(LogLevel.Debug, "Shutting down channel {0}.", new object[] { current.RemoteId });
+						this.session.Log(LogLevel.Debug, "Shutting down channel {0}.", current.RemoteId);
 						current.TearDown();
 					}
 				}
@@ -256,7 +256,7 @@ namespace ojexk
 				}
 				catch (Exception ex)
 				{
-					this.connection.Log(LogLevel.Error, "Error while closing reverse tunnel listener: {0}", new object[] { ex });
+					this.connection.Log(LogLevel.Error, "Error while closing reverse tunnel listener: {0}", ex);
 				}
 			}
 			for (int i = 0; i < forwards.Length; i++)
@@ -271,7 +271,7 @@ namespace ojexk
 					}
 					catch (Exception ex2)
 					{
-						this.connection.Log(LogLevel.Error, "Error while closing reverse tunnel socket: {0}", new object[] { ex2 });
+						this.connection.Log(LogLevel.Error, "Error while closing reverse tunnel socket: {0}", ex2);
 					}
 				}
 			}
@@ -296,10 +296,10 @@ namespace ojexk
 							int port = data.ReadInt32();
 							if (this.StartReverseTunnel(host, port, request.WantReply))
 							{
-								this.connection.Log(LogLevel.Info, "Started reverse tunnel listener at {0}:{1}", new object[] { host, port });
+								this.connection.Log(LogLevel.Info, "Started reverse tunnel listener at {0}:{1}", host, port);
 								return;
 							}
-							this.connection.Log(LogLevel.Debug, "Rejected attempt to start reverse tunnel listener at {0}:{1}", new object[] { host, port });
+							this.connection.Log(LogLevel.Debug, "Rejected attempt to start reverse tunnel listener at {0}:{1}", host, port);
 						}
 						else if (request.RequestName == "cancel-tcpip-forward")
 						{
@@ -308,7 +308,7 @@ namespace ojexk
 							int port2 = data.ReadInt32();
 							if (this.StopReverseTunnel(host2, port2, request.WantReply))
 							{
-								this.connection.Log(LogLevel.Info, "Stopped reverse tunnel listener at {0}:{1}", new object[] { host2, port2 });
+								this.connection.Log(LogLevel.Info, "Stopped reverse tunnel listener at {0}:{1}", host2, port2);
 								return;
 							}
 						}
@@ -377,7 +377,7 @@ namespace ojexk
 						{
 							throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected SSH_MSG_CHANNEL_OPEN_FAILURE packet received.");
 						}
-						this.connection.Log(LogLevel.Debug, "Incoming tunnel request from {0} to {1} rejected by the client: {2}", new object[] { pending2.Item2.RemoteEndPoint, pending2.Item2.LocalEndPoint, failure.GetDescription() });
+						this.connection.Log(LogLevel.Debug, "Incoming tunnel request from {0} to {1} rejected by the client: {2}", pending2.Item2.RemoteEndPoint, pending2.Item2.LocalEndPoint, failure.GetDescription());
 						pending2.Item2.Close();
 						this.RemoveChannel(channelId2);
 						return;
@@ -544,11 +544,11 @@ namespace ojexk
 			int tag;
 			if (!this.AuthorizeIncomingTunnel(socket, out tag))
 			{
-				this.connection.Log(LogLevel.Debug, "Rejected incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
+				this.connection.Log(LogLevel.Debug, "Rejected incoming connection from {0} to {1}:{2}.", socket.RemoteEndPoint, host, port);
 				socket.Close();
 				return;
 			}
-			this.connection.Log(LogLevel.Debug, "Accepted incoming connection from {0} to {1}:{2}.", new object[] { socket.RemoteEndPoint, host, port });
+			this.connection.Log(LogLevel.Debug, "Accepted incoming connection from {0} to {1}:{2}.", socket.RemoteEndPoint, host, port);
 			int channelId = this.ReserveChannelId();
 			bool success = false;
 			try
@@ -604,7 +604,7 @@ namespace ojexk
 				channel.Close(null);
 				return;
 			}
-			this.connection.Log(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", new object[] { socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.RecipientChannel });
+			this.connection.Log(LogLevel.Debug, "Incoming tunnel request from {0} to {1} accepted by the client on channel {2}.", socket.RemoteEndPoint, socket.LocalEndPoint, confirmation.RecipientChannel);
 			stream.Attach(channel, null);
 			channel.AttachStarted(stream);
 		}
@@ -640,7 +640,7 @@ namespace ojexk
 		/// </summary>
 		private Channel CreateChannel(ChannelOpenMessage open)
 		{
-			this.connection.Log(LogLevel.Debug, "Creating channel {0}.", new object[] { open.SenderChannel });
+			this.connection.Log(LogLevel.Debug, "Creating channel {0}.", open.SenderChannel);
 			int channelId = this.ReserveChannelId();
 			bool success = false;
 			Channel result;
@@ -848,7 +848,7 @@ namespace ojexk
 			catch (SspiException ex)
 			{
 				string text = "Error during SSPI key exchange. ";
-				this.connection.Log(LogLevel.Error, "{0} Exception: {1}", new object[] { text, ex });
+				this.connection.Log(LogLevel.Error, "{0} Exception: {1}", text, ex);
 				// Sends a disconnect with the reason text before throwing, so that the client sees
 				// why the session ended.
 				this.connection.Send(new KexGssErrorMessage(0, 0, text), null);

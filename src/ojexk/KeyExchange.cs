@@ -140,35 +140,35 @@ namespace ojexk {
             // failing category decides the error. Each failure logs the client's list for that
             // category before the connection is refused.
             if (hostKeyAlgorithm == null) {
-                this.session.Log(LogLevel.Debug, "Client supports server host key algorithms: {0}", new object[] { string.Join(",", clientInit.HostKeyAlgorithms) });
+                this.session.Log(LogLevel.Debug, "Client supports server host key algorithms: {0}", string.Join(",", clientInit.HostKeyAlgorithms));
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common host key algorithms.");
             }
             if (keyExchangeAlgorithm == null || this.keyExchange == null) {
-                this.session.Log(LogLevel.Debug, "Client supports key exchange algorithms: {0}", new object[] { string.Join(",", clientInit.KeyExchangeAlgorithms) });
+                this.session.Log(LogLevel.Debug, "Client supports key exchange algorithms: {0}", string.Join(",", clientInit.KeyExchangeAlgorithms));
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common key exchange algorithms.");
             }
             if (this.clientToServerEncryption == null) {
-                this.session.Log(LogLevel.Debug, "Client supports client-to-server encryption algorithms: {0}", new object[] { string.Join(",", clientInit.CiphersClientToServer) });
+                this.session.Log(LogLevel.Debug, "Client supports client-to-server encryption algorithms: {0}", string.Join(",", clientInit.CiphersClientToServer));
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common cipher algorithms.");
             }
             if (this.serverToClientEncryption == null) {
-                this.session.Log(LogLevel.Debug, "Client supports server-to-client encryption algorithms: {0}", new object[] { string.Join(",", clientInit.CiphersServerToClient) });
+                this.session.Log(LogLevel.Debug, "Client supports server-to-client encryption algorithms: {0}", string.Join(",", clientInit.CiphersServerToClient));
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common cipher algorithms.");
             }
             if (this.clientToServerMac == null && !this.clientToServerEncryption.IsAead) {
-                this.session.Log(LogLevel.Debug, "Client supports client-to-server MAC algorithms: {0}", new object[] { string.Join(",", clientInit.MacsClientToServer) });
+                this.session.Log(LogLevel.Debug, "Client supports client-to-server MAC algorithms: {0}", string.Join(",", clientInit.MacsClientToServer));
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common MAC algorithms.");
             }
             if (this.serverToClientMac == null && !this.serverToClientEncryption.IsAead) {
-                this.session.Log(LogLevel.Debug, "Client supports server-to-client MAC algorithms: {0}", new object[] { string.Join(",", clientInit.MacsServerToClient) });
+                this.session.Log(LogLevel.Debug, "Client supports server-to-client MAC algorithms: {0}", string.Join(",", clientInit.MacsServerToClient));
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common MAC algorithms.");
             }
             if (this.clientToServerCompression == null) {
-                this.session.Log(LogLevel.Debug, "Client supports client-to-server compression algorithms: {0}", new object[] { string.Join(",", clientInit.CompressionClientToServer) });
+                this.session.Log(LogLevel.Debug, "Client supports client-to-server compression algorithms: {0}", string.Join(",", clientInit.CompressionClientToServer));
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common compression algorithms.");
             }
             if (this.serverToClientCompression == null) {
-                this.session.Log(LogLevel.Debug, "Client supports server-to-client compression algorithms: {0}", new object[] { string.Join(",", clientInit.CompressionServerToClient) });
+                this.session.Log(LogLevel.Debug, "Client supports server-to-client compression algorithms: {0}", string.Join(",", clientInit.CompressionServerToClient));
                 throw new SshException(true, true, DisconnectReason.KeyExchangeFailed, "No common compression algorithms.");
             }
             // A guessed first packet counts as wrong when the two sides' first choices differ in
@@ -191,7 +191,7 @@ namespace ojexk {
             // Compression is flagged per direction as active for any negotiated name other than
             // "none".
             this.cipher = new SshCipher(this.serverToClientMac, this.clientToServerMac, this.serverToClientEncryption, this.clientToServerEncryption, keyExchangeKind, keyExchangeAlgorithm, hostKeyKind, hostKeyAlgorithm, this.serverToClientCompression != "none", this.clientToServerCompression != "none", this.strictKeyExchange);
-            this.session.Log(LogLevel.Debug, "Performing key exchange using {0} with {1}.", new object[] { keyExchangeAlgorithm, hostKeyAlgorithm });
+            this.session.Log(LogLevel.Debug, "Performing key exchange using {0} with {1}.", keyExchangeAlgorithm, hostKeyAlgorithm);
             // The key exchange starts only after every algorithm has been chosen, since it hashes
             // the version strings and KEXINIT payloads recorded above.
             this.keyExchange.Start(this.hashAlgorithm, this.clientVersion, this.serverVersion, this.clientKexInit, this.serverKexInit);
@@ -250,7 +250,7 @@ namespace ojexk {
             }
             NewKeysMessage newKeys = new NewKeysMessage();
             this.session.Send(newKeys, new Action(activation.ActivateOutgoing));
-            this.session.Log(LogLevel.Debug, "Cipher info: {0}", new object[] { this.cipher });
+            this.session.Log(LogLevel.Debug, "Cipher info: {0}", this.cipher);
             // Incoming keys are held back until the peer's NEWKEYS arrives, because packets before
             // it still use the old keys.
             this.activateIncoming = new Action(activation.ActivateIncoming);

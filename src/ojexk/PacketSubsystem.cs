@@ -344,10 +344,7 @@ namespace ojexk
 			}
 			catch (Exception ex)
 			{
-				this.server.Log(Rebex.LogLevel.Error, "Error while closing SSH channel: {0}", new object[]
-				{
-					ex
-				});
+				this.server.Log(Rebex.LogLevel.Error, "Error while closing SSH channel: {0}", ex);
 			}
 			this.OnClosed();
 		}

@@ -144,7 +144,7 @@ namespace ojexk
                     gssapi.Dispose();
                     gssapi = null;
                 }
-                session.Log(LogLevel.Debug, "Starting authentication as '{0}' for '{1}'.", new object[] { userName, serviceName });
+                session.Log(LogLevel.Debug, "Starting authentication as '{0}' for '{1}'.", userName, serviceName);
                 remainingMethods = authenticator.GetMethods();
             }
             // Checked on every request, not only when the authenticator is created, so an
@@ -188,13 +188,13 @@ namespace ojexk
                                 ReportFailedAttempt();
                                 return true;
                             }
-                            session.Log(LogLevel.Debug, "Password changed for '{0}'.", new object[] { userName });
+                            session.Log(LogLevel.Debug, "Password changed for '{0}'.", userName);
                             password = newPassword;
                         }
                         AuthenticationResult result = authenticator.AuthenticatePassword(password);
                         if (result == null)
                         {
-                            session.Log(LogLevel.Debug, "Invalid password for '{0}'.", new object[] { userName });
+                            session.Log(LogLevel.Debug, "Invalid password for '{0}'.", userName);
                             ReportFailedAttempt();
                             return true;
                         }
@@ -204,7 +204,7 @@ namespace ojexk
                         remainingMethods.Remove(Password);
                         if (result.IsPartial)
                         {
-                            session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
+                            session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", userName);
                             session.Send(new UserAuthFailureMessage(true, result.RemainingMethods), null);
                             return true;
                         }
@@ -338,14 +338,14 @@ namespace ojexk
                         AuthenticationResult result = authenticator.AuthenticatePublicKey(key, signedData, signature, request.KeyAlgorithm);
                         if (result == null)
                         {
-                            session.Log(LogLevel.Debug, "Unable to authenticate '{0}' using a private key.", new object[] { userName });
+                            session.Log(LogLevel.Debug, "Unable to authenticate '{0}' using a private key.", userName);
                             ReportFailedAttempt();
                             return true;
                         }
                         remainingMethods.Remove(PublicKey);
                         if (result.IsPartial)
                         {
-                            session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
+                            session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", userName);
                             session.Send(new UserAuthFailureMessage(true, result.RemainingMethods), null);
                             return true;
                         }
@@ -434,14 +434,14 @@ namespace ojexk
                 AuthenticationResult result = authenticator.AuthenticateGssapi(gssapi.GetContextHandle());
                 if (result == null)
                 {
-                    session.Log(LogLevel.Debug, "Unable to authenticate '{0}' using GSS-API.", new object[] { userName });
+                    session.Log(LogLevel.Debug, "Unable to authenticate '{0}' using GSS-API.", userName);
                     ReportFailedAttempt();
                     return true;
                 }
                 remainingMethods.Remove(GssapiWithMic);
                 if (result.IsPartial)
                 {
-                    session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
+                    session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", userName);
                     session.Send(new UserAuthFailureMessage(true, result.RemainingMethods), null);
                     return true;
                 }
@@ -463,7 +463,7 @@ namespace ojexk
         {
             if (!keyboardInteractive.ProcessResponses(response.Responses))
             {
-                session.Log(LogLevel.Debug, "Response from '{0}' not accepted.", new object[] { userName });
+                session.Log(LogLevel.Debug, "Response from '{0}' not accepted.", userName);
                 keyboardInteractive = null;
                 ReportFailedAttempt();
             }
@@ -481,7 +481,7 @@ namespace ojexk
                     {
                         // The finished exchange is closed, so later tokens are not routed to it.
                         keyboardInteractive = null;
-                        session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", new object[] { userName });
+                        session.Log(LogLevel.Debug, "Partially authenticated '{0}'.", userName);
                         session.Send(new UserAuthFailureMessage(true, result.RemainingMethods), null);
                     }
                     else

@@ -170,9 +170,7 @@ namespace ojexk
 				}
 				finally
 				{
-					// The mode and access enums are cast to the System.IO types only to print
-					// readable names in the log.
-					logger.Log(LogLevel.Debug, "Opening file '{0}' ({1}, {2}): {3}.", path, (System.IO.FileMode)mode, (System.IO.FileAccess)access, FormatResult(success));
+					logger.Log(LogLevel.Debug, "Opening file '{0}' ({1}, {2}): {3}.", path, mode, access, FormatResult(success));
 				}
 			}
 		}

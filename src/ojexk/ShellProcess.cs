@@ -134,10 +134,7 @@ namespace ojexk
 			}
 			catch (FileSystemException ex)
 			{
-				this.server.Log(Rebex.LogLevel.Debug, "Filesystem access error: {0}", new object[]
-				{
-					ex.Message
-				});
+				this.server.Log(Rebex.LogLevel.Debug, "Filesystem access error: {0}", ex.Message);
 			}
 		}
 
@@ -153,12 +150,7 @@ namespace ojexk
 					// and 25-39.
 					text = text.Substring(0, 14) + "..." + text.Substring(text.Length - 15);
 				}
-				this.Write(this.promptFormat, new object[]
-				{
-					this.server.UserName,
-					this.hostName,
-					text
-				});
+				this.Write(this.promptFormat, this.server.UserName, this.hostName, text);
 			}
 		}
 
@@ -181,17 +173,11 @@ namespace ojexk
 				{
 					text = text.Substring(prefix.Length);
 				}
-				this.server.Log(Rebex.LogLevel.Debug, "Executing command (WinSCP): {0}", new object[]
-				{
-					text
-				});
+				this.server.Log(Rebex.LogLevel.Debug, "Executing command (WinSCP): {0}", text);
 			}
 			else
 			{
-				this.server.Log(Rebex.LogLevel.Debug, "Executing command: {0}", new object[]
-				{
-					text
-				});
+				this.server.Log(Rebex.LogLevel.Debug, "Executing command: {0}", text);
 			}
 			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
 			int position = 0;
@@ -321,10 +307,7 @@ namespace ojexk
 						break;
 
 					default:
-						this.WriteLine("-sh: Command '{0}' not supported.", new object[]
-						{
-							requestedName
-						});
+						this.WriteLine("-sh: Command '{0}' not supported.", requestedName);
 						// 127 is the usual shell exit status for a command that is not found.
 						exitCode = 127;
 						break;
@@ -349,11 +332,7 @@ namespace ojexk
 			}
 			foreach (string str in this.session.Environment.Keys)
 			{
-				this.WriteLine("{0}={1}", new object[]
-				{
-					str,
-					this.session.Environment[str]
-				});
+				this.WriteLine("{0}={1}", str, this.session.Environment[str]);
 			}
 		}
 

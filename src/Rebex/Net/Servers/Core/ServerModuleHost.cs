@@ -116,11 +116,7 @@ namespace Rebex.Net.Servers.Core
 			// without one, the message is logged as given. The object id is always 0.
 			if (exception != null)
 			{
-				server.LogFormat(level, GetType(), 0, "{0} Exception: {1}", new object[]
-				{
-					message,
-					exception
-				});
+				server.LogFormat(level, GetType(), 0, "{0} Exception: {1}", message, exception);
 				return;
 			}
 			server.Log(level, GetType(), 0, message);
