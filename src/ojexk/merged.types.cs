@@ -1,6 +1,6 @@
 namespace ojexk
 {
-	// Types that only the signatures in merged.cs, sources.cs and SFtpServerMerged/Server.cs name.
+	// Types that only the signatures in merged.cs, sources.cs and declarations.cs name.
 	// No code reaches them beyond those signatures, so each is declared in its plainest form.
 	internal class aiwix { }
 	internal class akjfi { }
