@@ -327,7 +327,7 @@ namespace ojexk
                         // Any change in order or content makes valid signatures fail.
                         SshBuffer writer = new SshBuffer();
                         writer.WriteByteString(session.SessionIdentifier);
-                        writer.WriteByte(50);
+                        writer.WriteByte((byte)MessageType.UserAuthRequest);
                         writer.WriteString(userName);
                         writer.WriteString(serviceName);
                         writer.WriteString(request.Method);
@@ -418,7 +418,7 @@ namespace ojexk
             }
             SshBuffer writer = new SshBuffer();
             writer.WriteByteString(session.SessionIdentifier);
-            writer.WriteByte(50);
+            writer.WriteByte((byte)MessageType.UserAuthRequest);
             writer.WriteString(userName);
             writer.WriteString("ssh-connection");
             writer.WriteString(GssapiWithMic);

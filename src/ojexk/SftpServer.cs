@@ -1164,7 +1164,7 @@ namespace ojexk
 		{
 			// Codes from 9 up don't exist before version 4, so they are downgraded to the generic
 			// failure.
-			if (protocolVersion < 4 && status >= (SftpStatusCode)9)
+			if (protocolVersion < 4 && status >= SftpStatusCode.InvalidHandle)
 			{
 				status = SftpStatusCode.Failure;
 			}
@@ -1189,7 +1189,7 @@ namespace ojexk
 			SshBuffer packet = smallPacketPool.Rent();
 			byte[] array = packet.GetBuffer();
 			SshEncoding.WriteInt32(array, 0, 19);
-			array[4] = 101;
+			array[4] = (byte)SftpPacketType.Status;
 			SshEncoding.WriteInt32(array, 5, requestId);
 			SshEncoding.WriteInt32(array, 9, 0);
 			SshEncoding.WriteInt32(array, 13, 2);

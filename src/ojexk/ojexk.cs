@@ -97,7 +97,7 @@ attributes.Write(writer);
 // above, so the entry still parses.
 writer.WriteUInt32(0);
 if(version>=4) {
-writer.WriteByte(5);
+writer.WriteByte((byte)SftpFileType.Unknown);
 }
 }
 }
