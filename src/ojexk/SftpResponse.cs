@@ -29,8 +29,7 @@ namespace ojexk
 		public override void Write(SshBuffer writer)
 		{
 			writer.WriteInt32(version);
-			string[] array = extensions;
-			foreach (string text in array)
+			foreach (string text in extensions)
 			{
 				if (text == null)
 				{

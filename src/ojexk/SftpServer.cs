@@ -193,8 +193,7 @@ namespace ojexk
 					array = handles.ToArray();
 					handles.Clear();
 				}
-				HandleInfo[] array2 = array;
-				foreach (HandleInfo info in array2)
+				foreach (HandleInfo info in array)
 				{
 					if (info == null)
 					{

@@ -158,9 +158,8 @@ namespace ojexk
 		/// Splits the line on unquoted ';' and runs each command in turn. Returns false only for
 		/// "exit". The last exit code is stored in "?".
 		/// </summary>
-		private bool ExecuteCommandLine(string str, out int result)
+		private bool ExecuteCommandLine(string text, out int result)
 		{
-			string text = str;
 			if (this.isWinScp)
 			{
 				string prefix = "echo \"WinSCP: this is begin-of-file\" ;";

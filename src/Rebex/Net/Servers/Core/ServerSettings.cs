@@ -76,12 +76,11 @@ namespace Rebex.Net.Servers.Core
 		/// </summary>
 		internal virtual object GetSetting(string name)
 		{
-			string text = name;
-			if (text != null)
+			if (name != null)
 			{
-				if (!(text == NonZeroInitialWindowSizeOption))
+				if (!(name == NonZeroInitialWindowSizeOption))
 				{
-					if (text == MaxPacketLengthOption)
+					if (name == MaxPacketLengthOption)
 					{
 						return this.MaxPacketLength;
 					}
@@ -101,12 +100,11 @@ namespace Rebex.Net.Servers.Core
 
 		internal virtual void SetSetting(string name, object value)
 		{
-			string text = name;
-			if (text != null)
+			if (name != null)
 			{
-				if (!(text == NonZeroInitialWindowSizeOption))
+				if (!(name == NonZeroInitialWindowSizeOption))
 				{
-					if (text == MaxPacketLengthOption)
+					if (name == MaxPacketLengthOption)
 					{
 						// A value of the wrong type falls through to the same "Unsupported option"
 						// error, not a range error.
