@@ -50,10 +50,10 @@ namespace ojexk
 			Success = false;
 		}
 
-		internal ChangePasswordEventArgs(string userName, ServerSession session, ServerUserCollection users, string firstValue, string secondValue) : base(userName, session, users)
+		internal ChangePasswordEventArgs(string userName, ServerSession session, ServerUserCollection users, string oldPassword, string newPassword) : base(userName, session, users)
 		{
-			OldPassword = firstValue;
-			NewPassword = secondValue;
+			OldPassword = oldPassword;
+			NewPassword = newPassword;
 		}
 	}
 }

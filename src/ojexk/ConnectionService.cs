@@ -170,9 +170,9 @@ namespace ojexk
 				Monitor.Exit(this.syncRoot);
 			}
 		}
-		internal IExtensionServer StartSubsystem(string path, string command, out string resolved)
+		internal IExtensionServer StartSubsystem(string subsystemName, string command, out string error)
 		{
-			return this.provider.StartSubsystem(path, command, out resolved);
+			return this.provider.StartSubsystem(subsystemName, command, out error);
 		}
 		protected bool OpenDirectTunnel(string host, int port, Action<IExtensionServer> callback)
 		{

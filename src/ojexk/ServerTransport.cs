@@ -179,7 +179,7 @@ namespace ojexk
 
         internal abstract bool UseStrictKeyExchange { get; }
         internal abstract KeyExchange CreateKeyExchange(string remoteVersion, bool strictKeyExchange);
-        internal abstract KeyExchangeMethod CreateKeyExchangeMethod(string first, string second);
+        internal abstract KeyExchangeMethod CreateKeyExchangeMethod(string keyExchangeAlgorithm, string hostKeyAlgorithm);
         internal abstract UserAuthentication CreateAuthentication();
 
         private static string GetPacketName(MessageType packetType)
@@ -656,7 +656,7 @@ namespace ojexk
 
             if (this.pendingPacketLength == 0)
             {
-                // "decrypt" first cipher block to read packet data
+                // "decrypt" keyExchangeAlgorithm cipher block to read packet data
                 int headerLength = this.inboundProtector.DecryptHeader(buffer, offset, this.inboundProtector.HeaderSize);
                 this.pendingPacketLength = this.inboundProtector.GetPacketLength(buffer, offset, headerLength);
 

@@ -19,7 +19,7 @@ namespace ojexk
     {
         private readonly SshTransport session;
         private readonly ISshServerCallbacks authenticatorFactory;
-        private readonly ISspiProvider settings;
+        private readonly ISspiProvider sspiProvider;
         private IUserAuthenticationServer authenticator;
         private string userName;
         private string serviceName;
@@ -72,11 +72,11 @@ namespace ojexk
         /// A non-positive attempt limit from the session means effectively unlimited, so the
         /// counter starts at 32767 instead.
         /// </summary>
-        public ServerUserAuthentication(SshTransport session, ISshServerCallbacks authenticatorFactory, ISspiProvider settings)
+        public ServerUserAuthentication(SshTransport session, ISshServerCallbacks authenticatorFactory, ISspiProvider sspiProvider)
         {
             this.session = session;
             this.authenticatorFactory = authenticatorFactory;
-            this.settings = settings;
+            this.sspiProvider = sspiProvider;
             attemptsLeft = session.MaxAuthenticationAttempts;
             if (attemptsLeft <= 0)
             {

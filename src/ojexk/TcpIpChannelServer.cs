@@ -114,7 +114,7 @@ namespace ojexk
 				Close(e);
 			}
 		}
-		void IExtensionServer.SetTerminal(string text, int first, int second) { }
+		void IExtensionServer.SetTerminal(string terminalType, int columns, int rows) { }
 
 		void IExtensionServer.OnClose()
 		{
