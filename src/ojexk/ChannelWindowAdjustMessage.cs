@@ -2,17 +2,17 @@ namespace ojexk
 {
 	internal class ChannelWindowAdjustMessage : ChannelPayload
 	{
-		private readonly uint recipientChannel;
+		private readonly uint bytesToAdd;
 
 		public override void Write(SshBuffer writer)
 		{
-			writer.WriteUInt32(recipientChannel);
+			writer.WriteUInt32(bytesToAdd);
 		}
 
-		public ChannelWindowAdjustMessage(uint recipientChannel)
+		public ChannelWindowAdjustMessage(uint bytesToAdd)
 			: base(MessageType.ChannelWindowAdjust)
 		{
-			this.recipientChannel = recipientChannel;
+			this.bytesToAdd = bytesToAdd;
 		}
 	}
 }

@@ -776,8 +776,8 @@ namespace ojexk
 		private byte[] serverPublic;
 		private byte[] hostKey;
 		private SspiAuthentication sspi;
-		public GssKeyExchange(SshTransport connection, ISspiProvider sspiProvider, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int keySize)
-			: base(connection, groupProvider, hostKeyProvider, keySize)
+		public GssKeyExchange(SshTransport connection, ISspiProvider sspiProvider, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int group)
+			: base(connection, groupProvider, hostKeyProvider, group)
 		{
 			this.sspi = sspiProvider.GetSspi();
 		}
@@ -887,11 +887,11 @@ namespace ojexk
 				return this.exchangeHash;
 			}
 		}
-		public DiffieHellmanKeyExchange(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int keySize)
+		public DiffieHellmanKeyExchange(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider, int group)
 			: this(connection, groupProvider, hostKeyProvider)
 		{
 			this.isGroupExchange = false;
-			this.parameters = AsymmetricKeyAlgorithm.GetGroup(keySize);
+			this.parameters = AsymmetricKeyAlgorithm.GetGroup(group);
 		}
 		public DiffieHellmanKeyExchange(SshTransport connection, IServerAlgorithms groupProvider, IPrivateKey hostKeyProvider)
 		{
