@@ -85,7 +85,7 @@ namespace ojexk
         private EventHandler initializedHandler;
         private EventHandler authenticatedHandler;
         private EventHandler<ValueEventArgs<Exception>> closedHandler;
-        private object tag;
+        private object session;
         private bool nonZeroInitialWindowSize;
 
         internal SocketChannel SocketChannel
@@ -97,8 +97,8 @@ namespace ojexk
         }
 
         public object Session {
-            get { return this.tag; }
-            set { this.tag = value; }
+            get { return this.session; }
+            set { this.session = value; }
         }
 
         public string ClientVersion {
