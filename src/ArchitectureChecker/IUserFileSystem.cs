@@ -19,18 +19,18 @@ namespace ArchitectureChecker
 			m_impersonateFunc = impersonateFunc;
 		}
 
-		IDirectoryLister IFileSystem.OpenDirectory(string path, string relativePath)
+		IDirectoryLister IFileSystem.OpenDirectory(string path, string pattern)
 		{
 			// The root directory is fetched under impersonation and then wrapped, so its own later
 			// calls are impersonated too.
 			return new UserDirectoryRunAs(
-				(IDirectoryLister)m_impersonateFunc(() => m_innerFileSystem.OpenDirectory(path, relativePath)),
+				(IDirectoryLister)m_impersonateFunc(() => m_innerFileSystem.OpenDirectory(path, pattern)),
 				m_impersonateFunc);
 		}
 
-		IFileHandle IFileSystem.OpenFile(string path, FileMode access, FileAccess services)
+		IFileHandle IFileSystem.OpenFile(string path, FileMode mode, FileAccess access)
 		{
-			return ((IFileHandle)m_impersonateFunc(() => m_innerFileSystem.OpenFile(path, access, services)));
+			return ((IFileHandle)m_impersonateFunc(() => m_innerFileSystem.OpenFile(path, mode, access)));
 		}
 
 		void IFileSystem.CreateDirectory(string path)

@@ -25,12 +25,12 @@ namespace ArchitectureChecker
 			return new FileSystemException(FileSystemError.NotAvailable);
 		}
 
-		IDirectoryLister IFileSystem.OpenDirectory(string path, string relativePath)
+		IDirectoryLister IFileSystem.OpenDirectory(string path, string pattern)
 		{
 			throw CreateNotAvailableException();
 		}
 
-		IFileHandle IFileSystem.OpenFile(string path, FileMode access, FileAccess services)
+		IFileHandle IFileSystem.OpenFile(string path, FileMode mode, FileAccess access)
 		{
 			throw CreateNotAvailableException();
 		}
